@@ -1,0 +1,96 @@
+using System;
+using System.Runtime.CompilerServices;
+
+using Access;
+
+using Core;
+
+namespace Models
+{
+  /// <summary>
+  /// Immutable entry holding an identifier, an ItemKind, label, description, reference and a secret
+  /// flag.
+  /// </summary>
+  public sealed class ScopedEntry : Serializable2
+  {
+    private readonly string identifier;
+
+    private readonly ItemKind kind;
+
+    private readonly string label;
+
+    private readonly string description;
+
+    private readonly string reference;
+
+    private readonly bool secret;
+
+    [SpecialName]
+    public string GetIdentifier()
+    {
+      return this.identifier;
+    }
+
+    [SpecialName]
+    public ItemKind GetKind()
+    {
+      return this.kind;
+    }
+
+    [SpecialName]
+    public string GetLabel()
+    {
+      return this.label;
+    }
+
+    [SpecialName]
+    public string GetDescription()
+    {
+      return this.description;
+    }
+
+    [SpecialName]
+    public string GetReference()
+    {
+      return this.reference;
+    }
+
+    [SpecialName]
+    public bool IsSecret()
+    {
+      return this.secret;
+    }
+
+    public ScopedEntry(string identifier, ItemKind kind, string label, string description, string reference, bool secret)
+    {
+      this.identifier = identifier;
+      this.kind = kind;
+      this.label = label;
+      this.description = description;
+      this.reference = reference;
+      this.secret = secret;
+    }
+
+    public static ScopedEntry Read(FieldReader reader)
+    {
+      // Every text field here uses GetString, none through GetStringOrNull. Label, description and
+      // reference are neighbouring strings that must stay in constructor order, or they swap
+      // silently. Kind is parsed from its label with EnumLabels.LabelsForP.Parse.
+      return new ScopedEntry(reader.GetString(Resources.Messages.IdentifierKey()), reader.GetItems<ItemKind>(Resources.Messages.KindKey(), new Func<string, ItemKind?>(EnumLabels.LabelsForP.Parse)), reader.GetString(Resources.Messages.LabelKey()), reader.GetString(Resources.Messages.DescriptionKey()), reader.GetString(Resources.Messages.ReferenceKey()), reader.GetBool(Resources.Messages.SecretKey()));
+    }
+
+    public void Write(JsonWriter writer, bool nested)
+    {
+      writer.BeginObject();
+      writer.WriteName(Resources.Messages.IdentifierKey()).WriteString(this.GetIdentifier());
+      // Kind is written as text. The label must be one that LabelsForP.Parse accepts, or this
+      // entry will not read back.
+      writer.WriteName(Resources.Messages.KindKey()).WriteString(EnumLabels.GetLabel(this.GetKind()));
+      writer.WriteName(Resources.Messages.LabelKey()).WriteString(this.GetLabel());
+      writer.WriteName(Resources.Messages.DescriptionKey()).WriteString(this.GetDescription());
+      writer.WriteName(Resources.Messages.ReferenceKey()).WriteString(this.GetReference());
+      writer.WriteName(Resources.Messages.SecretKey()).Write(this.IsSecret());
+      writer.EndContainer();
+    }
+  }
+}

@@ -1,0 +1,32 @@
+namespace Reporting
+{
+    internal static class AccountMaintenance
+    {
+        /// <summary>
+        /// Null when no stored record exists for the name.
+        /// </summary>
+        public static global::Access.AccountState? FindAccountInfo(ErrorReport report, string name) { return report.GetStorage().Records.Find(report.ResolveReportFile(), name)?.State; }
+        public static string GetFailureTitle() { return global::App.Commands.Localizer.Translate(global::Resources.Messages.py()); }
+        public static string GetSuccessTitle() { return global::App.Commands.Localizer.Translate(global::Resources.Messages.pZ()); }
+        /// <summary>
+        /// The generated password is disposed even when SetPassword throws. The phase is reset to
+        /// None only on success.
+        /// </summary>
+        public static void CloseSession(ErrorReport report, string distinguishedName, global::Access.GeneratedPassword password)
+        {
+            try
+            {
+                report.SetExceptionInfo(OperationPhase.Password);
+                report.GetUserAccount().SetPassword(distinguishedName, password.Chars);
+                report.SetExceptionInfo(OperationPhase.None);
+            }
+            finally { password.Dispose(); }
+        }
+
+        /// <summary>
+        /// Saves a minimal record for the name, stamped with the log target's current time and the
+        /// configured user name.
+        /// </summary>
+        public static void ClearAttribute(ErrorReport report, string name) { report.GetStorage().Records.Save(report.ResolveReportFile(), global::Models.Applicant.CreateMinimal(report.GetLogTarget().Now, report.GetAppConfig().UserName, name)); }
+    }
+}

@@ -4,6 +4,7 @@ using Access;
 using App.Commands;
 using Core;
 using Resources;
+using Messages = Resources.Messages;
 
 namespace Access {
     /// <summary>

@@ -1,6 +1,7 @@
 using Core;
 using App.Commands;
 using Resources;
+using Messages = Resources.Messages;
 using System;
 using System.Linq;
 using System.Collections.Generic;

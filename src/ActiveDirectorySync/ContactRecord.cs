@@ -1,6 +1,7 @@
 using Access;
 using Core;
 using Resources;
+using Messages = Resources.Messages;
 using System;
 
 namespace ActiveDirectorySync;

@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using Resources;
+using Messages = Resources.Messages;
 using Reporting;
 using Directory;
 using Core;

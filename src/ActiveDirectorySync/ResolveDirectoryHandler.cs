@@ -2,6 +2,7 @@
 using System;
 using System.IO;
 using Resources;
+using Messages = Resources.Messages;
 using Reporting;
 using Access;
 using Core;

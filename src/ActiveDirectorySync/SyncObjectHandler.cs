@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using Resources;
+using Messages = Resources.Messages;
 using Reporting;
 using Directory;
 using Access;

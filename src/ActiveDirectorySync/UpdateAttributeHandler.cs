@@ -1,6 +1,7 @@
 #nullable enable
 using System;
 using Resources;
+using Messages = Resources.Messages;
 using Reporting;
 using Directory;
 using Core;

@@ -6,6 +6,7 @@ using System;
 using Annotations;
 using Reporting;
 using Resources;
+using Messages = Resources.Messages;
 using App.Columns;
 using Advisor;
 using System.Text;
@@ -499,7 +500,7 @@ namespace ActiveDirectorySync
 
             if (!supprimable)
             {
-                return contexte.CreateError(Messages.QH(), null, Localizer.fzw(Messages.alX(), new object[] { delaiMinimal.ToString(CultureInfo.InvariantCulture) }));
+                return contexte.CreateError(Messages.QH(), null, Localizer.Format(Messages.alX(), new object[] { delaiMinimal.ToString(CultureInfo.InvariantCulture) }));
             }
 
             if (PageValidator.IsLocked(contexte, objet))

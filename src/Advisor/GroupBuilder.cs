@@ -270,7 +270,7 @@ namespace Advisor
 					string truncatedNote = (flag2 ? Localizer.Translate(Resources.Messages.TruncatedNoteKey()) : Resources.Messages.DefaultText());
 					// The note names the label that already holds the name when it came from this
 					// run, otherwise the name before the suffix.
-					text9 = ((text11 != null) ? Localizer.TranslateFormat(Resources.Messages.RenamedExistingKey(), text11, truncatedNote, text13) : Localizer.TranslateFormat(Resources.Messages.RenamedDuplicateKey(), text12, truncatedNote, text13));
+					text9 = ((text11 != null) ? Localizer.Format(Resources.Messages.RenamedExistingKey(), text11, truncatedNote, text13) : Localizer.Format(Resources.Messages.RenamedDuplicateKey(), text12, truncatedNote, text13));
 				}
 				item12.DisplayName = text8;
 				item12.Note = text9;

@@ -150,7 +150,7 @@ namespace Advisor
 					{
 						// With no closing brace, the rest of the text from the brace is reported
 						// and scanning stops. That rest never becomes a segment.
-						problems.Add(Localizer.TranslateFormat(Resources.Messages.UnclosedTokenKey(), template.Substring(i)));
+						problems.Add(Localizer.Format(Resources.Messages.UnclosedTokenKey(), template.Substring(i)));
 						break;
 					}
 					string text = template.Substring(i, num - i + 1);
@@ -193,7 +193,7 @@ namespace Advisor
 						int num2 = int.Parse(match.Groups[2].Value, NumberStyles.Integer, CultureInfo.InvariantCulture);
 						if (num2 < 1 || num2 > 20)
 						{
-							problems.Add(Localizer.TranslateFormat(Resources.Messages.LengthOutOfRangeKey(), text));
+							problems.Add(Localizer.Format(Resources.Messages.LengthOutOfRangeKey(), text));
 							segments.Add(new Segment(SegmentKind.Invalid, null, null, text));
 						}
 						else
@@ -213,7 +213,7 @@ namespace Advisor
 					}
 					else
 					{
-						problems.Add(Localizer.TranslateFormat(Resources.Messages.UnknownTokenKey(), text));
+						problems.Add(Localizer.Format(Resources.Messages.UnknownTokenKey(), text));
 						segments.Add(new Segment(SegmentKind.Invalid, null, null, text));
 					}
 					i = num + 1;
@@ -307,7 +307,7 @@ namespace Advisor
 				{
 					list3.Add(Resources.Messages.QuoteOpen() + item2 + Resources.Messages.QuoteClose());
 				}
-				problems.Add(Localizer.TranslateFormat(Resources.Messages.InvalidCharactersKey(), string.Join(Resources.Messages.ListSeparator(), list3)));
+				problems.Add(Localizer.Format(Resources.Messages.InvalidCharactersKey(), string.Join(Resources.Messages.ListSeparator(), list3)));
 			}
 			int num6 = 0;
 			foreach (Segment item3 in segments)

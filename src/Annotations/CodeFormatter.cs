@@ -79,7 +79,7 @@ namespace Annotations
             {
                 return main;
             }
-            return global::App.Commands.Localizer.fzw(global::Resources.Messages.B(), new object[] { main, note });
+            return global::App.Commands.Localizer.Format(global::Resources.Messages.B(), new object[] { main, note });
         }
 
         public static String FormatNumber(Int64 value)

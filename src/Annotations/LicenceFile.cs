@@ -4,6 +4,7 @@ using System.IO;
 using App.Commands;
 using Core;
 using Resources;
+using Messages = Resources.Messages;
 
 
 namespace Annotations
@@ -73,7 +74,7 @@ namespace Annotations
             }
             foreach (var candidat in cherches)
             {
-                if (fichiers.Exists(candidat))
+                if (fichiers.FileExists(candidat))
                 {
                     return Load(fichiers, candidat, cherches);
                 }

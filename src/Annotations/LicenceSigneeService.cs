@@ -177,7 +177,7 @@ namespace Annotations
             if (fichier.HasError())
             {
                 return LicenceError.ForFile(fichier.Path(),
-                    Localizer.fzw(Messages.GM(), new object[] { fichier.Error() }));
+                    Localizer.Format(Messages.GM(), new object[] { fichier.Error() }));
             }
             LicenseData licence;
             try
@@ -209,7 +209,7 @@ namespace Annotations
                 && !string.Equals(licence.AccountCode, compteRequis, StringComparison.Ordinal))
             {
                 return LicenceError.ForFile(fichier.Path(),
-                    Localizer.fzw(Messages.GP(), new object[] { licence.AccountCode }));
+                    Localizer.Format(Messages.GP(), new object[] { licence.AccountCode }));
             }
             // The domain check is skipped when no DNS root is known.
             if (!string.IsNullOrWhiteSpace(dnsRootDomaine) && !licence.MatchesDomain(dnsRootDomaine))
@@ -307,7 +307,7 @@ namespace Annotations
             if (verification.Kind() != default)
             {
                 return new LicenceResult(false, verification,
-                    Localizer.fzw(Messages.Gp(), new object[] { verification.ErrorMessage }), null, false);
+                    Localizer.Format(Messages.Gp(), new object[] { verification.ErrorMessage }), null, false);
             }
             string licenceFichier = Path.Combine(session.GetProfile().a(), Messages.Gi());
             // Paths are compared in full form, ignoring case. Activating the profile file itself
@@ -315,8 +315,8 @@ namespace Annotations
             if (!string.Equals(Path.GetFullPath(fichierSigne), Path.GetFullPath(licenceFichier),
                 StringComparison.OrdinalIgnoreCase))
             {
-                byte[] source = fichiers.a(fichierSigne);
-                fichiers.A(licenceFichier, new MemoryStream(source));
+                byte[] source = fichiers.ReadAllBytes(fichierSigne);
+                fichiers.WriteStream(licenceFichier, new MemoryStream(source));
             }
             // The result describes the copied file on disk, not the source.
             LicenceError statut = verificateur.VerifyLicenceRequest(
@@ -324,7 +324,7 @@ namespace Annotations
             if (statut.Kind() != default)
             {
                 return new LicenceResult(false, statut,
-                    Localizer.fzw(Messages.GQ(), new object[] { licenceFichier, statut.ErrorMessage }),
+                    Localizer.Format(Messages.GQ(), new object[] { licenceFichier, statut.ErrorMessage }),
                     licenceFichier, false);
             }
             LicenceError precedente = session.GetLogger();
@@ -339,7 +339,7 @@ namespace Annotations
                 session.SetEndpoint(Messages.a());
                 session.SetOpen(false);
             }
-            string message = Localizer.fzw(Messages.Gq(), new object[]
+            string message = Localizer.Format(Messages.Gq(), new object[]
             {
                 licenceFichier, statut.ErrorMessage, renouvelee ? Localizer.Translate(Messages.GR()) : Messages.a()
             });
@@ -359,14 +359,14 @@ namespace Annotations
             // transport folder that is not the profile file.
             if (!string.IsNullOrWhiteSpace(licenceImposee))
             {
-                return Localizer.fzw(Messages.Gr(), new object[] { licenceImposee });
+                return Localizer.Format(Messages.Gr(), new object[] { licenceImposee });
             }
             string autreLicence = Path.Combine(session.GetTransport().a(), Messages.Gi());
-            if (fichiers.B(autreLicence)
+            if (fichiers.FileExists(autreLicence)
                 && !string.Equals(Path.GetFullPath(autreLicence), Path.GetFullPath(licenceFichier),
                     StringComparison.OrdinalIgnoreCase))
             {
-                return Localizer.fzw(Messages.GS(), new object[] { autreLicence });
+                return Localizer.Format(Messages.GS(), new object[] { autreLicence });
             }
             return null;
         }
@@ -423,10 +423,10 @@ namespace Annotations
             string fichierSigne = SyncHelpers.GetRequiredString(requete, Messages.Gx()).Trim();
             // The path is trimmed first. A blank path and a file missing from the store are
             // rejected before any verification.
-            if (fichierSigne.Length == 0 || !session.GetStore().B(fichierSigne))
+            if (fichierSigne.Length == 0 || !session.GetStore().FileExists(fichierSigne))
             {
                 throw SyncHelpers.CreateException(Messages.GY(),
-                    Localizer.fzw(Messages.Gy(), new object[] { fichierSigne }), 200, null);
+                    Localizer.Format(Messages.Gy(), new object[] { fichierSigne }), 200, null);
             }
             return ReponseActivation(LicenceActivator.ActivateLicence(fichierSigne, session, session.GetStore(),
                 session.GetSchema(), session.Remark), session);
@@ -451,26 +451,26 @@ namespace Annotations
             {
                 case X.a:
                     throw SyncHelpers.CreateException(Messages.gB(),
-                        Localizer.fzw(Messages.gb(), new object[] { compte, dns }), 200, null);
+                        Localizer.Format(Messages.gb(), new object[] { compte, dns }), 200, null);
                 case X.B:
                     throw SyncHelpers.CreateException(Messages.gC(), Localizer.Translate(Messages.gc()), 200, null);
                 case X.b:
                     throw SyncHelpers.CreateException(Messages.gD(),
-                        Localizer.fzw(Messages.gd(),
+                        Localizer.Format(Messages.gd(),
                             new object[] { session.GetSerializer().A(), telechargement.Message() }), 200, null);
                 default:
                     byte[] contenu = telechargement.Content;
                     string licenceFichier = Path.Combine(session.GetProfile().a(), Messages.Gi());
                     // If the current licence has no error and the profile file already holds
                     // exactly the downloaded bytes, nothing is written and gE is set to true.
-                    if (session.GetLogger().Kind() == default && session.GetStore().B(licenceFichier)
-                        && MemesOctets(session.GetStore().a(licenceFichier), contenu))
+                    if (session.GetLogger().Kind() == default && session.GetStore().FileExists(licenceFichier)
+                        && MemesOctets(session.GetStore().ReadAllBytes(licenceFichier), contenu))
                     {
                         DataBag inchangee = (DataBag)BuildLicenceStatus(new DataBag(), session);
                         inchangee[Messages.Gw()] = false;
                         inchangee[Messages.GX()] = false;
                         inchangee[Messages.gE()] = true;
-                        inchangee[Messages.du()] = Localizer.fzw(Messages.ge(),
+                        inchangee[Messages.du()] = Localizer.Format(Messages.ge(),
                             new object[] { session.GetLogger().ErrorMessage });
                         return inchangee;
                     }
@@ -478,7 +478,7 @@ namespace Annotations
                     // never replaces the profile licence. ActivateLicence copies it over only
                     // after it passes.
                     string fichierTelecharge = Path.Combine(session.GetProfile().a(), Messages.gF());
-                    session.GetStore().A(fichierTelecharge, new MemoryStream(contenu));
+                    session.GetStore().WriteStream(fichierTelecharge, new MemoryStream(contenu));
                     try
                     {
                         DataBag reponse = ReponseActivation(LicenceActivator.ActivateLicence(fichierTelecharge,
@@ -492,7 +492,7 @@ namespace Annotations
                         // delete is ignored so it cannot replace the activation result.
                         try
                         {
-                            session.GetStore().D(fichierTelecharge);
+                            session.GetStore().DeleteFile(fichierTelecharge);
                         }
                         catch (IOException)
                         {

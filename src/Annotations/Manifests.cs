@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Core;
 using Resources;
+using Messages = Resources.Messages;
 
 namespace Annotations;
 

@@ -110,12 +110,12 @@ namespace AsyncCommands
     public sealed class ChangeGateway : IPersonLookup
     {
         private readonly DocumentReader parcours;
-        private readonly IClock horloge;
+        private readonly ProgressReporter horloge;
 
         [Bytes((byte)2)]
         private KeyedLists? brouillonRepriseApresEchec;
 
-        public ChangeGateway(IClock horloge)
+        public ChangeGateway(ProgressReporter horloge)
         {
             parcours = new DocumentReader(horloge);
             this.horloge = horloge;
@@ -168,9 +168,9 @@ namespace AsyncCommands
     [Bytes((byte)0)]
     public sealed class PrincipalResolver : IStudentDirectory
     {
-        private readonly IClock horloge;
+        private readonly ProgressReporter horloge;
 
-        public PrincipalResolver(IClock horloge)
+        public PrincipalResolver(ProgressReporter horloge)
         {
             this.horloge = horloge;
         }
@@ -199,13 +199,13 @@ namespace AsyncCommands
     [Bytes((byte)0)]
     public sealed class AdjustmentFacade : IReportBuilder
     {
-        private readonly IClock horloge;
+        private readonly ProgressReporter horloge;
 
         public AdjustmentFacade() : this(new SystemClock())
         {
         }
 
-        public AdjustmentFacade(IClock horloge)
+        public AdjustmentFacade(ProgressReporter horloge)
         {
             this.horloge = horloge ?? throw new ArgumentNullException(nameof(horloge));
         }

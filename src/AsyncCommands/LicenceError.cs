@@ -7,6 +7,7 @@ using App.Commands;
 using Core;
 using Models;
 using Resources;
+using Messages = Resources.Messages;
 
 namespace AsyncCommands
 {

@@ -204,7 +204,7 @@ namespace AsyncCommands
             DataBag details = new DataBag();
             details[Messages.GN()] = message;
             details[Messages.iJ()] = champ;
-            return new ServiceException(Messages.Gm(), Localizer.fzw(Messages.aLS(), new object[] { message }), 500,
+            return new ServiceException(Messages.Gm(), Localizer.Format(Messages.aLS(), new object[] { message }), 500,
                 details);
         }
 
@@ -242,7 +242,7 @@ namespace AsyncCommands
                 int vers = objet.GetInt(Messages.eU(), ModeBasic);
                 if (vers != ModeBasic && vers != ModeProfessional)
                 {
-                    throw CreateError(Localizer.fzw(Messages.aLt(),
+                    throw CreateError(Localizer.Format(Messages.aLt(),
                         new object[] { vers.ToString(CultureInfo.InvariantCulture) }), Messages.eU());
                 }
                 bool etendue = vers == ModeProfessional;
@@ -250,13 +250,13 @@ namespace AsyncCommands
                 string typeLicence = lecteur.GetString(Messages.iU());
                 if (!string.Equals(typeLicence, Messages.aLR(), StringComparison.Ordinal))
                 {
-                    throw CreateError(Localizer.fzw(Messages.aLU(), new object[] { typeLicence, Messages.aLR() }),
+                    throw CreateError(Localizer.Format(Messages.aLU(), new object[] { typeLicence, Messages.aLR() }),
                         Messages.iU());
                 }
                 int version = lecteur.GetInt(Messages.eU());
                 if (version != ModeBasic && version != ModeProfessional)
                 {
-                    throw CreateError(Localizer.fzw(Messages.aLt(),
+                    throw CreateError(Localizer.Format(Messages.aLt(),
                         new object[] { version.ToString(CultureInfo.InvariantCulture) }), Messages.eU());
                 }
 
@@ -330,7 +330,7 @@ namespace AsyncCommands
                 // is not compared with either.
                 if (dateFin < dateDebut)
                 {
-                    throw CreateError(Localizer.fzw(Messages.alA(),
+                    throw CreateError(Localizer.Format(Messages.alA(),
                         new object[] { dateFin.ToString(), dateDebut.ToString() }), Messages.GF());
                 }
                 string edition = ChampTexteRequis(lecteur, Messages.GU());
@@ -368,7 +368,7 @@ namespace AsyncCommands
                 // not built by CreateError. They are rewrapped with the field name from iJ, or
                 // Messages.qe() when none is given.
                 string champ = ex.Details?.GetString(Messages.iJ()) ?? Messages.qe();
-                throw CreateError(Localizer.fzw(Messages.alb(), new object[] { champ }), champ);
+                throw CreateError(Localizer.Format(Messages.alb(), new object[] { champ }), champ);
             }
         }
 
@@ -382,7 +382,7 @@ namespace AsyncCommands
             string chemin = lecteur.Path().Length == 0 ? cle : lecteur.Path() + Messages.jW() + cle;
             if (valeur.Trim().Length == 0)
             {
-                throw CreateError(Localizer.fzw(Messages.alC(), new object[] { chemin }), chemin);
+                throw CreateError(Localizer.Format(Messages.alC(), new object[] { chemin }), chemin);
             }
             return valeur;
         }
@@ -397,7 +397,7 @@ namespace AsyncCommands
             {
                 if (Array.IndexOf(autorises, cle) < 0)
                 {
-                    throw CreateError(Localizer.fzw(Messages.alc(), new object[] { prefixe, cle }), prefixe + cle);
+                    throw CreateError(Localizer.Format(Messages.alc(), new object[] { prefixe, cle }), prefixe + cle);
                 }
             }
         }

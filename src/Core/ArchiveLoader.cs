@@ -20,11 +20,11 @@ namespace Core
     public static IReadOnlyDictionary<string, ProfileRecord> LoadEntries(FileSystem fileSystem, string path)
     {
       var records = new Dictionary<string, ProfileRecord>(StringComparer.Ordinal);
-      if (!fileSystem.B(path))
+      if (!fileSystem.FileExists(path))
       {
         return records;
       }
-      foreach (var line in TextBytes.SplitLines(fileSystem.a(path)))
+      foreach (var line in TextBytes.SplitLines(fileSystem.ReadAllBytes(path)))
       {
         if (line.StartsWith(Resources.Messages.aET(), StringComparison.Ordinal))
         {
@@ -181,13 +181,13 @@ namespace Core
         limit = 10;
       }
       var result = new List<PauseRecord>();
-      if (string.IsNullOrEmpty(paths.ConfigDirectory()) || !fileSystem.b(paths.ConfigDirectory()))
+      if (string.IsNullOrEmpty(paths.ConfigDirectory()) || !fileSystem.DirectoryExists(paths.ConfigDirectory()))
       {
         return result;
       }
       var names = new List<string>();
       var fullPaths = new Dictionary<string, string>(StringComparer.Ordinal);
-      foreach (var file in fileSystem.A(paths.ConfigDirectory(), Resources.Messages.JX()))
+      foreach (var file in fileSystem.GetFiles(paths.ConfigDirectory(), Resources.Messages.JX()))
       {
         var fileName = Path.GetFileName(file);
         // Group 1 of this pattern is parsed as the date and group 3 becomes the run name.
@@ -317,13 +317,13 @@ namespace Core
     /// </summary>
     public static ActivityRecord? FindLatest(AppPaths paths, FileSystem fileSystem, ProgressReporter clock)
     {
-      if (string.IsNullOrEmpty(paths.PrimaryFile()) || !fileSystem.b(paths.PrimaryFile()))
+      if (string.IsNullOrEmpty(paths.PrimaryFile()) || !fileSystem.DirectoryExists(paths.PrimaryFile()))
       {
         return null;
       }
       ActivityRecord? latest = null;
       var latestTime = DateTimeOffset.MinValue;
-      foreach (var file in fileSystem.A(paths.PrimaryFile(), Resources.Messages.KB()))
+      foreach (var file in fileSystem.GetFiles(paths.PrimaryFile(), Resources.Messages.KB()))
       {
         var fileName = Path.GetFileName(file);
         if (!fileName.EndsWith(Resources.Messages.Kb(), StringComparison.Ordinal))
@@ -336,11 +336,11 @@ namespace Core
           continue;
         }
         var journalPath = StateFiles.BuildJournalPath(paths, name);
-        if (!fileSystem.B(journalPath))
+        if (!fileSystem.FileExists(journalPath))
         {
           continue;
         }
-        var content = fileSystem.a(file);
+        var content = fileSystem.ReadAllBytes(file);
         if (ReportInfo.IsComplete(content))
         {
           continue;
@@ -364,7 +364,7 @@ namespace Core
           continue;
         }
         var state = ResumeState.BuildState(paths, fileSystem, clock, name, info, true);
-        var updated = DateTimeFormatting.TryParseDateTimeOffset(state.LastUpdate()) ?? fileSystem.E(file);
+        var updated = DateTimeFormatting.TryParseDateTimeOffset(state.LastUpdate()) ?? fileSystem.GetLastWriteTime(file);
         latest = new ActivityRecord(name, info.CountOf(EntryStatus.Pending), count.Value, updated, state.IsFresh(), state.ResumePath());
         // Later candidates are compared against the label time, not the updated time.
         latestTime = time;

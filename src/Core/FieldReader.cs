@@ -78,7 +78,7 @@ namespace Core
         /// </summary>
         public static FieldReader FromValues(DataBag contenu)
         {
-            return new FieldReader(contenu, Messages.kf(), 400, string.Empty);
+            return new FieldReader(contenu, Resources.Messages.kf(), 400, string.Empty);
         }
 
         /// <summary>Préfixe un chemin relatif avec le préfixe courant.</summary>
@@ -88,7 +88,7 @@ namespace Core
             // join the prefix and the key with the separator from Messages.jW().
             if (this.Path().Length != 0)
             {
-                return this.Path() + Messages.jW() + chemin;
+                return this.Path() + Resources.Messages.jW() + chemin;
             }
 
             return chemin;
@@ -100,13 +100,13 @@ namespace Core
             DataBag donnees = new DataBag();
             // The full prefixed path goes into the error data, so the field can be located
             // whatever the message text says.
-            donnees[Messages.iJ()] = this.PrefixPath(chemin);
+            donnees[Resources.Messages.iJ()] = this.PrefixPath(chemin);
 
             // The plain message is used only when the error code is exactly "REQUETE_INVALIDE";
             // precision is read only in the other form. A null precision leaves its part empty.
             string message = this.ErrorCode() == "REQUETE_INVALIDE"
                 ? Localizer.Format("APIAD.REQUETE_INVALIDE", this.PrefixPath(chemin))
-                : Localizer.Format("APIAD.REQUETE_INVALIDE_AVEC_PRECISION", this.PrefixPath(chemin), precision == null ? string.Empty : " (" + precision + Messages.Eb());
+                : Localizer.Format("APIAD.REQUETE_INVALIDE_AVEC_PRECISION", this.PrefixPath(chemin), precision == null ? string.Empty : " (" + precision + Resources.Messages.Eb());
 
             return new ServiceException(this.ErrorCode(), message, this.StatusCode(), donnees);
         }
@@ -394,7 +394,7 @@ namespace Core
                 {
                     // Each element's reader gets the list path plus its zero-based index between
                     // the two markers, so an error inside the third item names index 2.
-                    resultat.Add(transformation(new FieldReader(imbrique, this.ErrorCode(), this.StatusCode(), this.PrefixPath(cle) + Messages.afl() + index.ToString(System.Globalization.CultureInfo.InvariantCulture) + Messages.ZJ())));
+                    resultat.Add(transformation(new FieldReader(imbrique, this.ErrorCode(), this.StatusCode(), this.PrefixPath(cle) + Resources.Messages.afl() + index.ToString(System.Globalization.CultureInfo.InvariantCulture) + Resources.Messages.ZJ())));
                 }
                 else
                 {
@@ -425,7 +425,7 @@ namespace Core
         {
             // The text must match the exact format from Messages.aa(). A GUID written in any other
             // layout raises.
-            if (this.Values().Get(cle, null) is string texte && Guid.TryParseExact(texte, Messages.aa(), out Guid guid))
+            if (this.Values().Get(cle, null) is string texte && Guid.TryParseExact(texte, Resources.Messages.aa(), out Guid guid))
             {
                 return guid;
             }
@@ -450,7 +450,7 @@ namespace Core
             List<Guid> resultat = new List<Guid>();
             foreach (object element in this.GetList(cle))
             {
-                if (element is string texte && Guid.TryParseExact(texte, Messages.aa(), out Guid guid))
+                if (element is string texte && Guid.TryParseExact(texte, Resources.Messages.aa(), out Guid guid))
                 {
                     resultat.Add(guid);
                 }

@@ -17,10 +17,10 @@ namespace Core
             this.path = path;
             // The existing content is read before the output is opened, so the newline and header
             // decisions reflect the file as it was.
-            byte[] existing = files.B(path) ? files.a(path) : new byte[0];
+            byte[] existing = files.FileExists(path) ? files.ReadAllBytes(path) : new byte[0];
             bool isEmpty = existing.Length == 0;
             bool needsNewline = TextBytes.EndsWithoutNewline(existing);
-            ByteSink output = files.F(path);
+            ByteSink output = files.OpenAppend(path);
             try
             {
                 if (output.A() == 0L)

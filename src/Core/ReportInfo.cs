@@ -497,7 +497,7 @@ namespace Core
       // unchanged.
       try
       {
-        return new FileLock(fileSystem.A(path, content), path);
+        return new FileLock(fileSystem.CreateExclusive(path, content), path);
       }
       catch (IOException)
       {

@@ -60,14 +60,14 @@ namespace Core
         {
             // When this check on the path fails, the method returns the same null pair as for an
             // unreadable file, so callers cannot tell the two cases apart.
-            if (!files.B(path))
+            if (!files.FileExists(path))
             {
                 return new System.ValueTuple<int?, string>(null, null);
             }
 
             try
             {
-                DataBag bag = Json.ParseObject(files.A(path));
+                DataBag bag = Json.ParseObject(files.ReadAllText(path));
                 // The entries must be a list. An absent key or any other value type gives the null
                 // pair, not a count of zero.
                 System.Collections.Generic.IReadOnlyList<object> entries = bag.Get(Resources.Messages.Ez(), null) as System.Collections.Generic.IReadOnlyList<object>;
@@ -133,9 +133,9 @@ namespace Core
                 // files.
                 foreach (string candidate in new[]{summaryPath, journalPath})
                 {
-                    if (files.B(candidate))
+                    if (files.FileExists(candidate))
                     {
-                        System.DateTimeOffset modified = files.E(candidate);
+                        System.DateTimeOffset modified = files.GetLastWriteTime(candidate);
                         if (modified > latest)
                         {
                             latest = modified;
@@ -143,9 +143,9 @@ namespace Core
                     }
                 }
 
-                if (!string.IsNullOrEmpty(paths.ConfigDirectory()) && files.b(paths.ConfigDirectory()))
+                if (!string.IsNullOrEmpty(paths.ConfigDirectory()) && files.DirectoryExists(paths.ConfigDirectory()))
                 {
-                    foreach (string other in files.A(paths.ConfigDirectory(), Resources.Messages.JX()))
+                    foreach (string other in files.GetFiles(paths.ConfigDirectory(), Resources.Messages.JX()))
                     {
                         // Only names that match the suffix pattern count. Group 3 is compared to
                         // the run name ordinally, so a name that differs only in case counts as
@@ -156,7 +156,7 @@ namespace Core
                         // below is then skipped, so this reason wins over the delay reason.
                         if (match.Success
                             && !string.Equals(match.Groups[3].Value, executionName, System.StringComparison.Ordinal)
-                            && files.E(other) > latest)
+                            && files.GetLastWriteTime(other) > latest)
                         {
                             state.SetIsFresh(false);
                             state.SetResumePath(Resources.Messages.adY());
@@ -255,34 +255,34 @@ namespace Core
 
         public static string FormatServerMessage(string value)
         {
-            return global::App.Commands.Localizer.fzw(Resources.Messages.aEh(), new object[]{value});
+            return global::App.Commands.Localizer.Format(Resources.Messages.aEh(), new object[]{value});
         }
 
         public static string FormatLabelMessage(string server)
         {
-            return global::App.Commands.Localizer.fzw(Resources.Messages.aEI(), new object[]{Messages.ShortServerName(server)});
+            return global::App.Commands.Localizer.Format(Resources.Messages.aEI(), new object[]{Messages.ShortServerName(server)});
         }
 
         public static string FormatHintMessage(string server)
         {
-            return global::App.Commands.Localizer.fzw(Resources.Messages.aEi(), new object[]{Messages.ShortServerName(server)});
+            return global::App.Commands.Localizer.Format(Resources.Messages.aEi(), new object[]{Messages.ShortServerName(server)});
         }
 
         public static string FormatCodeMessage(string value)
         {
-            return global::App.Commands.Localizer.fzw(Resources.Messages.aEJ(), new object[]{value});
+            return global::App.Commands.Localizer.Format(Resources.Messages.aEJ(), new object[]{value});
         }
 
         public static string FormatIndexedMessage(int index, string text)
         {
             // The index is formatted with the invariant culture, so it reads the same under any
             // locale.
-            return global::App.Commands.Localizer.fzw(Resources.Messages.aEj(), new object[]{index.ToString(System.Globalization.CultureInfo.InvariantCulture), text});
+            return global::App.Commands.Localizer.Format(Resources.Messages.aEj(), new object[]{index.ToString(System.Globalization.CultureInfo.InvariantCulture), text});
         }
 
         public static string FormatRangeMessage(int first, int second)
         {
-            return global::App.Commands.Localizer.fzw(Resources.Messages.aEK(), new object[]{
+            return global::App.Commands.Localizer.Format(Resources.Messages.aEK(), new object[]{
                     first.ToString(System.Globalization.CultureInfo.InvariantCulture),
                     second.ToString(System.Globalization.CultureInfo.InvariantCulture)});
         }

@@ -46,14 +46,14 @@ namespace Core
         {
             // A missing directory, or one that fails this check, means no state file rather than
             // an error.
-            if (string.IsNullOrEmpty(paths.ConfigDirectory()) || !files.b(paths.ConfigDirectory()))
+            if (string.IsNullOrEmpty(paths.ConfigDirectory()) || !files.DirectoryExists(paths.ConfigDirectory()))
             {
                 return null;
             }
 
             string latestPath = null;
             string latestName = null;
-            foreach (string candidate in files.A(paths.ConfigDirectory(),
+            foreach (string candidate in files.GetFiles(paths.ConfigDirectory(),
                 Resources.Messages.aER() + executionName + Resources.Messages.IX()))
             {
                 string name = System.IO.Path.GetFileName(candidate);
@@ -186,7 +186,7 @@ namespace Core
             string path,
             global::Models.Dossier dossier)
         {
-            files.A(path, ExportFormatter.FormatRecords(dossier), true);
+            files.WriteAllText(path, ExportFormatter.FormatRecords(dossier), true);
         }
 
         /// <summary>
@@ -198,7 +198,7 @@ namespace Core
         public static System.Collections.Generic.IReadOnlyList<global::App.Columns.ColumnSet> ReadRecords(FileSystem files, string path)
         {
             System.Collections.Generic.List<global::App.Columns.ColumnSet> records = new System.Collections.Generic.List<global::App.Columns.ColumnSet>();
-            System.Collections.Generic.List<string> lines = TextBytes.SplitLines(files.a(path));
+            System.Collections.Generic.List<string> lines = TextBytes.SplitLines(files.ReadAllBytes(path));
             for (int index = 0; index < lines.Count; index++)
             {
                 // Only the first line is checked for the header prefix. A header line anywhere

@@ -68,7 +68,7 @@ namespace Core
             StringBuilder sb = new StringBuilder(48);
             foreach (byte octet in bytes)
             {
-                sb.Append('\\').Append(octet.ToString(Messages.hk(), System.Globalization.CultureInfo.InvariantCulture));
+                sb.Append('\\').Append(octet.ToString(Resources.Messages.hk(), System.Globalization.CultureInfo.InvariantCulture));
             }
 
             return sb.ToString();
@@ -95,7 +95,7 @@ namespace Core
                 char c = texte[i];
                 // This set is tested before the line-break and position rules, so a character
                 // found in it is always escaped with a plain leading backslash.
-                if (Messages.afI().IndexOf(c) >= 0)
+                if (Resources.Messages.afI().IndexOf(c) >= 0)
                 {
                     builder.Append('\\').Append(c);
                 }
@@ -253,7 +253,7 @@ namespace Core
 
             // The comparison is ordinal and ignores case, but decodes no escapes. So "\2c" and
             // "\," spellings of the same DN do not match.
-            return valeur.EndsWith(Messages.n() + baseDN, StringComparison.OrdinalIgnoreCase);
+            return valeur.EndsWith(Resources.Messages.n() + baseDN, StringComparison.OrdinalIgnoreCase);
         }
 
         /// <summary>Compare deux DN en ignorant la casse, sans conversion d'échappements.</summary>

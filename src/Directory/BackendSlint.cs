@@ -689,7 +689,7 @@ namespace Directory
             // runs only after a copy.
             if (!string.IsNullOrEmpty(ag) && !string.IsNullOrEmpty(ah) && ab.GetStore().FileExists(ag))
             {
-                ab.GetStore().WriteFile(ah, new MemoryStream(ab.GetStore().ReadAllBytes(ag)));
+                ab.GetStore().WriteStream(ah, new MemoryStream(ab.GetStore().ReadAllBytes(ag)));
                 ab.Callback?.Invoke();
             }
             // In-memory state is cleared after the disk work. If a deletion throws, the session

@@ -10,6 +10,7 @@ using Core;
 using Models;
 using Reporting;
 using Resources;
+using Messages = Resources.Messages;
 
 namespace Directory
 {
@@ -796,7 +797,7 @@ namespace Directory
 		/// </summary>
 		public static bool TryStoreCertificate(FileSystem fileSystem, string path)
 		{
-			if (string.IsNullOrEmpty(path) || !fileSystem.Exists(path))
+			if (string.IsNullOrEmpty(path) || !fileSystem.FileExists(path))
 			{
 				return false;
 			}
@@ -834,7 +835,7 @@ namespace Directory
 		/// </summary>
 		public static RootSettings? LoadCertificate(FileSystem fileSystem, string path)
 		{
-			if (string.IsNullOrEmpty(path) || !fileSystem.Exists(path))
+			if (string.IsNullOrEmpty(path) || !fileSystem.FileExists(path))
 			{
 				return null;
 			}
@@ -853,7 +854,7 @@ namespace Directory
 		/// </summary>
 		public static SigningKey? LoadKeystore(FileSystem fileSystem, string path)
 		{
-			if (string.IsNullOrEmpty(path) || !fileSystem.Exists(path))
+			if (string.IsNullOrEmpty(path) || !fileSystem.FileExists(path))
 			{
 				return null;
 			}

@@ -8,6 +8,7 @@ using App.Commands;
 using Core;
 using Models;
 using Resources;
+using Messages = Resources.Messages;
 
 namespace Directory
 {
@@ -90,7 +91,7 @@ namespace Directory
             // The base DN check applies only when a base DN is known.
             if (!string.IsNullOrEmpty(baseDn) && !SyncHelpers.MatchesNameOrSuffix(text, baseDn))
             {
-                errors.Add(new ValidationError(key, Localizer.fzw(Messages.kQ(), baseDn)));
+                errors.Add(new ValidationError(key, Localizer.Format(Messages.kQ(), baseDn)));
                 return false;
             }
 

@@ -16,6 +16,7 @@ using Models;
 using Reporting;
 using Reporting2;
 using Resources;
+using Messages = Resources.Messages;
 
 namespace Directory {
     /// <summary>
@@ -258,7 +259,7 @@ namespace Directory {
                     // access fail here, with the server message, rather than later.
                     if (ligneCommande.Mode == InstallMode.AllUsers) {
                         string fichierTest = Path.Combine(chemins.BaseDirectory, Messages.FICHIER_TEST_ECRITURE);
-                        systemeFichiers.WriteText(fichierTest, Messages.VERSION_APPLICATION, false);
+                        systemeFichiers.WriteAllText(fichierTest, Messages.VERSION_APPLICATION, false);
                         systemeFichiers.DeleteFile(fichierTest);
                     }
                 } catch (UnauthorizedAccessException) {
@@ -289,14 +290,14 @@ namespace Directory {
                     if (instance.IsRunning && systemeFichiers.FileExists(chemins.UserSettingsFile)) {
                         // The running instance's Url wins; the Title from the settings file header
                         // is the fallback.
-                        string adresse = instance.Url ?? Header2.Load(Json.ParseObject(systemeFichiers.ReadText(chemins.UserSettingsFile))).Title;
+                        string adresse = instance.Url ?? Header2.Load(Json.ParseObject(systemeFichiers.ReadAllText(chemins.UserSettingsFile))).Title;
                         hote.SetValue(Localizer.Translate(Messages.MSG_DEJA_DEMARRE), MessageKind.Information);
                         // Recursive suppresses the hand-over token; an empty address falls back to
                         // the header's Revision instead.
                         if (!ligneCommande.Recursive && !string.IsNullOrEmpty(adresse)) {
                             hote.Tokens.CreateToken(adresse, chemins.UserStateFile);
                         } else if (string.IsNullOrEmpty(adresse)) {
-                            hote.ReadValue(Header2.Load(Json.ParseObject(systemeFichiers.ReadText(chemins.UserSettingsFile))).Revision);
+                            hote.ReadValue(Header2.Load(Json.ParseObject(systemeFichiers.ReadAllText(chemins.UserSettingsFile))).Revision);
                         }
                         // This lock was never stored in verrouInstance, so Shutdown would not
                         // release it.
@@ -334,7 +335,7 @@ namespace Directory {
                     // it must exist before the factory runs. An existing copy is never
                     // overwritten.
                     if (!systemeFichiers.FileExists(cheminCopieSettings)) {
-                        systemeFichiers.WriteStream(cheminCopieSettings, new MemoryStream(systemeFichiers.ReadBytes(cheminSettings)));
+                        systemeFichiers.WriteStream(cheminCopieSettings, new MemoryStream(systemeFichiers.ReadAllBytes(cheminSettings)));
                     }
                 }
 
@@ -380,8 +381,8 @@ namespace Directory {
                 // files directly in it or deeper down are left. A locked file is skipped and the
                 // loop goes on.
                 if (systemeFichiers.DirectoryExists(chemins.ReportsDirectory)) {
-                    foreach (string sousDossier in systemeFichiers.ListDirectories(chemins.ReportsDirectory)) {
-                        foreach (string fichier in systemeFichiers.ListFiles(sousDossier, Messages.MOTIF_FICHIERS_TEMPORAIRES)) {
+                    foreach (string sousDossier in systemeFichiers.GetDirectories(chemins.ReportsDirectory)) {
+                        foreach (string fichier in systemeFichiers.GetFiles(sousDossier, Messages.MOTIF_FICHIERS_TEMPORAIRES)) {
                             try {
                                 systemeFichiers.DeleteFile(fichier);
                             } catch (IOException) {

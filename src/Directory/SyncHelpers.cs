@@ -296,7 +296,7 @@ namespace Directory
         {
             // A negative byteCount makes the array allocation throw OverflowException.
             byte[] bytes = new byte[byteCount];
-            session.GetNotifier().A(bytes);
+            session.GetNotifier().NextBytes(bytes);
             StringBuilder builder = new StringBuilder();
             byte[] source = bytes;
             int index = 0;
@@ -462,7 +462,7 @@ namespace Directory
         {
             // The file is written before the session field is set. If the write throws, the
             // session keeps its previous settings.
-            session.GetStore().A(session.GetProfile().LogFile(), Json.Serialize(settings, false), false);
+            session.GetStore().WriteAllText(session.GetProfile().LogFile(), Json.Serialize(settings, false), false);
             session.Certificate = settings;
         }
 
@@ -485,7 +485,7 @@ namespace Directory
             string path = session.GetProfile().CacheDirectory();
             // When the file is absent there is nothing to back up, and callers get null rather
             // than a path.
-            if (!session.GetStore().B(path))
+            if (!session.GetStore().FileExists(path))
             {
                 return null;
             }
@@ -494,11 +494,11 @@ namespace Directory
             string backupPath = Path.Combine(directory, baseName + Resources.Messages.hq());
             // When the first backup name is taken, a second name adds the clock value in another
             // format.
-            if (session.GetStore().B(backupPath))
+            if (session.GetStore().FileExists(backupPath))
             {
                 backupPath = Path.Combine(directory, baseName + Resources.Messages.hM() + session.GetClock().A().ToString(Resources.Messages.hR(), CultureInfo.InvariantCulture) + Resources.Messages.hq());
             }
-            session.GetStore().a(path, backupPath);
+            session.GetStore().MoveFile(path, backupPath);
             return backupPath;
         }
 
@@ -663,13 +663,13 @@ namespace Directory
         {
             string path = session.GetProfile().TempDirectory();
             // An unset path and a missing file both give an empty list, not an error.
-            if (string.IsNullOrEmpty(path) || !session.GetStore().B(path))
+            if (string.IsNullOrEmpty(path) || !session.GetStore().FileExists(path))
             {
                 return ReferenceList.Empty;
             }
             try
             {
-                return ReferenceList.Load(Json.ParseObject(session.GetStore().A(path)));
+                return ReferenceList.Load(Json.ParseObject(session.GetStore().ReadAllText(path)));
             }
             catch (Exception ex) when (ex is ServiceException || ex is FormatException)
             {

@@ -5,6 +5,7 @@ using Core;
 using Directory;
 using Reporting;
 using Resources;
+using Messages = Resources.Messages;
 
 namespace Directory2
 {

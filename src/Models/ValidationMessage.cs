@@ -2,6 +2,7 @@
 using Access;
 using Core;
 using Resources;
+using Messages = Resources.Messages;
 
 namespace Models;
 

@@ -350,7 +350,7 @@ public sealed class Client
 
     public void Save(string aa)
     {
-        fileSystem.A(aa, SerializeProfile(), false);
+        fileSystem.WriteAllText(aa, SerializeProfile(), false);
     }
 
     public string SerializeProfile()

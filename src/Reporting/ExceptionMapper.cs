@@ -5,6 +5,7 @@ using App.Commands;
 using Core;
 using Directory;
 using Resources;
+using Messages = Resources.Messages;
 
 namespace Reporting
 {

@@ -9,6 +9,7 @@ using Core;
 using Directory;
 using Models;
 using Resources;
+using Messages = Resources.Messages;
 
 namespace Reporting
 {

@@ -6,6 +6,7 @@ using Core;
 using System;
 using Reporting;
 using Resources;
+using Messages = Resources.Messages;
 using Models;
 using App.Commands;
 using System.Collections.Generic;

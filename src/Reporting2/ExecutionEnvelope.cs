@@ -37,14 +37,14 @@ namespace Reporting2
             global::Core.DataBag bag;
             try
             {
-                bag = global::Core.Json.ParseObject(files.A(path));
+                bag = global::Core.Json.ParseObject(files.ReadAllText(path));
             }
             catch (System.Exception ex) when (ex is global::Core.ServiceException or System.FormatException or System.InvalidCastException)
             {
                 // Parse failures are rethrown as one service error that names the path. Exception
                 // types not listed here reach the caller unchanged.
                 throw new global::Core.ServiceException(Resources.Messages.amS(),
-                    global::App.Commands.Localizer.fzw(Resources.Messages.aNj(), new object[]{path}), 500, null);
+                    global::App.Commands.Localizer.Format(Resources.Messages.aNj(), new object[]{path}), 500, null);
             }
 
             global::Core.DataBag executionBag = bag.GetBag(Resources.Messages.adZ());
@@ -59,7 +59,7 @@ namespace Reporting2
         /// <param name="path">Chemin du fichier.</param>
         public void Save(global::Core.FileSystem files, string path)
         {
-            files.A(path, global::Core.Json.Serialize(this, true), false);
+            files.WriteAllText(path, global::Core.Json.Serialize(this, true), false);
         }
 
         /// <summary>Écrit la soumission et son enregistrement d'exécution dans le document JSON.</summary>

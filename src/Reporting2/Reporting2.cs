@@ -114,7 +114,7 @@ namespace Reporting2
             return this.start.Add(this.stopwatch.Elapsed);
         }
 
-        public global::Core.CalendarDate ToCalendarDate()
+        public global::Core.CalendarDate CurrentDate()
         {
             return global::Core.CalendarDate.FromDateTimeOffset(this.CurrentTime());
         }
@@ -187,7 +187,7 @@ namespace Core
                 // A failed prune or append is dropped and the id is still returned, so logging an
                 // error never raises a second one.
                 this.Prune(30, now);
-                this.fileSystem.a(this.path, line, false);
+                this.fileSystem.AppendText(this.path, line, false);
             }
             catch (System.Exception)
             {
@@ -206,7 +206,7 @@ namespace Core
         private void Prune(int days, System.DateTimeOffset now)
         {
             // With no path, or no file yet, there is nothing to prune.
-            if (string.IsNullOrEmpty(this.path) || !this.fileSystem.B(this.path))
+            if (string.IsNullOrEmpty(this.path) || !this.fileSystem.FileExists(this.path))
             {
                 return;
             }
@@ -214,7 +214,7 @@ namespace Core
             // Entries dated on the limit day itself are kept. A negative value for days puts the
             // limit in the future and removes every entry.
             string limit = DateTimeFormatting.Format(now.AddDays((double)(-days)), false);
-            string[] lines = this.fileSystem.A(this.path).Split(new char[] { '\n' });
+            string[] lines = this.fileSystem.ReadAllText(this.path).Split(new char[] { '\n' });
             // Entries are appended in time order. So when the first line's date is already at or
             // after the limit, nothing is older and the file is left untouched. A first line
             // shorter than 19 characters, as in an empty file, also stops here.
@@ -242,7 +242,7 @@ namespace Core
             {
                 content = Texts.a();
             }
-            this.fileSystem.A(this.path, content, false);
+            this.fileSystem.WriteAllText(this.path, content, false);
         }
 
         private static readonly Regex FirstPattern = new Regex(Texts.aFN(), RegexOptions.CultureInvariant);
@@ -859,7 +859,7 @@ namespace Core
             {
                 throw new ServiceException(Texts.aFo(), Texts.aFP(), 500, null);
             }
-            v.A(this, this.omitSensitive);
+            v.Write(this, this.omitSensitive);
             return this;
         }
 

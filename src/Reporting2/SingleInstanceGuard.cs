@@ -5,6 +5,7 @@ using System.Threading;
 using Core;
 using Models;
 using Resources;
+using Messages = Resources.Messages;
 
 namespace Reporting2
 {

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using Core;
 using Resources;
+using Messages = Resources.Messages;
 
 namespace App.Accounts
 {

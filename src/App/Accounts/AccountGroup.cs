@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using Core;
 using Models;
 using Resources;
+using Messages = Resources.Messages;
 
 namespace App.Accounts
 {

@@ -1,6 +1,7 @@
 using System;
 using Core;
 using Resources;
+using Messages = Resources.Messages;
 
 namespace App.Accounts
 {

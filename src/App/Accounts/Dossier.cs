@@ -4,6 +4,7 @@ using Access;
 using Core;
 using Models;
 using Resources;
+using Messages = Resources.Messages;
 
 namespace App.Accounts
 {

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using Access;
 using Core;
 using Resources;
+using Messages = Resources.Messages;
 
 namespace App.Accounts
 {

@@ -3,6 +3,7 @@ using System.Text.RegularExpressions;
 using Access;
 using Core;
 using Resources;
+using Messages = Resources.Messages;
 
 namespace App.Columns
 {

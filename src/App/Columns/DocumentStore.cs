@@ -30,14 +30,14 @@ public sealed class DocumentStore
    {
       // Clearing first means a missing file, or a failed load, leaves the list empty.
       this.entries.Clear();
-      if (this.fileSystem.B(this.path))
+      if (this.fileSystem.FileExists(this.path))
       {
          ReferenceList list;
          // Errors already carrying the list's code pass through unchanged. Any other
          // ServiceException is replaced by one naming the path, and its inner error is dropped.
-         try { list = ReferenceList.Load(Json.ParseObject(this.fileSystem.A(this.path))); }
+         try { list = ReferenceList.Load(Json.ParseObject(this.fileSystem.ReadAllText(this.path))); }
          catch (ServiceException ex) when (ex.ErrorCode() != Messages.hZ())
-         { throw new ServiceException(Messages.hZ(), Localizer.fzw(Messages.WQ(), this.path), 500, null); }
+         { throw new ServiceException(Messages.hZ(), Localizer.Format(Messages.WQ(), this.path), 500, null); }
          this.entries.AddRange(list.Items());
       }
       return this.Snapshot();
@@ -54,5 +54,5 @@ public sealed class DocumentStore
       this.entries.Add(new Reference(key, value, cle, this.reporter.a(), target));
    }
 
-   public void Save() => this.fileSystem.A(this.path, this.Snapshot());
+   public void Save() => this.fileSystem.WriteObject(this.path, this.Snapshot());
 }

@@ -660,7 +660,7 @@ namespace App.Columns
                 CalendarDate? resolved = CalendarDate.TryParse(match.Groups[1].Value);
                 if (resolved.HasValue) return resolved.Value;
             }
-            return CalendarDate.FromDateTime(_io.GetLastWriteTimeUtc(fichierAbsolu));
+            return CalendarDate.FromDateTimeOffset(_io.GetLastWriteTime(fichierAbsolu));
         }
 
         /// <summary>
@@ -807,7 +807,7 @@ namespace App.Columns
 
         private void DeleteFolder(string absoluPath)
         {
-            _io.DeleteRecursive(absoluPath);
+            _io.DeleteDirectory(absoluPath);
             // The cache entry is dropped so that a folder recreated later is read from offset 0.
             _index.Remove(Path.Combine(absoluPath, FileName));
         }

@@ -1,5 +1,6 @@
 using Core;
 using Resources;
+using Messages = Resources.Messages;
 
 namespace App.Columns
 {

@@ -54,7 +54,7 @@ namespace App.Columns
         private global::Core.ServiceException BuildConflictError(global::App.Accounts.ValidityPeriod lease)
         {
             bool expired = lease.HasExpired(clock);
-            string message = global::App.Commands.Localizer.fzw(global::Resources.Messages.adO(), new object[] { lease.Code, lease.Label, lease.ValidFrom.ToString(global::Resources.Messages.pk(), global::System.Globalization.CultureInfo.InvariantCulture) });
+            string message = global::App.Commands.Localizer.Format(global::Resources.Messages.adO(), new object[] { lease.Code, lease.Label, lease.ValidFrom.ToString(global::Resources.Messages.pk(), global::System.Globalization.CultureInfo.InvariantCulture) });
             if (expired)
                 message += global::App.Commands.Localizer.Translate(global::Resources.Messages.ado());
             global::Core.DataBag details = new global::Core.DataBag();
@@ -119,15 +119,15 @@ namespace App.Columns
             // and parse failures become service errors, and other exceptions propagate.
             if (tracker.Policy == null)
             {
-                if (!fileSystem.B(paths.LogFile))
+                if (!fileSystem.FileExists(paths.LogFile))
                     throw CreateError(global::Resources.Messages.hn(), global::App.Commands.Localizer.Translate(global::Resources.Messages.adP()));
                 try
                 {
-                    tracker.Policy = global::Models.RootSettings.FromBag(global::Core.Json.ParseObject(fileSystem.A(paths.LogFile)));
+                    tracker.Policy = global::Models.RootSettings.FromBag(global::Core.Json.ParseObject(fileSystem.ReadAllText(paths.LogFile)));
                 }
                 catch (global::System.Exception ex) when (ex is global::Core.ServiceException || ex is global::System.FormatException || ex is global::System.InvalidCastException)
                 {
-                    throw CreateError(global::Resources.Messages.kk(), global::App.Commands.Localizer.fzw(global::Resources.Messages.adp(), new object[] { paths.LogFile }), 500);
+                    throw CreateError(global::Resources.Messages.kk(), global::App.Commands.Localizer.Format(global::Resources.Messages.adp(), new object[] { paths.LogFile }), 500);
                 }
             }
         }
@@ -135,7 +135,7 @@ namespace App.Columns
         {
             // The key is loaded from the cache directory at most once while none is set. The
             // result is null when the directory is missing or holds no key.
-            if (tracker.Secret == null && fileSystem.B(paths.CacheDirectory))
+            if (tracker.Secret == null && fileSystem.FileExists(paths.CacheDirectory))
             {
                 tracker.Secret = global::App.Commands.SigningKey.FromStore(fileSystem, paths.CacheDirectory);
                 tracker.SetReady(tracker.Secret != null);
@@ -333,8 +333,8 @@ namespace App.Columns
             {
                 // The report directory is removed only when both listings are empty. An
                 // IOException is logged and does not stop the rest of Close.
-                if (tracker.GetCurrentLabel().Length > 0 && fileSystem.b(tracker.GetCurrentLabel()) && (!fileSystem.A(tracker.GetCurrentLabel(), global::Resources.Messages.JV()).GetEnumerator().MoveNext() && !fileSystem.c(tracker.GetCurrentLabel()).GetEnumerator().MoveNext()))
-                    fileSystem.d(tracker.GetCurrentLabel());
+                if (tracker.GetCurrentLabel().Length > 0 && fileSystem.DirectoryExists(tracker.GetCurrentLabel()) && (!fileSystem.GetFiles(tracker.GetCurrentLabel(), global::Resources.Messages.JV()).GetEnumerator().MoveNext() && !fileSystem.GetDirectories(tracker.GetCurrentLabel()).GetEnumerator().MoveNext()))
+                    fileSystem.DeleteDirectory(tracker.GetCurrentLabel());
             }
             catch (global::System.IO.IOException ex)
             {
@@ -371,7 +371,7 @@ namespace App.Columns
                 return;
             try
             {
-                fileSystem.D(path);
+                fileSystem.DeleteFile(path);
             }
             catch (global::System.IO.IOException ex)
             {
@@ -392,7 +392,7 @@ namespace App.Columns
                 throw CreateError(global::Resources.Messages.iH(), global::Core.Messages.ServerErrorHint, 409);
             string summaryPath = global::Core.StateFiles.BuildSummaryPath(paths, reference);
             // An existing summary means this reference was already run, so a new run is refused.
-            if (fileSystem.B(summaryPath))
+            if (fileSystem.FileExists(summaryPath))
                 throw CreateError(global::Resources.Messages.ads(), global::Core.Messages.ServerErrorLabel, 409);
             lastSession = session;
             global::Core.ProgressTracker tracker = new global::Core.ProgressTracker(submission);
@@ -675,7 +675,7 @@ namespace App.Columns
             bool running = !loaded && !tracker.IsPaused();
             if (!running)
             {
-                global::Core.ReportInfo info = fileSystem.B(tracker.GetCurrentTitle()) ? global::Core.ReportInfo.Parse(fileSystem.a(tracker.GetCurrentTitle())) : null;
+                global::Core.ReportInfo info = fileSystem.FileExists(tracker.GetCurrentTitle()) ? global::Core.ReportInfo.Parse(fileSystem.ReadAllBytes(tracker.GetCurrentTitle())) : null;
                 global::Core.ResumeState state = global::Core.ResumeState.BuildState(paths, fileSystem, clock, id, info, loaded);
                 // A resume state that is not fresh refuses the reopen. A tracker loaded just for
                 // this check is closed before throwing.
@@ -741,7 +741,7 @@ namespace App.Columns
         }
         private void ReplayJournal(global::Core.ProgressTracker tracker)
         {
-            if (tracker.Reader == null || !fileSystem.B(tracker.GetCurrentTitle()))
+            if (tracker.Reader == null || !fileSystem.FileExists(tracker.GetCurrentTitle()))
                 return;
             global::System.Collections.Generic.Dictionary<string, global::Models.Individual> latest = new global::System.Collections.Generic.Dictionary<string, global::Models.Individual>(global::System.StringComparer.Ordinal);
             // Later terminal events overwrite earlier ones, so each record keeps its last outcome.
@@ -775,9 +775,9 @@ namespace App.Columns
         {
             string journalPath = global::Core.StateFiles.BuildJournalPath(paths, id);
             string summaryPath = global::Core.StateFiles.BuildSummaryPath(paths, id);
-            if (!fileSystem.B(journalPath))
+            if (!fileSystem.FileExists(journalPath))
                 throw CreateError(global::Resources.Messages.hS(), global::Core.Messages.ErrorRenamingDetail);
-            global::Core.ReportInfo info = fileSystem.B(summaryPath) ? global::Core.ReportInfo.Parse(fileSystem.a(summaryPath)) : null;
+            global::Core.ReportInfo info = fileSystem.FileExists(summaryPath) ? global::Core.ReportInfo.Parse(fileSystem.ReadAllBytes(summaryPath)) : null;
             // A summary for which HasAny is true is refused here, with the same rule as in
             // Discard.
             if (info != null && info.HasAny)
@@ -829,9 +829,9 @@ namespace App.Columns
                 return new global::Reporting2.FlagCountSection(true, skipped);
             }
             string summaryPath = global::Core.StateFiles.BuildSummaryPath(paths, id);
-            if (!fileSystem.B(global::Core.StateFiles.BuildJournalPath(paths, id)))
+            if (!fileSystem.FileExists(global::Core.StateFiles.BuildJournalPath(paths, id)))
                 throw CreateError(global::Resources.Messages.hS(), global::Core.Messages.ErrorRenamingDetail);
-            global::Core.ReportInfo info = fileSystem.B(summaryPath) ? global::Core.ReportInfo.Parse(fileSystem.a(summaryPath)) : null;
+            global::Core.ReportInfo info = fileSystem.FileExists(summaryPath) ? global::Core.ReportInfo.Parse(fileSystem.ReadAllBytes(summaryPath)) : null;
             if (info != null && info.HasAny)
                 throw CreateError(global::Resources.Messages.hS(), global::Core.Messages.ErrorRenamingDetail);
             // For a run that is not active, the discard event is appended straight to its summary

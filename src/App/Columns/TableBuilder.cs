@@ -175,10 +175,10 @@ namespace App.Columns
         {
             string text;
             if (titles.Count == 1) {
-                text = global::App.Commands.Localizer.fzw(global::Resources.Messages.wk(), titles[0], title);
+                text = global::App.Commands.Localizer.Format(global::Resources.Messages.wk(), titles[0], title);
             }
             else {
-                text = global::App.Commands.Localizer.fzw(global::Resources.Messages.wL(), global::App.Columns.ImportHelpers.JoinValues(titles), title);
+                text = global::App.Commands.Localizer.Format(global::Resources.Messages.wL(), global::App.Columns.ImportHelpers.JoinValues(titles), title);
             }
             return global::App.Columns.ImportHelpers.CreateTable(global::Resources.Messages.wK(), text, null);
         }

@@ -6,6 +6,7 @@ using System.Security.Cryptography;
 using System.Text;
 using Core;
 using Resources;
+using Messages = Resources.Messages;
 
 namespace App.Commands
 {
@@ -423,7 +424,7 @@ namespace App.Commands
         public static SigningKey FromRandom(ConfigStore source)
         {
             byte[] bytesAleatoires = new byte[32];
-            source.A(bytesAleatoires);
+            source.NextBytes(bytesAleatoires);
             return new SigningKey(bytesAleatoires);
         }
 
@@ -457,7 +458,7 @@ namespace App.Commands
         /// <summary>Lit la clé depuis le fichier JSON <paramref name="nom" />. Retourne <see langword="null" /> si le fichier est absent.</summary>
         public static SigningKey FromStore(FileSystem stockage, string nom)
         {
-            if (!stockage.B(nom))
+            if (!stockage.FileExists(nom))
             {
                 return null;
             }
@@ -465,7 +466,7 @@ namespace App.Commands
             DataBag contenu;
             try
             {
-                contenu = Json.ParseObject(stockage.A(nom));
+                contenu = Json.ParseObject(stockage.ReadAllText(nom));
             }
             catch (ServiceException)
             {
@@ -538,10 +539,10 @@ namespace App.Commands
             // Version and algorithm are written, but FromStore reads only "cle", so neither is
             // checked on load.
             writer.WriteName(Messages.eU()).Write(1);
-            writer.WriteName("algorithme").Write(algorithme.A());
+            writer.WriteName("algorithme").Write(algorithme.CurrentTime());
             writer.WriteName("cle").WriteString(this.ToBase64());
             writer.EndContainer();
-            stockage.A(nom, builder.ToString(), false);
+            stockage.WriteAllText(nom, builder.ToString(), false);
         }
 
         /// <summary>Signe une chaîne (HMAC-SHA256) et retourne les 10 premiers octets du résultat encodés en Base32.</summary>

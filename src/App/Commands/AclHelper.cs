@@ -6,6 +6,7 @@ using System.Security.Principal;
 using System.Text.RegularExpressions;
 using Core;
 using Resources;
+using Messages = Resources.Messages;
 using DirectoryListing = global::Directory.DirectoryListing;
 
 namespace App.Commands

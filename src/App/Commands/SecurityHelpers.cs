@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Text.RegularExpressions;
 using Core;
 using Resources;
+using Messages = Resources.Messages;
 
 namespace App.Commands
 {

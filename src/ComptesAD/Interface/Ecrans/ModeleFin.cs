@@ -4,6 +4,7 @@ using AsyncCommands;
 using ComptesAD.Interface.Import;
 using Core;
 using Resources;
+using Messages = Resources.Messages;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -252,7 +252,7 @@ namespace ComptesAD.Interface.Ecrans
             Fin = duree is null
                 ? null
                 : CodeFormatter.FormatDate(fin) + (etat == Messages.LicenceEtatActive() && joursRestants.HasValue
-                    ? Localizer.TranslateFormat(
+                    ? Localizer.Format(
                         joursRestants.GetValueOrDefault() >= 2 ? Messages.CleJoursRestantsPluriel() : Messages.CleJoursRestantsSingulier(),
                         new object[] { CodeFormatter.FormatNumber(joursRestants.GetValueOrDefault()) })
                     : Messages.Vide());
@@ -261,7 +261,7 @@ namespace ComptesAD.Interface.Ecrans
             var mettreAJour = valeurs.GetString(Messages.CleLicenceMettreAJour()) ?? Messages.Vide();
             // Source shows only the host of an absolute address and leaves anything else,
             // including an empty value, unchanged.
-            AideMiseAJour = Localizer.TranslateFormat(Messages.CleAideMiseAJour(), new object[] { Source(mettreAJour) });
+            AideMiseAJour = Localizer.Format(Messages.CleAideMiseAJour(), new object[] { Source(mettreAJour) });
             // The separator must sit past the first character. Found at 0 or not found,
             // EspaceClient is null; otherwise the text before it gets the customer-area path
             // appended.

@@ -105,7 +105,7 @@ namespace AsyncCommands
             // what makes the null-forgiving operator on Owner hold. Recipient stays null until
             // Apply runs and is then replaced by EmptyText.
             return !IsEmpty && Kind == LicenceErrorKind.Valid && !string.IsNullOrEmpty(Owner) // si aucun problème détecté à la vérification
-                         ? new Contact(Recipient ?? Messages.EmptyText, Source ?? Messages.EmptyText, Owner!)
+                         ? new Contact(Recipient ?? Messages.EmptyText(), Source ?? Messages.EmptyText(), Owner!)
                          : null;
         }
 
@@ -113,7 +113,7 @@ namespace AsyncCommands
         /// The placeholder has Kind Valid, so every test on Kind must also test IsEmpty, or a
         /// placeholder would read as a valid licence.
         /// </summary>
-        public static LicenceError Empty() => new LicenceError(LicenceErrorKind.Valid, null, null, null, null, null, Messages.EmptyText, true);
+        public static LicenceError Empty() => new LicenceError(LicenceErrorKind.Valid, null, null, null, null, null, Messages.EmptyText(), true);
 
         #region Message de statut
 
@@ -260,7 +260,7 @@ namespace AsyncCommands
         {
             // A null or empty list gives EmptyText; otherwise the paths are joined with
             // ListSeparator.
-            var cheminsFormat = cheminsCherches == null || cheminsCherches.Count == 0 ? Messages.EmptyText : Localizer.Format(Messages.SearchedPathsFormat, new object[] { string.Join(Messages.ListSeparator, cheminsCherches) });
+            var cheminsFormat = cheminsCherches == null || cheminsCherches.Count == 0 ? Messages.EmptyText() : Localizer.Format(Messages.SearchedPathsFormat, new object[] { string.Join(Messages.ListSeparator(), cheminsCherches) });
             return new LicenceError(LicenceErrorKind.Missing, null, null, null, null, null,
                 Localizer.Format(Messages.MissingFileFormat, new object[] { cheminsFormat, SupportNotice }));
         }
@@ -309,7 +309,7 @@ namespace AsyncCommands
             => new LicenceError(
                 LicenceErrorKind.Invalid,
                 v.GetHolderName(), FirstNameOrNull(v), v.GetEndDate(), null, v.GetEdition(),
-                Localizer.Format(Messages.InvalidContentFormat, new object[] { DescribeLicence(v), probleme, string.Join(Messages.ListSeparator, v.GetModules()), SupportNotice })
+                Localizer.Format(Messages.InvalidContentFormat, new object[] { DescribeLicence(v), probleme, string.Join(Messages.ListSeparator(), v.GetModules()), SupportNotice })
            );
         #endregion
     }

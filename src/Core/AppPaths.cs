@@ -71,7 +71,7 @@ namespace Core
 			// match fails with code 500 before anything else is resolved.
 			foreach (string candidate in new[] { baseDirectory, reportsDirectory }) {
 				if (!string.IsNullOrEmpty(candidate) && (candidate.StartsWith(global::Resources.Messages.gN(), global::System.StringComparison.Ordinal) || candidate.StartsWith(global::Resources.Messages.aeo(), StringComparison.Ordinal)))
-					throw new ServiceException(global::Resources.Messages.aeP(), Localizer.Translate(global::Resources.Messages.aep(), new object[] { candidate }), 500, null);
+					throw new ServiceException(global::Resources.Messages.aeP(), Localizer.Format(global::Resources.Messages.aep(), new object[] { candidate }), 500, null);
 			}
 			
 			// Braceless nesting: the first else pairs with the mode test and the second with the

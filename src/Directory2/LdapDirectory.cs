@@ -152,7 +152,7 @@ namespace Directory2
           : Localizer.Format(Messages.BindFailedFormat, new object[] { _server, detailText });
       var data = new DataBag();
       data[Messages.HostParamName] = _server;
-      data[Messages.ErrorCodeKey] = errorCode;
+      data[Messages.ErrorCodeKey()] = errorCode;
       return new ServiceException(Messages.BindFailedCode, message, 500, data);
     }
 
@@ -228,20 +228,20 @@ namespace Directory2
     public DirectoryServerInfo OpenSession()
     {
       // A null result means the entry was absent: either not found or returned with no entries.
-      SearchEntry? rootDse = FindEntry(Messages.EmptyText, AdAttributeHelpers.DomainPropertyNames, SecurityDescriptorMode.None, Messages.ReadRootDseOperation);
+      SearchEntry? rootDse = FindEntry(Messages.EmptyText(), AdAttributeHelpers.DomainPropertyNames, SecurityDescriptorMode.None, Messages.ReadRootDseOperation);
       if (rootDse == null)
       {
         throw new DirectoryException(Localizer.Format(Messages.RootDseNotFoundFormat, new object[] { _server }), null, null, false, null);
       }
       // A missing or unparsable flag counts as false, and a missing USN counts as 0. Missing
-      // strings fall back to Messages.EmptyText.
+      // strings fall back to Messages.EmptyText().
       bool isFunctional = AdAttributeHelpers.ParseBooleanText(rootDse.GetFirstString(Messages.FunctionalFlagAttribute)).GetValueOrDefault();
       return new DirectoryServerInfo(
-        rootDse.GetFirstString(Messages.DefaultNamingContextAttribute) ?? Messages.EmptyText,
-        rootDse.GetFirstString(Messages.SchemaNamingContextAttribute) ?? Messages.EmptyText,
-        rootDse.GetFirstString(Messages.ConfigurationNamingContextAttribute) ?? Messages.EmptyText,
-        rootDse.GetFirstString(Messages.DnsHostNameAttribute) ?? Messages.EmptyText,
-        rootDse.GetFirstString(Messages.ServerNameAttribute) ?? Messages.EmptyText,
+        rootDse.GetFirstString(Messages.DefaultNamingContextAttribute) ?? Messages.EmptyText(),
+        rootDse.GetFirstString(Messages.SchemaNamingContextAttribute) ?? Messages.EmptyText(),
+        rootDse.GetFirstString(Messages.ConfigurationNamingContextAttribute) ?? Messages.EmptyText(),
+        rootDse.GetFirstString(Messages.DnsHostNameAttribute()) ?? Messages.EmptyText(),
+        rootDse.GetFirstString(Messages.ServerNameAttribute) ?? Messages.EmptyText(),
         rootDse.GetStringValues(Messages.SupportedControlAttribute),
         isFunctional,
         rootDse.GetInt64(Messages.HighestCommittedUsnAttribute).GetValueOrDefault());
@@ -360,7 +360,7 @@ namespace Directory2
         attribute.Add(text);
         return;
       }
-      attribute.Add(Convert.ToString(value, CultureInfo.InvariantCulture) ?? Messages.EmptyText);
+      attribute.Add(Convert.ToString(value, CultureInfo.InvariantCulture) ?? Messages.EmptyText());
     }
 
     public string AddEntry(string dn, IReadOnlyList<FormattedMessage> attributes)
@@ -477,7 +477,7 @@ namespace Directory2
       var request = new ModifyDNRequest(dn, newParentDn, rdn) { DeleteOldRdn = true };
       SendRequest(request, Messages.RenameOperation);
       // Built locally, not read back from the server.
-      return rdn + Messages.DnSeparator + newParentDn;
+      return rdn + Messages.DnSeparator() + newParentDn;
     }
 
     public string MoveEntry(string dn, string newRdn)
@@ -495,7 +495,7 @@ namespace Directory2
       string parentDn = StringEscaper.RemainingAfterComma(dn);
       var request = new ModifyDNRequest(dn, parentDn, newRdn) { DeleteOldRdn = true };
       SendRequest(request, Messages.MoveOperation);
-      return parentDn.Length == 0 ? newRdn : newRdn + Messages.DnSeparator + parentDn;
+      return parentDn.Length == 0 ? newRdn : newRdn + Messages.DnSeparator() + parentDn;
     }
 
     public void DeleteEntry(string dn, bool deleteTree = false)

@@ -206,7 +206,7 @@ namespace Directory2
 			{
 				return;
 			}
-			TextBlock titre = new TextBlock { Text = reportCode + Resources.Messages.Separator + accountName, FontSize = PointsToPixels(14d), FontWeight = FontWeights.Bold, TextWrapping = TextWrapping.Wrap, Foreground = Brushes.Black };
+			TextBlock titre = new TextBlock { Text = reportCode + Resources.Messages.Separator() + accountName, FontSize = PointsToPixels(14d), FontWeight = FontWeights.Bold, TextWrapping = TextWrapping.Wrap, Foreground = Brushes.Black };
 			Border entete = new Border { Child = titre, BorderBrush = Grey(85), BorderThickness = new Thickness(0d, 0d, 0d, 1d), Padding = new Thickness(0d, 0d, 0d, MillimetresToPixels(2d)), Width = MillimetresToPixels(186d) };
 			Place(entete, MillimetresToPixels(MarginMm), top);
 			// Content starts 8 mm below the header, whose measured height depends on how the title
@@ -253,7 +253,7 @@ namespace Directory2
 		{
 			StackPanel fiche = new StackPanel { Margin = new Thickness(MillimetresToPixels(6d), MillimetresToPixels(5d), MillimetresToPixels(6d), MillimetresToPixels(5d)) };
 			fiche.Children.Add(CreateText(reportCode, 9d, false, Grey(68), 2d, true));
-			fiche.Children.Add(CreateText(libelles.Label2 + Resources.Messages.Separator + libelles.Label1, 12d, true, null, 2d, true));
+			fiche.Children.Add(CreateText(libelles.Label2 + Resources.Messages.Separator() + libelles.Label1, 12d, true, null, 2d, true));
 			TextBlock identifiant = new TextBlock { FontSize = PointsToPixels(11d), Foreground = Brushes.Black, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0d, 0d, 0d, MillimetresToPixels(1d)) };
 			identifiant.Inlines.Add(new Run(Localizer.Translate(Resources.Messages.AccountPrefix)));
 			identifiant.Inlines.Add(new Bold(new Run(libelles.Label4)));

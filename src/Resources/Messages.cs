@@ -1034,6 +1034,7 @@ namespace Resources
         public static string arZ() => nameof(arZ);
         public static string arz() => nameof(arz);
         public static string aS() => nameof(aS);
+        public static string @as() => nameof(@as);
         public static string aSA() => nameof(aSA);
         public static string aSa() => nameof(aSa);
         public static string asc() => nameof(asc);
@@ -2403,6 +2404,7 @@ namespace Resources
         public static string IF() => nameof(IF);
         public static string If() => nameof(If);
         public static string iF() => nameof(iF);
+        public static string @if() => nameof(@if);
         public static string IG() => nameof(IG);
         public static string Ig() => nameof(Ig);
         public static string ig() => nameof(ig);
@@ -2426,6 +2428,7 @@ namespace Resources
         public static string Im() => nameof(Im);
         public static string iM() => nameof(iM);
         public static string im() => nameof(im);
+        public static string @in() => nameof(@in);
         public static string Inconnu() => nameof(Inconnu);
         public static string IndexKey() => nameof(IndexKey);
         public static string InfoCommande() => nameof(InfoCommande);
@@ -2475,6 +2478,7 @@ namespace Resources
         public static string Ir() => nameof(Ir);
         public static string ir() => nameof(ir);
         public static string IS() => nameof(IS);
+        public static string @is() => nameof(@is);
         public static string IsDefaultField() => nameof(IsDefaultField);
         public static string IsEnabledKey() => nameof(IsEnabledKey);
         public static string IsHiddenKey() => nameof(IsHiddenKey);
@@ -3301,6 +3305,7 @@ namespace Resources
         public static string oq() => nameof(oq);
         public static string OR() => nameof(OR);
         public static string Or() => nameof(Or);
+        public static string @or() => nameof(@or);
         public static string OrganisationArborescenceAccessible => nameof(OrganisationArborescenceAccessible);
         public static string OrganizationalUnitClass() => nameof(OrganizationalUnitClass);
         public static string OrganizationalUnitFilter() => nameof(OrganizationalUnitFilter);

@@ -117,10 +117,10 @@ namespace App.Commands
         /// counts choose singular or plural through Localizer.IsSingular.
         /// </summary>
         public static string CountSummary(int nombre)
-            => Localizer.Format(Messages.CountSummary, new object[] { nombre > 0 ? Localizer.Format(Localizer.IsSingular(nombre) ? Messages.CountSummarySingulier : Messages.CountSummaryPluriel, new object[] { FormatNombre(nombre) }) : Messages.Vide });
+            => Localizer.Format(Messages.CountSummary, new object[] { nombre > 0 ? Localizer.Format(Localizer.IsSingular(nombre) ? Messages.CountSummarySingulier : Messages.CountSummaryPluriel, new object[] { FormatNombre(nombre) }) : Messages.Vide() });
 
         public static string CountNotice(int nombre)
-            => Localizer.Format(Messages.CountNotice, new object[] { nombre > 0 ? Localizer.Format(Localizer.IsSingular(nombre) ? Messages.CountNoticeSingulier : Messages.CountNoticePluriel, new object[] { FormatNombre(nombre) }) : Messages.Vide });
+            => Localizer.Format(Messages.CountNotice, new object[] { nombre > 0 ? Localizer.Format(Localizer.IsSingular(nombre) ? Messages.CountNoticeSingulier : Messages.CountNoticePluriel, new object[] { FormatNombre(nombre) }) : Messages.Vide() });
 
         /// <summary>
         /// This variant leaves out allow or deny. Rights and scope are described by CodeLabels.
@@ -133,10 +133,10 @@ namespace App.Commands
         /// that slot.
         /// </summary>
         public static string RecordNotice(string nom, Record record)
-            => Localizer.Format(Messages.RecordNotice, new object[] { nom, record.Visible ? Messages.Vide : Localizer.Translate(Messages.Refus), CodeLabels.Describe(record.Id), CodeLabels.DescribeKind(record.Kind) });
+            => Localizer.Format(Messages.RecordNotice, new object[] { nom, record.Visible ? Messages.Vide() : Localizer.Translate(Messages.Refus), CodeLabels.Describe(record.Id), CodeLabels.DescribeKind(record.Kind) });
 
         public static string RecordWarning(string nom, Record record)
-            => Localizer.Format(Messages.RecordWarning, new object[] { nom, record.Visible ? Messages.Vide : Localizer.Translate(Messages.Refus), CodeLabels.Describe(record.Id), CodeLabels.DescribeKind(record.Kind) });
+            => Localizer.Format(Messages.RecordWarning, new object[] { nom, record.Visible ? Messages.Vide() : Localizer.Translate(Messages.Refus), CodeLabels.Describe(record.Id), CodeLabels.DescribeKind(record.Kind) });
 
         public static string DetailText => Localizer.Translate(Messages.DetailText);
 

@@ -166,7 +166,7 @@ namespace App.Commands
                 {
                     // An unknown entry type is kept as a deny record with Critical scope, so the
                     // list count matches the entry count.
-                    retour.Add(new Record(Messages.Vide, masque, Priority.Critical, false, (drapeauxAce & DRAPEAU_HERITE) != 0));
+                    retour.Add(new Record(Messages.Vide(), masque, Priority.Critical, false, (drapeauxAce & DRAPEAU_HERITE) != 0));
                 }
                 // The loop advances by the declared entry size, so bytes after the SID are
                 // skipped.
@@ -211,7 +211,7 @@ namespace App.Commands
         {
             // Split keeps empty parts, so doubled or trailing dashes yield empty parts that fail
             // parsing below.
-            string[] parties = (sid ?? Messages.Vide).Split(new char[] { '-' });
+            string[] parties = (sid ?? Messages.Vide()).Split(new char[] { '-' });
             // Prefix, revision and authority are required. A SID with no sub-authorities is
             // accepted.
             if (parties.Length < 3 || !string.Equals(parties[0], Messages.PrefixeSid, StringComparison.OrdinalIgnoreCase))

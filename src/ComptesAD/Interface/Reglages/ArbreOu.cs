@@ -53,7 +53,7 @@ namespace ComptesAD.Interface.Reglages
         {
             _contexte = contexte;
 
-            var serveur = contexte.Etat.Serveur?.Nom ?? Resources.Messages.Vide;
+            var serveur = contexte.Etat.Serveur?.Nom ?? Resources.Messages.Vide();
             // The root DN comes from the server name through PrefixLabels. The root label shows
             // the server name as it is.
             _dnRacine = TextNormalizer.PrefixLabels(serveur);
@@ -153,8 +153,8 @@ namespace ComptesAD.Interface.Reglages
                     if (!(element is DataBag fiche))
                         continue;
 
-                    var enfant = new NoeudOu(this, fiche.GetString(Resources.Messages.Dn) ?? Resources.Messages.Vide,
-                        fiche.GetString(Resources.Messages.Libelle) ?? Resources.Messages.Vide,
+                    var enfant = new NoeudOu(this, fiche.GetString(Resources.Messages.Dn) ?? Resources.Messages.Vide(),
+                        fiche.GetString(Resources.Messages.Libelle) ?? Resources.Messages.Vide(),
                         aDesEnfants: fiche.GetBool(Resources.Messages.ADesEnfants, false),
                         comptes: fiche.GetInt(Resources.Messages.Comptes, 0),
                         pourFermeture: false);

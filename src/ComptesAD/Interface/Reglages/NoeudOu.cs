@@ -62,7 +62,7 @@ namespace ComptesAD.Interface.Reglages
         /// </summary>
         private NoeudOu(string texte)
         {
-            _dn = Resources.Messages.Vide;
+            _dn = Resources.Messages.Vide();
             _nom = texte;
             _estMessage = true;
         }
@@ -101,7 +101,7 @@ namespace ComptesAD.Interface.Reglages
             get
             {
                 if (_comptes <= 0)
-                    return Resources.Messages.Vide;
+                    return Resources.Messages.Vide();
 
                 return Resources.Messages.ParentheseOuverte
                     + CodeFormatter.FormatNumberWithUnits(_comptes,

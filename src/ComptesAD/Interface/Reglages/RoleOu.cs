@@ -35,8 +35,8 @@ namespace ComptesAD.Interface.Reglages
             string nomNouveauInitial, string cheminInitial, bool proposee,
             System.Action<RoleOu, string> requeter)
         {
-            _chemin = Resources.Messages.Vide;
-            _destination = Resources.Messages.Vide;
+            _chemin = Resources.Messages.Vide();
+            _destination = Resources.Messages.Vide();
 
             _parent = parent;
             _arbre = arbre;
@@ -114,7 +114,7 @@ namespace ComptesAD.Interface.Reglages
         public string NomNouveau
         {
             get => _nomNouveau;
-            set => SetProperty(ref _nomNouveau, value ?? Resources.Messages.Vide, nameof(NomNouveau));
+            set => SetProperty(ref _nomNouveau, value ?? Resources.Messages.Vide(), nameof(NomNouveau));
         }
 
         /// <summary>Destination de création choisie dans l'arbre.</summary>
@@ -219,7 +219,7 @@ namespace ComptesAD.Interface.Reglages
                 return;
             }
 
-            var dn = reponse.Payload.GetString(Resources.Messages.Dn) ?? Resources.Messages.Vide;
+            var dn = reponse.Payload.GetString(Resources.Messages.Dn) ?? Resources.Messages.Vide();
             // The new DN becomes this role's location as soon as the server confirms the creation,
             // before the tree reload.
             Emettre(dn);

@@ -301,7 +301,7 @@ namespace ComptesAD.Interface.Reglages
                 // remaining checks for this OU are skipped.
                 if (!ou.GetBool(Resources.Messages.Pl(), false))
                 {
-                    verification.Add(new LigneControle(Resources.Messages.FF(), Localizer.Translate(Resources.Messages.aTz(), libelleRole, ouLisible)));
+                    verification.Add(new LigneControle(Resources.Messages.FF(), Localizer.Format(Resources.Messages.aTz(), libelleRole, ouLisible)));
                     continue;
                 }
 
@@ -311,12 +311,12 @@ namespace ComptesAD.Interface.Reglages
                 // adds nothing.
                 if (dansEtablissement is bool reussieDansEtablissement)
                 {
-                    verification.Add(new LigneControle(reussieDansEtablissement ? Resources.Messages.ds() : Resources.Messages.FF(), Localizer.Translate(reussieDansEtablissement ? Resources.Messages.ata() : Resources.Messages.atA(), ouLisible)));
+                    verification.Add(new LigneControle(reussieDansEtablissement ? Resources.Messages.ds() : Resources.Messages.FF(), Localizer.Format(reussieDansEtablissement ? Resources.Messages.ata() : Resources.Messages.atA(), ouLisible)));
                 }
 
                 if (apresEtablissement is bool reussieApresEtablissement)
                 {
-                    verification.Add(new LigneControle(reussieApresEtablissement ? Resources.Messages.ds() : Resources.Messages.FF(), Localizer.Translate(reussieApresEtablissement ? Resources.Messages.atb() : Resources.Messages.atB(), ouLisible)));
+                    verification.Add(new LigneControle(reussieApresEtablissement ? Resources.Messages.ds() : Resources.Messages.FF(), Localizer.Format(reussieApresEtablissement ? Resources.Messages.atb() : Resources.Messages.atB(), ouLisible)));
                 }
 
                 int similaire = ou.GetInt(Resources.Messages.PN(), 0);
@@ -327,12 +327,12 @@ namespace ComptesAD.Interface.Reglages
                 // count.
                 if (cheminOu == Resources.Messages.iQ() && similaire > 0)
                 {
-                    verification.Add(new LigneControle(Resources.Messages.eg(), Localizer.Translate(Localizer.IsSingular(manquants) ? Resources.Messages.atc() : Resources.Messages.atC(), ouLisible, CodeFormatter.FormatNumberWithUnits(similaire, Localizer.Translate(Resources.Messages.ajr()), Localizer.Translate(Resources.Messages.ajS())), manquants.ToString(global::System.Globalization.CultureInfo.InvariantCulture))));
+                    verification.Add(new LigneControle(Resources.Messages.eg(), Localizer.Format(Localizer.IsSingular(manquants) ? Resources.Messages.atc() : Resources.Messages.atC(), ouLisible, CodeFormatter.FormatNumberWithUnits(similaire, Localizer.Translate(Resources.Messages.ajr()), Localizer.Translate(Resources.Messages.ajS())), manquants.ToString(global::System.Globalization.CultureInfo.InvariantCulture))));
                 }
 
                 if (blanc > 0)
                 {
-                    verification.Add(new LigneControle(Resources.Messages.eG(), Localizer.Translate(Localizer.IsSingular(blanc) ? Resources.Messages.atd() : Resources.Messages.atD(), ouLisible, CodeFormatter.FormatNumberWithUnits(blanc, Localizer.Translate(Resources.Messages.atE()), Localizer.Translate(Resources.Messages.ate())))));
+                    verification.Add(new LigneControle(Resources.Messages.eG(), Localizer.Format(Localizer.IsSingular(blanc) ? Resources.Messages.atd() : Resources.Messages.atD(), ouLisible, CodeFormatter.FormatNumberWithUnits(blanc, Localizer.Translate(Resources.Messages.atE()), Localizer.Translate(Resources.Messages.ate())))));
                 }
             }
 

@@ -321,7 +321,7 @@ namespace Models {
             return new AccessRights(reader.GetBool(Messages.ReadField()),reader.GetBool(Messages.WriteField()),reader.GetBool(Messages.ManageField()));
         }
         
-        public  void WriteTo(JsonWriter writer, bool compact)
+        public  void Write(JsonWriter writer, bool compact)
         {
             writer.BeginObject();
             writer.WriteName(Messages.ReadField()).Write(this.Read());
@@ -467,7 +467,7 @@ namespace Models {
                 reader.Has(Messages.SecretField()) ? reader.GetStringOrNull(Messages.SecretField()) : null);
         }
         
-        public  void WriteTo(JsonWriter writer, bool compact)
+        public  void Write(JsonWriter writer, bool compact)
         {
             writer.BeginObject();
             writer.WriteName(Messages.AccessField()).Write(this.Access());
@@ -617,7 +617,7 @@ namespace Models {
             return new ConfigurationFile(identifier, reader.GetInt(Messages.SchemaVersionField()), reader.GetDateTimeOffset(Messages.CreatedAtField()), reader.GetString(Messages.SourceField()), RootSettings.Read(reader.GetObject(Messages.ScopeField())), key, reader.GetStringOrNull(Messages.ControlField()));
         }
         
-        public  void WriteTo(JsonWriter writer, bool compact)
+        public  void Write(JsonWriter writer, bool compact)
         {
             writer.BeginObject();
             writer.WriteName(Messages.IdentifierField()).WriteString(this.Identifier());
@@ -783,7 +783,7 @@ namespace Models {
                 role, hasRole ? reader.GetStringOrNull(Messages.Key()) : null, hasRole ? null : reader.GetStringOrNull(Messages.AdminDescriptionField()), reader.GetGuidList(Messages.MemberIdsField()));
         }
         
-        public  void WriteTo(JsonWriter writer, bool compact)
+        public  void Write(JsonWriter writer, bool compact)
         {
             writer.BeginObject();
             writer.WriteName(Messages.GroupIdField()).Write(this.GroupId());

@@ -25,7 +25,7 @@ namespace ActiveDirectorySync
 			return items;
 		}
 
-		public void WriteTo(JsonWriter writer, bool compact)
+		public void Write(JsonWriter writer, bool compact)
 		{
 			writer.BeginObject();
 			writer.WriteName(Resources.Messages.ds()).Write(this.Enabled());

@@ -38,7 +38,7 @@ namespace ActiveDirectorySync
         /// Writes one object holding the actual, expected and description values in that order
         /// under resource-supplied names. EndContainer closes the BeginObject.
         /// </summary>
-        public void WriteTo(JsonWriter writer, bool omitSensitive)
+        public void Write(JsonWriter writer, bool omitSensitive)
         {
             writer.BeginObject();
             writer.WriteName(Resources.Messages.iJ()).WriteString(this.GetActual());

@@ -23,7 +23,7 @@ namespace ActiveDirectorySync
 			return end;
 		}
 
-		public void WriteTo(JsonWriter writer, bool compact)
+		public void Write(JsonWriter writer, bool compact)
 		{
 			writer.BeginObject();
 			writer.WriteName(Resources.Messages.aly()).Write(this.Start());

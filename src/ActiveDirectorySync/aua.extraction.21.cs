@@ -61,7 +61,7 @@ namespace ActiveDirectorySync
         /// All four fields are written whatever omitSensitive says. The object is closed with
         /// EndContainer.
         /// </summary>
-        public void WriteTo(global::Core.JsonWriter writer, bool omitSensitive)
+        public void Write(global::Core.JsonWriter writer, bool omitSensitive)
         {
             writer.BeginObject();
             writer.WriteName(global::Resources.Messages.NameField()).WriteString(this.Name());

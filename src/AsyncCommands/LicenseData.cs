@@ -457,7 +457,7 @@ namespace AsyncCommands
             return Encodings.Utf8.GetBytes(ToJson());
         }
 
-        public void WriteTo(JsonWriter writer, bool omitSensitive)
+        public void Write(JsonWriter writer, bool omitSensitive)
         {
             writer.BeginObject();
             writer.WriteName(Messages.iU()).WriteString(GetProductKey());

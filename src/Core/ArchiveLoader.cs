@@ -391,7 +391,7 @@ namespace Reporting2
     /// <summary>
     /// omitSensitive has no effect here: both fields are always written.
     /// </summary>
-    public void WriteTo(JsonWriter writer, bool omitSensitive)
+    public void Write(JsonWriter writer, bool omitSensitive)
     {
       writer.BeginObject();
       writer.WriteName(Resources.Messages.io()).Write(Flag());
@@ -421,7 +421,7 @@ namespace Reporting2
       this.second = second;
     }
 
-    public void WriteTo(JsonWriter writer, bool omitSensitive)
+    public void Write(JsonWriter writer, bool omitSensitive)
     {
       writer.BeginObject();
       writer.WriteName(Resources.Messages.@in()).Write(First());

@@ -169,7 +169,7 @@ namespace AsyncCommands
 		/// Writes one JSON object with eight fields in a fixed order. EndContainer closes the
 		/// object opened by BeginObject, so the two calls must stay paired.
 		/// </summary>
-		public void WriteTo(global::Core.JsonWriter writer, bool detailed)
+		public void Write(global::Core.JsonWriter writer, bool detailed)
 		{
 			writer.BeginObject();
 			writer.WriteName(global::Resources.Messages.FirstNameKey()).WriteString(this.FirstName());

@@ -530,7 +530,7 @@ namespace Directory
             /// <summary>
             /// Sérialise ce résultat de validation d'attribut dans l'écriture de données en cours.
             /// </summary>
-            public void WriteTo(JsonWriter writer, bool omitSensitive)
+            public void Write(JsonWriter writer, bool omitSensitive)
             {
                 writer.BeginObject();
                 writer.WriteName(Messages.iJ()).WriteString(this.Message());

@@ -45,7 +45,7 @@ namespace Models
         /// <summary>
         /// Key order matches FromRecord, so a written holder reads back unchanged.
         /// </summary>
-        public void WriteTo(JsonWriter writer, bool omitSensitive)
+        public void Write(JsonWriter writer, bool omitSensitive)
         {
             writer.BeginObject();
             writer.WriteName(Messages.Em()).WriteString(FirstValue);

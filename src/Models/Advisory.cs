@@ -155,7 +155,7 @@ namespace Models
                 target,
                 demande);
 
-        public void WriteTo(JsonWriter writer, bool omitSensitive)
+        public void Write(JsonWriter writer, bool omitSensitive)
         {
             writer.BeginObject();
             // Kind is written in both shapes under the same property name.

@@ -66,7 +66,7 @@ namespace Models
 		/// The field names here must stay identical to those in FromReader. Otherwise a written
 		/// contact reloads with its fields replaced by the default.
 		/// </summary>
-		public void WriteTo(JsonWriter writer, bool omitSensitive)
+		public void Write(JsonWriter writer, bool omitSensitive)
 		{
 			writer.BeginObject();
 			writer.WriteName(Resources.Messages.dX()).WriteString(GetTitle());

@@ -243,7 +243,7 @@ namespace Models
 			return new Document2(reader.GetString(Resources.Messages.Em()), reader.GetInt(Resources.Messages.aMr()), reader.GetString(Resources.Messages.jm()), reader.GetString(Resources.Messages.dX()), reader.GetString(Resources.Messages.aMS()), reader.GetString(Resources.Messages.IK()), reader.GetString(Resources.Messages.dx()), reader.GetString(Resources.Messages.dY()), reader.GetString(Resources.Messages.aMs()), reader.GetString(Resources.Messages.fq()), reader.GetStringList(Resources.Messages.sW()), reader.GetString(Resources.Messages.aMT()), reader.GetStringList(Resources.Messages.aMt()), reader.GetString(Resources.Messages.aMU()), reader.GetEnumOrNull(Resources.Messages.Il()), reader.GetItems<TextRules.Unit>(Resources.Messages.aMu(), (Func<string?, TextRules.Unit?>)EnumLabels.LabelsForLowerN.FindCode), reader.GetItems<TextRules.Scale>(Resources.Messages.aMj(), (Func<string?, TextRules.Scale?>)EnumLabels.LabelsForN.FindCode), reader.GetStringList(Resources.Messages.aMV()), reader.GetStringList(Resources.Messages.aMv()), reader.GetStringList(Resources.Messages.GA()), reader.Has(Resources.Messages.rk()) ? reader.GetStringListOrNull(Resources.Messages.rk()) : null);
 		}
 
-		public void WriteTo(JsonWriter writer, bool omitSensitive)
+		public void Write(JsonWriter writer, bool omitSensitive)
 		{
 			writer.BeginObject();
 			writer.WriteName(Resources.Messages.Em()).WriteString(GetCode());

@@ -124,21 +124,21 @@ public sealed class Dossier : Serializable2
       writer.BeginObject();
       writer.WriteName(Messages.amF()).Write(this.Date());
       writer.WriteName(Messages.ft()).WriteString(this.Label());
-      writer.WriteName(Messages.fi()).A(this.Headers());
-      writer.WriteName(Messages.SK()).A(this.Lines());
-      writer.WriteName(Messages.sK()).A(this.Notes());
-      writer.WriteName(Messages.sk()).A(this.State!);
-      writer.WriteName(Messages.sL()).A(this.Tags());
+      writer.WriteName(Messages.fi()).Write(this.Headers());
+      writer.WriteName(Messages.SK()).Write(this.Lines());
+      writer.WriteName(Messages.sK()).Write(this.Notes());
+      writer.WriteName(Messages.sk()).Write(this.State!);
+      writer.WriteName(Messages.sL()).Write(this.Tags());
       writer.WriteName(Messages.sl()).Write(this.PageCount());
       // Sets are sorted before writing so the output does not depend on hash order.
-      writer.WriteName(Messages.amf()).A(CollectionHelpers.SortStrings(this.AllowedKeys()));
-      writer.WriteName(Messages.amG()).A(CollectionHelpers.SortStrings(this.DeniedKeys()));
+      writer.WriteName(Messages.amf()).Write(CollectionHelpers.SortStrings(this.AllowedKeys()));
+      writer.WriteName(Messages.amG()).Write(CollectionHelpers.SortStrings(this.DeniedKeys()));
       // Groups go into a nested object keyed by group name. The first EndContainer closes it and
       // the second closes the dossier.
       writer.WriteName(Messages.amE()).BeginObject();
       foreach (var key in this.GroupKeys())
       {
-         writer.WriteName(key).A(CollectionHelpers.SortStrings(this.Groups()[key]));
+         writer.WriteName(key).Write(CollectionHelpers.SortStrings(this.Groups()[key]));
       }
       writer.EndContainer();
       writer.EndContainer();

@@ -39,7 +39,7 @@ public sealed class ReferenceList : Serializable2
    {
       writer.BeginObject();
       writer.WriteName(Messages.eU()).Write(this.Count());
-      writer.WriteName(Messages.Pt()).A(this.Items());
+      writer.WriteName(Messages.Pt()).Write(this.Items());
       writer.EndContainer();
    }
 }

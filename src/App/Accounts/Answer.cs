@@ -38,16 +38,16 @@ namespace App.Accounts
         /// </summary>
         public static Answer Read(FieldReader reader) => new Answer(reader.GetString(Resources.Messages.NameKey()), reader.Has(Resources.Messages.TagsKey()) ? reader.GetStringListOrNull(Resources.Messages.TagsKey()) : null, reader.GetItems(Resources.Messages.TypeKey(), new System.Func<string, SubjectKind?>(EnumLabels.LabelsForJ.Parse)), reader.GetItems(Resources.Messages.OptionsKey(), Party.Read));
 
-        public void Serialize(JsonWriter writer, bool full)
+        public void Write(JsonWriter writer, bool full)
         {
             writer.BeginObject();
             writer.WriteName(Resources.Messages.NameKey()).WriteString(this.Code());
             // Choices are left out when null, so a null list reads back as null rather than as an
             // empty list.
             if (this.Choices != null)
-                writer.WriteName(Resources.Messages.TagsKey()).WriteList(this.Choices);
+                writer.WriteName(Resources.Messages.TagsKey()).Write(this.Choices);
             writer.WriteName(Resources.Messages.TypeKey()).WriteString(EnumLabels.GetLabel(this.Subject()));
-            writer.WriteName(Resources.Messages.OptionsKey()).WriteList<Party>(this.Parties());
+            writer.WriteName(Resources.Messages.OptionsKey()).Write(this.Parties());
             writer.EndContainer();
         }
     }

@@ -39,7 +39,7 @@ namespace App.Accounts
         /// </summary>
         public static Attachment Read(FieldReader reader) => new Attachment(reader.GetString(Resources.Messages.NameKey()), reader.GetGuid(Resources.Messages.IdKey()), reader.GetItems(Resources.Messages.FormatKey(), new Func<string, FormatKind?>(EnumLabels.LabelsForLowerW.Parse)), reader.GetItems(Resources.Messages.ModeKey(), new Func<string, ModeKind?>(EnumLabels.LabelsForX.Parse)));
 
-        public void Serialize(JsonWriter writer, bool full)
+        public void Write(JsonWriter writer, bool full)
         {
             writer.BeginObject();
             writer.WriteName(Resources.Messages.NameKey()).WriteString(this.Name());

@@ -29,11 +29,11 @@ namespace App.Accounts
         /// </summary>
         public static Batch Read(FieldReader reader) => new Batch(reader.GetString(Resources.Messages.BatchNameKey()), reader.GetGuidList(Resources.Messages.IdentifiersKey()));
 
-        public void Serialize(JsonWriter writer, bool full)
+        public void Write(JsonWriter writer, bool full)
         {
             writer.BeginObject();
             writer.WriteName(Resources.Messages.BatchNameKey()).WriteString(this.Name());
-            writer.WriteName(Resources.Messages.IdentifiersKey()).WriteList<Guid>(this.Identifiers());
+            writer.WriteName(Resources.Messages.IdentifiersKey()).Write(this.Identifiers());
             writer.EndContainer();
         }
     }

@@ -51,7 +51,7 @@ namespace App.Accounts
         /// Writes the same keys FromRecord reads, so a written beneficiary reads back with equal
         /// values.
         /// </summary>
-        public void WriteTo(JsonWriter writer, bool omitSensitive)
+        public void Write(JsonWriter writer, bool omitSensitive)
         {
             writer.BeginObject();
             writer.WriteName(Messages.EO()).Write(Id);

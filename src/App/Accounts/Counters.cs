@@ -49,7 +49,7 @@ namespace App.Accounts
         /// <summary>
         /// Key order mirrors FromRecord, so each counter reads back into the same slot.
         /// </summary>
-        public void WriteTo(JsonWriter writer, bool omitSensitive)
+        public void Write(JsonWriter writer, bool omitSensitive)
         {
             writer.BeginObject();
             writer.WriteName(Messages.Wa()).Write(Value1);

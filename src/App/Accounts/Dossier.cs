@@ -103,7 +103,7 @@ namespace App.Accounts
         /// Writes the same keys FromRecord reads. Null nested objects are passed to the writer as
         /// they are.
         /// </summary>
-        public void WriteTo(JsonWriter writer, bool omitSensitive)
+        public void Write(JsonWriter writer, bool omitSensitive)
         {
             writer.BeginObject();
             writer.WriteName(Messages.Ek()).WriteString(Identifier);

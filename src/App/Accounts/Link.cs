@@ -33,7 +33,7 @@ namespace App.Accounts
         /// </summary>
         public static Link Read(FieldReader reader) => new Link(reader.GetString(Resources.Messages.NameKey()), reader.GetGuid(Resources.Messages.IdKey()), reader.GetString(Resources.Messages.NoteKey()));
 
-        public void Serialize(JsonWriter writer, bool full)
+        public void Write(JsonWriter writer, bool full)
         {
             writer.BeginObject();
             writer.WriteName(Resources.Messages.NameKey()).WriteString(this.Target());

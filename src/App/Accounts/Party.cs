@@ -29,7 +29,7 @@ namespace App.Accounts
         /// </summary>
         public static Party Read(FieldReader reader) => new Party(reader.GetString(Resources.Messages.PartyNameKey()), reader.GetString(Resources.Messages.RoleKey()));
 
-        public void Serialize(JsonWriter writer, bool full)
+        public void Write(JsonWriter writer, bool full)
         {
             writer.BeginObject();
             writer.WriteName(Resources.Messages.PartyNameKey()).WriteString(this.Name());

@@ -58,19 +58,19 @@ namespace App.Accounts
         /// </summary>
         public static Question Read(FieldReader reader) => new Question(reader.GetItems(Resources.Messages.TypeKey(), new Func<string, SubjectKind?>(EnumLabels.LabelsForJ.Parse)), reader.GetString(Resources.Messages.TextKey()), reader.GetItems(Resources.Messages.OptionsKey(), Party.Read), reader.GetBool(Resources.Messages.RequiredKey()), reader.GetStringOrNull(Resources.Messages.ResponseKey()), reader.Has(Resources.Messages.TagsKey()) ? reader.GetStringListOrNull(Resources.Messages.TagsKey()) : null);
 
-        public void Serialize(JsonWriter writer, bool full)
+        public void Write(JsonWriter writer, bool full)
         {
             writer.BeginObject();
             writer.WriteName(Resources.Messages.TypeKey()).WriteString(EnumLabels.GetLabel(this.Subject()));
             writer.WriteName(Resources.Messages.TextKey()).WriteString(this.Text());
-            writer.WriteName(Resources.Messages.OptionsKey()).WriteList<Party>(this.Parties());
+            writer.WriteName(Resources.Messages.OptionsKey()).Write(this.Parties());
             writer.WriteName(Resources.Messages.RequiredKey()).Write(this.IsRequired());
             // The response key is always written, even when the response is null.
             writer.WriteName(Resources.Messages.ResponseKey()).WriteString(this.Response);
             // Tags are left out when null, so reading the output back gives null again. An empty
             // list is written as an empty list.
             if (this.Tags != null)
-                writer.WriteName(Resources.Messages.TagsKey()).WriteList(this.Tags);
+                writer.WriteName(Resources.Messages.TagsKey()).Write(this.Tags);
             writer.EndContainer();
         }
     }

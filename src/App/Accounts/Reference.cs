@@ -34,7 +34,7 @@ namespace App.Accounts
         /// </summary>
         public static Reference Read(FieldReader reader) => new Reference(reader.GetString(Resources.Messages.ReferenceLabelKey()), reader.GetGuid(Resources.Messages.ReferenceIdKey()), reader.GetString(Resources.Messages.NoteKey()));
 
-        public void Serialize(JsonWriter writer, bool full)
+        public void Write(JsonWriter writer, bool full)
         {
             writer.BeginObject();
             writer.WriteName(Resources.Messages.ReferenceLabelKey()).WriteString(this.Label());

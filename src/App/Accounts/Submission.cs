@@ -190,14 +190,14 @@ namespace App.Accounts
         /// Writes one JSON object: the shared fields, then links, references and execution. Access
         /// is never written.
         /// </summary>
-        public void Serialize(JsonWriter writer, bool full)
+        public void Write(JsonWriter writer, bool full)
         {
             writer.BeginObject();
             this.SerializeFields(writer);
             // Links and references are written here, not in SerializeFields. A caller that uses
             // SerializeFields alone gets neither of them, nor execution.
-            writer.WriteName(Resources.Messages.LinksKey()).WriteList<Dossier>(this.Links());
-            writer.WriteName(Resources.Messages.ReferencesKey()).WriteList<Record>(this.References());
+            writer.WriteName(Resources.Messages.LinksKey()).Write(this.Links());
+            writer.WriteName(Resources.Messages.ReferencesKey()).Write(this.References());
             // Leaving the key out when execution is null lets Read return null for it again.
             if (this.Execution != null)
                 writer.WriteName(Resources.Messages.ExecutionKey()).Write(this.Execution);
@@ -230,10 +230,10 @@ namespace App.Accounts
             // first branch in Read, not the metadata fallback.
             writer.WriteName(Resources.Messages.OptionsKey()).Write((Serializable2) this.Location());
             writer.WriteName(Resources.Messages.ScheduleKey()).Write((Serializable2) this.Schedule());
-            writer.WriteName(Resources.Messages.AttachmentsKey()).WriteList<ValidationMessage>(this.Attachments());
+            writer.WriteName(Resources.Messages.AttachmentsKey()).Write(this.Attachments());
             writer.WriteName(Resources.Messages.ExpectedConfirmationKey()).WriteString(this.ExpectedConfirmation);
             writer.WriteName(Resources.Messages.DeletionConfirmationKey()).WriteString(this.DeletionConfirmation);
-            writer.WriteName(Resources.Messages.ParticipantsKey()).WriteList<TextRecord>(this.Participants());
+            writer.WriteName(Resources.Messages.ParticipantsKey()).Write(this.Participants());
         }
     }
 }

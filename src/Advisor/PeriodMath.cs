@@ -19,7 +19,7 @@ namespace Advisor
 
 		public static int ToPeriodIndexFromMeta(ProgressReporter clock)
 		{
-			return PeriodMath.ToPeriodIndex(clock.Today());
+			return PeriodMath.ToPeriodIndex(clock.CurrentDate());
 		}
 	}
 }

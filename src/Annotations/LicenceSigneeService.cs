@@ -300,7 +300,7 @@ namespace Annotations
         {
             string uai = session.Certificate?.a().a();
             string dns = session.Context?.C().A();
-            CalendarDate aujourdhui = session.GetClock().a();
+            CalendarDate aujourdhui = session.GetClock().CurrentDate();
             LicenceError verification = verificateur.VerifyLicenceRequest(
                 LicenceFile.Load(fichiers, fichierSigne), aujourdhui, uai, dns);
             // A Kind() equal to the default means no error.

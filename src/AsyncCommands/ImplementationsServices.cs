@@ -237,7 +237,7 @@ namespace AsyncCommands
                 protection.Source,
                 protection.FileFingerprint,
                 protection.StartDate(),
-                horloge.Now());
+                horloge.CurrentTime());
         }
 
         public Catalog BuildReport(IReadOnlyList<Document2> eleves, Models.Dossier diagnostic, RootSettings chiffrage, bool eleveDejaPresent)
@@ -275,7 +275,7 @@ namespace AsyncCommands
           RootSettings chiffrage,
           UserAccount selecteur)
         {
-            return AdviceBuilder.BuildAdvice(calcul, instantane, chantier, chiffrage, selecteur, horloge.Now());
+            return AdviceBuilder.BuildAdvice(calcul, instantane, chantier, chiffrage, selecteur, horloge.CurrentTime());
         }
 
         public ConstraintList SubmitSelection(App.Accounts.Submission calcul, [Bytes((byte)2)] string? saisie, [Bytes((byte)2)] string? saisieSuppression, bool garantirSaisieBrouillon)
@@ -850,7 +850,7 @@ namespace Directory
             }
             // Times are compared in UTC. Once the current time passes the plan's UpdatedAt, the
             // plan can no longer be completed.
-            if (conteneur.GetClock().Now().UtcDateTime > calcul.UpdatedAt().UtcDateTime)
+            if (conteneur.GetClock().CurrentTime().UtcDateTime > calcul.UpdatedAt().UtcDateTime)
             {
                 throw SyncHelpers.CreateException("projection_humaine_expiree", Labels.Details(), 409, null);
             }

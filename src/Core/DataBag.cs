@@ -43,19 +43,16 @@ namespace Core
             return this.Get(key, null) as DataBag;
         }
 
+        /// <summary>La liste d'un nom ; vide s'il est absent ou d'un autre type.</summary>
         public IReadOnlyList<object> GetList(string key)
         {
-            return this.Get(key, null) as IReadOnlyList<object>;
+            return this.Get(key, null) as IReadOnlyList<object> ?? Array.Empty<object>();
         }
 
-        /// <summary>Les chaînes d'une liste ; null si le nom n'est pas une liste. Les éléments d'un autre type sont ignorés.</summary>
+        /// <summary>Les chaînes d'une liste ; vide si le nom n'est pas une liste. Les éléments d'un autre type sont ignorés.</summary>
         public IReadOnlyList<string> GetStrings(string key)
         {
             IReadOnlyList<object> list = this.GetList(key);
-            if (list == null)
-            {
-                return null;
-            }
             List<string> result = new List<string>(list.Count);
             foreach (object item in list)
             {
@@ -96,6 +93,17 @@ namespace Core
         {
             this.keys.Remove(key);
             return this.values.Remove(key);
+        }
+
+        /// <summary>Copie des noms et valeurs ; les objets et listes imbriqués sont partagés.</summary>
+        public DataBag Clone()
+        {
+            DataBag copy = new DataBag();
+            foreach (KeyValuePair<string, object> entry in this)
+            {
+                copy[entry.Key] = entry.Value;
+            }
+            return copy;
         }
 
         public IReadOnlyList<string> Keys()

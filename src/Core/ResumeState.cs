@@ -171,7 +171,7 @@ namespace Core
             // Both times are taken in UTC before subtracting. The limit is strict: exactly 12
             // hours still passes, while 08:00 UTC to 20:30 UTC gives 12.5 hours and marks the
             // state stale.
-            if (updatedAt is not null && (clock.A().UtcDateTime - updatedAt.Value.UtcDateTime).TotalHours > 12.0)
+            if (updatedAt is not null && (clock.CurrentTime().UtcDateTime - updatedAt.Value.UtcDateTime).TotalHours > 12.0)
             {
                 state.SetIsFresh(false);
                 state.SetResumePath(Resources.Messages.adz());

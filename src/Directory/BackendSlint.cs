@@ -445,11 +445,11 @@ namespace Directory
             // whenever a keystore exists, even if the key itself is left out.
             if (ad && ab.Keystore == null) throw SyncHelpers.CreateException(Messages._l6081_a3d02a6186cd11e18_aB, Labels.Heading(), 200, null);
             var ag = new global::Core.DataBag();
-            ag[Messages._l16082_af56a50321a79e4e6_aB] = Messages._l16083_a82ea9999758ed7fe_aB + ab.GetClock().Today() + Messages._l7052_a00f26ddcbffb719c_aB;
+            ag[Messages._l16082_af56a50321a79e4e6_aB] = Messages._l16083_a82ea9999758ed7fe_aB + ab.GetClock().CurrentDate() + Messages._l7052_a00f26ddcbffb719c_aB;
             global::Models.ConfigurationFile ae;
             // ActivateKey rejects documents whose type text is not this constant or whose version
             // is not 1.
-            ae = new global::Models.ConfigurationFile(Messages._l16094_ac6fae3c33409f737_aB, 1, ab.GetClock().Now(), ac.Metadata().Name(), ac, ad ? ab.Keystore : null, ab.Keystore?.ComputeDefaultFingerprint());
+            ae = new global::Models.ConfigurationFile(Messages._l16094_ac6fae3c33409f737_aB, 1, ab.GetClock().CurrentTime(), ac.Metadata().Name(), ac, ad ? ab.Keystore : null, ab.Keystore?.ComputeDefaultFingerprint());
             ag[Messages._l16105_a5fb9c276adc434ba_aB] = global::Core.Json.Serialize(ae, false);
             return ag;
         }
@@ -755,7 +755,7 @@ namespace Directory
             string ae;
             // AddMonths clamps to the last day of a shorter month. With ab of 12, the cutoff lies
             // one year back.
-            ae = global::Core.DateTimeFormatting.Format(aa.GetClock().Now().AddMonths(-ab), false);
+            ae = global::Core.DateTimeFormatting.Format(aa.GetClock().CurrentTime().AddMonths(-ab), false);
             {
                 string ah;
                 foreach (string ag in aa.GetStore().GetFiles(ad, Messages._l16144_ad5680907cfebde5c_aB))

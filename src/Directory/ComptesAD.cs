@@ -884,7 +884,7 @@ namespace Directory
 		/// </summary>
 		public void PurgeExpired(ProgressReporter reporter)
 		{
-			DateTimeOffset now = reporter.Now();
+			DateTimeOffset now = reporter.CurrentTime();
 			// Keys are gathered first and removed afterwards because removing from a Dictionary
 			// while enumerating it throws InvalidOperationException.
 			List<string> list = new List<string>();

@@ -357,7 +357,7 @@ namespace Directory {
                 if (ligneCommande.Mode == InstallMode.CurrentUser) {
                     LicenceFile fichierLicence = LicenceFile.Locate(systemeFichiers, ligneCommande.Tag, dossierDonnees, chemins.BaseDirectory);
                     licence = LicenceVerifier.CreateDefault().VerifyLicenceRequest(
-                        fichierLicence, horloge.CurrentDate, parametres?.Metadata.Identifier, document.Owner.Name);
+                        fichierLicence, horloge.CurrentDate(), parametres?.Metadata.Identifier, document.Owner.Name);
                 }
 
                 ContactInfo contact = hote.Simulate(ligneCommande.Mode, contexte.Simulation);
@@ -417,7 +417,7 @@ namespace Directory {
                 if (options.RuntimeRunner != null) {
                     // This header, with the process id and start time, is what a second instance
                     // reads from UserSettingsFile when it finds the lock taken.
-                    Header2 entete = new Header2(1, Messages.VERSION_APPLICATION, 0, Process.GetCurrentProcess().Id, horloge.Now, ligneCommande.Mode);
+                    Header2 entete = new Header2(1, Messages.VERSION_APPLICATION, 0, Process.GetCurrentProcess().Id, horloge.CurrentTime(), ligneCommande.Mode);
                     systemeFichiers.WriteObject(chemins.UserSettingsFile, entete);
                     hote.Merge(chemins.UserSettingsFile, compte);
                     // Tracked so that Shutdown, run in finally once the runner returns, deletes

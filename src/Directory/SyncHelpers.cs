@@ -316,7 +316,7 @@ namespace Directory
         {
             // Three random bytes follow the clock value. Two identifiers made in the same clock
             // unit therefore differ only through those bytes.
-            return Resources.Messages.hL() + session.GetClock().A().ToString(Resources.Messages.hl(), CultureInfo.InvariantCulture) + Resources.Messages.hM() + GenerateRandomHex(session, 3);
+            return Resources.Messages.hL() + session.GetClock().CurrentTime().ToString(Resources.Messages.hl(), CultureInfo.InvariantCulture) + Resources.Messages.hM() + GenerateRandomHex(session, 3);
         }
 
         /// <summary>
@@ -490,13 +490,13 @@ namespace Directory
                 return null;
             }
             string directory = Path.GetDirectoryName(path) ?? Resources.Messages.a();
-            string baseName = Resources.Messages.hQ() + session.GetClock().a().ToString();
+            string baseName = Resources.Messages.hQ() + session.GetClock().CurrentDate().ToString();
             string backupPath = Path.Combine(directory, baseName + Resources.Messages.hq());
             // When the first backup name is taken, a second name adds the clock value in another
             // format.
             if (session.GetStore().FileExists(backupPath))
             {
-                backupPath = Path.Combine(directory, baseName + Resources.Messages.hM() + session.GetClock().A().ToString(Resources.Messages.hR(), CultureInfo.InvariantCulture) + Resources.Messages.hq());
+                backupPath = Path.Combine(directory, baseName + Resources.Messages.hM() + session.GetClock().CurrentTime().ToString(Resources.Messages.hR(), CultureInfo.InvariantCulture) + Resources.Messages.hq());
             }
             session.GetStore().MoveFile(path, backupPath);
             return backupPath;
@@ -516,7 +516,7 @@ namespace Directory
                 throw CreateException(Resources.Messages.hr(), Labels.Hint(), 200, null);
             }
             // Expiry is strict: a file whose timestamp equals the current time is still accepted.
-            if (session.GetClock().A() > submission.GetTimestamp())
+            if (session.GetClock().CurrentTime() > submission.GetTimestamp())
             {
                 // The expired entry is removed before throwing, so a retry with the same id fails
                 // at the lookup.
@@ -685,7 +685,7 @@ namespace Directory
         {
             // One clock reading feeds both the report date and the school year, so the two cannot
             // fall on different sides of a month boundary.
-            DateTimeOffset now = session.GetClock().A();
+            DateTimeOffset now = session.GetClock().CurrentTime();
             // When there is no snapshot this fails before the identifier is built and any random
             // bytes are drawn.
             Document period = RequireCurrentPeriod(session);

@@ -79,7 +79,7 @@ namespace Reporting
                 string control = (string.IsNullOrEmpty(controle) ? (existing?.GetAccountContext().Name ?? global::Resources.Messages.a()) : controle);
                 // The scope date is kept from the existing account. Only a new account gets the
                 // clock's current date.
-                global::Core.CalendarDate scope = existing?.GetScope() ?? clock.CurrentDate;
+                global::Core.CalendarDate scope = existing?.GetScope() ?? clock.CurrentDate();
                 lockToWrite = currentLock;
                 if (verrou != null)
                 {

@@ -618,7 +618,7 @@ namespace App.Accounts
 			// The end is exclusive. At exactly ValidUntil the period already counts as expired,
 			// because the check uses >= rather than >. ValidFrom is not consulted, so a period
 			// that has not started yet is still reported as unexpired.
-			return clock.A() >= ValidUntil();
+			return clock.CurrentTime() >= ValidUntil();
 		}
 
 		public bool DiffersFrom(string code, string label)

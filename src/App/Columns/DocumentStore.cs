@@ -51,7 +51,7 @@ public sealed class DocumentStore
       // Replaces only an entry with the same normalized value (compared ordinally) and the same
       // target. The new entry goes to the end.
       this.entries.RemoveAll(entry => string.Equals(entry.Value(), value, StringComparison.Ordinal) && entry.Target() == target);
-      this.entries.Add(new Reference(key, value, cle, this.reporter.a(), target));
+      this.entries.Add(new Reference(key, value, cle, this.reporter.CurrentDate(), target));
    }
 
    public void Save() => this.fileSystem.WriteObject(this.path, this.Snapshot());

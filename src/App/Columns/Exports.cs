@@ -692,7 +692,7 @@ namespace App.Columns
         {
             var indexList = new List<ReportSection>();
             var dossiersValides = GetValidFolders();
-            CalendarDate aujourdhui = _horloge.Today();
+            CalendarDate aujourdhui = _horloge.CurrentDate();
 
             // Walks the folders in reverse name order. Folders without fiches.jsonl are skipped.
             for (int i = dossiersValides.Count - 1; i >= 0; i--)
@@ -772,7 +772,7 @@ namespace App.Columns
         public int DeleteOlderThan(int jours)
         {
             int bb = 0;
-            CalendarDate aujourdhui = _horloge.Today();
+            CalendarDate aujourdhui = _horloge.CurrentDate();
             var dossiersValides = GetValidFolders();
             for (int i = 0; i < dossiersValides.Count; i++)
             {

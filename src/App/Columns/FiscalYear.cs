@@ -22,7 +22,7 @@ namespace App.Columns
         /// </summary>
         public static int GetSchoolYear(global::Core.ProgressReporter reporter)
         {
-            return global::App.Columns.FiscalYear.GetSchoolYear(reporter.A());
+            return global::App.Columns.FiscalYear.GetSchoolYear(reporter.CurrentTime());
         }
 
         /// <summary>

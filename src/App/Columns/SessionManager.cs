@@ -170,7 +170,7 @@ namespace App.Columns
             // tracker cannot write into the journal of another run.
             if (active != tracker || tracker.Notes == null)
                 throw CreateError(global::Resources.Messages.im(), global::Core.Messages.ErrorRenamingLabel, 500);
-            AppendEvent(tracker, new global::Models.Individual(clock.A(), tracker.Notes, global::Access.EventKind.a, label, id, null, null, null, null));
+            AppendEvent(tracker, new global::Models.Individual(clock.CurrentTime(), tracker.Notes, global::Access.EventKind.a, label, id, null, null, null, null));
         }
         private static string DescribeResult(Lookup result) => result.Details?.GetString(global::Resources.Messages.Qj()) ?? global::Resources.Messages.a();
         private void WriteJournal(global::Core.ProgressTracker tracker, global::App.Accounts.Record record, global::Core.FieldMapping mapping, string phase, Lookup r, string detail)
@@ -195,7 +195,7 @@ namespace App.Columns
             // are already present.
             string[] fields = new string[18]
             {
-                global::Core.DateTimeFormatting.Format(clock.A(), true),
+                global::Core.DateTimeFormatting.Format(clock.CurrentTime(), true),
                 tracker.GetSourceName(),
                 tracker.GetPrimaryLabel(),
                 tracker.GetSecondaryLabel(),
@@ -229,7 +229,7 @@ namespace App.Columns
             // Job carries the pause code and message into later snapshots until a resume clears
             // it.
             tracker.Job = details;
-            AppendEvent(tracker, new global::Models.Individual(clock.A(), global::Resources.Messages.JV(), global::Access.EventKind.D, null, null, null, null, code, null));
+            AppendEvent(tracker, new global::Models.Individual(clock.CurrentTime(), global::Resources.Messages.JV(), global::Access.EventKind.D, null, null, null, null, code, null));
         }
         private static global::Reporting2.PauseSnapshot BuildSnapshot(global::Core.ProgressTracker tracker, global::System.Collections.Generic.List<global::Core.DataBag> events, bool completed)
         {
@@ -253,7 +253,7 @@ namespace App.Columns
                 if (!lease.HasExpired(clock) || !force)
                     throw BuildConflictError(lease);
             }
-            global::System.DateTimeOffset now = clock.A();
+            global::System.DateTimeOffset now = clock.CurrentTime();
             // The new lease keeps the run's original start and ends 30 minutes from now.
             global::App.Accounts.ValidityPeriod reserved = new global::App.Accounts.ValidityPeriod(tracker.GetSecondaryLabel(), tracker.GetPrimaryLabel(), tracker.GetSourceName(), tracker.GetStartedAt(), now.AddMinutes(30.0));
             // An existing holder name is reused. Without one, the signing key fingerprint is used,
@@ -284,7 +284,7 @@ namespace App.Columns
             // Nothing is renewed while at least 20 minutes of the lease remain. A lease reserved
             // at minute 0 ends at minute 30, so a call at minute 9 (21 left) skips renewal and a
             // call at minute 11 (19 left) reserves again.
-            if ((tracker.GetLastSeen() - clock.A()).TotalMinutes >= 20.0)
+            if ((tracker.GetLastSeen() - clock.CurrentTime()).TotalMinutes >= 20.0)
                 return true;
             try
             {
@@ -397,7 +397,7 @@ namespace App.Columns
             lastSession = session;
             global::Core.ProgressTracker tracker = new global::Core.ProgressTracker(submission);
             ApplyContext(tracker, session);
-            global::System.DateTimeOffset now = clock.A();
+            global::System.DateTimeOffset now = clock.CurrentTime();
             string stamp = now.ToString(global::Resources.Messages.Qf(), global::System.Globalization.CultureInfo.InvariantCulture);
             tracker.SetStartedAt(now);
             tracker.SetCurrentName(global::Core.StateFiles.BuildJournalPath(paths, reference));
@@ -503,7 +503,7 @@ namespace App.Columns
             bool wasInProgress = tracker.GetStatusByKey().TryGetValue(record.Name, out global::Access.EventKind previous) && previous == global::Access.EventKind.a;
             // The start event and journal line are written before the store call, so an
             // interrupted attempt still leaves a trace.
-            AppendEvent(tracker, new global::Models.Individual(clock.A(), record.Name, global::Access.EventKind.A, null, null, null, null, null, null));
+            AppendEvent(tracker, new global::Models.Individual(clock.CurrentTime(), record.Name, global::Access.EventKind.A, null, null, null, null, null, null));
             WriteJournal(tracker, record, mapping, global::Resources.Messages.eY(), null, global::Resources.Messages.a());
             // Notes names the record being worked on, so progress callbacks from the run context
             // are attributed to it. It is cleared in finally, and RecordProgress refuses callbacks
@@ -576,7 +576,7 @@ namespace App.Columns
                 Pause(tracker, global::Resources.Messages.gA(), global::Core.Messages.FormatLabelMessage(tracker.GetTertiaryLabel()));
                 return;
             }
-            global::System.DateTimeOffset now = clock.A();
+            global::System.DateTimeOffset now = clock.CurrentTime();
             switch (result.Kind)
             {
                 case global::Access.ResultStatus.A:
@@ -623,7 +623,7 @@ namespace App.Columns
         }
         private void Complete(global::Core.ProgressTracker tracker)
         {
-            AppendEvent(tracker, new global::Models.Individual(clock.A(), global::Resources.Messages.JV(), global::Access.EventKind.e, null, null, null, null, null, null));
+            AppendEvent(tracker, new global::Models.Individual(clock.CurrentTime(), global::Resources.Messages.JV(), global::Access.EventKind.e, null, null, null, null, null, null));
             try
             {
                 // The own lease is released only for a draft source. Otherwise only a lease
@@ -729,7 +729,7 @@ namespace App.Columns
             {
                 // Resuming clears the pause reason and all failure counters, so the limits start
                 // again from zero.
-                AppendEvent(tracker, new global::Models.Individual(clock.A(), global::Resources.Messages.JV(), global::Access.EventKind.d, null, null, null, null, null, null));
+                AppendEvent(tracker, new global::Models.Individual(clock.CurrentTime(), global::Resources.Messages.JV(), global::Access.EventKind.d, null, null, null, null, null, null));
                 tracker.SetPaused(false);
                 tracker.Job = null;
                 tracker.SetProcessed(0);
@@ -789,7 +789,7 @@ namespace App.Columns
             tracker.SetCurrentTitle(summaryPath);
             global::System.Nullable<global::System.DateTimeOffset> started = execution?.Timestamp;
             // A stored record without a start time falls back to now.
-            tracker.SetStartedAt(started.HasValue ? started.GetValueOrDefault() : clock.A());
+            tracker.SetStartedAt(started.HasValue ? started.GetValueOrDefault() : clock.CurrentTime());
             if (execution != null && execution.Nom.Length > 0)
                 tracker.SetCurrentNote(global::System.IO.Path.Combine(paths.ConfigDirectory, execution.Nom));
             else
@@ -798,7 +798,7 @@ namespace App.Columns
                 // that, a new stamped path is built.
                 string notePath = global::Core.StateFiles.FindLatestStateFile(paths, fileSystem, id);
                 if (notePath == null)
-                    notePath = global::System.IO.Path.Combine(paths.ConfigDirectory, clock.A().ToString(global::Resources.Messages.Qf(), global::System.Globalization.CultureInfo.InvariantCulture) + global::Resources.Messages.QF() + id + global::Resources.Messages.IX());
+                    notePath = global::System.IO.Path.Combine(paths.ConfigDirectory, clock.CurrentTime().ToString(global::Resources.Messages.Qf(), global::System.Globalization.CultureInfo.InvariantCulture) + global::Resources.Messages.QF() + id + global::Resources.Messages.IX());
                 tracker.SetCurrentNote(notePath);
             }
             if (execution != null && execution.Owner.Length > 0)
@@ -822,7 +822,7 @@ namespace App.Columns
             if (active != null && string.Equals(active.GetSourceName(), id, global::System.StringComparison.Ordinal))
             {
                 global::Core.ProgressTracker tracker = active;
-                AppendEvent(tracker, new global::Models.Individual(clock.A(), global::Resources.Messages.JV(), global::Access.EventKind.E, null, null, null, null, null, null));
+                AppendEvent(tracker, new global::Models.Individual(clock.CurrentTime(), global::Resources.Messages.JV(), global::Access.EventKind.E, null, null, null, null, null, null));
                 // The count is read before Close, which disposes the tracker's files.
                 int skipped = tracker.GetSkipped();
                 Close(tracker, true);
@@ -837,7 +837,7 @@ namespace App.Columns
             // For a run that is not active, the discard event is appended straight to its summary
             // file.
             using (global::Core.BlobWriter writer = new global::Core.BlobWriter(fileSystem, summaryPath))
-                writer.Write(new global::Models.Individual(clock.A(), global::Resources.Messages.JV(), global::Access.EventKind.E, null, null, null, null, null, null));
+                writer.Write(new global::Models.Individual(clock.CurrentTime(), global::Resources.Messages.JV(), global::Access.EventKind.E, null, null, null, null, null, null));
             return new global::Reporting2.FlagCountSection(true, info?.CountOf(global::Access.EventKind.B) ?? 0);
         }
         public void Shutdown()

@@ -19,7 +19,7 @@ namespace App.Columns
             if (reporter is null) {
                 throw new global::System.ArgumentNullException(global::Resources.Messages.ox());
             }
-            return global::App.Columns.TableBuilder.BuildResultForYear(document, configuration, lists, reporter.A().Year);
+            return global::App.Columns.TableBuilder.BuildResultForYear(document, configuration, lists, reporter.CurrentTime().Year);
         }
 
         /// <summary>

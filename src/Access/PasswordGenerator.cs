@@ -19,7 +19,7 @@ namespace Access
         /// </summary>
         public const int MaxAttempts = 0x14;
         private readonly global::Core.ConfigStore random;
-        private readonly OutputTemplate template;
+        private readonly IPasswordProtector template;
         private readonly InstallMode mode;
         private readonly string[] wordPool;
 
@@ -28,7 +28,7 @@ namespace Access
             get { return wordPool; }
         }
 
-        public PasswordGenerator(global::Core.ConfigStore random, OutputTemplate template, global::Core.ListPair words, InstallMode mode = InstallMode.AllUsers)
+        public PasswordGenerator(global::Core.ConfigStore random, IPasswordProtector template, global::Core.ListPair words, InstallMode mode = InstallMode.AllUsers)
         {
             this.random = random ?? throw new global::System.ArgumentNullException(Messages.Vs());
             this.template = template ?? throw new global::System.ArgumentNullException(Messages.VT());
@@ -185,10 +185,10 @@ namespace Access
             {
                 throw new ServiceException(Messages.IF(), Localizer.Translate(Messages.VU()), 500, null);
             }
-            return new GeneratedPassword(template.ToChars(text), text, 0d);
+            return new GeneratedPassword(template.Deserialize(text), text, 0d);
         }
 
-        public OutputTemplate Template
+        public IPasswordProtector Template
         {
             get { return template; }
         }
@@ -219,7 +219,7 @@ namespace Access
                 {
                     throw new ServiceException(Messages.VW(), Localizer.Translate(Messages.Vw()), 500, null);
                 }
-                text = template.ToText(candidate);
+                text = template.Serialize(candidate);
                 GeneratedPassword result = new GeneratedPassword(candidate, text, estimate.Entropy);
                 // The array now belongs to the result, which holds it by reference. Swapping in an
                 // empty array stops the finally block from zeroing the returned password.

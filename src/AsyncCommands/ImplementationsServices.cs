@@ -35,7 +35,7 @@ namespace AsyncCommands
 
         private readonly FileSystem configuration;
 
-        private readonly PolicyStore evenements;
+        private readonly IPasswordProtector evenements;
 
         [Bytes((byte)2)]
         private FicheExporter? prechargement;
@@ -43,7 +43,7 @@ namespace AsyncCommands
         [Bytes((byte)2)]
         private ClassWriter? diagnostic;
 
-        public DirectoryGateway(FicheStore dependances, AppPaths protection, FileSystem configuration, PolicyStore evenements)
+        public DirectoryGateway(FicheStore dependances, AppPaths protection, FileSystem configuration, IPasswordProtector evenements)
         {
             this.dependances = dependances;
             this.protection = protection;

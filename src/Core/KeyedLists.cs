@@ -33,4 +33,15 @@ namespace Core
 
         public IReadOnlyList<string> SecondList { get; }
     }
+
+    /// <summary>Ensemble de mots, comparés à l'identique.</summary>
+    public sealed class StringSet
+    {
+        public StringSet(IEnumerable<string> values)
+        {
+            this.Values = new HashSet<string>(values, StringComparer.Ordinal);
+        }
+
+        public HashSet<string> Values { get; }
+    }
 }

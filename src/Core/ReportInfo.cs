@@ -202,7 +202,7 @@ namespace Core
     private readonly InstallMode mode;
     private readonly AppPaths options;
     private readonly FicheStore journal;
-    private readonly OutputTarget output;
+    private readonly IPasswordProtector output;
     private readonly Persister saver;
     private readonly SigningKey cache;
     private readonly Document policy;
@@ -244,7 +244,7 @@ namespace Core
     {
       return journal;
     }
-    public OutputTarget? Output()
+    public IPasswordProtector? Output()
     {
       return output;
     }
@@ -267,7 +267,7 @@ namespace Core
     /// <summary>
     /// Mode defaults to AllUsers, dryRun to false, and every other optional dependency to null.
     /// </summary>
-    public RunContext(RootSettings configuration, ProgressReporter horloge, Action<string, Guid?> ecrireEtape, string name, InstallMode mode = InstallMode.AllUsers, AppPaths? options = null, FicheStore? journal = null, OutputTarget? output = null, Persister? saver = null, SigningKey? cache = null, Document? policy = null, bool dryRun = false)
+    public RunContext(RootSettings configuration, ProgressReporter horloge, Action<string, Guid?> ecrireEtape, string name, InstallMode mode = InstallMode.AllUsers, AppPaths? options = null, FicheStore? journal = null, IPasswordProtector? output = null, Persister? saver = null, SigningKey? cache = null, Document? policy = null, bool dryRun = false)
     {
       this.configuration = configuration;
       clock = horloge;

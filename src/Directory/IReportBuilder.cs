@@ -56,7 +56,7 @@ namespace Directory {
 		Models.ContactInfo Simulate(Access.InstallMode mode, [Bytes((byte) 2)] Reporting.Client simule);
 		D FindByName(string name, Core.AppPaths paths);
 		ITokenProvider Tokens { get; }
-		Access.E Mode { get; }
+		Access.IPasswordProtector Mode { get; }
 		Core.L Settings { get; }
 		ValidationResult Snapshot();
 		void Remove(string name);

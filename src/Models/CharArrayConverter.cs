@@ -10,6 +10,8 @@ namespace Models;
 /// </summary>
 public sealed class CharArrayConverter : IPasswordProtector
 {
+    public string Name => Messages.Ie();
+
     public bool AlwaysAccepts => true;
 
     public string NullMessage => Messages.CharsArgument();
@@ -31,6 +33,6 @@ public sealed class CharArrayConverter : IPasswordProtector
         {
             throw new FormatException(Messages.InvalidPlainFormat());
         }
-        return value.Substring(6).ToCharArray();
+        return value.Substring(Messages.PlainPrefix().Length).ToCharArray();
     }
 }

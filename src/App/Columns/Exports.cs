@@ -25,7 +25,7 @@ namespace App.Columns
 
         private readonly FicheStore _store;
         private readonly FileSystem _io;
-        private readonly Encryptor _chiffreur;
+        private readonly IPasswordProtector _chiffreur;
         private readonly string _gabarit;
         private PageTemplate _gabaritAnalyse;
 
@@ -35,7 +35,7 @@ namespace App.Columns
 
         public static string DefaultEtablissement => Localizer.Translate(Messages.DefaultEtablissementKey());
 
-        public FicheExporter(FicheStore store, AppPaths paths, FileSystem io, Encryptor chiffreur, string gabarit)
+        public FicheExporter(FicheStore store, AppPaths paths, FileSystem io, IPasswordProtector chiffreur, string gabarit)
         {
             _store = store ?? throw new ArgumentNullException(nameof(store));
             if (paths is null)
@@ -453,7 +453,7 @@ namespace App.Columns
 
         private readonly AppPaths _paths;
         private readonly FileSystem _io;
-        private readonly Encryptor _chiffreur;
+        private readonly IPasswordProtector _chiffreur;
         private readonly ProgressReporter _horloge;
         private readonly bool _estexerciceChiffre;
         private readonly Action<string> _protegerDossier;
@@ -462,7 +462,7 @@ namespace App.Columns
 
         private readonly Dictionary<string, MergeState> _index = new Dictionary<string, MergeState>(StringComparer.Ordinal);
 
-        public FicheStore(AppPaths paths, FileSystem io, Encryptor chiffreur, ProgressReporter horloge, bool estexerciceChiffre, Action<string> protegerDossier = null)
+        public FicheStore(AppPaths paths, FileSystem io, IPasswordProtector chiffreur, ProgressReporter horloge, bool estexerciceChiffre, Action<string> protegerDossier = null)
         {
             _paths = paths ?? throw new ArgumentNullException(nameof(paths));
             _io = io ?? throw new ArgumentNullException(nameof(io));
@@ -474,7 +474,7 @@ namespace App.Columns
 
         public bool ProtectDossiers => _estexerciceChiffre;
 
-        public Encryptor Encoder => _chiffreur;
+        public IPasswordProtector Encoder => _chiffreur;
 
         public FileSystem FileStorage => _io;
 
@@ -615,12 +615,12 @@ namespace App.Columns
                 return !_estexerciceChiffre;
             if (!validIdentifier.StartsWith(Messages.EncryptedPrefix(), StringComparison.Ordinal) || !_estexerciceChiffre)
                 return false;
-            if (!string.Equals(_chiffreur.DetecterCle(), Messages.ExpectedKeyId(), StringComparison.Ordinal))
+            if (!string.Equals(_chiffreur.Name, Messages.ExpectedKeyId(), StringComparison.Ordinal))
                 return false;
             char[] chars = null;
             try
             {
-                chars = _chiffreur.Dechiffrer(validIdentifier);
+                chars = _chiffreur.Deserialize(validIdentifier);
                 return true;
             }
             catch (Exception e) when (e is FormatException || e is System.Security.Cryptography.CryptographicException || e is ArgumentException || e is InvalidOperationException)

@@ -20,12 +20,12 @@ namespace App.Columns
         private readonly global::Core.FileSystem fileSystem;
         private readonly global::Core.ProgressReporter clock;
         private readonly FicheStore ficheStore;
-        private readonly global::Access.Formatter formatter;
+        private readonly global::Access.IPasswordProtector formatter;
         private readonly global::Core.FileLogger logger;
         private readonly global::Core.Persister persister;
         private global::Core.ProgressTracker active;
         private global::Core.Session lastSession;
-        public SessionManager(global::Core.SessionStore store, global::Core.AppPaths paths, global::Core.FileSystem fileSystem, global::Core.ProgressReporter clock, FicheStore ficheStore, global::Access.Formatter formatter, global::Core.FileLogger technique = null)
+        public SessionManager(global::Core.SessionStore store, global::Core.AppPaths paths, global::Core.FileSystem fileSystem, global::Core.ProgressReporter clock, FicheStore ficheStore, global::Access.IPasswordProtector formatter, global::Core.FileLogger technique = null)
         {
             this.store = store;
             this.paths = paths;

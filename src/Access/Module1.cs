@@ -14,80 +14,81 @@ namespace Access {
     /// </summary>
     public static class EnumLabels {
         public static readonly EnumMap<InstallMode> LabelsForH = new EnumMap<InstallMode>(new[] { Pair(InstallMode.CurrentUser, Messages.InstallModeCurrentUser()), Pair(InstallMode.AllUsers, Messages.InstallModeAllUsers()) });
-        public static readonly EnumMap<SyncMode> LabelsForLowerH = new EnumMap<SyncMode>(new[] { Pair(SyncMode.None, Messages.SyncModeNone()), Pair(SyncMode.Manual, Messages.SyncModeManual()), Pair(SyncMode.Scheduled, Messages.SyncModeScheduled()), Pair(SyncMode.Automatic, Messages.SyncModeAutomatic()) });
-        public static readonly EnumMap<ConnectionKind> LabelsForI = new EnumMap<ConnectionKind>(new[] { Pair(ConnectionKind.Local, Messages.ConnectionKindLocal()), Pair(ConnectionKind.Remote, Messages.ConnectionKindRemote()) });
+        public static readonly EnumMap<PlanMode> LabelsForLowerH = new EnumMap<PlanMode>(new[] { Pair(PlanMode.None, Messages.SyncModeNone()), Pair(PlanMode.ByClass, Messages.SyncModeManual()), Pair(PlanMode.ByLevel, Messages.SyncModeScheduled()), Pair(PlanMode.Simulation, Messages.SyncModeAutomatic()) });
+        public static readonly EnumMap<ItemType> LabelsForI = new EnumMap<ItemType>(new[] { Pair(ItemType.Full, Messages.ConnectionKindLocal()), Pair(ItemType.Linked, Messages.ConnectionKindRemote()) });
         /// <summary>
-        /// The ChangeKind texts are also used by LockState.Locked, ExpiryState.Expired,
-        /// AccountAction.PasswordReset and Enable, and FilterKind.Modified.
+        /// These texts are also used by EnrollmentStatus.Unassigned, DepartureStatus.Left,
+        /// ReferenceTarget.A and B, and ProvisionStatus.ForeignWithKey.
         /// </summary>
-        public static readonly EnumMap<ChangeKind> LabelsForLowerI = new EnumMap<ChangeKind>(new[] { Pair(ChangeKind.Created, Messages.ChangeKindCreated()), Pair(ChangeKind.Modified, Messages.ChangeKindModified()), Pair(ChangeKind.Deleted, Messages.ChangeKindDeleted()), Pair(ChangeKind.Enabled, Messages.ChangeKindEnabled()), Pair(ChangeKind.Disabled, Messages.ChangeKindDisabled()), Pair(ChangeKind.Moved, Messages.ChangeKindMoved()), Pair(ChangeKind.Renamed, Messages.ChangeKindRenamed()), Pair(ChangeKind.Locked, Messages.ChangeKindLocked()), Pair(ChangeKind.Unlocked, Messages.ChangeKindUnlocked()), Pair(ChangeKind.PasswordReset, Messages.ChangeKindPasswordReset()), Pair(ChangeKind.Expired, Messages.ChangeKindExpired()), Pair(ChangeKind.Restored, Messages.ChangeKindRestored()), Pair(ChangeKind.Archived, Messages.ChangeKindArchived()) });
-        public static readonly EnumMap<WeekDay> LabelsForJ = new EnumMap<WeekDay>(new[] { Pair(WeekDay.Monday, Messages.WeekDayMonday()), Pair(WeekDay.Tuesday, Messages.WeekDayTuesday()), Pair(WeekDay.Wednesday, Messages.WeekDayWednesday()), Pair(WeekDay.Thursday, Messages.WeekDayThursday()), Pair(WeekDay.Friday, Messages.WeekDayFriday()), Pair(WeekDay.Saturday, Messages.WeekDaySaturday()), Pair(WeekDay.Sunday, Messages.WeekDaySunday()) });
-        public static readonly EnumMap<ColumnKind> LabelsForLowerJ = new EnumMap<ColumnKind>(new[] { Pair(ColumnKind.Name, Messages.ColumnKindName()), Pair(ColumnKind.Login, Messages.ColumnKindLogin()), Pair(ColumnKind.FirstName, Messages.ColumnKindFirstName()), Pair(ColumnKind.LastName, Messages.ColumnKindLastName()), Pair(ColumnKind.Email, Messages.ColumnKindEmail()), Pair(ColumnKind.Phone, Messages.ColumnKindPhone()), Pair(ColumnKind.Department, Messages.ColumnKindDepartment()), Pair(ColumnKind.Title, Messages.ColumnKindTitle()), Pair(ColumnKind.Office, Messages.ColumnKindOffice()), Pair(ColumnKind.Manager, Messages.ColumnKindManager()), Pair(ColumnKind.Company, Messages.ColumnKindCompany()), Pair(ColumnKind.Description, Messages.ColumnKindDescription()), Pair(ColumnKind.CreatedOn, Messages.ColumnKindCreatedOn()), Pair(ColumnKind.ModifiedOn, Messages.ColumnKindModifiedOn()) });
-        public static readonly EnumMap<SortMode> LabelsForK = new EnumMap<SortMode>(new[] { Pair(SortMode.NameAscending, Messages.SortModeNameAscending()), Pair(SortMode.NameDescending, Messages.SortModeNameDescending()), Pair(SortMode.DateAscending, Messages.SortModeDateAscending()), Pair(SortMode.DateDescending, Messages.SortModeDateDescending()) });
-        public static readonly EnumMap<Frequency> LabelsForLowerK = new EnumMap<Frequency>(new[] { Pair(Frequency.Never, Messages.FrequencyNever()), Pair(Frequency.Daily, Messages.FrequencyDaily()), Pair(Frequency.Weekly, Messages.FrequencyWeekly()), Pair(Frequency.Monthly, Messages.FrequencyMonthly()), Pair(Frequency.Other, Messages.FrequencyOther()) });
-        public static readonly EnumMap<ThemeMode> LabelsForL = new EnumMap<ThemeMode>(new[] { Pair(ThemeMode.Automatic, Messages.ThemeModeAutomatic()), Pair(ThemeMode.Light, Messages.ThemeModeLight()), Pair(ThemeMode.Dark, Messages.ThemeModeDark()) });
-        public static readonly EnumMap<ExportFormat> LabelsForLowerL = new EnumMap<ExportFormat>(new[] { Pair(ExportFormat.Csv, Messages.ExportFormatCsv()), Pair(ExportFormat.Excel, Messages.ExportFormatExcel()), Pair(ExportFormat.Json, Messages.ExportFormatJson()), Pair(ExportFormat.Xml, Messages.ExportFormatXml()), Pair(ExportFormat.Html, Messages.ExportFormatHtml()), Pair(ExportFormat.Text, Messages.ExportFormatText()) });
-        public static readonly EnumMap<MatchMode> LabelsForM = new EnumMap<MatchMode>(new[] { Pair(MatchMode.Exact, Messages.MatchModeExact()), Pair(MatchMode.StartsWith, Messages.MatchModeStartsWith()), Pair(MatchMode.Contains, Messages.MatchModeContains()) });
+        public static readonly EnumMap<JobType> LabelsForLowerI = new EnumMap<JobType>(new[] { Pair(JobType.Pending, Messages.ChangeKindCreated()), Pair(JobType.Create, Messages.ChangeKindModified()), Pair(JobType.Move, Messages.ChangeKindDeleted()), Pair(JobType.Rename, Messages.ChangeKindEnabled()), Pair(JobType.Reactivate, Messages.ChangeKindDisabled()), Pair(JobType.Linked, Messages.ChangeKindMoved()), Pair(JobType.Update, Messages.ChangeKindRenamed()), Pair(JobType.NoClass, Messages.ChangeKindLocked()), Pair(JobType.Disable, Messages.ChangeKindUnlocked()), Pair(JobType.Expire, Messages.ChangeKindPasswordReset()), Pair(JobType.Scheduled, Messages.ChangeKindExpired()), Pair(JobType.Unchanged, Messages.ChangeKindRestored()), Pair(JobType.Ignored, Messages.ChangeKindArchived()) });
+        public static readonly EnumMap<DetailKind> LabelsForJ = new EnumMap<DetailKind>(new[] { Pair(DetailKind.IdentityCheck, Messages.WeekDayMonday()), Pair(DetailKind.ClassChoice, Messages.WeekDayTuesday()), Pair(DetailKind.Homonym, Messages.WeekDayWednesday()), Pair(DetailKind.GroupCreation, Messages.WeekDayThursday()), Pair(DetailKind.AccountCreation, Messages.WeekDayFriday()), Pair(DetailKind.Pending, Messages.WeekDaySaturday()), Pair(DetailKind.D, Messages.WeekDaySunday()) });
+        public static readonly EnumMap<ActionKind> LabelsForLowerJ = new EnumMap<ActionKind>(new[] { Pair(ActionKind.FindOrCreateContainer, Messages.ColumnKindName()), Pair(ActionKind.CreateGroup, Messages.ColumnKindLogin()), Pair(ActionKind.UpdateAttribute, Messages.ColumnKindFirstName()), Pair(ActionKind.UpdateObject, Messages.ColumnKindLastName()), Pair(ActionKind.RenamePage, Messages.ColumnKindEmail()), Pair(ActionKind.EditPage, Messages.ColumnKindPhone()), Pair(ActionKind.SyncObject, Messages.ColumnKindDepartment()), Pair(ActionKind.UpdateGroup, Messages.ColumnKindTitle()), Pair(ActionKind.ModifyObject, Messages.ColumnKindOffice()), Pair(ActionKind.SyncMembers, Messages.ColumnKindManager()), Pair(ActionKind.SyncAllMembers, Messages.ColumnKindCompany()), Pair(ActionKind.SavePage, Messages.ColumnKindDescription()), Pair(ActionKind.DeletePage, Messages.ColumnKindCreatedOn()), Pair(ActionKind.ResolveDirectory, Messages.ColumnKindModifiedOn()) });
+        public static readonly EnumMap<MessageSeverity> LabelsForK = new EnumMap<MessageSeverity>(new[] { Pair(MessageSeverity.Error, Messages.SortModeNameAscending()), Pair(MessageSeverity.Warning, Messages.SortModeNameDescending()), Pair(MessageSeverity.Notice, Messages.SortModeDateAscending()), Pair(MessageSeverity.Info, Messages.SortModeDateDescending()) });
+        public static readonly EnumMap<AccountIdKind> LabelsForLowerK = new EnumMap<AccountIdKind>(new[] { Pair(AccountIdKind.Root, Messages.FrequencyNever()), Pair(AccountIdKind.Named, Messages.FrequencyDaily()), Pair(AccountIdKind.Suffixed, Messages.FrequencyWeekly()), Pair(AccountIdKind.Dated, Messages.FrequencyMonthly()), Pair(AccountIdKind.Unrecognized, Messages.FrequencyOther()) });
+        public static readonly EnumMap<AccountCategory> LabelsForL = new EnumMap<AccountCategory>(new[] { Pair(AccountCategory.Student, Messages.ThemeModeAutomatic()), Pair(AccountCategory.Staff, Messages.ThemeModeLight()), Pair(AccountCategory.Service, Messages.ThemeModeDark()) });
+        public static readonly EnumMap<RestrictionReason> LabelsForLowerL = new EnumMap<RestrictionReason>(new[] { Pair(RestrictionReason.Protected, Messages.ExportFormatCsv()), Pair(RestrictionReason.BuiltIn, Messages.ExportFormatExcel()), Pair(RestrictionReason.Critical, Messages.ExportFormatJson()), Pair(RestrictionReason.Privileged, Messages.ExportFormatXml()), Pair(RestrictionReason.Excluded, Messages.ExportFormatHtml()), Pair(RestrictionReason.NonUser, Messages.ExportFormatText()) });
+        public static readonly EnumMap<ScopeKind> LabelsForM = new EnumMap<ScopeKind>(new[] { Pair(ScopeKind.Default, Messages.MatchModeExact()), Pair(ScopeKind.Managed, Messages.MatchModeStartsWith()), Pair(ScopeKind.Secondary, Messages.MatchModeContains()) });
         /// <summary>
         /// These labels are stored in the JSON: GroupEntry.WriteTo writes GetLabel(role) and
         /// GroupEntry.FromReader maps the text back through FindCode. Renaming a label therefore
         /// changes what is saved and what older files can be read as. No two roles here may share a
-        /// text, or reading back cannot tell them apart. Other takes its text from the Frequency
-        /// message.
+        /// text, or reading back cannot tell them apart. Unrecognized takes its text from the
+        /// AccountIdKind message.
         /// </summary>
-        public static readonly EnumMap<GroupRole> LabelsForLowerM = new EnumMap<GroupRole>(new[] { Pair(GroupRole.Owner, Messages.GroupRoleOwner()), Pair(GroupRole.Manager, Messages.GroupRoleManager()), Pair(GroupRole.Member, Messages.GroupRoleMember()), Pair(GroupRole.Reader, Messages.GroupRoleReader()), Pair(GroupRole.Other, Messages.FrequencyOther()) });
+        public static readonly EnumMap<GroupRole> LabelsForLowerM = new EnumMap<GroupRole>(new[] { Pair(GroupRole.Labelled, Messages.GroupRoleOwner()), Pair(GroupRole.Fallback, Messages.GroupRoleManager()), Pair(GroupRole.Prefixed, Messages.GroupRoleMember()), Pair(GroupRole.Tagged, Messages.GroupRoleReader()), Pair(GroupRole.Unrecognized, Messages.FrequencyOther()) });
         /// <summary>
-        /// Locked reuses the ChangeKind text.
+        /// Unassigned reuses a JobType text.
         /// </summary>
-        public static readonly EnumMap<LockState> LabelsForN = new EnumMap<LockState>(new[] { Pair(LockState.Active, Messages.LockStateActive()), Pair(LockState.Locked, Messages.ChangeKindLocked()), Pair(LockState.Disabled, Messages.LockStateDisabled()) });
+        public static readonly EnumMap<EnrollmentStatus> LabelsForN = new EnumMap<EnrollmentStatus>(new[] { Pair(EnrollmentStatus.Valid, Messages.LockStateActive()), Pair(EnrollmentStatus.Unassigned, Messages.ChangeKindLocked()), Pair(EnrollmentStatus.Rejected, Messages.LockStateDisabled()) });
         /// <summary>
-        /// Expired reuses the ChangeKind text.
+        /// Left reuses a JobType text.
         /// </summary>
-        public static readonly EnumMap<ExpiryState> LabelsForLowerN = new EnumMap<ExpiryState>(new[] { Pair(ExpiryState.Valid, Messages.ExpiryStateValid()), Pair(ExpiryState.ExpiringSoon, Messages.ExpiryStateExpiringSoon()), Pair(ExpiryState.Expired, Messages.ChangeKindExpired()) });
+        public static readonly EnumMap<DepartureStatus> LabelsForLowerN = new EnumMap<DepartureStatus>(new[] { Pair(DepartureStatus.Present, Messages.ExpiryStateValid()), Pair(DepartureStatus.Leaving, Messages.ExpiryStateExpiringSoon()), Pair(DepartureStatus.Left, Messages.ChangeKindExpired()) });
         /// <summary>
         /// ResultStatus reuses four of these texts.
         /// </summary>
-        public static readonly EnumMap<OperationStatus> LabelsForO = new EnumMap<OperationStatus>(new[] { Pair(OperationStatus.Pending, Messages.OperationStatusPending()), Pair(OperationStatus.Queued, Messages.OperationStatusQueued()), Pair(OperationStatus.Succeeded, Messages.OperationStatusSucceeded()), Pair(OperationStatus.Failed, Messages.OperationStatusFailed()), Pair(OperationStatus.Cancelled, Messages.OperationStatusCancelled()), Pair(OperationStatus.Skipped, Messages.OperationStatusSkipped()), Pair(OperationStatus.Running, Messages.OperationStatusRunning()), Pair(OperationStatus.Retrying, Messages.OperationStatusRetrying()), Pair(OperationStatus.TimedOut, Messages.OperationStatusTimedOut()), Pair(OperationStatus.Unknown, Messages.OperationStatusUnknown()) });
-        public static readonly EnumMap<SelectionScope> LabelsForLowerO = new EnumMap<SelectionScope>(new[] { Pair(SelectionScope.None, Messages.SelectionScopeNone()), Pair(SelectionScope.All, Messages.SelectionScopeAll()), Pair(SelectionScope.Selected, Messages.SelectionScopeSelected()) });
-        public static readonly EnumMap<PasswordPolicy> LabelsForP = new EnumMap<PasswordPolicy>(new[] { Pair(PasswordPolicy.Default, Messages.PasswordPolicyDefault()), Pair(PasswordPolicy.Strong, Messages.PasswordPolicyStrong()), Pair(PasswordPolicy.Custom, Messages.PasswordPolicyCustom()) });
-        public static readonly EnumMap<NamingScheme> LabelsForLowerP = new EnumMap<NamingScheme>(new[] { Pair(NamingScheme.FirstNameLastName, Messages.NamingSchemeFirstNameLastName()), Pair(NamingScheme.LastNameFirstName, Messages.NamingSchemeLastNameFirstName()), Pair(NamingScheme.Initials, Messages.NamingSchemeInitials()) });
-        public static readonly EnumMap<LogTarget> LabelsForQ = new EnumMap<LogTarget>(new[] { Pair(LogTarget.File, Messages.LogTargetFile()), Pair(LogTarget.EventLog, Messages.LogTargetEventLog()) });
-        public static readonly EnumMap<Confirmation> LabelsForLowerQ = new EnumMap<Confirmation>(new[] { Pair(Confirmation.No, Messages.ConfirmationNo()), Pair(Confirmation.Yes, Messages.ConfirmationYes()) });
-        public static readonly EnumMap<Priority> LabelsForR = new EnumMap<Priority>(new[] { Pair(Priority.Low, Messages.PriorityLow()), Pair(Priority.Normal, Messages.PriorityNormal()), Pair(Priority.High, Messages.PriorityHigh()) });
-        public static readonly EnumMap<TransferDirection> LabelsForLowerR = new EnumMap<TransferDirection>(new[] { Pair(TransferDirection.Import, Messages.TransferDirectionImport()), Pair(TransferDirection.Export, Messages.TransferDirectionExport()) });
+        public static readonly EnumMap<EventKind> LabelsForO = new EnumMap<EventKind>(new[] { Pair(EventKind.Pending, Messages.OperationStatusPending()), Pair(EventKind.a, Messages.OperationStatusQueued()), Pair(EventKind.B, Messages.OperationStatusSucceeded()), Pair(EventKind.b, Messages.OperationStatusFailed()), Pair(EventKind.Failed, Messages.OperationStatusCancelled()), Pair(EventKind.Rejected, Messages.OperationStatusSkipped()), Pair(EventKind.ScriptStarted, Messages.OperationStatusRunning()), Pair(EventKind.ScriptEnded, Messages.OperationStatusRetrying()), Pair(EventKind.AccessOpened, Messages.OperationStatusTimedOut()), Pair(EventKind.SessionOpened, Messages.OperationStatusUnknown()) });
+        public static readonly EnumMap<ApplicantCategory> LabelsForLowerO = new EnumMap<ApplicantCategory>(new[] { Pair(ApplicantCategory.Complete, Messages.SelectionScopeNone()), Pair(ApplicantCategory.Minimal, Messages.SelectionScopeAll()), Pair(ApplicantCategory.Alternate, Messages.SelectionScopeSelected()) });
+        public static readonly EnumMap<ContactVisibility> LabelsForP = new EnumMap<ContactVisibility>(new[] { Pair(ContactVisibility.A, Messages.PasswordPolicyDefault()), Pair(ContactVisibility.Internal, Messages.PasswordPolicyStrong()), Pair(ContactVisibility.Hidden, Messages.PasswordPolicyCustom()) });
+        public static readonly EnumMap<LoginFormat> LabelsForLowerP = new EnumMap<LoginFormat>(new[] { Pair(LoginFormat.Default, Messages.NamingSchemeFirstNameLastName()), Pair(LoginFormat.a, Messages.NamingSchemeLastNameFirstName()), Pair(LoginFormat.B, Messages.NamingSchemeInitials()) });
+        public static readonly EnumMap<NamingMode> LabelsForQ = new EnumMap<NamingMode>(new[] { Pair(NamingMode.A, Messages.LogTargetFile()), Pair(NamingMode.Extend, Messages.LogTargetEventLog()) });
+        public static readonly EnumMap<RenamePolicy> LabelsForLowerQ = new EnumMap<RenamePolicy>(new[] { Pair(RenamePolicy.Enforce, Messages.ConfirmationNo()), Pair(RenamePolicy.a, Messages.ConfirmationYes()) });
+        public static readonly EnumMap<PasswordStrength> LabelsForR = new EnumMap<PasswordStrength>(new[] { Pair(PasswordStrength.Auto, Messages.PriorityLow()), Pair(PasswordStrength.Standard, Messages.PriorityNormal()), Pair(PasswordStrength.Strong, Messages.PriorityHigh()) });
+        public static readonly EnumMap<NamingLevel> LabelsForLowerR = new EnumMap<NamingLevel>(new[] { Pair(NamingLevel.Template, Messages.TransferDirectionImport()), Pair(NamingLevel.Always, Messages.TransferDirectionExport()) });
         public static readonly EnumMap<AuthMode> LabelsForS = new EnumMap<AuthMode>(new[] { Pair(AuthMode.Windows, Messages.AuthModeWindows()), Pair(AuthMode.Credentials, Messages.AuthModeCredentials()) });
         /// <summary>
         /// Messages.Domain() is also the JSON field name for a group's domain in GroupEntry, so
         /// changing this label also renames that field.
         /// </summary>
         public static readonly EnumMap<AccountLocation> LabelsForLowerS = new EnumMap<AccountLocation>(new[] { Pair(AccountLocation.Local, Messages.AccountLocationLocal()), Pair(AccountLocation.Domain, Messages.Domain()) });
-        public static readonly EnumMap<CopyOptions> LabelsForT = new EnumMap<CopyOptions>(new[] { Pair(CopyOptions.Copy, Messages.CopyOptionsCopy()), Pair(CopyOptions.Move, Messages.CopyOptionsMove()) });
+        public static readonly EnumMap<CopyOptions> LabelsForT = new EnumMap<CopyOptions>(new[] { Pair(CopyOptions.Full, Messages.CopyOptionsCopy()), Pair(CopyOptions.a, Messages.CopyOptionsMove()) });
         /// <summary>
-        /// No reuses the Confirmation text.
+        /// a reuses the RenamePolicy text.
         /// </summary>
-        public static readonly EnumMap<Answer> LabelsForLowerT = new EnumMap<Answer>(new[] { Pair(Answer.Yes, Messages.AnswerYes()), Pair(Answer.No, Messages.ConfirmationNo()) });
-        public static readonly EnumMap<DisplayMode> LabelsForU = new EnumMap<DisplayMode>(new[] { Pair(DisplayMode.List, Messages.DisplayModeList()), Pair(DisplayMode.Grid, Messages.DisplayModeGrid()) });
-        public static readonly EnumMap<AccountAction> LabelsForLowerU = new EnumMap<AccountAction>(new[] { Pair(AccountAction.PasswordReset, Messages.ChangeKindPasswordReset()), Pair(AccountAction.Unlock, Messages.AccountActionUnlock()), Pair(AccountAction.Enable, Messages.ChangeKindEnabled()) });
+        public static readonly EnumMap<HomeFolderPolicy> LabelsForLowerT = new EnumMap<HomeFolderPolicy>(new[] { Pair(HomeFolderPolicy.Keep, Messages.AnswerYes()), Pair(HomeFolderPolicy.a, Messages.ConfirmationNo()) });
+        public static readonly EnumMap<ActivityState> LabelsForU = new EnumMap<ActivityState>(new[] { Pair(ActivityState.Inactive, Messages.DisplayModeList()), Pair(ActivityState.Required, Messages.DisplayModeGrid()) });
+        public static readonly EnumMap<ReferenceTarget> LabelsForLowerU = new EnumMap<ReferenceTarget>(new[] { Pair(ReferenceTarget.A, Messages.ChangeKindPasswordReset()), Pair(ReferenceTarget.Locked, Messages.AccountActionUnlock()), Pair(ReferenceTarget.B, Messages.ChangeKindEnabled()) });
         /// <summary>
-        /// Each value reuses the OperationStatus text of the same name.
+        /// Each value reuses an EventKind text: A that of B, a of b, B of Rejected and Failed of
+        /// Failed.
         /// </summary>
-        public static readonly EnumMap<ResultStatus> LabelsForV = new EnumMap<ResultStatus>(new[] { Pair(ResultStatus.Succeeded, Messages.OperationStatusSucceeded()), Pair(ResultStatus.Failed, Messages.OperationStatusFailed()), Pair(ResultStatus.Skipped, Messages.OperationStatusSkipped()), Pair(ResultStatus.Cancelled, Messages.OperationStatusCancelled()) });
-        public static readonly EnumMap<MessageLevel> LabelsForLowerV = new EnumMap<MessageLevel>(new[] { Pair(MessageLevel.Debug, Messages.MessageLevelDebug()), Pair(MessageLevel.Information, Messages.MessageLevelInformation()), Pair(MessageLevel.Notice, Messages.MessageLevelNotice()), Pair(MessageLevel.Warning, Messages.MessageLevelWarning()), Pair(MessageLevel.Error, Messages.MessageLevelError()) });
+        public static readonly EnumMap<ResultStatus> LabelsForV = new EnumMap<ResultStatus>(new[] { Pair(ResultStatus.A, Messages.OperationStatusSucceeded()), Pair(ResultStatus.a, Messages.OperationStatusFailed()), Pair(ResultStatus.B, Messages.OperationStatusSkipped()), Pair(ResultStatus.Failed, Messages.OperationStatusCancelled()) });
+        public static readonly EnumMap<SourceFormat> LabelsForLowerV = new EnumMap<SourceFormat>(new[] { Pair(SourceFormat.Xml, Messages.MessageLevelDebug()), Pair(SourceFormat.Table, Messages.MessageLevelInformation()), Pair(SourceFormat.Simplified, Messages.MessageLevelNotice()), Pair(SourceFormat.b, Messages.MessageLevelWarning()), Pair(SourceFormat.C, Messages.MessageLevelError()) });
         /// <summary>
-        /// Warning and Error reuse the MessageLevel texts.
+        /// Warning and Error reuse the SourceFormat texts of b and C.
         /// </summary>
         public static readonly EnumMap<AlertLevel> LabelsForW = new EnumMap<AlertLevel>(new[] { Pair(AlertLevel.Warning, Messages.MessageLevelWarning()), Pair(AlertLevel.Alert, Messages.AlertLevelAlert()), Pair(AlertLevel.Error, Messages.MessageLevelError()) });
         /// <summary>
         /// Messages.Key() is also the JSON field name for a group's key in GroupEntry, so changing
         /// this label also renames that field.
         /// </summary>
-        public static readonly EnumMap<CredentialKind> LabelsForLowerW = new EnumMap<CredentialKind>(new[] { Pair(CredentialKind.Key, Messages.Key()), Pair(CredentialKind.Password, Messages.CredentialKindPassword()), Pair(CredentialKind.Certificate, Messages.CredentialKindCertificate()), Pair(CredentialKind.Token, Messages.CredentialKindToken()) });
-        public static readonly EnumMap<PrintOrientation> LabelsForX = new EnumMap<PrintOrientation>(new[] { Pair(PrintOrientation.Portrait, Messages.PrintOrientationPortrait()), Pair(PrintOrientation.Landscape, Messages.PrintOrientationLandscape()) });
+        public static readonly EnumMap<StartMarker> LabelsForLowerW = new EnumMap<StartMarker>(new[] { Pair(StartMarker.Conflict, Messages.Key()), Pair(StartMarker.Matched, Messages.CredentialKindPassword()), Pair(StartMarker.Chosen, Messages.CredentialKindCertificate()), Pair(StartMarker.Previous, Messages.CredentialKindToken()) });
+        public static readonly EnumMap<EndMarker> LabelsForX = new EnumMap<EndMarker>(new[] { Pair(EndMarker.Confirmed, Messages.PrintOrientationPortrait()), Pair(EndMarker.Unconfirmed, Messages.PrintOrientationLandscape()) });
         /// <summary>
-        /// All reuses the SelectionScope text, and Modified reuses the ChangeKind text.
+        /// Ok reuses the ApplicantCategory text, and ForeignWithKey reuses a JobType text.
         /// </summary>
-        public static readonly EnumMap<FilterKind> LabelsForLowerX = new EnumMap<FilterKind>(new[] { Pair(FilterKind.All, Messages.SelectionScopeAll()), Pair(FilterKind.Users, Messages.FilterKindUsers()), Pair(FilterKind.Groups, Messages.FilterKindGroups()), Pair(FilterKind.Modified, Messages.ChangeKindModified()), Pair(FilterKind.Custom, Messages.FilterKindCustom()) });
-        public static readonly EnumMap<DateRange> LabelsForY = new EnumMap<DateRange>(new[] { Pair(DateRange.Today, Messages.DateRangeToday()), Pair(DateRange.Yesterday, Messages.DateRangeYesterday()), Pair(DateRange.LastWeek, Messages.DateRangeLastWeek()), Pair(DateRange.LastMonth, Messages.DateRangeLastMonth()), Pair(DateRange.LastYear, Messages.DateRangeLastYear()), Pair(DateRange.AllDates, Messages.DateRangeAllDates()) });
+        public static readonly EnumMap<ProvisionStatus> LabelsForLowerX = new EnumMap<ProvisionStatus>(new[] { Pair(ProvisionStatus.Ok, Messages.SelectionScopeAll()), Pair(ProvisionStatus.KeyMismatch, Messages.FilterKindUsers()), Pair(ProvisionStatus.Foreign, Messages.FilterKindGroups()), Pair(ProvisionStatus.ForeignWithKey, Messages.ChangeKindModified()), Pair(ProvisionStatus.Absent, Messages.FilterKindCustom()) });
+        public static readonly EnumMap<TypeSupport> LabelsForY = new EnumMap<TypeSupport>(new[] { Pair(TypeSupport.Fixe, Messages.DateRangeToday()), Pair(TypeSupport.Reseau, Messages.DateRangeYesterday()), Pair(TypeSupport.Amovible, Messages.DateRangeLastWeek()), Pair(TypeSupport.Optique, Messages.DateRangeLastMonth()), Pair(TypeSupport.Inconnu, Messages.DateRangeLastYear()), Pair(TypeSupport.UNC, Messages.DateRangeAllDates()) });
         
         /// <summary>
         /// Lets each map's entries be written without spelling out KeyValuePair types. The struct,
@@ -108,52 +109,52 @@ namespace Access {
             return EnumLabels.LabelsForH.GetText(value);
         }
         
-        public static string GetLabel(this SyncMode value)
+        public static string GetLabel(this PlanMode value)
         {
             return EnumLabels.LabelsForLowerH.GetText(value);
         }
         
-        public static string GetLabel(this ConnectionKind value)
+        public static string GetLabel(this ItemType value)
         {
             return LabelsForI.GetText(value);
         }
         
-        public static string GetLabel(this ChangeKind value)
+        public static string GetLabel(this JobType value)
         {
             return LabelsForLowerI.GetText(value);
         }
         
-        public static string GetLabel(this WeekDay value)
+        public static string GetLabel(this DetailKind value)
         {
             return LabelsForJ.GetText(value);
         }
         
-        public static string GetLabel(this ColumnKind value)
+        public static string GetLabel(this ActionKind value)
         {
             return LabelsForLowerJ.GetText(value);
         }
         
-        public static string GetLabel(this SortMode value)
+        public static string GetLabel(this MessageSeverity value)
         {
             return LabelsForK.GetText(value);
         }
         
-        public static string GetLabel(this Frequency value)
+        public static string GetLabel(this AccountIdKind value)
         {
             return LabelsForLowerK.GetText(value);
         }
         
-        public static string GetLabel(this ThemeMode value)
+        public static string GetLabel(this AccountCategory value)
         {
             return LabelsForL.GetText(value);
         }
         
-        public static string GetLabel(this ExportFormat value)
+        public static string GetLabel(this RestrictionReason value)
         {
             return LabelsForLowerL.GetText(value);
         }
         
-        public static string GetLabel(this MatchMode value)
+        public static string GetLabel(this ScopeKind value)
         {
             return LabelsForM.GetText(value);
         }
@@ -163,52 +164,52 @@ namespace Access {
             return LabelsForLowerM.GetText(value);
         }
         
-        public static string GetLabel(this LockState value)
+        public static string GetLabel(this EnrollmentStatus value)
         {
             return LabelsForN.GetText(value);
         }
 
-        public static string GetLabel(this ExpiryState value)
+        public static string GetLabel(this DepartureStatus value)
         {
             return LabelsForLowerN.GetText(value);
         }
         
-        public static string GetLabel(this OperationStatus value)
+        public static string GetLabel(this EventKind value)
         {
             return LabelsForO.GetText(value);
         }
         
-        public static string GetLabel(this SelectionScope value)
+        public static string GetLabel(this ApplicantCategory value)
         {
             return LabelsForLowerO.GetText(value);
         }
         
-        public static string GetLabel(this PasswordPolicy value)
+        public static string GetLabel(this ContactVisibility value)
         {
             return LabelsForP.GetText(value);
         }
         
-        public static string GetLabel(this NamingScheme value)
+        public static string GetLabel(this LoginFormat value)
         {
             return LabelsForLowerP.GetText(value);
         }
         
-        public static string GetLabel(this LogTarget value)
+        public static string GetLabel(this NamingMode value)
         {
             return LabelsForQ.GetText(value);
         }
         
-        public static string GetLabel(this Confirmation value)
+        public static string GetLabel(this RenamePolicy value)
         {
             return LabelsForLowerQ.GetText(value);
         }
         
-        public static string GetLabel(this Priority value)
+        public static string GetLabel(this PasswordStrength value)
         {
             return LabelsForR.GetText(value);
         }
         
-        public static string GetLabel(this TransferDirection value)
+        public static string GetLabel(this NamingLevel value)
         {
             return LabelsForLowerR.GetText(value);
         }
@@ -228,17 +229,17 @@ namespace Access {
             return LabelsForT.GetText(value);
         }
 
-        public static string GetLabel(this Answer value)
+        public static string GetLabel(this HomeFolderPolicy value)
         {
             return LabelsForLowerT.GetText(value);
         }
         
-        public static string GetLabel(this DisplayMode value)
+        public static string GetLabel(this ActivityState value)
         {
             return LabelsForU.GetText(value);
         }
         
-        public static string GetLabel(this AccountAction value)
+        public static string GetLabel(this ReferenceTarget value)
         {
             return LabelsForLowerU.GetText(value);
         }
@@ -248,7 +249,7 @@ namespace Access {
             return LabelsForV.GetText(value);
         }
         
-        public static string GetLabel(this MessageLevel value)
+        public static string GetLabel(this SourceFormat value)
         {
             return LabelsForLowerV.GetText(value);
         }
@@ -258,22 +259,22 @@ namespace Access {
             return LabelsForW.GetText(value);
         }
         
-        public static string GetLabel(this CredentialKind value)
+        public static string GetLabel(this StartMarker value)
         {
             return LabelsForLowerW.GetText(value);
         }
         
-        public static string GetLabel(this PrintOrientation value)
+        public static string GetLabel(this EndMarker value)
         {
             return LabelsForX.GetText(value);
         }
         
-        public static string GetLabel(this FilterKind value)
+        public static string GetLabel(this ProvisionStatus value)
         {
             return LabelsForLowerX.GetText(value);
         }
         
-        public static string GetLabel(this DateRange value)
+        public static string GetLabel(this TypeSupport value)
         {
             return LabelsForY.GetText(value);
         }

@@ -6,6 +6,20 @@ namespace Advisor
 {
 	public static class LabelFormatter
 	{
+		// Its own two kinds, not Access.PlanMode and Access.JobType: these members are in no label map.
+		public enum PlanMode
+		{
+			General,
+			Professional,
+			Adapted
+		}
+
+		public enum JobType
+		{
+			Refused,
+			Reserved
+		}
+
 		/// <summary>
 		/// Returns true unless the mode is Adapted and the parents' answer is Refused or Reserved.
 		/// </summary>

@@ -15,10 +15,10 @@ namespace Access
 	public sealed class AccountProfile
 	{
 		private readonly string accountName;
-		private readonly p primaryType;
-		private readonly p fallbackType;
+		private readonly LoginFormat primaryType;
+		private readonly LoginFormat fallbackType;
 		private readonly int nameLength;
-		private readonly Q nameMode;
+		private readonly NamingMode nameMode;
 		private readonly int suffixIndex;
 		private readonly HashSet<string> reservedNames;
 		private readonly string upnSuffix;
@@ -28,13 +28,13 @@ namespace Access
 
 		public string AccountName => this.accountName;
 
-		public p PrimaryType => this.primaryType;
+		public LoginFormat PrimaryType => this.primaryType;
 
-		public p FallbackType => this.fallbackType;
+		public LoginFormat FallbackType => this.fallbackType;
 
 		public int NameLength => this.nameLength;
 
-		public Q NameMode => this.nameMode;
+		public NamingMode NameMode => this.nameMode;
 
 		public int SuffixIndex => this.suffixIndex;
 
@@ -48,7 +48,7 @@ namespace Access
 
 		public MessageTemplate Identity => this.identity;
 
-		public AccountProfile(string nomCompte, p typePrincipal, p typeSecours, int longueur, Q modeNom, int indexSuffixe, IEnumerable<string> reserves, string suffixeUpn, IEnumerable<string> samGroupes, CalendarDate? validite)
+		public AccountProfile(string nomCompte, LoginFormat typePrincipal, LoginFormat typeSecours, int longueur, NamingMode modeNom, int indexSuffixe, IEnumerable<string> reserves, string suffixeUpn, IEnumerable<string> samGroupes, CalendarDate? validite)
 		{
 			this.accountName = (nomCompte ?? Resources.Messages.uw());
 			this.primaryType = typePrincipal;
@@ -165,13 +165,13 @@ namespace Access
 			}
 			string text = (s2.Contains(Resources.Messages.Li()) && s2[Resources.Messages.Li()] != null) ? ToText(s2[Resources.Messages.Li()]) : Resources.Messages.uw();
 			// A missing or unknown primary type gives the enum default. The fallback type defaults
-			// to p.a.
-			p valueOrDefault = AccountProfile.ParseType(s2.GetString(Resources.Messages.Lk())).GetValueOrDefault();
-			p valueOrDefault2 = AccountProfile.ParseType(s2.GetString(Resources.Messages.LL())).GetValueOrDefault(p.a);
+			// to LoginFormat.a.
+			LoginFormat valueOrDefault = AccountProfile.ParseType(s2.GetString(Resources.Messages.Lk())).GetValueOrDefault();
+			LoginFormat valueOrDefault2 = AccountProfile.ParseType(s2.GetString(Resources.Messages.LL())).GetValueOrDefault(LoginFormat.a);
 			int num = AccountProfile.ToInt(s2[Resources.Messages.LO()], 20);
 			DataBag s5 = s2.GetBag(Resources.Messages.ew());
-			// Mode is Q.a only when the setting equals Lp, ignoring case. Otherwise it is Q.A.
-			Q q = string.Equals((s5 != null) ? s5.GetString(Resources.Messages.eX()) : null, Resources.Messages.Lp(), StringComparison.OrdinalIgnoreCase) ? Q.a : Q.A;
+			// Mode is NamingMode.Extend only when the setting equals Lp, ignoring case. Otherwise it is NamingMode.A.
+			NamingMode q = string.Equals((s5 != null) ? s5.GetString(Resources.Messages.eX()) : null, Resources.Messages.Lp(), StringComparison.OrdinalIgnoreCase) ? NamingMode.Extend : NamingMode.A;
 			int num2 = AccountProfile.ToInt((s5 == null) ? null : s5[Resources.Messages.eY()], 2);
 			// A single string is taken as one reserved name. Anything else is read as a list.
 			string text2 = s2[Resources.Messages.LU()] as string;
@@ -188,10 +188,10 @@ namespace Access
 		public AccountProfile WithGroups(IEnumerable<string> samGroupes, CalendarDate? validite)
 		{
 			string nom = this.AccountName;
-			p typePrincipal = this.PrimaryType;
-			p typeSecours = this.FallbackType;
+			LoginFormat typePrincipal = this.PrimaryType;
+			LoginFormat typeSecours = this.FallbackType;
 			int longueur = this.NameLength;
-			Q modeNom = this.NameMode;
+			NamingMode modeNom = this.NameMode;
 			int indexSuffixe = this.SuffixIndex;
 			HashSet<string> reserves = this.ReservedNames;
 			string suffixeUpn = this.UpnSuffix;
@@ -225,17 +225,17 @@ namespace Access
 		/// Labels are matched ignoring case. No match returns null, so the caller picks the
 		/// default.
 		/// </summary>
-		private static p? ParseType(string valeur)
+		private static LoginFormat? ParseType(string valeur)
 		{
 			if (valeur == null)
 			{
 				return null;
 			}
-			p[] types = EnumLabels.err.cj_;
-			for (int i = 0; i < types.Length; i++)
+			IReadOnlyList<LoginFormat> types = EnumLabels.LabelsForLowerP.AllCodes;
+			for (int i = 0; i < types.Count; i++)
 			{
-				p type = types[i];
-				if (string.Equals(EnumLabels.err.A(type), valeur, StringComparison.OrdinalIgnoreCase))
+				LoginFormat type = types[i];
+				if (string.Equals(EnumLabels.LabelsForLowerP.GetText(type), valeur, StringComparison.OrdinalIgnoreCase))
 				{
 					return type;
 				}

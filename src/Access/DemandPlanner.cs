@@ -202,7 +202,7 @@ namespace Access
                     string group = retired.Label ?? Messages.a();
                     // Locked names are never released and never offered for reuse. They replace an
                     // existing entry only when it is a Conflict one.
-                    if (retired.Target() == ReferenceState.Locked)
+                    if (retired.Target() == ReferenceTarget.Locked)
                     {
                         if (!taken.TryGetValue(key, out AccessScope? existing) || existing.Scope() == ErrorCode.Conflict)
                             taken[key] = AccessScope.FromScope(ErrorCode.Unavailable);
@@ -376,7 +376,7 @@ namespace Access
             // givenNameFirst decides whether the given-name part or the surname part supplies the
             // letters.
             extendLetters = profile.NameMode() == NamingMode.Extend && !(template.PluralPosition() < 0);
-            givenNameFirst = template.PluralPosition() >= 0 && template.Parts()[template.PluralPosition()].Kind() == TemplateToken.GivenName;
+            givenNameFirst = template.PluralPosition() >= 0 && template.Parts()[template.PluralPosition()].Kind() == SegmentKind.Primary;
             foreach (Candidate candidate in ordered)
             {
                 if (advisories.ContainsKey(candidate.Name))

@@ -28,7 +28,7 @@ namespace Access
 				}
 			}
 		}
-		public static string Generate(string texte, D nature, p format)
+		public static string Generate(string texte, NamePart nature, LoginFormat format)
 		{
 			return Generate(texte, nature, format, DefaultSettings);
 		}
@@ -36,7 +36,7 @@ namespace Access
 		/// A null particle set throws. Null or empty text returns the same result as text that
 		/// leaves no word after stripping.
 		/// </summary>
-		public static string Generate(string texte, D nature, p format, StringSet particules)
+		public static string Generate(string texte, NamePart nature, LoginFormat format, StringSet particules)
 		{
 			if (particules == null)
 			{
@@ -47,9 +47,9 @@ namespace Access
 				return Resources.Messages.a();
 			}
 			string text = texte;
-			// Only nature D.a gets name normalization. It runs before the shared normalization and
+			// Only nature NamePart.GivenName gets name normalization. It runs before the shared normalization and
 			// lower-casing.
-			if (nature == D.a)
+			if (nature == NamePart.GivenName)
 			{
 				text = TextHelpers.NormalizeName(text);
 			}
@@ -74,16 +74,16 @@ namespace Access
 				return Resources.Messages.a();
 			}
 			string text3;
-			if (format == p.A)
+			if (format == LoginFormat.Default)
 			{
 				text3 = string.Join(Resources.Messages.hM(), list);
 			}
-			else if (format == p.B)
+			else if (format == LoginFormat.B)
 			{
 				// Words are joined up to and including the first word not in the particle set, so
 				// leading particles stay attached. For words x, y, z where only x is a particle,
 				// the result is xy.
-				if (nature == D.A)
+				if (nature == NamePart.Surname)
 				{
 					StringBuilder stringBuilder = new StringBuilder();
 					foreach (string text4 in list)

@@ -36,11 +36,11 @@ public static class PasswordChecks
         {
             throw new ArgumentNullException(Messages.RecordArgument());
         }
-        if (record.Domain == PasswordMode.Always || record.Domain == PasswordMode.Required)
+        if (record.Domain == ActionKind.SyncObject || record.Domain == ActionKind.UpdateGroup)
         {
             return true;
         }
-        if (record.Domain == PasswordMode.Conditional)
+        if (record.Domain == ActionKind.RenamePage)
         {
             object? value = record.Limit.Get(Messages.RecommendPasswordKey(), null);
             return value is bool flag && flag;

@@ -193,7 +193,7 @@ namespace Access
             get { return template; }
         }
 
-        public GeneratedPassword GeneratePassword(PasswordPolicy policy, PasswordRequest request, string accountName, string fullName) //随机生成（重抽样）
+        public GeneratedPassword GeneratePassword(PasswordPolicy policy, PasswordStrength request, string accountName, string fullName) //随机生成（重抽样）
         {
             PasswordEstimate estimate = PasswordPolicy.Estimate(policy, request);
             string[] forbidden = this.Generate(accountName, fullName);

@@ -455,7 +455,7 @@ namespace Access
                 }
                 if (token.Kind == TokenKind.UpperLetter && !familyLetter.HasValue)
                 {
-                    familyLetter = FirstLowercaseChar(familyName, NamePart.FamilyName);
+                    familyLetter = FirstLowercaseChar(familyName, NamePart.Surname);
                     if (!familyLetter.HasValue)
                     {
                         return null;

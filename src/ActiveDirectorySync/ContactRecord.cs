@@ -8,7 +8,7 @@ namespace ActiveDirectorySync;
 
 public sealed class ContactRecord : Serializable2
 {
-    private readonly RecordKind kind;
+    private readonly GroupRole kind;
 
     private readonly string title;
 
@@ -26,7 +26,7 @@ public sealed class ContactRecord : Serializable2
 
     private readonly string code;
 
-    public RecordKind Kind()
+    public GroupRole Kind()
     {
         return kind;
     }
@@ -83,7 +83,7 @@ public sealed class ContactRecord : Serializable2
     /// <summary>
     /// cle is stored as Title and libelle as Label.
     /// </summary>
-    public ContactRecord(RecordKind kind, string cle, string name, string email, Guid? parentId, Guid? ownerId, string libelle, string note, string code)
+    public ContactRecord(GroupRole kind, string cle, string name, string email, Guid? parentId, Guid? ownerId, string libelle, string note, string code)
     {
         this.kind = kind;
         title = cle;

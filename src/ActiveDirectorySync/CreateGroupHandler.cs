@@ -61,7 +61,7 @@ namespace ActiveDirectorySync
             // recorded in the cache as a duplicate.
             if (h.GetUserAccount().Search(new ChannelRequest(h.GetEnvironment().GetDomain().GetBaseDn(), ResultCode.Failure, LdapFilters.BuildGroupFilter(login), DirectoryHelper2.ToAttributeArray(Array.Empty<string>()), 500, ChannelMode.Default)).Count > 0)
             {
-                CacheEntryWriter.WriteEntry(h, login, null, CacheEntryKind.Duplicate);
+                CacheEntryWriter.WriteEntry(h, login, null, ReferenceTarget.Locked);
                 return h.CreateError(Messages.ConflictCode(), Messages.LoginKey(), (string?)null);
             }
             if (AccountRenamer.HasConflictingAccount(h, container, name, Guid.Empty))

@@ -204,7 +204,7 @@ namespace ActiveDirectorySync
                 // duplicate. Any other hit came from the name search and is a full-name clash.
                 if ((otherLogin != null && string.Equals(TextNormalizer.NormalizeWithMode(otherLogin, ViewMode.Table), normalizedLogin, StringComparison.Ordinal)) || (otherPrincipal != null && string.Equals(otherPrincipal, principal, StringComparison.OrdinalIgnoreCase)))
                 {
-                    CacheEntryWriter.WriteEntry(h, login, null, CacheEntryKind.Duplicate);
+                    CacheEntryWriter.WriteEntry(h, login, null, ReferenceTarget.Locked);
                     return h.CreateError(Messages.ConflictCode(), Messages.LoginKey(), (string?)null);
                 }
                 return h.CreateError(Messages.ConflictCode(), Messages.FullNameKey(), (string?)null);
@@ -217,10 +217,10 @@ namespace ActiveDirectorySync
                 // If it has vanished between the search and this read, the handler throws.
                 SearchEntry entry = PageValidator.FindPage(h, guid) ?? throw new ServiceException(Messages.MissingObjectCode(), AdErrorMessages.LookupMessageByTag(Messages.MissingObjectCode()), 200, null);
                 bool passwordSet = false;
-                AccountState? state = AccountMaintenance.FindAccountInfo(h, login);
+                ApplicantCategory? state = AccountMaintenance.FindAccountInfo(h, login);
                 // An existing account gets a new password only when the account state asks for
                 // one.
-                if (state == AccountState.NeedsPassword)
+                if (state == ApplicantCategory.Complete)
                 {
                     GeneratedPassword password = AccountMaintenance.GeneratePassword(h, login, principal, displayName, extraInfo, firstName, lastName, false);
                     h.AddMessage(Messages.PasswordSetMessage(), guid);

@@ -41,8 +41,8 @@ namespace ActiveDirectorySync
             {
                 return h.CreateError(Messages.InvalidCode(), result.FailedAttribute, (string?)null);
             }
-            AccountState? state = AccountMaintenance.FindAccountInfo(h, login);
-            bool needsPassword = state == AccountState.NeedsPassword;
+            ApplicantCategory? state = AccountMaintenance.FindAccountInfo(h, login);
+            bool needsPassword = state == ApplicantCategory.Complete;
             // No change is made when validation finds nothing to update and the account doesn't
             // need a password.
             if (result.Outcome() == ValidationOutcome.Unchanged && !needsPassword)

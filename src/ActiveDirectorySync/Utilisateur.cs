@@ -107,7 +107,7 @@ namespace ActiveDirectorySync
                 if (!string.Equals(nomAttendu, nomCourant, StringComparison.OrdinalIgnoreCase))
                 {
                     string[] marqueurs = CodeListHelper.ParseCodes(requete.GetString(Messages.mc()) ?? DirectoryHelper2.GetAttributeValue(utilisateur, Messages.mc()));
-                    CacheEntryWriter.WriteEntry(contexte, nomCourant, marqueurs.Length != 0 ? marqueurs[0] : null, Access.u.B);
+                    CacheEntryWriter.WriteEntry(contexte, nomCourant, marqueurs.Length != 0 ? marqueurs[0] : null, Access.ReferenceTarget.B);
                 }
             }
 
@@ -330,10 +330,10 @@ namespace ActiveDirectorySync
             bool activer = !requete.Contains(Messages.Qa()) || PageValidator.ToBool(requete.Get(Messages.Qa(), null));
 
             // A reset needs both the Rl flag and activer. forcer also needs FindAccountInfo to
-            // return o.A.
+            // return ApplicantCategory.Complete.
             bool reinitialiser = contexte.GetDetails().GetBool(Messages.Rl(), false) && activer;
 
-            bool forcer = reinitialiser && AccountMaintenance.FindAccountInfo(contexte, nomCompte) == Access.o.A;
+            bool forcer = reinitialiser && AccountMaintenance.FindAccountInfo(contexte, nomCompte) == Access.ApplicantCategory.Complete;
 
             // forcer lets the reset run even when Evaluate found nothing to change.
             if (informations.Outcome() == Reporting.V.A && !forcer)
@@ -459,7 +459,7 @@ namespace ActiveDirectorySync
             // repeating a delete does not fail.
             if (objet == null)
             {
-                CacheEntryWriter.WriteEntry(contexte, nomDemande, prenomDemande, Access.u.A);
+                CacheEntryWriter.WriteEntry(contexte, nomDemande, prenomDemande, Access.ReferenceTarget.A);
                 return contexte.CreateEvent(null, null);
             }
 
@@ -487,9 +487,9 @@ namespace ActiveDirectorySync
             AccountId compte = AccountId.Parse(DirectoryHelper2.GetAttributeValue(objet, Messages.mF()));
             int delaiMinimal = contexte.GetAppInfo().F().A();
 
-            // Deletable only if the account kind is k.b, the mi test is false, and the DN ends
+            // Deletable only if the account kind is AccountIdKind.Dated, the mi test is false, and the DN ends
             // with the product version.
-            bool supprimable = compte.Kind().GetValueOrDefault() == Access.k.b && !AdAttributeHelpers.FileTimeToDateTimeOffset(objet.GetInt32(Messages.mi())) && StringEscaper.EndsWithSuffix(objet.DistinguishedName(), contexte.GetProductVersion());
+            bool supprimable = compte.Kind().GetValueOrDefault() == Access.AccountIdKind.Dated && !AdAttributeHelpers.FileTimeToDateTimeOffset(objet.GetInt32(Messages.mi())) && StringEscaper.EndsWithSuffix(objet.DistinguishedName(), contexte.GetProductVersion());
 
             // A missing date refuses the delete, as does an age below delaiMinimal. The error
             // message shows delaiMinimal in invariant format.
@@ -530,7 +530,7 @@ namespace ActiveDirectorySync
             }
 
             // Reached only after a successful delete.
-            CacheEntryWriter.WriteEntry(contexte, nomDemande, prenomDemande, Access.u.A);
+            CacheEntryWriter.WriteEntry(contexte, nomDemande, prenomDemande, Access.ReferenceTarget.A);
 
             return contexte.CreateEvent(null, null);
         }

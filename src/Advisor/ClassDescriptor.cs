@@ -21,6 +21,6 @@ namespace Advisor
 
         public List<string> Imports = new List<string>();
 
-        public global::Access.J Project;
+        public global::Access.DetailKind Project;
     }
 }

@@ -65,7 +65,7 @@ namespace Advisor
 				{
 					continue;
 				}
-				if (person.Kind == IdentityKind.Person && person.Label.Length > 0)
+				if (person.Kind == GroupRole.Prefixed && person.Label.Length > 0)
 				{
 					this.ResolvedNames.Add(person.Label);
 				}
@@ -150,9 +150,9 @@ namespace Advisor
 
 		public string Alias;
 
-		public AccountStatus Status;
+		public AccountCategory Status;
 
-		public PeriodKind? Priority;
+		public AccountIdKind? Priority;
 
 		public ScopeKind Mode;
 

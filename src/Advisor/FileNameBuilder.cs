@@ -27,8 +27,8 @@ public static class FileNameBuilder
         {
             throw new ArgumentNullException(Messages.Uy());
         }
-        string text = LoginGenerator.Generate(primaryValue, NameField.Primary, regle.PrimaryType());
-        string text2 = LoginGenerator.Generate(secondaryValue, NameField.Secondary, regle.FallbackType());
+        string text = LoginGenerator.Generate(primaryValue, NamePart.GivenName, regle.PrimaryType());
+        string text2 = LoginGenerator.Generate(secondaryValue, NamePart.Surname, regle.FallbackType());
         ShortenResult result = ShortenToFit(regle.Identity(), text, text2, regle.NameLength(), suffixe, partLength, EnsurePositive(counter));
         if (result.Name() == null)
         {

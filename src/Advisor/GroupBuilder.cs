@@ -89,7 +89,7 @@ namespace Advisor
 			{
 				list.Add(new GroupCandidate
 				{
-					Kind = GroupRole.Extra,
+					Kind = GroupRole.Labelled,
 					Key = null,
 					Value = null,
 					Label = TextHelpers.Truncate(text3, 64)
@@ -100,11 +100,11 @@ namespace Advisor
 			}
 			List<(GroupRole, IReadOnlyList<string>, string, string, string)> list3 = new List<(GroupRole, IReadOnlyList<string>, string, string, string)>
 			{
-				(GroupRole.Class, classes, text, Resources.Messages.ClassPlaceholder(), Resources.Messages.ClassSortPrefix())
+				(GroupRole.Prefixed, classes, text, Resources.Messages.ClassPlaceholder(), Resources.Messages.ClassSortPrefix())
 			};
 			if (flag)
 			{
-				list3.Add((GroupRole.Level, niveaux, text2, Resources.Messages.LevelPlaceholder(), Resources.Messages.LevelSortPrefix()));
+				list3.Add((GroupRole.Tagged, niveaux, text2, Resources.Messages.LevelPlaceholder(), Resources.Messages.LevelSortPrefix()));
 			}
 			foreach (var item in list3)
 			{

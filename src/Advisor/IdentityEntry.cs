@@ -7,7 +7,7 @@ namespace Advisor
 	/// </summary>
 	internal sealed class IdentityEntry
 	{
-		public IdentityKind? Kind;
+		public GroupRole? Kind;
 
 		public string Label = Resources.Messages.a();
 

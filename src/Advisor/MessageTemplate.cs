@@ -168,7 +168,7 @@ namespace Advisor
 					Match match = sizedTokenRegex.Match(text2);
 					if (text2 == Resources.Messages.GivenNameToken() || text2 == Resources.Messages.FamilyNameToken())
 					{
-						segments.Add(new Segment((text2 == Resources.Messages.FamilyNameToken()) ? SegmentKind.FamilyName : SegmentKind.GivenName, null, null, text));
+						segments.Add(new Segment((text2 == Resources.Messages.FamilyNameToken()) ? SegmentKind.Secondary : SegmentKind.Primary, null, null, text));
 					}
 					else if (text2 == Resources.Messages.InitialToken())
 					{
@@ -198,7 +198,7 @@ namespace Advisor
 						}
 						else
 						{
-							segments.Add(new Segment((match.Groups[1].Value == Resources.Messages.FamilyNameToken()) ? SegmentKind.FamilyName : SegmentKind.GivenName, num2, null, text));
+							segments.Add(new Segment((match.Groups[1].Value == Resources.Messages.FamilyNameToken()) ? SegmentKind.Secondary : SegmentKind.Primary, num2, null, text));
 						}
 					}
 					else if (text2 == Resources.Messages.FirstRejectedToken())

@@ -77,7 +77,7 @@ namespace Advisor
 				}
 			}
 			// Only teachers can be flagged, and only by an exact ordinal author match.
-			if (this.Category == PersonKind.Teacher)
+			if (this.Category == EnrollmentStatus.Rejected)
 			{
 				foreach (string author in user.GetAuthors())
 				{
@@ -129,7 +129,7 @@ namespace Advisor
 
 		public string DisplayName;
 
-		public PersonKind Category;
+		public EnrollmentStatus Category;
 
 		public string Remark;
 

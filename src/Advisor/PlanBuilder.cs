@@ -289,7 +289,7 @@ namespace Advisor
                 GroupRole? role = group.Role();
                 // Groups with other roles are still kept in parametersByName, but they never count
                 // as current memberships.
-                if (role != GroupRole.ClassGroup && role != GroupRole.LevelGroup && role != GroupRole.CustomGroup)
+                if (role != GroupRole.Prefixed && role != GroupRole.Tagged && role != GroupRole.Labelled)
                 {
                     continue;
                 }
@@ -429,13 +429,13 @@ namespace Advisor
             string accountId = TextUtilities.GuidToString(account.GetAccountId());
             string login = account.SamAccountName ?? Resources.Messages.a();
             bool isStaff = account.GetStatus() == AccountCategory.Staff;
-            PeriodKind? accountType = account.GetAccountType();
+            AccountIdKind? accountType = account.GetAccountType();
             bool disabled = account.IsDisabled();
             IReadOnlyList<string> tags = student.GetTags();
             List<TableRow> currentGroups = GetSortedMembers(account);
             // A Locked account only gets a pending operation, with no directives, tagged with its
             // office location.
-            if (accountType.GetValueOrDefault() == PeriodKind.Locked)
+            if (accountType.GetValueOrDefault() == AccountIdKind.Unrecognized)
             {
                 ProjectInfo locked = CreateOperation(code, JobType.Pending);
                 locked.Location = CreateHolder(student, code);
@@ -487,8 +487,8 @@ namespace Advisor
             bool noClass = student.GetScale() == EnrollmentStatus.Unassigned || className.Length == 0;
             // Archived and Suspended accounts take the reactivation path; keepDisabled holds them
             // disabled when they are mail-enabled.
-            bool archived = accountType.GetValueOrDefault() == PeriodKind.Archived || accountType.GetValueOrDefault() == PeriodKind.Suspended;
-            bool pendingAccount = accountType.GetValueOrDefault() == PeriodKind.Pending;
+            bool archived = accountType.GetValueOrDefault() == AccountIdKind.Dated || accountType.GetValueOrDefault() == AccountIdKind.Suffixed;
+            bool pendingAccount = accountType.GetValueOrDefault() == AccountIdKind.Named;
             bool keepDisabled = archived && account.IsMailEnabled();
             string parentPath = account.ParentPath ?? Resources.Messages.a();
             string title = TextUtilities.TrimValue(account.GetTitle());
@@ -742,7 +742,7 @@ namespace Advisor
                 after[Resources.Messages.mc()] = expectedGroups ?? homeFolder;
                 DataBag extra = new DataBag();
                 extra[Resources.Messages.Eq()] = context.GetTags().Contains(code);
-                operation.Directives.Add(new CriterionInfo(StepKind.UpdateGroups, 20, Localizer.Format(Resources.Messages.RL(), new object[] { login, classLabel }), targetId, before, after, extra, accountId));
+                operation.Directives.Add(new CriterionInfo(ActionKind.EditPage, 20, Localizer.Format(Resources.Messages.RL(), new object[] { login, classLabel }), targetId, before, after, extra, accountId));
             }
 
             bool reactivate = false;
@@ -772,7 +772,7 @@ namespace Advisor
                 after[Resources.Messages.hw()] = expected.Contains(Resources.Messages.hw()) ? expected[Resources.Messages.hw()] : TextUtilities.TrimToNull(account.GetDepartment());
                 DataBag extra = new DataBag();
                 extra[Resources.Messages.Rl()] = reactivate;
-                operation.Directives.Add(new CriterionInfo(StepKind.Reactivate, 25, Localizer.Format(Resources.Messages.RM(), new object[] { login, classLabel }), targetId, before, after, extra, accountId));
+                operation.Directives.Add(new CriterionInfo(ActionKind.RenamePage, 25, Localizer.Format(Resources.Messages.RM(), new object[] { login, classLabel }), targetId, before, after, extra, accountId));
                 // HasErrors follows reactivate here; the pending branch below sets it to true
                 // regardless.
                 operation.HasErrors = reactivate;
@@ -787,7 +787,7 @@ namespace Advisor
                 DataBag after = new DataBag();
                 after[Resources.Messages.mF()] = Resources.Messages.Rk();
                 after[Resources.Messages.Qa()] = true;
-                operation.Directives.Add(new CriterionInfo(StepKind.Enable, 40, Localizer.Format(Resources.Messages.Rm(), new object[] { login, classLabel }), targetId, before, after, null, accountId));
+                operation.Directives.Add(new CriterionInfo(ActionKind.UpdateGroup, 40, Localizer.Format(Resources.Messages.Rm(), new object[] { login, classLabel }), targetId, before, after, null, accountId));
                 operation.HasErrors = true;
             }
 
@@ -900,7 +900,7 @@ namespace Advisor
             {
                 foreach (TableRow row in currentGroups)
                 {
-                    if (row.Kind == GroupRole.ClassGroup)
+                    if (row.Kind == GroupRole.Prefixed)
                     {
                         currentClass = row.Value;
                         break;
@@ -978,7 +978,7 @@ namespace Advisor
                     label = Localizer.Format(Resources.Messages.RO(), new object[] { login, classLabel });
                 }
 
-                operation.Directives.Add(new CriterionInfo(StepKind.UpdateAttributes, 30, label, targetId, oldValues, newValues, null, accountId));
+                operation.Directives.Add(new CriterionInfo(ActionKind.UpdateObject, 30, label, targetId, oldValues, newValues, null, accountId));
                 // A home folder is created only when the mg field gets a new value, which happens
                 // only when it was blank before.
                 if (options.IsExempt && newValues.Contains(Resources.Messages.mg()) && newValues[Resources.Messages.mg()] != null)
@@ -986,7 +986,7 @@ namespace Advisor
                     DataBag folder = new DataBag();
                     folder[Resources.Messages.hs()] = effectiveLogin;
                     folder[Resources.Messages.Gx()] = newValues[Resources.Messages.mg()];
-                    operation.Directives.Add(new CriterionInfo(StepKind.CreateHomeFolder, 45, Localizer.Format(Resources.Messages.Ro(), new object[] { effectiveLogin }), targetId, null, null, folder, accountId));
+                    operation.Directives.Add(new CriterionInfo(ActionKind.ModifyObject, 45, Localizer.Format(Resources.Messages.Ro(), new object[] { effectiveLogin }), targetId, null, null, folder, accountId));
                 }
             }
 
@@ -1254,7 +1254,7 @@ namespace Advisor
 
             string text2 = options.Phone;
             string text3 = ((text2.Length == 0) ? Resources.Messages.a() : TextUtilities.CollapseWhitespace(text2.Replace(Resources.Messages.gl(), className).Replace(Resources.Messages.Ld(), levelName)));
-            bool num = text2.Length == 0 || text3.Length == 0 || options.Status == NamingMode.PerLevel && levelName.Length == 0 || options.Status != NamingMode.PerLevel && className.Length == 0;
+            bool num = text2.Length == 0 || text3.Length == 0 || options.Status == ContactVisibility.Internal && levelName.Length == 0 || options.Status != ContactVisibility.Internal && className.Length == 0;
             if (num)
             {
                 value = CreateEmptyTarget();
@@ -1365,11 +1365,11 @@ namespace Advisor
         {
             switch (role)
             {
-                case GroupRole.CustomGroup:
+                case GroupRole.Labelled:
                     return Resources.Messages.rF();
-                case GroupRole.LevelGroup:
+                case GroupRole.Tagged:
                     return Resources.Messages.rf();
-                case GroupRole.ClassGroup:
+                case GroupRole.Prefixed:
                     return Resources.Messages.QB();
             }
 
@@ -2206,7 +2206,7 @@ namespace Advisor
                 }
 
                 string text8 = TextUtilities.TrimValue(value6.GetTitle());
-                bool unsafeChoice = value6.GetAccountType().GetValueOrDefault() != PeriodKind.Archived && IsInScope(value6);
+                bool unsafeChoice = value6.GetAccountType().GetValueOrDefault() != AccountIdKind.Dated && IsInScope(value6);
                 string text9;
                 if (string.Equals(k.Suffix, Resources.Messages.rR(), StringComparison.Ordinal))
                 {
@@ -2345,23 +2345,23 @@ namespace Advisor
             return j;
         }
 
-        public static string DescribeStorageKind(AccountOrigin? origin)
+        public static string DescribeStorageKind(RestrictionReason? origin)
         {
             if (origin.HasValue)
             {
                 switch (origin.GetValueOrDefault())
                 {
-                    case AccountOrigin.Excluded:
+                    case RestrictionReason.Protected:
                         return Localizer.Translate(Resources.Messages.rx());
-                    case AccountOrigin.Manual:
+                    case RestrictionReason.BuiltIn:
                         return Localizer.Translate(Resources.Messages.rY());
-                    case AccountOrigin.Legacy:
+                    case RestrictionReason.Critical:
                         return Localizer.Translate(Resources.Messages.ry());
-                    case AccountOrigin.Imported:
+                    case RestrictionReason.Privileged:
                         return Localizer.Translate(Resources.Messages.rZ());
-                    case AccountOrigin.Synced:
+                    case RestrictionReason.Excluded:
                         return Localizer.Translate(Resources.Messages.rz());
-                    case AccountOrigin.External:
+                    case RestrictionReason.NonUser:
                         return Localizer.Translate(Resources.Messages.SA());
                 }
             }
@@ -2596,14 +2596,14 @@ namespace Advisor
             string classLabel = text2.Length == 0 ? Localizer.Translate(Resources.Messages.Sf()) : text2;
             // The directive has no target id because the account does not exist yet. Sg plus the
             // code ties it to its home folder directive.
-            j.Directives.Add(new CriterionInfo(StepKind.CreateAccount, 40, Localizer.Format(Resources.Messages.SG(), new object[] { text4, classLabel }), null, null, s2, s3, Resources.Messages.Sg() + code));
+            j.Directives.Add(new CriterionInfo(ActionKind.SyncObject, 40, Localizer.Format(Resources.Messages.SG(), new object[] { text4, classLabel }), null, null, s2, s3, Resources.Messages.Sg() + code));
             j.HasErrors = true;
             if (options.IsExempt && s2[Resources.Messages.mg()] != null)
             {
                 DataBag s4 = new DataBag();
                 s4[Resources.Messages.hs()] = text4;
                 s4[Resources.Messages.Gx()] = s2[Resources.Messages.mg()];
-                j.Directives.Add(new CriterionInfo(StepKind.CreateHomeFolder, 45, Localizer.Format(Resources.Messages.SH(), new object[1]
+                j.Directives.Add(new CriterionInfo(ActionKind.ModifyObject, 45, Localizer.Format(Resources.Messages.SH(), new object[1]
                 {
                     text4
                 }), null, null, null, s4, Resources.Messages.Sg() + code));
@@ -2648,14 +2648,14 @@ namespace Advisor
             j.Compilation = ToBeneficiary(account);
             j.Start = BuildAccountBag(account, null);
             bool flag = false;
-            PeriodKind? x = account.GetAccountType();
+            AccountIdKind? x = account.GetAccountType();
             // The account counts as still in use when it is Active and enabled, or Archived or
             // Suspended and mail-enabled. Such accounts get reference G and a tag.
-            if (x == PeriodKind.Active)
+            if (x == AccountIdKind.Root)
             {
                 flag = !num;
             }
-            else if (x.GetValueOrDefault() == PeriodKind.Archived || x.GetValueOrDefault() == PeriodKind.Suspended)
+            else if (x.GetValueOrDefault() == AccountIdKind.Dated || x.GetValueOrDefault() == AccountIdKind.Suffixed)
             {
                 flag = account.IsMailEnabled();
             }
@@ -2664,7 +2664,7 @@ namespace Advisor
             CalendarDate d = sourceType;
             // Accounts not Archived get a new office-location stamp, extended with SI when in use.
             // Archived ones keep theirs, and their expiry, if any, dates the department text.
-            if (x.GetValueOrDefault() != PeriodKind.Archived)
+            if (x.GetValueOrDefault() != AccountIdKind.Dated)
             {
                 text4 = Resources.Messages.Sh() + typeName + Resources.Messages.PA() + source.Name();
                 if (flag)
@@ -2711,7 +2711,7 @@ namespace Advisor
             s3[Resources.Messages.SK()] = list;
             string text6 = TextUtilities.TrimValue(account.GetTitle());
             string text7 = ((text6.Length == 0) ? Localizer.Translate(Resources.Messages.Sf()) : text6);
-            j.Directives.Add(new CriterionInfo(StepKind.Disable, 70, Localizer.Format(Resources.Messages.Sk(), new object[] { text2, text7 }), ToOptionalId(text), s, s2, s3, text));
+            j.Directives.Add(new CriterionInfo(ActionKind.SavePage, 70, Localizer.Format(Resources.Messages.Sk(), new object[] { text2, text7 }), ToOptionalId(text), s, s2, s3, text));
             j.End = BuildAccountBag(account.SamAccountName, account.GetDisplayName(), text5, ownerName, text6, new List<object?>());
             if (flag)
             {
@@ -2725,21 +2725,21 @@ namespace Advisor
             }
 
             x = account.GetAccountType();
-            if (x.GetValueOrDefault() == PeriodKind.Pending)
+            if (x.GetValueOrDefault() == AccountIdKind.Named)
             {
                 j.AddTag(Localizer.Translate(Resources.Messages.Sl()));
             }
             else
             {
                 x = account.GetAccountType();
-                if (x.GetValueOrDefault() == PeriodKind.Suspended)
+                if (x.GetValueOrDefault() == AccountIdKind.Suffixed)
                 {
                     j.AddTag(Localizer.Translate(Resources.Messages.SM()));
                 }
                 else
                 {
                     x = account.GetAccountType();
-                    if (x.GetValueOrDefault() == PeriodKind.Archived)
+                    if (x.GetValueOrDefault() == AccountIdKind.Dated)
                     {
                         j.AddTag(Localizer.Translate(Resources.Messages.Sm()));
                     }
@@ -2829,7 +2829,7 @@ namespace Advisor
             DataBag s2 = new DataBag();
             s2[Resources.Messages.hs()] = account.SamAccountName;
             s2[Resources.Messages.SQ()] = ((account.MemberOf.Count > 0) ? account.MemberOf[0] : null);
-            j.Directives.Add(new CriterionInfo(StepKind.Delete, 80, Resources.Messages.Sq() + account.SamAccountName, ToOptionalId(text), s, null, s2, text));
+            j.Directives.Add(new CriterionInfo(ActionKind.DeletePage, 80, Resources.Messages.Sq() + account.SamAccountName, ToOptionalId(text), s, null, s2, text));
             KeyValuePair<string, string>? keyValuePair = GetPathSplit(account);
             if (keyValuePair.HasValue)
             {
@@ -2837,7 +2837,7 @@ namespace Advisor
                 s3[Resources.Messages.hs()] = account.SamAccountName;
                 s3[Resources.Messages.Gx()] = keyValuePair.Value.Key;
                 s3[Resources.Messages.SR()] = keyValuePair.Value.Value;
-                j.Directives.Add(new CriterionInfo(StepKind.MoveHomeFolder, 85, Localizer.Format(Resources.Messages.Sr(), new object[1]
+                j.Directives.Add(new CriterionInfo(ActionKind.ResolveDirectory, 85, Localizer.Format(Resources.Messages.Sr(), new object[1]
                 {
                     account.SamAccountName
                 }), ToOptionalId(text), null, null, s3, text));
@@ -2862,9 +2862,9 @@ namespace Advisor
             string text = (student.GetPeriod().HasValue ? TextUtilities.FormatDate(student.GetPeriod()!.Value) : Resources.Messages.a());
             if (account != null && account.GetStatus() == AccountCategory.Student)
             {
-                PeriodKind? x = account.GetAccountType();
-                bool archivedActive = x.GetValueOrDefault() == PeriodKind.Archived && (account.IsDisabled() || !(account.GetScope() == ScopeKind.Managed));
-                bool active = x == PeriodKind.Active || x == PeriodKind.Pending || x == PeriodKind.Suspended;
+                AccountIdKind? x = account.GetAccountType();
+                bool archivedActive = x.GetValueOrDefault() == AccountIdKind.Dated && (account.IsDisabled() || !(account.GetScope() == ScopeKind.Managed));
+                bool active = x == AccountIdKind.Root || x == AccountIdKind.Named || x == AccountIdKind.Suffixed;
                 if (active | archivedActive)
                 {
                     if (mode != PlanMode.None)
@@ -2935,11 +2935,11 @@ namespace Advisor
             }));
             string description = Resources.Messages.Sv();
             GroupRole role = line.Mode;
-            if (role == GroupRole.ClassGroup)
+            if (role == GroupRole.Prefixed)
             {
                 description = Resources.Messages.SW() + line.Title;
             }
-            else if (role == GroupRole.LevelGroup)
+            else if (role == GroupRole.Tagged)
             {
                 description = Resources.Messages.Sw() + line.Title;
             }
@@ -2948,7 +2948,7 @@ namespace Advisor
             before[Resources.Messages.mG()] = v.AdminDescription;
             DataBag after = new DataBag();
             after[Resources.Messages.mG()] = description;
-            j.Directives.Add(new CriterionInfo(StepKind.UpdateGroup, 12, Localizer.Format(Resources.Messages.SX(), new object[1]
+            j.Directives.Add(new CriterionInfo(ActionKind.UpdateAttribute, 12, Localizer.Format(Resources.Messages.SX(), new object[1]
             {
                 line.Heading
             }), ToOptionalId(line.Fallback), before, after, null, line.Fallback));
@@ -3011,7 +3011,7 @@ namespace Advisor
             DataBag s3 = new DataBag();
             s3[Resources.Messages.Rl()] = false;
             string text10 = ((text3.Length == 0) ? Localizer.Translate(Resources.Messages.Sf()) : text3);
-            j2.Directives.Add(new CriterionInfo(StepKind.Reactivate, 25, Localizer.Format(Resources.Messages.SZ(), new object[] { text2, text10 }), ToOptionalId(text), s, s2, s3, text));
+            j2.Directives.Add(new CriterionInfo(ActionKind.RenamePage, 25, Localizer.Format(Resources.Messages.SZ(), new object[] { text2, text10 }), ToOptionalId(text), s, s2, s3, text));
             if (!target.HasErrors)
             {
                 j2.Members.Add(target);
@@ -3465,8 +3465,8 @@ namespace Advisor
                     // differ from the account's encoded email and surname.
                     if (dye != null && model.Track == RenamePolicy.Enforce && dye.GetStatus() == AccountCategory.Student)
                     {
-                        PeriodKind? x = dye.GetAccountType();
-                        if (x.GetValueOrDefault() != PeriodKind.Locked)
+                        AccountIdKind? x = dye.GetAccountType();
+                        if (x.GetValueOrDefault() != AccountIdKind.Unrecognized)
                         {
                             string text7 = TextUtilities.EncodeValue(dye.GetEmail()) + Resources.Messages.PI() + TextUtilities.EncodeValue(dye.GetSurname());
                             string text8 = TextUtilities.EncodeValue(a3.GetFooter()) + Resources.Messages.PI() + TextUtilities.EncodeValue(a3.GetDescription());
@@ -3582,15 +3582,15 @@ namespace Advisor
                     continue;
                 }
 
-                PeriodKind? x = account.GetAccountType();
-                if (x == PeriodKind.Active || x == PeriodKind.Pending || x == PeriodKind.Suspended)
+                AccountIdKind? x = account.GetAccountType();
+                if (x == AccountIdKind.Root || x == AccountIdKind.Named || x == AccountIdKind.Suffixed)
                 {
                     if (builder.IsInScope(account))
                     {
                         builder.BuildSpecialOperation(account, null, Resources.Messages.a());
                     }
                 }
-                else if (x == PeriodKind.Archived)
+                else if (x == AccountIdKind.Dated)
                 {
                     // Archived accounts that are disabled or not Managed are disabled through
                     // BuildSpecialOperation. Enabled Managed ones are considered for deletion
@@ -3648,7 +3648,7 @@ namespace Advisor
             ReportModel model = ReportModel.Create(settings);
             PlanBuilder builder = new PlanBuilder(model, record, cookies, dossier, settings, PlanMode.None, false)
             {
-                status = ItemType.Partial,
+                status = ItemType.Linked,
                 isFlat = false
             };
             string planId = planIdSource ?? Resources.Messages.a();
@@ -3673,7 +3673,7 @@ namespace Advisor
                     continue;
                 }
 
-                if (item.GetAccountType().GetValueOrDefault() != PeriodKind.Archived && item.GetAccountType().GetValueOrDefault() != PeriodKind.Suspended)
+                if (item.GetAccountType().GetValueOrDefault() != AccountIdKind.Dated && item.GetAccountType().GetValueOrDefault() != AccountIdKind.Suffixed)
                 {
                     continue;
                 }
@@ -3742,7 +3742,7 @@ namespace Advisor
         /// keeping the owners' order. Example: 120 owners give three steps of 50, 50 and 20, with
         /// references key plus separator plus 0, 1 and 2. With no owners, no step is added.
         /// </summary>
-        private void AddBatches(List<PendingStep> steps, StepKind kind, int position, string groupName, OptionalId target, string key, List<StepOwner> owners)
+        private void AddBatches(List<PendingStep> steps, ActionKind kind, int position, string groupName, OptionalId target, string key, List<StepOwner> owners)
         {
             int count = owners.Count;
             int num = 0;
@@ -3767,7 +3767,7 @@ namespace Advisor
 
                 DataBag s2 = new DataBag();
                 s2[Resources.Messages.nd()] = list;
-                string text = ((kind == StepKind.RemoveMembers) ? Localizer.Translate(Resources.Messages.se()) : Localizer.Translate(Resources.Messages.sE()));
+                string text = ((kind == ActionKind.SyncAllMembers) ? Localizer.Translate(Resources.Messages.se()) : Localizer.Translate(Resources.Messages.sE()));
                 string text2 = text + groupName + Resources.Messages.EB() + TextUtilities.IntToString(num2) + Resources.Messages.EF() + TextUtilities.SelectByFlag(num2, Localizer.Translate(Resources.Messages.sF()), Localizer.Translate(Resources.Messages.sf())) + Resources.Messages.Eb();
                 steps.Add(new PendingStep(new CriterionInfo(kind, position, text2, target, null, null, s2, key + Resources.Messages.rd() + num.ToString(Resources.Messages.sG(), CultureInfo.InvariantCulture)), list2));
                 num++;
@@ -3946,7 +3946,7 @@ namespace Advisor
                     s[Resources.Messages.PL()] = EnumLabels.GetLabel(key.Mode);
                     s[Resources.Messages.SQ()] = ((key.Title.Length > 0) ? key.Title : null);
                     s[Resources.Messages.EY()] = Resources.Messages.sI();
-                    list2.Add(new PendingStep(new CriterionInfo(StepKind.CreateGroup, 12, Localizer.Format(Resources.Messages.si(), new object[] { key.Heading }), null, null, null, s, key.Subtitle), list6));
+                    list2.Add(new PendingStep(new CriterionInfo(ActionKind.CreateGroup, 12, Localizer.Format(Resources.Messages.si(), new object[] { key.Heading }), null, null, null, s, key.Subtitle), list6));
                     num2++;
                     // When the line's Footer matches QuotePattern, the first captured part is kept
                     // in extras together with the group's Heading and Subtitle. These extras go
@@ -3962,12 +3962,12 @@ namespace Advisor
                     }
                 }
 
-                AddBatches(list2, StepKind.AddMembers, 60, key.Heading, target, key.Code, item8.Value);
+                AddBatches(list2, ActionKind.SyncMembers, 60, key.Heading, target, key.Code, item8.Value);
             }
 
             foreach (KeyValuePair<StringTriple, List<StepOwner>> item10 in list4)
             {
-                AddBatches(list2, StepKind.RemoveMembers, 65, item10.Key.Second, ToOptionalId(item10.Key.First), item10.Key.First, item10.Value);
+                AddBatches(list2, ActionKind.SyncAllMembers, 65, item10.Key.Second, ToOptionalId(item10.Key.First), item10.Key.First, item10.Value);
             }
 
             int num3 = 0;
@@ -3983,7 +3983,7 @@ namespace Advisor
                 // home folder move at 85. Containers and groups are thus planned before accounts
                 // are placed in them, and memberships change only after accounts are created,
                 // enabled or moved.
-                list2.Add(new PendingStep(new CriterionInfo(StepKind.CreateContainer, 10, Localizer.Format(Resources.Messages.sj(), new object[] { item11.Key.Detail }), null, null, null, s3, item11.Key.Message), item11.Value));
+                list2.Add(new PendingStep(new CriterionInfo(ActionKind.FindOrCreateContainer, 10, Localizer.Format(Resources.Messages.sj(), new object[] { item11.Key.Detail }), null, null, null, s3, item11.Key.Message), item11.Value));
                 num3++;
             }
 

@@ -32,7 +32,7 @@ namespace Advisor
             }
         }
 
-        public global::Access.i Settings;
+        public global::Access.JobType Settings;
 
         public string Identifier = Resources.Messages.a();
 

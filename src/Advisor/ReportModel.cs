@@ -117,15 +117,15 @@ namespace Advisor
 
 		public bool IsTransferred;
 
-		public TrackKind Track;
+		public RenamePolicy Track;
 
 		public bool IsBoarder;
 
-		public RegimeKind Regime;
+		public NamingLevel Regime;
 
 		public bool IsExempt;
 
-		public TimetableKind Timetable;
+		public HomeFolderPolicy Timetable;
 
 		public int Rank;
 

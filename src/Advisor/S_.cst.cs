@@ -46,7 +46,7 @@ public static class AdviceBuilder
         if (plan is null) throw new ArgumentNullException(Messages.Tc());
 
         var findings = new List<ValidationMessage>();
-        var isOpen = plan.Status() != ItemType.Closed;
+        var isOpen = plan.Status() != ItemType.Linked;
         var body = MethodBodyInfo.Lookup(plan);
         var dossiers = plan.Links();
         var records = plan.References();
@@ -82,11 +82,11 @@ public static class AdviceBuilder
 
         // In ByName or ByAlias mode an open plan's total is recomputed from only the slots whose
         // keys are selected. This changes the denominator of every later share check.
-        var restricted = isOpen && (mode == PlanMode.ByName || mode == PlanMode.ByAlias);
+        var restricted = isOpen && (mode == PlanMode.ByClass || mode == PlanMode.ByLevel);
         if (restricted)
         {
             total = 0;
-            if (mode == PlanMode.ByName)
+            if (mode == PlanMode.ByClass)
             {
                 foreach (var entry in tally.NamedSlots)
                     if (namedKeys.Contains(entry.Key)) total += entry.Value.Index;
@@ -107,12 +107,12 @@ public static class AdviceBuilder
         {
             if (!item.IsPriority()) continue;
             var hasOperations = item.Operations.Count > 0;
-            if (item.Owner() == JobType.Main) mainIds.Add(item.Identifier);
+            if (item.Owner() == JobType.Disable) mainIds.Add(item.Identifier);
             else if (item.Owner() == JobType.Pending) pendingCount++;
             if (ContainsOrdinal(item.Pastilles, Messages.F()) && hasOperations) flaggedIds.Add(item.Identifier);
             if (ContainsOrdinal(item.Pastilles, Messages.G()))
             {
-                if (item.Owner() == JobType.Main) markedMainIds.Add(item.Identifier);
+                if (item.Owner() == JobType.Disable) markedMainIds.Add(item.Identifier);
                 else markedOtherIds.Add(item.Identifier);
             }
         }
@@ -121,8 +121,8 @@ public static class AdviceBuilder
         var stepCount = 0;
         foreach (var record in records)
         {
-            if (record.Domain() == StepKind.Create || record.Domain() == StepKind.Delete) stepCount++;
-            else if (record.Domain() == StepKind.Update)
+            if (record.Domain() == ActionKind.SyncObject || record.Domain() == ActionKind.DeletePage) stepCount++;
+            else if (record.Domain() == ActionKind.RenamePage)
             {
                 // Only a boolean true counts. A missing, null or non-boolean value leaves the
                 // update uncounted.
@@ -133,9 +133,9 @@ public static class AdviceBuilder
 
         var secret = account?.Secret;
         if (string.Equals(secret, Messages.TD(), StringComparison.Ordinal))
-            findings.Add(new ValidationMessage(Messages.hP(), Severity.Error, Localizer.Translate(Messages.Td()), null));
+            findings.Add(new ValidationMessage(Messages.hP(), MessageSeverity.Error, Localizer.Translate(Messages.Td()), null));
         else if (string.Equals(secret, Messages.TE(), StringComparison.Ordinal))
-            findings.Add(new ValidationMessage(Messages.hp(), Severity.Error, Localizer.Translate(Messages.Te()), null));
+            findings.Add(new ValidationMessage(Messages.hp(), MessageSeverity.Error, Localizer.Translate(Messages.Te()), null));
 
         var scope = body?.Scope;
         if (isOpen && !plan.IsDraft() && scope is not null)
@@ -148,7 +148,7 @@ public static class AdviceBuilder
                 && scope.GetInt(Messages.TA(), 0) * 2 > scopeTotal)
             {
                 int scopeCount = scope.GetInt(Messages.Ta(), 0);
-                findings.Add(new ValidationMessage(Messages.TF(), Severity.Error,
+                findings.Add(new ValidationMessage(Messages.TF(), MessageSeverity.Error,
                     Localizer.Format(Localizer.IsSingular(scopeCount) ? Messages.TG() : Messages.Tf(), FormatNumber(scopeCount)), null));
             }
         }
@@ -177,7 +177,7 @@ public static class AdviceBuilder
                     details[Messages.GG()] = DateTimeFormatting.Format(validity.ValidFrom(), true);
                     details[Messages.pM()] = DateTimeFormatting.Format(validity.ValidUntil(), true);
                     details[Messages.pm()] = false;
-                    findings.Add(new ValidationMessage(Messages.kb(), Severity.Error,
+                    findings.Add(new ValidationMessage(Messages.kb(), MessageSeverity.Error,
                         Localizer.Format(Messages.TI(), validity.Code(), validity.Label(), period), details));
                 }
             }
@@ -191,7 +191,7 @@ public static class AdviceBuilder
             {
                 var details = new DataBag();
                 details[Messages.Ge()] = category;
-                findings.Add(new ValidationMessage(Messages.Ti(), Severity.Error,
+                findings.Add(new ValidationMessage(Messages.Ti(), MessageSeverity.Error,
                     Localizer.Format(Messages.TJ(), category), details));
             }
 
@@ -214,11 +214,11 @@ public static class AdviceBuilder
                     // through August, when preparing ahead is expected. Any other mismatch is a
                     // warning.
                     if (year == currentYear + 1 && referenceDate.Month() >= 6 && referenceDate.Month() <= 8)
-                        findings.Add(new ValidationMessage(Messages.Tj(), Severity.Info,
+                        findings.Add(new ValidationMessage(Messages.Tj(), MessageSeverity.Info,
                             Localizer.Format(Messages.TK(), yearLabel), null));
                     else
                         findings.Add(new ValidationMessage(
-                            Messages.Tk(), Severity.Warning,
+                            Messages.Tk(), MessageSeverity.Warning,
                             Localizer.Format(Messages.TL(), yearLabel), null));
                 }
             }
@@ -226,7 +226,7 @@ public static class AdviceBuilder
             var bodyDate = TextUtilities.ParseDate(ticket?.Body());
             if (bodyDate.HasValue && TextUtilities.CompareDates(bodyDate.Value, referenceDate) > 30)
                 findings.Add(new ValidationMessage(
-                    Messages.Tl(), Severity.Notice,
+                    Messages.Tl(), MessageSeverity.Notice,
                     Localizer.Format(Messages.TM(), TextUtilities.FormatDate(bodyDate.Value)), null));
 
             var lineCount = body?.EndLine ?? ticket?.Retries() ?? 0;
@@ -237,7 +237,7 @@ public static class AdviceBuilder
             if (lineCount > 0 && IsAboveThreshold(columnCount, lineCount, columnShare))
             {
                 var detail = (body?.ILOffset ?? 0) > 0 ? Localizer.Translate(Messages.TN()) : Localizer.Translate(Messages.Tm());
-                findings.Add(new ValidationMessage(Messages.Tn(), Severity.Error,
+                findings.Add(new ValidationMessage(Messages.Tn(), MessageSeverity.Error,
                     Localizer.Format(Messages.TO(), FormatNumber(PercentOf(columnCount, lineCount)), detail), null));
             }
 
@@ -246,7 +246,7 @@ public static class AdviceBuilder
             {
                 // Exactly one scheduled item uses a text without a number.
                 string text = scheduledCount == 1 ? Localizer.Translate(Messages.TP()) : Localizer.Format(Messages.To(), FormatNumber(scheduledCount));
-                findings.Add(new ValidationMessage(Messages.Tp(), Severity.Info, text, null));
+                findings.Add(new ValidationMessage(Messages.Tp(), MessageSeverity.Info, text, null));
             }
 
             var unanswered = new List<string>();
@@ -274,27 +274,27 @@ public static class AdviceBuilder
                 string text = allPrefixed
                     ? (unanswered.Count == 1 ? Localizer.Translate(Messages.TS()) : Localizer.Format(Messages.Tr(), FormatNumber(unanswered.Count)))
                     : (unanswered.Count == 1 ? Localizer.Translate(Messages.TT()) : Localizer.Format(Messages.Ts(), FormatNumber(unanswered.Count)));
-                findings.Add(new ValidationMessage(Messages.Sa(), Severity.Notice, text, details));
+                findings.Add(new ValidationMessage(Messages.Sa(), MessageSeverity.Notice, text, details));
             }
 
             int versionCount = body?.Version ?? 0;
             if (versionCount > 0)
                 findings.Add(new ValidationMessage(
-                    Messages.sD(), Severity.Notice,
+                    Messages.sD(), MessageSeverity.Notice,
                     Localizer.Format(Localizer.IsSingular(versionCount) ? Messages.TU() : Messages.Tt(), FormatNumber(versionCount)), null));
 
-            if (mode == PlanMode.ByName)
+            if (mode == PlanMode.ByClass)
             {
                 if (lineCount > 40 && namedKeys.Count == 1 && tally.NamedSlots.Count >= 3)
                     findings.Add(new ValidationMessage(
-                        Messages.Tu(), Severity.Error,
+                        Messages.Tu(), MessageSeverity.Error,
                         Localizer.Translate(Messages.TV()), null));
 
                 // Covered accounts must be at least half of a total of 20 or more. For example, 19
                 // of 40 gives 1900 < 2000 and fires. The long arithmetic avoids overflow.
                 if (total >= 20 && coveredCount * 100L < total * 50L)
                     findings.Add(new ValidationMessage(
-                        Messages.Tv(), Severity.Error,
+                        Messages.Tv(), MessageSeverity.Error,
                         Localizer.Format(Localizer.IsSingular(coveredCount) ? Messages.Tw() : Messages.TW(), FormatNumber(coveredCount), FormatNumber(total)), null));
 
                 AddUnlistedNamesAdvice(findings, tally, namedKeys, aliasKeys, dossiers);
@@ -312,14 +312,14 @@ public static class AdviceBuilder
                 {
                     if (item.Holder() is null || item.Beneficiary() is null) continue;
                     var owner = item.Owner();
-                    if (owner != JobType.Transfer && owner != JobType.Removal && owner != JobType.Update && owner != JobType.Rename && owner != JobType.Move && owner != JobType.Restore) continue;
+                    if (owner != JobType.Move && owner != JobType.Rename && owner != JobType.Update && owner != JobType.Rename && owner != JobType.Move && owner != JobType.Reactivate) continue;
                     // The job total counts every eligible dossier, including non-priority ones.
                     // Transfers and removals are only counted when priority, so their share can be
                     // lower than their raw number.
                     jobCount++;
                     if (!item.IsPriority()) continue;
-                    if (owner == JobType.Transfer) transferCount++;
-                    else if (owner == JobType.Removal) removalCount++;
+                    if (owner == JobType.Move) transferCount++;
+                    else if (owner == JobType.Rename) removalCount++;
                 }
             }
             if (jobCount >= 10 && transferCount > 0 && IsAboveThreshold(transferCount, jobCount, transferShare))
@@ -328,7 +328,7 @@ public static class AdviceBuilder
                 details[Messages.IC()] = transferCount;
                 details[Messages.Kg()] = jobCount;
                 findings.Add(new ValidationMessage(
-                    Messages.es(), Severity.Warning,
+                    Messages.es(), MessageSeverity.Warning,
                     Localizer.Format(Localizer.IsSingular(transferCount) ? Messages.Tx() : Messages.TX(), FormatNumber(transferCount), FormatNumber(jobCount), FormatNumber(PercentOf(transferCount, jobCount))), details));
             }
 
@@ -338,7 +338,7 @@ public static class AdviceBuilder
                 details[Messages.ID()] = removalCount;
                 details[Messages.Kg()] = jobCount;
                 findings.Add(new ValidationMessage(
-                    Messages.eT(), Severity.Warning,
+                    Messages.eT(), MessageSeverity.Warning,
                     Localizer.Format(Localizer.IsSingular(removalCount) ? Messages.Ty() : Messages.TY(), FormatNumber(removalCount), FormatNumber(jobCount), FormatNumber(PercentOf(removalCount, jobCount))), details));
             }
 
@@ -348,7 +348,7 @@ public static class AdviceBuilder
                 details[Messages.Fc()] = mainCount;
                 details[Messages.Kg()] = total;
                 findings.Add(new ValidationMessage(
-                    Messages.eS(), Severity.Warning,
+                    Messages.eS(), MessageSeverity.Warning,
                     Localizer.Format(Localizer.IsSingular(mainCount) ? Messages.Tz() : Messages.TZ(), FormatNumber(mainCount), FormatNumber(total)), details));
             }
 
@@ -359,7 +359,7 @@ public static class AdviceBuilder
             var escalated = mainCount > 0 && (restricted || IsAboveThreshold(mainCount, total, warnShare) || IsAboveThreshold(mainCount, total, errorShare));
             if (mainCount > 0 && !escalated && (IsAboveThreshold(mainCount, total, minShare) || mainCount > maxCount))
                 findings.Add(new ValidationMessage(
-                    Messages.tA(), Severity.Notice,
+                    Messages.tA(), MessageSeverity.Notice,
                     Localizer.Format(Localizer.IsSingular(mainCount) ? Messages.tB() : Messages.ta(), FormatNumber(mainCount)), null));
 
             if (mainCount > 0 && IsAboveThreshold(mainCount, total, warnShare))
@@ -368,7 +368,7 @@ public static class AdviceBuilder
                 details[Messages.Fc()] = mainCount;
                 details[Messages.Kg()] = total;
                 findings.Add(new ValidationMessage(
-                    Messages.eR(), Severity.Warning,
+                    Messages.eR(), MessageSeverity.Warning,
                     Localizer.Format(Localizer.IsSingular(mainCount) ? Messages.tC() : Messages.tb(), FormatNumber(mainCount), FormatNumber(PercentOf(mainCount, total))), details));
             }
 
@@ -380,13 +380,13 @@ public static class AdviceBuilder
                 details[Messages.Fc()] = mainCount;
                 details[Messages.Kg()] = total;
                 findings.Add(new ValidationMessage(
-                    Messages.tc(), Severity.Error,
+                    Messages.tc(), MessageSeverity.Error,
                     Localizer.Format(Localizer.IsSingular(mainCount) ? Messages.td() : Messages.tD(), FormatNumber(mainCount), FormatNumber(PercentOf(mainCount, total))), details));
             }
 
             if (plan.IsArchived())
                 findings.Add(new ValidationMessage(
-                    Messages.tE(), Severity.Notice, Headline(), null));
+                    Messages.tE(), MessageSeverity.Notice, Headline(), null));
 
             if (plan.IsDraft())
             {
@@ -395,12 +395,12 @@ public static class AdviceBuilder
                 if (depth > 0)
                     text += Localizer.Format(Localizer.IsSingular(depth) ? Messages.tF() : Messages.te(), FormatNumber(depth));
 
-                findings.Add(new ValidationMessage(Messages.tf(), Severity.Info, text, null));
+                findings.Add(new ValidationMessage(Messages.tf(), MessageSeverity.Info, text, null));
             }
 
             if (string.Equals(ticket?.Subject(), Messages.sB(), StringComparison.Ordinal))
                 findings.Add(new ValidationMessage(
-                    Messages.tG(), Severity.Info,
+                    Messages.tG(), MessageSeverity.Info,
                     Localizer.Translate(Messages.tg()), null));
         }
 
@@ -408,13 +408,13 @@ public static class AdviceBuilder
         if (pendingCount > 0)
         {
             findings.Add(new ValidationMessage(
-                Messages.et(), Severity.Warning,
+                Messages.et(), MessageSeverity.Warning,
                 Localizer.Format(Localizer.IsSingular(pendingCount) ? Messages.th() : Messages.tH(), FormatNumber(pendingCount), FormatNumber(retentionDays)), null));
 
             // A null flag or a missing account is treated the same as false.
             if (account?.ExtraFlag() != true)
                 findings.Add(new ValidationMessage(
-                    Messages.jb(), Severity.Notice,
+                    Messages.jb(), MessageSeverity.Notice,
                     Localizer.Translate(Messages.tI()), null));
         }
 
@@ -426,14 +426,14 @@ public static class AdviceBuilder
             var text = plan.Location().IsRemote()
                 ? Localizer.Format(Localizer.IsSingular(count) ? Messages.tK() : Messages.tj(), FormatNumber(count))
                 : Localizer.Format(Localizer.IsSingular(count) ? Messages.tJ() : Messages.ti(), FormatNumber(count));
-            findings.Add(new ValidationMessage(Messages.tk(), Severity.Notice, text, details));
+            findings.Add(new ValidationMessage(Messages.tk(), MessageSeverity.Notice, text, details));
         }
 
         AddDisabledRightsAdvice(findings, records, account);
 
         if (account?.Enabled() == true && mainCount > 0)
             findings.Add(new ValidationMessage(
-                Messages.jd(), Severity.Notice,
+                Messages.jd(), MessageSeverity.Notice,
                 Localizer.Translate(Messages.tL()), null));
 
         if (stepCount > 0 && account is not null)
@@ -443,16 +443,16 @@ public static class AdviceBuilder
             int level = account.Level();
             if (extrasMode == 0 && (level == 0 || level > 10))
                 findings.Add(new ValidationMessage(
-                    Messages.je(), Severity.Info,
+                    Messages.je(), MessageSeverity.Info,
                     Localizer.Translate(Messages.tl()), null));
         }
 
         if (account?.Locked() == true)
-            findings.Add(new ValidationMessage(Messages.Jy(), Severity.Notice,
+            findings.Add(new ValidationMessage(Messages.Jy(), MessageSeverity.Notice,
                 Localizer.Translate(Messages.tM()), null));
 
         if (account?.Group() is not null && account.Group().IsRestricted())
-            findings.Add(new ValidationMessage(Messages.ja(), Severity.Info,
+            findings.Add(new ValidationMessage(Messages.ja(), MessageSeverity.Info,
                 Localizer.Translate(Messages.tm()), null));
 
         if (markedMainIds.Count > 0 || markedOtherIds.Count > 0)
@@ -469,7 +469,7 @@ public static class AdviceBuilder
             var allIds = new List<string>(markedMainIds);
             allIds.AddRange(markedOtherIds);
             details[Messages.Tq()] = TextUtilities.ToObjectList(allIds);
-            findings.Add(new ValidationMessage(Messages.tP(), Severity.Info,
+            findings.Add(new ValidationMessage(Messages.tP(), MessageSeverity.Info,
                 string.Join(Messages.EF(), parts.ToArray()), details));
         }
 
@@ -498,7 +498,7 @@ public static class AdviceBuilder
                     lines.Add(child.GetString(Messages.dX()) + Messages.EB() + child.GetString(Messages.hs()) + Messages.Eb());
                 text = Localizer.Format(Messages.tq(), FormatNumber(children.Count), string.Join(Messages.fL(), lines.ToArray()), Localizer.Translate(Messages.tR()));
             }
-            findings.Add(new ValidationMessage(Messages.tr(), Severity.Notice, text, details));
+            findings.Add(new ValidationMessage(Messages.tr(), MessageSeverity.Notice, text, details));
         }
 
         var comments = body?.Comments ?? new List<string>();
@@ -507,7 +507,7 @@ public static class AdviceBuilder
             var details = new DataBag();
             details[Messages.eW()] = TextUtilities.ToObjectList(comments);
             int count = comments.Count;
-            findings.Add(new ValidationMessage(Messages.tS(), Severity.Error,
+            findings.Add(new ValidationMessage(Messages.tS(), MessageSeverity.Error,
                 Localizer.Format(Localizer.IsSingular(count) ? Messages.tT() : Messages.ts(), TextUtilities.JoinList(comments)), details));
         }
 
@@ -527,18 +527,18 @@ public static class AdviceBuilder
                 items.Add(entry);
             details[Messages.fi()] = items;
             int count = nested.Count;
-            findings.Add(new ValidationMessage(Messages.tU(), Severity.Info,
+            findings.Add(new ValidationMessage(Messages.tU(), MessageSeverity.Info,
                 Localizer.Format(Localizer.IsSingular(count) ? Messages.tV() : Messages.tu(), FormatNumber(count), joined), details));
         }
         var participantCount = plan.Participants().Count;
         if (participantCount > 0)
             findings.Add(new ValidationMessage(
-                Messages.tv(), Severity.Info,
+                Messages.tv(), MessageSeverity.Info,
                 Localizer.Format(Localizer.IsSingular(participantCount) ? Messages.tw() : Messages.tW(), FormatNumber(participantCount)), null));
 
         if (records.Count == 0)
             findings.Add(new ValidationMessage(
-                Messages.IG(), Severity.Info,
+                Messages.IG(), MessageSeverity.Info,
                 Localizer.Translate(Messages.tX()), null));
 
         return PrefixFindings(findings);
@@ -555,10 +555,10 @@ public static class AdviceBuilder
         foreach (var finding in findings)
         {
             string prefix =
-                finding.Severity() == Severity.Error ? Messages.ng() :
-                finding.Severity() == Severity.Warning ? Messages.QB() :
-                finding.Severity() == Severity.Notice ? Messages.rf() :
-                finding.Severity() == Severity.Info ? Messages.rF() : Messages.re();
+                finding.Severity() == MessageSeverity.Error ? Messages.ng() :
+                finding.Severity() == MessageSeverity.Warning ? Messages.QB() :
+                finding.Severity() == MessageSeverity.Notice ? Messages.rf() :
+                finding.Severity() == MessageSeverity.Info ? Messages.rF() : Messages.re();
             keys.Add(prefix + Messages.rd() + finding.Code());
         }
 
@@ -629,12 +629,12 @@ public static class AdviceBuilder
             if (key.Length == 0) continue;
             if (!matchedNames.Contains(key) &&
                 !matchedAliases.Contains(TextUtilities.EncodeValue(TextUtilities.NormalizeClass(name)))) continue;
-            if (item.Owner() == JobType.Main)
+            if (item.Owner() == JobType.Disable)
             {
                 // Main dossiers count only when priority. Transfers count regardless.
                 if (item.IsPriority()) mainCount++;
             }
-            else if (item.Owner() == JobType.Transfer) transferCount++;
+            else if (item.Owner() == JobType.Move) transferCount++;
         }
 
         if (mainCount == 0) return;
@@ -653,7 +653,7 @@ public static class AdviceBuilder
         details[Messages.IC()] = transferCount;
 
         findings.Add(new ValidationMessage(
-            Messages.er(), Severity.Warning,
+            Messages.er(), MessageSeverity.Warning,
             Localizer.Format(Localizer.IsSingular(mainCount) ? Messages.Ua() : Messages.UA(),
                 string.Join(Localizer.Translate(Messages.UB()), names.ToArray()),
                 FormatNumber(mainCount), transferText, hint),
@@ -675,11 +675,11 @@ public static class AdviceBuilder
         var kinds = CollectionHelpers.CreateIgnoreCaseSet();
         foreach (var record in records)
         {
-            if (record.Domain() == StepKind.Create || record.Domain() == StepKind.Update)
+            if (record.Domain() == ActionKind.SyncObject || record.Domain() == ActionKind.RenamePage)
                 kinds.Add(Messages.iQ());
-            else if (record.Domain() == StepKind.Reset)
+            else if (record.Domain() == ActionKind.UpdateGroup)
                 kinds.Add(Messages.ir());
-            else if (record.Domain() == StepKind.Move)
+            else if (record.Domain() == ActionKind.EditPage)
                 kinds.Add(Messages.@is());
         }
 
@@ -713,7 +713,7 @@ public static class AdviceBuilder
                 details[Messages.Im()] = rights.GetString(Messages.Im()) ?? Messages.a();
                 details[Messages.PL()] = kind;
                 findings.Add(new ValidationMessage(
-                    Messages.Ub(), Severity.Error,
+                    Messages.Ub(), MessageSeverity.Error,
                     Localizer.Format(Messages.UC(), label, TextUtilities.ExtractName(rights.GetString(Messages.Im()))),
                     details));
             }
@@ -740,7 +740,7 @@ public static class AdviceBuilder
         {
             if (account.GetStatus() != 0 || account.GetScope() != 0) continue;
             var accountType = account.GetAccountType();
-            if (accountType != PeriodKind.Primary && accountType.GetValueOrDefault() != PeriodKind.Secondary) continue;
+            if (accountType != AccountIdKind.Root && accountType.GetValueOrDefault() != AccountIdKind.Named) continue;
 
             tally.StartLine++;
             string title = TextUtilities.TrimValue(account.GetTitle());

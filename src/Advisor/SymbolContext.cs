@@ -25,9 +25,9 @@ namespace Advisor
 
         public DirectoryAccount Handler;
 
-        public global::Access.w? StartPosition;
+        public global::Access.StartMarker? StartPosition;
 
-        public global::Access.X? EndPosition;
+        public global::Access.EndMarker? EndPosition;
 
         public bool IsAsync;
 

@@ -98,7 +98,7 @@ namespace Advisor
 						{
 							break;
 						}
-						if (student.GetScale() != PersonKind.Teacher)
+						if (student.GetScale() != EnrollmentStatus.Rejected)
 						{
 							string title = student.GetDescription() ?? Resources.Messages.a();
 							string value = student.GetFooter() ?? Resources.Messages.a();
@@ -129,7 +129,7 @@ namespace Advisor
 			{
 				foreach (Document2 student in eleves)
 				{
-					if (student.GetScale() != PersonKind.Teacher)
+					if (student.GetScale() != EnrollmentStatus.Rejected)
 					{
 						string source = student.GetSource() ?? Resources.Messages.a();
 						if (source.Trim().Length > 0)
@@ -152,7 +152,7 @@ namespace Advisor
 			{
 				// Only primary records with a title are indexed. A later record with the same
 				// title replaces an earlier one.
-				if (record.Kind() == ContactKind.Primary && record.Title != null)
+				if (record.Kind() == GroupRole.Prefixed && record.Title != null)
 				{
 					records[record.Title] = record;
 				}
@@ -254,7 +254,7 @@ namespace Advisor
 		/// </summary>
 		public static Document2 CreateStudent(string apprenantUid, string nom, string prenom, string sexe)
 		{
-			return new Document2(apprenantUid, 0, Resources.Messages.a(), prenom, prenom, Resources.Messages.a(), nom, Resources.Messages.a(), sexe, Resources.Messages.a(), Array.Empty<string>(), Resources.Messages.a(), Array.Empty<string>(), Resources.Messages.a(), default(CalendarDate?), EntryState.Default, PersonKind.Student, Array.Empty<string>(), Array.Empty<string>(), Array.Empty<string>(), null, default(CalendarDate?));
+			return new Document2(apprenantUid, 0, Resources.Messages.a(), prenom, prenom, Resources.Messages.a(), nom, Resources.Messages.a(), sexe, Resources.Messages.a(), Array.Empty<string>(), Resources.Messages.a(), Array.Empty<string>(), Resources.Messages.a(), default(CalendarDate?), DepartureStatus.Present, EnrollmentStatus.Valid, Array.Empty<string>(), Array.Empty<string>(), Array.Empty<string>(), null, default(CalendarDate?));
 		}
 
 		/// <summary>

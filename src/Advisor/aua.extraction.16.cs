@@ -8,7 +8,7 @@ namespace Advisor
     [global::Annotations.Bytes(0)]
     internal sealed class ReportLine
     {
-        public global::Access.LineKind Mode;
+        public global::Access.GroupRole Mode;
 
         public string Code = global::Resources.Messages.Empty();
 

@@ -7,7 +7,7 @@ namespace Advisor
     [global::Annotations.Bytes(0)]
     internal sealed class TableRow
     {
-        public global::Access.LineKind Kind;
+        public global::Access.GroupRole Kind;
 
         public string Name = global::Resources.Messages.Empty();
 

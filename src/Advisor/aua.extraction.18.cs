@@ -80,7 +80,7 @@ namespace Advisor
                 global::App.Accounts.Catalog catalog = global::Advisor.RuleHelper.BuildCatalog(eleves, dossier, settings, nextRecord.IsActive() ? global::Advisor.ValidationState.Invalid : global::Advisor.ValidationState.Valid);
                 // The mode comes from the options path label. An unknown label falls back to the
                 // default PlanMode.
-                global::Access.PlanMode mode = (global::Access.EnumLabels.LabelsForLowerH.FromLabel(state.Options.GetPath()) ?? default(global::Access.PlanMode));
+                global::Access.PlanMode mode = (global::Access.EnumLabels.LabelsForLowerH.FindCode(state.Options.GetPath()) ?? default(global::Access.PlanMode));
                 builder = global::Advisor.PlanBuilder.Create(eleves, catalog, dossier, settings, mode, state.Options, nextRecord);
             }
             // The note key is a link label, so it is mapped back to the identifier the profile
@@ -395,7 +395,7 @@ namespace Advisor
                 {
                     foreach (global::App.Accounts.Dossier item in submission.Links())
                     {
-                        if (item.Owner() == global::Access.JobType.Optional)
+                        if (item.Owner() == global::Access.JobType.Expire)
                         {
                             options.GetFlags().Remove(DescribeSource(item));
                         }

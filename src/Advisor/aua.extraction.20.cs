@@ -26,11 +26,11 @@ namespace Advisor
             {
                 if (item.IsPriority())
                 {
-                    if (item.Owner() == global::Access.JobType.Mandatory)
+                    if (item.Owner() == global::Access.JobType.Disable)
                     {
                         mandatoryCount++;
                     }
-                    else if (item.Owner() == global::Access.JobType.Optional)
+                    else if (item.Owner() == global::Access.JobType.Expire)
                     {
                         optionalCount++;
                     }
@@ -101,11 +101,11 @@ namespace Advisor
             int problemCount = 0;
             foreach (global::Models.ValidationMessage message in submission.Attachments())
             {
-                if (message.Severity() == global::Access.Severity.Error || message.Severity() == global::Access.Severity.Warning)
+                if (message.Severity() == global::Access.MessageSeverity.Error || message.Severity() == global::Access.MessageSeverity.Warning)
                 {
                     problemCount++;
                 }
-                if (message.Severity() == global::Access.Severity.Error)
+                if (message.Severity() == global::Access.MessageSeverity.Error)
                 {
                     bool confirmable = false;
                     foreach (string ruleId in global::Advisor.AdviceBuilder.RuleIds)

@@ -8,7 +8,7 @@ namespace Advisor
     [global::Annotations.Bytes(0)]
     internal sealed class CriterionInfo
     {
-        public global::Access.StepKind Definition;
+        public global::Access.ActionKind Definition;
 
         public int Position;
 
@@ -27,7 +27,7 @@ namespace Advisor
         [global::Annotations.Bytes(1)]
         public string Reference = global::Resources.Messages.Empty();
 
-        public CriterionInfo(global::Access.StepKind definition, int position, [global::Annotations.Bytes(1)] string libelle, global::App.Accounts.OptionalId options, global::Core.DataBag defaults, global::Core.DataBag overrides, global::Core.DataBag values, [global::Annotations.Bytes(1)] string refTri)
+        public CriterionInfo(global::Access.ActionKind definition, int position, [global::Annotations.Bytes(1)] string libelle, global::App.Accounts.OptionalId options, global::Core.DataBag defaults, global::Core.DataBag overrides, global::Core.DataBag values, [global::Annotations.Bytes(1)] string refTri)
         {
             this.Definition = definition;
             Position = position;

@@ -158,7 +158,7 @@ namespace AsyncCommands
     public sealed class PlanAdapter : IPlanAdapter
     {
         [ByteTag((byte)1)]
-        public PasswordEstimate MapPlan(Models.Document metier, PlanOptions contexte)
+        public PasswordEstimate MapPlan(Models.Document metier, PasswordStrength contexte)
         {
             return PasswordPolicy.Estimate(PasswordPolicy.FromRequest(metier), contexte);
         }
@@ -251,7 +251,7 @@ namespace AsyncCommands
           Catalog groupes,
           Models.Dossier instantane,
           RootSettings chiffrage,
-          ResultStatus categorieCible,
+          PlanMode categorieCible,
           [Bytes((byte)2)] RuleProfile? ajustements,
           DocumentRecord protection)
         {
@@ -492,10 +492,10 @@ namespace Directory
         /// idposte defaults to the given default, or to "centrale" when the default is null. An
         /// unknown label raises a field error on idposte.
         /// </summary>
-        private static ResultStatus ResolveStatus(DataBag charge, ParticipantSession conteneur, [Bytes((byte)2)] Submission? fichier, [Bytes((byte)2)] string? defaut)
+        private static PlanMode ResolveStatus(DataBag charge, ParticipantSession conteneur, [Bytes((byte)2)] Submission? fichier, [Bytes((byte)2)] string? defaut)
         {
             string poste = SyncHelpers.GetStringOrDefault(charge, "idposte", defaut ?? "centrale");
-            ResultStatus? statut = EnumLabels.LabelsForLowerH.Parse(poste);
+            PlanMode? statut = EnumLabels.LabelsForLowerH.FindCode(poste);
             if (!statut.HasValue)
             {
                 throw ServiceException.CreateForField("idposte");
@@ -504,7 +504,7 @@ namespace Directory
             // forces Simulation whatever post was requested.
             if (conteneur.IsConnected() || fichier != null && fichier.GetAuthor() == UploadSource.Test)
             {
-                return ResultStatus.Simulation;
+                return PlanMode.Simulation;
             }
             return statut.Value;
         }
@@ -522,7 +522,7 @@ namespace Directory
             RootSettings chiffrage = SyncHelpers.RequireCurrentPlan(conteneur);
             string sourceReference = SyncHelpers.GetRequiredString(charge, "sourceReference");
             Submission fichier = SyncHelpers.RequireFile(conteneur, sourceReference, false);
-            ResultStatus statut = ResolveStatus(charge, conteneur, fichier, null);
+            PlanMode statut = ResolveStatus(charge, conteneur, fichier, null);
             SyncHelpers.RequireReadyStatus(conteneur);
             // dureeLecture covers the snapshot load and the entry refresh. After the restart,
             // dureeCalcul covers everything up to PrepareSync.
@@ -538,7 +538,7 @@ namespace Directory
             // In Live mode, a non-default group with a recipient is authorized again and stored
             // back on the file. The keystore cannot be null here, because LoadSnapshot already
             // threw in that case.
-            if (chiffrage.Names().Mode() == SyncMode.Live
+            if (chiffrage.Names().Mode() == NamingLevel.Always
                 && !groupe.IsDefault()
                 && fichier.GetRecipient() != null)
             {
@@ -621,10 +621,10 @@ namespace Directory
             bool absenceObservation = SyncHelpers.GetBoolOrDefault(charge, "absenceObservation", false);
             // The default post is the plan's current level label. A connected session or a final
             // plan then forces Simulation.
-            ResultStatus statut = ResolveStatus(charge, conteneur, null, EnumLabels.GetLabel(calcul.Level()));
+            PlanMode statut = ResolveStatus(charge, conteneur, null, EnumLabels.GetLabel(calcul.Level()));
             if (conteneur.IsConnected() || plan.IsFinal())
             {
-                statut = ResultStatus.Simulation;
+                statut = PlanMode.Simulation;
             }
             DataBag parametres = charge.Clone();
             // idposte in the profile holds the resolved status, so a forced Simulation takes
@@ -807,21 +807,21 @@ namespace Directory
         /// Entries passed through Localizer.Translate depend on the localizer. The others are fixed
         /// codes.
         /// </summary>
-        private static readonly Dictionary<ReasonCode, string> ReasonLabels = new()
+        private static readonly Dictionary<JobType, string> ReasonLabels = new()
         {
-            { ReasonCode.Candidate, Localizer.Translate("candidat") },
-            { ReasonCode.ManualCandidate, "candidat_manuel" },
-            { ReasonCode.ManualAbsence, Localizer.Translate("absence_manuelle") },
-            { ReasonCode.SingleGroupSp, "sp_groupe_unique" },
-            { ReasonCode.SpecialMember, "membre_special" },
-            { ReasonCode.CuiChange, Localizer.Translate("changement_cui") },
-            { ReasonCode.ClassFilter, "filtre_classe" },
-            { ReasonCode.Scope, Localizer.Translate("scope") },
-            { ReasonCode.InvariantDuplicate, "doublon_invariant" },
-            { ReasonCode.CompletedPath, "parcours_termine" },
-            { ReasonCode.Diagnostic, Localizer.Translate("diagnostic") },
-            { ReasonCode.TerminalExit, Localizer.Translate("terminale_sortie") },
-            { ReasonCode.IdentifierScan, Localizer.Translate("scan_identifiant") }
+            { JobType.Pending, Localizer.Translate("candidat") },
+            { JobType.Create, "candidat_manuel" },
+            { JobType.Move, Localizer.Translate("absence_manuelle") },
+            { JobType.Rename, "sp_groupe_unique" },
+            { JobType.Reactivate, "membre_special" },
+            { JobType.Linked, Localizer.Translate("changement_cui") },
+            { JobType.Update, "filtre_classe" },
+            { JobType.NoClass, Localizer.Translate("scope") },
+            { JobType.Disable, "doublon_invariant" },
+            { JobType.Expire, "parcours_termine" },
+            { JobType.Scheduled, Localizer.Translate("diagnostic") },
+            { JobType.Unchanged, Localizer.Translate("terminale_sortie") },
+            { JobType.Ignored, Localizer.Translate("scan_identifiant") }
         };
     }
 
@@ -871,7 +871,7 @@ namespace Directory
             // the first one.
             foreach (ValidationMessage message in calcul.Attachments())
             {
-                if (message.Severity() == MessageSeverity.Blocking)
+                if (message.Severity() == MessageSeverity.Error)
                 {
                     bloquantes.Add(message);
                 }

@@ -157,7 +157,7 @@ namespace AsyncCommands
         {
             // No diagnostic when KindMessage is null. A valid licence that expires soon gives
             // Information, and any other kind gives Warning.
-            return KindMessage is string message ? new ValidationMessage(message, HasProblem ? SeverityLevel.Warning : SeverityLevel.Information, ErrorMessage, null) : null;
+            return KindMessage is string message ? new ValidationMessage(message, HasProblem ? MessageSeverity.Warning : MessageSeverity.Info, ErrorMessage, null) : null;
         }
 
         public static string KindLabel(LicenceErrorKind type)

@@ -51,10 +51,10 @@ namespace AsyncCommands
                 DataBag entry = item as DataBag;
                 if (entry != null)
                 {
-                    GroupProtection? protection = EnumLabels.LabelsForLowerL.A(entry.GetString(Resources.Messages.GH()));
+                    RestrictionReason? protection = EnumLabels.LabelsForLowerL.FindCode(entry.GetString(Resources.Messages.GH()));
                     // An unknown or missing protection label maps to None, and a missing name
                     // takes the resource default.
-                    list.Add(new NamedValue(entry.GetString(Resources.Messages.hs()) ?? Resources.Messages.a(), protection.GetValueOrDefault(GroupProtection.None)));
+                    list.Add(new NamedValue(entry.GetString(Resources.Messages.hs()) ?? Resources.Messages.a(), protection.GetValueOrDefault(RestrictionReason.Protected)));
                 }
             }
             // The fallback applies only when the entry listed no protections and its routing value

@@ -265,7 +265,7 @@ namespace Core
     /// An empty name does nothing. Each call builds a new store and refreshes it before writing, so
     /// every call starts from what was last saved.
     /// </summary>
-    public void Write(string name, string value, ReferenceType kind)
+    public void Write(string name, string value, ReferenceTarget kind)
     {
       if (string.IsNullOrEmpty(name))
       {
@@ -273,14 +273,14 @@ namespace Core
       }
       var store = new DocumentStore(fileSystem, Folder(), clock);
       var document = store.Refresh();
-      if (kind == ReferenceType.Account)
+      if (kind == ReferenceTarget.Locked)
       {
         var normalized = TextNormalizer.NormalizeWithMode(name, ViewMode.Table);
         foreach (var reference in document.Items())
         {
           // An account is skipped when an account reference already holds the normalized name,
           // compared ordinally. Other kinds are always upserted.
-          if (reference.Target() == ReferenceType.Account && string.Equals(reference.Value(), normalized, StringComparison.Ordinal))
+          if (reference.Target() == ReferenceTarget.Locked && string.Equals(reference.Value(), normalized, StringComparison.Ordinal))
           {
             return;
           }
@@ -296,7 +296,7 @@ namespace Core
     /// </summary>
     public static bool IsRecent(Reference reference, CalendarDate today)
     {
-      if (reference.Target() != ReferenceType.Account)
+      if (reference.Target() != ReferenceTarget.Locked)
       {
         return reference.Owner().ToDateTime().AddYears(2) > today.ToDateTime();
       }
@@ -365,7 +365,7 @@ namespace Core
         }
         var state = ResumeState.BuildState(paths, fileSystem, clock, name, info, true);
         var updated = DateTimeFormatting.TryParseDateTimeOffset(state.LastUpdate()) ?? fileSystem.GetLastWriteTime(file);
-        latest = new ActivityRecord(name, info.CountOf(EntryStatus.Pending), count.Value, updated, state.IsFresh(), state.ResumePath());
+        latest = new ActivityRecord(name, info.CountOf(EventKind.Pending), count.Value, updated, state.IsFresh(), state.ResumePath());
         // Later candidates are compared against the label time, not the updated time.
         latestTime = time;
       }

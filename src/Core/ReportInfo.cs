@@ -20,7 +20,7 @@ namespace Core
   /// </summary>
   internal sealed class ReportInfo
   {
-    private readonly Dictionary<string, EntryStatus> codes = new Dictionary<string, EntryStatus>(StringComparer.Ordinal);
+    private readonly Dictionary<string, EventKind> codes = new Dictionary<string, EventKind>(StringComparer.Ordinal);
 
     private readonly List<string> names = new List<string>();
 
@@ -30,7 +30,7 @@ namespace Core
 
     private static readonly Regex CompleteLinePattern = new Regex(Resources.Messages.aEy(), RegexOptions.CultureInvariant);
 
-    public Dictionary<string, EntryStatus> Codes()
+    public Dictionary<string, EventKind> Codes()
     {
       return codes;
     }
@@ -97,7 +97,7 @@ namespace Core
           continue;
         }
         var name = entry.GetString(Resources.Messages.adV()) ?? Resources.Messages.a();
-        var status = EnumLabels.LabelsForO.A(entry.GetString(Resources.Messages.Gd()));
+        var status = EnumLabels.LabelsForO.FindCode(entry.GetString(Resources.Messages.Gd()));
         if (name.Length == 0 || status == null)
         {
           continue;
@@ -113,19 +113,19 @@ namespace Core
         // line.
         if (name == Resources.Messages.JV())
         {
-          if (value == EntryStatus.AccessOpened)
+          if (value == EventKind.AccessOpened)
           {
             info.SetHasErrors(true);
           }
-          else if (value == EntryStatus.SessionOpened)
+          else if (value == EventKind.SessionOpened)
           {
             info.SetHasWarnings(true);
           }
-          else if (value == EntryStatus.ScriptStarted)
+          else if (value == EventKind.ScriptStarted)
           {
             info.Note = entry.GetString(Resources.Messages.GH()) ?? Resources.Messages.a();
           }
-          else if (value == EntryStatus.ScriptEnded)
+          else if (value == EventKind.ScriptEnded)
           {
             info.Note = null;
           }
@@ -174,7 +174,7 @@ namespace Core
     /// <summary>
     /// Each name counts once, by its latest status.
     /// </summary>
-    public int CountOf(EntryStatus status)
+    public int CountOf(EventKind status)
     {
       var count = 0;
       foreach (var value in this.Codes().Values)
@@ -189,7 +189,7 @@ namespace Core
 
     public int CountFailures()
     {
-      return this.CountOf(EntryStatus.Failed) + this.CountOf(EntryStatus.Rejected);
+      return this.CountOf(EventKind.Failed) + this.CountOf(EventKind.Rejected);
     }
   }
 
@@ -366,7 +366,7 @@ namespace Core
       foreach (var group in dossier.Lines())
       {
         var role = group.Role();
-        if (role.GetValueOrDefault() == GroupRole.None)
+        if (role.GetValueOrDefault() == GroupRole.Unrecognized)
         {
           continue;
         }
@@ -378,7 +378,7 @@ namespace Core
       }
       foreach (var record in submission.References())
       {
-        if (record.Domain() == RecordKind.Account)
+        if (record.Domain() == ActionKind.CreateGroup)
         {
           var limit = record.Limit();
           var domain = limit.GetString(Resources.Messages.dX()) ?? Resources.Messages.a();
@@ -386,7 +386,7 @@ namespace Core
           index.Add(BuildNameKey(limit.GetString(Resources.Messages.hs())), new Participant(domain, limit.GetString(Resources.Messages.hs()) ?? Resources.Messages.a(), distinguishedName, limit.GetString(Resources.Messages.PL()), limit.GetString(Resources.Messages.SQ())));
           continue;
         }
-        if (record.Domain() != RecordKind.Membership)
+        if (record.Domain() != ActionKind.UpdateAttribute)
         {
           continue;
         }

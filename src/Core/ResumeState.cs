@@ -325,18 +325,18 @@ namespace Core
         /// <summary>
         /// Every kind outside the three listed maps to the same outcome, as in DescribeKind.
         /// </summary>
-        public static global::Access.O KindToOutcome(global::Access.ResultStatus kind)
+        public static global::Access.EventKind KindToOutcome(global::Access.ResultStatus kind)
         {
             switch (kind)
             {
                 case global::Access.ResultStatus.A:
-                    return global::Access.O.B;
+                    return global::Access.EventKind.B;
                 case global::Access.ResultStatus.a:
-                    return global::Access.O.b;
+                    return global::Access.EventKind.b;
                 case global::Access.ResultStatus.B:
-                    return global::Access.O.c;
+                    return global::Access.EventKind.Rejected;
                 default:
-                    return global::Access.O.C;
+                    return global::Access.EventKind.Failed;
             }
         }
 
@@ -344,22 +344,22 @@ namespace Core
         /// Translation runs once, when the type is initialized, not on each lookup. Some entries
         /// are raw resource values that are never translated.
         /// </summary>
-        public static readonly System.Collections.Generic.IReadOnlyDictionary<global::Access.j, string> KindLabels = new System.Collections.Generic.Dictionary<global::Access.j, string>
+        public static readonly System.Collections.Generic.IReadOnlyDictionary<global::Access.ActionKind, string> KindLabels = new System.Collections.Generic.Dictionary<global::Access.ActionKind, string>
         {
-            [global::Access.j.A] = global::App.Commands.Localizer.Translate(Resources.Messages.aEl()),
-            [global::Access.j.a] = global::App.Commands.Localizer.Translate(Resources.Messages.aEM()),
-            [global::Access.j.B] = global::App.Commands.Localizer.Translate(Resources.Messages.aEm()),
-            [global::Access.j.b] = Resources.Messages.aEN(),
-            [global::Access.j.C] = Resources.Messages.iA(),
-            [global::Access.j.c] = global::App.Commands.Localizer.Translate(Resources.Messages.aEn()),
-            [global::Access.j.D] = Resources.Messages.aEO(),
-            [global::Access.j.d] = global::App.Commands.Localizer.Translate(Resources.Messages.aEo()),
-            [global::Access.j.E] = global::App.Commands.Localizer.Translate(Resources.Messages.aEP()),
-            [global::Access.j.e] = global::App.Commands.Localizer.Translate(Resources.Messages.aEp()),
-            [global::Access.j.F] = global::App.Commands.Localizer.Translate(Resources.Messages.aEQ()),
-            [global::Access.j.f] = Resources.Messages.iC(),
-            [global::Access.j.G] = Resources.Messages.ic(),
-            [global::Access.j.g] = global::App.Commands.Localizer.Translate(Resources.Messages.aEq())
+            [global::Access.ActionKind.FindOrCreateContainer] = global::App.Commands.Localizer.Translate(Resources.Messages.aEl()),
+            [global::Access.ActionKind.CreateGroup] = global::App.Commands.Localizer.Translate(Resources.Messages.aEM()),
+            [global::Access.ActionKind.UpdateAttribute] = global::App.Commands.Localizer.Translate(Resources.Messages.aEm()),
+            [global::Access.ActionKind.UpdateObject] = Resources.Messages.aEN(),
+            [global::Access.ActionKind.RenamePage] = Resources.Messages.iA(),
+            [global::Access.ActionKind.EditPage] = global::App.Commands.Localizer.Translate(Resources.Messages.aEn()),
+            [global::Access.ActionKind.SyncObject] = Resources.Messages.aEO(),
+            [global::Access.ActionKind.UpdateGroup] = global::App.Commands.Localizer.Translate(Resources.Messages.aEo()),
+            [global::Access.ActionKind.ModifyObject] = global::App.Commands.Localizer.Translate(Resources.Messages.aEP()),
+            [global::Access.ActionKind.SyncMembers] = global::App.Commands.Localizer.Translate(Resources.Messages.aEp()),
+            [global::Access.ActionKind.SyncAllMembers] = global::App.Commands.Localizer.Translate(Resources.Messages.aEQ()),
+            [global::Access.ActionKind.SavePage] = Resources.Messages.iC(),
+            [global::Access.ActionKind.DeletePage] = Resources.Messages.ic(),
+            [global::Access.ActionKind.ResolveDirectory] = global::App.Commands.Localizer.Translate(Resources.Messages.aEq())
         };
     }
 
@@ -469,7 +469,7 @@ namespace Core
             string key;
             // For this domain the lookup key comes from a name in the limit bag, not from the
             // record key.
-            if (record.Domain() == global::Access.j.a)
+            if (record.Domain() == global::Access.ActionKind.CreateGroup)
             {
                 key = EntryIndex.BuildNameKey(record.Limit().GetString(Resources.Messages.hs()));
             }
@@ -545,7 +545,7 @@ namespace Core
             // Falls back to the enum label when KindLabels has no entry for the domain.
             mapping.Title(Messages.KindLabels.TryGetValue(record.Domain(), out kindLabel) ? kindLabel : global::Access.EnumLabels.GetLabel(record.Domain()));
             DataBag limit = record.Limit();
-            if (record.Domain() == global::Access.j.A)
+            if (record.Domain() == global::Access.ActionKind.FindOrCreateContainer)
             {
                 string name = ReadString(limit, Resources.Messages.dX());
                 mapping.Label(name);
@@ -558,12 +558,12 @@ namespace Core
 
             // These four domains take their fields from the participant. Only the last one
             // resolves the domain id from the opened side of the dossier.
-            if (record.Domain() == global::Access.j.a || record.Domain() == global::Access.j.B || record.Domain() == global::Access.j.e || record.Domain() == global::Access.j.F)
+            if (record.Domain() == global::Access.ActionKind.CreateGroup || record.Domain() == global::Access.ActionKind.UpdateAttribute || record.Domain() == global::Access.ActionKind.SyncMembers || record.Domain() == global::Access.ActionKind.SyncAllMembers)
             {
                 global::App.Accounts.Participant participant = ResolveParticipant(index, record);
                 mapping.Label(participant.Second());
                 mapping.Comment(participant.First());
-                mapping.Status(ResolveDomainId(dossiers, record, participant, record.Domain() == global::Access.j.F));
+                mapping.Status(ResolveDomainId(dossiers, record, participant, record.Domain() == global::Access.ActionKind.SyncAllMembers));
                 mapping.Detail(participant.Third());
                 return mapping;
             }
@@ -583,7 +583,7 @@ namespace Core
             DataBag end = record.End;
             // Label fallbacks run in order: beneficiary name (end bag for this one domain), then
             // the closed bag, then the limit bag. The first non-empty value wins.
-            mapping.Label(record.Domain() != global::Access.j.D ? (beneficiary?.Name() ?? Resources.Messages.a()) : ReadString(end, Resources.Messages.hs()));
+            mapping.Label(record.Domain() != global::Access.ActionKind.SyncObject ? (beneficiary?.Name() ?? Resources.Messages.a()) : ReadString(end, Resources.Messages.hs()));
             if (mapping.Label().Length == 0)
             {
                 mapping.Label(ReadString(closed, Resources.Messages.hs()));
@@ -610,7 +610,7 @@ namespace Core
             // bag without the key gives the default value.
             mapping.Status(closed is null ? (beneficiary?.Classification ?? Resources.Messages.a()) : ReadString(closed, Resources.Messages.dY()));
             // This domain returns before Reference is set, so Reference keeps its default.
-            if (record.Domain() == global::Access.j.D)
+            if (record.Domain() == global::Access.ActionKind.SyncObject)
             {
                 mapping.Detail(JoinIdentity(ReadString(end, Resources.Messages.hT()), ReadString(end, Resources.Messages.IM())));
                 return mapping;
@@ -630,7 +630,7 @@ namespace Core
 
             mapping.Reference(JoinIdentity(firstName, lastName));
             // These two domains stop after Reference, so Detail keeps its default.
-            if (record.Domain() == global::Access.j.G || record.Domain() == global::Access.j.g)
+            if (record.Domain() == global::Access.ActionKind.DeletePage || record.Domain() == global::Access.ActionKind.ResolveDirectory)
             {
                 return mapping;
             }
@@ -652,13 +652,13 @@ namespace Core
             mapping.Detail(JoinIdentity(delegateFirstName, delegateLastName));
             // Title is overridden only for this domain, and only when a dossier was found. Other
             // owners keep the kind label.
-            if (record.Domain() == global::Access.j.c && dossier is not null)
+            if (record.Domain() == global::Access.ActionKind.EditPage && dossier is not null)
             {
-                if (dossier.Owner() == global::Access.i.B)
+                if (dossier.Owner() == global::Access.JobType.Move)
                 {
                     mapping.Title(Messages.TimeoutDetail());
                 }
-                else if (dossier.Owner() == global::Access.i.b)
+                else if (dossier.Owner() == global::Access.JobType.Rename)
                 {
                     mapping.Title(Resources.Messages.Iz());
                 }

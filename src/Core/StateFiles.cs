@@ -135,7 +135,7 @@ namespace Core
             foreach (global::Models.DirectoryAccount account in dossier.Headers())
             {
                 // Only accounts in these two states are exported.
-                if (account.GetStatus() == global::Access.L.A || account.GetStatus() == global::Access.L.a)
+                if (account.GetStatus() == global::Access.AccountCategory.Student || account.GetStatus() == global::Access.AccountCategory.Staff)
                 {
                     accounts.Add(account);
                     // The account id is appended after the normalized name, so accounts with equal

@@ -159,8 +159,8 @@ namespace Directory
             int an;
             // Without a certificate the level is taken from 0.
             an = am == null ? 0 : (int)am.Names().Value();
-            global::Access.Level ah;
-            ah = (global::Access.Level)an;
+            global::Access.PasswordStrength ah;
+            ah = (global::Access.PasswordStrength)an;
             try
             {
                 global::Access.PasswordEstimate ak;
@@ -216,25 +216,25 @@ namespace Directory
         /// exceeds one. Special ignores ab, and every kind not listed, None included, falls to the
         /// default pair.
         /// </summary>
-        private static string GetKindLabel(global::Access.ItemKind aa, bool ab)
+        private static string GetKindLabel(global::Access.RestrictionReason aa, bool ab)
         {
             switch (aa)
             {
-                case global::Access.ItemKind.Special:
+                case global::Access.RestrictionReason.Excluded:
                     return global::App.Commands.Localizer.Translate(Messages._l116008_a5045533ec1c3c850_aB);
-                case global::Access.ItemKind.Primary:
-                case global::Access.ItemKind.Secondary:
+                case global::Access.RestrictionReason.BuiltIn:
+                case global::Access.RestrictionReason.Critical:
                     return ab ? global::App.Commands.Localizer.Translate(Messages._l116009_a36aa4139f7bc38ef_aB) : global::App.Commands.Localizer.Translate(Messages._l116010_a19993eb3a530a80c_aB);
-                case global::Access.ItemKind.Standard:
+                case global::Access.RestrictionReason.Privileged:
                     return ab ? global::App.Commands.Localizer.Translate(Messages._l116011_ad1f784cce22ac58f_aB) : global::App.Commands.Localizer.Translate(Messages._l116012_a3ed20811ec4bd24c_aB);
                 default:
                     return ab ? global::App.Commands.Localizer.Translate(Messages._l116013_af748ea63bd2a3ebb_aB) : global::App.Commands.Localizer.Translate(Messages._l116014_ab7153ca067f21a60_aB);
             }
         }
 
-        private static List<KeyValuePair<global::Access.ItemKind, List<string>>> GroupByKind(global::AsyncCommands.UserEntry aa)
+        private static List<KeyValuePair<global::Access.RestrictionReason, List<string>>> GroupByKind(global::AsyncCommands.UserEntry aa)
         {
-            var ab = new List<KeyValuePair<global::Access.ItemKind, List<string>>>();
+            var ab = new List<KeyValuePair<global::Access.RestrictionReason, List<string>>>();
             foreach (global::Reporting.NamedValue ad in aa.Groups())
             {
                 // Entries with an empty name are dropped.
@@ -242,7 +242,7 @@ namespace Directory
                 // Kind 0 maps to Standard and Secondary merges into Primary, so the two never form
                 // separate groups. Groups keep the order in which they first appear, names keep
                 // input order, and duplicates are kept.
-                global::Access.ItemKind ae = ad.GetValue() == 0 ? global::Access.ItemKind.Standard : ad.GetValue() == global::Access.ItemKind.Secondary ? global::Access.ItemKind.Primary : ad.GetValue();
+                global::Access.RestrictionReason ae = ad.GetValue() == 0 ? global::Access.RestrictionReason.Privileged : ad.GetValue() == global::Access.RestrictionReason.Critical ? global::Access.RestrictionReason.BuiltIn : ad.GetValue();
                 List<string> af = null;
                 foreach (var ah in ab)
                 {
@@ -251,7 +251,7 @@ namespace Directory
                 if (af == null)
                 {
                     af = new List<string>();
-                    ab.Add(new KeyValuePair<global::Access.ItemKind, List<string>>(ae, af));
+                    ab.Add(new KeyValuePair<global::Access.RestrictionReason, List<string>>(ae, af));
                 }
                 af.Add(ad.GetName());
             }
@@ -349,10 +349,10 @@ namespace Directory
                     }
                     if (ap.Count <= 1)
                     {
-                        global::Access.ItemKind at = global::Access.ItemKind.None;
+                        global::Access.RestrictionReason at = global::Access.RestrictionReason.Protected;
                         string[] au = new string[0];
                         {
-                            foreach (KeyValuePair<global::Access.ItemKind, List<string>> aw in ap)
+                            foreach (KeyValuePair<global::Access.RestrictionReason, List<string>> aw in ap)
                             {
                                 {
                                     var av = aw;
@@ -375,7 +375,7 @@ namespace Directory
                     {
                         var ay = new List<string>();
                         {
-                            foreach (KeyValuePair<global::Access.ItemKind, List<string>> az in ap)
+                            foreach (KeyValuePair<global::Access.RestrictionReason, List<string>> az in ap)
                             {
                                 ay.Add(string.Join(Messages._l334_a11bc68a97468bc9a_aB, az.Value.ToArray()) + Messages._l428_a1601965e2f8651a8_aB + GetKindLabel(az.Key, az.Value.Count > 1) + Messages._l2547_ac837ee25ad1b4280_aB);
                             }
@@ -424,7 +424,7 @@ namespace Directory
             ag = false;
             // A random key is created and applied only when the session has none and the session
             // reports none for these settings. The result tells the caller whether that happened.
-            if (ab.Keystore == null && SyncHelpers.RequireSession(ab).CheckKey(ad, null) == global::Access.Outcome.NotFound)
+            if (ab.Keystore == null && SyncHelpers.RequireSession(ab).CheckKey(ad, null) == global::Access.ProvisionStatus.Absent)
             {
                 SyncHelpers.ApplyRecord(ab, global::App.Commands.SigningKey.FromRandom(ab.GetNotifier()));
                 ag = true;
@@ -894,7 +894,7 @@ namespace Directory
                 // A revision of 0 or above 10 raises a warning.
                 if (ac.Revision() == 0 || ac.Revision() > 10) ap.Add(CreateWarning(Messages._l16190_a67ada1bb870c2626_aB, Messages._l16178_acb57b6db8e3a2e38_aB, global::App.Commands.Localizer.Translate(Messages._l16191_a10f0f467f4807ad2_aB)));
             }
-            if (ae == global::Access.Outcome.Conflict) ap.Add(CreateWarning(Messages._l16192_a667cc6b057486f11_aB, Messages._l16178_acb57b6db8e3a2e38_aB, global::App.Commands.Localizer.Translate(Messages._l16193_a3ab13bf5d6f47d71_aB)));
+            if (ae == global::Access.ProvisionStatus.Foreign) ap.Add(CreateWarning(Messages._l16192_a667cc6b057486f11_aB, Messages._l16178_acb57b6db8e3a2e38_aB, global::App.Commands.Localizer.Translate(Messages._l16193_a3ab13bf5d6f47d71_aB)));
             ag[Messages._l16132_a97d302e221c35cb3_aB] = ap;
             ag[Messages._l16194_aa11bf03c199a872a_aB] = ab.GetLogger();
             ag[Messages._l16195_aa5250baacd049cc4_aB] = new List<object>((IEnumerable<object>)DefaultFields);

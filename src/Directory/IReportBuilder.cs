@@ -14,7 +14,7 @@ namespace Directory {
 		/// Requires a Catalog, and among these methods only BuildReport returns one, so BuildReport
 		/// must be called first.
 		/// </summary>
-		App.Accounts.Submission BuildAdjustedReport(IReadOnlyList<Models.Document2> documents, App.Accounts.Catalog catalog, Models.Dossier dossier, Models.RootSettings settings, Access.h access, [Bytes((byte) 2)] Models.RuleProfile ajustements, Models.DocumentRecord record);
+		App.Accounts.Submission BuildAdjustedReport(IReadOnlyList<Models.Document2> documents, App.Accounts.Catalog catalog, Models.Dossier dossier, Models.RootSettings settings, Access.PlanMode access, [Bytes((byte) 2)] Models.RuleProfile ajustements, Models.DocumentRecord record);
 		App.Accounts.Submission BuildReportForName(string name, Models.Dossier dossier, Models.RootSettings settings, Models.DocumentRecord record);
 		/// <summary>
 		/// The caller passes in the existing Submission and a RuleProfile. The method does not look
@@ -48,7 +48,7 @@ namespace Directory {
 		string Label { get; }
 		[return: Bytes((byte) 2)]
 		string ReadValue(string name);
-		Access.PathState ResolveKind(string name);
+		Access.TypeSupport ResolveKind(string name);
 		DirectoryListing CreateEntry(string name, string container, bool flag);
 		void Assign(string name, string value);
 		void Update(string name, string value);
@@ -60,7 +60,7 @@ namespace Directory {
 		Core.L Settings { get; }
 		ValidationResult Snapshot();
 		void Remove(string name);
-		void SetValue(string name, Access.y value);
+		void SetValue(string name, Access.MessageKind value);
 		void Execute(string name, [Bytes((byte) 2)] string commande);
 		void Reset(int value);
 	}

@@ -162,10 +162,10 @@ namespace Directory {
 
                 string dossierDonnees = hote.Label;
                 if (hote.IsReadOnly) {
-                    PathState etat = hote.ResolveKind(dossierDonnees);
+                    TypeSupport etat = hote.ResolveKind(dossierDonnees);
                     // Only Protected and Unavailable stop the run here; the base and reports
                     // folders below must be exactly Ok.
-                    if (etat == PathState.Protected || etat == PathState.Unavailable) {
+                    if (etat == TypeSupport.Reseau || etat == TypeSupport.Amovible) {
                         hote.Execute(Localizer.Format(Messages.ERR_PORTABLE_DOSSIER_PROTEGE, new object[] { dossierDonnees }), null);
                         return 1;
                     }
@@ -197,8 +197,8 @@ namespace Directory {
 
                 if (hote.IsReadOnly) {
                     foreach (string dossier in new string[] { chemins.BaseDirectory, chemins.ReportsDirectory }) {
-                        PathState etatDossier = hote.ResolveKind(dossier);
-                        if (etatDossier != PathState.Ok) {
+                        TypeSupport etatDossier = hote.ResolveKind(dossier);
+                        if (etatDossier != TypeSupport.Fixe) {
                             hote.Execute(Localizer.Format(Messages.ERR_DOSSIER_INACCESSIBLE, new object[] { dossier, EnumLabels.GetLabel(etatDossier) }), null);
                             return 1;
                         }

@@ -415,18 +415,18 @@ namespace Directory
         /// un état non confirmé compte comme prêt quand la session est
         /// connectée et porte une clé.
         /// </summary>
-        public static ReadinessState ComputeStatus(ParticipantSession session)
+        public static ProvisionStatus ComputeStatus(ParticipantSession session)
         {
             // Without session settings, the defaults are rebuilt from the resources on every call.
             RootSettings settings = session.Certificate ?? RootSettings.FromBag(BuildDefaultSettings());
             // RequireSession throws when the session has no directory, so no status is computed
             // without one.
-            ReadinessState state = RequireSession(session).a(settings, session.Keystore);
+            ProvisionStatus state = RequireSession(session).a(settings, session.Keystore);
             // Unconfirmed is upgraded only when both the connection and the key are present. If
             // either is missing it stays Unconfirmed.
-            if (state == ReadinessState.Unconfirmed && session.IsConnected() && session.Keystore != null)
+            if (state == ProvisionStatus.ForeignWithKey && session.IsConnected() && session.Keystore != null)
             {
-                return ReadinessState.Ready;
+                return ProvisionStatus.Ok;
             }
             return state;
         }
@@ -435,7 +435,7 @@ namespace Directory
         /// État prêt à écrire : absence de clé, état non défini ou invalide
         /// et état non confirmé sont refusés.
         /// </summary>
-        public static ReadinessState RequireReadyStatus(ParticipantSession session)
+        public static ProvisionStatus RequireReadyStatus(ParticipantSession session)
         {
             // The key is checked before the state is computed. A missing key therefore gives this
             // refusal even when ComputeStatus would have thrown for a missing directory.
@@ -443,14 +443,14 @@ namespace Directory
             {
                 throw CreateException(Resources.Messages.hP(), Labels.Heading(), 200, null);
             }
-            ReadinessState state = ComputeStatus(session);
-            if (state == ReadinessState.Unset || state == ReadinessState.Invalid)
+            ProvisionStatus state = ComputeStatus(session);
+            if (state == ProvisionStatus.Absent || state == ProvisionStatus.KeyMismatch)
             {
                 throw CreateException(Resources.Messages.hP(), Labels.Heading(), 200, null);
             }
             // A key is known to be present here, so Unconfirmed at this point means the session is
             // not connected.
-            if (state == ReadinessState.Unconfirmed)
+            if (state == ProvisionStatus.ForeignWithKey)
             {
                 throw CreateException(Resources.Messages.hp(), Labels.Caption(), 200, null);
             }
@@ -554,7 +554,7 @@ namespace Directory
                 // Default here is the zero value of each enum. Accounts of any other kind are
                 // ignored even when they match on status and scope.
                 if (account.GetStatus() == default && account.GetScope() == default
-                    && (account.GetAccountType() == AccountKind.Primary || account.GetAccountType() == AccountKind.Secondary))
+                    && (account.GetAccountType() == AccountIdKind.Root || account.GetAccountType() == AccountIdKind.Named))
                 {
                     count++;
                 }
@@ -807,11 +807,11 @@ namespace Directory
                 // tallied.
                 if (entry.IsPriority())
                 {
-                    if (entry.Owner() == EntryState.Blocked)
+                    if (entry.Owner() == JobType.Disable)
                     {
                         blockedCount++;
                     }
-                    else if (entry.Owner() == EntryState.Rejected)
+                    else if (entry.Owner() == JobType.Expire)
                     {
                         rejectedCount++;
                     }
@@ -819,7 +819,7 @@ namespace Directory
             }
             // A refused plan still receives the messages but neither note; the counts above then
             // go unused.
-            if (plan.Status() == PlanStatus.Refused)
+            if (plan.Status() == ItemType.Linked)
             {
                 return plan.WithAttachments(messages, null, null);
             }
@@ -899,7 +899,7 @@ namespace Directory
         {
             RootSettings settings = RequireCurrentPlan(session);
             // Any mode other than Enabled returns the same plan instance unchanged.
-            if (settings.Names().b() != CheckMode.Enabled)
+            if (settings.Names().b() != NamingLevel.Template)
             {
                 return plan;
             }

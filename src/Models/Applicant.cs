@@ -91,7 +91,7 @@ public sealed class Applicant : Serializable2
          reader.GetStringOrNull(Messages.ht()),
          reader.GetStringOrNull(Messages.aFV()),
          reader.GetNullableBool(Messages.lC()),
-         reader.GetItems<ApplicantCategory>(Messages.Gd(), EnumLabels.LabelsForLowerO.A),
+         reader.GetItems<ApplicantCategory>(Messages.Gd(), EnumLabels.LabelsForLowerO.FindCode),
          reader.GetStringOrNull(Messages.dX()),
          reader.GetStringOrNull(Messages.dx())
       );

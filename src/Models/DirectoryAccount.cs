@@ -46,7 +46,7 @@ namespace Models
 
     private readonly string officeLocation;
 
-    private readonly AccountKind? accountType;
+    private readonly AccountIdKind? accountType;
 
     private readonly string manager;
 
@@ -66,11 +66,11 @@ namespace Models
 
     private readonly IReadOnlyList<Guid> managedGroups;
 
-    private readonly StatusCode status;
+    private readonly AccountCategory status;
 
     private readonly bool temporary;
 
-    private readonly RoleKind? role;
+    private readonly RestrictionReason? role;
 
     private readonly bool blocked;
 
@@ -186,7 +186,7 @@ namespace Models
     }
 
     [SpecialName]
-    public AccountKind? GetAccountType()
+    public AccountIdKind? GetAccountType()
     {
       return this.accountType;
     }
@@ -249,7 +249,7 @@ namespace Models
     }
 
     [SpecialName]
-    public StatusCode GetStatus()
+    public AccountCategory GetStatus()
     {
       return this.status;
     }
@@ -261,7 +261,7 @@ namespace Models
     }
 
     [SpecialName]
-    public RoleKind? GetRole()
+    public RestrictionReason? GetRole()
     {
       return this.role;
     }
@@ -315,15 +315,15 @@ namespace Models
     string surname, string email,
     string phone, string title,
     string department, bool disabled,
-    string officeLocation, AccountKind? accountType,
+    string officeLocation, AccountIdKind? accountType,
     string manager, bool mailEnabled,
     CalendarDate? expiry, string homeFolder,
     IReadOnlyList<string> cles,
     IReadOnlyList<string> clesClaires,
     string note, bool? active,
     IReadOnlyList<Guid> groupesGeres,
-    StatusCode status, bool temporary,
-    RoleKind? role, bool blocked,
+    AccountCategory status, bool temporary,
+    RestrictionReason? role, bool blocked,
     string city, string region,
     string country, string zipCode,
     CalendarDate? lastLogon)
@@ -374,7 +374,7 @@ namespace Models
       // GetStringOrNull. Scope and status use GetItems because their fields are not nullable.
       // Account type and role use GetItemsOrNull to match their nullable fields. Each enum is
       // parsed from text by its own EnumLabels parser.
-      return new DirectoryAccount(reader.GetGuid(Resources.Messages.AccountIdKey()), reader.GetString(Resources.Messages.SecurityIdKey()), reader.GetInt(Resources.Messages.SequenceKey()), reader.GetString(Resources.Messages.DistinguishedNameKey()), reader.GetString(Resources.Messages.ParentPathKey()), reader.GetItems<ScopeKind>(Resources.Messages.ScopeKey(), new Func<string, ScopeKind?>(EnumLabels.LabelsForM.Parse)), reader.GetString(Resources.Messages.SamAccountNameKey()), reader.GetStringOrNull(Resources.Messages.DisplayNameKey()), reader.GetString(Resources.Messages.CommonNameKey()), reader.GetStringOrNull(Resources.Messages.SurnameKey()), reader.GetStringOrNull(Resources.Messages.EmailKey()), reader.GetStringOrNull(Resources.Messages.PhoneKey()), reader.GetStringOrNull(Resources.Messages.TitleKey()), reader.GetStringOrNull(Resources.Messages.DepartmentKey()), reader.GetBool(Resources.Messages.DisabledKey()), reader.GetStringOrNull(Resources.Messages.OfficeLocationKey()), reader.GetItemsOrNull<AccountKind>(Resources.Messages.AccountTypeKey(), new Func<string, AccountKind?>(EnumLabels.LabelsForLowerK.Parse)), reader.GetStringOrNull(Resources.Messages.ManagerKey()), reader.GetBool(Resources.Messages.MailEnabledKey()), reader.GetEnumOrNull(Resources.Messages.ExpiryKey()), reader.GetStringOrNull(Resources.Messages.HomeFolderKey()), reader.GetStringList(Resources.Messages.MemberOfKey()), reader.GetStringList(Resources.Messages.PlainKeysKey()), reader.GetStringOrNull(Resources.Messages.NoteKey()), reader.GetNullableBool(Resources.Messages.ActiveKey()), reader.GetGuidList(Resources.Messages.ManagedGroupsKey()), reader.GetItems<StatusCode>(Resources.Messages.StatusKey(), new Func<string, StatusCode?>(EnumLabels.LabelsForL.Parse)), reader.GetBool(Resources.Messages.TemporaryKey()), reader.GetItemsOrNull<RoleKind>(Resources.Messages.RoleKey(), new Func<string, RoleKind?>(EnumLabels.LabelsForLowerL.Parse)), reader.GetBool(Resources.Messages.BlockedKey()), reader.GetStringOrNull(Resources.Messages.CityKey()), reader.GetStringOrNull(Resources.Messages.RegionKey()), reader.GetStringOrNull(Resources.Messages.CountryKey()), reader.GetStringOrNull(Resources.Messages.ZipCodeKey()), reader.GetEnumOrNull(Resources.Messages.LastLogonKey()));
+      return new DirectoryAccount(reader.GetGuid(Resources.Messages.AccountIdKey()), reader.GetString(Resources.Messages.SecurityIdKey()), reader.GetInt(Resources.Messages.SequenceKey()), reader.GetString(Resources.Messages.DistinguishedNameKey()), reader.GetString(Resources.Messages.ParentPathKey()), reader.GetItems<ScopeKind>(Resources.Messages.ScopeKey(), new Func<string, ScopeKind?>(EnumLabels.LabelsForM.FindCode)), reader.GetString(Resources.Messages.SamAccountNameKey()), reader.GetStringOrNull(Resources.Messages.DisplayNameKey()), reader.GetString(Resources.Messages.CommonNameKey()), reader.GetStringOrNull(Resources.Messages.SurnameKey()), reader.GetStringOrNull(Resources.Messages.EmailKey()), reader.GetStringOrNull(Resources.Messages.PhoneKey()), reader.GetStringOrNull(Resources.Messages.TitleKey()), reader.GetStringOrNull(Resources.Messages.DepartmentKey()), reader.GetBool(Resources.Messages.DisabledKey()), reader.GetStringOrNull(Resources.Messages.OfficeLocationKey()), reader.GetItemsOrNull<AccountIdKind>(Resources.Messages.AccountTypeKey(), new Func<string, AccountIdKind?>(EnumLabels.LabelsForLowerK.FindCode)), reader.GetStringOrNull(Resources.Messages.ManagerKey()), reader.GetBool(Resources.Messages.MailEnabledKey()), reader.GetEnumOrNull(Resources.Messages.ExpiryKey()), reader.GetStringOrNull(Resources.Messages.HomeFolderKey()), reader.GetStringList(Resources.Messages.MemberOfKey()), reader.GetStringList(Resources.Messages.PlainKeysKey()), reader.GetStringOrNull(Resources.Messages.NoteKey()), reader.GetNullableBool(Resources.Messages.ActiveKey()), reader.GetGuidList(Resources.Messages.ManagedGroupsKey()), reader.GetItems<AccountCategory>(Resources.Messages.StatusKey(), new Func<string, AccountCategory?>(EnumLabels.LabelsForL.FindCode)), reader.GetBool(Resources.Messages.TemporaryKey()), reader.GetItemsOrNull<RestrictionReason>(Resources.Messages.RoleKey(), new Func<string, RestrictionReason?>(EnumLabels.LabelsForLowerL.FindCode)), reader.GetBool(Resources.Messages.BlockedKey()), reader.GetStringOrNull(Resources.Messages.CityKey()), reader.GetStringOrNull(Resources.Messages.RegionKey()), reader.GetStringOrNull(Resources.Messages.CountryKey()), reader.GetStringOrNull(Resources.Messages.ZipCodeKey()), reader.GetEnumOrNull(Resources.Messages.LastLogonKey()));
     }
 
     public void Write(JsonWriter writer, bool nested)
@@ -387,7 +387,7 @@ namespace Models
       writer.WriteName(Resources.Messages.SequenceKey()).Write(this.GetSequence());
       writer.WriteName(Resources.Messages.DistinguishedNameKey()).WriteString(this.DistinguishedName);
       writer.WriteName(Resources.Messages.ParentPathKey()).WriteString(this.ParentPath);
-      // Scope is written as its text label. Read turns it back with EnumLabels.LabelsForM.Parse,
+      // Scope is written as its text label. Read turns it back with EnumLabels.LabelsForM.FindCode,
       // so GetLabel and that parser must agree on every ScopeKind value.
       writer.WriteName(Resources.Messages.ScopeKey()).WriteString(EnumLabels.GetLabel(this.GetScope()));
       writer.WriteName(Resources.Messages.SamAccountNameKey()).WriteString(this.SamAccountName);
@@ -403,7 +403,7 @@ namespace Models
       // An unset account type still writes its key, with a null value, rather than leaving the key
       // out.
       JsonWriter accountTypeWriter = writer.WriteName(Resources.Messages.AccountTypeKey());
-      AccountKind? currentAccountType = this.GetAccountType();
+      AccountIdKind? currentAccountType = this.GetAccountType();
       // GetValueOrDefault is only reached when HasValue is true, so the default enum value is
       // never written as if it were set.
       accountTypeWriter.WriteString(currentAccountType.HasValue ? EnumLabels.GetLabel(currentAccountType.GetValueOrDefault()) : null);
@@ -417,15 +417,15 @@ namespace Models
       writer.WriteName(Resources.Messages.ActiveKey()).Write(this.GetActive());
       writer.WriteName(Resources.Messages.ManagedGroupsKey()).Write(this.ManagedGroups);
       // Status is never null, unlike account type and role. Its label must be one that
-      // EnumLabels.LabelsForL.Parse accepts on read.
+      // EnumLabels.LabelsForL.FindCode accepts on read.
       writer.WriteName(Resources.Messages.StatusKey()).WriteString(EnumLabels.GetLabel(this.GetStatus()));
       writer.WriteName(Resources.Messages.TemporaryKey()).Write(this.IsTemporary());
       // Role follows the same pattern as account type: the key is always written, and the value is
       // null when no role is set.
       JsonWriter roleWriter = writer.WriteName(Resources.Messages.RoleKey());
-      RoleKind? currentRole = this.GetRole();
+      RestrictionReason? currentRole = this.GetRole();
       // The label is taken only when a role is present, matching GetItemsOrNull with
-      // LabelsForLowerL.Parse in Read.
+      // LabelsForLowerL.FindCode in Read.
       roleWriter.WriteString(currentRole.HasValue ? EnumLabels.GetLabel(currentRole.GetValueOrDefault()) : null);
       writer.WriteName(Resources.Messages.BlockedKey()).Write(this.IsBlocked());
       writer.WriteName(Resources.Messages.CityKey()).WriteString(this.GetCity());

@@ -44,9 +44,9 @@ namespace Models
 
 		private readonly CalendarDate? period;
 
-		private readonly TextRules.Unit unit;
+		private readonly DepartureStatus unit;
 
-		private readonly TextRules.Scale scale;
+		private readonly EnrollmentStatus scale;
 
 		private readonly IReadOnlyList<string> authors;
 
@@ -133,12 +133,12 @@ namespace Models
 			return period;
 		}
 
-		public TextRules.Unit GetUnit()
+		public DepartureStatus GetUnit()
 		{
 			return unit;
 		}
 
-		public TextRules.Scale GetScale()
+		public EnrollmentStatus GetScale()
 		{
 			return scale;
 		}
@@ -174,7 +174,7 @@ namespace Models
 		/// <summary>
 		/// Divisions and limit are optional. Callers that leave them out get null for both.
 		/// </summary>
-		public Document2(string code, int revision, string header, string footer, string creator, string owner, string description, string source, string target, string version, IReadOnlyList<string> tags, string locale, IReadOnlyList<string> links, string category, CalendarDate? period, TextRules.Unit unit, TextRules.Scale scale, IReadOnlyList<string> authors, IReadOnlyList<string> reviewers, IReadOnlyList<string> notes, IReadOnlyList<string>? divisions = null, CalendarDate? limit = default(CalendarDate?))
+		public Document2(string code, int revision, string header, string footer, string creator, string owner, string description, string source, string target, string version, IReadOnlyList<string> tags, string locale, IReadOnlyList<string> links, string category, CalendarDate? period, DepartureStatus unit, EnrollmentStatus scale, IReadOnlyList<string> authors, IReadOnlyList<string> reviewers, IReadOnlyList<string> notes, IReadOnlyList<string>? divisions = null, CalendarDate? limit = default(CalendarDate?))
 		{
 			this.code = code;
 			this.revision = revision;
@@ -240,7 +240,7 @@ namespace Models
 			// Arguments must follow the constructor's parameter order, because most are strings
 			// and a swap would still compile. Unit and scale are resolved from their labels
 			// through FindCode, so the labels accepted here are exactly those EnumLabels maps.
-			return new Document2(reader.GetString(Resources.Messages.Em()), reader.GetInt(Resources.Messages.aMr()), reader.GetString(Resources.Messages.jm()), reader.GetString(Resources.Messages.dX()), reader.GetString(Resources.Messages.aMS()), reader.GetString(Resources.Messages.IK()), reader.GetString(Resources.Messages.dx()), reader.GetString(Resources.Messages.dY()), reader.GetString(Resources.Messages.aMs()), reader.GetString(Resources.Messages.fq()), reader.GetStringList(Resources.Messages.sW()), reader.GetString(Resources.Messages.aMT()), reader.GetStringList(Resources.Messages.aMt()), reader.GetString(Resources.Messages.aMU()), reader.GetEnumOrNull(Resources.Messages.Il()), reader.GetItems<TextRules.Unit>(Resources.Messages.aMu(), (Func<string?, TextRules.Unit?>)EnumLabels.LabelsForLowerN.FindCode), reader.GetItems<TextRules.Scale>(Resources.Messages.aMj(), (Func<string?, TextRules.Scale?>)EnumLabels.LabelsForN.FindCode), reader.GetStringList(Resources.Messages.aMV()), reader.GetStringList(Resources.Messages.aMv()), reader.GetStringList(Resources.Messages.GA()), reader.Has(Resources.Messages.rk()) ? reader.GetStringListOrNull(Resources.Messages.rk()) : null);
+			return new Document2(reader.GetString(Resources.Messages.Em()), reader.GetInt(Resources.Messages.aMr()), reader.GetString(Resources.Messages.jm()), reader.GetString(Resources.Messages.dX()), reader.GetString(Resources.Messages.aMS()), reader.GetString(Resources.Messages.IK()), reader.GetString(Resources.Messages.dx()), reader.GetString(Resources.Messages.dY()), reader.GetString(Resources.Messages.aMs()), reader.GetString(Resources.Messages.fq()), reader.GetStringList(Resources.Messages.sW()), reader.GetString(Resources.Messages.aMT()), reader.GetStringList(Resources.Messages.aMt()), reader.GetString(Resources.Messages.aMU()), reader.GetEnumOrNull(Resources.Messages.Il()), reader.GetItems<DepartureStatus>(Resources.Messages.aMu(), (Func<string?, DepartureStatus?>)EnumLabels.LabelsForLowerN.FindCode), reader.GetItems<EnrollmentStatus>(Resources.Messages.aMj(), (Func<string?, EnrollmentStatus?>)EnumLabels.LabelsForN.FindCode), reader.GetStringList(Resources.Messages.aMV()), reader.GetStringList(Resources.Messages.aMv()), reader.GetStringList(Resources.Messages.GA()), reader.Has(Resources.Messages.rk()) ? reader.GetStringListOrNull(Resources.Messages.rk()) : null);
 		}
 
 		public void Write(JsonWriter writer, bool omitSensitive)

@@ -53,7 +53,7 @@ public sealed class Header2 : Serializable2
          reader.GetInt(Messages.HM()),
          reader.GetInt(Messages.amD()),
          reader.GetDateTimeOffset(Messages.GG()),
-         reader.GetItems<InstallMode>(Messages.fR(), EnumLabels.LabelsForH.A)
+         reader.GetItems<InstallMode>(Messages.fR(), EnumLabels.LabelsForH.FindCode)
       );
 
    public void Write(JsonWriter writer, bool flag)

@@ -12,7 +12,7 @@ public sealed class Individual : Serializable2
 
    private readonly DateTimeOffset date;
    private readonly string code;
-   private readonly SubjectKind subject;
+   private readonly EventKind subject;
    private readonly string? middleName;
    private readonly Guid? externalId;
    private readonly string? suffix;
@@ -22,7 +22,7 @@ public sealed class Individual : Serializable2
 
    public DateTimeOffset Date() => this.date;
    public string Code => this.code;
-   public SubjectKind Subject() => this.subject;
+   public EventKind Subject() => this.subject;
    public string? MiddleName() => this.middleName;
    public Guid? ExternalId() => this.externalId;
    public string? Suffix() => this.suffix;
@@ -33,7 +33,7 @@ public sealed class Individual : Serializable2
    public Individual(
       DateTimeOffset date,
       string op,
-      SubjectKind subject,
+      EventKind subject,
       string? middleName = default,
       Guid? externalId = default,
       string? suffix = default,
@@ -61,7 +61,7 @@ public sealed class Individual : Serializable2
       (
          reader.GetDateTimeOffset(Messages.Zl()),
          reader.GetString(Messages.adV()),
-         reader.GetItems<SubjectKind>(Messages.Gd(), EnumLabels.LabelsForO.A),
+         reader.GetItems<EventKind>(Messages.Gd(), EnumLabels.LabelsForO.FindCode),
          reader.GetStringOrNull(Messages.Wd()),
          reader.GetGuidOrNull(Messages.EO()),
          reader.GetStringOrNull(Messages.dU()),

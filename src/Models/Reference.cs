@@ -46,7 +46,7 @@ public sealed class Reference : Serializable2
          reader.GetString(Messages.amB()),
          reader.GetStringOrNull(Messages.SQ()),
          reader.GetEnum(Messages.amb()),
-         reader.GetItems<ReferenceTarget>(Messages.GH(), EnumLabels.LabelsForLowerU.A)
+         reader.GetItems<ReferenceTarget>(Messages.GH(), EnumLabels.LabelsForLowerU.FindCode)
       );
    public void Write(JsonWriter writer, bool flag)
    {

@@ -12,7 +12,7 @@ namespace Models;
 /// </summary>
 public sealed class RuleProfile : Serializable2
 {
-    public RuleProfile(string name, int version, IReadOnlyList<string> allowedCharacters, IReadOnlyList<string> requiredCharacters, DataBag metadata, DataBag extensions, RuleCulture? culture, CharacterRules inheritedRules, bool isEnabled)
+    public RuleProfile(string name, int version, IReadOnlyList<string> allowedCharacters, IReadOnlyList<string> requiredCharacters, DataBag metadata, DataBag extensions, PlanMode? culture, CharacterRules inheritedRules, bool isEnabled)
     {
         Name = name;
         Version = version;
@@ -37,7 +37,7 @@ public sealed class RuleProfile : Serializable2
 
     public DataBag Extensions { get; }
 
-    public RuleCulture? Culture { get; }
+    public PlanMode? Culture { get; }
 
     public CharacterRules InheritedRules { get; }
 
@@ -83,7 +83,7 @@ public sealed class RuleProfile : Serializable2
             reader.GetStringListOrNull(Messages.RequiredCharactersKey()) ?? new string[0],
             metadata,
             extensions,
-            reader.GetItemsOrNull<RuleCulture>(Messages.CultureKey(), EnumLabels.LabelsForLowerH.Parse),
+            reader.GetItemsOrNull<PlanMode>(Messages.CultureKey(), EnumLabels.LabelsForLowerH.FindCode),
             inherited == null ? CharacterRules.Empty : CharacterRules.Read(inherited),
             reader.GetBoolOrDefault(Messages.IsEnabledKey(), false));
     }

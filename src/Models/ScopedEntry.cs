@@ -8,14 +8,14 @@ using Core;
 namespace Models
 {
   /// <summary>
-  /// Immutable entry holding an identifier, an ItemKind, label, description, reference and a secret
+  /// Immutable entry holding an identifier, a ContactVisibility, label, description, reference and a secret
   /// flag.
   /// </summary>
   public sealed class ScopedEntry : Serializable2
   {
     private readonly string identifier;
 
-    private readonly ItemKind kind;
+    private readonly ContactVisibility kind;
 
     private readonly string label;
 
@@ -32,7 +32,7 @@ namespace Models
     }
 
     [SpecialName]
-    public ItemKind GetKind()
+    public ContactVisibility GetKind()
     {
       return this.kind;
     }
@@ -61,7 +61,7 @@ namespace Models
       return this.secret;
     }
 
-    public ScopedEntry(string identifier, ItemKind kind, string label, string description, string reference, bool secret)
+    public ScopedEntry(string identifier, ContactVisibility kind, string label, string description, string reference, bool secret)
     {
       this.identifier = identifier;
       this.kind = kind;
@@ -75,15 +75,15 @@ namespace Models
     {
       // Every text field here uses GetString, none through GetStringOrNull. Label, description and
       // reference are neighbouring strings that must stay in constructor order, or they swap
-      // silently. Kind is parsed from its label with EnumLabels.LabelsForP.Parse.
-      return new ScopedEntry(reader.GetString(Resources.Messages.IdentifierKey()), reader.GetItems<ItemKind>(Resources.Messages.KindKey(), new Func<string, ItemKind?>(EnumLabels.LabelsForP.Parse)), reader.GetString(Resources.Messages.LabelKey()), reader.GetString(Resources.Messages.DescriptionKey()), reader.GetString(Resources.Messages.ReferenceKey()), reader.GetBool(Resources.Messages.SecretKey()));
+      // silently. Kind is parsed from its label with EnumLabels.LabelsForP.FindCode.
+      return new ScopedEntry(reader.GetString(Resources.Messages.IdentifierKey()), reader.GetItems<ContactVisibility>(Resources.Messages.KindKey(), new Func<string, ContactVisibility?>(EnumLabels.LabelsForP.FindCode)), reader.GetString(Resources.Messages.LabelKey()), reader.GetString(Resources.Messages.DescriptionKey()), reader.GetString(Resources.Messages.ReferenceKey()), reader.GetBool(Resources.Messages.SecretKey()));
     }
 
     public void Write(JsonWriter writer, bool nested)
     {
       writer.BeginObject();
       writer.WriteName(Resources.Messages.IdentifierKey()).WriteString(this.GetIdentifier());
-      // Kind is written as text. The label must be one that LabelsForP.Parse accepts, or this
+      // Kind is written as text. The label must be one that LabelsForP.FindCode accepts, or this
       // entry will not read back.
       writer.WriteName(Resources.Messages.KindKey()).WriteString(EnumLabels.GetLabel(this.GetKind()));
       writer.WriteName(Resources.Messages.LabelKey()).WriteString(this.GetLabel());

@@ -6,7 +6,7 @@ using System.Text;
 namespace Models
 {
     /// <summary>
-    /// Target is written as GetLabel's text and read back through LabelsForQ.Lookup. Both must
+    /// Target is written as GetLabel's text and read back through LabelsForQ.FindCode. Both must
     /// agree on the label for a value to read back as the same member.
     /// </summary>
     public sealed class ScopedValue : Core.Serializable2
@@ -14,7 +14,7 @@ namespace Models
         public static ScopedValue Read(Core.FieldReader reader)
         {
             // Both keys are required. The target text must resolve through LabelsForQ.
-            return new ScopedValue(reader.GetItems<Access.Resource>(Resources.Messages.TargetKey(), new Func<string, Access.Resource?>(Access.EnumLabels.LabelsForQ.Lookup)), reader.GetInt(Resources.Messages.CountKey()));
+            return new ScopedValue(reader.GetItems<Access.NamingMode>(Resources.Messages.TargetKey(), new Func<string, Access.NamingMode?>(Access.EnumLabels.LabelsForQ.FindCode)), reader.GetInt(Resources.Messages.CountKey()));
         }
         public void Write(Core.JsonWriter writer, bool omitSensitive)
         {
@@ -23,12 +23,12 @@ namespace Models
             writer.WriteName(Resources.Messages.CountKey()).Write(this.Count);
             writer.EndContainer();
         }
-        public ScopedValue(Access.Resource target, int count)
+        public ScopedValue(Access.NamingMode target, int count)
         {
             this.target = target;
             this.count = count;
         }
-        public Access.Resource Target
+        public Access.NamingMode Target
         {
             get
             {
@@ -42,7 +42,7 @@ namespace Models
                 return this.count;
             }
         }
-        private readonly Access.Resource target;
+        private readonly Access.NamingMode target;
         private readonly int count;
     }
     /// <summary>
@@ -54,7 +54,7 @@ namespace Models
         {
             // PrimaryId and SecondaryId are parsed with the same lookup table, LabelsForLowerP.
             // The scope is read from its own nested object.
-            return new ItemSettings(reader.GetString(Resources.Messages.LabelKey()), reader.GetItems<Access.ResourceName>(Resources.Messages.PrimaryIdKey(), new Func<string, Access.ResourceName?>(Access.EnumLabels.LabelsForLowerP.Lookup)), reader.GetItems<Access.ResourceName>(Resources.Messages.SecondaryIdKey(), new Func<string, Access.ResourceName?>(Access.EnumLabels.LabelsForLowerP.Lookup)), reader.GetInt(Resources.Messages.LimitKey()), ScopedValue.Read(reader.GetObject(Resources.Messages.ScopeKey())), reader.GetItems<Access.Option>(Resources.Messages.OptionKey(), new Func<string, Access.Option?>(Access.EnumLabels.LabelsForLowerQ.Lookup)), reader.GetStringList(Resources.Messages.ItemTagsKey()));
+            return new ItemSettings(reader.GetString(Resources.Messages.LabelKey()), reader.GetItems<Access.LoginFormat>(Resources.Messages.PrimaryIdKey(), new Func<string, Access.LoginFormat?>(Access.EnumLabels.LabelsForLowerP.FindCode)), reader.GetItems<Access.LoginFormat>(Resources.Messages.SecondaryIdKey(), new Func<string, Access.LoginFormat?>(Access.EnumLabels.LabelsForLowerP.FindCode)), reader.GetInt(Resources.Messages.LimitKey()), ScopedValue.Read(reader.GetObject(Resources.Messages.ScopeKey())), reader.GetItems<Access.RenamePolicy>(Resources.Messages.OptionKey(), new Func<string, Access.RenamePolicy?>(Access.EnumLabels.LabelsForLowerQ.FindCode)), reader.GetStringList(Resources.Messages.ItemTagsKey()));
         }
         public void Write(Core.JsonWriter writer, bool omitSensitive)
         {
@@ -70,7 +70,7 @@ namespace Models
             writer.WriteName(Resources.Messages.ItemTagsKey()).Write(this.Tags);
             writer.EndContainer();
         }
-        public ItemSettings(string label, Access.ResourceName primaryId, Access.ResourceName secondaryId, int limit, ScopedValue scope, Access.Option option, IReadOnlyList<string> tags)
+        public ItemSettings(string label, Access.LoginFormat primaryId, Access.LoginFormat secondaryId, int limit, ScopedValue scope, Access.RenamePolicy option, IReadOnlyList<string> tags)
         {
             this.label = label;
             this.primaryId = primaryId;
@@ -87,14 +87,14 @@ namespace Models
                 return this.label;
             }
         }
-        public Access.ResourceName PrimaryId
+        public Access.LoginFormat PrimaryId
         {
             get
             {
                 return this.primaryId;
             }
         }
-        public Access.ResourceName SecondaryId
+        public Access.LoginFormat SecondaryId
         {
             get
             {
@@ -115,7 +115,7 @@ namespace Models
                 return this.scope;
             }
         }
-        public Access.Option Option
+        public Access.RenamePolicy Option
         {
             get
             {
@@ -130,11 +130,11 @@ namespace Models
             }
         }
         private readonly string label;
-        private readonly Access.ResourceName primaryId;
-        private readonly Access.ResourceName secondaryId;
+        private readonly Access.LoginFormat primaryId;
+        private readonly Access.LoginFormat secondaryId;
         private readonly int limit;
         private readonly ScopedValue scope;
-        private readonly Access.Option option;
+        private readonly Access.RenamePolicy option;
         private readonly IReadOnlyList<string> tags;
     }
     /// <summary>
@@ -202,7 +202,7 @@ namespace Models
     {
         public static WrapperSettings Read(Core.FieldReader reader)
         {
-            return new WrapperSettings(reader.GetItems<Access.Location>(Resources.Messages.InnerKey(), new Func<string, Access.Location?>(Access.EnumLabels.LabelsForU.Lookup)));
+            return new WrapperSettings(reader.GetItems<Access.ActivityState>(Resources.Messages.InnerKey(), new Func<string, Access.ActivityState?>(Access.EnumLabels.LabelsForU.FindCode)));
         }
         public void Write(Core.JsonWriter writer, bool omitSensitive)
         {
@@ -210,18 +210,18 @@ namespace Models
             writer.WriteName(Resources.Messages.InnerKey()).WriteString(Access.EnumLabels.GetLabel(this.Inner));
             writer.EndContainer();
         }
-        public WrapperSettings(Access.Location inner)
+        public WrapperSettings(Access.ActivityState inner)
         {
             this.inner = inner;
         }
-        public Access.Location Inner
+        public Access.ActivityState Inner
         {
             get
             {
                 return this.inner;
             }
         }
-        private readonly Access.Location inner;
+        private readonly Access.ActivityState inner;
     }
     /// <summary>
     /// Name options: kind and the two flags are required, while level and alias are optional and
@@ -231,19 +231,19 @@ namespace Models
     {
         public static NameSettings Read(Core.FieldReader reader)
         {
-            Access.Kind kind = reader.GetItems<Access.Kind>(Resources.Messages.KindKey(), new Func<string, Access.Kind?>(Access.EnumLabels.LabelsForR.Lookup));
+            Access.PasswordStrength kind = reader.GetItems<Access.PasswordStrength>(Resources.Messages.KindKey(), new Func<string, Access.PasswordStrength?>(Access.EnumLabels.LabelsForR.FindCode));
             bool isEnabled = reader.GetBool(Resources.Messages.IsEnabledKey());
             bool isHidden = reader.GetBool(Resources.Messages.IsHiddenKey());
-            Access.Level? level;
+            Access.NamingLevel? level;
             // Level is optional. When absent it stays null, and Write then omits the key, so the
             // absence survives a read and write.
             if (!reader.Has(Resources.Messages.LevelKey()))
             {
-                level = default(Access.Level?);
+                level = default(Access.NamingLevel?);
             }
             else
             {
-                level = new Access.Level?(reader.GetItems<Access.Level>(Resources.Messages.LevelKey(), new Func<string, Access.Level?>(Access.EnumLabels.LabelsForLowerR.Lookup)));
+                level = new Access.NamingLevel?(reader.GetItems<Access.NamingLevel>(Resources.Messages.LevelKey(), new Func<string, Access.NamingLevel?>(Access.EnumLabels.LabelsForLowerR.FindCode)));
             }
             // The alias is read from, and written to, the LabelKey entry. When that entry is
             // absent the alias stays null.
@@ -266,7 +266,7 @@ namespace Models
             }
             writer.EndContainer();
         }
-        public NameSettings(Access.Kind kind, bool isEnabled, bool isHidden, Access.Level? level = null, string alias = null)
+        public NameSettings(Access.PasswordStrength kind, bool isEnabled, bool isHidden, Access.NamingLevel? level = null, string alias = null)
         {
             this.kind = kind;
             this.isEnabled = isEnabled;
@@ -274,7 +274,7 @@ namespace Models
             this.level = level;
             this.alias = alias;
         }
-        public Access.Kind Kind
+        public Access.PasswordStrength Kind
         {
             get
             {
@@ -299,7 +299,7 @@ namespace Models
         /// Returns the enum's default value when no level was stored. Check HasLevel to tell that
         /// apart from a stored default.
         /// </summary>
-        public Access.Level Level
+        public Access.NamingLevel Level
         {
             get
             {
@@ -340,14 +340,14 @@ namespace Models
         {
             get
             {
-                return this.IsEnabled || this.Level == Access.Level.Always;
+                return this.IsEnabled || this.Level == Access.NamingLevel.Always;
             }
         }
         public const string Pattern = "{P}{n}{jj}{mm}{aaaa}";
-        private readonly Access.Kind kind;
+        private readonly Access.PasswordStrength kind;
         private readonly bool isEnabled;
         private readonly bool isHidden;
-        private readonly Access.Level? level;
+        private readonly Access.NamingLevel? level;
         private readonly string alias;
     }
     /// <summary>
@@ -371,15 +371,15 @@ namespace Models
             {
                 isVisible = new bool?(reader.GetBool(Resources.Messages.VisibleKey()));
             }
-            Access.CopyOptions category = reader.GetItems<Access.CopyOptions>(Resources.Messages.CategoryKey(), new Func<string, Access.CopyOptions?>(Access.EnumLabels.LabelsForT.Lookup));
-            Access.Priority? rank;
+            Access.CopyOptions category = reader.GetItems<Access.CopyOptions>(Resources.Messages.CategoryKey(), new Func<string, Access.CopyOptions?>(Access.EnumLabels.LabelsForT.FindCode));
+            Access.HomeFolderPolicy? rank;
             if (!reader.Has(Resources.Messages.RankKey()))
             {
-                rank = default(Access.Priority?);
+                rank = default(Access.HomeFolderPolicy?);
             }
             else
             {
-                rank = new Access.Priority?(reader.GetItems<Access.Priority>(Resources.Messages.RankKey(), new Func<string, Access.Priority?>(Access.EnumLabels.LabelsForLowerT.Lookup)));
+                rank = new Access.HomeFolderPolicy?(reader.GetItems<Access.HomeFolderPolicy>(Resources.Messages.RankKey(), new Func<string, Access.HomeFolderPolicy?>(Access.EnumLabels.LabelsForLowerT.FindCode)));
             }
             return new ExtendedSettings(title, description, owner, code, isVisible, category, rank);
         }
@@ -410,9 +410,9 @@ namespace Models
         /// </summary>
         public ExtendedSettings Clone()
         {
-            return new ExtendedSettings(this.Title, this.Description, this.Owner, this.Code, new bool?(this.IsVisible), this.Category, new Access.Priority?(this.Rank));
+            return new ExtendedSettings(this.Title, this.Description, this.Owner, this.Code, new bool?(this.IsVisible), this.Category, new Access.HomeFolderPolicy?(this.Rank));
         }
-        public ExtendedSettings(string title, string description, string owner, string code, bool? isVisible, Access.CopyOptions category, Access.Priority? rank)
+        public ExtendedSettings(string title, string description, string owner, string code, bool? isVisible, Access.CopyOptions category, Access.HomeFolderPolicy? rank)
         {
             this.title = title;
             this.description = description;
@@ -478,7 +478,7 @@ namespace Models
         /// <summary>
         /// Returns the default Priority when no rank was stored. Check HasRank to tell them apart.
         /// </summary>
-        public Access.Priority Rank
+        public Access.HomeFolderPolicy Rank
         {
             get
             {
@@ -498,7 +498,7 @@ namespace Models
         private readonly string code;
         private readonly Access.CopyOptions category;
         private readonly bool? isVisible;
-        private readonly Access.Priority? rank;
+        private readonly Access.HomeFolderPolicy? rank;
     }
     /// <summary>
     /// Limit options: a required count and a required strictness flag.

@@ -35,7 +35,7 @@ public sealed class ValidationMessage : Serializable2
     {
         return new ValidationMessage(
             reader.GetString(Messages.CodeKey()),
-            reader.GetItems<MessageSeverity>(Messages.SeverityKey(), EnumLabels.LabelsForK.Parse),
+            reader.GetItems<MessageSeverity>(Messages.SeverityKey(), EnumLabels.LabelsForK.FindCode),
             reader.GetString(Messages.TextKey()),
             reader.GetValuesOfOrNull(Messages.DetailsKey()));
     }

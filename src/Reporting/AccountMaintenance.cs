@@ -5,7 +5,7 @@ namespace Reporting
         /// <summary>
         /// Null when no stored record exists for the name.
         /// </summary>
-        public static global::Access.AccountState? FindAccountInfo(ErrorReport report, string name) { return report.GetStorage().Records.Find(report.ResolveReportFile(), name)?.State; }
+        public static global::Access.ApplicantCategory? FindAccountInfo(ErrorReport report, string name) { return report.GetStorage().Records.Find(report.ResolveReportFile(), name)?.State; }
         public static string GetFailureTitle() { return global::App.Commands.Localizer.Translate(global::Resources.Messages.py()); }
         public static string GetSuccessTitle() { return global::App.Commands.Localizer.Translate(global::Resources.Messages.pZ()); }
         /// <summary>

@@ -166,7 +166,7 @@ namespace Reporting
                 {
                     item = new IndexedItem(entry, roleGroups.Count);
                     roleGroups.Add(item);
-                    if (reference.Kind().Value == GroupRole.Primary && defaultGroup == null)
+                    if (reference.Kind().Value == GroupRole.Fallback && defaultGroup == null)
                     {
                         defaultGroup = item;
                     }
@@ -188,29 +188,29 @@ namespace Reporting
                 // The display name is registered under its parent before the secondary skip below.
                 // An account dropped there still counts as an existing name in its container.
                 CatalogBuilder.AddValue(namesByParent, parentDn, DirectoryHelper2.GetDisplayName(entry));
-                AccountOrigin origin = AccountOrigin.Other;
+                ScopeKind origin = ScopeKind.Default;
                 // Primary is tested first, so an account under both container suffixes is classed
                 // as Primary.
                 if (primaryContainer != null && StringEscaper.EndsWithSuffix(distinguishedName, primaryContainer))
                 {
-                    origin = AccountOrigin.Primary;
+                    origin = ScopeKind.Managed;
                 }
                 else if (secondaryContainer != null && StringEscaper.EndsWithSuffix(distinguishedName, secondaryContainer))
                 {
-                    origin = AccountOrigin.Secondary;
+                    origin = ScopeKind.Secondary;
                 }
                 AccountId accountId = AccountId.Parse(DirectoryHelper2.GetAttributeValue(entry, Messages.mF()));
                 RestrictionReason? restriction = DirectoryHelper2.ClassifyAccount(entry, allowedGroups, excludedNames);
-                AccountKind? kind = accountId.Kind();
-                AccountState state = kind.HasValue ? AccountState.Identified : AccountState.Unidentified;
+                AccountIdKind? kind = accountId.Kind();
+                AccountCategory state = kind.HasValue ? AccountCategory.Student : AccountCategory.Staff;
                 // A restriction overrides the Identified or Unidentified state.
                 if (restriction.HasValue)
                 {
-                    state = AccountState.Restricted;
+                    state = AccountCategory.Service;
                 }
                 // A secondary account without a parsed kind is dropped before the membership loop.
                 // It is never recorded in any group's GUID list.
-                if (origin == AccountOrigin.Secondary && !kind.HasValue)
+                if (origin == ScopeKind.Secondary && !kind.HasValue)
                 {
                     continue;
                 }
@@ -243,10 +243,10 @@ namespace Reporting
                 accounts.Add(account);
                 // Only Identified, Primary, Standard accounts that are disabled are counted.
                 // Restricted accounts never count.
-                if (state == AccountState.Identified && origin == AccountOrigin.Primary)
+                if (state == AccountCategory.Student && origin == ScopeKind.Managed)
                 {
-                    AccountKind? accountType = account.GetAccountType();
-                    if (accountType == AccountKind.Standard && account.IsDisabled())
+                    AccountIdKind? accountType = account.GetAccountType();
+                    if (accountType == AccountIdKind.Root && account.IsDisabled())
                     {
                         disabledCount++;
                     }
@@ -393,7 +393,7 @@ namespace Reporting
             return text;
         }
 
-        private static DirectoryAccount CreateAccount(SearchEntry entry, AccountOrigin origin, AccountId accountId, AccountState state, RestrictionReason? restriction, IReadOnlyList<Guid> groupIds, SigningKey secret)
+        private static DirectoryAccount CreateAccount(SearchEntry entry, ScopeKind origin, AccountId accountId, AccountCategory state, RestrictionReason? restriction, IReadOnlyList<Guid> groupIds, SigningKey secret)
         {
             string distinguishedName = entry.DistinguishedName();
             string sid = entry.GetSidString(Messages.mn());
@@ -481,7 +481,7 @@ namespace Reporting
                 hasNumber,
                 groupIds,
                 state,
-                state == AccountState.Restricted,
+                state == AccountCategory.Service,
                 restriction,
                 protectedDacl,
                 DirectoryHelper2.GetAttributeValue(entry, Messages.mg()),

@@ -84,7 +84,7 @@ namespace Reporting
             {
                 notes.Add(new global::App.Accounts.LineBlock(global::Resources.Messages.pc(), global::App.Commands.Localizer.Format(global::Resources.Messages.pD(), skipped), null));
             }
-            return new global::App.Accounts.Document(global::Access.DocumentLayout.Table, null, null, new global::App.Accounts.Table[]
+            return new global::App.Accounts.Document(global::Access.SourceFormat.Table, null, null, new global::App.Accounts.Table[]
             {
                     new global::App.Accounts.Table(global::Resources.Messages.pd(), rows)
             }, false, global::App.Accounts.Marker.Empty, notes);

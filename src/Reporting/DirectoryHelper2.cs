@@ -249,42 +249,42 @@ namespace Reporting
         /// Privileged, Excluded, NonUser. Null means none applied. Reordering changes the category
         /// of accounts that match several rules.
         /// </summary>
-        public static global::Access.AccountCategory? ClassifyAccount(global::Directory.SearchEntry entry, HashSet<string> groups, HashSet<string> excludedNames)
+        public static global::Access.RestrictionReason? ClassifyAccount(global::Directory.SearchEntry entry, HashSet<string> groups, HashSet<string> excludedNames)
         {
             int? adminCount = entry.GetInt32(global::Resources.Messages.mj());
             int valueOrDefault = adminCount.GetValueOrDefault();
             if (valueOrDefault == 1)
             {
-                return new global::Access.AccountCategory?(global::Access.AccountCategory.Protected);
+                return new global::Access.RestrictionReason?(global::Access.RestrictionReason.Protected);
             }
             int rid = DirectoryHelper2.ParseRid(entry.GetSidString(global::Resources.Messages.mn()));
             if (rid >= 0 && rid < 1000)
             {
-                return new global::Access.AccountCategory?(global::Access.AccountCategory.BuiltIn);
+                return new global::Access.RestrictionReason?(global::Access.RestrictionReason.BuiltIn);
             }
             bool? critical = AdAttributeHelpers.ParseBooleanText(entry.GetFirstString(global::Resources.Messages.mm()));
             bool isCritical = critical.GetValueOrDefault();
             if (isCritical)
             {
-                return new global::Access.AccountCategory?(global::Access.AccountCategory.Critical);
+                return new global::Access.RestrictionReason?(global::Access.RestrictionReason.Critical);
             }
             foreach (string value in entry.GetStringValues(global::Resources.Messages.mp()))
             {
                 if (groups.Contains(value))
                 {
-                    return new global::Access.AccountCategory?(global::Access.AccountCategory.Privileged);
+                    return new global::Access.RestrictionReason?(global::Access.RestrictionReason.Privileged);
                 }
             }
             string name = DirectoryHelper2.GetAttributeValue(entry, global::Resources.Messages.Mc());
             if (excludedNames.Count > 0 && name != null && excludedNames.Contains(DirectoryHelper2.Normalize(name)))
             {
-                return new global::Access.AccountCategory?(global::Access.AccountCategory.Excluded);
+                return new global::Access.RestrictionReason?(global::Access.RestrictionReason.Excluded);
             }
             string objectClass = DirectoryHelper2.GetLastValue(entry);
             // An entry whose last value is empty is not classified as NonUser.
             if (objectClass.Length > 0 && !string.Equals(objectClass, global::Resources.Messages.MK(), StringComparison.OrdinalIgnoreCase))
             {
-                return new global::Access.AccountCategory?(global::Access.AccountCategory.NonUser);
+                return new global::Access.RestrictionReason?(global::Access.RestrictionReason.NonUser);
             }
             return null;
         }

@@ -209,12 +209,12 @@ namespace Reporting {
         /// Explicit id and details take precedence. Without details, the note becomes the details
         /// only when it is non-null.
         /// </summary>
-        public Lookup CreateReport(Guid? id = null, DataBag details = null) => new Lookup(ResultStatus.Error, null, null, id ?? this.GetReportId(), details ?? (this.Note == null ? null : CreateDetails(this.Note)));
+        public Lookup CreateReport(Guid? id = null, DataBag details = null) => new Lookup(ResultStatus.A, null, null, id ?? this.GetReportId(), details ?? (this.Note == null ? null : CreateDetails(this.Note)));
 
         /// <summary>
         /// Unlike CreateReport, the note is never attached here.
         /// </summary>
-        public Lookup CreateEvent(Guid? id = null, DataBag details = null) => new Lookup(ResultStatus.Failure, null, null, id ?? this.GetReportId(), details);
+        public Lookup CreateEvent(Guid? id = null, DataBag details = null) => new Lookup(ResultStatus.a, null, null, id ?? this.GetReportId(), details);
 
         public Lookup CreateError(string code, string attribut = null, string message = null) {
             DataBag details = new DataBag();
@@ -243,10 +243,10 @@ namespace Reporting {
                     text = code;
                 }
             }
-            return new Lookup(ResultStatus.Error, code, text, this.GetReportId(), details);
+            return new Lookup(ResultStatus.B, code, text, this.GetReportId(), details);
         }
 
-        public Lookup CreateFailure(string code, string message, DataBag details = null) => new Lookup(ResultStatus.Failure, code, message, this.GetReportId(), details);
+        public Lookup CreateFailure(string code, string message, DataBag details = null) => new Lookup(ResultStatus.Failed, code, message, this.GetReportId(), details);
 
         public static DataBag CreateDetails(string note) {
             DataBag details = new DataBag();

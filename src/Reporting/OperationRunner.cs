@@ -31,7 +31,7 @@ namespace Reporting
 
         private readonly string rootTestFolder;
 
-        private Func<PasswordPolicy, PasswordRequest, string, string, GeneratedPassword> requestFactory;
+        private Func<PasswordPolicy, PasswordStrength, string, string, GeneratedPassword> requestFactory;
 
         private Func<string, GeneratedPassword> messageFactory;
 
@@ -52,7 +52,7 @@ namespace Reporting
             clock = (documentStore ?? throw new ArgumentNullException(Messages.Pt()));
             clientInfo = (reporter ?? throw new ArgumentNullException(Messages.ox()));
             rootTestFolder = racineDossiersEssai;
-            RequestFactory = new Func<PasswordPolicy, PasswordRequest, string, string, GeneratedPassword>(generator.GeneratePassword);
+            RequestFactory = new Func<PasswordPolicy, PasswordStrength, string, string, GeneratedPassword>(generator.GeneratePassword);
             this.SetMessageFactory(new Func<string, GeneratedPassword>(generator.FromInput));
         }
 
@@ -89,7 +89,7 @@ namespace Reporting
             }
         }
 
-        public Func<PasswordPolicy, PasswordRequest, string, string, GeneratedPassword> RequestFactory
+        public Func<PasswordPolicy, PasswordStrength, string, string, GeneratedPassword> RequestFactory
         {
             get
             {
@@ -214,7 +214,7 @@ namespace Reporting
                         {
                             try
                             {
-                                CacheEntryWriter.WriteEntry(report, path, null, CacheWriteMode.Invalidate);
+                                CacheEntryWriter.WriteEntry(report, path, null, ReferenceTarget.Locked);
                             }
                             catch (ServiceException)
                             {

@@ -20,7 +20,7 @@ namespace Reporting
         [ByteTag(2)] public static void WriteEntry([Bytes(1)] ErrorReport rapport,
             string nom,
             string complement,
-            global::Access.u origine)
+            global::Access.ReferenceTarget origine)
         {
             // A null or empty name returns before the store is loaded.
             if (string.IsNullOrEmpty(nom))
@@ -34,7 +34,7 @@ namespace Reporting
             // Duplicates are checked only for origin a. The name is normalized in Table mode and
             // compared ordinally against references with the same target. A match skips the write,
             // and other origins always upsert.
-            if (origine == global::Access.u.a)
+            if (origine == global::Access.ReferenceTarget.Locked)
             {
                 string normalise = TextNormalizer.NormalizeWithMode(nom, global::App.Commands.ViewMode.Table);
 
@@ -167,7 +167,7 @@ namespace Reporting
             }
 
             // No classification means allowed. Any classification is refused with its label.
-            global::Access.l? classement = DirectoryHelper2.ClassifyAccount(entree, contexte.GetSelectedFiles(), contexte.GetKnownKeys());
+            global::Access.RestrictionReason? classement = DirectoryHelper2.ClassifyAccount(entree, contexte.GetSelectedFiles(), contexte.GetKnownKeys());
             if (!classement.HasValue)
             {
                 return null;

@@ -334,7 +334,7 @@ namespace ActiveDirectorySync
       Reporting.AccountProvisioner.ProvisionAccount(this.document, settings, accountName, verrou, enable, force, this.runner.GetClientInfo());
     }
 
-    public Access.AccessStatus Bind(Models.RootSettings settings, App.Commands.SigningKey? secret) => Reporting.AccountProvisioner.QueryStatus(this.document, settings, secret);
+    public Access.ProvisionStatus Bind(Models.RootSettings settings, App.Commands.SigningKey? secret) => Reporting.AccountProvisioner.QueryStatus(this.document, settings, secret);
 
     public App.Columns.Lookup Fetch(App.Accounts.Record record, ProgramContext program, RunContext run) => this.runner.Execute(record, program, run);
 
@@ -446,13 +446,13 @@ namespace Reporting
   public sealed class NamedValue
   {
     private readonly string name;
-    private readonly Access.AccessRight value;
+    private readonly Access.RestrictionReason value;
 
     public string GetName() => this.name;
 
-    public Access.AccessRight GetValue() => this.value;
+    public Access.RestrictionReason GetValue() => this.value;
 
-    public NamedValue(string name, Access.AccessRight value)
+    public NamedValue(string name, Access.RestrictionReason value)
     {
       this.name = name;
       this.value = value;

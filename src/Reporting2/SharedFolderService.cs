@@ -44,7 +44,7 @@ namespace Reporting2
             return CurrentIdentity.IsProductOptionMatch(_client);
         }
 
-        public DriveKind ReadStatus(string chemin)
+        public TypeSupport ReadStatus(string chemin)
         {
             return DriveClassifier.GetDriveKind(chemin);
         }

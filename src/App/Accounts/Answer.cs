@@ -13,18 +13,18 @@ namespace App.Accounts
     {
         private readonly string code;
         private readonly IReadOnlyList<string>? choices;
-        private readonly SubjectKind subject;
+        private readonly DetailKind subject;
         private readonly IReadOnlyList<Party> parties;
 
         public string Code() => this.code;
 
         public IReadOnlyList<string>? Choices { get => this.choices; }
 
-        public SubjectKind Subject() => this.subject;
+        public DetailKind Subject() => this.subject;
 
         public IReadOnlyList<Party> Parties() => this.parties;
 
-        public Answer(string code, IReadOnlyList<string>? refs, SubjectKind subject, IReadOnlyList<Party> parties)
+        public Answer(string code, IReadOnlyList<string>? refs, DetailKind subject, IReadOnlyList<Party> parties)
         {
             this.code = code;
             this.choices = refs;
@@ -36,7 +36,7 @@ namespace App.Accounts
         /// Uses the same keys as Question for subject and parties. The code is read from the name
         /// key, and choices from the tags key only when that key exists.
         /// </summary>
-        public static Answer Read(FieldReader reader) => new Answer(reader.GetString(Resources.Messages.NameKey()), reader.Has(Resources.Messages.TagsKey()) ? reader.GetStringListOrNull(Resources.Messages.TagsKey()) : null, reader.GetItems(Resources.Messages.TypeKey(), new System.Func<string, SubjectKind?>(EnumLabels.LabelsForJ.Parse)), reader.GetItems(Resources.Messages.OptionsKey(), Party.Read));
+        public static Answer Read(FieldReader reader) => new Answer(reader.GetString(Resources.Messages.NameKey()), reader.Has(Resources.Messages.TagsKey()) ? reader.GetStringListOrNull(Resources.Messages.TagsKey()) : null, reader.GetItems(Resources.Messages.TypeKey(), new System.Func<string, DetailKind?>(EnumLabels.LabelsForJ.FindCode)), reader.GetItems(Resources.Messages.OptionsKey(), Party.Read));
 
         public void Write(JsonWriter writer, bool full)
         {

@@ -14,18 +14,18 @@ namespace App.Accounts
     {
         private readonly string name;
         private readonly Guid identifier;
-        private readonly FormatKind format;
-        private readonly ModeKind mode;
+        private readonly StartMarker format;
+        private readonly EndMarker mode;
 
         public string Name() => this.name;
 
         public Guid Identifier() => this.identifier;
 
-        public FormatKind Format() => this.format;
+        public StartMarker Format() => this.format;
 
-        public ModeKind Mode() => this.mode;
+        public EndMarker Mode() => this.mode;
 
-        public Attachment(string name, Guid identifier, FormatKind format, ModeKind mode)
+        public Attachment(string name, Guid identifier, StartMarker format, EndMarker mode)
         {
             this.name = name;
             this.identifier = identifier;
@@ -37,7 +37,7 @@ namespace App.Accounts
         /// Format and mode are parsed from their labels by separate parsers, and these must stay
         /// paired with the labels GetLabel produces in Serialize.
         /// </summary>
-        public static Attachment Read(FieldReader reader) => new Attachment(reader.GetString(Resources.Messages.NameKey()), reader.GetGuid(Resources.Messages.IdKey()), reader.GetItems(Resources.Messages.FormatKey(), new Func<string, FormatKind?>(EnumLabels.LabelsForLowerW.Parse)), reader.GetItems(Resources.Messages.ModeKey(), new Func<string, ModeKind?>(EnumLabels.LabelsForX.Parse)));
+        public static Attachment Read(FieldReader reader) => new Attachment(reader.GetString(Resources.Messages.NameKey()), reader.GetGuid(Resources.Messages.IdKey()), reader.GetItems(Resources.Messages.FormatKey(), new Func<string, StartMarker?>(EnumLabels.LabelsForLowerW.FindCode)), reader.GetItems(Resources.Messages.ModeKey(), new Func<string, EndMarker?>(EnumLabels.LabelsForX.FindCode)));
 
         public void Write(JsonWriter writer, bool full)
         {

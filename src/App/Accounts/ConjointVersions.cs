@@ -203,7 +203,7 @@ namespace App.Columns
 		public static Lookup CreateWithReference(string label, string reference, global::System.Nullable<global::System.Guid> correlationId = default)
 		{
 			// Builds a status-b result. This is the only factory that sets a reference.
-			return new Lookup(global::Access.ResultStatus.b, label, reference, correlationId);
+			return new Lookup(global::Access.ResultStatus.Failed, label, reference, correlationId);
 		}
 	}
 }
@@ -442,7 +442,7 @@ namespace App.Accounts
 	[global::Annotations.Bytes((byte)0)]
 	public sealed class Document : global::Core.Serializable2
 	{
-		private readonly global::Access.v codec;
+		private readonly global::Access.SourceFormat codec;
 
 		[global::Annotations.Bytes((byte)2)]
 		private readonly string encodingName;
@@ -459,7 +459,7 @@ namespace App.Accounts
 		private readonly global::System.Collections.Generic.IReadOnlyList<LineBlock> blocks;
 
 		[global::System.Runtime.CompilerServices.SpecialName]
-		public global::Access.v Codec()
+		public global::Access.SourceFormat Codec()
 		{
 			return codec;
 		}
@@ -512,7 +512,7 @@ namespace App.Accounts
 		/// The encoding name and separator may be null. Read fills them with GetStringOrNull, and
 		/// Write passes them on unchanged.
 		/// </summary>
-		public Document(global::Access.v codec, [global::Annotations.Bytes((byte)2)] string encodage, [global::Annotations.Bytes((byte)2)] string separateur, global::System.Collections.Generic.IReadOnlyList<Table> sections, bool hasHeader, Marker footer, global::System.Collections.Generic.IReadOnlyList<LineBlock> blocks)
+		public Document(global::Access.SourceFormat codec, [global::Annotations.Bytes((byte)2)] string encodage, [global::Annotations.Bytes((byte)2)] string separateur, global::System.Collections.Generic.IReadOnlyList<Table> sections, bool hasHeader, Marker footer, global::System.Collections.Generic.IReadOnlyList<LineBlock> blocks)
 		{
 			this.codec = codec;
 			encodingName = encodage;
@@ -532,13 +532,13 @@ namespace App.Accounts
 		{
 			// The codec is decoded from its label, and the footer is parsed from a nested object
 			// under its own key rather than from this level.
-			return new Document(reader.GetItems<global::Access.v>(global::Resources.Messages.iU(), (global::System.Func<global::System.String, global::System.Nullable<global::Access.v>>)global::Access.EnumLabels.LabelsForLowerV.A), reader.GetStringOrNull(global::Resources.Messages.jL()), reader.GetStringOrNull(global::Resources.Messages.jl()), reader.GetItems<global::App.Accounts.Table>(global::Resources.Messages.jM(), (global::System.Func<global::Core.FieldReader, global::App.Accounts.Table>)global::App.Accounts.Table.Read), reader.GetBool(global::Resources.Messages.aNE()), global::App.Accounts.Marker.Read(reader.GetObject(global::Resources.Messages.jr())), reader.GetItems<global::App.Accounts.LineBlock>(global::Resources.Messages.GA(), (global::System.Func<global::Core.FieldReader, global::App.Accounts.LineBlock>)global::App.Accounts.LineBlock.Read));
+			return new Document(reader.GetItems<global::Access.SourceFormat>(global::Resources.Messages.iU(), (global::System.Func<global::System.String, global::System.Nullable<global::Access.SourceFormat>>)global::Access.EnumLabels.LabelsForLowerV.FindCode), reader.GetStringOrNull(global::Resources.Messages.jL()), reader.GetStringOrNull(global::Resources.Messages.jl()), reader.GetItems<global::App.Accounts.Table>(global::Resources.Messages.jM(), (global::System.Func<global::Core.FieldReader, global::App.Accounts.Table>)global::App.Accounts.Table.Read), reader.GetBool(global::Resources.Messages.aNE()), global::App.Accounts.Marker.Read(reader.GetObject(global::Resources.Messages.jr())), reader.GetItems<global::App.Accounts.LineBlock>(global::Resources.Messages.GA(), (global::System.Func<global::Core.FieldReader, global::App.Accounts.LineBlock>)global::App.Accounts.LineBlock.Read));
 		}
 
 		public void Write(global::Core.JsonWriter writer, bool detailed)
 		{
 			writer.BeginObject();
-			// GetLabel must produce a label that LabelsForLowerV.A maps back to the same codec. If
+			// GetLabel must produce a label that LabelsForLowerV.FindCode maps back to the same codec. If
 			// it does not, a written document will not reread with the same codec.
 			writer.WriteName(global::Resources.Messages.iU()).WriteString(global::Access.EnumLabels.GetLabel(Codec()));
 			writer.WriteName(global::Resources.Messages.jL()).WriteString(EncodingName);

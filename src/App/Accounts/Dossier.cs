@@ -16,7 +16,7 @@ namespace App.Accounts
     {
         public string Identifier { get; }
 
-        public OwnerKind Owner { get; }
+        public JobType Owner { get; }
 
         public bool IsPriority { get; }
 
@@ -38,7 +38,7 @@ namespace App.Accounts
 
         public IReadOnlyList<string> Operations { get; }
 
-        public Dossier(string id, OwnerKind owner, bool isPriority, bool isArchived, AccountHolder? holder,
+        public Dossier(string id, JobType owner, bool isPriority, bool isArchived, AccountHolder? holder,
             Beneficiary? beneficiary, DataBag? openedOn, DataBag? closedOn, IReadOnlyList<string> pastilles,
             IReadOnlyList<string> notes, Question? history, IReadOnlyList<string> operations)
         {
@@ -86,7 +86,7 @@ namespace App.Accounts
             FieldReader? history = record.GetObjectOrNull(Messages.eA());
             return new Dossier(
                 record.GetString(Messages.Ek()),
-                record.GetItems<OwnerKind>(Messages.EY(), EnumLabels.LabelsForLowerI.A),
+                record.GetItems<JobType>(Messages.EY(), EnumLabels.LabelsForLowerI.FindCode),
                 record.GetBool(Messages.EZ()),
                 record.GetBool(Messages.Ep()),
                 holder == null ? null : AccountHolder.FromRecord(holder),

@@ -13,14 +13,14 @@ namespace App.Accounts
     /// </summary>
     public sealed class Question : Serializable2
     {
-        private readonly SubjectKind subject;
+        private readonly DetailKind subject;
         private readonly string text;
         private readonly IReadOnlyList<Party> parties;
         private readonly bool isRequired;
         private readonly string? response;
         private readonly IReadOnlyList<string>? tags;
 
-        public SubjectKind Subject() => this.subject;
+        public DetailKind Subject() => this.subject;
 
         public string Text() => this.text;
 
@@ -36,7 +36,7 @@ namespace App.Accounts
         /// Tags default to null, which is different from an empty list: null leaves the tags key
         /// out when writing.
         /// </summary>
-        public Question(SubjectKind subject, string text, IReadOnlyList<Party> parties, bool isRequired, string? reponse, IReadOnlyList<string>? refs = null)
+        public Question(DetailKind subject, string text, IReadOnlyList<Party> parties, bool isRequired, string? reponse, IReadOnlyList<string>? refs = null)
         {
             this.subject = subject;
             this.text = text;
@@ -56,7 +56,7 @@ namespace App.Accounts
         /// Parties are read from the options key and the subject from the type key. Tags are read
         /// only when their key exists, so an older record without tags yields null.
         /// </summary>
-        public static Question Read(FieldReader reader) => new Question(reader.GetItems(Resources.Messages.TypeKey(), new Func<string, SubjectKind?>(EnumLabels.LabelsForJ.Parse)), reader.GetString(Resources.Messages.TextKey()), reader.GetItems(Resources.Messages.OptionsKey(), Party.Read), reader.GetBool(Resources.Messages.RequiredKey()), reader.GetStringOrNull(Resources.Messages.ResponseKey()), reader.Has(Resources.Messages.TagsKey()) ? reader.GetStringListOrNull(Resources.Messages.TagsKey()) : null);
+        public static Question Read(FieldReader reader) => new Question(reader.GetItems(Resources.Messages.TypeKey(), new Func<string, DetailKind?>(EnumLabels.LabelsForJ.FindCode)), reader.GetString(Resources.Messages.TextKey()), reader.GetItems(Resources.Messages.OptionsKey(), Party.Read), reader.GetBool(Resources.Messages.RequiredKey()), reader.GetStringOrNull(Resources.Messages.ResponseKey()), reader.Has(Resources.Messages.TagsKey()) ? reader.GetStringListOrNull(Resources.Messages.TagsKey()) : null);
 
         public void Write(JsonWriter writer, bool full)
         {

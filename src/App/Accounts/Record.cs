@@ -14,7 +14,7 @@ namespace App.Accounts
 	{
 		private readonly string name;
 
-		private readonly DomainKind domain;
+		private readonly ActionKind domain;
 
 		private readonly int level;
 
@@ -37,7 +37,7 @@ namespace App.Accounts
 			return this.name;
 		}
 
-		public DomainKind Domain()
+		public ActionKind Domain()
 		{
 			return this.domain;
 		}
@@ -99,10 +99,10 @@ namespace App.Accounts
 			FieldReader target = reader.GetObjectOrNull(Messages.qg());
 			// An absent target object gives a null Key. Start and End may be null, but Limit is
 			// required. The passphrase is read only when its key is present.
-			return new Record(reader.GetString(Messages.Ek()), reader.GetItems<DomainKind>(Messages.eh(), new Func<string, DomainKind?>(EnumLabels.LabelsForLowerJ.Parse)), reader.GetInt(Messages.amM()), reader.GetStringList(Messages.Ex()), reader.GetString(Messages.aKZ()), (target != null) ? OptionalId.FromReader(target) : null, reader.GetValuesOfOrNull(Messages.nU()), reader.GetValuesOfOrNull(Messages.Ug()), reader.GetValuesOf(Messages.amm()), reader.Has(Messages.amN()) ? reader.GetStringOrNull(Messages.amN()) : null);
+			return new Record(reader.GetString(Messages.Ek()), reader.GetItems<ActionKind>(Messages.eh(), new Func<string, ActionKind?>(EnumLabels.LabelsForLowerJ.FindCode)), reader.GetInt(Messages.amM()), reader.GetStringList(Messages.Ex()), reader.GetString(Messages.aKZ()), (target != null) ? OptionalId.FromReader(target) : null, reader.GetValuesOfOrNull(Messages.nU()), reader.GetValuesOfOrNull(Messages.Ug()), reader.GetValuesOf(Messages.amm()), reader.Has(Messages.amN()) ? reader.GetStringOrNull(Messages.amN()) : null);
 		}
 
-		public Record(string name, DomainKind domain, int level, IReadOnlyList<string> roles, string description, OptionalId cible, DataBag avant, DataBag apres, DataBag limit, string motDePasseProtege = null)
+		public Record(string name, ActionKind domain, int level, IReadOnlyList<string> roles, string description, OptionalId cible, DataBag avant, DataBag apres, DataBag limit, string motDePasseProtege = null)
 		{
 			this.name = name;
 			this.domain = domain;

@@ -19,7 +19,7 @@ namespace App.Accounts
         private readonly int number;
         private readonly string reference;
         private readonly int version;
-        private readonly StatusKind status;
+        private readonly ItemType status;
         private readonly InstallMode kind;
         private readonly bool isDraft;
         private readonly bool isArchived;
@@ -32,7 +32,7 @@ namespace App.Accounts
         private readonly string category;
         private readonly string label;
         private readonly Ticket parent;
-        private readonly LevelKind level;
+        private readonly PlanMode level;
         private readonly Flags location;
         private readonly MetricSet schedule;
         private readonly IReadOnlyList<ValidationMessage> attachments;
@@ -50,7 +50,7 @@ namespace App.Accounts
 
         public int Version() => this.version;
 
-        public StatusKind Status() => this.status;
+        public ItemType Status() => this.status;
 
         public InstallMode Kind() => this.kind;
 
@@ -76,7 +76,7 @@ namespace App.Accounts
 
         public Ticket Parent() => this.parent;
 
-        public LevelKind Level() => this.level;
+        public PlanMode Level() => this.level;
 
         public Flags Location() => this.location;
 
@@ -98,7 +98,7 @@ namespace App.Accounts
 
         public Session? Execution { get => this.execution; }
 
-        public Submission(int number, string reference, int version, StatusKind status, InstallMode kind, bool isDraft, bool isArchived, DateTimeOffset createdAt, DateTimeOffset updatedAt, string title, string description, string ownerName, string? empreinteFichier, string category, string label, Ticket parent, LevelKind level, Flags location, MetricSet schedule, IReadOnlyList<ValidationMessage> attachments, string? confirmationAttendue, string? confirmationSuppression, IReadOnlyList<TextRecord> participants, IReadOnlyList<Dossier> links, IReadOnlyList<Record> references, Catalog? prive = null, Session? execution = null)
+        public Submission(int number, string reference, int version, ItemType status, InstallMode kind, bool isDraft, bool isArchived, DateTimeOffset createdAt, DateTimeOffset updatedAt, string title, string description, string ownerName, string? empreinteFichier, string category, string label, Ticket parent, PlanMode level, Flags location, MetricSet schedule, IReadOnlyList<ValidationMessage> attachments, string? confirmationAttendue, string? confirmationSuppression, IReadOnlyList<TextRecord> participants, IReadOnlyList<Dossier> links, IReadOnlyList<Record> references, Catalog? prive = null, Session? execution = null)
         {
             this.number = number;
             this.reference = reference;
@@ -183,7 +183,7 @@ namespace App.Accounts
             FieldReader? executionReader = reader.GetObjectOrNull(Resources.Messages.ExecutionKey());
             // Status is read from the type key, not a status key. This matches the key
             // SerializeFields writes it under.
-            return new Submission(reader.GetInt(Resources.Messages.NumberKey()), reader.GetString(Resources.Messages.ReferenceKey()), reader.GetInt(Resources.Messages.VersionKey()), reader.GetItems(Resources.Messages.TypeKey(), new Func<string, StatusKind?>(EnumLabels.LabelsForI.Parse)), reader.GetItems(Resources.Messages.KindKey(), new Func<string, InstallMode?>(EnumLabels.LabelsForH.Parse)), reader.GetBool(Resources.Messages.DraftKey()), reader.GetBool(Resources.Messages.ArchivedKey()), reader.GetDateTimeOffset(Resources.Messages.CreatedAtKey()), reader.GetDateTimeOffset(Resources.Messages.UpdatedAtKey()), reader.GetString(Resources.Messages.TitleKey()), reader.GetString(Resources.Messages.DescriptionKey()), reader.GetString(Resources.Messages.OwnerNameKey()), reader.GetStringOrNull(Resources.Messages.FingerprintKey()), reader.GetString(Resources.Messages.CategoryKey()), reader.GetString(Resources.Messages.LabelKey()), Ticket.FromReader(reader.GetObject(Resources.Messages.ParentKey())), reader.GetItems(Resources.Messages.LevelKey(), new Func<string, LevelKind?>(EnumLabels.LabelsForLowerH.Parse)), location, MetricSet.Read(reader.GetObject(Resources.Messages.ScheduleKey())), reader.GetItems(Resources.Messages.AttachmentsKey(), ValidationMessage.Read), reader.GetStringOrNull(Resources.Messages.ExpectedConfirmationKey()), reader.GetStringOrNull(Resources.Messages.DeletionConfirmationKey()), reader.GetItems(Resources.Messages.ParticipantsKey(), TextRecord.Read), reader.GetItems(Resources.Messages.LinksKey(), Dossier.FromRecord), reader.GetItems(Resources.Messages.ReferencesKey(), Record.FromReader), (Catalog?)null, executionReader != null ? Session.Read(executionReader) : null);
+            return new Submission(reader.GetInt(Resources.Messages.NumberKey()), reader.GetString(Resources.Messages.ReferenceKey()), reader.GetInt(Resources.Messages.VersionKey()), reader.GetItems(Resources.Messages.TypeKey(), new Func<string, ItemType?>(EnumLabels.LabelsForI.FindCode)), reader.GetItems(Resources.Messages.KindKey(), new Func<string, InstallMode?>(EnumLabels.LabelsForH.FindCode)), reader.GetBool(Resources.Messages.DraftKey()), reader.GetBool(Resources.Messages.ArchivedKey()), reader.GetDateTimeOffset(Resources.Messages.CreatedAtKey()), reader.GetDateTimeOffset(Resources.Messages.UpdatedAtKey()), reader.GetString(Resources.Messages.TitleKey()), reader.GetString(Resources.Messages.DescriptionKey()), reader.GetString(Resources.Messages.OwnerNameKey()), reader.GetStringOrNull(Resources.Messages.FingerprintKey()), reader.GetString(Resources.Messages.CategoryKey()), reader.GetString(Resources.Messages.LabelKey()), Ticket.FromReader(reader.GetObject(Resources.Messages.ParentKey())), reader.GetItems(Resources.Messages.LevelKey(), new Func<string, PlanMode?>(EnumLabels.LabelsForLowerH.FindCode)), location, MetricSet.Read(reader.GetObject(Resources.Messages.ScheduleKey())), reader.GetItems(Resources.Messages.AttachmentsKey(), ValidationMessage.Read), reader.GetStringOrNull(Resources.Messages.ExpectedConfirmationKey()), reader.GetStringOrNull(Resources.Messages.DeletionConfirmationKey()), reader.GetItems(Resources.Messages.ParticipantsKey(), TextRecord.Read), reader.GetItems(Resources.Messages.LinksKey(), Dossier.FromRecord), reader.GetItems(Resources.Messages.ReferencesKey(), Record.FromReader), (Catalog?)null, executionReader != null ? Session.Read(executionReader) : null);
         }
 
         /// <summary>

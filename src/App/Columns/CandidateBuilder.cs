@@ -104,10 +104,10 @@ namespace App.Columns
 
             var context = new BuildContext
             {
-                AllowPartial = document.Codec == DocumentFormat.Simplified,
+                AllowPartial = document.Codec == SourceFormat.Simplified,
                 UseAlternateKey = configuration?.Labels.UseAlternate ?? true,
-                AllowMissing = configuration != null && configuration.Wrapper.Status == StatusKind.Required,
-                TrackDefinitions = configuration != null && configuration.Names.Scope == ScopeKind.Tracked,
+                AllowMissing = configuration != null && configuration.Wrapper.Status == ActivityState.Required,
+                TrackDefinitions = configuration != null && configuration.Names.Scope == NamingLevel.Always,
                 Secret = secret,
                 Version = referenceDate,
                 IndexColumn = patternColumn,
@@ -183,7 +183,7 @@ namespace App.Columns
                     aliasCount++;
                 }
 
-                if (candidate.Kind == CandidateKind.Invalid)
+                if (candidate.Kind == EnrollmentStatus.Rejected)
                 {
                     invalidCount++;
                 }
@@ -193,12 +193,12 @@ namespace App.Columns
                     // count covers only Valid ones, ignoring case. The unflagged count covers only
                     // accepted ones.
                     acceptedCount++;
-                    if (candidate.Kind == CandidateKind.Incomplete)
+                    if (candidate.Kind == EnrollmentStatus.Unassigned)
                     {
                         incompleteCount++;
                     }
 
-                    if (candidate.Kind == CandidateKind.Valid)
+                    if (candidate.Kind == EnrollmentStatus.Valid)
                     {
                         distinctHashes.Add(candidate.Hash);
                     }
@@ -653,11 +653,11 @@ namespace App.Columns
                 }
             }
 
-            Priority priority = Priority.None;
+            DepartureStatus priority = DepartureStatus.Present;
             if (endDate != null)
             {
                 // An end date equal to the reference date counts as reached.
-                priority = string.CompareOrdinal(endDate, context.Version.ToString()) <= 0 ? Priority.Reached : Priority.Pending;
+                priority = string.CompareOrdinal(endDate, context.Version.ToString()) <= 0 ? DepartureStatus.Left : DepartureStatus.Leaving;
             }
 
             string identifier = values[Messages.IdentifierColumn()];
@@ -751,7 +751,7 @@ namespace App.Columns
                 problems.Add(Messages.MissingFirstNameCode());
             }
 
-            CandidateKind kind = CandidateKind.Valid;
+            EnrollmentStatus kind = EnrollmentStatus.Valid;
             // A missing group is an error only when the configuration requires it. Otherwise the
             // row is kept as Incomplete.
             if (group.Length == 0)
@@ -762,14 +762,14 @@ namespace App.Columns
                 }
                 else
                 {
-                    kind = CandidateKind.Incomplete;
+                    kind = EnrollmentStatus.Unassigned;
                 }
             }
 
             // Any problem, including a missing name, makes the row Invalid, overriding Incomplete.
             if (problems.Count > 0)
             {
-                kind = CandidateKind.Invalid;
+                kind = EnrollmentStatus.Rejected;
             }
 
             if (context.IndexColumn >= 0)
@@ -840,7 +840,7 @@ namespace App.Columns
                 Index = context.Position,
                 Name = context.BaseName,
                 FullKey = Messages.KeySeparator(),
-                Kind = CandidateKind.Invalid,
+                Kind = EnrollmentStatus.Rejected,
             };
             candidate.Aliases.Add(Messages.KeySeparator());
             candidate.Problems.Add(Messages.EmptyRowCode());
@@ -1081,7 +1081,7 @@ namespace App.Columns
                         // and gets the duplicate code once.
                         foreach (Candidate member in members)
                         {
-                            member.Kind = CandidateKind.Invalid;
+                            member.Kind = EnrollmentStatus.Rejected;
                             if (!ContainsOrdinal(member.Problems, Messages.DuplicateCode()))
                             {
                                 member.Problems.Add(Messages.DuplicateCode());
@@ -1093,7 +1093,7 @@ namespace App.Columns
                 }
                 else if (candidate.Flags.Length == 0
                     && !string.Equals(candidate.FullKey, Messages.KeySeparator(), StringComparison.Ordinal)
-                    && candidate.Kind != CandidateKind.Invalid)
+                    && candidate.Kind != EnrollmentStatus.Rejected)
                 {
                     string homonymKey = candidate.FullKey + Messages.HomonymSeparator() + candidate.Hash;
                     if (homonyms.TryGetValue(homonymKey, out List<Candidate> sameName))
@@ -1149,8 +1149,8 @@ namespace App.Columns
             public List<string> Aliases = new List<string>();
             public string Label = Messages.Blank();
             public string? Threshold;
-            public Priority Priority;
-            public CandidateKind Kind;
+            public DepartureStatus Priority;
+            public EnrollmentStatus Kind;
             public List<string> Problems = new List<string>();
             public List<string> Patterns = new List<string>();
             public List<string> Notes = new List<string>();

@@ -88,7 +88,7 @@ namespace App.Columns
             if (rowCount == 0) {
                 throw global::App.Columns.ImportHelpers.CreateUnreadableError();
             }
-            return new global::App.Accounts.Document(global::Access.v.b, null, null, tables, false, global::App.Accounts.Marker.Empty, global::System.Array.Empty<global::App.Accounts.LineBlock>());
+            return new global::App.Accounts.Document(global::Access.SourceFormat.b, null, null, tables, false, global::App.Accounts.Marker.Empty, global::System.Array.Empty<global::App.Accounts.LineBlock>());
         }
 
         /// <summary>
@@ -122,7 +122,7 @@ namespace App.Columns
                 throw global::App.Columns.ImportHelpers.CreateUnreadableError();
             }
             global::App.Accounts.Table table = new global::App.Accounts.Table(global::Resources.Messages.sB(), rows);
-            return new global::App.Accounts.Document(global::Access.v.C, null, null, new global::App.Accounts.Table[] { table }, true, global::App.Accounts.Marker.Empty, global::System.Array.Empty<global::App.Accounts.LineBlock>());
+            return new global::App.Accounts.Document(global::Access.SourceFormat.C, null, null, new global::App.Accounts.Table[] { table }, true, global::App.Accounts.Marker.Empty, global::System.Array.Empty<global::App.Accounts.LineBlock>());
         }
 
         /// <summary>

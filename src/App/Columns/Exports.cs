@@ -510,7 +510,7 @@ namespace App.Columns
                 throw new ArgumentNullException(nameof(fiche));
             if (string.IsNullOrEmpty(fiche.FirstName))
                 throw new ServiceException("Index.Enregistrer.IdentifiantVide", Localizer.Translate("Index.Enregistrer.IdentifiantVide"), 500, null);
-            if (fiche.Category == StatutFiche.Exercice)
+            if (fiche.Category == ApplicantCategory.Complete)
             {
                 var motif = fiche.PostalCode ?? string.Empty;
                 var isExercice = motif.StartsWith(Messages.EncryptedPrefix(), StringComparison.Ordinal);

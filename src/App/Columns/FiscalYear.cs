@@ -47,7 +47,7 @@ namespace App.Columns
                 if (i < documents.Count && documents[i].GetRevision() == account.Number()) {
                     document = documents[i];
                 }
-                document ??= new global::Models.Document2(global::Resources.Messages.a(), account.Number(), global::Resources.Messages.a(), account.Title(), account.Title(), global::Resources.Messages.a(), account.Owner(), account.Region(), global::Resources.Messages.a(), global::Resources.Messages.a(), global::System.Array.Empty<string>(), global::Resources.Messages.a(), global::System.Array.Empty<string>(), global::Resources.Messages.a(), null, global::Access.n.A, global::Access.N.A, global::System.Array.Empty<string>(), global::System.Array.Empty<string>(), global::System.Array.Empty<string>(), null, null);
+                document ??= new global::Models.Document2(global::Resources.Messages.a(), account.Number(), global::Resources.Messages.a(), account.Title(), account.Title(), global::Resources.Messages.a(), account.Owner(), account.Region(), global::Resources.Messages.a(), global::Resources.Messages.a(), global::System.Array.Empty<string>(), global::Resources.Messages.a(), global::System.Array.Empty<string>(), global::Resources.Messages.a(), null, global::Access.DepartureStatus.Present, global::Access.EnrollmentStatus.Valid, global::System.Array.Empty<string>(), global::System.Array.Empty<string>(), global::System.Array.Empty<string>(), null, null);
                 string? identifier = null;
                 // The callback runs only when it and a configuration are given and the footer and
                 // description are both non-empty. If it throws, the account gets no identifier and

@@ -9,11 +9,11 @@ namespace App.Columns
     /// </summary>
     public readonly struct ScopeReference
     {
-        public ScopeReferenceKind? Kind { get; }
+        public GroupRole? Kind { get; }
 
         public string? Value { get; }
 
-        private ScopeReference(ScopeReferenceKind? kind, string? value)
+        private ScopeReference(GroupRole? kind, string? value)
         {
             Kind = kind;
             Value = value;
@@ -32,24 +32,24 @@ namespace App.Columns
             string rest = text.Substring(Messages.QA().Length);
             if (string.Equals(rest, Messages.Wb(), StringComparison.OrdinalIgnoreCase))
             {
-                return new ScopeReference(ScopeReferenceKind.Labelled, null);
+                return new ScopeReference(GroupRole.Labelled, null);
             }
             if (string.Equals(rest, Messages.Gd(), StringComparison.OrdinalIgnoreCase))
             {
-                return new ScopeReference(ScopeReferenceKind.Fallback, null);
+                return new ScopeReference(GroupRole.Fallback, null);
             }
             // Needs at least one character after the first seven, so a bare marker with an empty
             // value ends as Unrecognized.
             if (rest.StartsWith(Messages.wC(), StringComparison.OrdinalIgnoreCase) && rest.Length > 7)
             {
-                return new ScopeReference(ScopeReferenceKind.Prefixed, rest.Substring(7));
+                return new ScopeReference(GroupRole.Prefixed, rest.Substring(7));
             }
             // Same length rule as the Prefixed branch, with the value taken from index 7.
             if (rest.StartsWith(Messages.wc(), StringComparison.OrdinalIgnoreCase) && rest.Length > 7)
             {
-                return new ScopeReference(ScopeReferenceKind.Tagged, rest.Substring(7));
+                return new ScopeReference(GroupRole.Tagged, rest.Substring(7));
             }
-            return new ScopeReference(ScopeReferenceKind.Unrecognized, null);
+            return new ScopeReference(GroupRole.Unrecognized, null);
         }
 
         public static string Prefixed(string value)

@@ -229,7 +229,7 @@ namespace App.Columns
             // Job carries the pause code and message into later snapshots until a resume clears
             // it.
             tracker.Job = details;
-            AppendEvent(tracker, new global::Models.Individual(clock.CurrentTime(), global::Resources.Messages.JV(), global::Access.EventKind.D, null, null, null, null, code, null));
+            AppendEvent(tracker, new global::Models.Individual(clock.CurrentTime(), global::Resources.Messages.JV(), global::Access.EventKind.ScriptStarted, null, null, null, null, code, null));
         }
         private static global::Reporting2.PauseSnapshot BuildSnapshot(global::Core.ProgressTracker tracker, global::System.Collections.Generic.List<global::Core.DataBag> events, bool completed)
         {
@@ -503,7 +503,7 @@ namespace App.Columns
             bool wasInProgress = tracker.GetStatusByKey().TryGetValue(record.Name, out global::Access.EventKind previous) && previous == global::Access.EventKind.a;
             // The start event and journal line are written before the store call, so an
             // interrupted attempt still leaves a trace.
-            AppendEvent(tracker, new global::Models.Individual(clock.CurrentTime(), record.Name, global::Access.EventKind.A, null, null, null, null, null, null));
+            AppendEvent(tracker, new global::Models.Individual(clock.CurrentTime(), record.Name, global::Access.EventKind.Pending, null, null, null, null, null, null));
             WriteJournal(tracker, record, mapping, global::Resources.Messages.eY(), null, global::Resources.Messages.a());
             // Notes names the record being worked on, so progress callbacks from the run context
             // are attributed to it. It is cleared in finally, and RecordProgress refuses callbacks
@@ -569,7 +569,7 @@ namespace App.Columns
             // A failure caused by a lost connection appends no outcome event and leaves the
             // attempt and failure counters untouched. A dropped connection therefore never counts
             // toward the failure limits.
-            if (result.Kind == global::Access.ResultStatus.b && (IsConnectionError(result.Label) || !IsConnected()))
+            if (result.Kind == global::Access.ResultStatus.Failed && (IsConnectionError(result.Label) || !IsConnected()))
             {
                 WriteJournal(tracker, record, mapping, global::Resources.Messages.GF(), result, global::Resources.Messages.a());
                 events.Add(entry);
@@ -582,12 +582,12 @@ namespace App.Columns
                 case global::Access.ResultStatus.A:
                     AppendEvent(tracker, new global::Models.Individual(now, record.Name, global::Access.EventKind.B, null, result.CorrelationId, null, null, null, null));
                     break;
-                case global::Access.ResultStatus.b:
-                    AppendEvent(tracker, new global::Models.Individual(now, record.Name, global::Access.EventKind.C, null, null, result.Label ?? global::Resources.Messages.a(), result.Reference ?? global::Resources.Messages.a(), null, null));
+                case global::Access.ResultStatus.Failed:
+                    AppendEvent(tracker, new global::Models.Individual(now, record.Name, global::Access.EventKind.Failed, null, null, result.Label ?? global::Resources.Messages.a(), result.Reference ?? global::Resources.Messages.a(), null, null));
                     break;
                 case global::Access.ResultStatus.B:
                     object errorCode = result.Details?.Get(global::Resources.Messages.QG(), null);
-                    AppendEvent(tracker, new global::Models.Individual(now, record.Name, global::Access.EventKind.c, null, null, null, null, result.Label ?? global::Resources.Messages.a(), errorCode != null ? global::System.Convert.ToString(errorCode, global::System.Globalization.CultureInfo.InvariantCulture) : null));
+                    AppendEvent(tracker, new global::Models.Individual(now, record.Name, global::Access.EventKind.Rejected, null, null, null, null, result.Label ?? global::Resources.Messages.a(), errorCode != null ? global::System.Convert.ToString(errorCode, global::System.Globalization.CultureInfo.InvariantCulture) : null));
                     break;
                 default:
                     AppendEvent(tracker, new global::Models.Individual(now, record.Name, global::Access.EventKind.b, null, null, null, null, null, null));
@@ -599,7 +599,7 @@ namespace App.Columns
             // A failure raises both the consecutive-failure counter kept by SetProcessed and the
             // failure total kept by SetRemaining. Any other outcome resets only the consecutive
             // counter.
-            if (result.Kind == global::Access.ResultStatus.b)
+            if (result.Kind == global::Access.ResultStatus.Failed)
             {
                 tracker.SetProcessed(tracker.GetProcessed() + 1);
                 tracker.SetRemaining(tracker.GetRemaining() + 1);
@@ -623,7 +623,7 @@ namespace App.Columns
         }
         private void Complete(global::Core.ProgressTracker tracker)
         {
-            AppendEvent(tracker, new global::Models.Individual(clock.CurrentTime(), global::Resources.Messages.JV(), global::Access.EventKind.e, null, null, null, null, null, null));
+            AppendEvent(tracker, new global::Models.Individual(clock.CurrentTime(), global::Resources.Messages.JV(), global::Access.EventKind.SessionOpened, null, null, null, null, null, null));
             try
             {
                 // The own lease is released only for a draft source. Otherwise only a lease
@@ -729,7 +729,7 @@ namespace App.Columns
             {
                 // Resuming clears the pause reason and all failure counters, so the limits start
                 // again from zero.
-                AppendEvent(tracker, new global::Models.Individual(clock.CurrentTime(), global::Resources.Messages.JV(), global::Access.EventKind.d, null, null, null, null, null, null));
+                AppendEvent(tracker, new global::Models.Individual(clock.CurrentTime(), global::Resources.Messages.JV(), global::Access.EventKind.ScriptEnded, null, null, null, null, null, null));
                 tracker.SetPaused(false);
                 tracker.Job = null;
                 tracker.SetProcessed(0);
@@ -760,7 +760,7 @@ namespace App.Columns
                     {
                         global::Access.EventKind.B => Lookup.CreateDetailed(last.ExternalId, null),
                         global::Access.EventKind.b => Lookup.CreateFromId(last.ExternalId),
-                        global::Access.EventKind.c => Lookup.CreateWithAttribute(last.MotherName ?? global::Resources.Messages.a(), last.Birthplace),
+                        global::Access.EventKind.Rejected => Lookup.CreateWithAttribute(last.MotherName ?? global::Resources.Messages.a(), last.Birthplace),
                         _ => Lookup.CreateWithReference(last.Suffix ?? global::Resources.Messages.a(), last.FatherName ?? global::Resources.Messages.a(), last.ExternalId),
                     };
                     // A journal line already carrying the same kind and label is left as is. Lines
@@ -822,7 +822,7 @@ namespace App.Columns
             if (active != null && string.Equals(active.GetSourceName(), id, global::System.StringComparison.Ordinal))
             {
                 global::Core.ProgressTracker tracker = active;
-                AppendEvent(tracker, new global::Models.Individual(clock.CurrentTime(), global::Resources.Messages.JV(), global::Access.EventKind.E, null, null, null, null, null, null));
+                AppendEvent(tracker, new global::Models.Individual(clock.CurrentTime(), global::Resources.Messages.JV(), global::Access.EventKind.AccessOpened, null, null, null, null, null, null));
                 // The count is read before Close, which disposes the tracker's files.
                 int skipped = tracker.GetSkipped();
                 Close(tracker, true);
@@ -837,7 +837,7 @@ namespace App.Columns
             // For a run that is not active, the discard event is appended straight to its summary
             // file.
             using (global::Core.BlobWriter writer = new global::Core.BlobWriter(fileSystem, summaryPath))
-                writer.Write(new global::Models.Individual(clock.CurrentTime(), global::Resources.Messages.JV(), global::Access.EventKind.E, null, null, null, null, null, null));
+                writer.Write(new global::Models.Individual(clock.CurrentTime(), global::Resources.Messages.JV(), global::Access.EventKind.AccessOpened, null, null, null, null, null, null));
             return new global::Reporting2.FlagCountSection(true, info?.CountOf(global::Access.EventKind.B) ?? 0);
         }
         public void Shutdown()

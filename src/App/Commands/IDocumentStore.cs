@@ -8,7 +8,7 @@ namespace App.Commands {
 	public interface IDocumentStore {
 		bool IsOpen();
 		bool IsDirty();
-		Access.PathState ReadStatus(string name);
+		Access.TypeSupport ReadStatus(string name);
 		[return: Bytes((byte) 2)]
 		string ReadContent(string name);
 		IReadOnlyList<string> ListNames();

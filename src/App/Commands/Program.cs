@@ -127,7 +127,7 @@ namespace App.Commands
                 // Re-evaluated on each tick so the shutdown block follows the session's token
                 // state.
                 windowBinder.RefreshShutdownBlock();
-                foreach ((string text, MessageSeverity severity) in settings.DequeueAll())
+                foreach ((string text, MessageKind severity) in settings.DequeueAll())
                     windowModel.OnEngineMessage(new MessageEcran(ToScreenLevel(severity), text, null, null, null, null));
 
                 // A queued command means startup cannot proceed: polling stops for good and the
@@ -229,11 +229,11 @@ namespace App.Commands
                     : Localizer.Format(Resources.Messages.CorrectionFailed, detail);
         }
 
-        private static NiveauMessageEcran ToScreenLevel(MessageSeverity severity)
+        private static NiveauMessageEcran ToScreenLevel(MessageKind severity)
         {
-            if (severity == MessageSeverity.Error)
+            if (severity == MessageKind.Error)
                 return NiveauMessageEcran.Erreur;
-            if (severity == MessageSeverity.Warning)
+            if (severity == MessageKind.Warning)
                 return NiveauMessageEcran.Alerte;
             // Any other severity is shown as information.
             return NiveauMessageEcran.Info;

@@ -48,14 +48,14 @@ namespace App.Commands
             }
             string location = store.GetPath();
             report.AddNote(Localizer.Format(Resources.Messages.aIR(), new object[] { location }));
-            Access.Y status = store.ReadStatus(server);
+            Access.TypeSupport status = store.ReadStatus(server);
             // Two status values share one message and any other non-default status gets another.
             // Content is read only for the default status.
-            if (status == Access.Y.a || status == Access.Y.B)
+            if (status == Access.TypeSupport.Reseau || status == Access.TypeSupport.Amovible)
             {
                 report.AddMessage(Severity.Error, MessageText.c(server));
             }
-            else if (status != default(Access.Y))
+            else if (status != default(Access.TypeSupport))
             {
                 report.AddMessage(Severity.Error, MessageText.D(server));
             }

@@ -662,9 +662,9 @@ namespace App.Commands
                 nomCompte = (string name) => name;
             }
             string label = store.Label();
-            Access.Y kind = store.ResolveKind(label);
+            Access.TypeSupport kind = store.ResolveKind(label);
             // These two kinds on the label stop the check before any path is resolved.
-            if (kind == Access.Y.B || kind == Access.Y.a)
+            if (kind == Access.TypeSupport.Amovible || kind == Access.TypeSupport.Reseau)
             {
                 ReportCommand(store, LogMessages.BuildKindMessage(label, kind));
                 return false;
@@ -683,7 +683,7 @@ namespace App.Commands
                 paths.ReportsDirectory()
             })
             {
-                Access.Y itemKind = store.ResolveKind(item);
+                Access.TypeSupport itemKind = store.ResolveKind(item);
                 if (itemKind != default)
                 {
                     ReportCommand(store, LogMessages.BuildStateMessage(item, itemKind, options.Mode()));

@@ -2321,9 +2321,9 @@ namespace Resources
         public static string GroupNameKey() => nameof(GroupNameKey);
         public static string GroupObjectFilter() => nameof(GroupObjectFilter);
         public static string GroupRoleManager() => nameof(GroupRoleManager);
-        public static string GroupRoleMember() => nameof(GroupRoleMember);
-        public static string GroupRoleOwner() => nameof(GroupRoleOwner);
-        public static string GroupRoleReader() => nameof(GroupRoleReader);
+        public static string GroupRoleMember() => PrefixedScopeType(); // LabelsForLowerM GroupRole.Prefixed text is the scope type compared with PrefixedScopeType, PlanBuilder.cs:3945, CreateGroupHandler.cs:27
+        public static string GroupRoleOwner() => LabelScopeType(); // LabelsForLowerM GroupRole.Labelled text is the scope type that CreateGroupHandler.GetGroupType compares with LabelScopeType, PlanBuilder.cs:3945, CreateGroupHandler.cs:35
+        public static string GroupRoleReader() => TaggedScopeType(); // LabelsForLowerM GroupRole.Tagged text is the scope type compared with TaggedScopeType, PlanBuilder.cs:3945, CreateGroupHandler.cs:31
         public static string GroupText => nameof(GroupText);
         public static string GroupTypeAttribute() => nameof(GroupTypeAttribute);
         public static string GS() => nameof(GS);
@@ -2800,7 +2800,7 @@ namespace Resources
         public static string LoginAttribute() => nameof(LoginAttribute);
         public static string LoginKey() => nameof(LoginKey);
         public static string LogReference => nameof(LogReference);
-        public static string LogTargetEventLog() => nameof(LogTargetEventLog);
+        public static string LogTargetEventLog() => Lp(); // LabelsForQ NamingMode.Extend text is compared with Lp ignoring case, AccountProfile.cs:174
         public static string LogTargetFile() => nameof(LogTargetFile);
         public static string LongYearToken() => nameof(LongYearToken);
         public static string LotSansNom() => nameof(LotSansNom);
@@ -2896,7 +2896,7 @@ namespace Resources
         public static string MembershipFailedMessage() => nameof(MembershipFailedMessage);
         public static string MembersKey() => nameof(MembersKey);
         public static string MessageLevelDebug() => nameof(MessageLevelDebug);
-        public static string MessageLevelError() => nameof(MessageLevelError);
+        public static string MessageLevelError() => sB(); // LabelsForLowerV SourceFormat.C (typed list) text is the ticket subject compared with sB, SyncHelpers.cs:750, S_.cst.cs:401, PlanBuilder.cs:3126
         public static string MessageLevelInformation() => nameof(MessageLevelInformation);
         public static string MessageLevelNotice() => nameof(MessageLevelNotice);
         public static string MessageLevelWarning() => nameof(MessageLevelWarning);
@@ -3446,9 +3446,9 @@ namespace Resources
         public static string PasswordHistoryAttribute() => nameof(PasswordHistoryAttribute);
         public static string PasswordLastSetAttribute() => nameof(PasswordLastSetAttribute);
         public static string PasswordNeverExpiresKey() => nameof(PasswordNeverExpiresKey);
-        public static string PasswordPolicyCustom() => nameof(PasswordPolicyCustom);
-        public static string PasswordPolicyDefault() => nameof(PasswordPolicyDefault);
-        public static string PasswordPolicyStrong() => nameof(PasswordPolicyStrong);
+        public static string PasswordPolicyCustom() => LB(); // LabelsForP Hidden text is read back as the LB raw value, OperationDefinitions.cs:230
+        public static string PasswordPolicyDefault() => LA(); // LabelsForP texts (ContactVisibility A, Internal, Hidden) are read back as the LA/La/LB raw values, OperationDefinitions.cs:230
+        public static string PasswordPolicyStrong() => La(); // LabelsForP Internal text is read back as the La raw value, the mode needing the Ld token, OperationDefinitions.cs:238 and ReportModel.cs:71
         public static string PasswordPropertiesAttribute() => nameof(PasswordPropertiesAttribute);
         public static string PasswordRejectedCode() => nameof(PasswordRejectedCode);
         public static string PasswordResetMessage() => nameof(PasswordResetMessage);

@@ -53,20 +53,20 @@ public sealed class AccountEntry : Serializable2
     /// </summary>
     internal AccountEntry(Binding binding)
     {
-        _guid = binding.ObjectGuid;
-        _accountName = binding.AccountName;
-        _displayName = binding.DisplayName;
-        _accountFlags = binding.AccountFlags;
-        _description = binding.Description;
-        _isEnabled = binding.ResolveEnabled();
-        _properties = Binding.ToDataBag(binding.Attributes);
-        _isSpecial = binding.IsSpecial;
+        _guid = binding.Id;
+        _accountName = binding.ObjectClass;
+        _displayName = binding.DistinguishedName;
+        _accountFlags = binding.SortOrder;
+        _description = binding.Tag;
+        _isEnabled = binding.IsProtected;
+        _properties = Binding.CloneAttributes(binding.Attributes);
+        _isSpecial = binding.HasChildren;
         // Only whether an expiry exists is kept, not its value.
-        _hasExpiry = binding.ExpiresAt.HasValue;
-        if (binding.MemberGuids != null)
+        _hasExpiry = binding.HasChildrenState.HasValue;
+        if (binding.Links != null)
         {
-            var guids = new List<Guid>(binding.MemberGuids.Count);
-            foreach (string text in binding.MemberGuids)
+            var guids = new List<Guid>(binding.Links.Count);
+            foreach (string text in binding.Links)
             {
                 // new Guid throws on malformed text, so one bad member stops the whole
                 // construction.

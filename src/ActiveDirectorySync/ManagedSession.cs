@@ -23,8 +23,8 @@ namespace ActiveDirectorySync
         public string GetName()
         {
             // The cast throws InvalidCastException if the inner client does not implement
-            // IConnectionSource.
-            return ((IConnectionSource)inner).ConnectionUri();
+            // IConnectionInfo.
+            return ((IConnectionInfo)inner).ConnectionUri;
         }
 
         public DirectoryServerInfo GetSource()

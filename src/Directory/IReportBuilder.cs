@@ -25,15 +25,6 @@ namespace Directory {
 		ActiveDirectorySync.ConstraintList SubmitSelection(App.Accounts.Submission submission, [Bytes((byte) 2)] string saisie, [Bytes((byte) 2)] string saisieSuppression, bool flag);
 		IReadOnlyList<ActiveDirectorySync.AdjustmentEntry> CompareSets(IReadOnlyList<App.Accounts.Dossier> left, IReadOnlyList<App.Accounts.Dossier> right);
 	}
-	/// <summary>
-	/// None is 0, the default for an unset AdjustmentKind field, so an uninitialized value reads as
-	/// None.
-	/// </summary>
-	public enum AdjustmentKind {
-		None,
-		Primary,
-		Secondary
-	}
 	[ByteTag((byte) 1)]
 	public interface ITokenProvider {
 		[ByteTag((byte) 2)]
@@ -87,14 +78,5 @@ namespace Directory {
 	public interface IStudentDirectory {
 		Models.TextRules FindStudent(string name);
 		Core.DataBag MapStudentAccount(Core.DataBag first, Core.DataBag second, Core.DataBag third, [Bytes(new byte[] { 2, 1 })] IReadOnlyList<Models.Document2> eleves, [Bytes((byte) 2)] string suffixeUpn);
-	}
-	/// <summary>
-	/// Values run from 0 to 2 in declared order, so reordering changes any value already stored or
-	/// compared numerically.
-	/// </summary>
-	public enum ResultCode {
-		Success,
-		Warning,
-		Failure
 	}
 }

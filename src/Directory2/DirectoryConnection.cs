@@ -12,7 +12,7 @@ namespace Directory2
     /// <summary>
     /// Connecteur d'annuaire ComptesAD : consultation et ecriture des comptes.
     /// </summary>
-    public sealed class DirectoryConnection : ActiveDirectorySync.IDirectoryClient, Core.IDirectoryClient, IDisposable
+    public sealed class DirectoryConnection : ActiveDirectorySync.IDirectoryClient, Core.IReadOnlyState, IDisposable
     {
         // Bits (codes AD) de userAccountControl
         private const Int32 AccountDisable = 0x0000002; // ACCOUNTDISABLE
@@ -79,19 +79,19 @@ namespace Directory2
             // carries its path.
             DataBag prefs = this.connexion.ResolveHostNode(this.serveurCible);
             String domaine = prefs.GetString(Messages.nB()) ?? Messages.a();
-            demande.SetPath(domaine);
-            this.connexion.GetCache().Log(demande, Messages.nU(), null);
+            demande.Path = domaine;
+            this.connexion.GetCache().ApplyMatchingRules(demande, Messages.nU(), null);
 
             // The read-only domain check runs before the global catalog check, and both apply only
             // to writes.
             if (ecriture && prefs.GetBool(Messages.fS(), false))
             {
-                throw ErrorFactory.ReadOnlyDomain(domaine);
+                throw ErrorFactory.Referral(domaine);
             }
 
             if (ecriture && this.estServeurGc)
             {
-                throw ErrorFactory.GlobalCatalogReadOnly(this.Endpoint);
+                throw ErrorFactory.NotSupported(this.Endpoint);
             }
 
             return new RequestContext(this.connexion.GetBinding(domaine), prefs, demande);
@@ -109,23 +109,23 @@ namespace Directory2
 
         private void LogTarget(RequestContext contexte, Binding objet)
         {
-            this.connexion.GetCache().Log(contexte.Request, Messages.nU(), BuildDetails(objet.GetClassName(), objet.GetDistinguishedName(), objet.GetName(), objet.GetString(Messages.Mc())));
+            this.connexion.GetCache().ApplyMatchingRules(contexte.Request, Messages.nU(), BuildDetails(objet.ObjectClass, objet.DistinguishedName, objet.Name, objet.GetFirstString(Messages.Mc())));
         }
 
         private void NotifyCommitting(RequestContext contexte)
         {
-            this.connexion.GetCache().Committing?.Invoke(contexte.Request);
+            this.connexion.GetCache().PrimaryHandler?.Invoke(contexte.Request);
         }
 
         /// <summary>
-        /// The order is save, then the Committed event, then the log entry. Subscribers therefore
+        /// The order is save, then the FallbackHandler event, then the log entry. Subscribers therefore
         /// see the request after it has been saved. With no subscriber the event is skipped.
         /// </summary>
         private void Commit(RequestContext contexte)
         {
             this.connexion.SaveIfRemote();
-            this.connexion.GetCache().Committed?.Invoke(contexte.Request);
-            this.connexion.GetCache().Log(contexte.Request, Messages.Ug(), null);
+            this.connexion.GetCache().FallbackHandler?.Invoke(contexte.Request);
+            this.connexion.GetCache().ApplyMatchingRules(contexte.Request, Messages.Ug(), null);
         }
 
         /// <summary>
@@ -134,8 +134,8 @@ namespace Directory2
         /// </summary>
         private void Touch(Binding objet)
         {
-            objet.SetSequence(this.connexion.NextSequence());
-            objet.GetAttributes()[Messages.mr()] = Client.FormatTimestamp(this.connexion.GetTimestamp());
+            objet.Version = this.connexion.NextSequence();
+            objet.Attributes[Messages.mr()] = Client.FormatTimestamp(this.connexion.GetTimestamp());
         }
 
         private static List<String> GetAttributeNames(IReadOnlyList<FormattedMessage> modifications)
@@ -216,7 +216,7 @@ namespace Directory2
         }
 
         /// <summary>Objets de la portee correspondant au filtre.</summary>
-        public IReadOnlyList<SearchEntry> Search(ChannelRequest requete)
+        public IReadOnlyList<SearchEntry> SearchEntries(ChannelRequest requete)
         {
             RequestContext contexte = this.BeginRequest(Messages.ot(), requete.Name, requete.Headers, null, requete.Route, false);
             LdapFilter validateur = LdapFilter.Parse(requete.Route);
@@ -245,7 +245,7 @@ namespace Directory2
             Binding? partitionCible = null;
             foreach (Binding conteneur in univers)
             {
-                if (String.Equals(conteneur.GetNormalizedDn(), refCible, StringComparison.Ordinal))
+                if (String.Equals(conteneur.NormalizedDn, refCible, StringComparison.Ordinal))
                 {
                     partitionCible = conteneur;
                     break;
@@ -256,7 +256,7 @@ namespace Directory2
             {
                 // A name found neither in the binding nor among the partitions is an error rather
                 // than an empty result.
-                throw ErrorFactory.NoSuchObject(cible);
+                throw ErrorFactory.ObjectNotFound(cible);
             }
 
             foreach (Binding conteneur in univers)
@@ -267,8 +267,8 @@ namespace Directory2
                 if ((requete.Endpoint == ResultCode.Success
                         ? ReferenceEquals(conteneur, partitionCible)
                         : requete.Endpoint == ResultCode.Warning
-                            ? String.Equals(conteneur.GetNormalizedParentDn(), partitionCible.GetNormalizedDn(), StringComparison.Ordinal)
-                            : ReferenceEquals(conteneur, partitionCible) || conteneur.GetNormalizedDn().EndsWith(Messages.n() + partitionCible.GetNormalizedDn(), StringComparison.Ordinal)) &&
+                            ? String.Equals(conteneur.NormalizedParentDn, partitionCible.NormalizedDn, StringComparison.Ordinal)
+                            : ReferenceEquals(conteneur, partitionCible) || conteneur.NormalizedDn.EndsWith(Messages.n() + partitionCible.NormalizedDn, StringComparison.Ordinal)) &&
                     validateur.Matches(nom => this.GetAttributeValues(null, conteneur, nom)))
                 {
                     objets.Add(this.BuildEntry(null, conteneur, requete.Headers));
@@ -325,10 +325,10 @@ namespace Directory2
             // The separator prefix stops an object whose last name part merely ends with the same
             // text from counting as a descendant. The root itself is matched separately by
             // equality.
-            String suffixe = Messages.n() + racine.GetNormalizedDn();
+            String suffixe = Messages.n() + racine.NormalizedDn;
             foreach (Binding objet in magasin.EnumerateItems())
             {
-                if (String.Equals(objet.GetNormalizedDn(), racine.GetNormalizedDn(), StringComparison.Ordinal) || objet.GetNormalizedDn().EndsWith(suffixe, StringComparison.Ordinal))
+                if (String.Equals(objet.NormalizedDn, racine.NormalizedDn, StringComparison.Ordinal) || objet.NormalizedDn.EndsWith(suffixe, StringComparison.Ordinal))
                 {
                     yield return objet;
                 }
@@ -336,7 +336,7 @@ namespace Directory2
         }
 
         // Recherche par Guid.
-        public SearchEntry? FindEntryByGuid(Guid guid, params String[] attributs)
+        public SearchEntry? FindByGuid(Guid guid, params String[] attributs)
         {
             RequestContext contexte = this.BeginRequest(Messages.oU(), Messages.QK() + guid.ToString(Messages.aa(), CultureInfo.InvariantCulture) + Messages.Qk(), attributs, null, null, false);
 
@@ -351,7 +351,7 @@ namespace Directory2
             // and are built without a store.
             foreach (Binding candidat in MetadataBuilder.BuildMetadataRecords(this.connexion))
             {
-                if (candidat.GetGuid() == guid)
+                if (candidat.Id == guid)
                 {
                     return this.BuildEntry(null, candidat, attributs);
                 }
@@ -362,7 +362,7 @@ namespace Directory2
         }
 
         // Recherche par DN.
-        public SearchEntry? FindEntryByName(String dn, params String[] attributs)
+        public SearchEntry? FindByDn(String dn, params String[] attributs)
         {
             RequestContext contexte = this.BeginRequest(Messages.ou(), dn, attributs, null, null, false);
 
@@ -376,7 +376,7 @@ namespace Directory2
             String refDn = NameNormalizer.Normalize(dn);
             foreach (Binding candidat in MetadataBuilder.BuildMetadataRecords(this.connexion))
             {
-                if (String.Equals(candidat.GetNormalizedDn(), refDn, StringComparison.Ordinal))
+                if (String.Equals(candidat.NormalizedDn, refDn, StringComparison.Ordinal))
                 {
                     return this.BuildEntry(null, candidat, attributs);
                 }
@@ -389,7 +389,7 @@ namespace Directory2
         {
             // The domain object is the one whose normalized DN equals the normalized display name
             // of the connection.
-            return String.Equals(objet.GetNormalizedDn(), NameNormalizer.Normalize(this.connexion.GetDisplayName()), StringComparison.Ordinal);
+            return String.Equals(objet.NormalizedDn, NameNormalizer.Normalize(this.connexion.GetDisplayName()), StringComparison.Ordinal);
         }
 
         // Proprietes de travail : completees pour le domaine courant.
@@ -399,10 +399,10 @@ namespace Directory2
             // copy filled with metadata, so the fill never alters stored attributes.
             if (!this.IsOwnDomain(objet))
             {
-                return objet.GetAttributes();
+                return objet.Attributes;
             }
 
-            DataBag proprietes = Binding.CopyAttributes(objet.GetAttributes());
+            DataBag proprietes = Binding.CloneAttributes(objet.Attributes);
             MetadataBuilder.FillMetadataAttributes(this.connexion, proprietes);
             return proprietes;
         }
@@ -414,7 +414,7 @@ namespace Directory2
             String nom = nomAttribut.ToLowerInvariant();
             if (nom == Messages.asH())
             {
-                return ItemClassifier.GetClassChain(objet.GetClassName());
+                return ItemClassifier.GetClassChain(objet.ObjectClass);
             }
 
             if (nom == Messages.ash())
@@ -424,37 +424,37 @@ namespace Directory2
 
             if (nom == Messages.asI())
             {
-                return new[] { objet.GetId() };
+                return new[] { objet.IdText };
             }
 
             if (nom == Messages.asi())
             {
                 // The domain object without a Sid of its own reports the connection user name as
                 // its Sid.
-                String? sid = objet.Sid ?? (this.IsOwnDomain(objet) ? this.connexion.GetUserName() : null);
+                String? sid = objet.Tag ?? (this.IsOwnDomain(objet) ? this.connexion.GetUserName() : null);
                 return sid is null ? System.Array.Empty<String>() : new[] { sid };
             }
 
             if (nom == Messages.asJ())
             {
-                return new[] { objet.GetDistinguishedName() };
+                return new[] { objet.DistinguishedName };
             }
 
             if (nom == Messages.mo())
             {
-                return new[] { objet.GetName() };
+                return new[] { objet.Name };
             }
 
             if (nom == Messages.hT())
             {
                 // The same name is returned under whichever of the two attributes is the object's
                 // naming attribute. The other one stays empty.
-                return SameText(objet.GetNamingAttribute(), Messages.asm()) ? new[] { objet.GetName() } : System.Array.Empty<String>();
+                return SameText(objet.RdnType, Messages.asm()) ? new[] { objet.Name } : System.Array.Empty<String>();
             }
 
             if (nom == Messages.mP())
             {
-                return SameText(objet.GetNamingAttribute(), Messages.asN()) ? new[] { objet.GetName() } : System.Array.Empty<String>();
+                return SameText(objet.RdnType, Messages.asN()) ? new[] { objet.Name } : System.Array.Empty<String>();
             }
 
             if (nom == Messages.asK())
@@ -471,12 +471,12 @@ namespace Directory2
             if (nom == Messages.ask())
             {
                 // Only accounts have a primary group id.
-                if (!objet.IsAccount())
+                if (!objet.IsCoreClass)
                 {
                     return System.Array.Empty<String>();
                 }
 
-                return new[] { objet.GetPrimaryGroupId().ToString(CultureInfo.InvariantCulture) };
+                return new[] { objet.PrimaryGroupId.ToString(CultureInfo.InvariantCulture) };
             }
 
             // Always empty as text here. GetEntryValues answers this name with the encoded
@@ -494,40 +494,40 @@ namespace Directory2
 
             if (nom == Messages.asl())
             {
-                return magasin is null ? System.Array.Empty<String>() : AccessRules.GetAllowedChildClasses(this.connexion.GetMetadataNode(), objet.GetDistinguishedName());
+                return magasin is null ? System.Array.Empty<String>() : AccessRules.GetCreatableClasses(this.connexion.GetMetadataNode(), objet.DistinguishedName);
             }
 
             if (nom == Messages.asM())
             {
-                return magasin is null ? System.Array.Empty<String>() : AccessRules.GetAllowedAttributes(this.connexion.GetMetadataNode(), objet.GetDistinguishedName());
+                return magasin is null ? System.Array.Empty<String>() : AccessRules.GetManagedClasses(this.connexion.GetMetadataNode(), objet.DistinguishedName);
             }
 
             // On the domain object, names not stored on the object itself are read from the
             // metadata-filled copy.
-            if (this.IsOwnDomain(objet) && !objet.GetAttributes().Contains(nomAttribut))
+            if (this.IsOwnDomain(objet) && !objet.Attributes.Contains(nomAttribut))
             {
                 Object? lu = this.GetWorkingAttributes(objet).Get(nomAttribut, null);
                 return lu is null ? System.Array.Empty<String>() : new[] { Binding.FormatValue(lu) };
             }
 
-            return objet.GetValues(nomAttribut);
+            return objet.GetStrings(nomAttribut);
         }
 
         private String GetObjectCategory(Binding objet)
         {
-            return Messages.Oe() + ItemClassifier.GetDisplayName(objet.GetClassName()) + Messages.n() + this.connexion.GetPrefixedPath();
+            return Messages.Oe() + ItemClassifier.GetDisplayName(objet.ObjectClass) + Messages.n() + this.connexion.GetPrefixedPath();
         }
 
         // Politique de mot de passe effective d'un compte.
         private String? GetResultantPolicy(ItemIndex? magasin, Binding objet)
         {
             // Only accounts inside a store have a resultant policy.
-            if (magasin is null || !objet.IsAccount())
+            if (magasin is null || !objet.IsCoreClass)
             {
                 return null;
             }
 
-            DataBag politique = PasswordPolicy.SelectBestMatch(this.connexion.GetSettingsNode(), this.connexion.GetBackupNodes(), objet.GetDistinguishedName(), magasin.GetReferrerNames(objet));
+            DataBag politique = PasswordPolicy.SelectBestMatch(this.connexion.GetSettingsNode(), this.connexion.GetBackupNodes(), objet.DistinguishedName, magasin.GetReferrerNames(objet));
             // The settings node itself, or a disabled policy, is reported as no policy.
             if (ReferenceEquals(politique, this.connexion.GetSettingsNode()) || !PasswordPolicy.IsEnabled(politique))
             {
@@ -599,7 +599,7 @@ namespace Directory2
                     }
                 }
 
-                foreach (String nomParametre in proprietes.Keys)
+                foreach (String nomParametre in proprietes.Keys())
                 {
                     if (visites.Add(nomParametre))
                     {
@@ -626,7 +626,7 @@ namespace Directory2
                 }
             }
 
-            return new SearchEntry(objet.GetDistinguishedName(), proprietesRenvoyees);
+            return new SearchEntry(objet.DistinguishedName, proprietesRenvoyees);
         }
 
         // Toutes les valeurs d'un attribut demande (typees ou texte).
@@ -637,19 +637,19 @@ namespace Directory2
             if (nom == Messages.asI())
             {
                 // The GUID is returned as bytes in the Guid.ToByteArray layout, not as text.
-                return new Object[] { objet.GetGuid().ToByteArray() };
+                return new Object[] { objet.Id.ToByteArray() };
             }
 
             if (nom == Messages.asi())
             {
-                String? domaine = objet.Sid ?? (this.IsOwnDomain(objet) ? this.connexion.GetUserName() : null);
+                String? domaine = objet.Tag ?? (this.IsOwnDomain(objet) ? this.connexion.GetUserName() : null);
                 // Same Sid fallback as in GetAttributeValues, but returned in parsed form.
                 return domaine is null ? null : new Object[] { SearchEntry.ParseSid(domaine) };
             }
 
             if (nom == Messages.asL())
             {
-                return new Object[] { ValueCodec.EncodeProtection(objet.IsProtected()) };
+                return new Object[] { ValueCodec.BuildDeletionProtection(objet.IsProtected) };
             }
 
             if (nom == Messages.asp() || nom == Messages.asQ())
@@ -714,7 +714,7 @@ namespace Directory2
             // any existing match fails. GUIDs are compared without regard to case.
             if (magasin.NamesByAlias.TryGetValue(NameNormalizer.Normalize(nomCompte), out String? guidExistant) && !String.Equals(guidExistant, saufGuid, StringComparison.OrdinalIgnoreCase))
             {
-                throw ErrorFactory.DuplicateAccountName(nomCompte);
+                throw ErrorFactory.UserExists(nomCompte);
             }
         }
 
@@ -722,7 +722,7 @@ namespace Directory2
         {
             if (magasin.NamesByAlternate.TryGetValue(NameNormalizer.Normalize(nomPrincipal), out String? guidExistant) && !String.Equals(guidExistant, saufGuid, StringComparison.OrdinalIgnoreCase))
             {
-                throw ErrorFactory.DuplicatePrincipalName(nomPrincipal);
+                throw ErrorFactory.AccountNameConflict(nomPrincipal);
             }
         }
 
@@ -740,9 +740,9 @@ namespace Directory2
             {
                 // Deleted objects, the object itself, and GUIDs missing from ItemsById never cause
                 // a conflict.
-                if (!String.Equals(guid, saufGuid, StringComparison.OrdinalIgnoreCase) && magasin.ItemsById.TryGetValue(guid, out Binding? enregistre) && !enregistre.IsDeleted() && String.Equals(enregistre.GetNormalizedRdn(), refNom, StringComparison.Ordinal))
+                if (!String.Equals(guid, saufGuid, StringComparison.OrdinalIgnoreCase) && magasin.ItemsById.TryGetValue(guid, out Binding? enregistre) && !enregistre.IsDeleted && String.Equals(enregistre.NormalizedName, refNom, StringComparison.Ordinal))
                 {
-                    throw ErrorFactory.DuplicateName(nom);
+                    throw ErrorFactory.NameExists(nom);
                 }
             }
         }
@@ -754,12 +754,12 @@ namespace Directory2
             // exactly 64 characters is allowed.
             if (cn.Trim().Length == 0)
             {
-                throw ErrorFactory.EmptyName();
+                throw ErrorFactory.ValueOutOfRange();
             }
 
             if (cn.Length > 64)
             {
-                throw ErrorFactory.NameTooLong(cn.Length);
+                throw ErrorFactory.ValueOutOfRange(cn.Length);
             }
         }
 
@@ -782,7 +782,7 @@ namespace Directory2
                     String texte = Binding.FormatValue(element);
                     if (texte.Length > couple.Value)
                     {
-                        throw ErrorFactory.ValueTooLong(couple.Key, texte.Length, couple.Value);
+                        throw ErrorFactory.ValueOutOfRange(couple.Key, texte.Length, couple.Value);
                     }
                 }
             }
@@ -794,13 +794,13 @@ namespace Directory2
             String? nomCompte = GetFirstString(proprietes, Messages.Mc());
             if (nomCompte is not null)
             {
-                String? nomActuel = cible?.GetString(Messages.Mc());
+                String? nomActuel = cible?.GetFirstString(Messages.Mc());
                 // The account name is validated only when it is new or changed. The comparison is
                 // ordinal, so a change of case alone is revalidated.
                 if (cible is null || !String.Equals(nomActuel, nomCompte, StringComparison.Ordinal))
                 {
                     ValidateAccountName(nomCompte, categorie);
-                    EnsureUniqueAccountName(magasin, nomCompte, cible?.GetId());
+                    EnsureUniqueAccountName(magasin, nomCompte, cible?.IdText);
                 }
             }
 
@@ -809,7 +809,7 @@ namespace Directory2
             {
                 // The principal name is checked for uniqueness whenever it is present, changed or
                 // not.
-                EnsureUniquePrincipalName(magasin, nomPrincipal, cible?.GetId());
+                EnsureUniquePrincipalName(magasin, nomPrincipal, cible?.IdText);
             }
         }
 
@@ -840,7 +840,7 @@ namespace Directory2
                 // Any empty value, or no value at all, is refused.
                 if (texte.Length == 0)
                 {
-                    throw ErrorFactory.EmptyValue(categorie);
+                    throw ErrorFactory.InvalidSyntax(categorie);
                 }
 
                 transmis.Add(texte);
@@ -848,7 +848,7 @@ namespace Directory2
 
             if (transmis.Count == 0)
             {
-                throw ErrorFactory.EmptyValue(categorie);
+                throw ErrorFactory.InvalidSyntax(categorie);
             }
 
             // Several values stay as strings, with no type conversion.
@@ -870,7 +870,7 @@ namespace Directory2
             {
                 if (!Int64.TryParse(unique, NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out Int64 entier))
                 {
-                    throw ErrorFactory.InvalidValue(categorie, unique);
+                    throw ErrorFactory.InvalidSyntax(categorie, unique);
                 }
 
                 if (entier < Int32.MinValue || entier > Int32.MaxValue)
@@ -895,7 +895,7 @@ namespace Directory2
                     return false;
                 }
 
-                throw ErrorFactory.InvalidValue(categorie, unique);
+                throw ErrorFactory.InvalidSyntax(categorie, unique);
             }
 
             return unique;
@@ -927,7 +927,7 @@ namespace Directory2
                 return valeurNumerique;
             }
 
-            throw ErrorFactory.InvalidValue(attribut, texte);
+            throw ErrorFactory.InvalidSyntax(attribut, texte);
         }
 
         // Changement de mot de passe exige a la prochaine ouverture de session.
@@ -968,7 +968,7 @@ namespace Directory2
             // raises access-denied.
             if (droit == Messages.mx())
             {
-                throw ErrorFactory.WriteDenied(message);
+                throw ErrorFactory.PermissionDenied(message);
             }
 
             throw ErrorFactory.AccessDenied(message);
@@ -976,13 +976,13 @@ namespace Directory2
 
         private Binding GetTarget(RequestContext contexte, String cible)
         {
-            return contexte.Store.GetByName(cible) ?? throw ErrorFactory.NoSuchObject(cible);
+            return contexte.Store.GetByName(cible) ?? throw ErrorFactory.ObjectNotFound(cible);
         }
 
         // ───────────────────────── Ecriture ─────────────────────────
 
         /// <summary>Creation d'un objet : renvoie son DN.</summary>
-        public String CreateEntry(String dn, IReadOnlyList<FormattedMessage> modifications)
+        public String AddEntry(String dn, IReadOnlyList<FormattedMessage> modifications)
         {
             // Log values are built from the raw modifications before BeginRequest, so refused
             // creations are still logged.
@@ -999,7 +999,7 @@ namespace Directory2
             Int32 positionSeparateur = IndexOfUnescapedComma(dn);
             KeyValuePair<String, String> nomCreation = ParseRdn(positionSeparateur < 0 ? dn : dn.Substring(0, positionSeparateur));
             String dnConteneur = StringEscaper.RemainingAfterComma(dn);
-            Binding conteneur = magasin.GetByName(dnConteneur) ?? throw ErrorFactory.NoSuchObject(dnConteneur);
+            Binding conteneur = magasin.GetByName(dnConteneur) ?? throw ErrorFactory.ObjectNotFound(dnConteneur);
 
             List<String> objetClasses = new List<String>();
             foreach (FormattedMessage modification in modifications)
@@ -1015,10 +1015,10 @@ namespace Directory2
 
             // The class is the most specific of the supplied class values and must be a known
             // class.
-            String categorieCree = ItemClassifier.PickMostSpecific(objetClasses) ?? throw ErrorFactory.UnwillingToPerform(Messages.asu() + String.Join(Messages.fL(), objetClasses) + Messages.asV());
+            String categorieCree = ItemClassifier.PickMostSpecific(objetClasses) ?? throw ErrorFactory.OperationRefused(Messages.asu() + String.Join(Messages.fL(), objetClasses) + Messages.asV());
             if (!ItemClassifier.ContainsClass(categorieCree, ItemClassifier.AllClasses))
             {
-                throw ErrorFactory.UnwillingToPerform(Messages.asv() + categorieCree);
+                throw ErrorFactory.OperationRefused(Messages.asv() + categorieCree);
             }
 
             String nomLiaison = GetNamingAttribute(categorieCree);
@@ -1031,7 +1031,7 @@ namespace Directory2
             String rdn = nomCreation.Value;
 
             // The create right is checked before the name is validated.
-            this.RequirePermission(conteneur.GetDistinguishedName(), AccessRules.CreateChildRight(categorieCree), Messages.asW() + categorieCree + Messages.asw() + conteneur.GetDistinguishedName());
+            this.RequirePermission(conteneur.DistinguishedName, AccessRules.GetCreatePermission(categorieCree), Messages.asW() + categorieCree + Messages.asw() + conteneur.DistinguishedName);
 
             ValidateCommonName(rdn);
 
@@ -1062,26 +1062,26 @@ namespace Directory2
                     motDePasseTransmis = modification.Arguments.Count == 1 ? modification.Arguments[0] as Byte[] : null;
                     if (motDePasseTransmis is null)
                     {
-                        throw ErrorFactory.InvalidValue(attributModifie, Messages.asX());
+                        throw ErrorFactory.InvalidSyntax(attributModifie, Messages.asX());
                     }
 
                     continue;
                 }
                 else if (SameText(attributModifie, Messages.pA()))
                 {
-                    estProtege = ValueCodec.DecodeProtection(modification.Arguments.Count == 1 ? modification.Arguments[0] as Byte[] : null);
+                    estProtege = ValueCodec.IsProtectedFromDeletion(modification.Arguments.Count == 1 ? modification.Arguments[0] as Byte[] : null);
                     if (estProtege)
                     {
                         // Creating an object already protected needs the Messages.asx() right on
                         // the container.
-                        this.RequirePermission(conteneur.GetDistinguishedName(), Messages.asx(), Messages.asY() + rdn + Messages.asy() + conteneur.GetDistinguishedName() + Messages.Eb());
+                        this.RequirePermission(conteneur.DistinguishedName, Messages.asx(), Messages.asY() + rdn + Messages.asy() + conteneur.DistinguishedName + Messages.Eb());
                     }
 
                     continue;
                 }
                 else if (ItemClassifier.ExcludedNames.Contains(attributModifie))
                 {
-                    throw ErrorFactory.AttributeNotAllowed(attributModifie);
+                    throw ErrorFactory.AttributeRefused(attributModifie);
                 }
                 else if (SameText(attributModifie, Messages.pt()))
                 {
@@ -1094,7 +1094,7 @@ namespace Directory2
                     }
                     else if (valeurMarque != Messages.pU())
                     {
-                        throw ErrorFactory.InvalidValue(attributModifie, valeurMarque);
+                        throw ErrorFactory.InvalidSyntax(attributModifie, valeurMarque);
                     }
 
                     continue;
@@ -1103,7 +1103,7 @@ namespace Directory2
                 {
                     // Members cannot be given at creation; they are added later through
                     // ModifyEntry.
-                    throw ErrorFactory.UnwillingToPerform(Messages.asZ());
+                    throw ErrorFactory.OperationRefused(Messages.asZ());
                 }
 
                 parametresDemande[attributModifie] = ConvertValues(attributModifie, modification.Arguments);
@@ -1163,13 +1163,13 @@ namespace Directory2
             Int32 userAccountControl = estCompte ? GetFlags(parametresDemande, Messages.mi(), NormalAccount) : 0;
 
             ValidateAccountNames(magasin, parametresDemande, null, categorieCree);
-            EnsureUniqueRdn(magasin, conteneur.GetNormalizedDn(), rdn, null);
+            EnsureUniqueRdn(magasin, conteneur.NormalizedDn, rdn, null);
             ValidateLengths(parametresDemande);
             // A must-change marker together with DontExpirePassword (0x10000) is refused, because
             // the two settings contradict each other.
             if (MustChangePassword(parametresDemande) && (userAccountControl & DontExpirePassword) != 0)
             {
-                throw ErrorFactory.PasswordNeverExpiresNotAllowed();
+                throw ErrorFactory.OperationRefused();
             }
 
             Boolean motDePasseApplique = false;
@@ -1177,7 +1177,7 @@ namespace Directory2
             {
                 if (!estCompte)
                 {
-                    throw ErrorFactory.AttributeNotAllowed(Messages.oC());
+                    throw ErrorFactory.AttributeRefused(Messages.oC());
                 }
 
                 Char[] motDePasse = PasswordPolicy.DecodeQuotedUtf16(motDePasseTransmis);
@@ -1195,24 +1195,24 @@ namespace Directory2
 
                 if (!motDePasseApplique)
                 {
-                    throw ErrorFactory.PasswordPolicyViolation();
+                    throw ErrorFactory.PasswordRestriction();
                 }
             }
 
             // Compte actif sans mot de passe : refuse sauf si le mot de passe n'est pas requis.
             if (estCompte && (userAccountControl & AccountDisable) == 0 && !motDePasseApplique && (userAccountControl & PasswordNotRequired) == 0)
             {
-                throw ErrorFactory.PasswordPolicyViolation();
+                throw ErrorFactory.PasswordRestriction();
             }
 
             // The new DN uses the naming attribute in upper case and the escaped name: a key of
             // "cn" and a name of "a,b" give "CN=a\,b" followed by the separator and the container
             // DN.
-            String dnCree = nomCreation.Key.ToUpperInvariant() + Messages.Ef() + StringEscaper.EscapeDnValue(rdn) + Messages.n() + conteneur.GetDistinguishedName();
-            this.connexion.GetCache().Log(contexte.Request, Messages.nU(), BuildDetails(categorieCree, dnCree, rdn, GetFirstString(parametresDemande, Messages.Mc())));
+            String dnCree = nomCreation.Key.ToUpperInvariant() + Messages.Ef() + StringEscaper.EscapeDnValue(rdn) + Messages.n() + conteneur.DistinguishedName;
+            this.connexion.GetCache().ApplyMatchingRules(contexte.Request, Messages.nU(), BuildDetails(categorieCree, dnCree, rdn, GetFirstString(parametresDemande, Messages.Mc())));
 
             // Raised only after every validation has passed and before anything changes, so
-            // Committing subscribers never see a request that was refused.
+            // PrimaryHandler subscribers never see a request that was refused.
             this.NotifyCommitting(contexte);
 
             String dateIso = Client.FormatTimestamp(this.connexion.GetTimestamp());
@@ -1225,8 +1225,8 @@ namespace Directory2
             }
 
             Binding creation = new Binding(System.Guid.NewGuid(), categorieCree, dnCree);
-            creation.SetAttributes(parametresDemande);
-            creation.SetProtected(estProtege);
+            creation.Attributes = parametresDemande;
+            creation.IsProtected = estProtege;
             Binding nouveau = creation;
 
             if (ItemClassifier.IsExtendedClass(categorieCree))
@@ -1234,20 +1234,20 @@ namespace Directory2
                 // The counter from GetPort supplies the relative id and then advances by one. For
                 // example, a counter of 1105 gives id 1105, a next value of 1106, and a Sid of the
                 // GetUserName prefix, Messages.hM(), then "1105".
-                nouveau.SetRelativeId(this.connexion.GetPort());
-                this.connexion.SetPort(nouveau.GetRelativeId()!.Value + 1);
-                nouveau.Sid = this.connexion.GetUserName() + Messages.hM() + nouveau.GetRelativeId()!.Value.ToString(CultureInfo.InvariantCulture);
+                nouveau.SortOrder = this.connexion.GetPort();
+                this.connexion.SetPort(nouveau.SortOrder!.Value + 1);
+                nouveau.Tag = this.connexion.GetUserName() + Messages.hM() + nouveau.SortOrder!.Value.ToString(CultureInfo.InvariantCulture);
             }
 
             if (SameText(categorieCree, Messages.MJ()))
             {
                 // Group objects start with an empty member list, which ModifyEntry requires.
-                nouveau.Members = new List<String>();
+                nouveau.Links = new List<String>();
             }
 
             if (estCompte)
             {
-                nouveau.SetPasswordSet(motDePasseApplique);
+                nouveau.HasPassword = motDePasseApplique;
             }
 
             // The sequence and timestamp are set before Register, so the object is indexed with
@@ -1327,23 +1327,23 @@ namespace Directory2
             // and all before any change is applied.
             if (motDePasseModifie)
             {
-                this.RequirePermission(courant.GetDistinguishedName(), Messages.asz(), Messages.aTA() + courant.GetDistinguishedName());
+                this.RequirePermission(courant.DistinguishedName, Messages.asz(), Messages.aTA() + courant.DistinguishedName);
             }
 
             if (protectionModifiee)
             {
-                this.RequirePermission(courant.GetDistinguishedName(), Messages.asx(), Messages.aTa() + courant.GetDistinguishedName());
+                this.RequirePermission(courant.DistinguishedName, Messages.asx(), Messages.aTa() + courant.DistinguishedName);
             }
 
             if (autresAttributs)
             {
-                this.RequirePermission(courant.GetDistinguishedName(), Messages.mx(), Messages.aTB() + courant.GetDistinguishedName());
+                this.RequirePermission(courant.DistinguishedName, Messages.mx(), Messages.aTB() + courant.DistinguishedName);
             }
 
             // Etat projete final de l'objet
-            DataBag projection = Binding.CopyAttributes(courant.GetAttributes());
-            List<String>? membresProjetes = courant.Members is null ? null : new List<String>(courant.Members);
-            Boolean protegeProjete = courant.IsProtected();
+            DataBag projection = Binding.CloneAttributes(courant.Attributes);
+            List<String>? membresProjetes = courant.Links is null ? null : new List<String>(courant.Links);
+            Boolean protegeProjete = courant.IsProtected;
 
             Char[]? motDePasse = null;
             Boolean changementExige = false;
@@ -1357,9 +1357,9 @@ namespace Directory2
                     {
                         // Member changes require a group with a member list. Every reference must
                         // resolve, in the current store, to an extended-class object.
-                        if (!courant.IsGroup() || membresProjetes is null)
+                        if (!courant.IsGroup || membresProjetes is null)
                         {
-                            throw ErrorFactory.NotAGroup(courant.GetDistinguishedName());
+                            throw ErrorFactory.Rejected(courant.DistinguishedName);
                         }
 
                         List<Binding> cibles = new List<Binding>();
@@ -1368,9 +1368,9 @@ namespace Directory2
                             String refCible = Binding.FormatValue(reference);
                             Binding? resolue = magasin.GetByName(refCible);
 
-                            if (resolue is null || !ItemClassifier.IsExtendedClass(resolue.GetClassName()))
+                            if (resolue is null || !ItemClassifier.IsExtendedClass(resolue.ObjectClass))
                             {
-                                throw ErrorFactory.NoSuchObject(refCible);
+                                throw ErrorFactory.ObjectNotFound(refCible);
                             }
 
                             cibles.Add(resolue);
@@ -1384,16 +1384,16 @@ namespace Directory2
                         {
                             foreach (Binding membre in cibles)
                             {
-                                if (membresProjetes.Contains(membre.GetId()))
+                                if (membresProjetes.Contains(membre.IdText))
                                 {
                                     if (!permissif)
                                     {
-                                        throw ErrorFactory.AlreadyMember(membre.GetDistinguishedName());
+                                        throw ErrorFactory.MemberAlreadyInGroup(membre.DistinguishedName);
                                     }
                                 }
                                 else
                                 {
-                                    membresProjetes.Add(membre.GetId());
+                                    membresProjetes.Add(membre.IdText);
                                 }
                             }
                         }
@@ -1407,16 +1407,16 @@ namespace Directory2
                             {
                                 foreach (Binding membre in cibles)
                                 {
-                                    if (!membresProjetes.Contains(membre.GetId()))
+                                    if (!membresProjetes.Contains(membre.IdText))
                                     {
                                         if (!permissif)
                                         {
-                                            throw ErrorFactory.NotAMember(membre.GetDistinguishedName());
+                                            throw ErrorFactory.MemberNotInGroup(membre.DistinguishedName);
                                         }
                                     }
                                     else
                                     {
-                                        membresProjetes.Remove(membre.GetId());
+                                        membresProjetes.Remove(membre.IdText);
                                     }
                                 }
                             }
@@ -1426,9 +1426,9 @@ namespace Directory2
                             membresProjetes.Clear();
                             foreach (Binding membre in cibles)
                             {
-                                if (!membresProjetes.Contains(membre.GetId()))
+                                if (!membresProjetes.Contains(membre.IdText))
                                 {
-                                    membresProjetes.Add(membre.GetId());
+                                    membresProjetes.Add(membre.IdText);
                                 }
                             }
                         }
@@ -1436,15 +1436,15 @@ namespace Directory2
                     else if (SameText(attributModifie, Messages.oC()))
                     {
                         // The password can only be replaced, and only on accounts.
-                        if (element.Kind != AdjustmentKind.Primary || !courant.IsAccount())
+                        if (element.Kind != AdjustmentKind.Primary || !courant.IsCoreClass)
                         {
-                            throw ErrorFactory.UnwillingToPerform(Messages.aTb());
+                            throw ErrorFactory.OperationRefused(Messages.aTb());
                         }
 
                         Byte[]? nouveauMotDePasse = element.Arguments.Count == 1 ? element.Arguments[0] as Byte[] : null;
                         if (nouveauMotDePasse is null)
                         {
-                            throw ErrorFactory.InvalidValue(attributModifie, Messages.asX());
+                            throw ErrorFactory.InvalidSyntax(attributModifie, Messages.asX());
                         }
 
                         // If the password appears twice, the last value wins and the earlier
@@ -1460,23 +1460,23 @@ namespace Directory2
                     {
                         if (element.Kind != AdjustmentKind.Primary)
                         {
-                            throw ErrorFactory.UnwillingToPerform(Messages.aTC());
+                            throw ErrorFactory.OperationRefused(Messages.aTC());
                         }
 
-                        // A missing or malformed value is handed to DecodeProtection as null.
-                        protegeProjete = ValueCodec.DecodeProtection(element.Arguments.Count == 1 ? element.Arguments[0] as Byte[] : null);
+                        // A missing or malformed value is handed to IsProtectedFromDeletion as null.
+                        protegeProjete = ValueCodec.IsProtectedFromDeletion(element.Arguments.Count == 1 ? element.Arguments[0] as Byte[] : null);
                     }
                     else if (SameText(attributModifie, Messages.mi()))
                     {
-                        if (element.Kind != AdjustmentKind.Primary || element.Arguments.Count != 1 || !courant.IsAccount())
+                        if (element.Kind != AdjustmentKind.Primary || element.Arguments.Count != 1 || !courant.IsCoreClass)
                         {
-                            throw ErrorFactory.AttributeNotAllowed(attributModifie);
+                            throw ErrorFactory.AttributeRefused(attributModifie);
                         }
 
                         String valeurTexte = Binding.FormatValue(element.Arguments[0]);
                         if (!Int32.TryParse(valeurTexte, NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out Int32 valeurNumerique))
                         {
-                            throw ErrorFactory.InvalidValue(attributModifie, valeurTexte);
+                            throw ErrorFactory.InvalidSyntax(attributModifie, valeurTexte);
                         }
 
                         // The flags must be a single replaced integer; they are checked later
@@ -1485,9 +1485,9 @@ namespace Directory2
                     }
                     else if (SameText(attributModifie, Messages.pt()))
                     {
-                        if (element.Kind != AdjustmentKind.Primary || element.Arguments.Count != 1 || !courant.IsAccount())
+                        if (element.Kind != AdjustmentKind.Primary || element.Arguments.Count != 1 || !courant.IsCoreClass)
                         {
-                            throw ErrorFactory.AttributeNotAllowed(attributModifie);
+                            throw ErrorFactory.AttributeRefused(attributModifie);
                         }
 
                         String valeurMarque = Binding.FormatValue(element.Arguments[0]);
@@ -1505,14 +1505,14 @@ namespace Directory2
                         }
                         else
                         {
-                            throw ErrorFactory.InvalidValue(attributModifie, valeurMarque);
+                            throw ErrorFactory.InvalidSyntax(attributModifie, valeurMarque);
                         }
                     }
                     else
                     {
                         if (ItemClassifier.ExcludedNames.Contains(attributModifie))
                         {
-                            throw ErrorFactory.AttributeNotAllowed(attributModifie);
+                            throw ErrorFactory.AttributeRefused(attributModifie);
                         }
 
                         // A Primary kind replaces the whole value.
@@ -1570,7 +1570,7 @@ namespace Directory2
                         {
                             if (!permissif)
                             {
-                                throw ErrorFactory.NoSuchAttribute(attributModifie);
+                                throw ErrorFactory.AttributeMissing(attributModifie);
                             }
                         }
                         else if (element.Arguments.Count == 0)
@@ -1601,7 +1601,7 @@ namespace Directory2
                                 {
                                     if (!permissif)
                                     {
-                                        throw ErrorFactory.NoSuchAttribute(attributModifie);
+                                        throw ErrorFactory.AttributeMissing(attributModifie);
                                     }
                                 }
                                 else
@@ -1631,18 +1631,18 @@ namespace Directory2
                 // The password counts as defined if the object already has one or one is being set
                 // in this request. The flags tested are the projected ones, so clearing
                 // AccountDisable and setting a password can happen in a single modify.
-                Boolean motDePasseDefini = courant.HasPassword() || motDePasse is not null;
-                if (courant.IsAccount())
+                Boolean motDePasseDefini = courant.HasPassword || motDePasse is not null;
+                if (courant.IsCoreClass)
                 {
                     Int32 userAccountControl = GetFlags(projection, Messages.mi(), NormalAccount);
                     if ((userAccountControl & AccountDisable) == 0 && !motDePasseDefini && (userAccountControl & PasswordNotRequired) == 0)
                     {
-                        throw ErrorFactory.PasswordPolicyViolation();
+                        throw ErrorFactory.PasswordRestriction();
                     }
 
                     if (MustChangePassword(projection) && (userAccountControl & DontExpirePassword) != 0)
                     {
-                        throw ErrorFactory.PasswordNeverExpiresNotAllowed();
+                        throw ErrorFactory.OperationRefused();
                     }
                 }
 
@@ -1650,15 +1650,15 @@ namespace Directory2
                 {
                     // Unlike creation, the policy here is the best match for the object's DN and
                     // referrers.
-                    DataBag politique = PasswordPolicy.SelectBestMatch(this.connexion.GetSettingsNode(), this.connexion.GetBackupNodes(), courant.GetDistinguishedName(), magasin.GetReferrerNames(courant));
+                    DataBag politique = PasswordPolicy.SelectBestMatch(this.connexion.GetSettingsNode(), this.connexion.GetBackupNodes(), courant.DistinguishedName, magasin.GetReferrerNames(courant));
                     if (!PasswordPolicy.IsAcceptable(motDePasse, politique, GetFirstString(projection, Messages.Mc()), GetFirstString(projection, Messages.mD())))
                     {
-                        throw ErrorFactory.PasswordPolicyViolation();
+                        throw ErrorFactory.PasswordRestriction();
                     }
                 }
 
                 // Names are validated against the projection, excluding the object itself.
-                ValidateAccountNames(magasin, projection, courant, courant.GetClassName());
+                ValidateAccountNames(magasin, projection, courant, courant.ObjectClass);
                 ValidateLengths(projection);
 
                 this.NotifyCommitting(contexte);
@@ -1666,7 +1666,7 @@ namespace Directory2
                 String dateIso = Client.FormatTimestamp(this.connexion.GetTimestamp());
                 if (motDePasse is not null)
                 {
-                    courant.SetPasswordSet(true);
+                    courant.HasPassword = true;
                     // A new password stamps the marker unless the projection holds Messages.ng(),
                     // which would demand a change.
                     if (!MustChangePassword(projection))
@@ -1679,7 +1679,7 @@ namespace Directory2
                 {
                     // A change request on an object without any password leaves the marker as it
                     // was.
-                    if (courant.HasPassword() || motDePasse is not null)
+                    if (courant.HasPassword || motDePasse is not null)
                     {
                         projection[Messages.pt()] = dateIso;
                     }
@@ -1689,9 +1689,9 @@ namespace Directory2
                 // the name, alias and container indexes are rebuilt from the new values. Between
                 // these two calls it cannot be found by those indexes.
                 magasin.RemoveFromIndexes(courant);
-                courant.SetAttributes(projection);
-                courant.Members = membresProjetes;
-                courant.SetProtected(protegeProjete);
+                courant.Attributes = projection;
+                courant.Links = membresProjetes;
+                courant.IsProtected = protegeProjete;
                 magasin.AddToIndexes(courant);
                 this.Touch(courant);
             }
@@ -1708,7 +1708,7 @@ namespace Directory2
         }
 
         // Deplacement et/ou renommage d'un objet.
-        public String RenameEntry(String cible, String nouveauParentDn, String? nouveauRdn)
+        public String MoveEntry(String cible, String nouveauParentDn, String? nouveauRdn)
         {
             DataBag parametres = new DataBag();
             parametres[Messages.aTD()] = nouveauParentDn;
@@ -1719,16 +1719,16 @@ namespace Directory2
             Binding courant = this.GetTarget(contexte, cible);
             this.LogTarget(contexte, courant);
 
-            Binding nouveauParent = magasin.GetByName(nouveauParentDn) ?? throw ErrorFactory.NoSuchObject(nouveauParentDn);
+            Binding nouveauParent = magasin.GetByName(nouveauParentDn) ?? throw ErrorFactory.ObjectNotFound(nouveauParentDn);
 
             // Protected objects can be neither moved nor renamed here.
-            if (courant.IsProtected())
+            if (courant.IsProtected)
             {
-                throw ErrorFactory.AccessDenied(Messages.aTE() + courant.GetDistinguishedName() + Messages.aTe());
+                throw ErrorFactory.AccessDenied(Messages.aTE() + courant.DistinguishedName + Messages.aTe());
             }
 
-            String attributNom = courant.GetNamingAttribute();
-            String nomActuel = courant.GetName();
+            String attributNom = courant.RdnType;
+            String nomActuel = courant.Name;
 
             Boolean renommageEffectif = false;
             // A null or empty new name keeps the current one. The ordinal comparison means a
@@ -1745,45 +1745,45 @@ namespace Directory2
                 nomActuel = nomDemande.Value;
             }
 
-            Boolean memeConteneur = String.Equals(courant.GetNormalizedParentDn(), nouveauParent.GetNormalizedDn(), StringComparison.Ordinal);
-            // Same container and same name return the DN without Committing or Commit, though the
+            Boolean memeConteneur = String.Equals(courant.NormalizedParentDn, nouveauParent.NormalizedDn, StringComparison.Ordinal);
+            // Same container and same name return the DN without NotifyCommitting or Commit, though the
             // request is already logged.
             if (memeConteneur && !renommageEffectif)
             {
-                return courant.GetDistinguishedName();
+                return courant.DistinguishedName;
             }
 
             if (!memeConteneur)
             {
-                this.RequirePermission(courant.GetDistinguishedName(), Messages.vu(), Messages.aTE() + courant.GetDistinguishedName());
-                this.RequirePermission(nouveauParent.GetDistinguishedName(), AccessRules.CreateChildRight(courant.GetClassName()), Messages.aTF() + nouveauParent.GetDistinguishedName());
+                this.RequirePermission(courant.DistinguishedName, Messages.vu(), Messages.aTE() + courant.DistinguishedName);
+                this.RequirePermission(nouveauParent.DistinguishedName, AccessRules.GetCreatePermission(courant.ObjectClass), Messages.aTF() + nouveauParent.DistinguishedName);
                 // Moving an object under itself or one of its descendants is refused.
-                if (String.Equals(nouveauParent.GetNormalizedDn(), courant.GetNormalizedDn(), StringComparison.Ordinal) || nouveauParent.GetNormalizedDn().EndsWith(Messages.n() + courant.GetNormalizedDn(), StringComparison.Ordinal))
+                if (String.Equals(nouveauParent.NormalizedDn, courant.NormalizedDn, StringComparison.Ordinal) || nouveauParent.NormalizedDn.EndsWith(Messages.n() + courant.NormalizedDn, StringComparison.Ordinal))
                 {
-                    throw ErrorFactory.InvalidMoveTarget();
+                    throw ErrorFactory.OperationNotPermitted();
                 }
             }
 
             if (renommageEffectif)
             {
                 ValidateCommonName(nomActuel);
-                this.RequirePermission(courant.GetDistinguishedName(), Messages.mx(), Messages.aTf() + courant.GetDistinguishedName());
+                this.RequirePermission(courant.DistinguishedName, Messages.mx(), Messages.aTf() + courant.DistinguishedName);
             }
 
             // Uniqueness is checked in the destination container, excluding the object itself.
-            EnsureUniqueRdn(magasin, nouveauParent.GetNormalizedDn(), nomActuel, courant.GetId());
+            EnsureUniqueRdn(magasin, nouveauParent.NormalizedDn, nomActuel, courant.IdText);
 
             this.NotifyCommitting(contexte);
 
-            magasin.Rename(courant, attributNom.ToUpperInvariant() + Messages.Ef() + StringEscaper.EscapeDnValue(nomActuel) + Messages.n() + nouveauParent.GetDistinguishedName(), this.Touch);
+            magasin.Rename(courant, attributNom.ToUpperInvariant() + Messages.Ef() + StringEscaper.EscapeDnValue(nomActuel) + Messages.n() + nouveauParent.DistinguishedName, this.Touch);
 
             this.Commit(contexte);
 
-            return courant.GetDistinguishedName();
+            return courant.DistinguishedName;
         }
 
         // Renommage d'un objet dans son conteneur.
-        public String MoveEntry(String cible, String nouveauRdn)
+        public String RenameEntry(String cible, String nouveauRdn)
         {
             DataBag parametres = new DataBag();
             parametres[Messages.aTd()] = nouveauRdn;
@@ -1794,26 +1794,26 @@ namespace Directory2
             this.LogTarget(contexte, courant);
 
             KeyValuePair<String, String> nouveau = ParseRdn(nouveauRdn);
-            if (!SameText(nouveau.Key, courant.GetNamingAttribute()))
+            if (!SameText(nouveau.Key, courant.RdnType))
             {
-                throw ErrorFactory.InvalidName(nouveauRdn, courant.GetNamingAttribute() + Messages.Ef());
+                throw ErrorFactory.InvalidName(nouveauRdn, courant.RdnType + Messages.Ef());
             }
 
             // The name is always validated, even when unchanged. An unchanged name passes
             // uniqueness because the object's own GUID is excluded.
             ValidateCommonName(nouveau.Value);
 
-            this.RequirePermission(courant.GetDistinguishedName(), Messages.mx(), Messages.aTf() + courant.GetDistinguishedName());
+            this.RequirePermission(courant.DistinguishedName, Messages.mx(), Messages.aTf() + courant.DistinguishedName);
 
-            EnsureUniqueRdn(magasin, courant.GetNormalizedParentDn(), nouveau.Value, courant.GetId());
+            EnsureUniqueRdn(magasin, courant.NormalizedParentDn, nouveau.Value, courant.IdText);
 
             this.NotifyCommitting(contexte);
 
-            magasin.Rename(courant, courant.GetNamingAttribute().ToUpperInvariant() + Messages.Ef() + StringEscaper.EscapeDnValue(nouveau.Value) + Messages.n() + courant.GetParentDn(), this.Touch);
+            magasin.Rename(courant, courant.RdnType.ToUpperInvariant() + Messages.Ef() + StringEscaper.EscapeDnValue(nouveau.Value) + Messages.n() + courant.ParentDn, this.Touch);
 
             this.Commit(contexte);
 
-            return courant.GetDistinguishedName();
+            return courant.DistinguishedName;
         }
 
         // Suppression d'un objet, avec ses descendants si demande.
@@ -1827,9 +1827,9 @@ namespace Directory2
             Binding courant = this.GetTarget(contexte, cible);
             this.LogTarget(contexte, courant);
 
-            if (courant.IsProtected())
+            if (courant.IsProtected)
             {
-                throw ErrorFactory.AccessDenied(Messages.aTg() + courant.GetDistinguishedName() + Messages.aTe());
+                throw ErrorFactory.AccessDenied(Messages.aTg() + courant.DistinguishedName + Messages.aTe());
             }
 
             // Any protected descendant aborts the delete before anything is removed.
@@ -1838,23 +1838,23 @@ namespace Directory2
             {
                 if (!recursif)
                 {
-                    throw ErrorFactory.HasChildren();
+                    throw ErrorFactory.NotAllowedOnNonLeaf();
                 }
 
                 // A tree delete needs the Messages.aTH() right on the object; a single delete
                 // needs Messages.vu().
-                this.RequirePermission(courant.GetDistinguishedName(), Messages.aTH(), Messages.aTh() + courant.GetDistinguishedName());
+                this.RequirePermission(courant.DistinguishedName, Messages.aTH(), Messages.aTh() + courant.DistinguishedName);
                 foreach (Binding enfant in enfants)
                 {
-                    if (enfant.IsProtected())
+                    if (enfant.IsProtected)
                     {
-                        throw ErrorFactory.AccessDenied(Messages.aTg() + enfant.GetDistinguishedName() + Messages.aTe());
+                        throw ErrorFactory.AccessDenied(Messages.aTg() + enfant.DistinguishedName + Messages.aTe());
                     }
                 }
             }
             else
             {
-                this.RequirePermission(courant.GetDistinguishedName(), Messages.vu(), Messages.aTg() + courant.GetDistinguishedName());
+                this.RequirePermission(courant.DistinguishedName, Messages.vu(), Messages.aTg() + courant.DistinguishedName);
             }
 
             this.NotifyCommitting(contexte);
@@ -1883,26 +1883,26 @@ namespace Directory2
             Binding courant = this.GetTarget(contexte, cible);
             this.LogTarget(contexte, courant);
 
-            if (!courant.IsAccount())
+            if (!courant.IsCoreClass)
             {
-                throw ErrorFactory.AttributeNotAllowed(Messages.oC());
+                throw ErrorFactory.AttributeRefused(Messages.oC());
             }
 
-            this.RequirePermission(courant.GetDistinguishedName(), Messages.asz(), Messages.aTA() + courant.GetDistinguishedName());
+            this.RequirePermission(courant.DistinguishedName, Messages.asz(), Messages.aTA() + courant.DistinguishedName);
 
-            DataBag politique = PasswordPolicy.SelectBestMatch(this.connexion.GetSettingsNode(), this.connexion.GetBackupNodes(), courant.GetDistinguishedName(), magasin.GetReferrerNames(courant));
+            DataBag politique = PasswordPolicy.SelectBestMatch(this.connexion.GetSettingsNode(), this.connexion.GetBackupNodes(), courant.DistinguishedName, magasin.GetReferrerNames(courant));
             // This method never clears nouveauMdpClair; the caller owns that buffer.
-            if (!PasswordPolicy.IsAcceptable(nouveauMdpClair, politique, courant.GetString(Messages.Mc()), courant.GetString(Messages.mD())))
+            if (!PasswordPolicy.IsAcceptable(nouveauMdpClair, politique, courant.GetFirstString(Messages.Mc()), courant.GetFirstString(Messages.mD())))
             {
-                throw ErrorFactory.PasswordPolicyViolation();
+                throw ErrorFactory.PasswordRestriction();
             }
 
             this.NotifyCommitting(contexte);
 
-            courant.SetPasswordSet(true);
+            courant.HasPassword = true;
             // The password-set marker is stamped unconditionally, so any earlier change request is
             // replaced.
-            courant.GetAttributes()[Messages.pt()] = Client.FormatTimestamp(this.connexion.GetTimestamp());
+            courant.Attributes[Messages.pt()] = Client.FormatTimestamp(this.connexion.GetTimestamp());
 
             this.Touch(courant);
 
@@ -1910,7 +1910,7 @@ namespace Directory2
         }
 
         // Etat de protection d'un objet designe par son guid.
-        public Boolean IsDeletedEntry(Guid guid)
+        public Boolean IsDaclProtected(Guid guid)
         {
             RequestContext contexte = this.BeginRequest(Messages.oV(), Messages.QK() + guid.ToString(Messages.aa(), CultureInfo.InvariantCulture) + Messages.Qk(), new[] { Messages.pA() }, null, null, false);
 
@@ -1922,20 +1922,20 @@ namespace Directory2
                 // Absent de la liaison courante : objet d'une autre partition.
                 foreach (Binding candidat in MetadataBuilder.BuildMetadataRecords(this.connexion))
                 {
-                    if (candidat.GetGuid() == guid)
+                    if (candidat.Id == guid)
                     {
                         return false;
                     }
                 }
 
-                throw ErrorFactory.NoSuchObject(Messages.QK() + guid.ToString(Messages.aa(), CultureInfo.InvariantCulture) + Messages.Qk());
+                throw ErrorFactory.ObjectNotFound(Messages.QK() + guid.ToString(Messages.aa(), CultureInfo.InvariantCulture) + Messages.Qk());
             }
 
             this.LogTarget(contexte, cible);
-            return cible.IsProtected();
+            return cible.IsProtected;
         }
 
-        public void SetEntryState(Guid guid, Boolean protege)
+        public void SetDaclProtected(Guid guid, Boolean protege)
         {
             DataBag parametres = new DataBag();
             parametres[Messages.pA()] = Messages.asg();
@@ -1945,22 +1945,22 @@ namespace Directory2
 
             RequestContext contexte = this.BeginRequest(Messages.aTI(), refGuid, new[] { Messages.pA() }, parametres, null, true);
             ItemIndex magasin = contexte.Store;
-            Binding courant = magasin.GetById(guid) ?? throw ErrorFactory.NoSuchObject(refGuid);
+            Binding courant = magasin.GetById(guid) ?? throw ErrorFactory.ObjectNotFound(refGuid);
             this.LogTarget(contexte, courant);
 
-            this.RequirePermission(courant.GetDistinguishedName(), Messages.asx(), Messages.aTa() + courant.GetDistinguishedName());
+            this.RequirePermission(courant.DistinguishedName, Messages.asx(), Messages.aTa() + courant.DistinguishedName);
 
             this.NotifyCommitting(contexte);
 
-            courant.SetProtected(protege);
+            courant.IsProtected = protege;
             this.Touch(courant);
 
             // Le conteneur parent est aussi mis a jour.
-            Binding? parent = magasin.GetByName(courant.GetParentDn());
-            if (parent is not null && !AccessRules.IsAllowed(this.connexion.GetMetadataNode(), parent.GetDistinguishedName(), Messages.asx()))
+            Binding? parent = magasin.GetByName(courant.ParentDn);
+            if (parent is not null && !AccessRules.IsAllowed(this.connexion.GetMetadataNode(), parent.DistinguishedName, Messages.asx()))
             {
                 this.Commit(contexte);
-                throw ErrorFactory.AccessDenied(Messages.aTi() + courant.GetDistinguishedName() + Messages.aTJ() + parent.GetDistinguishedName() + Messages.Eb());
+                throw ErrorFactory.AccessDenied(Messages.aTi() + courant.DistinguishedName + Messages.aTJ() + parent.DistinguishedName + Messages.Eb());
             }
 
             if (parent is not null)

@@ -251,8 +251,8 @@ namespace Directory2
     {
       // For an empty base DN the attribute list is sent as given, or as an empty array when null;
       // in LDAP an empty list asks for all user attributes. Other bases go through
-      // ToAttributeArray.
-      string[] attributeNames = string.IsNullOrEmpty(baseDn) ? attributs == null ? Array.Empty<string>() : ToStringArray(attributs) : AdAttributeHelpers.ToAttributeArray(attributs);
+      // WithRequiredAttributes.
+      string[] attributeNames = string.IsNullOrEmpty(baseDn) ? attributs == null ? Array.Empty<string>() : ToStringArray(attributs) : AdAttributeHelpers.WithRequiredAttributes(attributs);
       var request = new SearchRequest(baseDn, Messages.AnyObjectFilter, SearchScope.Base, attributeNames);
 
       if (mode == SecurityDescriptorMode.Dacl)
@@ -266,7 +266,7 @@ namespace Directory2
       {
         response = (SearchResponse)SendRequest(request, operationName);
       }
-      catch (DirectoryException exception) when (exception.SubCode.GetValueOrDefault() == 32)
+      catch (DirectoryException exception) when (exception.SubCode().GetValueOrDefault() == 32)
       {
         return null;
       }
@@ -287,7 +287,7 @@ namespace Directory2
       if (request == null) throw new ArgumentNullException(Messages.RequestParamName);
       var items = new List<SearchEntry>();
 
-      var ldapRequest = new SearchRequest(request.Name, request.Route, ConvertScope(request.Endpoint), AdAttributeHelpers.ToAttributeArray(request.Headers));
+      var ldapRequest = new SearchRequest(request.Name, request.Route, ConvertScope(request.Endpoint), AdAttributeHelpers.WithRequiredAttributes(request.Headers));
       PageResultRequestControl? pageControl = null;
 
       // Paging is added for every scope except a base read. request.TimeoutMs is used as the page
@@ -461,7 +461,7 @@ namespace Directory2
       return dn.Substring(0, dn.Length - parent.Length - 1).TrimEnd(' ');
     }
 
-    public string RenameEntry(string dn, string newParentDn, string? nouveauRdn)
+    public string MoveEntry(string dn, string newParentDn, string? nouveauRdn)
     {
       if (string.IsNullOrEmpty(dn))
       {
@@ -480,7 +480,7 @@ namespace Directory2
       return rdn + Messages.DnSeparator() + newParentDn;
     }
 
-    public string MoveEntry(string dn, string newRdn)
+    public string RenameEntry(string dn, string newRdn)
     {
       if (string.IsNullOrEmpty(dn))
       {
@@ -574,7 +574,7 @@ namespace Directory2
       // No write is sent when the entry already has the requested state.
       if (SecurityDescriptorCodec.HasAllSecurityFlags(descriptor) != isProtected)
       {
-        WriteSecurityDescriptor(entry.DistinguishedName, SecurityDescriptorCodec.ModifyAccessEntries(descriptor, isProtected, false), Messages.SetDaclProtectionOperation);
+        WriteSecurityDescriptor(entry.DistinguishedName(), SecurityDescriptorCodec.ModifyAccessEntries(descriptor, isProtected, false), Messages.SetDaclProtectionOperation);
       }
 
       // Removing protection touches only the entry. Setting it also checks the parent.
@@ -583,7 +583,7 @@ namespace Directory2
         return;
       }
 
-      string parentDn = StringEscaper.RemainingAfterComma(entry.DistinguishedName);
+      string parentDn = StringEscaper.RemainingAfterComma(entry.DistinguishedName());
       if (parentDn.Length == 0)
       {
         return;
@@ -607,7 +607,7 @@ namespace Directory2
       }
       catch (DirectoryException exception)
       {
-        throw new DirectoryException(Localizer.Format(Messages.ParentUpdateFailedFormat, new object[] { exception.Message }), exception.ResultCode, exception.SubCode, exception.IsRetryable, exception);
+        throw new DirectoryException(Localizer.Format(Messages.ParentUpdateFailedFormat, new object[] { exception.Message }), exception.ResultCode(), exception.SubCode(), exception.IsRetryable(), exception);
       }
     }
 

@@ -23,11 +23,15 @@ namespace Reporting
 
         public string Tag { get; set; }
 
-        public bool IsSelected { get; set; }
+        public bool HasExplicitSid { get; set; }
 
-        public bool IsExpanded { get; set; }
+        public bool HasAliasName { get; set; }
 
-        public bool IsLoaded { get; set; }
+        public bool IsDeleted { get; set; }
+
+        public bool HasPassword { get; set; }
+
+        public int PrimaryGroupId => (AccountControl & 0x1000) != 0 ? 515 : 513;
 
         public List<string> Links { get; set; }
 
@@ -265,9 +269,10 @@ namespace Reporting
             Binding copy = new Binding(Id, ObjectClass, DistinguishedName);
             copy.SortOrder = SortOrder;
             copy.Tag = Tag;
-            copy.IsSelected = IsSelected;
-            copy.IsExpanded = IsExpanded;
-            copy.IsLoaded = IsLoaded;
+            copy.HasExplicitSid = HasExplicitSid;
+            copy.HasAliasName = HasAliasName;
+            copy.IsDeleted = IsDeleted;
+            copy.HasPassword = HasPassword;
             copy.HasChildrenState = HasChildrenState;
             copy.IsProtected = IsProtected;
             copy.Version = Version;

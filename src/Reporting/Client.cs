@@ -197,7 +197,7 @@ public sealed class Client
         path = chemin;
         remote = permettreReset;
         version = config.GetInt(Messages.eU(), 1);
-        rootNode = config.GetBag(Messages.fs()) ?? throw new global::Core.ServiceException(Messages.NX(), Messages.Nx(), 500);
+        rootNode = config.GetBag(Messages.fs()) ?? throw new global::Core.ServiceException(Messages.NX(), Messages.Nx(), 500, null);
         defaultNode = config.GetBag(Messages.NY()) ?? new global::Core.DataBag();
         var hosts = new List<global::Core.DataBag>();
         foreach (object rawHost in config.GetList(Messages.Ny()))
@@ -206,7 +206,7 @@ public sealed class Client
 
         if (hosts.Count == 0)
         {
-            throw new global::Core.ServiceException(Messages.NX(), Messages.NZ(), 500);
+            throw new global::Core.ServiceException(Messages.NX(), Messages.NZ(), 500, null);
         }
 
         hostNodes = hosts;
@@ -224,14 +224,14 @@ public sealed class Client
             if (rawBinding is global::Core.DataBag item3)
                 parsedBindings.Add(this.ReadBinding(item3));
         // The first host registers the parsed bindings as they are. Every later host registers
-        // binding.M() instead, so each host gets its own ItemIndex.
+        // binding.Clone() instead, so each host gets its own ItemIndex.
         var first = true;
         foreach (global::Core.DataBag host in hosts)
         {
             var index = new ItemIndex();
             foreach (var binding in parsedBindings)
             {
-                index.Register(first ? binding : binding.M());
+                index.Register(first ? binding : binding.Clone());
             }
 
             // Keys are compared case-insensitively. A later host whose name differs only in case
@@ -274,7 +274,7 @@ public sealed class Client
     /// <summary>Charge le fichier de paramétrage.</summary>
     public static Client Open(string aa, global::Core.FileSystem ab, bool ac)
     {
-        return new Client(global::Core.Json.ParseObject(ab.A(aa)), ab, aa, ac);
+        return new Client(global::Core.Json.ParseObject(ab.ReadAllText(aa)), ab, aa, ac);
     }
 
     /// <summary>
@@ -292,21 +292,21 @@ public sealed class Client
         Binding bandage = new Binding(new Guid(aa.GetString(Messages.EO()) ?? Messages.a()), aa.GetString(Messages.dY()) ?? Messages.a(), aa.GetString(Messages.Im()) ?? Messages.a());
         if (aa.Contains(Messages.nC()) && aa[Messages.nC()] != null)
         {
-            bandage.A(aa.GetInt(Messages.nC(), 0));
-            bandage.ar_ = this.GetUserName() + Messages.hM() + bandage.b().Value.ToString(CultureInfo.InvariantCulture);
+            bandage.SortOrder = aa.GetInt(Messages.nC(), 0);
+            bandage.Tag = this.GetUserName() + Messages.hM() + bandage.SortOrder.Value.ToString(CultureInfo.InvariantCulture);
         }
 
         // This runs after the numeric branch, so an explicit value here overrides the name built
         // from the user name and number.
         if (aa.Contains(Messages.Nu()) && aa[Messages.Nu()] != null)
         {
-            bandage.ar_ = aa.GetString(Messages.Nu());
-            bandage.A(true);
+            bandage.Tag = aa.GetString(Messages.Nu());
+            bandage.HasExplicitSid = true;
         }
 
         if (aa.Contains(Messages.nc()))
         {
-            bandage.B(aa.GetBool(Messages.nc(), false));
+            bandage.IsProtected = aa.GetBool(Messages.nc(), false);
         }
 
         global::Core.DataBag s = aa.GetBag(Messages.nD());
@@ -314,7 +314,7 @@ public sealed class Client
         {
             foreach (KeyValuePair<string, object> entry in s)
             {
-                var properties = bandage.e();
+                var properties = bandage.Attributes;
                 var key = entry.Key;
                 // List values are copied into a new List so later edits to the binding's
                 // properties do not alter the source bag's list.
@@ -324,25 +324,25 @@ public sealed class Client
 
         var BaseSettings = aa.GetString(Messages.hs());
         // The separate setting is only used when the properties do not already hold that key.
-        if (BaseSettings != null && !bandage.e().Contains(Messages.Mc()))
+        if (BaseSettings != null && !bandage.Attributes.Contains(Messages.Mc()))
         {
-            bandage.e()[Messages.Mc()] = BaseSettings;
-            bandage.a(true);
+            bandage.Attributes[Messages.Mc()] = BaseSettings;
+            bandage.HasAliasName = true;
         }
 
-        if (bandage.k())
+        if (bandage.IsGroup)
         {
-            bandage.as_ = new List<string>();
+            bandage.Links = new List<string>();
             foreach (string item in aa.GetStrings(Messages.nd()))
             {
-                bandage.as_.Add(new Guid(item).ToString(Messages.aa(), CultureInfo.InvariantCulture));
+                bandage.Links.Add(new Guid(item).ToString(Messages.aa(), CultureInfo.InvariantCulture));
             }
         }
 
         var options = aa.GetBag(Messages.KI());
         if (options != null)
         {
-            bandage.A(new bool?(options.GetBool(Messages.nE(), false)));
+            bandage.HasChildrenState = new bool?(options.GetBool(Messages.nE(), false));
         }
 
         return bandage;
@@ -396,43 +396,43 @@ public sealed class Client
     private static string SerializeBinding(Binding aa)
     {
         global::Core.DataBag s = new global::Core.DataBag();
-        s[Messages.EO()] = aa.a();
-        s[Messages.dY()] = aa.B();
-        s[Messages.Im()] = aa.g();
-        if (aa.c())
+        s[Messages.EO()] = aa.IdText;
+        s[Messages.dY()] = aa.ObjectClass;
+        s[Messages.Im()] = aa.DistinguishedName;
+        if (aa.HasExplicitSid)
         {
-            s[Messages.Nu()] = aa.ar_;
+            s[Messages.Nu()] = aa.Tag;
         }
 
-        if (aa.b().HasValue)
+        if (aa.SortOrder.HasValue)
         {
-            s[Messages.nC()] = aa.b().Value;
+            s[Messages.nC()] = aa.SortOrder.Value;
         }
 
         // The flag is written when it is set, or when the binding's type needs it even when false.
         // Otherwise it is omitted.
-        if (aa.dhu() || ItemClassifier.IsBaseClass(aa.B()) || string.Equals(aa.B(), Messages.MH(), StringComparison.OrdinalIgnoreCase))
+        if (aa.IsProtected || ItemClassifier.IsBaseClass(aa.ObjectClass) || string.Equals(aa.ObjectClass, Messages.MH(), StringComparison.OrdinalIgnoreCase))
         {
-            s[Messages.nc()] = aa.dhu();
+            s[Messages.nc()] = aa.IsProtected;
         }
 
         global::Core.DataBag properties;
-        if (aa.k())
+        if (aa.IsGroup)
         {
-            string BaseSettings = aa.f(Messages.Mc());
+            string BaseSettings = aa.GetFirstString(Messages.Mc());
             if (BaseSettings != null)
             {
                 s[Messages.hs()] = BaseSettings;
             }
 
-            s[Messages.nd()] = new List<object>(aa.as_ ?? new List<string>());
+            s[Messages.nd()] = new List<object>(aa.Links ?? new List<string>());
         }
 
-        properties = aa.e();
-        if (aa.D() && aa.k())
+        properties = aa.Attributes;
+        if (aa.HasAliasName && aa.IsGroup)
         {
             // Works on a copy so the removal does not strip the key from the live binding.
-            properties = Binding.a(aa.e());
+            properties = Binding.CloneAttributes(aa.Attributes);
             properties.Remove(Messages.Mc());
         }
 
@@ -441,10 +441,10 @@ public sealed class Client
             s[Messages.nD()] = properties;
         }
 
-        if (aa.F().HasValue)
+        if (aa.HasChildrenState.HasValue)
         {
             global::Core.DataBag options = new global::Core.DataBag();
-            options[Messages.nE()] = aa.F().Value;
+            options[Messages.nE()] = aa.HasChildrenState.Value;
             s[Messages.KI()] = options;
         }
 
@@ -453,8 +453,8 @@ public sealed class Client
 
     /// <summary>
     /// Merges the bindings of all hosts by identifier, case-insensitively, in first-seen order. On
-    /// a duplicate, the copy with the larger G() wins, and ties keep the earlier host's copy.
-    /// Entries whose f() is true are dropped. This throws KeyNotFoundException if a host name has
+    /// a duplicate, the copy with the larger Version wins, and ties keep the earlier host's copy.
+    /// Entries whose IsDeleted is true are dropped. This throws KeyNotFoundException if a host name has
     /// no index.
     /// </summary>
     internal IReadOnlyList<Binding> GetActiveEntries()
@@ -464,15 +464,15 @@ public sealed class Client
         foreach (var host in this.GetHostNodes())
         {
             ItemIndex index = bindings[host.GetString(Messages.nB()) ?? Messages.a()];
-            foreach (string item in index.InsertionOrder())
+            foreach (string item in index.InsertionOrder)
             {
-                Binding item2 = index.ItemsById()[item];
+                Binding item2 = index.ItemsById[item];
                 if (!byId.TryGetValue(item, out var value))
                 {
                     byId[item] = item2;
                     order.Add(item);
                 }
-                else if (item2.G() > value.G())
+                else if (item2.Version > value.Version)
                 {
                     byId[item] = item2;
                 }
@@ -481,7 +481,7 @@ public sealed class Client
 
         var result = new List<Binding>(order.Count);
         foreach (string item3 in order)
-            if (!byId[item3].f())
+            if (!byId[item3].IsDeleted)
                 result.Add(byId[item3]);
         return result;
     }
@@ -532,7 +532,7 @@ public sealed class Client
     /// <summary>Interroge l'horloge en UTC.</summary>
     public DateTimeOffset GetTimestamp()
     {
-        return GetLogSink().A().ToUniversalTime();
+        return GetLogSink().CurrentTime().ToUniversalTime();
     }
 
     public static string FormatTimestamp(DateTimeOffset aa)
@@ -551,7 +551,7 @@ public sealed class Client
             return null;
         }
 
-        string fenetre = Binding.A(aa);
+        string fenetre = Binding.FormatValue(aa);
         if (fenetre.Length == 0 || fenetre == Messages.ng())
         {
             return null;
@@ -611,7 +611,7 @@ public sealed class Client
                 }
             }
 
-            throw ErrorFactory.F(fenetre);
+            throw ErrorFactory.ServerUnavailable(fenetre);
         }
 
         return NextHostNode();

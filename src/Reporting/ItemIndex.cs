@@ -13,8 +13,8 @@ namespace Reporting
         #region Indexes
 
         /// <summary>
-        /// ItemsById and InsertionOrder hold every registered item, including those for which f()
-        /// is true. The other dictionaries are secondary indexes that map back to a(), and
+        /// ItemsById and InsertionOrder hold every registered item, including those for which IsDeleted
+        /// is true. The other dictionaries are secondary indexes that map back to IdText, and
         /// AddToIndexes and RemoveFromIndexes must keep them in step. Key casing follows each
         /// comparer: ids, codes and link targets ignore case, the rest are ordinal.
         /// </summary>
@@ -29,13 +29,13 @@ namespace Reporting
         private readonly Dictionary<string, string> namesByCode = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
         /// <summary>
-        /// Keyed by j(). GetDescendants and GetItemsByKey look up an item's H() here, so an item
-        /// counts as a child of any item whose H() equals its j().
+        /// Keyed by NormalizedParentDn. GetDescendants and GetItemsByKey look up an item's NormalizedDn here, so an item
+        /// counts as a child of any item whose NormalizedDn equals its NormalizedParentDn.
         /// </summary>
         private readonly Dictionary<string, List<string>> namesByCategory = new Dictionary<string, List<string>>(StringComparer.Ordinal);
 
         /// <summary>
-        /// Reverse link index: maps a target id to the ids of items whose as_ contains it.
+        /// Reverse link index: maps a target id to the ids of items whose Links contains it.
         /// </summary>
         private readonly Dictionary<string, List<string>> namesByLink = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
 
@@ -63,38 +63,38 @@ namespace Reporting
         public List<string> InsertionOrder => insertionOrder;
 
         /// <summary>
-        /// The keys built here are rebuilt on removal. So H(), the two attributes, ar_, j() and as_
+        /// The keys built here are rebuilt on removal. So NormalizedDn, the two attributes, Tag, NormalizedParentDn and Links
         /// must not change between AddToIndexes and RemoveFromIndexes; Rename goes through both for
         /// that reason.
         /// </summary>
         public void AddToIndexes(Binding element)
         {
-            string identifiant = element.a();
-            // GetByName normalises its argument before the lookup, so H() only matches if it is
+            string identifiant = element.IdText;
+            // GetByName normalises its argument before the lookup, so NormalizedDn only matches if it is
             // already in normalised form.
-            NamesById[element.H()] = identifiant;
-            string alias = element.f(Messages.Mc());
+            NamesById[element.NormalizedDn] = identifiant;
+            string alias = element.GetFirstString(Messages.Mc());
             if (!string.IsNullOrEmpty(alias))
             {
                 NamesByAlias[NameNormalizer.Normalize(alias)] = identifiant;
             }
-            string alternatif = element.f(Messages.MD());
+            string alternatif = element.GetFirstString(Messages.MD());
             if (!string.IsNullOrEmpty(alternatif))
             {
                 NamesByAlternate[NameNormalizer.Normalize(alternatif)] = identifiant;
             }
-            if (element.ar_ != null)
+            if (element.Tag != null)
             {
-                NamesByCode[element.ar_] = identifiant;
+                NamesByCode[element.Tag] = identifiant;
             }
             List<string> membres;
-            if (!NamesByCategory.TryGetValue(element.j(), out membres)) {
+            if (!NamesByCategory.TryGetValue(element.NormalizedParentDn, out membres)) {
                 membres = new List<string>();
-                NamesByCategory[element.j()] = membres;
+                NamesByCategory[element.NormalizedParentDn] = membres;
             }
             membres.Add(identifiant);
-            if (element.as_ != null) {
-                foreach (string lien in element.as_) {
+            if (element.Links != null) {
+                foreach (string lien in element.Links) {
                     List<string> liens;
                     if (!NamesByLink.TryGetValue(lien, out liens)) {
                         liens = new List<string>();
@@ -107,15 +107,15 @@ namespace Reporting
 
         public void RemoveFromIndexes(Binding element)
         {
-            string identifiant = element.a();
+            string identifiant = element.IdText;
             string existant;
             // Each name key is cleared only if it still points to this id, so an item that has
             // since taken the same key keeps it. The comparison ignores case, like itemsById.
-            if (NamesById.TryGetValue(element.H(), out existant) && string.Equals(existant, identifiant, StringComparison.OrdinalIgnoreCase))
+            if (NamesById.TryGetValue(element.NormalizedDn, out existant) && string.Equals(existant, identifiant, StringComparison.OrdinalIgnoreCase))
             {
-                NamesById.Remove(element.H());
+                NamesById.Remove(element.NormalizedDn);
             }
-            string alias = element.f(Messages.Mc());
+            string alias = element.GetFirstString(Messages.Mc());
             List<string> membres;
             if (!string.IsNullOrEmpty(alias))
             {
@@ -125,7 +125,7 @@ namespace Reporting
                     NamesByAlias.Remove(cleAlias);
                 }
             }
-            string alternatif = element.f(Messages.MD());
+            string alternatif = element.GetFirstString(Messages.MD());
             if (!string.IsNullOrEmpty(alternatif))
             {
                 string cleAlternative = NameNormalizer.Normalize(alternatif);
@@ -134,17 +134,17 @@ namespace Reporting
                     NamesByAlternate.Remove(cleAlternative);
                 }
             }
-            if (element.ar_ != null)
+            if (element.Tag != null)
             {
-                NamesByCode.Remove(element.ar_);
+                NamesByCode.Remove(element.Tag);
             }
-            if (NamesByCategory.TryGetValue(element.j(), out membres))
+            if (NamesByCategory.TryGetValue(element.NormalizedParentDn, out membres))
             {
                 membres.Remove(identifiant);
             }
-            if (element.as_ != null)
+            if (element.Links != null)
             {
-                foreach (string lien in element.as_)
+                foreach (string lien in element.Links)
                 {
                     List<string> liens;
                     if (NamesByLink.TryGetValue(lien, out liens))
@@ -156,14 +156,14 @@ namespace Reporting
         }
 
         /// <summary>
-        /// Registering the same a() again replaces the entry and appends the id to InsertionOrder
-        /// once more. Items with f() true stay out of the secondary indexes.
+        /// Registering the same IdText again replaces the entry and appends the id to InsertionOrder
+        /// once more. Items with IsDeleted true stay out of the secondary indexes.
         /// </summary>
         public void Register(Binding element)
         {
-            ItemsById[element.a()] = element;
-            InsertionOrder.Add(element.a());
-            if (!element.f())
+            ItemsById[element.IdText] = element;
+            InsertionOrder.Add(element.IdText);
+            if (!element.IsDeleted)
             {
                 AddToIndexes(element);
             }
@@ -174,7 +174,7 @@ namespace Reporting
             Binding result;
             // The Guid is formatted with Messages.aa() and matched ignoring case, so stored ids
             // must use that layout.
-            if (!ItemsById.TryGetValue(guid.ToString(Messages.aa(), CultureInfo.InvariantCulture), out result) || result.f())
+            if (!ItemsById.TryGetValue(guid.ToString(Messages.aa(), CultureInfo.InvariantCulture), out result) || result.IsDeleted)
             {
                 return null;
             }
@@ -185,7 +185,7 @@ namespace Reporting
         {
             string identifiant;
             Binding element;
-            if (NamesById.TryGetValue(NameNormalizer.Normalize(nom), out identifiant) && ItemsById.TryGetValue(identifiant, out element) && !element.f())
+            if (NamesById.TryGetValue(NameNormalizer.Normalize(nom), out identifiant) && ItemsById.TryGetValue(identifiant, out element) && !element.IsDeleted)
             {
                 return element;
             }
@@ -196,7 +196,7 @@ namespace Reporting
         {
             string identifiant;
             Binding element;
-            if (NamesByAlias.TryGetValue(NameNormalizer.Normalize(alias), out identifiant) && ItemsById.TryGetValue(identifiant, out element) && !element.f())
+            if (NamesByAlias.TryGetValue(NameNormalizer.Normalize(alias), out identifiant) && ItemsById.TryGetValue(identifiant, out element) && !element.IsDeleted)
             {
                 return element;
             }
@@ -207,7 +207,7 @@ namespace Reporting
         {
             string identifiant;
             Binding element;
-            if (NamesByCode.TryGetValue(code, out identifiant) && ItemsById.TryGetValue(identifiant, out element) && !element.f())
+            if (NamesByCode.TryGetValue(code, out identifiant) && ItemsById.TryGetValue(identifiant, out element) && !element.IsDeleted)
             {
                 return element;
             }
@@ -218,12 +218,12 @@ namespace Reporting
         {
             List<string> list = new List<string>();
             List<string> referents;
-            if (NamesByLink.TryGetValue(element.a(), out referents)) {
+            if (NamesByLink.TryGetValue(element.IdText, out referents)) {
                 foreach (string referent in referents) {
                     Binding entree;
-                    if (ItemsById.TryGetValue(referent, out entree) && !entree.f())
+                    if (ItemsById.TryGetValue(referent, out entree) && !entree.IsDeleted)
                     {
-                        list.Add(entree.g());
+                        list.Add(entree.DistinguishedName);
                     }
                 }
             }
@@ -233,12 +233,12 @@ namespace Reporting
         public IReadOnlyList<string> GetLinkedNames(Binding element)
         {
             List<string> list = new List<string>();
-            if (element.as_ != null) {
-                foreach (string lien in element.as_) {
+            if (element.Links != null) {
+                foreach (string lien in element.Links) {
                     Binding entree;
-                    if (ItemsById.TryGetValue(lien, out entree) && !entree.f())
+                    if (ItemsById.TryGetValue(lien, out entree) && !entree.IsDeleted)
                     {
-                        list.Add(entree.g());
+                        list.Add(entree.DistinguishedName);
                     }
                 }
             }
@@ -247,7 +247,7 @@ namespace Reporting
 
         public IReadOnlyList<Binding> GetItemsFor(Binding element)
         {
-            return GetItemsByKey(element.H());
+            return GetItemsByKey(element.NormalizedDn);
         }
 
         public IReadOnlyList<Binding> GetItemsByKey(string cle)
@@ -261,7 +261,7 @@ namespace Reporting
                 HashSet<string> hashSet = new HashSet<string>(membres, StringComparer.OrdinalIgnoreCase);
                 foreach (string identifiant in InsertionOrder) {
                     Binding entree;
-                    if (hashSet.Contains(identifiant) && ItemsById.TryGetValue(identifiant, out entree) && !entree.f())
+                    if (hashSet.Contains(identifiant) && ItemsById.TryGetValue(identifiant, out entree) && !entree.IsDeleted)
                     {
                         list.Add(entree);
                     }
@@ -274,9 +274,9 @@ namespace Reporting
         {
             List<Binding> list = new List<Binding>();
             Queue<string> queue = new Queue<string>();
-            // Breadth-first from H(): each child found has its own H() queued to reach its
-            // children in turn. Items with f() true are neither returned nor expanded.
-            queue.Enqueue(element.H());
+            // Breadth-first from NormalizedDn: each child found has its own NormalizedDn queued to reach its
+            // children in turn. Items with IsDeleted true are neither returned nor expanded.
+            queue.Enqueue(element.NormalizedDn);
             while (queue.Count > 0) {
                 string key = queue.Dequeue();
                 List<string> membres;
@@ -284,10 +284,10 @@ namespace Reporting
                     continue;
                 foreach (string enfant in membres.ToArray()) {
                     Binding entree;
-                    if (ItemsById.TryGetValue(enfant, out entree) && !entree.f())
+                    if (ItemsById.TryGetValue(enfant, out entree) && !entree.IsDeleted)
                     {
                         list.Add(entree);
-                        queue.Enqueue(entree.H());
+                        queue.Enqueue(entree.NormalizedDn);
                     }
                 }
             }
@@ -298,7 +298,7 @@ namespace Reporting
         {
             foreach (string identifiant in InsertionOrder) {
                 Binding entree;
-                if (ItemsById.TryGetValue(identifiant, out entree) && !entree.f()) {
+                if (ItemsById.TryGetValue(identifiant, out entree) && !entree.IsDeleted) {
                     yield return entree;
                 }
             }
@@ -308,7 +308,7 @@ namespace Reporting
         {
             // Collected before any index or name changes, so the walk still uses the current keys.
             IReadOnlyList<Binding> descendants = GetDescendants(element);
-            string name = element.g();
+            string name = element.DistinguishedName;
             foreach (Binding descendant in descendants)
             {
                 // Removal must happen while the old values are still in place; otherwise the
@@ -316,15 +316,15 @@ namespace Reporting
                 RemoveFromIndexes(descendant);
             }
             RemoveFromIndexes(element);
-            element.E(nouveauNom);
+            element.SetDistinguishedName(nouveauNom);
             AddToIndexes(element);
             action(element);
             foreach (Binding descendant in descendants)
             {
-                // Assumes each descendant's g() ends with the old g() of element and swaps only
+                // Assumes each descendant's DistinguishedName ends with the old DistinguishedName of element and swaps only
                 // that tail. With old "P" and new "Q", "c1.P" keeps "c1." and becomes "c1.Q".
-                string text = descendant.g().Substring(0, descendant.g().Length - name.Length);
-                descendant.E(text + nouveauNom);
+                string text = descendant.DistinguishedName.Substring(0, descendant.DistinguishedName.Length - name.Length);
+                descendant.SetDistinguishedName(text + nouveauNom);
                 AddToIndexes(descendant);
                 action(descendant);
             }
@@ -332,35 +332,35 @@ namespace Reporting
 
         public void Delete(Binding element, Action<Binding> action)
         {
-            // Referrers lose this id from their as_ and are passed to action, then the reverse
+            // Referrers lose this id from their Links and are passed to action, then the reverse
             // entry for this id is dropped.
             List<string> referents;
-            if (NamesByLink.TryGetValue(element.a(), out referents))
+            if (NamesByLink.TryGetValue(element.IdText, out referents))
             {
                 foreach (string referent in referents.ToArray()) {
                     Binding entree;
-                    if (ItemsById.TryGetValue(referent, out entree) && entree.as_ != null)
+                    if (ItemsById.TryGetValue(referent, out entree) && entree.Links != null)
                     {
-                        entree.as_.Remove(element.a());
+                        entree.Links.Remove(element.IdText);
                         action(entree);
                     }
                 }
-                NamesByLink.Remove(element.a());
+                NamesByLink.Remove(element.IdText);
             }
             // Next, this item is taken out of the reverse lists of everything it links to.
-            if (element.as_ != null) {
-                foreach (string lien in element.as_.ToArray()) {
+            if (element.Links != null) {
+                foreach (string lien in element.Links.ToArray()) {
                     List<string> liens;
                     if (NamesByLink.TryGetValue(lien, out liens))
                     {
-                        liens.Remove(element.a());
+                        liens.Remove(element.IdText);
                     }
                 }
             }
             // The item stays in ItemsById and InsertionOrder; only the secondary indexes forget it
-            // before b(true) and the final callback.
+            // before IsDeleted = true and the final callback.
             RemoveFromIndexes(element);
-            element.b(true);
+            element.IsDeleted = true;
             action(element);
         }
     }

@@ -35,7 +35,7 @@ namespace Reporting
             // records with the same GUID.
             Binding b = new Binding(MetadataBuilder.ComputeGuid(path), kind, path);
             foreach (KeyValuePair<string, object> keyValuePair in attributs)
-                b.e()[keyValuePair.Key] = keyValuePair.Value;
+                b.Attributes[keyValuePair.Key] = keyValuePair.Value;
             records.Add(b);
             return b;
         }
@@ -87,10 +87,10 @@ namespace Reporting
                 objectList.Add((object)n);
             Binding d1 = MetadataBuilder.AddEntry(records, Messages.MQ(), enumName, MetadataBuilder.Pair(Messages.OI(), (object)7));
             if (objectList.Count > 0)
-                d1.e()[Messages.Oi()] = (object)objectList;
+                d1.Attributes[Messages.Oi()] = (object)objectList;
             // When the client is locked, the enum record and the type record reference each other.
             if (client.IsLocked())
-                d1.e()[Messages.OJ()] = (object)new List<object>()
+                d1.Attributes[Messages.OJ()] = (object)new List<object>()
         {
           (object) MetadataBuilder.FormatTypeName(client)
         };
@@ -153,7 +153,7 @@ namespace Reporting
             MetadataBuilder.AddEntry(records, Messages.MI(), str5);
             Binding d2 = MetadataBuilder.AddEntry(records, Messages.Mz(), MetadataBuilder.FormatTypeName(client), MetadataBuilder.Pair(Messages.Op(), (object)new Guid(Messages.OQ()).ToByteArray()), MetadataBuilder.Pair(Messages.Oq(), (object)1), MetadataBuilder.Pair(Messages.OR(), (object)4));
             if (client.IsLocked())
-                d2.e()[Messages.Or()] = (object)new List<object>()
+                d2.Attributes[Messages.Or()] = (object)new List<object>()
         {
           (object) enumName
         };
@@ -175,8 +175,8 @@ namespace Reporting
                     // This attribute is written only when the source has it, while the name list
                     // below is always written, possibly empty.
                     if (policy.Contains(Messages.OY()))
-                        d3.e()[Messages.Oy()] = (object)policy.GetInt(Messages.OY(), 0);
-                    d3.e()[Messages.OZ()] = (object)objectList1;
+                        d3.Attributes[Messages.Oy()] = (object)policy.GetInt(Messages.OY(), 0);
+                    d3.Attributes[Messages.OZ()] = (object)objectList1;
                 }
             }
             return records;

@@ -130,14 +130,14 @@ namespace Reporting
             // Requires an even byte count and at least the two quote characters, so four bytes
             // give an empty result.
             if (data.Length < 4 || data.Length % 2 != 0)
-                throw ErrorFactory.A(Messages.oC(), Messages.oc());
+                throw ErrorFactory.InvalidSyntax(Messages.oC(), Messages.oc());
             char[] chars = new char[data.Length / 2];
             try
             {
                 for (int index = 0; index < chars.Length; ++index)
                     chars[index] = (char)((uint)data[2 * index] | (uint)data[2 * index + 1] << 8);
                 if ((int)chars[0] != 34 || (int)chars[chars.Length - 1] != 34)
-                    throw ErrorFactory.A(Messages.oC(), Messages.oD());
+                    throw ErrorFactory.InvalidSyntax(Messages.oC(), Messages.oD());
                 char[] destinationArray = new char[chars.Length - 2];
                 Array.Copy((Array)chars, 1, (Array)destinationArray, 0, destinationArray.Length);
                 return destinationArray;

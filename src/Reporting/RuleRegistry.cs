@@ -20,7 +20,7 @@ namespace Reporting
         /// finally blocks run. Replace it with SetDefaultHandler when a rule must not end the
         /// process.
         /// </summary>
-        private Action<SearchCriteria> defaultHandler = criteria => Environment.FailFast(Messages.alO() + criteria.Priority().ToString((IFormatProvider)CultureInfo.InvariantCulture) + Messages.fL() + (object)criteria.Label() + Messages.Mb());
+        private Action<SearchCriteria> defaultHandler = criteria => Environment.FailFast(Messages.alO() + criteria.Priority.ToString((IFormatProvider)CultureInfo.InvariantCulture) + Messages.fL() + (object)criteria.Label + Messages.Mb());
 
         public Action<SearchCriteria> PrimaryHandler
         {
@@ -82,11 +82,11 @@ namespace Reporting
             foreach (RuleEntry entry in this.entries.ToArray())
             {
                 ErrorDescriptor rule = entry.GetRule();
-                if (string.Equals(rule.GetLabel(), operation, StringComparison.OrdinalIgnoreCase) && rule.Matches(criteria.Label(), criteria.IsActive()))
+                if (string.Equals(rule.GetLabel(), operation, StringComparison.OrdinalIgnoreCase) && rule.Matches(criteria.Label, criteria.IsActive))
                 {
                     // A rule with a limit applies only when the limit equals the criteria's
                     // priority.
-                    if (rule.GetLimit().HasValue && rule.GetLimit().Value != criteria.Priority())
+                    if (rule.GetLimit().HasValue && rule.GetLimit().Value != criteria.Priority)
                         continue;
                     bool usesObjectAttributes = false;
                     foreach (string key in (IEnumerable<string>)rule.GetAttributes().Keys())
@@ -121,11 +121,11 @@ namespace Reporting
         {
             foreach (string key in (IEnumerable<string>)attributes.Keys())
             {
-                string expected = NameNormalizer.Normalize(Binding.A(attributes[key]));
+                string expected = NameNormalizer.Normalize(Binding.FormatValue(attributes[key]));
                 string actual = (string)null;
                 string name = key.ToLowerInvariant();
                 if (name == Messages.ft())
-                    actual = criteria.Path();
+                    actual = criteria.Path;
                 else if (name == Messages.nu())
                     actual = criteria.Domain;
                 else if (name == Messages.hs())
@@ -170,7 +170,7 @@ namespace Reporting
                 nullable2 = new int?();
             int? nullable5 = nullable2;
             string text = metadata.GetString(Messages.du());
-            string str = text ?? Messages.nW() + criteria.Label() + Messages.nw() + criteria.Priority().ToString((IFormatProvider)CultureInfo.InvariantCulture) + Messages.Mb();
+            string str = text ?? Messages.nW() + criteria.Label + Messages.nw() + criteria.Priority.ToString((IFormatProvider)CultureInfo.InvariantCulture) + Messages.Mb();
             throw this.CreateException(s1, nullable3, nullable5, str, criteria);
         }
 

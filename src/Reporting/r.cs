@@ -197,9 +197,9 @@ namespace Reporting
       foreach (DataBag host in client.GetHostNodes())
       {
         ItemIndex index = client.GetBinding(host.GetString(Messages.Domain()) ?? Messages.Default());
-        foreach (string name in index.InsertionOrder())
+        foreach (string name in index.InsertionOrder)
         {
-          Binding candidate = index.ItemsById()[name];
+          Binding candidate = index.ItemsById[name];
           if (!latest.TryGetValue(name, out Binding? current))
           {
             latest[name] = candidate;
@@ -207,7 +207,7 @@ namespace Reporting
             continue;
           }
 
-          if (candidate.GetRevision() > current.GetRevision())
+          if (candidate.Version > current.Version)
           {
             latest[name] = candidate;
           }
@@ -228,7 +228,7 @@ namespace Reporting
           // A host's own binding is kept only when its revision equals the winner's. For example,
           // if host A has x at revision 3 and host B has x at revision 5, B keeps its own x, while
           // A gets a copy of B's x stamped with the timestamp.
-          if (existing.ItemsById().TryGetValue(name, out Binding? own) && own.GetRevision() == newest.GetRevision())
+          if (existing.ItemsById.TryGetValue(name, out Binding? own) && own.Version == newest.Version)
           {
             merged.Register(own);
             continue;
@@ -236,8 +236,8 @@ namespace Reporting
 
           // The winner is copied before stamping, so the binding held by the source host is not
           // changed.
-          Binding copy = newest.Copy();
-          copy.GetProperties()[Messages.ErrorReason()] = stamp;
+          Binding copy = newest.Clone();
+          copy.Attributes[Messages.ErrorReason()] = stamp;
           merged.Register(copy);
         }
 
@@ -249,7 +249,7 @@ namespace Reporting
 
 namespace ActiveDirectorySync
 {
-  public sealed class ConnectionHandle : Reporting.IConnectionSource
+  public sealed class ConnectionHandle : Reporting.IDirectoryClientFactory
   {
     private readonly string userName;
     private readonly FileSystem fileSystem;
@@ -290,9 +290,9 @@ namespace ActiveDirectorySync
       this.SetReconnectCount(count + 1);
     }
 
-    public IDirectoryClient OpenEntry(string name, bool flag) => new Directory2.LazyConnection(this, name);
+    public IDirectoryClient Search(string name, bool flag) => new Directory2.LazyConnection(this, name);
 
-    public IDirectoryClient OpenEntryWithPrefix(string name, bool flag) => new Directory2.LazyConnection(this, Messages.LdapUserFilter() + name);
+    public IDirectoryClient SearchScoped(string name, bool flag) => new Directory2.LazyConnection(this, Messages.LdapUserFilter() + name);
 
     /// <summary>
     /// A method group is passed rather than the client itself. Each call through the delegate reads
@@ -301,79 +301,6 @@ namespace ActiveDirectorySync
     public ConnectionProvider CreateLookup(string name) => new ConnectionProvider(this.CurrentClient, name);
 
     private Reporting.Client CurrentClient() => this.client;
-  }
-
-  public sealed class SessionAdapter : ISessionAdapter
-  {
-    private readonly Models.Document document;
-    private readonly Reporting.OperationRunner runner;
-
-    public SessionAdapter(Models.Document document, Reporting.OperationRunner runner)
-    {
-      this.document = document ?? throw new ArgumentNullException(Messages.DocumentParameter());
-      this.runner = runner ?? throw new ArgumentNullException(Messages.RunnerParameter());
-    }
-
-    public Models.Document GetConnection() => this.document;
-
-    public Reporting.OperationRunner GetSettings() => this.runner;
-
-    public string GetEndpoint() => this.document.Title();
-
-    public bool IsConnected() => this.document.IsOpen();
-
-    public Models.Dossier Execute(Models.RootSettings settings, App.Commands.SigningKey key) => Reporting.CatalogBuilder.Build(this.document, settings, key, this.runner.GetClientInfo());
-
-    public App.Accounts.Credential? Read(Models.RootSettings settings)
-    {
-      return Reporting.AccountProvisioner.LoadContext(this.document, settings);
-    }
-
-    public void Write(Models.RootSettings settings, string accountName, App.Accounts.ValidityPeriod? verrou, bool enable, bool force)
-    {
-      Reporting.AccountProvisioner.ProvisionAccount(this.document, settings, accountName, verrou, enable, force, this.runner.GetClientInfo());
-    }
-
-    public Access.AccessStatus Bind(Models.RootSettings settings, App.Commands.SigningKey? secret) => Reporting.AccountProvisioner.QueryStatus(this.document, settings, secret);
-
-    public App.Columns.Lookup Fetch(App.Accounts.Record record, ProgramContext program, RunContext run) => this.runner.Execute(record, program, run);
-
-    public bool TryPing()
-    {
-      IDirectoryClient? client = this.document.Notes as IDirectoryClient;
-      if (client == null)
-      {
-        return false;
-      }
-
-      // A read-only wrapper is unwrapped so its inner LDAP directory's timeout can be adjusted.
-      // Any other client is probed with its current timeout.
-      Directory2.LdapDirectory? directory = client as Directory2.LdapDirectory ?? (client as App.Models.ReadOnlyLdapDirectory)?.Inner() as Directory2.LdapDirectory;
-      TimeSpan? previousTimeout = directory?.Timeout();
-      try
-      {
-        // The short timeout applies only to the probe. The finally block puts the earlier value
-        // back whether the call succeeds or throws.
-        directory?.SetTimeout(Reporting.LdapConstants.ShortTimeout);
-        client.OpenSession();
-        return true;
-      }
-      catch (global::Directory.DirectoryException)
-      {
-        // Only directory errors mean "not reachable". Any other exception propagates to the
-        // caller.
-        return false;
-      }
-      finally
-      {
-        // The timeout is restored only when a previous value was actually read. A directory that
-        // reported no timeout keeps the short one.
-        if (directory != null && previousTimeout.HasValue)
-        {
-          directory.SetTimeout(previousTimeout.Value);
-        }
-      }
-    }
   }
 }
 
@@ -407,55 +334,36 @@ namespace Directory2
       return this.connection;
     }
 
-    public string GetDistinguishedName() => this.distinguishedName;
+    public string ConnectionUri => this.distinguishedName;
 
-    public bool IsReadOnly() => false;
+    public bool IsReadOnly => false;
 
     public global::Directory.DirectoryServerInfo OpenSession() => this.CurrentConnection().OpenSession();
 
-    public IReadOnlyList<global::Directory.SearchEntry> Search(Reporting.ChannelRequest request) => this.CurrentConnection().Search(request);
+    public IReadOnlyList<global::Directory.SearchEntry> SearchEntries(Reporting.ChannelRequest request) => this.CurrentConnection().SearchEntries(request);
 
-    public global::Directory.SearchEntry? GetEntryByGuid(Guid guid, params string[] attributs) => this.CurrentConnection().FindEntryByGuid(guid, attributs);
+    public global::Directory.SearchEntry? FindByGuid(Guid guid, params string[] attributs) => this.CurrentConnection().FindByGuid(guid, attributs);
 
-    public global::Directory.SearchEntry? GetEntry(string name, params string[] attributs) => this.CurrentConnection().FindEntryByName(name, attributs);
+    public global::Directory.SearchEntry? FindByDn(string name, params string[] attributs) => this.CurrentConnection().FindByDn(name, attributs);
 
     public string AddEntry(string name, IReadOnlyList<global::Directory.FormattedMessage> changes) => this.CurrentConnection().AddEntry(name, changes);
 
     public void ModifyEntry(string name, IReadOnlyList<global::Directory.DiagnosticMessage> changes, bool replace = false) => this.CurrentConnection().ModifyEntry(name, changes, replace);
 
-    public string RenameEntry(string name, string target, string? nouveauRdn) => this.CurrentConnection().RenameEntry(name, target, nouveauRdn);
+    public string MoveEntry(string name, string target, string? nouveauRdn) => this.CurrentConnection().MoveEntry(name, target, nouveauRdn);
 
-    public string MoveEntry(string name, string target) => this.CurrentConnection().MoveEntry(name, target);
+    public string RenameEntry(string name, string target) => this.CurrentConnection().RenameEntry(name, target);
 
     public void DeleteEntry(string name, bool recursive = false) => this.CurrentConnection().DeleteEntry(name, recursive);
 
     public void SetPassword(string name, char[] password) => this.CurrentConnection().SetPassword(name, password);
 
-    public bool ContainsGuid(Guid guid) => this.CurrentConnection().IsDeletedEntry(guid);
+    public bool IsDaclProtected(Guid guid) => this.CurrentConnection().IsDaclProtected(guid);
 
-    public void ModifyGuidFlag(Guid guid, bool value) => this.CurrentConnection().SetEntryState(guid, value);
+    public void SetDaclProtected(Guid guid, bool value) => this.CurrentConnection().SetDaclProtected(guid, value);
 
     public void Dispose()
     {
-    }
-  }
-}
-
-namespace Reporting
-{
-  public sealed class NamedValue
-  {
-    private readonly string name;
-    private readonly Access.AccessRight value;
-
-    public string GetName() => this.name;
-
-    public Access.AccessRight GetValue() => this.value;
-
-    public NamedValue(string name, Access.AccessRight value)
-    {
-      this.name = name;
-      this.value = value;
     }
   }
 }

@@ -54,9 +54,9 @@ namespace App.Models
 
     public void ModifyEntry(string dn, IReadOnlyList<DiagnosticMessage> modifications, bool permissive = false) => throw CreateReadOnlyError();
 
-    public string RenameEntry(string dn, string newParentDn, string? nouveauRdn) => throw CreateReadOnlyError();
+    public string MoveEntry(string dn, string newParentDn, string? nouveauRdn) => throw CreateReadOnlyError();
 
-    public string MoveEntry(string dn, string newRdn) => throw CreateReadOnlyError();
+    public string RenameEntry(string dn, string newRdn) => throw CreateReadOnlyError();
 
     public void DeleteEntry(string dn, bool deleteTree = false) => throw CreateReadOnlyError();
 

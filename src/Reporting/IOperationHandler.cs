@@ -1,0 +1,10 @@
+namespace Reporting
+{
+    /// <summary>
+    /// One step of a run, executed against the report's directory session.
+    /// </summary>
+    public interface IOperationHandler
+    {
+        App.Columns.Lookup Execute(ErrorReport report);
+    }
+}

@@ -28,25 +28,25 @@ namespace Access
 
 		public string AccountName => this.accountName;
 
-		public LoginFormat PrimaryType => this.primaryType;
+		public LoginFormat PrimaryType() => this.primaryType;
 
-		public LoginFormat FallbackType => this.fallbackType;
+		public LoginFormat FallbackType() => this.fallbackType;
 
-		public int NameLength => this.nameLength;
+		public int NameLength() => this.nameLength;
 
-		public NamingMode NameMode => this.nameMode;
+		public NamingMode NameMode() => this.nameMode;
 
-		public int SuffixIndex => this.suffixIndex;
+		public int SuffixIndex() => this.suffixIndex;
 
-		public HashSet<string> ReservedNames => this.reservedNames;
+		public HashSet<string> ReservedNames() => this.reservedNames;
 
 		public string UpnSuffix => this.upnSuffix;
 
-		public IReadOnlyList<string> GroupNames => this.groupNames;
+		public IReadOnlyList<string> GroupNames() => this.groupNames;
 
-		public CalendarDate? Validity => this.validity;
+		public CalendarDate? Validity() => this.validity;
 
-		public MessageTemplate Identity => this.identity;
+		public MessageTemplate Identity() => this.identity;
 
 		public AccountProfile(string nomCompte, LoginFormat typePrincipal, LoginFormat typeSecours, int longueur, NamingMode modeNom, int indexSuffixe, IEnumerable<string> reserves, string suffixeUpn, IEnumerable<string> samGroupes, CalendarDate? validite)
 		{
@@ -76,7 +76,7 @@ namespace Access
 					string text2 = TextHelpers.NormalizeUpper(text);
 					if (text2.Length > 0)
 					{
-						this.ReservedNames.Add(text2);
+						this.ReservedNames().Add(text2);
 					}
 				}
 			}
@@ -100,12 +100,12 @@ namespace Access
 		public AccountProfile(ItemSettings reglages, string suffixeUpn) : this(reglages, suffixeUpn, null, null)
 		{
 		}
-		public AccountProfile(ItemSettings reglages, string suffixeUpn, IEnumerable<string> samGroupes, CalendarDate? validite) : this(reglages.Label, reglages.PrimaryId, reglages.SecondaryId, reglages.Limit, reglages.Scope.A(), reglages.Scope.a(), reglages.Tags, suffixeUpn, samGroupes, validite)
+		public AccountProfile(ItemSettings reglages, string suffixeUpn, IEnumerable<string> samGroupes, CalendarDate? validite) : this(reglages.Label, reglages.PrimaryId, reglages.SecondaryId, reglages.Limit, reglages.Scope.Target, reglages.Scope.Count, reglages.Tags, suffixeUpn, samGroupes, validite)
 		{
 		}
 		public static AccountProfile FromAccount(RootSettings reglages, IEnumerable<string> samGroupes = null, CalendarDate? validite = null)
 		{
-			return new AccountProfile(reglages.Items, reglages.Connection.a(), samGroupes, validite);
+			return new AccountProfile(reglages.Items, reglages.Connection.UpnSuffix, samGroupes, validite);
 		}
 		/// <summary>
 		/// Arguments given by the caller win. Missing values come from top-level keys, then from
@@ -188,19 +188,19 @@ namespace Access
 		public AccountProfile WithGroups(IEnumerable<string> samGroupes, CalendarDate? validite)
 		{
 			string nom = this.AccountName;
-			LoginFormat typePrincipal = this.PrimaryType;
-			LoginFormat typeSecours = this.FallbackType;
-			int longueur = this.NameLength;
-			NamingMode modeNom = this.NameMode;
-			int indexSuffixe = this.SuffixIndex;
-			HashSet<string> reserves = this.ReservedNames;
+			LoginFormat typePrincipal = this.PrimaryType();
+			LoginFormat typeSecours = this.FallbackType();
+			int longueur = this.NameLength();
+			NamingMode modeNom = this.NameMode();
+			int indexSuffixe = this.SuffixIndex();
+			HashSet<string> reserves = this.ReservedNames();
 			string suffixeUpn = this.UpnSuffix;
 			IEnumerable<string> groupes = samGroupes;
 			if (groupes == null)
 			{
-				groupes = this.GroupNames;
+				groupes = this.GroupNames();
 			}
-			return new AccountProfile(nom, typePrincipal, typeSecours, longueur, modeNom, indexSuffixe, reserves, suffixeUpn, groupes, ((validite == null) ? this.Validity : validite) ?? this.Validity);
+			return new AccountProfile(nom, typePrincipal, typeSecours, longueur, modeNom, indexSuffixe, reserves, suffixeUpn, groupes, ((validite == null) ? this.Validity() : validite) ?? this.Validity());
 		}
 		/// <summary>
 		/// Non-string values are converted with the invariant culture. A null conversion result

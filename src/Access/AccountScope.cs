@@ -16,11 +16,11 @@ namespace Access
 		private readonly HashSet<string> upnNames;
 		private readonly IReadOnlyList<FileSpec> accounts;
 
-		public HashSet<string> SamNames => this.samNames;
+		public HashSet<string> SamNames() => this.samNames;
 
-		public HashSet<string> UpnNames => this.upnNames;
+		public HashSet<string> UpnNames() => this.upnNames;
 
-		public IReadOnlyList<FileSpec> Accounts => this.accounts;
+		public IReadOnlyList<FileSpec> Accounts() => this.accounts;
 
 		public AccountScope(HashSet<string> samPris, HashSet<string> upnPris) : this((IEnumerable<string>)samPris, (IEnumerable<string>)upnPris, Array.Empty<FileSpec>())
 		{
@@ -34,12 +34,12 @@ namespace Access
 		}
 		public static AccountScope FromDirectory(Dossier dossier)
 		{
-			List<FileSpec> list = new List<FileSpec>(dossier.Headers.Count);
-			foreach (DirectoryAccount compte in dossier.Headers)
+			List<FileSpec> list = new List<FileSpec>(dossier.Headers().Count);
+			foreach (DirectoryAccount compte in dossier.Headers())
 			{
 				list.Add(FileSpec.FromHeader(compte));
 			}
-			return new AccountScope(dossier.AllowedKeys, dossier.DeniedKeys, list);
+			return new AccountScope(dossier.AllowedKeys(), dossier.DeniedKeys(), list);
 		}
 		/// <summary>
 		/// Null input gives an empty set. Null entries and entries that normalize to nothing are

@@ -580,7 +580,7 @@ namespace Models {
         /// </summary>
         public static  string Create(RootSettings settings, SigningKey secret, ProgressReporter clock)
         {
-            return Json.Serialize(new ConfigurationFile(Messages.ConfigurationFormat(), 1, clock.CurrentTime(), settings.Metadata().GetLabel(), settings, secret, secret?.ComputeDefaultFingerprint()), false);
+            return Json.Serialize(new ConfigurationFile(Messages.ConfigurationFormat(), 1, clock.CurrentTime(), settings.Metadata.Name, settings, secret, secret?.ComputeDefaultFingerprint()), false);
         }
         
         public static  ConfigurationFile Parse(string text)

@@ -36,13 +36,13 @@ public static class PasswordChecks
         {
             throw new ArgumentNullException(Messages.RecordArgument());
         }
-        if (record.Domain == ActionKind.SyncObject || record.Domain == ActionKind.UpdateGroup)
+        if (record.Domain() == ActionKind.SyncObject || record.Domain() == ActionKind.UpdateGroup)
         {
             return true;
         }
-        if (record.Domain == ActionKind.RenamePage)
+        if (record.Domain() == ActionKind.RenamePage)
         {
-            object? value = record.Limit.Get(Messages.RecommendPasswordKey(), null);
+            object? value = record.Limit().Get(Messages.RecommendPasswordKey(), null);
             return value is bool flag && flag;
         }
         return false;
@@ -89,17 +89,17 @@ public static class PasswordChecks
         }
 
         // When dossier identifiers repeat, the later dossier overwrites the earlier one.
-        var dossiersById = new Dictionary<string, Dossier>(StringComparer.Ordinal);
-        foreach (var dossier in submission.Links)
+        var dossiersById = new Dictionary<string, App.Accounts.Dossier>(StringComparer.Ordinal);
+        foreach (var dossier in submission.Links())
         {
             dossiersById[dossier.Identifier] = dossier;
         }
 
         var notes = new Dictionary<string, string>(StringComparer.Ordinal);
-        var records = new List<Record>(submission.References.Count);
+        var records = new List<Record>(submission.References().Count);
         bool changed = false;
 
-        foreach (var record in submission.References)
+        foreach (var record in submission.References())
         {
             // Records that are not accepted, or that already carry a passphrase, pass through as
             // they are. An existing password is never replaced.
@@ -109,12 +109,12 @@ public static class PasswordChecks
                 continue;
             }
 
-            Dossier? dossier = null;
+            App.Accounts.Dossier? dossier = null;
             // Roles are tried in order, and the first one that names a dossier with a holder is
             // used.
-            foreach (string role in record.Roles)
+            foreach (string role in record.Roles())
             {
-                if (dossiersById.TryGetValue(role, out var candidate) && candidate.Holder != null)
+                if (dossiersById.TryGetValue(role, out var candidate) && candidate.Holder() != null)
                 {
                     dossier = candidate;
                     break;
@@ -122,9 +122,9 @@ public static class PasswordChecks
             }
 
             Document2? holderDocument = null;
-            if (dossier?.Holder != null)
+            if (dossier?.Holder() != null)
             {
-                documentsByCode.TryGetValue(dossier.Holder.GetCode(), out holderDocument);
+                documentsByCode.TryGetValue(dossier.Holder().FirstValue, out holderDocument);
             }
 
             string? passphrase = RecommendPassword(record, dossier, holderDocument, template, protector, out string? message);
@@ -153,8 +153,8 @@ public static class PasswordChecks
         }
 
         // Dossier order is kept, and only dossiers with a note are replaced.
-        var dossiers = new List<Dossier>(submission.Links.Count);
-        foreach (var dossier in submission.Links)
+        var dossiers = new List<App.Accounts.Dossier>(submission.Links().Count);
+        foreach (var dossier in submission.Links())
         {
             dossiers.Add(notes.TryGetValue(dossier.Identifier, out var note) ? dossier.AddNote(note) : dossier);
         }
@@ -167,7 +167,7 @@ public static class PasswordChecks
     /// The success text means the rendered password contains a holder name word. The message is
     /// null only when a password is returned.
     /// </summary>
-    private static string? RecommendPassword(Record record, Dossier? dossier, Document2? document, PasswordTemplate template, IPasswordProtector protector, out string? message)
+    private static string? RecommendPassword(Record record, App.Accounts.Dossier? dossier, Document2? document, PasswordTemplate template, IPasswordProtector protector, out string? message)
     {
         message = DefaultMessage;
         CalendarDate? limit = document?.GetLimit();
@@ -189,11 +189,11 @@ public static class PasswordChecks
             // beneficiary is tried before the closed-on data, which is the reverse of the
             // first-name order.
             string? firstWord = record.End?.GetString(Messages.FirstNameKey())
-                ?? dossier?.ClosedOn?.GetString(Messages.FirstNameKey())
-                ?? dossier?.Beneficiary?.FirstName;
+                ?? dossier?.ClosedOn()?.GetString(Messages.FirstNameKey())
+                ?? dossier?.Beneficiary()?.Category();
             string? lastWord = record.End?.GetString(Messages.LastNameKey())
-                ?? dossier?.Beneficiary?.LastName
-                ?? dossier?.ClosedOn?.GetString(Messages.AlternateLastNameKey());
+                ?? dossier?.Beneficiary()?.Category()
+                ?? dossier?.ClosedOn()?.GetString(Messages.AlternateLastNameKey());
 
             if (PasswordGenerator.ContainsAny(chars, PasswordGenerator.ExtractWords(firstWord, lastWord)))
             {
@@ -235,15 +235,15 @@ public static class PasswordChecks
         // Pending accounts are keyed by first role, ignoring case, so first roles that differ only
         // in case are listed once.
         var seen = CollectionHelpers.CreateIgnoreCaseSet();
-        foreach (var record in submission.References)
+        foreach (var record in submission.References())
         {
             if (IsAccepted(record))
             {
                 eligible++;
                 // A record without roles still counts as eligible but is never listed as pending.
-                if (record.Passphrase == null && record.Roles.Count > 0 && seen.Add(record.Roles[0]))
+                if (record.Passphrase == null && record.Roles().Count > 0 && seen.Add(record.Roles()[0]))
                 {
-                    pendingAccounts.Add(record.Roles[0]);
+                    pendingAccounts.Add(record.Roles()[0]);
                 }
             }
         }

@@ -71,7 +71,7 @@ public sealed class PasswordPolicy
         }
 
         bool requireMixedCase = requireDigits;
-        foreach (DocumentHeader entry in document.Entries)
+        foreach (DocumentHeader entry in document.Entries())
         {
             // Locked entries can only raise the minimum length, never lower it.
             if (entry.IsLocked)
@@ -93,7 +93,7 @@ public sealed class PasswordPolicy
 
         // Revision becomes MaximumRepeats. Mixed case is also forced whenever symbols are
         // required.
-        return new PasswordPolicy(minimumLength, requireDigits, document.Revision, requireSymbols, requireMixedCase | requireSymbols);
+        return new PasswordPolicy(minimumLength, requireDigits, document.Revision(), requireSymbols, requireMixedCase | requireSymbols);
     }
 
     public static PasswordEstimate Estimate(PasswordPolicy? politique, PasswordStrength kind)

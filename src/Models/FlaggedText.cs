@@ -1,5 +1,3 @@
-using System.Runtime.CompilerServices;
-
 using Core;
 
 namespace Models
@@ -16,23 +14,11 @@ namespace Models
 
     private readonly bool required;
 
-    [SpecialName]
-    public string GetKey()
-    {
-      return this.key;
-    }
+    public string Server => this.key;
 
-    [SpecialName]
-    public string GetText()
-    {
-      return this.text;
-    }
+    public string UpnSuffix => this.text;
 
-    [SpecialName]
-    public bool IsRequired()
-    {
-      return this.required;
-    }
+    public bool UseTls => this.required;
 
     public FlaggedText(string key, string text, bool required = false)
     {
@@ -50,11 +36,11 @@ namespace Models
     public void Write(JsonWriter writer, bool nested)
     {
       writer.BeginObject();
-      writer.WriteName(Resources.Messages.TextEntryKey()).WriteString(this.GetKey());
-      writer.WriteName(Resources.Messages.TextValueKey()).WriteString(this.GetText());
+      writer.WriteName(Resources.Messages.TextEntryKey()).WriteString(this.Server);
+      writer.WriteName(Resources.Messages.TextValueKey()).WriteString(this.UpnSuffix);
       // The flag is written only when true. A false flag and an absent one read back the same
       // through GetBoolOrDefault.
-      if (this.IsRequired())
+      if (this.UseTls)
         writer.WriteName(Resources.Messages.RequiredKey()).Write(true);
       writer.EndContainer();
     }

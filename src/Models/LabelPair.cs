@@ -1,5 +1,3 @@
-using System.Runtime.CompilerServices;
-
 using Core;
 
 namespace Models
@@ -14,17 +12,9 @@ namespace Models
 
     private readonly string value;
 
-    [SpecialName]
-    public string GetName()
-    {
-      return this.name;
-    }
+    public string Name => this.name;
 
-    [SpecialName]
-    public string GetValue()
-    {
-      return this.value;
-    }
+    public string Identifier => this.value;
 
     public LabelPair(string name, string value)
     {
@@ -40,8 +30,8 @@ namespace Models
     public void Write(JsonWriter writer, bool nested)
     {
       writer.BeginObject();
-      writer.WriteName(Resources.Messages.PairNameKey()).WriteString(this.GetName());
-      writer.WriteName(Resources.Messages.PairValueKey()).WriteString(this.GetValue());
+      writer.WriteName(Resources.Messages.PairNameKey()).WriteString(this.Name);
+      writer.WriteName(Resources.Messages.PairValueKey()).WriteString(this.Identifier);
       writer.EndContainer();
     }
   }

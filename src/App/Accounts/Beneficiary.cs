@@ -10,11 +10,17 @@ namespace App.Accounts
     /// </summary>
     public sealed class Beneficiary : Serializable2
     {
-        public Guid Id { get; }
+        private readonly Guid id;
 
-        public string Name { get; }
+        public Guid Id() => this.id;
 
-        public string Category { get; }
+        private readonly string name;
+
+        public string Name() => this.name;
+
+        private readonly string category;
+
+        public string Category() => this.category;
 
         public string? Classification { get; }
 
@@ -24,9 +30,9 @@ namespace App.Accounts
 
         public Beneficiary(Guid id, string name, string category, string? classe, CalendarDate? kind, bool isActive)
         {
-            Id = id;
-            Name = name;
-            Category = category;
+            this.id = id;
+            this.name = name;
+            this.category = category;
             Classification = classe;
             Kind = kind;
             IsActive = isActive;
@@ -54,9 +60,9 @@ namespace App.Accounts
         public void Write(JsonWriter writer, bool omitSensitive)
         {
             writer.BeginObject();
-            writer.WriteName(Messages.EO()).Write(Id);
-            writer.WriteName(Messages.hs()).WriteString(Name);
-            writer.WriteName(Messages.dW()).WriteString(Category);
+            writer.WriteName(Messages.EO()).Write(Id());
+            writer.WriteName(Messages.hs()).WriteString(Name());
+            writer.WriteName(Messages.dW()).WriteString(Category());
             writer.WriteName(Messages.dY()).WriteString(Classification);
             writer.WriteName(Messages.aKm()).Write(Kind);
             writer.WriteName(Messages.aMk()).Write(IsActive);

@@ -16,25 +16,39 @@ namespace App.Accounts
     {
         public string Identifier { get; }
 
-        public JobType Owner { get; }
+        private readonly JobType owner;
 
-        public bool IsPriority { get; }
+        public JobType Owner() => this.owner;
+
+        private readonly bool isPriority;
+
+        public bool IsPriority() => this.isPriority;
 
         public bool IsArchived { get; }
 
-        public AccountHolder? Holder { get; }
+        private readonly AccountHolder? holder;
 
-        public Beneficiary? Beneficiary { get; }
+        public AccountHolder? Holder() => this.holder;
 
-        public DataBag? OpenedOn { get; }
+        private readonly Beneficiary? beneficiary;
 
-        public DataBag? ClosedOn { get; }
+        public Beneficiary? Beneficiary() => this.beneficiary;
+
+        private readonly DataBag? openedOn;
+
+        public DataBag? OpenedOn() => this.openedOn;
+
+        private readonly DataBag? closedOn;
+
+        public DataBag? ClosedOn() => this.closedOn;
 
         public IReadOnlyList<string> Pastilles { get; }
 
         public IReadOnlyList<string> Notes { get; }
 
-        public Question? History { get; }
+        private readonly Question? history;
+
+        public Question? History() => this.history;
 
         public IReadOnlyList<string> Operations { get; }
 
@@ -43,16 +57,16 @@ namespace App.Accounts
             IReadOnlyList<string> notes, Question? history, IReadOnlyList<string> operations)
         {
             Identifier = id;
-            Owner = owner;
-            IsPriority = isPriority;
+            this.owner = owner;
+            this.isPriority = isPriority;
             IsArchived = isArchived;
-            Holder = holder;
-            Beneficiary = beneficiary;
-            OpenedOn = openedOn;
-            ClosedOn = closedOn;
+            this.holder = holder;
+            this.beneficiary = beneficiary;
+            this.openedOn = openedOn;
+            this.closedOn = closedOn;
             Pastilles = pastilles;
             Notes = notes;
-            History = history;
+            this.history = history;
             Operations = operations;
         }
 
@@ -71,8 +85,8 @@ namespace App.Accounts
             }
             // A new list is made, so the current instance's Notes is left unchanged.
             List<string> notes = new List<string>(Notes) { note };
-            return new Dossier(Identifier, Owner, IsPriority, IsArchived, Holder, Beneficiary, OpenedOn, ClosedOn,
-                Pastilles, notes, History, Operations);
+            return new Dossier(Identifier, Owner(), IsPriority(), IsArchived, Holder(), Beneficiary(), OpenedOn(), ClosedOn(),
+                Pastilles, notes, History(), Operations);
         }
 
         /// <summary>
@@ -90,7 +104,7 @@ namespace App.Accounts
                 record.GetBool(Messages.EZ()),
                 record.GetBool(Messages.Ep()),
                 holder == null ? null : AccountHolder.FromRecord(holder),
-                beneficiary == null ? null : Beneficiary.FromRecord(beneficiary),
+                beneficiary == null ? null : App.Accounts.Beneficiary.FromRecord(beneficiary),
                 record.GetValuesOfOrNull(Messages.nU()),
                 record.GetValuesOfOrNull(Messages.Ug()),
                 record.GetStringList(Messages.UH()),
@@ -107,16 +121,16 @@ namespace App.Accounts
         {
             writer.BeginObject();
             writer.WriteName(Messages.Ek()).WriteString(Identifier);
-            writer.WriteName(Messages.EY()).WriteString(EnumLabels.GetLabel(Owner));
-            writer.WriteName(Messages.EZ()).Write(IsPriority);
+            writer.WriteName(Messages.EY()).WriteString(EnumLabels.GetLabel(Owner()));
+            writer.WriteName(Messages.EZ()).Write(IsPriority());
             writer.WriteName(Messages.Ep()).Write(IsArchived);
-            writer.WriteName(Messages.EM()).Write(Holder);
-            writer.WriteName(Messages.En()).Write(Beneficiary);
-            writer.WriteName(Messages.nU()).Write(OpenedOn);
-            writer.WriteName(Messages.Ug()).Write(ClosedOn);
+            writer.WriteName(Messages.EM()).Write(Holder());
+            writer.WriteName(Messages.En()).Write(Beneficiary());
+            writer.WriteName(Messages.nU()).Write(OpenedOn());
+            writer.WriteName(Messages.Ug()).Write(ClosedOn());
             writer.WriteName(Messages.UH()).Write(Pastilles);
             writer.WriteName(Messages.Uh()).Write(Notes);
-            writer.WriteName(Messages.eA()).Write(History);
+            writer.WriteName(Messages.eA()).Write(History());
             writer.WriteName(Messages.Ez()).Write(Operations);
             writer.EndContainer();
         }

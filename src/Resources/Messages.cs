@@ -326,7 +326,7 @@ namespace Resources
         public static string adx() => nameof(adx);
         public static string adY() => nameof(adY);
         public static string ady() => nameof(ady);
-        public static string adZ() => nameof(adZ);
+        public static string adZ() => ExecutionKey(); // ExecutionEnvelope writes the execution under adZ; Submission reads ExecutionKey
         public static string adz() => nameof(adz);
         public static string aE() => nameof(aE);
         public static string ae() => nameof(ae);
@@ -1634,7 +1634,7 @@ namespace Resources
         public static string CorrectionSucceededLog => nameof(CorrectionSucceededLog);
         public static string CorrectionUnavailable => nameof(CorrectionUnavailable);
         public static string CountDetailKey() => nameof(CountDetailKey);
-        public static string CounterToken() => nameof(CounterToken);
+        public static string CounterToken() => "_counter_token"; // MessageTemplate lower-cases token names before comparing them
         public static string CountKey() => nameof(CountKey);
         public static string CountNotice => nameof(CountNotice);
         public static string CountNoticePluriel => nameof(CountNoticePluriel);
@@ -1923,7 +1923,7 @@ namespace Resources
         public static string eW() => nameof(eW);
         public static string ew() => nameof(ew);
         public static string EX() => nameof(EX);
-        public static string Ex() => nameof(Ex);
+        public static string Ex() => LinksKey(); // ExecutionEnvelope writes links under Ex; Submission reads LinksKey
         public static string eX() => nameof(eX);
         public static string ex() => nameof(ex);
         public static string ExcludedKey() => nameof(ExcludedKey);
@@ -2042,7 +2042,7 @@ namespace Resources
         public static string eY() => nameof(eY);
         public static string ey() => nameof(ey);
         public static string EZ() => nameof(EZ);
-        public static string Ez() => nameof(Ez);
+        public static string Ez() => ReferencesKey(); // ExecutionEnvelope writes references under Ez; Submission reads ReferencesKey
         public static string eZ() => nameof(eZ);
         public static string ez() => nameof(ez);
         public static string F() => nameof(F);
@@ -2052,7 +2052,7 @@ namespace Resources
         public static string FallbackClassNameKey() => nameof(FallbackClassNameKey);
         public static string FalseAlias() => nameof(FalseAlias);
         public static string FalseValue() => nameof(FalseValue);
-        public static string FamilyNameToken() => nameof(FamilyNameToken);
+        public static string FamilyNameToken() => "_family_name_token"; // MessageTemplate lower-cases token names before comparing them
         public static string FB() => nameof(FB);
         public static string Fb() => nameof(Fb);
         public static string FC() => nameof(FC);
@@ -2109,7 +2109,7 @@ namespace Resources
         public static string FirstNameKey() => nameof(FirstNameKey);
         public static string FirstNamePartialWarning() => nameof(FirstNamePartialWarning);
         public static string FirstPlaceholder() => nameof(FirstPlaceholder);
-        public static string FirstRejectedToken() => nameof(FirstRejectedToken);
+        public static string FirstRejectedToken() => "_first_rejected_token"; // MessageTemplate lower-cases token names before comparing them
         public static string FirstRejectedTokenKey() => nameof(FirstRejectedTokenKey);
         public static string FirstSheetId() => nameof(FirstSheetId);
         public static string FirstSheetTitle() => nameof(FirstSheetTitle);
@@ -2210,12 +2210,12 @@ namespace Resources
         public static string Fs() => nameof(Fs);
         public static string fS() => "f_s"; // lower-case placeholder, distinct ignoring case: DirectoryConnection and RuleRegistry lower-case attribute names before comparing them, ItemClassifier and SearchEntry key them ignoring case
         public static string fs() => "fs"; // lower-case placeholder, distinct ignoring case: DirectoryConnection and RuleRegistry lower-case attribute names before comparing them, ItemClassifier and SearchEntry key them ignoring case
-        public static string FT() => nameof(FT);
-        public static string Ft() => nameof(Ft);
+        public static string FT() => "{P}"; // PasswordTemplate.ParseToken: three characters, second P; NameSettings.Pattern
+        public static string Ft() => "{p}"; // PasswordTemplate.ParseToken: three characters, second p
         public static string fT() => "f_t"; // lower-case placeholder, distinct ignoring case: DirectoryConnection and RuleRegistry lower-case attribute names before comparing them, ItemClassifier and SearchEntry key them ignoring case
         public static string ft() => "ft"; // lower-case placeholder, distinct ignoring case: DirectoryConnection and RuleRegistry lower-case attribute names before comparing them, ItemClassifier and SearchEntry key them ignoring case
-        public static string FU() => nameof(FU);
-        public static string Fu() => nameof(Fu);
+        public static string FU() => "{N}"; // PasswordTemplate.ParseToken: three characters, second N
+        public static string Fu() => "{n}"; // PasswordTemplate.ParseToken: three characters, second n; NameSettings.Pattern
         public static string fU() => "f_u"; // lower-case placeholder, distinct ignoring case: DirectoryConnection and RuleRegistry lower-case attribute names before comparing them, ItemClassifier and SearchEntry key them ignoring case
         public static string fu() => nameof(fu);
         public static string FullInputPrefix() => nameof(FullInputPrefix);
@@ -2223,12 +2223,12 @@ namespace Resources
         public static string FullNameColumn() => nameof(FullNameColumn);
         public static string FullNameKey() => nameof(FullNameKey);
         public static string FunctionalFlagAttribute => nameof(FunctionalFlagAttribute);
-        public static string FV() => nameof(FV);
-        public static string Fv() => nameof(Fv);
+        public static string FV() => "{jj}"; // PasswordTemplate.ParseToken: four characters, second j; NameSettings.Pattern
+        public static string Fv() => "{mm}"; // PasswordTemplate.ParseToken: four characters, second m; NameSettings.Pattern
         public static string fV() => nameof(fV);
         public static string fv() => nameof(fv);
-        public static string FW() => nameof(FW);
-        public static string Fw() => nameof(Fw);
+        public static string FW() => "{aaaa}"; // PasswordTemplate.ParseToken: six characters; NameSettings.Pattern
+        public static string Fw() => "{aa}"; // PasswordTemplate.ParseToken: four characters, second a (two-digit year)
         public static string fW() => nameof(fW);
         public static string fw() => nameof(fw);
         public static string FX() => nameof(FX);
@@ -2281,7 +2281,7 @@ namespace Resources
         public static string Gi() => nameof(Gi);
         public static string gI() => nameof(gI);
         public static string gi() => nameof(gi);
-        public static string GivenNameToken() => nameof(GivenNameToken);
+        public static string GivenNameToken() => "_given_name_token"; // MessageTemplate lower-cases token names before comparing them
         public static string gJ() => nameof(gJ);
         public static string gj() => nameof(gj);
         public static string Gk() => nameof(Gk);
@@ -2498,7 +2498,7 @@ namespace Resources
         public static string InfoMasquer() => nameof(InfoMasquer);
         public static string InfoText => nameof(InfoText);
         public static string InheritedRulesKey() => nameof(InheritedRulesKey);
-        public static string InitialToken() => nameof(InitialToken);
+        public static string InitialToken() => "_initial_token"; // MessageTemplate lower-cases token names before comparing them
         public static string InnerKey() => nameof(InnerKey);
         public static string InnerParamName => nameof(InnerParamName);
         public static string InstallModeAllUsers() => nameof(InstallModeAllUsers);
@@ -2808,7 +2808,7 @@ namespace Resources
         public static string LogReference => nameof(LogReference);
         public static string LogTargetEventLog() => Lp(); // LabelsForQ NamingMode.Extend text is compared with Lp ignoring case, AccountProfile.cs:174
         public static string LogTargetFile() => nameof(LogTargetFile);
-        public static string LongYearToken() => nameof(LongYearToken);
+        public static string LongYearToken() => "_long_year_token"; // MessageTemplate lower-cases token names before comparing them
         public static string LotSansNom() => nameof(LotSansNom);
         public static string LP() => nameof(LP);
         public static string Lp() => nameof(Lp);
@@ -4051,7 +4051,7 @@ namespace Resources
         public static string SecondNombrePluriel => nameof(SecondNombrePluriel);
         public static string SecondNombreSingulier => nameof(SecondNombreSingulier);
         public static string SecondPlaceholder() => nameof(SecondPlaceholder);
-        public static string SecondRejectedToken() => nameof(SecondRejectedToken);
+        public static string SecondRejectedToken() => "_second_rejected_token"; // MessageTemplate lower-cases token names before comparing them
         public static string SecondRejectedTokenKey() => nameof(SecondRejectedTokenKey);
         public static string SecondSheetId() => nameof(SecondSheetId);
         public static string SecondSheetTitle() => nameof(SecondSheetTitle);
@@ -4125,11 +4125,11 @@ namespace Resources
         public static string SG() => nameof(SG);
         public static string Sg() => nameof(Sg);
         public static string sG() => nameof(sG);
-        public static string sg() => nameof(sg);
+        public static string sg() => "D2"; // number format of the two-digit counter, FileNameBuilder
         public static string SH() => nameof(SH);
         public static string Sh() => nameof(Sh);
         public static string sH() => nameof(sH);
-        public static string sh() => nameof(sh);
+        public static string sh() => "D"; // number format of the counter, FileNameBuilder
         public static string SharedStringIndexOutOfRange() => nameof(SharedStringIndexOutOfRange);
         public static string SheetDefinitionParam() => nameof(SheetDefinitionParam);
         public static string SheetGroupName() => nameof(SheetGroupName);
@@ -4139,7 +4139,7 @@ namespace Resources
         public static string SheetReadError() => nameof(SheetReadError);
         public static string ShortInputPrefix() => nameof(ShortInputPrefix);
         public static string ShortKind() => nameof(ShortKind);
-        public static string ShortYearToken() => nameof(ShortYearToken);
+        public static string ShortYearToken() => "_short_year_token"; // MessageTemplate lower-cases token names before comparing them
         public static string SI() => nameof(SI);
         public static string Si() => nameof(Si);
         public static string sI() => nameof(sI);
@@ -4648,7 +4648,7 @@ namespace Resources
         public static string Vu() => nameof(Vu);
         public static string vu() => "vu"; // lower-case placeholder, distinct ignoring case: DirectoryConnection and RuleRegistry lower-case attribute names before comparing them, ItemClassifier and SearchEntry key them ignoring case
         public static string VV() => nameof(VV);
-        public static string Vv() => nameof(Vv);
+        public static string Vv() => PlainPrefix(); // PasswordGenerator.FromInput checks this prefix, then Deserialize requires PlainPrefix
         public static string VW() => nameof(VW);
         public static string Vw() => nameof(Vw);
         public static string VX() => nameof(VX);
@@ -4812,7 +4812,7 @@ namespace Resources
         public static string xz() => nameof(xz);
         public static string Y() => nameof(Y);
         public static string y() => nameof(y);
-        public static string YearAliasToken() => nameof(YearAliasToken);
+        public static string YearAliasToken() => "_year_alias_token"; // MessageTemplate lower-cases token names before comparing them
         public static string YearField() => nameof(YearField);
         public static string YN() => nameof(YN);
         public static string Z() => nameof(Z);

@@ -6,12 +6,9 @@ namespace App.Commands
 {
     public static class CollectionHelpers
     {
-        /// <summary>
-        /// The comparer is ordinal, so the returned set is case-sensitive.
-        /// </summary>
         public static HashSet<string> CreateIgnoreCaseSet()
         {
-            return new HashSet<string>(StringComparer.Ordinal);
+            return new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         }
 
         /// <summary>

@@ -1242,7 +1242,7 @@ namespace Resources
         public static string Bl() => nameof(Bl);
         public static string bL() => nameof(bL);
         public static string bl() => nameof(bl);
-        public static string Blank() => nameof(Blank);
+        public static string Blank() => a(); // the empty text, as a() (CandidateBuilder.cs:598: an empty group gives Blank())
         public static string BlockedKey() => nameof(BlockedKey);
         public static string BM() => nameof(BM);
         public static string Bm() => nameof(Bm);
@@ -1689,7 +1689,7 @@ namespace Resources
         public static string DefaultScope() => nameof(DefaultScope);
         public static string DefaultSheetName() => nameof(DefaultSheetName);
         public static string DefaultSubtitle => nameof(DefaultSubtitle);
-        public static string DefaultText() => nameof(DefaultText);
+        public static string DefaultText() => a(); // the empty text, as a()
         public static string DefaultTitle => nameof(DefaultTitle);
         public static string DefaultValue() => nameof(DefaultValue);
         public static string DefaultValueKey() => nameof(DefaultValueKey);
@@ -1825,7 +1825,7 @@ namespace Resources
         public static string eMethode => nameof(eMethode);
         public static string Emplacement => nameof(Emplacement);
         public static string EmplacementNonDefini => nameof(EmplacementNonDefini);
-        public static string Empty() => nameof(Empty);
+        public static string Empty() => a(); // the empty text, as a()
         public static string EmptyClassKey() => nameof(EmptyClassKey);
         public static string EmptyRowCode() => nameof(EmptyRowCode);
         public static string EmptyRowNote() => nameof(EmptyRowNote);
@@ -4616,7 +4616,7 @@ namespace Resources
         public static string Vh() => nameof(Vh);
         public static string VI() => nameof(VI);
         public static string Vi() => nameof(Vi);
-        public static string Vide() => nameof(Vide);
+        public static string Vide() => a(); // the empty text, as a() (RecordCodec, MessageText, SecurityHelpers use it for no text)
         public static string VisibleKey() => nameof(VisibleKey);
         public static string VJ() => nameof(VJ);
         public static string Vj() => nameof(Vj);

@@ -25,7 +25,7 @@ internal static class PrintHelper
 
         // No server, or no printing capability, counts as false. With no choice, all three
         // selections are null.
-        bool pris = contexte.Etat.Serveur?.HasCapability(cle.Impression) ?? false;
+        bool pris = contexte.Etat.Serveur?.HasTag(cle.Impression) ?? false;
         (string? premier, string? second, string? troisieme) = choix == null
             ? (null, null, null)
             : choix.ComputeSelection(pris);

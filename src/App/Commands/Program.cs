@@ -236,7 +236,7 @@ namespace App.Commands
             if (severity == MessageKind.Warning)
                 return NiveauMessageEcran.Alerte;
             // Any other severity is shown as information.
-            return NiveauMessageEcran.Info;
+            return NiveauMessageEcran.Information;
         }
 
         private static void ReportError(BackgroundRunner host, ModeleFenetre? windowModel, Exception exception)

@@ -313,7 +313,7 @@ namespace ComptesAD.Interface.Ecrans
 			// An alert is shown as an error only when its level field matches that one value;
 			// anything else, including a missing field, is shown as info.
 			alertes = (from c in RegleImport.GetFilteredAlertes(vue)
-				select new MessageEcran(c.GetString(Resources.Messages.fq()) == Resources.Messages.eF() ? NiveauMessageEcran.Erreur : NiveauMessageEcran.Info, c.GetString(Resources.Messages.du()) ?? Resources.Messages.a(), null, Resources.Messages.aQN() + c.GetString(Resources.Messages.dU()), null, null)).ToList();
+				select new MessageEcran(c.GetString(Resources.Messages.fq()) == Resources.Messages.eF() ? NiveauMessageEcran.Erreur : NiveauMessageEcran.Information, c.GetString(Resources.Messages.du()) ?? Resources.Messages.a(), null, Resources.Messages.aQN() + c.GetString(Resources.Messages.dU()), null, null)).ToList();
 			controleur = Localizer.Format(Resources.Messages.aRw(), vue.GetString(Resources.Messages.ft()) ?? Resources.Messages.qe());
 			UpdateIndication();
 		}
@@ -425,7 +425,7 @@ namespace ComptesAD.Interface.Ecrans
 			{
 				requete[Resources.Messages.@if()] = Resources.Messages.iL();
 			}
-			MessageZone = new MessageEcran(NiveauMessageEcran.Info, DescriptionLabels.Note12(), null, null, null, null);
+			MessageZone = new MessageEcran(NiveauMessageEcran.Information, DescriptionLabels.Note12(), null, null, null, null);
 			ServiceResponse reponse = await contexte.SendRequest(Resources.Messages.Ku(), requete).ConfigureAwait(continueOnCapturedContext: true);
 			// The screen was left while waiting, so the response is ignored.
 			if (Quitte)
@@ -599,7 +599,7 @@ namespace ComptesAD.Interface.Ecrans
 					hote.CopyToClipboard(CommandeACopier);
 				}
 			}, () => CommandeACopier != null);
-			fermer = new RelayCommand(hote.Close, null);
+			fermer = new RelayCommand(hote.Quit, null);
 			FocusDemande = Resources.Messages.arV();
 		}
 	}

@@ -261,7 +261,7 @@ namespace ComptesAD.Interface.Ecrans
         }
 
         /// <summary>Lecture seule, d'après l'état du serveur.</summary>
-        public bool LectureSeule => Serveur?.IsEnabled() ?? false;
+        public bool LectureSeule => Serveur?.IsEnabled ?? false;
 
         /// <summary>Durée de conservation des synthèses des fiches, en jours.</summary>
         public int FichesConservationJours => Configuration?.GetInt(Resources.Messages.RecordsRetentionDaysKey(), 7) ?? 7;

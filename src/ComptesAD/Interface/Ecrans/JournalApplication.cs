@@ -19,7 +19,7 @@ namespace ComptesAD.Interface.Ecrans
         {
             // fichier must be assigned first because the next line reads Fichier.
             fichier = source.GetString(Resources.Messages.FileKey()) ?? Resources.Messages.EmptyText();
-            application = CodeFormatter.FormatDate(source.GetString(Resources.Messages.DateKey())) + ModeleJournaux.OnPropertyChanged(Fichier);
+            application = CodeFormatter.FormatDate(source.GetString(Resources.Messages.DateKey())) + ModeleJournaux.Libelle(Fichier);
             object obj = source[Resources.Messages.SizeKey()];
             // The size may arrive as a long for large files. Otherwise it is read as an int, and a
             // missing value gives 0.

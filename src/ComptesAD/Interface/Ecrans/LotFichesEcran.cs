@@ -39,7 +39,7 @@ public sealed class LotFichesEcran
         // this ran later.
         date = CodeFormatter.FormatDate(donnees.GetString(Resources.Messages.CleDate()));
         titre = Localizer.Format(
-            Resources.Messages.FormatTitreLot(), new object[] { Date, ModeleJournaux.OnPropertyChanged(Lot) });
+            Resources.Messages.FormatTitreLot(), new object[] { Date, ModeleJournaux.Libelle(Lot) });
         // Total with its unit, the separator, the joined control codes, then the no-unreadable
         // text when illisibles is 0, else the formatted unreadable count.
         detail = CodeFormatter.FormatNumberWithUnits(total, Localizer.Translate(

@@ -233,7 +233,7 @@ namespace ComptesAD.Interface.Ecrans
             var reassociationPossible = !Etat.Reassociation &&
                 (etat.Label == Resources.Messages.CodeVerrouApplWithConfig() ||
                     etat.Label == Resources.Messages.CodeNoMatch());
-            var valide = etat.IsVerified();
+            var valide = etat.IsVerified;
             // Les bandeaux sont recalculés intégralement à partir de l'état.
             Bandeaux.Clear();
             if (reassociationPossible)
@@ -260,7 +260,7 @@ namespace ComptesAD.Interface.Ecrans
             {
                 Bandeaux.Add(
                     new MessageEcran(
-                        NiveauMessageEcran.Info,
+                        NiveauMessageEcran.Information,
                         StringLabels.Label08(),
                         null,
                         null,
@@ -268,22 +268,22 @@ namespace ComptesAD.Interface.Ecrans
                         null));
             }
 
-            if (etat.Plan() != null)
+            if (etat.Plan != null)
             {
-                var donnees = etat.Plan();
+                var donnees = etat.Plan;
                 // With no billing cycle, the source part of the text is left empty and the
                 // description starts straight with the counts.
-                var sourceEcrasee = donnees.BillingCycle() != null
-                    ? Localizer.Format(Resources.Messages.FormatSourceNommee(), CodeFormatter.FormatDateWithNote(donnees.BillingCycle()))
+                var sourceEcrasee = donnees.BillingCycle != null
+                    ? Localizer.Format(Resources.Messages.FormatSourceNommee(), CodeFormatter.FormatDateWithNote(donnees.BillingCycle))
                     : Resources.Messages.Vide();
                 var description =
-                    $"{StringLabels.Label09()}{sourceEcrasee}{Localizer.Format(Resources.Messages.FormatActionsMemorisees(), CodeFormatter.FormatNumber(donnees.MaxUsers()), CodeFormatter.FormatNumber(donnees.MaxProjects()))}";
+                    $"{StringLabels.Label09()}{sourceEcrasee}{Localizer.Format(Resources.Messages.FormatActionsMemorisees(), CodeFormatter.FormatNumber(donnees.MaxUsers), CodeFormatter.FormatNumber(donnees.MaxProjects))}";
                 // Without auto-renew the banner offers only the erase action, as the primary
                 // button. Otherwise reopening is primary and erasing becomes secondary. Both
                 // variants share the same banner id.
-                if (!donnees.AutoRenew())
+                if (!donnees.AutoRenew)
                 {
-                    var texteAcces = donnees.Description() == Resources.Messages.AccesAnnulationIntuitive()
+                    var texteAcces = donnees.Description == Resources.Messages.AccesAnnulationIntuitive()
                         ? StringLabels.Label10()
                         : StringLabels.Label11();
                     Bandeaux.Add(
@@ -315,12 +315,12 @@ namespace ComptesAD.Interface.Ecrans
                 }
             }
 
-            if (etat.Status() != null && etat.Status().Count() > 0)
+            if (etat.Status != null && etat.Status.Code > 0)
             {
                 // The value is captured now, so the purge uses the retention days shown in the
                 // banner even if the setting changes before the click.
                 var joursFiches = Etat.FichesConservationJours;
-                var nombreFiches = etat.Status().Count();
+                var nombreFiches = etat.Status.Code;
                 var texteFiches = Localizer.Format(
                     Resources.Messages.FormatBandeauFiches(),
                     nombreFiches >= 2
@@ -344,11 +344,11 @@ namespace ComptesAD.Interface.Ecrans
                         null));
             }
 
-            if (etat.Limit() > 0)
+            if (etat.Limit > 0)
             {
                 Bandeaux.Add(
                     new MessageEcran(
-                        NiveauMessageEcran.Info,
+                        NiveauMessageEcran.Information,
                         Localizer.Format(
                             Resources.Messages.FormatBandeauJournaux(),
                             Etat.JournauxConservationMois.ToString(CultureInfo.InvariantCulture)),
@@ -367,11 +367,11 @@ namespace ComptesAD.Interface.Ecrans
 
             // Only unnamed profiles get this banner. The same IsNamed flag also suppresses the
             // licence line and gates the replay link.
-            if (etat.OptIn() == false && !etat.IsNamed())
+            if (etat.OptIn == false && !etat.IsNamed)
             {
                 Bandeaux.Add(
                     new MessageEcran(
-                        NiveauMessageEcran.Info,
+                        NiveauMessageEcran.Information,
                         StringLabels.Label16(),
                         null,
                         "parametresEmpechentVerrou",
@@ -406,12 +406,12 @@ namespace ComptesAD.Interface.Ecrans
             LigneEtat = valide
                 ? string.Concat(
                     CodeFormatter.FormatNumberWithUnits(
-                        etat.RetryCount(),
+                        etat.RetryCount,
                         Localizer.Translate(Resources.Messages.CleDureeSingulier()),
                         Localizer.Translate(Resources.Messages.CleDureePluriel())),
                     Resources.Messages.SepMot(),
-                    etat.Reference() != null
-                        ? Localizer.Format(Resources.Messages.FormatVerrouLe(), CodeFormatter.FormatDate(etat.Reference()))
+                    etat.Reference != null
+                        ? Localizer.Format(Resources.Messages.FormatVerrouLe(), CodeFormatter.FormatDate(etat.Reference))
                         : StringLabels.Label19())
                 : null;
             LigneLicence = BuildLicenceLine(etat);
@@ -435,7 +435,7 @@ namespace ComptesAD.Interface.Ecrans
                 ActionPrincipale = new ActionMessage(
                     StringLabels.Label21(),
                     new AsyncRelayCommand(() => Contexte.ShowFile(), null),
-                    etat.Plan() == null ? GenreBouton.Principal : GenreBouton.Secondaire,
+                    etat.Plan == null ? GenreBouton.Principal : GenreBouton.Secondaire,
                     Resources.Messages.IdActionPrincipale());
             }
 
@@ -492,7 +492,7 @@ namespace ComptesAD.Interface.Ecrans
                     GenreBouton.Discret,
                     "ouvrirContributions"));
             // The replay link is offered only for named profiles.
-            if (etat.IsNamed())
+            if (etat.IsNamed)
             {
                 Liens.Add(
                     new ActionMessage(
@@ -547,15 +547,15 @@ namespace ComptesAD.Interface.Ecrans
         {
             // No licence line when the profile is named, has no contact, or its category is
             // unknown; a null LigneLicence hides the line.
-            var erreur = etat.Contact();
-            if (etat.IsNamed() || erreur == null || erreur.Name == Resources.Messages.CategorieInconnue())
+            var erreur = etat.Contact;
+            if (etat.IsNamed || erreur == null || erreur.Name == Resources.Messages.CategorieInconnue())
             {
                 return null;
             }
 
             if (erreur.Name == Resources.Messages.CategorieLicenceExpiree())
             {
-                var jours = erreur.Number();
+                var jours = erreur.Number;
                 // Two or more days use the plural format; one day, and also zero or negative
                 // values, use the singular one. A missing day count adds nothing.
                 var joursTexte = jours.HasValue
@@ -567,11 +567,11 @@ namespace ComptesAD.Interface.Ecrans
                     : Resources.Messages.Vide();
                 return Localizer.Format(
                     Resources.Messages.FormatLigneLicence(),
-                    erreur.Street() ?? Resources.Messages.ValeurAbsente(),
-                    erreur.City() == null
+                    erreur.Street ?? Resources.Messages.ValeurAbsente(),
+                    erreur.City == null
                         ? Resources.Messages.Vide()
-                        : Localizer.Format(Resources.Messages.FormatVille(), erreur.City()),
-                    CodeFormatter.FormatDate(erreur.PostalCode()),
+                        : Localizer.Format(Resources.Messages.FormatVille(), erreur.City),
+                    CodeFormatter.FormatDate(erreur.PostalCode),
                     joursTexte);
             }
 
@@ -621,7 +621,7 @@ namespace ComptesAD.Interface.Ecrans
         {
             // Shown during the request; it is replaced by the error on failure, and on success the
             // screen changes.
-            MessageZone = new MessageEcran(NiveauMessageEcran.Info, StringLabels.Label37(), null, null, null, null);
+            MessageZone = new MessageEcran(NiveauMessageEcran.Information, StringLabels.Label37(), null, null, null, null);
             var resultat = await Contexte.SendRequest(
                 "accederExportReparer",
                 CreerDonnees(Resources.Messages.CleDepart(), donnees.PlanId)).ConfigureAwait(true);
@@ -653,12 +653,12 @@ namespace ComptesAD.Interface.Ecrans
 
             // Application state is set only after the server accepted the reopen. Abandon is
             // cleared so the application screen starts without a pending abandon.
-            Etat.Application = new EtatApplication(donnees.PlanId, donnees.MaxProjects(), null, null, null);
+            Etat.Application = new EtatApplication(donnees.PlanId, donnees.MaxProjects, null, null, null);
             Etat.Abandon = null;
             await Contexte.ShowApplication(new ParametresApplication
             {
                 Reprise = true,
-                Faites = donnees.MaxUsers(),
+                Faites = donnees.MaxUsers,
                 Incertaines = resultat.Payload.GetInt(Resources.Messages.CleIncertaines(), 0)
             }).ConfigureAwait(true);
         }
@@ -666,9 +666,9 @@ namespace ComptesAD.Interface.Ecrans
         private async Task EffacerFichierSourceDepart(SubscriptionPlan donnees)
         {
             // The confirmation text shows the MaxUsers count; declining sends no request.
-            var confirmation = await Contexte.Services.ConfirmerAsync(
+            var confirmation = await Contexte.Services.ConfirmAsync(
                 StringLabels.Label38(),
-                Localizer.Format(Resources.Messages.FormatConfirmerEffacement(), CodeFormatter.FormatNumber(donnees.MaxUsers())),
+                Localizer.Format(Resources.Messages.FormatConfirmerEffacement(), CodeFormatter.FormatNumber(donnees.MaxUsers)),
                 StringLabels.Label14(),
                 true,
                 null).ConfigureAwait(true);
@@ -710,7 +710,7 @@ namespace ComptesAD.Interface.Ecrans
         {
             // The same day count is used in the confirmation text and in the request, so the user
             // confirms exactly what is sent.
-            var confirmation = await Contexte.Services.ConfirmerAsync(
+            var confirmation = await Contexte.Services.ConfirmAsync(
                 StringLabels.Label39(),
                 Localizer.Format(Resources.Messages.FormatConfirmerPurgeFiches(), jours.ToString(CultureInfo.InvariantCulture)),
                 Localizer.Translate(Resources.Messages.CleBoutonPurger()),
@@ -753,7 +753,7 @@ namespace ComptesAD.Interface.Ecrans
         private async Task PurgerJournaux(int mois)
         {
             // The month count shown for confirmation is the same one sent in the request.
-            var confirmation = await Contexte.Services.ConfirmerAsync(
+            var confirmation = await Contexte.Services.ConfirmAsync(
                 StringLabels.Label40(),
                 Localizer.Format(Resources.Messages.FormatConfirmerPurgeJournaux(), mois.ToString(CultureInfo.InvariantCulture)),
                 Localizer.Translate(Resources.Messages.CleBoutonPurger()),
@@ -795,7 +795,7 @@ namespace ComptesAD.Interface.Ecrans
 
         private async Task AfficherGroupesAnnulation(DirectoryEntry application)
         {
-            MessageZone = new MessageEcran(NiveauMessageEcran.Info, StringLabels.Label41(), null, null, null, null);
+            MessageZone = new MessageEcran(NiveauMessageEcran.Information, StringLabels.Label41(), null, null, null, null);
             var resultat = await Contexte.SendRequest(
                 Resources.Messages.RequeteGroupesAnnulation(),
                 CreerDonnees(Resources.Messages.CleApplication(), application.GetLabel())).ConfigureAwait(true);
@@ -811,7 +811,7 @@ namespace ComptesAD.Interface.Ecrans
                 MessageZone = new MessageEcran(
                     resultat.ErrorCode == Resources.Messages.CodeErreurGroupes()
                         ? NiveauMessageEcran.Erreur
-                        : NiveauMessageEcran.Info,
+                        : NiveauMessageEcran.Information,
                     resultat.ErrorMessage,
                     null,
                     null,
@@ -836,7 +836,7 @@ namespace ComptesAD.Interface.Ecrans
 
         private async Task RepasserDepartFinal()
         {
-            var confirmation = await Contexte.Services.ConfirmerAsync(
+            var confirmation = await Contexte.Services.ConfirmAsync(
                 StringLabels.Label42(),
                 StringLabels.Label43(),
                 Localizer.Translate(Resources.Messages.CleBoutonRepasser()),

@@ -57,7 +57,7 @@ namespace ComptesAD.Interface.Ecrans
         {
             this.contexte = contexte;
             Titre = ExtraStrings.ExtraText66();
-            contexte.Etat.A();
+            contexte.Etat.Reset();
             // Sorted once at construction; classes added to the shared state later do not appear
             // here.
             ClassesConnues = SortClasses(contexte.Etat.ClassesConnues);
@@ -235,7 +235,7 @@ namespace ComptesAD.Interface.Ecrans
                 return;
             }
 
-            MessageZone = new MessageEcran(NiveauMessageEcran.Info,
+            MessageZone = new MessageEcran(NiveauMessageEcran.Information,
                 ExtraStrings.ExtraText75());
             ServiceResponse controle =
                 await contexte.SendRequest(Messages.ContrôleAjout, donnees);
@@ -257,11 +257,11 @@ namespace ComptesAD.Interface.Ecrans
             contexte.Etat.Perimetre = Messages.TexteAjout;
             // The classes passed here come from the retained rows after trimming, in entry order
             // and with duplicates kept.
-            contexte.Etat.A(donnees.GetList(Messages.eComptesAD)
+            contexte.Etat.AddClasses(donnees.GetList(Messages.eComptesAD)
                 .OfType<DataBag>()
                 .Select(l => l.GetString(Messages.sEleveClasse)));
 
-            MessageZone = new MessageEcran(NiveauMessageEcran.Info,
+            MessageZone = new MessageEcran(NiveauMessageEcran.Information,
                 ExtraStrings.ExtraText76());
             DataBag donneesVue = new DataBag();
             // The preview request reuses the rName returned by the check, which ties the preview

@@ -160,7 +160,7 @@ namespace ComptesAD.Interface.Ecrans
                 // normalizes to nothing shows every line.
                 if (SetProperty(ref recherche, value ?? Messages.a(), Messages.apZ()))
                 {
-                    rechercheCanon = TextNormalizer.ToAlphanumericKey(recherche);
+                    rechercheCanon = global::Annotations.TextNormalizer.ToAlphanumericKey(recherche);
                     Rebatir();
                 }
             }
@@ -248,7 +248,7 @@ namespace ComptesAD.Interface.Ecrans
                 return contexte.ShowHome(null);
             }
             // The identifiers found on the current lines are recorded before anything else runs.
-            contexte.Etat.A(RegleImport.EnumerateLignes(Vue).Select(ligne => ligne.GetBag(Messages.EM())?.GetString(Messages.dY())));
+            contexte.Etat.AddClasses(RegleImport.EnumerateLignes(Vue).Select(ligne => ligne.GetBag(Messages.EM())?.GetString(Messages.dY())));
             // A stale preview takes precedence over an expired one. Expiry triggers a forced
             // re-read with its own message.
             if (parametres.Perime != null)
@@ -352,7 +352,7 @@ namespace ComptesAD.Interface.Ecrans
             }
             if (vue.GetBool(Messages.Ke(), false))
             {
-                bandeauxIntro.Add(new MessageEcran(NiveauMessageEcran.Info, ExtraStrings.ExtraText04()));
+                bandeauxIntro.Add(new MessageEcran(NiveauMessageEcran.Information, ExtraStrings.ExtraText04()));
             }
             if (vue.GetBool(Messages.jR(), false) && !contexte.Etat.Saisie)
             {
@@ -406,7 +406,7 @@ namespace ComptesAD.Interface.Ecrans
                 var gravite = plan.GetString(Messages.fq()) ?? Messages.a();
                 // Severity eF maps to error and eg to info. Any other value, including a missing
                 // one, maps to a warning.
-                alertes.Add(new MessageEcran(gravite == Messages.eF() ? NiveauMessageEcran.Erreur : gravite == Messages.eg() ? NiveauMessageEcran.Info : NiveauMessageEcran.Alerte, plan.GetString(Messages.du()) ?? Messages.a(), actionsMessage, Messages.aQN() + champ));
+                alertes.Add(new MessageEcran(gravite == Messages.eF() ? NiveauMessageEcran.Erreur : gravite == Messages.eg() ? NiveauMessageEcran.Information : NiveauMessageEcran.Alerte, plan.GetString(Messages.du()) ?? Messages.a(), actionsMessage, Messages.aQN() + champ));
             }
             // The perimeter picker is offered only for a normal import that is neither a
             // cancellation, a manual entry, nor flagged by Ke. Otherwise it is removed.
@@ -491,7 +491,7 @@ namespace ComptesAD.Interface.Ecrans
             }
             calculEnCours = true;
             Recalcul = true;
-            MessageZone = new MessageEcran(NiveauMessageEcran.Info, relectureDemandee ? TitleLabels.Heading06() : TitleLabels.Heading05());
+            MessageZone = new MessageEcran(NiveauMessageEcran.Information, relectureDemandee ? TitleLabels.Heading06() : TitleLabels.Heading05());
             try
             {
                 do
@@ -541,8 +541,8 @@ namespace ComptesAD.Interface.Ecrans
                 contexte.Etat.Vue = reponse.Payload;
                 // The differences and recorded identifiers must be stored before Calculer, which
                 // reads the differences to mark lines.
-                contexte.Etat.DifferencesVues = RegleImport.A(reponse.Payload, cles);
-                contexte.Etat.A(RegleImport.EnumerateLignes(reponse.Payload).Select(ligne => ligne.GetBag(Messages.EM())?.GetString(Messages.dY())));
+                contexte.Etat.DifferencesVues = RegleImport.NettoyerActionsNonLieesRapport(reponse.Payload, cles);
+                contexte.Etat.AddClasses(RegleImport.EnumerateLignes(reponse.Payload).Select(ligne => ligne.GetBag(Messages.EM())?.GetString(Messages.dY())));
                 // Stored line errors are dropped only for the keys sent in this pass. Calculer
                 // then rebuilds those lines without the old message. Errors on other lines
                 // survive.
@@ -557,11 +557,11 @@ namespace ComptesAD.Interface.Ecrans
                     : Messages.a();
                 if (relire)
                 {
-                    MessageZone = new MessageEcran(NiveauMessageEcran.Info, messageRelecture ?? Localizer.Format(Messages.atm(), new object[] { nombre > 0 ? Messages.EF() + texteDifferences : Localizer.Translate(Messages.atN()) }));
+                    MessageZone = new MessageEcran(NiveauMessageEcran.Information, messageRelecture ?? Localizer.Format(Messages.atm(), new object[] { nombre > 0 ? Messages.EF() + texteDifferences : Localizer.Translate(Messages.atN()) }));
                 }
                 else if (nombre > 0 || deplacees.Count > 0)
                 {
-                    MessageZone = new MessageEcran(NiveauMessageEcran.Info, string.Join(Messages.EF(), deplacees.Concat(texteDifferences.Length > 0 ? new[] { texteDifferences } : new string[0])));
+                    MessageZone = new MessageEcran(NiveauMessageEcran.Information, string.Join(Messages.EF(), deplacees.Concat(texteDifferences.Length > 0 ? new[] { texteDifferences } : new string[0])));
                 }
                 else
                 {
@@ -583,11 +583,11 @@ namespace ComptesAD.Interface.Ecrans
                 // The previous typed identifier is read before the entry is removed on the next
                 // lines. The error shown on the line can then offer it back.
                 var id = RegleImport.BuildLineKey(ligneVisee);
-                var precedent = Decisions.Identifiants.A(id, out var saisi) ? saisi : null;
+                var precedent = Decisions.Identifiants.TryGetValue(id, out var saisi) ? saisi : null;
                 NomRelationmdp[id] = (Localizer.Format(Messages.atn(), new object[] { reponse.ErrorMessage }), precedent);
                 // The rejected identifier is withdrawn, so the next computation uses the proposed
                 // one again.
-                Decisions.Identifiants.A(id);
+                Decisions.Identifiants.Remove(id);
                 Calculer();
                 MessageZone = new MessageEcran(NiveauMessageEcran.Erreur, reponse.ErrorMessage);
                 return;
@@ -596,7 +596,7 @@ namespace ComptesAD.Interface.Ecrans
             {
                 var id = RegleImport.BuildLineKey(ligneVisee);
                 // The rejected answer is withdrawn and the error is kept with no previous value.
-                Decisions.Reponses.A(id);
+                Decisions.Reponses.Remove(id);
                 NomRelationmdp[id] = (reponse.ErrorMessage, null);
                 Calculer();
                 MessageZone = new MessageEcran(NiveauMessageEcran.Erreur, reponse.ErrorMessage);
@@ -607,7 +607,7 @@ namespace ComptesAD.Interface.Ecrans
             // good view again.
             foreach (var cle in cles)
             {
-                Decisions.Coches.A(cle);
+                Decisions.Coches.Remove(cle);
             }
             Calculer();
             // Only this error code offers a button that returns to the input screen.
@@ -695,7 +695,7 @@ namespace ComptesAD.Interface.Ecrans
             // Saved choices are replayed through a normal recompute with an empty key set. No line
             // errors are cleared and no lines are reported as moved. With no choices, a local
             // rebuild is enough.
-            if (saisies.Coches.A() > 0 || saisies.Identifiants.A() > 0 || saisies.Reponses.A() > 0 || saisies.EffacerEmployeeId.A() > 0 || saisies.NouvelIdentifiant.A() > 0)
+            if (saisies.Coches.Count > 0 || saisies.Identifiants.Count > 0 || saisies.Reponses.Count > 0 || saisies.EffacerEmployeeId.Count > 0 || saisies.NouvelIdentifiant.Count > 0)
             {
                 await Recalculer(false, null, null, new HashSet<string>(StringComparer.Ordinal)).ConfigureAwait(true);
             }
@@ -703,7 +703,7 @@ namespace ComptesAD.Interface.Ecrans
             {
                 Calculer();
             }
-            MessageZone = new MessageEcran(NiveauMessageEcran.Info, TitleLabels.Heading07());
+            MessageZone = new MessageEcran(NiveauMessageEcran.Information, TitleLabels.Heading07());
         }
         #endregion
 
@@ -755,7 +755,7 @@ namespace ComptesAD.Interface.Ecrans
 
         private void ActualiserCoche(LigneApercu ligne, bool valeur)
         {
-            Decisions.Coches.A(ligne.Cle, valeur);
+            Decisions.Coches.Set(ligne.Cle, valeur);
             ModeleEcran.FireAndForget(() => Rafraichir(new[] { ligne.Cle }));
         }
 
@@ -766,9 +766,9 @@ namespace ComptesAD.Interface.Ecrans
             // only if one of them existed.
             if (texte.Length == 0 || texte == ligne.Identifiant)
             {
-                if (Decisions.Identifiants.a(ligne.Cle) || NomRelationmdp.ContainsKey(ligne.Cle))
+                if (Decisions.Identifiants.ContainsKey(ligne.Cle) || NomRelationmdp.ContainsKey(ligne.Cle))
                 {
-                    Decisions.Identifiants.A(ligne.Cle);
+                    Decisions.Identifiants.Remove(ligne.Cle);
                     NomRelationmdp.Remove(ligne.Cle);
                     ModeleEcran.FireAndForget(() => Rafraichir(new[] { ligne.Cle }));
                 }
@@ -776,11 +776,11 @@ namespace ComptesAD.Interface.Ecrans
             }
             // Unchanged text is ignored unless the line still carries an error. Retyping the same
             // value then resubmits it.
-            if (Decisions.Identifiants.A(ligne.Cle, out var courant) && courant == texte && !NomRelationmdp.ContainsKey(ligne.Cle))
+            if (Decisions.Identifiants.TryGetValue(ligne.Cle, out var courant) && courant == texte && !NomRelationmdp.ContainsKey(ligne.Cle))
             {
                 return;
             }
-            Decisions.Identifiants.A(ligne.Cle, texte);
+            Decisions.Identifiants.Set(ligne.Cle, texte);
             ModeleEcran.FireAndForget(() => Rafraichir(new[] { ligne.Cle }));
         }
 
@@ -788,11 +788,11 @@ namespace ComptesAD.Interface.Ecrans
         {
             if (valeur)
             {
-                Decisions.EffacerEmployeeId.A(ligne.Cle, true);
+                Decisions.EffacerEmployeeId.Set(ligne.Cle, true);
             }
             else
             {
-                Decisions.EffacerEmployeeId.A(ligne.Cle);
+                Decisions.EffacerEmployeeId.Remove(ligne.Cle);
             }
             ModeleEcran.FireAndForget(() => Rafraichir(new[] { ligne.Cle }));
         }
@@ -801,18 +801,18 @@ namespace ComptesAD.Interface.Ecrans
         {
             if (valeur)
             {
-                Decisions.NouvelIdentifiant.A(ligne.Cle, true);
+                Decisions.NouvelIdentifiant.Set(ligne.Cle, true);
             }
             else
             {
-                Decisions.NouvelIdentifiant.A(ligne.Cle);
+                Decisions.NouvelIdentifiant.Remove(ligne.Cle);
             }
             ModeleEcran.FireAndForget(() => Rafraichir(new[] { ligne.Cle }));
         }
 
         private void ActualiserReponse(LigneApercu ligne, string texte)
         {
-            Decisions.Reponses.A(ligne.Cle, texte);
+            Decisions.Reponses.Set(ligne.Cle, texte);
             ModeleEcran.FireAndForget(() => Rafraichir(new[] { ligne.Cle }));
         }
 
@@ -822,11 +822,11 @@ namespace ComptesAD.Interface.Ecrans
             // keep the raw text as an answer.
             if (ligne.Question?.Type == Messages.vO())
             {
-                Decisions.Identifiants.A(ligne.Cle, texte.ToLowerInvariant());
+                Decisions.Identifiants.Set(ligne.Cle, texte.ToLowerInvariant());
             }
             else
             {
-                Decisions.Reponses.A(ligne.Cle, texte);
+                Decisions.Reponses.Set(ligne.Cle, texte);
             }
             ModeleEcran.FireAndForget(() => Rafraichir(new[] { ligne.Cle }));
         }
@@ -837,7 +837,7 @@ namespace ComptesAD.Interface.Ecrans
             var cles = LignesDe(Messages.ed()).Where(l => l.Modifiable).Select(l => l.Cle).ToList();
             foreach (var cle in cles)
             {
-                Decisions.Coches.A(cle, true);
+                Decisions.Coches.Set(cle, true);
             }
             return Rafraichir(cles);
         }
@@ -850,7 +850,7 @@ namespace ComptesAD.Interface.Ecrans
             var lignes = LignesDe(Messages.ee());
             foreach (var ligne in lignes)
             {
-                Decisions.Coches.A(ligne.Cle);
+                Decisions.Coches.Remove(ligne.Cle);
             }
             return Rafraichir(lignes.Select(l => l.Cle));
         }
@@ -913,7 +913,7 @@ namespace ComptesAD.Interface.Ecrans
             var nomFichier = reponse.Payload.GetString(Messages.IW()) ?? Messages.ato();
             try
             {
-                var chemin = contexte.Services.A(TitleLabels.Heading18(), nomFichier, TitleLabels.Heading19(), reponse.Payload.GetString(Messages.Ix()) ?? Messages.a());
+                var chemin = contexte.Services.SaveFile(TitleLabels.Heading18(), nomFichier, TitleLabels.Heading19(), reponse.Payload.GetString(Messages.Ix()) ?? Messages.a());
                 // A null path means the save was cancelled, so no message is shown.
                 if (chemin == null)
                 {

@@ -94,7 +94,7 @@ namespace ComptesAD.Interface.Ecrans {
             this.pauseCommande = new RelayCommand(this.demanderPause, this.pauseDisponible);
             // The banner appears only on a resumption that left uncertain actions.
             if (this.parametres.Reprise && this.parametres.Incertaines > 0) {
-                this.bandeauIncertaines = new MessageEcran(NiveauMessageEcran.Info, Localizer.Format(Resources.Messages.FormatIncertaines(), CodeFormatter.FormatNumberWithUnits(this.parametres.Incertaines, Localizer.Translate(Resources.Messages.UniteIncertaine()), Localizer.Translate(Resources.Messages.UniteIncertaines()))));
+                this.bandeauIncertaines = new MessageEcran(NiveauMessageEcran.Information, Localizer.Format(Resources.Messages.FormatIncertaines(), CodeFormatter.FormatNumberWithUnits(this.parametres.Incertaines, Localizer.Translate(Resources.Messages.UniteIncertaine()), Localizer.Translate(Resources.Messages.UniteIncertaines()))));
             }
 
             // The texts are filled once before the first poll, so the screen does not open blank.
@@ -369,7 +369,7 @@ namespace ComptesAD.Interface.Ecrans {
                 if (this.arretDemande && !this.Quitte) {
                     ServiceResponse resultat = await this.contexte.SendRequest(Resources.Messages.CommandePause(), this.parametresRequete()).ConfigureAwait(true);
                     if (resultat.IsSuccess) {
-                        this.afficherResultat(DescriptionLabels.Note22(), NiveauMessageEcran.Info);
+                        this.afficherResultat(DescriptionLabels.Note22(), NiveauMessageEcran.Information);
                     } else {
                         this.afficherResultat(resultat.ErrorMessage, NiveauMessageEcran.Erreur);
                     }
@@ -387,12 +387,12 @@ namespace ComptesAD.Interface.Ecrans {
             // The stop is cooperative. The loop sees it only after the current request returns.
             this.arretDemande = true;
             this.PauseActive = false;
-            this.MessageZone = new MessageEcran(NiveauMessageEcran.Info, DescriptionLabels.Note21());
+            this.MessageZone = new MessageEcran(NiveauMessageEcran.Information, DescriptionLabels.Note21());
         }
 
         /// <summary>Relance l'exécution.</summary>
         private async Task reprendre() {
-            this.MessageZone = new MessageEcran(NiveauMessageEcran.Info, DescriptionLabels.Note25());
+            this.MessageZone = new MessageEcran(NiveauMessageEcran.Information, DescriptionLabels.Note25());
             ServiceResponse resultat = await this.contexte.SendRequest(Resources.Messages.CommandeRelance(), this.parametresRequete()).ConfigureAwait(true);
             if (this.Quitte) {
                 return;
@@ -416,7 +416,7 @@ namespace ComptesAD.Interface.Ecrans {
 
         /// <summary>Abandonne l'exécution après confirmation.</summary>
         private async Task abandonner() {
-            bool confirme = await this.contexte.Services.Confirmer(DescriptionLabels.Note27(), DescriptionLabels.Note28(), DescriptionLabels.Note26(), true, null).ConfigureAwait(true);
+            bool confirme = await this.contexte.Services.ConfirmAsync(DescriptionLabels.Note27(), DescriptionLabels.Note28(), DescriptionLabels.Note26(), true, null).ConfigureAwait(true);
             if (!confirme) {
                 return;
             }
@@ -444,7 +444,7 @@ namespace ComptesAD.Interface.Ecrans {
                 return null;
             }
 
-            bool confirme = await this.contexte.Services.Confirmer(DescriptionLabels.Note30(), DescriptionLabels.Note31(), DescriptionLabels.Note32(), false, null).ConfigureAwait(true);
+            bool confirme = await this.contexte.Services.ConfirmAsync(DescriptionLabels.Note30(), DescriptionLabels.Note31(), DescriptionLabels.Note32(), false, null).ConfigureAwait(true);
             if (!confirme) {
                 return false;
             }

@@ -175,6 +175,9 @@ namespace ComptesAD.Interface.Ecrans
             return null;
         }
 
+        /// <summary>Vrai quand une colonne du fichier est associée au champ.</summary>
+        private bool ColonneAutreRenseignee((string, string) colonne) => colonnes[colonne.Item1].HasValue;
+
         public IReadOnlyList<EtapeImport> Etapes { get { return etapes; } }
 
         public bool Reassociation { get { return contexte.Etat.Reassociation; } }
@@ -184,7 +187,7 @@ namespace ComptesAD.Interface.Ecrans
         public MessageEcran? MessageZone
         {
             get { return messageZone; }
-            private set { SetProperty(ref messageZone, value, "messageZone"); }
+            private set { SetProperty(ref messageZone, value, nameof(MessageZone)); }
         }
 
         /// <summary>
@@ -261,7 +264,7 @@ namespace ComptesAD.Interface.Ecrans
         public string? NoteIdentifiants
         {
             get { return noteIdentifiants; }
-            private set { SetProperty(ref noteIdentifiants, value, "noteIdentifiants"); }
+            private set { SetProperty(ref noteIdentifiants, value, nameof(NoteIdentifiants)); }
         }
 
         public ObservableCollection<string> Remarques { get { return remarques; } }
@@ -269,11 +272,11 @@ namespace ComptesAD.Interface.Ecrans
         public string? LigneStats
         {
             get { return ligneStats; }
-            private set { SetProperty(ref ligneStats, value, "ligneStats"); }
+            private set { SetProperty(ref ligneStats, value, nameof(LigneStats)); }
         }
 
-        public bool AideSansClasse { get { return aideSansClasse; } private set { SetProperty(ref aideSansClasse, value, "aideSansClasse"); } }
-        public bool AideRejets { get { return aideRejets; } private set { SetProperty(ref aideRejets, value, "aideRejets"); } }
+        public bool AideSansClasse { get { return aideSansClasse; } private set { SetProperty(ref aideSansClasse, value, nameof(AideSansClasse)); } }
+        public bool AideRejets { get { return aideRejets; } private set { SetProperty(ref aideRejets, value, nameof(AideRejets)); } }
 
         public string TexteSansClasse { get { return ExtraStrings.ExtraText63(); } }
 
@@ -282,7 +285,7 @@ namespace ComptesAD.Interface.Ecrans
         public MessageEcran? BandeauPeuDeClasses
         {
             get { return bandeauPeuDeClasses; }
-            private set { SetProperty(ref bandeauPeuDeClasses, value, "bandeauPeuDeClasses"); }
+            private set { SetProperty(ref bandeauPeuDeClasses, value, nameof(BandeauPeuDeClasses)); }
         }
 
         public ObservableCollection<MessageEcran> Avertissements { get { return avertissements; } }
@@ -290,13 +293,13 @@ namespace ComptesAD.Interface.Ecrans
         public GroupeChoix? ChoixFeuille
         {
             get { return choixFeuille; }
-            private set { SetProperty(ref choixFeuille, value, "choixFeuille"); }
+            private set { SetProperty(ref choixFeuille, value, nameof(ChoixFeuille)); }
         }
 
         public CaseACocher? CaseFeuilleParClasse
         {
             get { return caseFeuilleParClasse; }
-            private set { SetProperty(ref caseFeuilleParClasse, value, "caseFeuilleParClasse"); }
+            private set { SetProperty(ref caseFeuilleParClasse, value, nameof(CaseFeuilleParClasse)); }
         }
 
         public ObservableCollection<GroupeChoix> ChoixColonnes { get { return choixColonnes; } }
@@ -306,13 +309,13 @@ namespace ComptesAD.Interface.Ecrans
         public bool AutresOuvertes
         {
             get { return autresOuvertes; }
-            set { SetProperty(ref autresOuvertes, value, "autresOuvertes"); }
+            set { SetProperty(ref autresOuvertes, value, nameof(AutresOuvertes)); }
         }
 
         public string? ColonnesIgnorees
         {
             get { return colonnesIgnorees; }
-            private set { SetProperty(ref colonnesIgnorees, value, "colonnesIgnorees"); }
+            private set { SetProperty(ref colonnesIgnorees, value, nameof(ColonnesIgnorees)); }
         }
 
         /// <summary>
@@ -321,7 +324,7 @@ namespace ComptesAD.Interface.Ecrans
         public CaseACocher? PremiereLigne
         {
             get { return premiereLigne; }
-            private set { SetProperty(ref premiereLigne, value, "premiereLigne"); }
+            private set { SetProperty(ref premiereLigne, value, nameof(PremiereLigne)); }
         }
 
         public CaseACocher Memoriser { get { return memoriserCase; } }
@@ -459,7 +462,7 @@ namespace ComptesAD.Interface.Ecrans
             // this response stay marked.
             foreach (GroupeChoix choix in ChoixColonnes.Concat(ChoixAutres))
                 choix.Erreur = null;
-            MessageZone = new MessageEcran(NiveauMessageEcran.Info, ExtraStrings.ExtraText51(), null, null, null, null);
+            MessageZone = new MessageEcran(NiveauMessageEcran.Information, ExtraStrings.ExtraText51(), null, null, null, null);
             ServiceResponse reponse = await contexte.SendRequest("reanalyser", ParametresAnalyse(verrouiller)).ConfigureAwait(true);
             // The screen may have been left during the request; a late response must not touch its
             // state.
@@ -538,7 +541,7 @@ namespace ComptesAD.Interface.Ecrans
             foreach (DataBag ligne in lignes)
                 Echantillon.Add(new LigneEchantillon(ligne));
             // EchantillonVide is computed from the collection, so it is notified by hand.
-            OnPropertyChanged("echantillonVide");
+            OnPropertyChanged(nameof(EchantillonVide));
 
             Remarques.Clear();
             foreach (DataBag ligne in lignes)
@@ -595,7 +598,7 @@ namespace ComptesAD.Interface.Ecrans
             // The banner shows only for 1 to 3 updates, and only when the source is neither Siecle
             // nor the directory.
             BandeauPeuDeClasses = !sourceSiecle && !contexte.Etat.SourceAnnuaire && maj > 0 && maj < 4
-                ? new MessageEcran(NiveauMessageEcran.Info,
+                ? new MessageEcran(NiveauMessageEcran.Information,
                     Localizer.Format("Ilyambiantprochedesclasses", new object[]
                     {
                         CodeFormatter.FormatNumberWithUnits(maj, Localizer.Translate("MiseAJour"), Localizer.Translate("MisesAJour"))
@@ -738,7 +741,7 @@ namespace ComptesAD.Interface.Ecrans
             }
             // Notifications are raised after the flag is lifted, because these computed properties
             // depend on complet; the sample is then refreshed for the new mode.
-            foreach (string propriete in new string[] { "estSiecle", "estReduit", "estComplet", "libelleBouton", "voirMemoriser", "resumeFichier", "texteIntro" })
+            foreach (string propriete in new string[] { nameof(EstSiecle), nameof(EstReduit), nameof(EstComplet), nameof(LibelleBouton), nameof(VoirMemoriser), nameof(ResumeFichier), nameof(TexteIntro) })
                 OnPropertyChanged(propriete);
             MettreAJourEchantillon();
         }
@@ -771,7 +774,7 @@ namespace ComptesAD.Interface.Ecrans
 
             // The scope is stored before the request, so a failed preview keeps the user's choice.
             contexte.Etat.Perimetre = Perimetre.Valeur;
-            MessageZone = new MessageEcran(NiveauMessageEcran.Info, ExtraStrings.ExtraText52(), null, null, null, null);
+            MessageZone = new MessageEcran(NiveauMessageEcran.Information, ExtraStrings.ExtraText52(), null, null, null, null);
             DataBag parametres = new DataBag();
             parametres["ichesParseurExcel"] = analyse["ichesParseurExcel"];
             parametres["perimetre"] = Perimetre.Valeur;
@@ -781,7 +784,7 @@ namespace ComptesAD.Interface.Ecrans
             if (reponse.IsSuccess)
             {
                 contexte.Etat.Vue = reponse.Payload;
-                contexte.Etat.RetenirLignes(RegleImport.EnumerateLignes(reponse.Payload)
+                contexte.Etat.AddClasses(RegleImport.EnumerateLignes(reponse.Payload)
                     .Select(ligne => ligne.GetBag("entete")?.GetString("attDateNaissance")));
                 await contexte.ShowPreview(null).ConfigureAwait(true);
                 return;

@@ -65,7 +65,7 @@ namespace ComptesAD.Interface.Ecrans
             Etat = new EtatSession();
             Navigation = new Navigation();
             Contexte = new ContexteEcrans(Etat, serviceDialogue, hote, planificateur, Navigation);
-            Contexte.AddImpressionChanged(SurImpressionModifiee);
+            Contexte.ImpressionChanged += SurImpressionModifiee;
             Navigation.AddScreenChanged(SurEcranModifie);
             Quitter = new AsyncRelayCommand(QuitterAsync, PeutQuitter);
         }
@@ -268,7 +268,7 @@ namespace ComptesAD.Interface.Ecrans
             // Configuration is loaded only when the server loaded and is verified, but the home
             // screen is shown in every case.
             ServiceResponse reponse = await Contexte.LoadServer().ConfigureAwait(true);
-            if (reponse.IsSuccess && Etat.Serveur.IsVerified())
+            if (reponse.IsSuccess && Etat.Serveur.IsVerified)
             {
                 await Contexte.LoadConfiguration().ConfigureAwait(true);
             }
@@ -461,20 +461,20 @@ namespace ComptesAD.Interface.Ecrans
             InfobulleProduit = licence.Identifier.Length > 0 ? FormatStrings.FormatSecond(licence.Identifier) : null;
             string texteLicence = Localizer.Format(Resources.Messages.StatutLicence(), new object[]
             {
-                licence.Locale() ?? licence.Region() ?? Resources.Messages.Inconnu(),
-                CodeFormatter.ExtractFirstLabel(licence.Currency()),
-                licence.Email() ?? Resources.Messages.Inconnu()
+                licence.Locale ?? licence.Region ?? Resources.Messages.Inconnu(),
+                CodeFormatter.ExtractFirstLabel(licence.Currency),
+                licence.Email ?? Resources.Messages.Inconnu()
             });
             // The order matters: IsNamed is tested first, so a licence matching both conditions
             // shows as trial.
-            if (licence.IsNamed())
+            if (licence.IsNamed)
             {
                 Mode = GenreMode.Essai;
                 TextePrincipal = TexteEssai;
                 TexteDetail = null;
                 return;
             }
-            if (licence.IsEnabled())
+            if (licence.IsEnabled)
             {
                 Mode = GenreMode.LectureSeule;
                 TextePrincipal = TexteLectureSeule;
@@ -513,14 +513,14 @@ namespace ComptesAD.Interface.Ecrans
             }
             // The first request is never forced; only the "confirmation required" error code leads
             // to asking the user and resending with the force flag.
-            ServiceResponse reponse = await _serviceDialogue.SendAsync(Resources.Messages.RequeteQuitter(), CreerDonnees(false)).ConfigureAwait(true);
+            ServiceResponse reponse = await _serviceDialogue.SendRequest(Resources.Messages.RequeteQuitter(), CreerDonnees(false)).ConfigureAwait(true);
             if (!reponse.IsSuccess && reponse.ErrorCode == Resources.Messages.CodeConfirmationRequise())
             {
                 if (!await _hote.ConfirmAsync(Localizer.Translate(Resources.Messages.QuitterForcerTitre()), reponse.ErrorMessage, Localizer.Translate(Resources.Messages.QuitterForcerBouton()), true, null).ConfigureAwait(true))
                 {
                     return false;
                 }
-                reponse = await _serviceDialogue.SendAsync(Resources.Messages.RequeteQuitter(), CreerDonnees(true)).ConfigureAwait(true);
+                reponse = await _serviceDialogue.SendRequest(Resources.Messages.RequeteQuitter(), CreerDonnees(true)).ConfigureAwait(true);
             }
             // Any other failure, or a failed forced retry, keeps the tool running and shows the
             // error on the banner.

@@ -18,7 +18,7 @@ namespace ComptesAD.Interface.Ecrans {
 			Titre = CoreStrings.CoreText01();
 			// Choix is null when there is no server or it lacks the capability; VoirChoix follows
 			// from this.
-			Choix = pContexte.Etat.Serveur?.A(Messages.jH()) ?? false ? new ChoixImpression(ImprimerPlanche) : null;
+			Choix = pContexte.Etat.Serveur?.HasTag(Messages.jH()) ?? false ? new ChoixImpression(ImprimerPlanche) : null;
 			toutSupprimer = new AsyncRelayCommand(() => SupprimerTout(), null);
 			retourAccueil = new AsyncRelayCommand(() => OuvrirAccueil(), null);
 			FocusDemande = Messages.aRV();
@@ -133,7 +133,7 @@ namespace ComptesAD.Interface.Ecrans {
 
 		//! Imprime les fiches d'un lot selon les options données.
 		private async Task Imprimer(string pClasse, IReadOnlyList<string> pOptions) {
-			MessageZone = new MessageEcran(NiveauMessageEcran.Info, CoreStrings.CoreText14());
+			MessageZone = new MessageEcran(NiveauMessageEcran.Information, CoreStrings.CoreText14());
 			MessageEcran resultat = await PrintHelper.PrintAsync(contexte, pClasse, pOptions, Choix).ConfigureAwait(true);
 			if (!Quitte) {
 				MessageZone = resultat;
@@ -143,7 +143,7 @@ namespace ComptesAD.Interface.Ecrans {
 		//! Supprime un lot après confirmation, puis recharge.
 		private async Task SupprimerLot(LotFichesEcran pLigne) {
 			string question = Localizer.Format(Messages.atV(), new object[] { pLigne.Date });
-			bool ok = await contexte.Services.A(CoreStrings.CoreText09(), question, Localizer.Translate(Messages.atv()), true, null).ConfigureAwait(true);
+			bool ok = await contexte.Services.ConfirmAsync(CoreStrings.CoreText09(), question, Localizer.Translate(Messages.atv()), true, null).ConfigureAwait(true);
 			if (!ok) {
 				return;
 			}
@@ -164,7 +164,7 @@ namespace ComptesAD.Interface.Ecrans {
 
 		//! Supprime tous les lots refusés après confirmation, puis recharge.
 		private async Task SupprimerTout() {
-			bool ok = await contexte.Services.A(CoreStrings.CoreText11(), CoreStrings.CoreText12(), Localizer.Translate(Messages.atW()), true, null).ConfigureAwait(true);
+			bool ok = await contexte.Services.ConfirmAsync(CoreStrings.CoreText11(), CoreStrings.CoreText12(), Localizer.Translate(Messages.atW()), true, null).ConfigureAwait(true);
 			if (!ok) {
 				return;
 			}
@@ -194,7 +194,7 @@ namespace ComptesAD.Interface.Ecrans {
 				MessageZone = new MessageEcran(NiveauMessageEcran.Erreur, CoreStrings.CoreText16());
 				return;
 			}
-			await contexte.Impression.A(Choix.Planche.Valeur).ConfigureAwait(true);
+			await contexte.Impression.PrintCalibration(Choix.Planche.Valeur).ConfigureAwait(true);
 		}
 	}
 	

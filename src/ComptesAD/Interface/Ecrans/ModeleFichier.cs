@@ -171,7 +171,7 @@ namespace ComptesAD.Interface.Ecrans
         private async Task ChoisirAnalyseurAsync()
         {
             // A null path means the dialog returned nothing, so nothing starts.
-            string path = contexte.Services.A(ExtraStrings.ExtraText17(), ExtraStrings.ExtraText18());
+            string path = contexte.Services.OpenFile(ExtraStrings.ExtraText17(), ExtraStrings.ExtraText18());
             if (path == null)
             {
                 return;
@@ -187,11 +187,11 @@ namespace ComptesAD.Interface.Ecrans
                 try
                 {
                     // Rewrapped so the caller handles service and size failures through one catch.
-                    corps = await contexte.Client.A<DataBag>(() => SpreadsheetReader.BuildResultRow(donnees, nom, (long)donnees.Length)).ConfigureAwait(true);
+                    corps = await contexte.Client.RunInBackground<DataBag>(() => SpreadsheetReader.BuildResultRow(donnees, nom, (long)donnees.Length)).ConfigureAwait(true);
                 }
                 catch (ServiceException erreur)
                 {
-                    throw new ImportException(erreur.ErrorCode, erreur.Message);
+                    throw new ImportException(erreur.ErrorCode(), erreur.Message);
                 }
             }
             else
@@ -224,7 +224,7 @@ namespace ComptesAD.Interface.Ecrans
             // Set before the first await so the choose and read commands report disabled. The
             // finally block resets it on every exit, including early returns.
             Occupe = true;
-            MessageZone = new MessageEcran(NiveauMessageEcran.Info, ExtraStrings.ExtraText19());
+            MessageZone = new MessageEcran(NiveauMessageEcran.Information, ExtraStrings.ExtraText19());
             try
             {
                 string nomFichier = Path.GetFileName(path);
@@ -248,7 +248,7 @@ namespace ComptesAD.Interface.Ecrans
                 // error code. It then rebuilds the body as a spreadsheet and sends again.
                 for (int essai = 0; essai < 2; essai++)
                 {
-                    MessageZone = new MessageEcran(NiveauMessageEcran.Info, source ? ExtraStrings.ExtraText20() : ExtraStrings.ExtraText19());
+                    MessageZone = new MessageEcran(NiveauMessageEcran.Information, source ? ExtraStrings.ExtraText20() : ExtraStrings.ExtraText19());
                     DataBag corps;
                     try
                     {
@@ -295,7 +295,7 @@ namespace ComptesAD.Interface.Ecrans
                 }
                 // State is replaced only after a successful response, just before the column view
                 // opens.
-                contexte.Etat.A();
+                contexte.Etat.Reset();
                 contexte.Etat.Analyse = vue.Payload;
                 contexte.Etat.NomFichier = nomFichier;
                 List<string> noms = new List<string>();
@@ -307,7 +307,7 @@ namespace ComptesAD.Interface.Ecrans
                         noms.Add(associe.GetString(Resources.Messages.dY()));
                     }
                 }
-                contexte.Etat.A(noms);
+                contexte.Etat.AddClasses(noms);
                 await contexte.ShowColumns(false).ConfigureAwait(true);
             }
             finally
@@ -338,7 +338,7 @@ namespace ComptesAD.Interface.Ecrans
 
         private Task LireAnnuaireAsync()
         {
-            return contexte.Navigation.A(new ModeleSource(contexte));
+            return contexte.Navigation.NavigateAsync(new ModeleSource(contexte));
         }
 
         /// <summary>

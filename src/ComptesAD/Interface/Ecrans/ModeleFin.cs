@@ -327,10 +327,10 @@ namespace ComptesAD.Interface.Ecrans
 					if (!apresAbandon)
 					{
 						// Reassociation is cleared only after a normal finish, but the state is
-						// saved in both cases.
+						// reset in both cases.
 						contexteEcrans.Etat.Reassociation = false;
 					}
-					contexteEcrans.Etat.Enregistrer();
+					contexteEcrans.Etat.Reset();
 					DataBag fiches = res.Payload.GetBag(Messages.CleFiches());
 					// The lot returned with the results takes precedence; the application's own
 					// lot is the fallback.
@@ -396,7 +396,7 @@ namespace ComptesAD.Interface.Ecrans
 			}
 			// This info message shows while printing runs and is replaced by the print result
 			// unless the screen was left.
-			MessageZone = new MessageEcran(NiveauMessageEcran.Info, CoreStrings.CoreText14());
+			MessageZone = new MessageEcran(NiveauMessageEcran.Information, CoreStrings.CoreText14());
 			MessageEcran j = await PrintHelper.PrintAsync(contexteEcrans, lotFiches, classes, null).ConfigureAwait(true);
 			if (!Quitte)
 			{
@@ -418,7 +418,7 @@ namespace ComptesAD.Interface.Ecrans
 					// The path received with the results is preferred over the one in this
 					// response.
 					string text = cheminJournal ?? res.Payload.GetString(Messages.CleCheminJournal()) ?? Messages.TexteParDefaut();
-					MessageZone = new MessageEcran(NiveauMessageEcran.Info, res.Payload.GetBool(Messages.CleJournalOuvert(), false) ? Localizer.Format(Messages.FormatJournalOuvert(), new object[1] { text }) : Localizer.Format(Messages.FormatJournalIntrouvable(), new object[1] { text }));
+					MessageZone = new MessageEcran(NiveauMessageEcran.Information, res.Payload.GetBool(Messages.CleJournalOuvert(), false) ? Localizer.Format(Messages.FormatJournalOuvert(), new object[1] { text }) : Localizer.Format(Messages.FormatJournalIntrouvable(), new object[1] { text }));
 				}
 			}
 		}
@@ -430,7 +430,7 @@ namespace ComptesAD.Interface.Ecrans
 				return;
 			}
 			// Deletion goes ahead only after explicit confirmation.
-			bool confirme = await contexteEcrans.Services.ConfirmerAsync(DescriptionLabels.Note46(), DescriptionLabels.Note47(), Localizer.Translate(Messages.LibelleConfirmerSuppression()), true, null).ConfigureAwait(true);
+			bool confirme = await contexteEcrans.Services.ConfirmAsync(DescriptionLabels.Note46(), DescriptionLabels.Note47(), Localizer.Translate(Messages.LibelleConfirmerSuppression()), true, null).ConfigureAwait(true);
 			if (!confirme)
 			{
 				return;

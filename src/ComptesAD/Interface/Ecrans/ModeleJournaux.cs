@@ -96,7 +96,7 @@ public sealed class ModeleJournaux : ModeleEcran
 
     public string LibelleCopier => Annotations.CoreStrings.CoreText35();
 
-    public string LibellePurger => App.Commands.Localizer.Format(Resources.Messages.aSM(), new object[] { Mois.ToString(System.Globalization.CultureInfo.InvariantCulture) });
+    public string LibellePurger => global::App.Commands.Localizer.Format(Resources.Messages.aSM(), new object[] { Mois.ToString(System.Globalization.CultureInfo.InvariantCulture) });
 
     public string LibelleRetour => Annotations.CoreStrings.CoreText17();
 
@@ -114,7 +114,7 @@ public sealed class ModeleJournaux : ModeleEcran
         // Group 1 is parsed and reformatted as an integer, so "007" shows as "7". A value beyond
         // Int32 range makes int.Parse throw.
         return match.Success
-            ? App.Commands.Localizer.Format(Resources.Messages.aSm(), new object[] { int.Parse(match.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture).ToString(System.Globalization.CultureInfo.InvariantCulture), match.Groups[2].Value })
+            ? global::App.Commands.Localizer.Format(Resources.Messages.aSm(), new object[] { int.Parse(match.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture).ToString(System.Globalization.CultureInfo.InvariantCulture), match.Groups[2].Value })
             : Resources.Messages.a();
     }
 
@@ -174,14 +174,14 @@ public sealed class ModeleJournaux : ModeleEcran
         }
 
         string arg = reponse.Payload.GetString(Resources.Messages.Gx()) ?? Resources.Messages.a();
-        var result = new MessageEcran(NiveauMessageEcran.Info, reponse.Payload.GetBool(Resources.Messages.KA(), false) ? App.Commands.Localizer.Format(Resources.Messages.aUF(), new object[] { arg }) : App.Commands.Localizer.Format(Resources.Messages.aUe(), new object[] { arg }), null, null, null, null);
+        var result = new MessageEcran(NiveauMessageEcran.Information, reponse.Payload.GetBool(Resources.Messages.KA(), false) ? global::App.Commands.Localizer.Format(Resources.Messages.aUF(), new object[] { arg }) : global::App.Commands.Localizer.Format(Resources.Messages.aUe(), new object[] { arg }), null, null, null, null);
         MessageZone = result;
     }
 
     private async System.Threading.Tasks.Task PurgerAsync()
     {
         // Cancelling sends no request and leaves the current message unchanged.
-        bool confirme = await m_contexte.Services.Confirmer(Annotations.CoreStrings.CoreText37(), App.Commands.Localizer.Format(Resources.Messages.aUf(), new object[] { Mois.ToString(System.Globalization.CultureInfo.InvariantCulture) }), App.Commands.Localizer.Translate(Resources.Messages.aUG()), true, null).ConfigureAwait(continueOnCapturedContext: true);
+        bool confirme = await m_contexte.Services.ConfirmAsync(Annotations.CoreStrings.CoreText37(), global::App.Commands.Localizer.Format(Resources.Messages.aUf(), new object[] { Mois.ToString(System.Globalization.CultureInfo.InvariantCulture) }), global::App.Commands.Localizer.Translate(Resources.Messages.aUG()), true, null).ConfigureAwait(continueOnCapturedContext: true);
         if (!confirme)
         {
             return;
@@ -203,14 +203,14 @@ public sealed class ModeleJournaux : ModeleEcran
 
         // A missing count shows as 0. The message is set before reloading because ChargerAsync
         // never resets MessageZone, so it stays visible afterwards.
-        MessageZone = new MessageEcran(NiveauMessageEcran.Succes, Annotations.CodeFormatter.FormatNumberWithUnits(result.Payload.GetInt(Resources.Messages.jI(), 0), App.Commands.Localizer.Translate(Resources.Messages.aUg()), App.Commands.Localizer.Translate(Resources.Messages.aUH())) + Resources.Messages.jW(), null, null, null, null);
+        MessageZone = new MessageEcran(NiveauMessageEcran.Succes, Annotations.CodeFormatter.FormatNumberWithUnits(result.Payload.GetInt(Resources.Messages.jI(), 0), global::App.Commands.Localizer.Translate(Resources.Messages.aUg()), global::App.Commands.Localizer.Translate(Resources.Messages.aUH())) + Resources.Messages.jW(), null, null, null, null);
         await ChargerAsync().ConfigureAwait(continueOnCapturedContext: true);
     }
 
     private void Copier_Executer()
     {
-        m_contexte.Services.CopierTexte(m_dossier);
-        MessageZone = new MessageEcran(NiveauMessageEcran.Info, Annotations.CoreStrings.CoreText36(), null, null, null, null);
+        m_contexte.Services.CopyToClipboard(m_dossier);
+        MessageZone = new MessageEcran(NiveauMessageEcran.Information, Annotations.CoreStrings.CoreText36(), null, null, null, null);
     }
 
     /// <summary>

@@ -297,7 +297,7 @@ namespace ComptesAD.Interface.Ecrans
             // Occupe disables the three licence commands; finally clears it even when the request
             // throws.
             Occupe = true;
-            MessageZone = new MessageEcran(NiveauMessageEcran.Info, FormatStrings.TitleText11());
+            MessageZone = new MessageEcran(NiveauMessageEcran.Information, FormatStrings.TitleText11());
             try
             {
                 var reponse = await contexte.SendRequest(Messages.GenreActiverLicence(), null).ConfigureAwait(true);
@@ -312,7 +312,7 @@ namespace ComptesAD.Interface.Ecrans
 
         private async Task Choisir_fichierAsync()
         {
-            var fichier = contexte.Services.ChoisirFichier(FormatStrings.TitleText14(), FormatStrings.TitleText15());
+            var fichier = contexte.Services.OpenFile(FormatStrings.TitleText14(), FormatStrings.TitleText15());
             // A cancelled dialog returns before Occupe is set, so nothing changes.
             if (fichier is null) { return; }
             Occupe = true;
@@ -385,7 +385,7 @@ namespace ComptesAD.Interface.Ecrans
             // The previous download link is cleared first, so a failed or negative check never
             // shows a stale link.
             PageTelechargement = null;
-            MessageZone = new MessageEcran(NiveauMessageEcran.Info, FormatStrings.TitleText21());
+            MessageZone = new MessageEcran(NiveauMessageEcran.Information, FormatStrings.TitleText21());
             try
             {
                 var reponse = await contexte.SendRequest(Messages.GenreVerifierMiseAJourAgent(), null).ConfigureAwait(true);

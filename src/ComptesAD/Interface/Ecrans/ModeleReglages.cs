@@ -73,7 +73,7 @@ namespace ComptesAD.Interface.Ecrans
             {
                 return;
             }
-            MessageZone = new MessageEcran(NiveauMessageEcran.Info, Localizer.Translate(ConstantesProvisoires.CleLangueAppliquee), null, null, null, null);
+            MessageZone = new MessageEcran(NiveauMessageEcran.Information, Localizer.Translate(ConstantesProvisoires.CleLangueAppliquee), null, null, null, null);
         }
 
         private bool charge;
@@ -263,7 +263,7 @@ namespace ComptesAD.Interface.Ecrans
             intro.Clear();
             if (parametres.ConfigurationImportee is not null)
             {
-                intro.Add(new MessageEcran(NiveauMessageEcran.Info, MessageStrings.FormatMessage(parametres.SecretImporte), null, null, null, null));
+                intro.Add(new MessageEcran(NiveauMessageEcran.Information, MessageStrings.FormatFlag(parametres.SecretImporte), null, null, null, null));
                 foreach (string avertissement in parametres.AvertissementsImport)
                 {
                     intro.Add(new MessageEcran(NiveauMessageEcran.Alerte, avertissement, null, null, null, null));
@@ -271,7 +271,7 @@ namespace ComptesAD.Interface.Ecrans
             }
             if (contexte.Etat.LectureSeule)
             {
-                intro.Add(new MessageEcran(NiveauMessageEcran.Info, MessageStrings.MessageText14(), null, null, null, null));
+                intro.Add(new MessageEcran(NiveauMessageEcran.Information, MessageStrings.MessageText14(), null, null, null, null));
             }
             // These properties are computed from the assistant flag, so they are raised by hand
             // here.
@@ -331,7 +331,7 @@ namespace ComptesAD.Interface.Ecrans
 
         private async Task RetourAccueilAsync()
         {
-            if (!modifie || await contexte.Services.DemanderConfirmationAsync(MessageStrings.MessageText15(), MessageStrings.MessageText16(), Localizer.Translate(ConstantesProvisoires.CleRetourner), false, null))
+            if (!modifie || await contexte.Services.ConfirmAsync(MessageStrings.MessageText15(), MessageStrings.MessageText16(), Localizer.Translate(ConstantesProvisoires.CleRetourner), false, null))
             {
                 await contexte.ShowHome(null);
             }
@@ -379,7 +379,7 @@ namespace ComptesAD.Interface.Ecrans
             }
             erreurs.Clear();
             controles.Clear();
-            MessageZone = new MessageEcran(NiveauMessageEcran.Info, MessageStrings.MessageText17(), null, null, null, null);
+            MessageZone = new MessageEcran(NiveauMessageEcran.Information, MessageStrings.MessageText17(), null, null, null, null);
             DataBag requete = new DataBag();
             requete[ConstantesProvisoires.CleConfiguration] = Configuration.Dico;
             ServiceResponse reponse = await contexte.SendRequest(ConstantesProvisoires.RequeteEnregistrer, requete);
@@ -454,7 +454,7 @@ namespace ComptesAD.Interface.Ecrans
             bool proposerExport = reponse.Payload.GetBool(ConstantesProvisoires.CleProposerExport, false);
             if (proposerExport)
             {
-                proposerExport = await contexte.Services.DemanderConfirmationAsync(MessageStrings.MessageText28(),
+                proposerExport = await contexte.Services.ConfirmAsync(MessageStrings.MessageText28(),
                     string.Concat(MessageStrings.MessageText29(), ConstantesProvisoires.SeparateurParagraphes, MessageStrings.MessageText23()),
                     Localizer.Translate(ConstantesProvisoires.CleExporter), false, MessageStrings.MessageText30());
             }

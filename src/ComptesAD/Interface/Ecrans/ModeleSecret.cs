@@ -109,7 +109,7 @@ namespace ComptesAD.Interface.Ecrans
             // Repeats the PeutRemplacer rule so that a direct call cannot send an invalid phrase
             // or write during a read-only session.
             if (!Phrase.Valide || LectureSeule) return;
-            MessageZone = new MessageEcran(NiveauMessageEcran.Info, ExtraStrings.ExtraText13());
+            MessageZone = new MessageEcran(NiveauMessageEcran.Information, ExtraStrings.ExtraText13());
 
             DataBag parametres = new DataBag();
             parametres[Messages.ef()] = Phrase.Valeur;
@@ -126,13 +126,13 @@ namespace ComptesAD.Interface.Ecrans
             // These state changes come before LoadServer, and the reload is awaited before the
             // next screen is chosen from its result.
             contexte.Etat.Reassociation = true;
-            contexte.Etat.A();
+            contexte.Etat.Reset();
             await contexte.LoadServer().ConfigureAwait(true);
             if (Quitte) return;
 
             // A null server after the reload also leads to the settings screen, with Apres set so
             // the settings screen knows where it came from.
-            if (contexte.Etat.Serveur != null && contexte.Etat.Serveur.e())
+            if (contexte.Etat.Serveur != null && contexte.Etat.Serveur.IsVerified)
             {
                 await contexte.ShowFile().ConfigureAwait(true);
             }

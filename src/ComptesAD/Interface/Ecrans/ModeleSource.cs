@@ -211,7 +211,7 @@ namespace ComptesAD.Interface.Ecrans
             DataBag parametres = Quit();
             motDePasse = Messages.a();
             Occupe = true;
-            MessageZone = new MessageEcran(NiveauMessageEcran.Info, ErrorStrings.ErrorText04());
+            MessageZone = new MessageEcran(NiveauMessageEcran.Information, ErrorStrings.ErrorText04());
 
             try
             {
@@ -230,14 +230,14 @@ namespace ComptesAD.Interface.Ecrans
                 dernierServeur = serveur.Trim();
                 derniereBase = baseRecherche.Trim();
                 dernierCompte = compte.Trim();
-                contexte.Etat.A();
+                contexte.Etat.Reset();
                 contexte.Etat.Analyse = reponse.Payload;
                 contexte.Etat.SourceAnnuaire = true;
                 contexte.Etat.Perimetre = Messages.vL();
                 // Falls back to the search base when the payload has no value under that key.
                 contexte.Etat.NomFichier = ErrorStrings.FormatError(dernierServeur, reponse.Payload.GetString(Messages.Km()) ?? derniereBase);
                 // Entries in the list that are not DataBag are skipped by OfType.
-                contexte.Etat.A(reponse.Payload.GetList(Messages.jQ()).OfType<DataBag>().Select(om => om.GetString(Messages.dY())).ToList());
+                contexte.Etat.AddClasses(reponse.Payload.GetList(Messages.jQ()).OfType<DataBag>().Select(om => om.GetString(Messages.dY())).ToList());
                 await contexte.ShowColumns(false).ConfigureAwait(true);
             }
             finally

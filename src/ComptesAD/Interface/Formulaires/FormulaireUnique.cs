@@ -115,7 +115,7 @@ public sealed class ChampTexte : ChampFormulaire
     }
 
     /// <summary>Remplace la valeur sans prévenir l'abonné, en effaçant l'erreur.</summary>
-    public new void OnPropertyChanged(string valeur)
+    public void Pousser(string valeur)
     {
         if (SetProperty(ref this.valeur, valeur ?? Messages.a(), Messages.aPX()))
         {
@@ -154,7 +154,7 @@ public sealed class GroupeChoix : ChampFormulaire
     }
 
     /// <summary>Option dont la valeur est <paramref name="valeur"/> (comparaison ordinale), ou null si aucune.</summary>
-    public new OptionChoix? OnPropertyChanged(string valeur)
+    public OptionChoix? FindOption(string valeur)
     {
         // Linear scan; when several options share a value, the first one added wins.
         foreach (var o in Options)

@@ -299,7 +299,7 @@ public sealed class ModeleMotDePasseSaisi
     {
         // Only a to z counts, so digits and other characters before the first letter are skipped.
         // A text with no such letter after normalization makes BuildPassword return null.
-        var normalise = TextNormalizer.ToAlphanumericKey(texte).ToLowerInvariant();
+        var normalise = global::Annotations.TextNormalizer.ToAlphanumericKey(texte).ToLowerInvariant();
         for (var j = 0; j < normalise.Length; j++)
         {
             if (normalise[j] >= 'a' && normalise[j] <= 'z')

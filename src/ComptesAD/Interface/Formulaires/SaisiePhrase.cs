@@ -56,7 +56,7 @@ public sealed class SaisiePhrase : ObservableObject
     /// The match goes through TextNormalizer rather than a plain comparison, so Valide may accept
     /// text that is not character-for-character equal.
     /// </summary>
-    public bool Valide => TextNormalizer.Matches(_valeur, Attendue);
+    public bool Valide => global::Annotations.TextNormalizer.Matches(_valeur, Attendue);
 
     /// <summary>Le retour affiché pendant la saisie : phrase correcte ou pas encore.</summary>
     public string Retour =>

@@ -53,7 +53,7 @@ public sealed class LigneApercu : ObservableObject
         Notes = fiche.GetStrings(Resources.Messages.Uh());
         // Computed once, from the identifier in the record. Later edits to IdentifiantSaisi do not
         // change what the search matches.
-        TexteRecherche = TextNormalizer.ToAlphanumericKey(string.Concat(new string[] { NomEleve, Resources.Messages.EF(), Identifiant, Resources.Messages.EF(), Classe }));
+        TexteRecherche = global::Annotations.TextNormalizer.ToAlphanumericKey(string.Concat(new string[] { NomEleve, Resources.Messages.EF(), Identifiant, Resources.Messages.EF(), Classe }));
         Changee = changee;
         // Inline editing is offered only for state eB, and only on a modifiable row.
         identifiantModifiable = Categorie == Resources.Messages.eB() && Modifiable;
@@ -65,9 +65,9 @@ public sealed class LigneApercu : ObservableObject
         // The checkbox is offered only when the badge is present and the row is modifiable. The
         // choice itself is read from the decisions by line key, so it survives rebuilding the row.
         caseEffacerIne = Pastilles.Contains(Resources.Messages.I(), StringComparer.Ordinal) && Modifiable;
-        effacerIne = decisions.EffacerEmployeeId.Contains(Cle);
+        effacerIne = decisions.EffacerEmployeeId.ContainsKey(Cle);
         caseNouvelIdentifiant = Pastilles.Contains(Resources.Messages.K(), StringComparer.Ordinal) && Modifiable;
-        nouvelIdentifiant = decisions.NouvelIdentifiant.Contains(Cle);
+        nouvelIdentifiant = decisions.NouvelIdentifiant.ContainsKey(Cle);
         DataBag? question = fiche.GetBag(Resources.Messages.eA());
         if (question != null)
         {

@@ -53,10 +53,10 @@ namespace ComptesAD.Interface.Reglages
         {
             _contexte = contexte;
 
-            var serveur = contexte.Etat.Serveur?.Nom ?? Resources.Messages.Vide();
+            var serveur = contexte.Etat.Serveur?.Locale ?? Resources.Messages.Vide();
             // The root DN comes from the server name through PrefixLabels. The root label shows
             // the server name as it is.
-            _dnRacine = TextNormalizer.PrefixLabels(serveur);
+            _dnRacine = global::Annotations.TextNormalizer.PrefixLabels(serveur);
 
             // The root has no account count and starts with a loading entry, so it can be expanded
             // before any request.

@@ -139,7 +139,7 @@ namespace ComptesAD.Interface.Reglages
         /// </summary>
         internal void Definir(string chemin) =>
             Chemin = chemin.Length > 0
-                ? TextNormalizer.ReverseLabels(chemin)
+                ? global::Annotations.TextNormalizer.ReverseLabels(chemin)
                 : Localizer.Translate(Resources.Messages.EmplacementNonDefini);
 
         /// <summary>
@@ -157,8 +157,8 @@ namespace ComptesAD.Interface.Reglages
             Destination = selection != null ? Localizer.Format(Resources.Messages.ParcourirDestinationSelectionnee,
                 new object[]
                 {
-                    TextNormalizer.ReverseLabels(selection).Length > 0
-                        ? TextNormalizer.ReverseLabels(selection)
+                    global::Annotations.TextNormalizer.ReverseLabels(selection).Length > 0
+                        ? global::Annotations.TextNormalizer.ReverseLabels(selection)
                         : selection
                 }) : Localizer.Translate(Resources.Messages.ParcourirDestinationNonSelectionnee);
         }
@@ -186,8 +186,8 @@ namespace ComptesAD.Interface.Reglages
                 ? new MessageEcran(NiveauMessageEcran.Erreur, erreur, null, null, null, null)
                 : new MessageEcran(NiveauMessageEcran.Succes,
                     Libelle + Resources.Messages.SeparateurLibelle +
-                    (TextNormalizer.ReverseLabels(selection).Length > 0
-                        ? TextNormalizer.ReverseLabels(selection)
+                    (global::Annotations.TextNormalizer.ReverseLabels(selection).Length > 0
+                        ? global::Annotations.TextNormalizer.ReverseLabels(selection)
                         : selection) + Resources.Messages.FinMessage, null, null, null, null);
         }
 
@@ -200,7 +200,7 @@ namespace ComptesAD.Interface.Reglages
             {
                 // Without a destination, only an information message naming the requested unit is
                 // shown; no request is sent.
-                MessageLocal = new MessageEcran(NiveauMessageEcran.Info,
+                MessageLocal = new MessageEcran(NiveauMessageEcran.Information,
                     Localizer.Format(Resources.Messages.ORGManqueDestinationCreation, new object[] { NomNouveau }),
                     null, null, null, null);
                 return;
@@ -225,7 +225,7 @@ namespace ComptesAD.Interface.Reglages
             Emettre(dn);
             MessageLocal = new MessageEcran(NiveauMessageEcran.Succes,
                 Localizer.Format(Resources.Messages.ORGCreation,
-                    new object[] { NomNouveau.Trim(), TextNormalizer.ReverseLabels(dn) }),
+                    new object[] { NomNouveau.Trim(), global::Annotations.TextNormalizer.ReverseLabels(dn) }),
                 null, null, null, null);
 
             // Recharge le seul nœud dont les enfants ont changé.

@@ -199,7 +199,7 @@ namespace ComptesAD.Interface.Reglages
         internal void SaveRoleValue(RoleOu roleOu, string chemin)
         {
             Config.SetValue(Resources.Messages.ajU() + roleOu.Role, chemin);
-            roleOu.OnPropertyChanged(chemin);
+            roleOu.Definir(chemin);
             roleOu.ClearProposed();
             // Errors are cleared on every role, because changing one location can change how the
             // others nest.
@@ -247,7 +247,7 @@ namespace ComptesAD.Interface.Reglages
                 // On failure the check list stays empty, and the previous Entra warning is left
                 // unchanged.
                 ErreurVerification = new MessageEcran(NiveauMessageEcran.Erreur, reponse.ErrorMessage);
-                ((ObservableObject)this).OnPropertyChanged(Resources.Messages.aTZ());
+                OnPropertyChanged(Resources.Messages.aTZ());
                 return;
             }
 
@@ -286,7 +286,7 @@ namespace ComptesAD.Interface.Reglages
                 string dn = ou.GetString(Resources.Messages.Im()) ?? Resources.Messages.a();
                 // The reversed form of the DN is shown when it is non-empty; otherwise the raw DN
                 // is used.
-                string ouLisible = Resources.Messages.uh() + (TextNormalizer.ReverseLabels(dn).Length > 0 ? TextNormalizer.ReverseLabels(dn) : dn) + Resources.Messages.no();
+                string ouLisible = Resources.Messages.uh() + (global::Annotations.TextNormalizer.ReverseLabels(dn).Length > 0 ? global::Annotations.TextNormalizer.ReverseLabels(dn) : dn) + Resources.Messages.no();
                 // Falls back to the raw path when no expected role has this name.
                 string libelleRole = cheminOu;
                 foreach ((string role, string titre, string _) in RolesAttendus)
@@ -338,11 +338,11 @@ namespace ComptesAD.Interface.Reglages
 
             // The warning is shown only when the payload flag is true. An absent flag clears it.
             Entra = reponse.Payload.GetBool(Resources.Messages.IQ(), false) ? new MessageEcran(NiveauMessageEcran.Alerte, TexteEntra) : null;
-            ((ObservableObject)this).OnPropertyChanged(Resources.Messages.aTZ());
+            OnPropertyChanged(Resources.Messages.aTZ());
         }
 
         /// <summary>Libellé du contrôle lié à un emplacement, s'il y en a un.</summary>
-        internal new string OnPropertyChanged(string chemin)
+        internal string Erreur(string chemin)
         {
             foreach ((string cheminOu, string libelle) in BuildRoleEntries(Config.Dico.GetBag(Resources.Messages.ev())))
             {

@@ -23,7 +23,7 @@ namespace ComptesAD.Interface.Reglages
         {
             // This is false when no server is known, so a missing server never offers the date
             // source.
-            AvecDateNaissance = ctx.Etat.Serveur?.Possede(Messages.FeatureDateNaissance()) == true;
+            AvecDateNaissance = ctx.Etat.Serveur?.HasTag(Messages.FeatureDateNaissance()) == true;
             // Any stored source other than the date value is shown as the account source.
             Source = AddChamp(new GroupeChoix(Messages.ConfigMotDePasseSource(),
                 Localizer.Translate(Messages.ReglageSource()), Config.GetText(Messages.ConfigMotDePasseSource()) == Messages.MotDePasseSourceDate() ? Messages.MotDePasseSourceDate() : Messages.MotDePasseSourceCompte(),
@@ -70,12 +70,12 @@ namespace ComptesAD.Interface.Reglages
                     maj, reutil });
             }
             // With no server there is nothing to loop over, so no banners are added.
-            foreach (ConnectionTarget appel in ctx.Etat.Serveur?.Avertissements ?? new ConnectionTarget[0])
+            foreach (ConnectionTarget appel in ctx.Etat.Serveur?.Sessions ?? new ConnectionTarget[0])
             {
                 // Only these two warning codes produce a banner, and any other warning is ignored.
                 // The empty-dictionary banner shows the target's base text as it is.
                 if (appel.GetServer() == Messages.AvertissementDictionnaireAbsent())
-                    BandeauxPolitique.Add(new MessageEcran(NiveauMessageEcran.Info, Localizer.Translate(Messages.BandeauDictionnaireAbsent()), null, null, null, null));
+                    BandeauxPolitique.Add(new MessageEcran(NiveauMessageEcran.Information, Localizer.Translate(Messages.BandeauDictionnaireAbsent()), null, null, null, null));
                 if (appel.GetServer() == Messages.AvertissementDictionnaireVide())
                     BandeauxPolitique.Add(new MessageEcran(NiveauMessageEcran.Alerte, appel.GetBase(), null, null, null, null));
             }
@@ -170,7 +170,7 @@ namespace ComptesAD.Interface.Reglages
             Changer.Note = par ? Localizer.Translate(Messages.NoteModeleDate()) : null;
             // The warning appears only outside date mode when change at first login is off.
             AvertissementChangementVisible = !par && !Config.GetBool(Messages.ConfigChangerMotDefaut(), true);
-            ((ObservableObject)this).OnPropertyChanged(Messages.ProprieteTexteIntro());
+            OnPropertyChanged(Messages.ProprieteTexteIntro());
             // The template is only checked and previewed in date mode.
             if (par) DessinerModele();
         }
@@ -205,7 +205,7 @@ namespace ComptesAD.Interface.Reglages
             if (valeur == Messages.MotDePasseSourceDate() && Config.GetText(Messages.ConfigMotDePasseModele()).Length == 0)
             {
                 Config.SetValue(Messages.ConfigMotDePasseModele(), Messages.MotDePasseModeleDefaut());
-                Modele.OnPropertyChanged(Messages.MotDePasseModeleDefaut());
+                Modele.Pousser(Messages.MotDePasseModeleDefaut());
             }
             Modifie();
             Rafraichir();

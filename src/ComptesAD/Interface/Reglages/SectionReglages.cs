@@ -64,7 +64,7 @@ namespace ComptesAD.Interface.Reglages
         }
 
         /// <summary>Cherche un champ par sa clé.</summary>
-        public new ChampFormulaire OnPropertyChanged(string cle)
+        public ChampFormulaire TrouverChamp(string cle)
         {
             foreach (ChampFormulaire champ in champs)
                 if (string.Equals(champ.Champ, cle, StringComparison.Ordinal)) return champ;
@@ -81,7 +81,7 @@ namespace ComptesAD.Interface.Reglages
         protected IDisposable Schedule(TimeSpan intervalle, Action action)
         {
             // The guard is checked on each run, so a tick that fires after Stop does nothing.
-            IDisposable timer = Ctx.Planificateur.Planifier(intervalle, () => { if (!Arretee) action(); });
+            IDisposable timer = Ctx.Planificateur.Schedule(intervalle, () => { if (!Arretee) action(); });
             // Kept so Stop can dispose it. A timer scheduled after Stop is still kept, but its
             // action never runs.
             planifs.Add(timer);

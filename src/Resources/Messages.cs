@@ -103,7 +103,7 @@ namespace Resources
         public static string _l16164_ad6283d4784edd4fd_aB => nameof(_l16164_ad6283d4784edd4fd_aB);
         public static string _l16165_a953a9368ef5aa923_aB => nameof(_l16165_a953a9368ef5aa923_aB);
         public static string _l16166_a671c262a3d12badb_aB => nameof(_l16166_a671c262a3d12badb_aB);
-        public static string _l16167_ae166c1f1806baaa2_aB => nameof(_l16167_ae166c1f1806baaa2_aB);
+        public static string _l16167_ae166c1f1806baaa2_aB => GC(); // ItemHandlers.ListItems writes the lots under this key; ModeleFiches reads them under GC
         public static string _l16168_ab64bcf4cd9401eac_aB => nameof(_l16168_ab64bcf4cd9401eac_aB);
         public static string _l16169_aaa58b503b679a0bc_aB => nameof(_l16169_aaa58b503b679a0bc_aB);
         public static string _l16170_a7ca76a3d1e426c11_aB => nameof(_l16170_a7ca76a3d1e426c11_aB);
@@ -132,11 +132,11 @@ namespace Resources
         public static string _l16193_a3ab13bf5d6f47d71_aB => nameof(_l16193_a3ab13bf5d6f47d71_aB);
         public static string _l16194_aa11bf03c199a872a_aB => nameof(_l16194_aa11bf03c199a872a_aB);
         public static string _l16195_aa5250baacd049cc4_aB => nameof(_l16195_aa5250baacd049cc4_aB);
-        public static string _l16196_a16bba001e24c0d46_aB => nameof(_l16196_a16bba001e24c0d46_aB);
+        public static string _l16196_a16bba001e24c0d46_aB => fh(); // ItemHandlers reads the lot to delete under this key; ModeleFiches sends it under fh, ModeleFin under CleLot
         public static string _l16197_a28e24ef60fb49581_aB => nameof(_l16197_a28e24ef60fb49581_aB);
-        public static string _l16198_ab09d8db52924f55b_aB => nameof(_l16198_ab09d8db52924f55b_aB);
+        public static string _l16198_ab09d8db52924f55b_aB => jI(); // ItemHandlers writes the deleted count under this key; ModeleFiches reads it under jI
         public static string _l16199_a9e9163a1e6906b74_aB => nameof(_l16199_a9e9163a1e6906b74_aB);
-        public static string _l16200_a9f3ef1801bd2d4bb_aB => nameof(_l16200_a9f3ef1801bd2d4bb_aB);
+        public static string _l16200_a9f3ef1801bd2d4bb_aB => Ev(); // ItemHandlers.GetItemIndex reads the delete-all flag under this key; ModeleFiches sends it under Ev
         public static string _l16201_aDefaultField1_aB => nameof(_l16201_aDefaultField1_aB);
         public static string _l16202_aDefaultField2_aB => nameof(_l16202_aDefaultField2_aB);
         public static string _l2547_ac837ee25ad1b4280_aB => nameof(_l2547_ac837ee25ad1b4280_aB);
@@ -169,16 +169,16 @@ namespace Resources
         public static string aB() => nameof(aB);
         public static string ab() => nameof(ab);
         public static string aBB() => nameof(aBB);
-        public static string abP() => nameof(abP);
+        public static string abP() => "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet.main+xml"; // ECMA-376 (Office Open XML) Part 1: content type of the workbook part (.xlsx)
         public static string abp() => nameof(abp);
         public static string abQ() => nameof(abQ);
-        public static string abq() => nameof(abq);
+        public static string abq() => "application/vnd.ms-excel.sheet.macroEnabled.main+xml"; // content type of the workbook part of a macro-enabled workbook (.xlsm), same group as abP
         public static string abR() => nameof(abR);
-        public static string abr() => nameof(abr);
+        public static string abr() => "application/vnd.openxmlformats-officedocument.spreadsheetml.sharedStrings+xml"; // ECMA-376 (Office Open XML) Part 1: content type of the shared strings part
         public static string abS() => nameof(abS);
         public static string abs() => nameof(abs);
         public static string abT() => nameof(abT);
-        public static string abt() => nameof(abt);
+        public static string abt() => "application/vnd.openxmlformats-officedocument.spreadsheetml.styles+xml"; // ECMA-376 (Office Open XML) Part 1: content type of the styles part
         public static string abU() => nameof(abU);
         public static string abu() => nameof(abu);
         public static string abV() => nameof(abV);
@@ -186,25 +186,25 @@ namespace Resources
         public static string abW() => nameof(abW);
         public static string abw() => nameof(abw);
         public static string abX() => nameof(abX);
-        public static string abx() => nameof(abx);
-        public static string abY() => nameof(abY);
+        public static string abx() => "Types"; // ECMA-376 (Office Open XML) Part 2: root element of the content types part
+        public static string abY() => "Override"; // ECMA-376 (Office Open XML) Part 2: Override element of the content types part
         public static string aby() => nameof(aby);
-        public static string abZ() => nameof(abZ);
-        public static string abz() => nameof(abz);
+        public static string abZ() => "xmlns"; // XML namespace declaration attribute (Namespaces in XML)
+        public static string abz() => "PartName"; // ECMA-376 (Office Open XML) Part 2: PartName attribute of Override
         public static string aC() => nameof(aC);
         public static string ac() => nameof(ac);
-        public static string aCA() => nameof(aCA);
-        public static string aCa() => nameof(aCa);
-        public static string acA() => nameof(acA);
+        public static string aCA() => "ContentType"; // ECMA-376 (Office Open XML) Part 2: ContentType attribute of Override
+        public static string aCa() => "http://schemas.openxmlformats.org/package/2006/content-types"; // ECMA-376 (Office Open XML) Part 2: content types namespace (the ContentTypesNamespace constant of PackageReader)
+        public static string acA() => "inlineStr"; // ECMA-376 (Office Open XML) Part 1: ST_CellType inlineStr
         public static string aca() => nameof(aca);
         public static string aCB() => nameof(aCB);
-        public static string aCb() => nameof(aCb);
-        public static string acB() => nameof(acB);
+        public static string aCb() => "Relationship"; // ECMA-376 (Office Open XML) Part 2: Relationship element
+        public static string acB() => "is"; // ECMA-376 (Office Open XML) Part 1: is element (inline string)
         public static string acb() => nameof(acb);
-        public static string aCC() => nameof(aCC);
-        public static string aCc() => nameof(aCc);
-        public static string acC() => nameof(acC);
-        public static string acc() => nameof(acc);
+        public static string aCC() => "Target"; // ECMA-376 (Office Open XML) Part 2: Target attribute of Relationship
+        public static string aCc() => "Id"; // ECMA-376 (Office Open XML) Part 2: Id attribute of Relationship
+        public static string acC() => "http://schemas.openxmlformats.org/spreadsheetml/2006/main"; // ECMA-376 (Office Open XML) SpreadsheetML namespace (transitional)
+        public static string acc() => "http://purl.oclc.org/ooxml/spreadsheetml/main"; // ECMA-376 (Office Open XML) SpreadsheetML namespace (strict)
         public static string AccesAnnulationIntuitive() => nameof(AccesAnnulationIntuitive);
         public static string AccessDeniedCode() => nameof(AccessDeniedCode);
         public static string AccessDeniedFormat => nameof(AccessDeniedFormat);
@@ -229,34 +229,34 @@ namespace Resources
         public static string AccountUpdatedMessage() => nameof(AccountUpdatedMessage);
         public static string AccountWarning => nameof(AccountWarning);
         public static string aCD() => nameof(aCD);
-        public static string aCd() => nameof(aCd);
+        public static string aCd() => "http://schemas.openxmlformats.org/officeDocument/2006/relationships/chartsheet"; // ECMA-376 (Office Open XML) chartsheet relationship type (the ChartsheetRelationship constant of PackageReader)
         public static string acD() => nameof(acD);
         public static string acd() => nameof(acd);
-        public static string aCE() => nameof(aCE);
+        public static string aCE() => "http://schemas.openxmlformats.org/officeDocument/2006/relationships/dialogsheet"; // ECMA-376 (Office Open XML) dialogsheet relationship type (the DialogsheetRelationship constant of PackageReader)
         public static string aCe() => nameof(aCe);
-        public static string acE() => nameof(acE);
-        public static string ace() => nameof(ace);
+        public static string acE() => "http://schemas.openxmlformats.org/officeDocument/2006/relationships/worksheet"; // ECMA-376 (Office Open XML) worksheet relationship type (transitional)
+        public static string ace() => "http://purl.oclc.org/ooxml/officeDocument/relationships/worksheet"; // ECMA-376 (Office Open XML) worksheet relationship type (strict)
         public static string AceInvalide => nameof(AceInvalide);
         public static string AceTronquee => nameof(AceTronquee);
-        public static string aCF() => nameof(aCF);
+        public static string aCF() => "http://schemas.microsoft.com/office/2006/relationships/xlMacrosheet"; // macrosheet relationship type (the MacrosheetRelationship constant of PackageReader)
         public static string aCf() => nameof(aCf);
-        public static string acF() => nameof(acF);
-        public static string acf() => nameof(acf);
+        public static string acF() => @"^<(?:\w+:)?t[\s>]"; // PackageReader.ExtractText: a piece starting with a t element is plain text, read after its first >
+        public static string acf() => @"</(?:\w+:)?t>"; // PackageReader.ExtractText keeps what stands before the t end tag
         public static string aCG() => nameof(aCG);
         public static string aCg() => nameof(aCg);
         public static string acG() => nameof(acG);
         public static string acg() => nameof(acg);
         public static string aCH() => nameof(aCH);
-        public static string aCh() => nameof(aCh);
-        public static string acH() => nameof(acH);
-        public static string ach() => nameof(ach);
-        public static string aCI() => nameof(aCI);
-        public static string aCi() => nameof(aCi);
+        public static string aCh() => "sst"; // ECMA-376 (Office Open XML) Part 1: sst element of the shared strings part
+        public static string acH() => @"<(?:\w+:)?si(?:\s[^>]*)?>"; // PackageReader.ReadSharedStrings removes each si start tag
+        public static string ach() => @"</(?:\w+:)?si>"; // PackageReader.ReadSharedStrings splits on each si end tag: one piece per shared string
+        public static string aCI() => "numFmt"; // ECMA-376 (Office Open XML) Part 1: numFmt element
+        public static string aCi() => "formatCode"; // ECMA-376 (Office Open XML) Part 1: formatCode attribute of numFmt
         public static string acI() => nameof(acI);
-        public static string aci() => nameof(aci);
-        public static string aCJ() => nameof(aCJ);
-        public static string aCj() => nameof(aCj);
-        public static string acJ() => nameof(acJ);
+        public static string aci() => @"</(?:\w+:)?row>"; // PackageReader.ReadSheet splits sheetData after each row end; each piece then starts with its row tag
+        public static string aCJ() => "numFmtId"; // ECMA-376 (Office Open XML) Part 1: numFmtId attribute of numFmt and xf
+        public static string aCj() => "xf"; // ECMA-376 (Office Open XML) Part 1: xf element of cellXfs
+        public static string acJ() => @"<(?:\w+:)?c(?=[\s/>])"; // PackageReader.ReadSheet splits a row before each c element; the piece keeps the rest of the tag
         public static string acj() => nameof(acj);
         public static string aCK() => nameof(aCK);
         public static string aCk() => nameof(aCk);
@@ -267,16 +267,16 @@ namespace Resources
         public static string aCM() => nameof(aCM);
         public static string aCm() => nameof(aCm);
         public static string aCN() => nameof(aCN);
-        public static string aCn() => nameof(aCn);
-        public static string aCO() => nameof(aCO);
-        public static string aCo() => nameof(aCo);
-        public static string aCP() => nameof(aCP);
+        public static string aCn() => "numFmts"; // ECMA-376 (Office Open XML) Part 1: numFmts element of the styles part
+        public static string aCO() => "cellXfs"; // ECMA-376 (Office Open XML) Part 1: cellXfs element of the styles part
+        public static string aCo() => "_rels/"; // ECMA-376 (Office Open XML) Part 2: folder of a part relationships part
+        public static string aCP() => ".rels"; // ECMA-376 (Office Open XML) Part 2: extension of a relationships part
         public static string aCp() => nameof(aCp);
         public static string aCQ() => nameof(aCQ);
         public static string aCq() => nameof(aCq);
         public static string aCR() => nameof(aCR);
         public static string aCr() => nameof(aCr);
-        public static string aCS() => nameof(aCS);
+        public static string aCS() => "xl/"; // folder of the workbook part in the packages spreadsheet programs write (/xl/workbook.xml); PackageReader prefixes it to the worksheet targets
         public static string aCs() => nameof(aCs);
         public static string aCT() => nameof(aCT);
         public static string aCt() => nameof(aCt);
@@ -284,16 +284,16 @@ namespace Resources
         public static string ActiveKey() => nameof(ActiveKey);
         public static string aCU() => nameof(aCU);
         public static string aCu() => nameof(aCu);
-        public static string aCV() => nameof(aCV);
-        public static string aCv() => nameof(aCv);
+        public static string aCV() => "workbook"; // ECMA-376 (Office Open XML) Part 1: root element of the workbook part
+        public static string aCv() => "workbookPr"; // ECMA-376 (Office Open XML) Part 1: workbookPr element
         public static string aCW() => nameof(aCW);
-        public static string aCw() => nameof(aCw);
+        public static string aCw() => "sheet"; // ECMA-376 (Office Open XML) Part 1: sheet element of the workbook part
         public static string aCX() => nameof(aCX);
-        public static string aCx() => nameof(aCx);
-        public static string aCY() => nameof(aCY);
-        public static string aCy() => nameof(aCy);
-        public static string aCZ() => nameof(aCZ);
-        public static string aCz() => nameof(aCz);
+        public static string aCx() => "date1904"; // ECMA-376 (Office Open XML) Part 1: date1904 attribute of workbookPr
+        public static string aCY() => "sheetData"; // ECMA-376 (Office Open XML) Part 1: sheetData element of a worksheet
+        public static string aCy() => "r"; // ECMA-376 (Office Open XML) Part 1: r attribute (reference) of row and c
+        public static string aCZ() => "<c "; // PackageReader.ReadSheet puts back before each piece the tag start that acJ() removed
+        public static string aCz() => "str"; // ECMA-376 (Office Open XML) Part 1: ST_CellType str (formula text)
         public static string acZ() => nameof(acZ);
         public static string aD() => nameof(aD);
         public static string ad() => nameof(ad);
@@ -312,6 +312,7 @@ namespace Resources
         public static string adq() => nameof(adq);
         public static string adR() => nameof(adR);
         public static string adr() => nameof(adr);
+        public static string AdresseContribuer() => nameof(AdresseContribuer);
         public static string adS() => nameof(adS);
         public static string ads() => nameof(ads);
         public static string adT() => nameof(adT);
@@ -329,7 +330,7 @@ namespace Resources
         public static string adZ() => ExecutionKey(); // ExecutionEnvelope writes the execution under adZ; Submission reads ExecutionKey
         public static string adz() => nameof(adz);
         public static string aE() => nameof(aE);
-        public static string ae() => nameof(ae);
+        public static string ae() => "n"; // ECMA-376 (Office Open XML) Part 1: ST_CellType n, the default cell type; PackageReader switches on "n"
         public static string aEA() => nameof(aEA);
         public static string aEa() => nameof(aEa);
         public static string aEB() => nameof(aEB);
@@ -709,7 +710,7 @@ namespace Resources
         public static string alL() => nameof(alL);
         public static string all() => nameof(all);
         public static string AllClassesFileName() => nameof(AllClassesFileName);
-        public static string AllFilesPattern() => nameof(AllFilesPattern);
+        public static string AllFilesPattern() => "*"; // search pattern handed to Directory.GetFiles: FicheStore.DeleteFiches deletes every file directly inside the lot folder
         public static string AllowedCharactersKey() => nameof(AllowedCharactersKey);
         public static string AllowedCharPattern() => nameof(AllowedCharPattern);
         public static string AllowSpacesKey() => nameof(AllowSpacesKey);
@@ -730,7 +731,7 @@ namespace Resources
         public static string aLs() => nameof(aLs);
         public static string aLT() => nameof(aLT);
         public static string aLt() => nameof(aLt);
-        public static string AlternateIdentifierColumn() => nameof(AlternateIdentifierColumn);
+        public static string AlternateIdentifierColumn() => IL(); // CandidateBuilder column key = the header key TableBuilder maps (ExtendedHeaders[8])
         public static string AlternateLastNameKey() => nameof(AlternateLastNameKey);
         public static string aLU() => nameof(aLU);
         public static string aLu() => nameof(aLu);
@@ -1160,7 +1161,7 @@ namespace Resources
         public static string AuthModeCredentials() => nameof(AuthModeCredentials);
         public static string AuthModeWindows() => nameof(AuthModeWindows);
         public static string AuthorInputPrefix() => nameof(AuthorInputPrefix);
-        public static string AuthorKind() => nameof(AuthorKind);
+        public static string AuthorKind() => PrimaryPrefix(); // CitationFormatter marks identifier fingerprints AuthorKind(); CandidateBuilder merges and checks conflicts on PrimaryPrefix()
         public static string AutoriteSidInvalide => nameof(AutoriteSidInvalide);
         public static string Autres1Pluriel() => nameof(Autres1Pluriel);
         public static string Autres1Singulier() => nameof(Autres1Singulier);
@@ -1228,8 +1229,8 @@ namespace Resources
         public static string BindFailedCode => nameof(BindFailedCode);
         public static string BindFailedFormat => nameof(BindFailedFormat);
         public static string BindOperation => nameof(BindOperation);
-        public static string BirthDateColumn() => nameof(BirthDateColumn);
-        public static string BirthNameColumn() => nameof(BirthNameColumn);
+        public static string BirthDateColumn() => dy(); // CandidateBuilder column key = the header key TableBuilder maps (ExtendedHeaders[6])
+        public static string BirthNameColumn() => IK(); // CandidateBuilder column key = the header key TableBuilder maps (ExtendedHeaders[1])
         public static string BJ() => nameof(BJ);
         public static string Bj() => nameof(Bj);
         public static string bJ() => nameof(bJ);
@@ -1256,9 +1257,9 @@ namespace Resources
         public static string Bo() => nameof(Bo);
         public static string bO() => nameof(bO);
         public static string bo() => nameof(bo);
-        public static string BodyMarker() => nameof(BodyMarker);
-        public static string BookStream() => nameof(BookStream);
-        public static string BooleanKind() => nameof(BooleanKind);
+        public static string BodyMarker() => "BodyMarker___"; // PageTemplate.Parse skips 13 characters after this marker (its name, padded to that length)
+        public static string BookStream() => "Book"; // the BIFF5 workbook stream
+        public static string BooleanKind() => xU(); // TypedValue kind: PackageReader marks booleans with xU(), BiffReader and TypedValue.Render use BooleanKind()
         public static string BoutonCommande() => nameof(BoutonCommande);
         public static string BoutonCopier() => nameof(BoutonCopier);
         public static string BoutonCorriger() => nameof(BoutonCorriger);
@@ -1320,7 +1321,7 @@ namespace Resources
         public static string CategorieVerrou4() => nameof(CategorieVerrou4);
         public static string CategorieVerrou5() => nameof(CategorieVerrou5);
         public static string CategorieVerrou6() => nameof(CategorieVerrou6);
-        public static string CategoryColumn() => nameof(CategoryColumn);
+        public static string CategoryColumn() => fq(); // CandidateBuilder column key = the header key TableBuilder maps (ExtendedHeaders[5])
         public static string CategoryField() => nameof(CategoryField);
         public static string CategoryKey() => nameof(CategoryKey);
         public static string CautionText => nameof(CautionText);
@@ -1357,7 +1358,7 @@ namespace Resources
         public static string choix_sinomchange_renommer() => nameof(choix_sinomchange_renommer);
         public static string CityKey() => nameof(CityKey);
         public static string ClassCellStart() => nameof(ClassCellStart);
-        public static string ClassColumn() => nameof(ClassColumn);
+        public static string ClassColumn() => dY(); // CandidateBuilder column key = the header key TableBuilder maps (ExtendedHeaders[4])
         public static string ClasseSansNom() => nameof(ClasseSansNom);
         public static string ClassFileExtension() => nameof(ClassFileExtension);
         public static string ClassFilePrefix() => nameof(ClassFilePrefix);
@@ -1420,8 +1421,8 @@ namespace Resources
         public static string CleBoutonPurger() => nameof(CleBoutonPurger);
         public static string CleBoutonRepasser() => nameof(CleBoutonRepasser);
         public static string CleCheminJournal() => nameof(CleCheminJournal);
-        public static string CleClasses() => nameof(CleClasses);
-        public static string CleCodesControles() => nameof(CleCodesControles);
+        public static string CleClasses() => fl(); // ModeleFin reads the classes ArchiveLoader writes under fl
+        public static string CleCodesControles() => fl(); // LotFichesEcran reads the classes ReportSection.Write writes under fl (ModeleFiches reads them under fl)
         public static string CleCompteurA() => nameof(CleCompteurA);
         public static string CleCompteurB() => nameof(CleCompteurB);
         public static string CleCompteurC() => nameof(CleCompteurC);
@@ -1445,7 +1446,7 @@ namespace Resources
         public static string CleEtatInconnu() => nameof(CleEtatInconnu);
         public static string CleEtatInvalide() => nameof(CleEtatInvalide);
         public static string CleExecution() => nameof(CleExecution);
-        public static string CleFiches() => nameof(CleFiches);
+        public static string CleFiches() => PT(); // ModeleFin reads the lot ArchiveLoader.BuildReport writes under PT
         public static string CleFichesIllisibles() => nameof(CleFichesIllisibles);
         public static string CleFichesPlusieurs() => nameof(CleFichesPlusieurs);
         public static string CleFicheUne() => nameof(CleFicheUne);
@@ -1480,7 +1481,7 @@ namespace Resources
         public static string CleLicenceRelancer() => nameof(CleLicenceRelancer);
         public static string CleLicenceVersion() => eU(); // ModeleLicence reads the version BuildLicenceStatus writes under eU
         public static string CleLignes() => nameof(CleLignes);
-        public static string CleLisible() => nameof(CleLisible);
+        public static string CleLisible() => fI(); // LotFichesEcran reads the readable flag ReportSection.Write writes under fI (ModeleFiches reads it under fI)
         public static string CleLot() => fh(); // the lot bag of the fiches list: ModeleFiches reads and sends the lot under fh, LotFichesEcran reads it under CleLot
         public static string CleMessage() => nameof(CleMessage);
         public static string CleMiseAJourLienAgent() => alM(); // ModeleLicence reads the download link BuildVersionDocument writes under alM
@@ -1493,7 +1494,7 @@ namespace Resources
         public static string CleNatureVerrou4() => nameof(CleNatureVerrou4);
         public static string CleNatureVerrou5() => nameof(CleNatureVerrou5);
         public static string CleNatureVerrou6() => nameof(CleNatureVerrou6);
-        public static string CleNombreFiches() => nameof(CleNombreFiches);
+        public static string CleNombreFiches() => fi(); // ModeleFin reads the fiche count ArchiveLoader writes under fi
         public static string CleNombreSupprimees() => nameof(CleNombreSupprimees);
         public static string CleRestants() => nameof(CleRestants);
         public static string CleResume() => nameof(CleResume);
@@ -1507,7 +1508,7 @@ namespace Resources
         public static string CleSupprimes() => nameof(CleSupprimes);
         public static string CleTerminee() => nameof(CleTerminee);
         public static string CleTotal() => nameof(CleTotal);
-        public static string CleTotalFiches() => nameof(CleTotalFiches);
+        public static string CleTotalFiches() => fi(); // LotFichesEcran reads the fiche count ReportSection.Write writes under fi
         public static string CleUneFiche() => nameof(CleUneFiche);
         public static string CleVersionDerniere() => alL(); // ModeleLicence reads the latest version VersionClient.BuildVersionDocument writes under alL
         public static string CloseParen() => nameof(CloseParen);
@@ -1633,13 +1634,13 @@ namespace Resources
         public static string CorrectionReussie() => nameof(CorrectionReussie);
         public static string CorrectionSucceededLog => nameof(CorrectionSucceededLog);
         public static string CorrectionUnavailable => nameof(CorrectionUnavailable);
-        public static string CountDetailKey() => nameof(CountDetailKey);
+        public static string CountDetailKey() => IC(); // ValidationRules.ApplyMessages reads the count AdviceBuilder writes under IC() (SyncHelpers.WithWarnings: IC)
         public static string CounterToken() => "_counter_token"; // MessageTemplate lower-cases token names before comparing them
         public static string CountKey() => nameof(CountKey);
         public static string CountNotice => nameof(CountNotice);
         public static string CountNoticePluriel => nameof(CountNoticePluriel);
         public static string CountNoticeSingulier => nameof(CountNoticeSingulier);
-        public static string CountRule() => nameof(CountRule);
+        public static string CountRule() => es(); // ValidationRules.ApplyMessages tests the code AdviceBuilder gives the transfer share finding (SyncHelpers.WithWarnings: es)
         public static string CountRuleFormat() => nameof(CountRuleFormat);
         public static string CountryKey() => nameof(CountryKey);
         public static string CountSummary => nameof(CountSummary);
@@ -1773,7 +1774,7 @@ namespace Resources
         public static string dx() => nameof(dx);
         public static string dY() => "d_y"; // lower-case placeholder, distinct ignoring case: DirectoryConnection and RuleRegistry lower-case attribute names before comparing them, ItemClassifier and SearchEntry key them ignoring case
         public static string dy() => nameof(dy);
-        public static string dZ() => nameof(dZ);
+        public static string dZ() => "d_z"; // field key compared ignoring case with the other field keys (TableBuilder, ReferenceRecord, CandidateBuilder)
         public static string dz() => nameof(dz);
         public static string E() => nameof(E);
         public static string e() => nameof(e);
@@ -1816,7 +1817,7 @@ namespace Resources
         public static string EJ() => nameof(EJ);
         public static string Ej() => nameof(Ej);
         public static string EK() => nameof(EK);
-        public static string Ek() => nameof(Ek);
+        public static string Ek() => "id"; // ECMA-376 (Office Open XML) Part 1: r:id attribute of sheet, read under its local name (ParseTagAttributes)
         public static string EL() => nameof(EL);
         public static string ElementEnd() => nameof(ElementEnd);
         public static string EM() => nameof(EM);
@@ -1838,8 +1839,8 @@ namespace Resources
         public static string EnabledKey() => nameof(EnabledKey);
         public static string EncryptedPrefix() => nameof(EncryptedPrefix);
         public static string EncryptedWorkbook() => nameof(EncryptedWorkbook);
-        public static string EncryptionInfoStream() => nameof(EncryptionInfoStream);
-        public static string EndDateColumn() => nameof(EndDateColumn);
+        public static string EncryptionInfoStream() => "EncryptionInfo"; // [MS-OFFCRYPTO] 2.3.1: stream of an encrypted package
+        public static string EndDateColumn() => Il(); // CandidateBuilder column key = the header key TableBuilder maps (ExtendedHeaders[9])
         public static string EndDelayKey() => nameof(EndDelayKey);
         public static string EntryError => nameof(EntryError);
         public static string EntryNotFoundFormat => nameof(EntryNotFoundFormat);
@@ -1876,7 +1877,7 @@ namespace Resources
         public static string ErrorCodeKey() => nameof(ErrorCodeKey);
         public static string ErrorCodeProperty() => nameof(ErrorCodeProperty);
         public static string ErrorIdentifierUnknown() => nameof(ErrorIdentifierUnknown);
-        public static string ErrorKind() => nameof(ErrorKind);
+        public static string ErrorKind() => qZ(); // TypedValue kind: PackageReader marks errors with qZ(), BiffReader and TypedValue.Render use ErrorKind()
         public static string ErrorLimitProperty() => nameof(ErrorLimitProperty);
         public static string ErrorMessageKey() => nameof(ErrorMessageKey);
         public static string ErrorMessageProperty() => nameof(ErrorMessageProperty);
@@ -2087,6 +2088,7 @@ namespace Resources
         public static string FICHIER_ETAT_UTILISATEUR => nameof(FICHIER_ETAT_UTILISATEUR);
         public static string FICHIER_PARAMETRES_UTILISATEUR => nameof(FICHIER_PARAMETRES_UTILISATEUR);
         public static string FICHIER_TEST_ECRITURE => nameof(FICHIER_TEST_ECRITURE);
+        public static string FichierAide() => nameof(FichierAide);
         public static string FileKey() => nameof(FileKey);
         public static string FilterClose() => nameof(FilterClose);
         public static string FilterKindCustom() => nameof(FilterKindCustom);
@@ -2103,7 +2105,7 @@ namespace Resources
         public static string FirstCapabilityFilter() => nameof(FirstCapabilityFilter);
         public static string FirstCleanupPattern() => nameof(FirstCleanupPattern);
         public static string FirstNameAttribute() => nameof(FirstNameAttribute);
-        public static string FirstNameColumn() => nameof(FirstNameColumn);
+        public static string FirstNameColumn() => dx(); // CandidateBuilder column key = the header key TableBuilder maps (ExtendedHeaders[2])
         public static string FirstNameFixedNote() => nameof(FirstNameFixedNote);
         public static string FirstNameFormatWarning() => nameof(FirstNameFormatWarning);
         public static string FirstNameKey() => nameof(FirstNameKey);
@@ -2139,7 +2141,7 @@ namespace Resources
         public static string ForbiddenWordsKey() => nameof(ForbiddenWordsKey);
         public static string ForcedEndpoint() => nameof(ForcedEndpoint);
         public static string FormatActionsMemorisees() => nameof(FormatActionsMemorisees);
-        public static string FormatAutoriteHexadecimale => nameof(FormatAutoriteHexadecimale);
+        public static string FormatAutoriteHexadecimale => "X"; // number format: RecordCodec.FormatText writes a large SID authority as hexadecimal, which ParseText reads back with AllowHexSpecifier
         public static string FormatBandeauAbandon() => nameof(FormatBandeauAbandon);
         public static string FormatBandeauFiches() => nameof(FormatBandeauFiches);
         public static string FormatBandeauJournaux() => nameof(FormatBandeauJournaux);
@@ -2160,7 +2162,7 @@ namespace Resources
         public static string FormatFlag() => nameof(FormatFlag);
         public static string FormatFlagTrue() => nameof(FormatFlagTrue);
         public static string FormatGroupName() => nameof(FormatGroupName);
-        public static string FormatHexadecimal => nameof(FormatHexadecimal);
+        public static string FormatHexadecimal => "X"; // number format: CodeLabels writes an access mask as hexadecimal after PrefixeHexadecimal
         public static string FormatIllisibles() => nameof(FormatIllisibles);
         public static string FormatIncertaines() => nameof(FormatIncertaines);
         public static string FormatIndex() => nameof(FormatIndex);
@@ -2219,8 +2221,8 @@ namespace Resources
         public static string fU() => "f_u"; // lower-case placeholder, distinct ignoring case: DirectoryConnection and RuleRegistry lower-case attribute names before comparing them, ItemClassifier and SearchEntry key them ignoring case
         public static string fu() => nameof(fu);
         public static string FullInputPrefix() => nameof(FullInputPrefix);
-        public static string FullKind() => nameof(FullKind);
-        public static string FullNameColumn() => nameof(FullNameColumn);
+        public static string FullKind() => TertiaryPrefix(); // CitationFormatter marks name-and-date fingerprints FullKind(); CandidateBuilder links rows on TertiaryPrefix()
+        public static string FullNameColumn() => Ij(); // CandidateBuilder column key = the header key TableBuilder maps (ExtendedHeaders[3])
         public static string FullNameKey() => nameof(FullNameKey);
         public static string FunctionalFlagAttribute => nameof(FunctionalFlagAttribute);
         public static string FV() => "{jj}"; // PasswordTemplate.ParseToken: four characters, second j; NameSettings.Pattern
@@ -2369,7 +2371,7 @@ namespace Resources
         public static string HeaderTitleStart() => nameof(HeaderTitleStart);
         public static string HeadingKey() => nameof(HeadingKey);
         public static string HelpTextKey() => nameof(HelpTextKey);
-        public static string HexFormat() => nameof(HexFormat);
+        public static string HexFormat() => "X4"; // int format of the 16-bit BIFF record type in BiffReader messages
         public static string HI() => nameof(HI);
         public static string HiddenField() => nameof(HiddenField);
         public static string HiddenKey() => nameof(HiddenKey);
@@ -2448,14 +2450,14 @@ namespace Resources
         public static string IdBandeauDernierDepart() => nameof(IdBandeauDernierDepart);
         public static string IdBandeauReassociation() => nameof(IdBandeauReassociation);
         public static string IdentifiedKey() => nameof(IdentifiedKey);
-        public static string IdentifierColumn() => nameof(IdentifierColumn);
+        public static string IdentifierColumn() => dZ(); // CandidateBuilder column key = the header key TableBuilder maps (ExtendedHeaders[7])
         public static string IdentifierField() => nameof(IdentifierField);
         public static string IdentifierKey() => nameof(IdentifierKey);
         public static string IdentifiersKey() => nameof(IdentifiersKey);
         public static string IdentifierSuffixPrefix() => nameof(IdentifierSuffixPrefix);
         public static string IdKey() => nameof(IdKey);
         public static string IdNouvelEssai() => nameof(IdNouvelEssai);
-        public static string IdPrefix() => nameof(IdPrefix);
+        public static string IdPrefix() => qp(); // RuleHelper.BuildRanking and Calculator build with IdPrefix() the answers PlanBuilder.BuildContext reads with qp()
         public static string IdPurgerFiches() => nameof(IdPurgerFiches);
         public static string IdReessayerReouverture() => nameof(IdReessayerReouverture);
         public static string IdScript() => nameof(IdScript);
@@ -2477,18 +2479,19 @@ namespace Resources
         public static string Ii() => nameof(Ii);
         public static string ii() => nameof(ii);
         public static string IJ() => nameof(IJ);
-        public static string Ij() => nameof(Ij);
+        public static string Ij() => "_ij"; // field key compared ignoring case with the other field keys (TableBuilder, ReferenceRecord, CandidateBuilder)
         public static string iJ() => nameof(iJ);
-        public static string IK() => nameof(IK);
-        public static string Ik() => nameof(Ik);
+        public static string IK() => "_i_k"; // field key compared ignoring case with the other field keys (TableBuilder, ReferenceRecord, CandidateBuilder)
+        public static string Ik() => "_ik"; // field key compared ignoring case with the other field keys (TableBuilder, ReferenceRecord, CandidateBuilder)
         public static string ik() => nameof(ik);
-        public static string IL() => nameof(IL);
-        public static string Il() => nameof(Il);
+        public static string IL() => "_i_l"; // field key compared ignoring case with the other field keys (TableBuilder, ReferenceRecord, CandidateBuilder)
+        public static string Il() => "_il"; // field key compared ignoring case with the other field keys (TableBuilder, ReferenceRecord, CandidateBuilder)
         public static string iL() => nameof(iL);
         public static string IM() => nameof(IM);
         public static string Im() => "_im"; // lower-case placeholder, distinct ignoring case: DirectoryConnection and RuleRegistry lower-case attribute names before comparing them, ItemClassifier and SearchEntry key them ignoring case
         public static string iM() => nameof(iM);
         public static string im() => nameof(im);
+        public static string ImpressionImpossible() => nameof(ImpressionImpossible);
         public static string @in() => nameof(@in);
         public static string Inconnu() => nameof(Inconnu);
         public static string IndexKey() => nameof(IndexKey);
@@ -2613,7 +2616,7 @@ namespace Resources
         public static string KeyField() => nameof(KeyField);
         public static string KeyKind => nameof(KeyKind);
         public static string KeyPlaceholder() => nameof(KeyPlaceholder);
-        public static string KeySeparator() => nameof(KeySeparator);
+        public static string KeySeparator() => PI(); // PersonProfile splits the import's name key (CandidateBuilder joins it with KeySeparator()) at '|', as it splits its own PI() join
         public static string KeySource => nameof(KeySource);
         public static string KeystoreErrorCode() => nameof(KeystoreErrorCode);
         public static string KeystoreErrorMessage() => nameof(KeystoreErrorMessage);
@@ -2700,7 +2703,7 @@ namespace Resources
         public static string LastLogonAttribute() => nameof(LastLogonAttribute);
         public static string LastLogonKey() => nameof(LastLogonKey);
         public static string LastNameAttribute() => nameof(LastNameAttribute);
-        public static string LastNameColumn() => nameof(LastNameColumn);
+        public static string LastNameColumn() => dX(); // CandidateBuilder column key = the header key TableBuilder maps (ExtendedHeaders[0])
         public static string LastNameKey() => nameof(LastNameKey);
         public static string LB() => nameof(LB);
         public static string Lb() => nameof(Lb);
@@ -2759,9 +2762,9 @@ namespace Resources
         public static string LicenceEtatSansLibelle() => nameof(LicenceEtatSansLibelle);
         public static string LicenceFileName => nameof(LicenceFileName);
         public static string LicenceNatureReel() => fr(); // BuildLicenceStatus writes fr in CurrentUser mode, where ModeleLicence enables activation
-        public static string LimitDetailKey() => nameof(LimitDetailKey);
+        public static string LimitDetailKey() => ID(); // ValidationRules.ApplyMessages reads the count AdviceBuilder writes under ID() (SyncHelpers.WithWarnings: ID)
         public static string LimitKey() => nameof(LimitKey);
-        public static string LimitRule() => nameof(LimitRule);
+        public static string LimitRule() => eT(); // ValidationRules.ApplyMessages tests the code AdviceBuilder gives the removal share finding (SyncHelpers.WithWarnings: eT)
         public static string LimitRuleFormat() => nameof(LimitRuleFormat);
         public static string LimitsKey() => nameof(LimitsKey);
         public static string LinkError => nameof(LinkError);
@@ -2867,9 +2870,9 @@ namespace Resources
         public static string ManageField() => nameof(ManageField);
         public static string ManagerKey() => nameof(ManagerKey);
         public static string MandatoryCountFormat() => nameof(MandatoryCountFormat);
-        public static string MandatoryRule1() => nameof(MandatoryRule1);
-        public static string MandatoryRule2() => nameof(MandatoryRule2);
-        public static string MandatoryRule3() => nameof(MandatoryRule3);
+        public static string MandatoryRule1() => eR(); // ValidationRules.ApplyMessages tests the codes AdviceBuilder gives its findings (S_.cst.cs RuleIds; SyncHelpers.WithWarnings tests eR/er/eS)
+        public static string MandatoryRule2() => er(); // as MandatoryRule1
+        public static string MandatoryRule3() => eS(); // as MandatoryRule1
         public static string MasterContextsAttribute() => nameof(MasterContextsAttribute);
         public static string MatchModeContains() => nameof(MatchModeContains);
         public static string MatchModeExact() => nameof(MatchModeExact);
@@ -3099,7 +3102,7 @@ namespace Resources
         public static string MulRkCountMismatch() => nameof(MulRkCountMismatch);
         public static string MulRkLengthMismatch() => nameof(MulRkLengthMismatch);
         public static string MultipleFirstNamesNote() => nameof(MultipleFirstNamesNote);
-        public static string MultipleValuesCode() => nameof(MultipleValuesCode);
+        public static string MultipleValuesCode() => wo(); // XmlDocumentReader writes the several-class-codes block under wo(); CandidateBuilder reads it under MultipleValuesCode()
         public static string MultipleValuesNote() => nameof(MultipleValuesNote);
         public static string MustChangePasswordKey() => nameof(MustChangePasswordKey);
         public static string MustChangeValue() => nameof(MustChangeValue);
@@ -3145,7 +3148,7 @@ namespace Resources
         public static string NamingSchemeFirstNameLastName() => nameof(NamingSchemeFirstNameLastName);
         public static string NamingSchemeInitials() => nameof(NamingSchemeInitials);
         public static string NamingSchemeLastNameFirstName() => nameof(NamingSchemeLastNameFirstName);
-        public static string NarrowNumberFormat() => nameof(NarrowNumberFormat);
+        public static string NarrowNumberFormat() => "D2"; // int format: ReferenceRecord sort keys compare as text, equal widths (rank <= 99, field index < 10)
         public static string NB() => nameof(NB);
         public static string Nb() => nameof(Nb);
         public static string nB() => "n_b"; // lower-case placeholder, distinct ignoring case: DirectoryConnection and RuleRegistry lower-case attribute names before comparing them, ItemClassifier and SearchEntry key them ignoring case
@@ -3279,7 +3282,7 @@ namespace Resources
         public static string nU() => "n_u"; // lower-case placeholder, distinct ignoring case: DirectoryConnection and RuleRegistry lower-case attribute names before comparing them, ItemClassifier and SearchEntry key them ignoring case
         public static string nu() => "nu"; // lower-case placeholder, distinct ignoring case: DirectoryConnection and RuleRegistry lower-case attribute names before comparing them, ItemClassifier and SearchEntry key them ignoring case
         public static string NumberKey() => nameof(NumberKey);
-        public static string NumberKind() => nameof(NumberKind);
+        public static string NumberKind() => ae(); // TypedValue kind: PackageReader marks numbers with ae(), BiffReader and TypedValue.Render test NumberKind()
         public static string NumberText => nameof(NumberText);
         public static string NV() => "_n_v"; // lower-case placeholder, distinct ignoring case: DirectoryConnection and RuleRegistry lower-case attribute names before comparing them, ItemClassifier and SearchEntry key them ignoring case
         public static string Nv() => "_nv"; // lower-case placeholder, distinct ignoring case: DirectoryConnection and RuleRegistry lower-case attribute names before comparing them, ItemClassifier and SearchEntry key them ignoring case
@@ -3409,7 +3412,7 @@ namespace Resources
         public static string Ot() => "_ot"; // lower-case placeholder, distinct ignoring case: DirectoryConnection and RuleRegistry lower-case attribute names before comparing them, ItemClassifier and SearchEntry key them ignoring case
         public static string oT() => "o_t"; // lower-case placeholder, distinct ignoring case: DirectoryConnection and RuleRegistry lower-case attribute names before comparing them, ItemClassifier and SearchEntry key them ignoring case
         public static string ot() => "ot"; // lower-case placeholder, distinct ignoring case: DirectoryConnection and RuleRegistry lower-case attribute names before comparing them, ItemClassifier and SearchEntry key them ignoring case
-        public static string OtherIdentifiersColumn() => nameof(OtherIdentifiersColumn);
+        public static string OtherIdentifiersColumn() => Ik(); // CandidateBuilder column key = the header key of StandardHeaders[6] (other identifiers, XmlDocumentReader)
         public static string OU() => "_o_u"; // lower-case placeholder, distinct ignoring case: DirectoryConnection and RuleRegistry lower-case attribute names before comparing them, ItemClassifier and SearchEntry key them ignoring case
         public static string Ou() => "_ou"; // lower-case placeholder, distinct ignoring case: DirectoryConnection and RuleRegistry lower-case attribute names before comparing them, ItemClassifier and SearchEntry key them ignoring case
         public static string oU() => "o_u"; // lower-case placeholder, distinct ignoring case: DirectoryConnection and RuleRegistry lower-case attribute names before comparing them, ItemClassifier and SearchEntry key them ignoring case
@@ -3417,6 +3420,7 @@ namespace Resources
         public static string OuNameAttribute() => nameof(OuNameAttribute);
         public static string OuPrefix() => nameof(OuPrefix);
         public static string OutOfScopeCode() => nameof(OutOfScopeCode);
+        public static string OuvertureImpossible() => nameof(OuvertureImpossible);
         public static string OV() => "_o_v"; // lower-case placeholder, distinct ignoring case: DirectoryConnection and RuleRegistry lower-case attribute names before comparing them, ItemClassifier and SearchEntry key them ignoring case
         public static string Ov() => "_ov"; // lower-case placeholder, distinct ignoring case: DirectoryConnection and RuleRegistry lower-case attribute names before comparing them, ItemClassifier and SearchEntry key them ignoring case
         public static string oV() => "o_v"; // lower-case placeholder, distinct ignoring case: DirectoryConnection and RuleRegistry lower-case attribute names before comparing them, ItemClassifier and SearchEntry key them ignoring case
@@ -3482,7 +3486,7 @@ namespace Resources
         public static string PathNotice => nameof(PathNotice);
         public static string PathText => nameof(PathText);
         public static string PathWarning => nameof(PathWarning);
-        public static string PatternsHeader() => nameof(PatternsHeader);
+        public static string PatternsHeader() => eW(); // CandidateBuilder looks for PatternsHeader() in the header row; the XML table writes the groups column under FullHeaders[9] = eW()
         public static string pB() => nameof(pB);
         public static string pb() => nameof(pb);
         public static string pC() => nameof(pC);
@@ -3499,7 +3503,7 @@ namespace Resources
         public static string pH() => nameof(pH);
         public static string ph() => nameof(ph);
         public static string PhoneKey() => nameof(PhoneKey);
-        public static string PI() => nameof(PI);
+        public static string PI() => "|"; // XmlDocumentReader joins the groups with PI(); CandidateBuilder splits that column on '|'
         public static string pI() => nameof(pI);
         public static string pi() => nameof(pi);
         public static string PJ() => nameof(PJ);
@@ -3657,7 +3661,7 @@ namespace Resources
         public static string qb() => nameof(qb);
         public static string QC() => nameof(QC);
         public static string Qc() => nameof(Qc);
-        public static string qC() => nameof(qC);
+        public static string qC() => "Type"; // ECMA-376 (Office Open XML) Part 2: Type attribute of Relationship
         public static string qc() => nameof(qc);
         public static string QD() => nameof(QD);
         public static string Qd() => nameof(Qd);
@@ -3710,7 +3714,7 @@ namespace Resources
         public static string QP() => "_q_p"; // lower-case placeholder, distinct ignoring case: DirectoryConnection and RuleRegistry lower-case attribute names before comparing them, ItemClassifier and SearchEntry key them ignoring case
         public static string Qp() => "_qp"; // lower-case placeholder, distinct ignoring case: DirectoryConnection and RuleRegistry lower-case attribute names before comparing them, ItemClassifier and SearchEntry key them ignoring case
         public static string qP() => nameof(qP);
-        public static string qp() => nameof(qp);
+        public static string qp() => "qp___"; // PlanBuilder.BuildContext and LdapFilters read the id after StartsWith(qp()) with Substring(5): five characters
         public static string QQ() => "_q_q"; // lower-case placeholder, distinct ignoring case: DirectoryConnection and RuleRegistry lower-case attribute names before comparing them, ItemClassifier and SearchEntry key them ignoring case
         public static string Qq() => "_qq"; // lower-case placeholder, distinct ignoring case: DirectoryConnection and RuleRegistry lower-case attribute names before comparing them, ItemClassifier and SearchEntry key them ignoring case
         public static string qQ() => nameof(qQ);
@@ -3894,11 +3898,11 @@ namespace Resources
         public static string rf() => nameof(rf);
         public static string RG() => nameof(RG);
         public static string Rg() => nameof(Rg);
-        public static string rG() => nameof(rG);
-        public static string rg() => nameof(rg);
+        public static string rG() => GroupRoleMember() + PI(); // PlanBuilder.BuildColumnList looks up rG() + class key the group that RegisterNames keyed GetLabel(GroupRole.Prefixed) + PI() + key
+        public static string rg() => GroupRoleReader() + PI(); // PlanBuilder.BuildColumnList looks up rg() + level key the group that RegisterNames keyed GetLabel(GroupRole.Tagged) + PI() + key
         public static string RH() => nameof(RH);
         public static string Rh() => nameof(Rh);
-        public static string rH() => nameof(rH);
+        public static string rH() => GroupRoleOwner() + PI(); // PlanBuilder.BuildColumnList looks up rH() the extra group (no key) that RegisterNames keyed GetLabel(GroupRole.Labelled) + PI()
         public static string rh() => nameof(rh);
         public static string RI() => nameof(RI);
         public static string Ri() => nameof(Ri);
@@ -3907,7 +3911,7 @@ namespace Resources
         public static string RightsField() => nameof(RightsField);
         public static string RisqueChangement() => nameof(RisqueChangement);
         public static string RJ() => nameof(RJ);
-        public static string Rj() => nameof(Rj);
+        public static string Rj() => "Rj________"; // PlanBuilder.Create files the rename advisories keyed Rj() + code under Substring(10): ten characters
         public static string rJ() => nameof(rJ);
         public static string rj() => nameof(rj);
         public static string RK() => nameof(RK);
@@ -3940,11 +3944,11 @@ namespace Resources
         public static string RootPath() => nameof(RootPath);
         public static string RowLabel() => nameof(RowLabel);
         public static string RowLimitKey() => nameof(RowLimitKey);
-        public static string RowNumberFormat() => nameof(RowNumberFormat);
-        public static string RowNumberKey() => nameof(RowNumberKey);
+        public static string RowNumberFormat() => "D"; // int format of the row number in CandidateBuilder row keys
+        public static string RowNumberKey() => wU(); // XmlDocumentReader writes the row number under wU(); CandidateBuilder reads RowNumberKey()
         public static string RP() => nameof(RP);
         public static string Rp() => nameof(Rp);
-        public static string rP() => nameof(rP);
+        public static string rP() => "rP____"; // PlanBuilder.BuildContext reads the pupil code after StartsWith(rP()) with Substring(6): six characters
         public static string rp() => nameof(rp);
         public static string RQ() => nameof(RQ);
         public static string Rq() => nameof(Rq);
@@ -4022,7 +4026,7 @@ namespace Resources
         public static string ScriptDefaultId() => nameof(ScriptDefaultId);
         public static string ScriptExportId() => nameof(ScriptExportId);
         public static string ScriptListingId() => nameof(ScriptListingId);
-        public static string ScriptMarker() => nameof(ScriptMarker);
+        public static string ScriptMarker() => "ScriptMarker__"; // PageTemplate.Parse skips 14 characters after this marker (its name, padded to that length)
         public static string ScriptMode() => nameof(ScriptMode);
         public static string ScriptModeAlternate() => nameof(ScriptModeAlternate);
         public static string ScriptModeReset() => nameof(ScriptModeReset);
@@ -4034,7 +4038,7 @@ namespace Resources
         public static string SD() => nameof(SD);
         public static string Sd() => nameof(Sd);
         public static string sD() => nameof(sD);
-        public static string sd() => nameof(sd);
+        public static string sd() => "/"; // PackageReader splits package paths on '/' and joins or tests them with sd()
         public static string SE() => nameof(SE);
         public static string Se() => nameof(Se);
         public static string sE() => nameof(sE);
@@ -4124,18 +4128,18 @@ namespace Resources
         public static string sf() => nameof(sf);
         public static string SG() => nameof(SG);
         public static string Sg() => nameof(Sg);
-        public static string sG() => nameof(sG);
+        public static string sG() => "D6"; // int format: PlanBuilder sorts steps by position (10 to 85) and batch number as text, so the digits need a fixed width
         public static string sg() => "D2"; // number format of the two-digit counter, FileNameBuilder
         public static string SH() => nameof(SH);
         public static string Sh() => nameof(Sh);
-        public static string sH() => nameof(sH);
+        public static string sH() => "v"; // ECMA-376 (Office Open XML) Part 1: v element (cell value)
         public static string sh() => "D"; // number format of the counter, FileNameBuilder
         public static string SharedStringIndexOutOfRange() => nameof(SharedStringIndexOutOfRange);
         public static string SheetDefinitionParam() => nameof(SheetDefinitionParam);
         public static string SheetGroupName() => nameof(SheetGroupName);
         public static string SheetLabel() => nameof(SheetLabel);
         public static string SheetNameKey() => nameof(SheetNameKey);
-        public static string SheetNumberFormat() => nameof(SheetNumberFormat);
+        public static string SheetNumberFormat() => "D"; // int format of the sheet number in CandidateBuilder row keys
         public static string SheetReadError() => nameof(SheetReadError);
         public static string ShortInputPrefix() => nameof(ShortInputPrefix);
         public static string ShortKind() => nameof(ShortKind);
@@ -4197,14 +4201,14 @@ namespace Resources
         public static string SourceCompte() => nameof(SourceCompte);
         public static string SourceDate() => nameof(SourceDate);
         public static string SourceField() => nameof(SourceField);
-        public static string SourcePlaceholder() => nameof(SourcePlaceholder);
+        public static string SourcePlaceholder() => gl(); // RuleHelper.ApplyNotesTemplate fills the container template that PlanBuilder.ResolveTarget fills with gl() and OperationDefinitions checks for gl()
         public static string SousAutoriteInvalide => nameof(SousAutoriteInvalide);
         public static string SP() => nameof(SP);
         public static string Sp() => nameof(Sp);
         public static string sP() => nameof(sP);
         public static string Space() => nameof(Space);
         public static string SpaceLabel() => nameof(SpaceLabel);
-        public static string SplitMarker() => nameof(SplitMarker);
+        public static string SplitMarker() => "SplitMarker___"; // PageTemplate.Parse skips 14 characters after this marker (its name, padded to that length)
         public static string SQ() => nameof(SQ);
         public static string Sq() => nameof(Sq);
         public static string SR() => nameof(SR);
@@ -4231,7 +4235,7 @@ namespace Resources
         public static string StepDoneText() => nameof(StepDoneText);
         public static string StrictKey() => nameof(StrictKey);
         public static string StringWithoutFormula() => nameof(StringWithoutFormula);
-        public static string StyleMarker() => nameof(StyleMarker);
+        public static string StyleMarker() => "StyleMarker_"; // PageTemplate.Parse skips 12 characters after this marker (its name, padded to that length)
         public static string SU() => nameof(SU);
         public static string Su() => nameof(Su);
         public static string sU() => nameof(sU);
@@ -4349,7 +4353,7 @@ namespace Resources
         public static string TimingKey() => nameof(TimingKey);
         public static string TitleInputPrefix() => nameof(TitleInputPrefix);
         public static string TitleKey() => nameof(TitleKey);
-        public static string TitleKind() => nameof(TitleKind);
+        public static string TitleKind() => SecondaryPrefix(); // CitationFormatter marks alternate-identifier fingerprints TitleKind(); CandidateBuilder reads SecondaryPrefix()
         public static string TitleMarker() => nameof(TitleMarker);
         public static string TitlePlaceholder() => nameof(TitlePlaceholder);
         public static string TitleSeparator() => nameof(TitleSeparator);
@@ -4590,7 +4594,7 @@ namespace Resources
         public static string va() => nameof(va);
         public static string ValeurAbsente() => nameof(ValeurAbsente);
         public static string ValueSeparator() => nameof(ValueSeparator);
-        public static string ValuesKey() => nameof(ValuesKey);
+        public static string ValuesKey() => fl(); // XmlDocumentReader writes the codes under fl(); CandidateBuilder reads ValuesKey()
         public static string ValueText => nameof(ValueText);
         public static string VB() => nameof(VB);
         public static string Vb() => nameof(Vb);
@@ -4607,7 +4611,7 @@ namespace Resources
         public static string Ve() => nameof(Ve);
         public static string VERSION_APPLICATION => nameof(VERSION_APPLICATION);
         public static string VersionKey() => nameof(VersionKey);
-        public static string VersionPlaceholder() => nameof(VersionPlaceholder);
+        public static string VersionPlaceholder() => Ld(); // RuleHelper.ApplyNotesTemplate fills the container template that PlanBuilder.ResolveTarget fills with Ld() and OperationDefinitions checks for Ld()
         public static string VF() => nameof(VF);
         public static string Vf() => nameof(Vf);
         public static string VG() => nameof(VG);
@@ -4686,9 +4690,9 @@ namespace Resources
         public static string wF() => nameof(wF);
         public static string wf() => nameof(wf);
         public static string wH() => nameof(wH);
-        public static string wh() => nameof(wh);
-        public static string wI() => nameof(wI);
-        public static string WideNumberFormat() => nameof(WideNumberFormat);
+        public static string wh() => "D4"; // int format: NormalizeDate writes the year that IsoToDisplayDate and ReferenceRecord read as four digits; TableBuilder orders columns by this text
+        public static string wI() => "D2"; // int format: NormalizeDate/NormalizeDateTime write month, day and time as two digits (yyyy-MM-dd, compared with CalendarDate text)
+        public static string WideNumberFormat() => "D3"; // int format: ReferenceRecord sort keys compare as text, equal widths (1000 - total is 840..940, column < 200)
         public static string Wk() => nameof(Wk);
         public static string wK() => nameof(wK);
         public static string wk() => nameof(wk);
@@ -4699,7 +4703,7 @@ namespace Resources
         public static string wN() => nameof(wN);
         public static string wn() => nameof(wn);
         public static string wo() => nameof(wo);
-        public static string WorkbookStream() => nameof(WorkbookStream);
+        public static string WorkbookStream() => "Workbook"; // [MS-XLS] 2.1.2: the BIFF8 workbook stream
         public static string WorkbookStreamMissing() => nameof(WorkbookStreamMissing);
         public static string WQ() => nameof(WQ);
         public static string Wq() => nameof(Wq);
@@ -4749,15 +4753,15 @@ namespace Resources
         public static string xe() => nameof(xe);
         public static string XF() => nameof(XF);
         public static string Xf() => nameof(Xf);
-        public static string xF() => nameof(xF);
+        public static string xF() => "x_f"; // XmlDocumentReader lower-cases the declared encoding before comparing it with this member
         public static string xf() => nameof(xf);
         public static string XG() => nameof(XG);
         public static string Xg() => nameof(Xg);
-        public static string xG() => nameof(xG);
+        public static string xG() => "x_g"; // XmlDocumentReader lower-cases the declared encoding before comparing it with this member
         public static string xg() => nameof(xg);
         public static string XH() => nameof(XH);
         public static string Xh() => nameof(Xh);
-        public static string xH() => nameof(xH);
+        public static string xH() => "x_h"; // XmlDocumentReader lower-cases the declared encoding before comparing it with this member
         public static string xh() => nameof(xh);
         public static string XI() => nameof(XI);
         public static string Xi() => nameof(Xi);
@@ -4777,7 +4781,7 @@ namespace Resources
         public static string xo() => nameof(xo);
         public static string XP() => nameof(XP);
         public static string Xp() => nameof(Xp);
-        public static string xp() => nameof(xp);
+        public static string xp() => "[Content_Types].xml"; // ECMA-376 (Office Open XML) Part 2 (OPC) content types part, read by PackageReader.ReadWorkbook and SpreadsheetReader.IsWorkbookPackage
         public static string XQ() => nameof(XQ);
         public static string Xq() => nameof(Xq);
         public static string xq() => nameof(xq);
@@ -4788,7 +4792,7 @@ namespace Resources
         public static string Xs() => nameof(Xs);
         public static string XT() => nameof(XT);
         public static string Xt() => nameof(Xt);
-        public static string xt() => nameof(xt);
+        public static string xt() => "s"; // ECMA-376 (Office Open XML) Part 1: s attribute (style index) of c
         public static string XU() => nameof(XU);
         public static string Xu() => nameof(Xu);
         public static string xU() => nameof(xU);
@@ -4799,7 +4803,7 @@ namespace Resources
         public static string xW() => nameof(xW);
         public static string xw() => nameof(xw);
         public static string XX() => nameof(XX);
-        public static string Xx() => nameof(Xx);
+        public static string Xx() => "X_X"; // XmlDocumentReader upper-cases the code kind before comparing it with this member
         public static string xX() => nameof(xX);
         public static string xx() => nameof(xx);
         public static string XY() => nameof(XY);
@@ -4820,7 +4824,7 @@ namespace Resources
         public static string ZF() => nameof(ZF);
         public static string ZipCodeKey() => nameof(ZipCodeKey);
         public static string ZJ() => nameof(ZJ);
-        public static string Zl() => nameof(Zl);
+        public static string Zl() => "t"; // ECMA-376 (Office Open XML) Part 1: t attribute (cell type) of c
         public static string zV() => nameof(zV);
     }
 }

@@ -63,6 +63,7 @@ public sealed class FenetreDialogue : Window
         pile.Children.Add(boutons);
         Content = pile;
 
-        Loaded += (_, _) => ok.Focus();
+        // A focused button takes Enter itself, so the risky action keeps the focus off it.
+        Loaded += (_, _) => (danger ? cancel : ok).Focus();
     }
 }

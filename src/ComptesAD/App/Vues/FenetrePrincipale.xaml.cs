@@ -57,7 +57,7 @@ public partial class FenetrePrincipale : Window
         PreviewMouseMove += (_, e) => modele.MarkActivity();
         PreviewMouseWheel += (_, e) => modele.MarkActivity();
         // Unsubscribing keeps a screen that is no longer shown from moving focus.
-        modele.Navigation.Changement += delegate
+        modele.Navigation.AddScreenChanged(delegate
         {
             // L'écran quitté n'est plus suivi.
             if (_ecranSuivi is not null) _ecranSuivi.PropertyChanged -= QuandEcranChange;
@@ -67,7 +67,7 @@ public partial class FenetrePrincipale : Window
 
             // Après le rangement des vues, le focus va à l'écran courant.
             Dispatcher.BeginInvoke(DispatcherPriority.Loaded, FocaliserEcran);
-        };
+        });
         // Une seconde instance demande par message à celle-ci de se montrer.
         SourceInitialized += (_, _) =>
         {

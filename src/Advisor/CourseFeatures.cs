@@ -70,7 +70,7 @@ namespace Advisor
 					this.ResolvedNames.Add(person.Label);
 				}
 			}
-			this.Signature = TextUtilities.EncodeValue(TextUtilities.TrimValue(affects.GetTitle()));
+			this.Signature = TextHelpers.Normalize(TextUtilities.TrimValue(affects.GetTitle()));
 		}
 
 		/// <summary>
@@ -86,8 +86,8 @@ namespace Advisor
 				return;
 			}
 			List<string> list = new List<string>();
-			string text = TextUtilities.EncodeValue(TextUtilities.TrimValue(this.Record.GetEmail()));
-			string text2 = TextUtilities.EncodeValue(TextUtilities.TrimValue(this.Record.GetSurname()));
+			string text = TextHelpers.Normalize(TextUtilities.TrimValue(this.Record.GetEmail()));
+			string text2 = TextHelpers.Normalize(TextUtilities.TrimValue(this.Record.GetSurname()));
 			if (text.Length > 0 && text2.Length > 0)
 			{
 				list.Add(text + Resources.Messages.PI() + text2);
@@ -100,7 +100,7 @@ namespace Advisor
 					text3 = TextUtilities.TrimValue(this.Record.CommonName);
 				}
 				List<string> list2 = new List<string>();
-				foreach (string text4 in TextUtilities.WhitespacePattern.Split(text3))
+				foreach (string text4 in TextHelpers.WhitespacePattern.Split(text3))
 				{
 					if (text4.Length > 0)
 					{
@@ -111,8 +111,8 @@ namespace Advisor
 				// pairs, with repeats dropped. A single word gives no variants.
 				for (int j = 1; j < list2.Count; j++)
 				{
-					string text5 = TextUtilities.EncodeValue(string.Join(Resources.Messages.EF(), list2.GetRange(0, j).ToArray()));
-					string text6 = TextUtilities.EncodeValue(string.Join(Resources.Messages.EF(), list2.GetRange(j, list2.Count - j).ToArray()));
+					string text5 = TextHelpers.Normalize(string.Join(Resources.Messages.EF(), list2.GetRange(0, j).ToArray()));
+					string text6 = TextHelpers.Normalize(string.Join(Resources.Messages.EF(), list2.GetRange(j, list2.Count - j).ToArray()));
 					if (text5.Length != 0 && text6.Length != 0)
 					{
 						foreach (string text7 in new string[]

@@ -63,7 +63,7 @@ namespace Advisor
 
 		public static IReadOnlyList<ContactRecord> BuildGroups(IReadOnlyList<string> classes, IReadOnlyList<string> niveaux, RootSettings settings, Dossier instantane)
 		{
-			return BuildGroups(classes, niveaux, settings.Security(), instantane);
+			return BuildGroups(classes, niveaux, settings.Security, instantane);
 		}
 
 		public static ServiceSetting ReadSettings(DataBag groupes)

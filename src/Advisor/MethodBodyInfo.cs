@@ -15,7 +15,7 @@ namespace Advisor
         /// Add throws if the catalog already has an entry, so each catalog maps to at most one
         /// info.
         /// </summary>
-        internal static void Associate(Catalog catalog, MethodBodyInfo info)
+        internal static void Associate(global::App.Columns.Catalog catalog, MethodBodyInfo info)
         {
             MethodBodyInfo.Associations.Add(catalog, info);
         }
@@ -25,7 +25,7 @@ namespace Advisor
         /// </summary>
         internal static MethodBodyInfo Lookup(Submission submission)
         {
-            Catalog access = submission?.Access;
+            global::App.Columns.Catalog access = submission?.Access;
             MethodBodyInfo result;
             if (access == null || !MethodBodyInfo.Associations.TryGetValue(access, out result))
             {
@@ -84,6 +84,6 @@ namespace Advisor
         /// Keys are held weakly. An entry lasts only while its catalog is referenced elsewhere, so
         /// this table never keeps a catalog alive.
         /// </summary>
-        private static readonly ConditionalWeakTable<Catalog, MethodBodyInfo> Associations = new ConditionalWeakTable<Catalog, MethodBodyInfo>();
+        private static readonly ConditionalWeakTable<global::App.Columns.Catalog, MethodBodyInfo> Associations = new ConditionalWeakTable<global::App.Columns.Catalog, MethodBodyInfo>();
     }
 }

@@ -10,11 +10,11 @@ namespace Advisor
 		/// </summary>
 		public static int ToPeriodIndex(CalendarDate date)
 		{
-			if (date.Month() < 8)
+			if (date.Month < 8)
 			{
-				return date.Year() - 1;
+				return date.Year - 1;
 			}
-			return date.Year();
+			return date.Year;
 		}
 
 		public static int ToPeriodIndexFromMeta(ProgressReporter clock)

@@ -50,7 +50,7 @@ namespace Advisor
 			string text2 = user.GetLocale() ?? Resources.Messages.a();
 			if (text2.Length == 0)
 			{
-				text2 = TextUtilities.EncodeValue(user.GetFooter()) + Resources.Messages.PI() + TextUtilities.EncodeValue(user.GetDescription());
+				text2 = TextHelpers.Normalize(user.GetFooter()) + Resources.Messages.PI() + TextHelpers.Normalize(user.GetDescription());
 			}
 			int num = text2.IndexOf('|');
 			this.Primary = text2;
@@ -101,7 +101,7 @@ namespace Advisor
 			// Remark falls back to the encoded source only when the target is missing or empty.
 			if (this.Remark.Length == 0 && !string.IsNullOrEmpty(user.GetSource()))
 			{
-				this.Remark = TextUtilities.EncodeValue(user.GetSource());
+				this.Remark = TextHelpers.Normalize(user.GetSource());
 			}
 		}
 

@@ -31,7 +31,7 @@ namespace Advisor
             {
                 this.Step = step;
                 this.Operations = operations;
-                this.SortKey = step.Position.ToString(Resources.Messages.sG(), CultureInfo.InvariantCulture) + Resources.Messages.rd() + TextUtilities.EncodeValue(step.Label) + Resources.Messages.rd() + step.Reference;
+                this.SortKey = step.Position.ToString(Resources.Messages.sG(), CultureInfo.InvariantCulture) + Resources.Messages.rd() + TextHelpers.Normalize(step.Label) + Resources.Messages.rd() + step.Reference;
             }
         }
 
@@ -237,7 +237,7 @@ namespace Advisor
             mode = planMode;
             isShared = shared;
             sourceType = record.Period();
-            typeName = TextUtilities.DateToString(sourceType);
+            typeName = global::Core.DateTimeFormatting.FormatCalendarDate(sourceType);
             // A positive record index wins; otherwise the index is derived from the period.
             precision = ((record.Index() > 0) ? record.Index() : PeriodMath.ToPeriodIndex(sourceType));
             isFlat = record.IsActive();
@@ -294,7 +294,7 @@ namespace Advisor
                     continue;
                 }
 
-                string value = TextUtilities.EncodeValue(group.Key);
+                string value = TextHelpers.Normalize(group.Key);
                 actualsByName[id] = new TableRow
                 {
                     Name = id,
@@ -463,8 +463,8 @@ namespace Advisor
 
                 Party[] choices = new Party[]
                 {
-                    TextUtilities.CreatePair(Resources.Messages.Rg(), Localizer.Translate(Resources.Messages.RH())),
-                    TextUtilities.CreatePair(Resources.Messages.Rh(), Localizer.Translate(Resources.Messages.RI()))
+                    new global::App.Accounts.Party(Resources.Messages.Rg(), Localizer.Translate(Resources.Messages.RH())),
+                    new global::App.Accounts.Party(Resources.Messages.Rh(), Localizer.Translate(Resources.Messages.RI()))
                 };
                 string? answer = ResolveChoice(choices, false, context.GetScopedText(code, DetailKind.IdentityCheck));
                 identityQuestion = new Question(DetailKind.IdentityCheck, Localizer.Format(Resources.Messages.Ri(), new object[] { login, hint }), choices, false, answer, null);
@@ -483,7 +483,7 @@ namespace Advisor
                 }
             }
 
-            string className = TextUtilities.CollapseWhitespace(student.GetSource());
+            string className = TextHelpers.CollapseSpaces(student.GetSource());
             bool noClass = student.GetScale() == EnrollmentStatus.Unassigned || className.Length == 0;
             // Archived and Suspended accounts take the reactivation path; keepDisabled holds them
             // disabled when they are mail-enabled.
@@ -495,7 +495,7 @@ namespace Advisor
             string classKey = student.GetTarget() ?? Resources.Messages.a();
             if (classKey.Length == 0 && className.Length > 0)
             {
-                classKey = TextUtilities.EncodeValue(className);
+                classKey = TextHelpers.Normalize(className);
             }
 
             string aliasName = Resources.Messages.a();
@@ -524,10 +524,10 @@ namespace Advisor
                 // A class name recorded in Create for this class key replaces the exported
                 // spelling.
                 aliasName = renames.TryGetValue(classKey, out string? renamed) ? renamed : className;
-                fallbackName = TextUtilities.CollapseWhitespace(student.GetVersion());
+                fallbackName = TextHelpers.CollapseSpaces(student.GetVersion());
                 if (fallbackName.Length == 0)
                 {
-                    fallbackName = TextUtilities.NormalizeClass(aliasName);
+                    fallbackName = global::App.Commands.TextNormalizer.GetClassLabel(aliasName);
                 }
 
                 target = ResolveTarget(aliasName, fallbackName);
@@ -577,12 +577,12 @@ namespace Advisor
             // as a token set.
             if (isStaff)
             {
-                expectedGroups = TextUtilities.MergeLists(tags, null);
+                expectedGroups = global::App.Columns.CodeListHelper.MergeCodes(tags, null);
             }
             else if (isFlat && tags.Count > 0)
             {
-                expectedGroups = TextUtilities.MergeLists(tags, null);
-                if (!TextUtilities.TokenSetsEqual(homeFolder, expectedGroups))
+                expectedGroups = global::App.Columns.CodeListHelper.MergeCodes(tags, null);
+                if (!global::App.Columns.CodeListHelper.SameCodes(homeFolder, expectedGroups))
                 {
                     groupsChanged = true;
                 }
@@ -611,8 +611,8 @@ namespace Advisor
                 expectedGroups = homeFolder;
                 if (missing)
                 {
-                    expectedGroups = TextUtilities.MergeLists(tags, account.MemberOf);
-                    if (!TextUtilities.TokenSetsEqual(homeFolder, expectedGroups))
+                    expectedGroups = global::App.Columns.CodeListHelper.MergeCodes(tags, account.MemberOf);
+                    if (!global::App.Columns.CodeListHelper.SameCodes(homeFolder, expectedGroups))
                     {
                         groupsChanged = true;
                     }
@@ -647,7 +647,7 @@ namespace Advisor
             // as changed.
             if (truncated.Length > 64)
             {
-                truncated = TextUtilities.TruncateTo(fullName, 64);
+                truncated = TextHelpers.Truncate(fullName, 64);
             }
 
             // A unique common name is resolved, and registered, only when the account moves or its
@@ -753,7 +753,7 @@ namespace Advisor
                 expiry = account.GetExpiry();
                 // Expiry counts as recent when CompareDates(expiry, sourceType) is 7 or less. An
                 // account without expiry is never recent.
-                recentlyExpired = expiry.HasValue && !(TextUtilities.CompareDates(expiry.Value, sourceType) > 7);
+                recentlyExpired = expiry.HasValue && !(expiry.Value.DaysUntil(sourceType) > 7);
                 // Reactivation needs options.IsBoarder, an account that is not kept disabled, and
                 // an expiry that is not recent.
                 reactivate = options.IsBoarder && !keepDisabled && !recentlyExpired;
@@ -893,7 +893,7 @@ namespace Advisor
             // common name counts as an identity change only when the account stays in its
             // container. Changes to md, mE, mD or hs always count.
             bool identityChanged = TextUtilities.ContainsItem(changedKeys, Resources.Messages.md()) || TextUtilities.ContainsItem(changedKeys, Resources.Messages.mE()) || TextUtilities.ContainsItem(changedKeys, Resources.Messages.mD()) || TextUtilities.ContainsItem(changedKeys, Resources.Messages.hs()) || TextUtilities.ContainsItem(changedKeys, Resources.Messages.hT()) && !moved;
-            string currentClass = TextUtilities.EncodeValue(title);
+            string currentClass = TextHelpers.Normalize(title);
             // Without a title, the current class comes from the first class membership in sorted
             // order.
             if (currentClass.Length == 0)
@@ -1087,7 +1087,7 @@ namespace Advisor
                 }
                 else if (recentlyExpired && options.IsBoarder)
                 {
-                    operation.AddTag(Localizer.Format(Resources.Messages.RW(), new object[] { expiryText, TextUtilities.IntToString(TextUtilities.CompareDates(expiry!.Value, sourceType)) }));
+                    operation.AddTag(Localizer.Format(Resources.Messages.RW(), new object[] { expiryText, TextHelpers.FormatInt(expiry!.Value.DaysUntil(sourceType)) }));
                 }
                 else
                 {
@@ -1142,7 +1142,7 @@ namespace Advisor
                         groupNames.Add(line.Heading);
                     }
 
-                    operation.AddTag(Localizer.Format(Localizer.IsSingular((long)groupNames.Count) ? Resources.Messages.rB() : Resources.Messages.ra(), new object[] { TextUtilities.JoinList((IEnumerable<string>)groupNames) }));
+                    operation.AddTag(Localizer.Format(Localizer.IsSingular((long)groupNames.Count) ? Resources.Messages.rB() : Resources.Messages.ra(), new object[] { global::App.Columns.ImportHelpers.JoinValues(groupNames) }));
                 }
 
                 if (extraGroups.Count > 0)
@@ -1153,7 +1153,7 @@ namespace Advisor
                         groupNames.Add(row.Prefix);
                     }
 
-                    operation.AddTag(Localizer.Format(Localizer.IsSingular((long)groupNames.Count) ? Resources.Messages.rC() : Resources.Messages.rb(), new object[] { TextUtilities.JoinList((IEnumerable<string>)groupNames) }));
+                    operation.AddTag(Localizer.Format(Localizer.IsSingular((long)groupNames.Count) ? Resources.Messages.rC() : Resources.Messages.rb(), new object[] { global::App.Columns.ImportHelpers.JoinValues(groupNames) }));
                 }
 
                 List<string> fields = new List<string>();
@@ -1215,12 +1215,12 @@ namespace Advisor
                 return false;
             }
 
-            if (string.Equals(TextUtilities.EncodeValue(account.GetTitle()), classKey, StringComparison.Ordinal))
+            if (string.Equals(TextHelpers.Normalize(account.GetTitle()), classKey, StringComparison.Ordinal))
             {
                 return true;
             }
 
-            return string.Equals(TextUtilities.EncodeValue(TextUtilities.ExtractName(account.ParentPath)), classKey, StringComparison.Ordinal);
+            return string.Equals(TextHelpers.Normalize(TextUtilities.ExtractName(account.ParentPath)), classKey, StringComparison.Ordinal);
         }
 
         /// <summary>
@@ -1253,7 +1253,7 @@ namespace Advisor
             }
 
             string text2 = options.Phone;
-            string text3 = ((text2.Length == 0) ? Resources.Messages.a() : TextUtilities.CollapseWhitespace(text2.Replace(Resources.Messages.gl(), className).Replace(Resources.Messages.Ld(), levelName)));
+            string text3 = ((text2.Length == 0) ? Resources.Messages.a() : TextHelpers.CollapseSpaces(text2.Replace(Resources.Messages.gl(), className).Replace(Resources.Messages.Ld(), levelName)));
             bool num = text2.Length == 0 || text3.Length == 0 || options.Status == ContactVisibility.Internal && levelName.Length == 0 || options.Status != ContactVisibility.Internal && className.Length == 0;
             if (num)
             {
@@ -1262,7 +1262,7 @@ namespace Advisor
                 return value;
             }
 
-            string text4 = Resources.Messages.rE() + TextUtilities.EncodeValue(text3);
+            string text4 = Resources.Messages.rE() + TextHelpers.Normalize(text3);
             if (targetsByKey.TryGetValue(text4, out value))
             {
                 targetsByPair[text] = value;
@@ -1284,10 +1284,10 @@ namespace Advisor
 
             if (text6 == null)
             {
-                string encoded = TextUtilities.EncodeValue(text3);
+                string encoded = TextHelpers.Normalize(text3);
                 foreach (string item2 in names)
                 {
-                    if (TextUtilities.EqualsIgnoreCase(TextUtilities.ExtractValue(item2), keyName) && string.Equals(TextUtilities.EncodeValue(TextUtilities.ExtractName(item2)), encoded, StringComparison.Ordinal))
+                    if (TextUtilities.EqualsIgnoreCase(global::Core.StringEscaper.RemainingAfterComma(item2), keyName) && string.Equals(TextHelpers.Normalize(TextUtilities.ExtractName(item2)), encoded, StringComparison.Ordinal))
                     {
                         text6 = item2;
                         break;
@@ -1327,7 +1327,7 @@ namespace Advisor
                 return Resources.Messages.a();
             }
 
-            string text = TextUtilities.CollapseWhitespace(e.GetSource());
+            string text = TextHelpers.CollapseSpaces(e.GetSource());
             if (text.Length == 0)
             {
                 return Resources.Messages.a();
@@ -1336,7 +1336,7 @@ namespace Advisor
             string text2 = e.GetTarget() ?? Resources.Messages.a();
             if (text2.Length == 0)
             {
-                text2 = TextUtilities.EncodeValue(text);
+                text2 = TextHelpers.Normalize(text);
             }
 
             if (!renames.TryGetValue(text2, out var value))
@@ -1352,10 +1352,10 @@ namespace Advisor
         /// </summary>
         public static string GetFallbackName(Document2 student)
         {
-            string text = TextUtilities.CollapseWhitespace(student.GetVersion());
+            string text = TextHelpers.CollapseSpaces(student.GetVersion());
             if (text.Length == 0)
             {
-                text = TextUtilities.NormalizeClass(student.GetSource());
+                text = global::App.Commands.TextNormalizer.GetClassLabel(student.GetSource());
             }
 
             return text;
@@ -1457,12 +1457,12 @@ namespace Advisor
                 text = student.GetTarget() ?? Resources.Messages.a();
                 if (text.Length == 0)
                 {
-                    text = TextUtilities.EncodeValue(student.GetSource());
+                    text = TextHelpers.Normalize(student.GetSource());
                 }
 
                 if (options.IsTransferred)
                 {
-                    text2 = TextUtilities.EncodeValue(GetFallbackName(student));
+                    text2 = TextHelpers.Normalize(GetFallbackName(student));
                 }
             }
 
@@ -1739,14 +1739,14 @@ namespace Advisor
             }
             else
             {
-                operation.Signature = TextUtilities.EncodeValue(student.GetFooter());
-                operation.Title = TextUtilities.EncodeValue(student.GetDescription());
+                operation.Signature = TextHelpers.Normalize(student.GetFooter());
+                operation.Title = TextHelpers.Normalize(student.GetDescription());
             }
 
             string text2 = student.GetTarget() ?? Resources.Messages.a();
             if (text2.Length == 0 && !string.IsNullOrEmpty(student.GetSource()))
             {
-                text2 = TextUtilities.EncodeValue(student.GetSource());
+                text2 = TextHelpers.Normalize(student.GetSource());
             }
 
             operation.Description = text2;
@@ -1754,14 +1754,14 @@ namespace Advisor
 
         public static void ApplyNames(ProjectInfo operation, DirectoryAccount account)
         {
-            operation.Signature = TextUtilities.EncodeValue(account.GetEmail());
-            operation.Title = TextUtilities.EncodeValue(account.GetSurname());
+            operation.Signature = TextHelpers.Normalize(account.GetEmail());
+            operation.Title = TextHelpers.Normalize(account.GetSurname());
             if (operation.Signature.Length == 0)
             {
-                operation.Signature = TextUtilities.EncodeValue(TextUtilities.GetDisplayName(account));
+                operation.Signature = TextHelpers.Normalize(TextUtilities.GetDisplayName(account));
             }
 
-            operation.Description = TextUtilities.EncodeValue(account.GetTitle());
+            operation.Description = TextHelpers.Normalize(account.GetTitle());
         }
 
         public static OptionalId ToOptionalId(string id)
@@ -1780,9 +1780,9 @@ namespace Advisor
                 case PlanMode.None:
                     return false;
                 case PlanMode.ByClass:
-                    return allowedNames.Contains(TextUtilities.EncodeValue(account.GetTitle()));
+                    return allowedNames.Contains(TextHelpers.Normalize(account.GetTitle()));
                 case PlanMode.ByLevel:
-                    return allowedSignatures.Contains(TextUtilities.EncodeValue(TextUtilities.NormalizeClass(account.GetTitle())));
+                    return allowedSignatures.Contains(TextHelpers.Normalize(global::App.Commands.TextNormalizer.GetClassLabel(account.GetTitle())));
                 default:
                     return true;
             }
@@ -1797,7 +1797,7 @@ namespace Advisor
             string text = student.GetTarget() ?? Resources.Messages.a();
             if (text.Length == 0)
             {
-                text = TextUtilities.EncodeValue(student.GetSource());
+                text = TextHelpers.Normalize(student.GetSource());
             }
 
             if (text.Length > 0)
@@ -1805,10 +1805,10 @@ namespace Advisor
                 allowedNames.Add(text);
             }
 
-            string[] array = new string[] { student.GetVersion() ?? Resources.Messages.a(), TextUtilities.NormalizeClass(student.GetSource()) };
+            string[] array = new string[] { student.GetVersion() ?? Resources.Messages.a(), global::App.Commands.TextNormalizer.GetClassLabel(student.GetSource()) };
             foreach (string text2 in array)
             {
-                string text3 = TextUtilities.EncodeValue(text2);
+                string text3 = TextHelpers.Normalize(text2);
                 if (text3.Length > 0)
                 {
                     allowedSignatures.Add(text3);
@@ -1908,7 +1908,7 @@ namespace Advisor
                 return Localizer.Format(Resources.Messages.rL(), new object[2]
                 {
                     DescribeParameter(student),
-                    TextUtilities.JoinList((IEnumerable<string>)list)
+                    global::App.Columns.ImportHelpers.JoinValues(list)
                 });
             }
 
@@ -1923,14 +1923,14 @@ namespace Advisor
                     {
                         if (students.TryGetValue(item2, out var value))
                         {
-                            list3.Add(TextUtilities.IntToString(value.GetRevision()));
+                            list3.Add(TextHelpers.FormatInt(value.GetRevision()));
                             string text = value.GetSource() ?? Resources.Messages.a();
                             if (text.Length == 0)
                             {
                                 text = Localizer.Translate(Resources.Messages.rK());
                             }
 
-                            if (hashSet.Add(TextUtilities.EncodeValue(text) + Resources.Messages.PI() + text))
+                            if (hashSet.Add(TextHelpers.Normalize(text) + Resources.Messages.PI() + text))
                             {
                                 list2.Add(Localizer.Format(Resources.Messages.rl(), new object[1]
                                 {
@@ -1947,13 +1947,13 @@ namespace Advisor
                 {
                     return Localizer.Format(Resources.Messages.rM(), new object[1]
                     {
-                        TextUtilities.JoinList((IEnumerable<string>)list2)
+                        global::App.Columns.ImportHelpers.JoinValues(list2)
                     });
                 }
 
                 return Localizer.Format(Resources.Messages.rm(), new object[1]
                 {
-                    TextUtilities.JoinList((IEnumerable<string>)list3)
+                    global::App.Columns.ImportHelpers.JoinValues(list3)
                 });
             }
 
@@ -1996,8 +1996,8 @@ namespace Advisor
             if (classe != null)
             {
                 text = classe.Trim();
-                text2 = TextUtilities.EncodeValue(text);
-                string text4 = TextUtilities.NormalizeClass(text);
+                text2 = TextHelpers.Normalize(text);
+                string text4 = global::App.Commands.TextNormalizer.GetClassLabel(text);
                 if (text4.Length > 0)
                 {
                     text3 = text4;
@@ -2194,8 +2194,8 @@ namespace Advisor
             {
                 Party[] choices = new Party[]
                 {
-                    TextUtilities.CreatePair(Resources.Messages.IV(), Localizer.Translate(Resources.Messages.rQ())),
-                    TextUtilities.CreatePair(Resources.Messages.Iu(), Localizer.Translate(Resources.Messages.rq()))
+                    new global::App.Accounts.Party(Resources.Messages.IV(), Localizer.Translate(Resources.Messages.rQ())),
+                    new global::App.Accounts.Party(Resources.Messages.Iu(), Localizer.Translate(Resources.Messages.rq()))
                 };
                 string? text5 = ResolveChoice(choices, false, context.GetScopedText(text, DetailKind.Homonym));
                 string text6 = DescribeParameter(k.Target);
@@ -2242,7 +2242,7 @@ namespace Advisor
                         DescribeParameter(k.Target),
                         value6.SamAccountName
                     });
-                    if (text8.Length > 0 && !string.Equals(TextUtilities.EncodeValue(text8), TextUtilities.EncodeValue(text7), StringComparison.Ordinal))
+                    if (text8.Length > 0 && !string.Equals(TextHelpers.Normalize(text8), TextHelpers.Normalize(text7), StringComparison.Ordinal))
                     {
                         text9 = Localizer.Format(Resources.Messages.ru(), new object[3]
                         {
@@ -2451,11 +2451,11 @@ namespace Advisor
             ApplyNames(j, student);
             Party[] choices = new Party[]
             {
-                TextUtilities.CreatePair(Resources.Messages.mX(), Localizer.Format(Resources.Messages.SC(), new object[1]
+                new global::App.Accounts.Party(Resources.Messages.mX(), Localizer.Format(Resources.Messages.SC(), new object[1]
                 {
                     target.Detail
                 })),
-                TextUtilities.CreatePair(Resources.Messages.Rg(), Localizer.Translate(Resources.Messages.Sc()))
+                new global::App.Accounts.Party(Resources.Messages.Rg(), Localizer.Translate(Resources.Messages.Sc()))
             };
             string? text = ResolveChoice(choices, false, context.GetScopedText(item.Text, DetailKind.GroupCreation));
             j.Owner = new Question(DetailKind.GroupCreation, Localizer.Format(Resources.Messages.SD(), new object[1]
@@ -2584,7 +2584,7 @@ namespace Advisor
             s2[Resources.Messages.mD()] = text6;
             s2[Resources.Messages.me()] = TextUtilities.TrimToNull(text2);
             s2[Resources.Messages.hw()] = ReplaceTokens(text2, text3);
-            s2[Resources.Messages.mc()] = TextUtilities.MergeLists((IEnumerable<string>)student.GetTags(), null);
+            s2[Resources.Messages.mc()] = global::App.Columns.CodeListHelper.MergeCodes(student.GetTags(), null);
             string[] array = new string[] { Resources.Messages.mg(), Resources.Messages.mI(), Resources.Messages.mH(), Resources.Messages.mh() };
             foreach (string key in array)
             {
@@ -2773,7 +2773,7 @@ namespace Advisor
                     }));
                     if (mode == PlanMode.ByLevel)
                     {
-                        string text10 = TextUtilities.NormalizeClass(text6);
+                        string text10 = global::App.Commands.TextNormalizer.GetClassLabel(text6);
                         if (text10.Length > 0)
                         {
                             text9 = Localizer.Format(Resources.Messages.So(), new object[1]
@@ -2804,11 +2804,11 @@ namespace Advisor
             ApplyNames(j, account);
             j.Compilation = ToBeneficiary(account);
             j.Start = BuildAccountBag(account, null);
-            int i = TextUtilities.CompareDates(expiry, sourceType);
+            int i = expiry.DaysUntil(sourceType);
             j.AddTag(Localizer.Format(Resources.Messages.Sp(), new object[2]
             {
                 TextUtilities.FormatDate(expiry),
-                TextUtilities.IntToString(i)
+                TextHelpers.FormatInt(i)
             }));
             if (account.IsBlocked())
             {
@@ -2926,8 +2926,8 @@ namespace Advisor
         {
             GroupEntry v = parameterInfoByName[line.Fallback];
             ProjectInfo j = CreateOperation(Resources.Messages.qp() + line.Fallback, JobType.Linked);
-            j.Signature = TextUtilities.EncodeValue(line.Heading);
-            j.Description = TextUtilities.EncodeValue(line.Note);
+            j.Signature = TextHelpers.Normalize(line.Heading);
+            j.Description = TextHelpers.Normalize(line.Note);
             j.Compilation = new Beneficiary(TextUtilities.ParseGuid(line.Fallback), line.Subtitle, line.Heading, line.Note, null, false);
             j.AddTag(Localizer.Format(Resources.Messages.SV(), new object[1]
             {
@@ -2960,9 +2960,9 @@ namespace Advisor
         {
             string text = TextUtilities.GuidToString(account.GetAccountId());
             string text2 = account.SamAccountName ?? Resources.Messages.a();
-            string text3 = TextUtilities.CollapseWhitespace(account.GetTitle());
-            string text4 = TextUtilities.EncodeValue(text3);
-            string text5 = TextUtilities.NormalizeClass(text3);
+            string text3 = TextHelpers.CollapseSpaces(account.GetTitle());
+            string text4 = TextHelpers.Normalize(text3);
+            string text5 = global::App.Commands.TextNormalizer.GetClassLabel(text3);
             Document2 student = new Document2(Resources.Messages.a(), 0, Resources.Messages.a(), Resources.Messages.a(), Resources.Messages.a(), Resources.Messages.a(), Resources.Messages.a(), text3, text4, text5, Array.Empty<string>(), Resources.Messages.a(), Array.Empty<string>(), Resources.Messages.a(), null, DepartureStatus.Present, EnrollmentStatus.Valid, Array.Empty<string>(), Array.Empty<string>(), Array.Empty<string>(), null, null);
             bool flag = text3.Length == 0;
             ResultContext target = (flag ? CreateEmptyTarget() : ResolveTarget(text3, text5));
@@ -2991,7 +2991,7 @@ namespace Advisor
             string text9 = account.CommonName ?? Resources.Messages.a();
             // The common name is recomputed when the container differs or the name differs from
             // the 64-character truncation of the display name.
-            if (!TextUtilities.EqualsIgnoreCase(account.ParentPath, target.Message) || !string.Equals(text9, TextUtilities.TruncateTo(text8, 64), StringComparison.Ordinal))
+            if (!TextUtilities.EqualsIgnoreCase(account.ParentPath, target.Message) || !string.Equals(text9, TextHelpers.Truncate(text8, 64), StringComparison.Ordinal))
             {
                 text9 = ResolveUniqueName(text8, text2, target.Message);
             }
@@ -3162,13 +3162,13 @@ namespace Advisor
                     // before being stored as the name for their class key.
                     if (text.IndexOf(Resources.Messages.sb(), StringComparison.Ordinal) >= 0)
                     {
-                        text = TextUtilities.WhitespacePattern.Replace(text, Resources.Messages.EF());
+                        text = TextHelpers.WhitespacePattern.Replace(text, Resources.Messages.EF());
                     }
 
                     string text2 = item2.GetTarget() ?? Resources.Messages.a();
                     if (text2.Length == 0)
                     {
-                        text2 = TextUtilities.EncodeValue(text);
+                        text2 = TextHelpers.Normalize(text);
                     }
 
                     // The first pupil in code order fixes the name used for a class key. Later
@@ -3375,7 +3375,7 @@ namespace Advisor
                 }
 
                 string text4 = builder.GetAliasName(student);
-                if (text4.Length > 0 && hashSet3.Add(TextUtilities.EncodeValue(text4)))
+                if (text4.Length > 0 && hashSet3.Add(TextHelpers.Normalize(text4)))
                 {
                     list4.Add(text4);
                 }
@@ -3383,7 +3383,7 @@ namespace Advisor
                 if (model.IsTransferred)
                 {
                     string text5 = GetFallbackName(student);
-                    if (text5.Length > 0 && hashSet4.Add(TextUtilities.EncodeValue(text5)))
+                    if (text5.Length > 0 && hashSet4.Add(TextHelpers.Normalize(text5)))
                     {
                         list5.Add(text5);
                     }
@@ -3468,8 +3468,8 @@ namespace Advisor
                         AccountIdKind? x = dye.GetAccountType();
                         if (x.GetValueOrDefault() != AccountIdKind.Unrecognized)
                         {
-                            string text7 = TextUtilities.EncodeValue(dye.GetEmail()) + Resources.Messages.PI() + TextUtilities.EncodeValue(dye.GetSurname());
-                            string text8 = TextUtilities.EncodeValue(a3.GetFooter()) + Resources.Messages.PI() + TextUtilities.EncodeValue(a3.GetDescription());
+                            string text7 = TextHelpers.Normalize(dye.GetEmail()) + Resources.Messages.PI() + TextHelpers.Normalize(dye.GetSurname());
+                            string text8 = TextHelpers.Normalize(a3.GetFooter()) + Resources.Messages.PI() + TextHelpers.Normalize(a3.GetDescription());
                             if (!string.Equals(text7, text8, StringComparison.Ordinal))
                             {
                                 string? text10;
@@ -3486,7 +3486,7 @@ namespace Advisor
 
                                 // A rename is proposed only when the built name and the current
                                 // login differ after EncodeKey.
-                                if (!string.IsNullOrEmpty(text10) && !string.Equals(TextUtilities.EncodeKey(text10), TextUtilities.EncodeKey(dye.SamAccountName), StringComparison.Ordinal))
+                                if (!string.IsNullOrEmpty(text10) && !string.Equals(TextHelpers.NormalizeUpper(text10), TextHelpers.NormalizeUpper(dye.SamAccountName), StringComparison.Ordinal))
                                 {
                                     list7.Add(new SourceEntry(Resources.Messages.Rj() + text6, a3));
                                     if (answer != null)
@@ -3502,7 +3502,7 @@ namespace Advisor
 
             if (list7.Count > 0)
             {
-                AccountProfile a4 = new AccountProfile(settings.Items(), model.Remarks, list6, builder.sourceType);
+                AccountProfile a4 = new AccountProfile(settings.Items, model.Remarks, list6, builder.sourceType);
                 foreach (KeyValuePair<string, Advisory> item21 in DemandPlanner.PlanPages(list7, a4, AccountScope.FromDirectory(dossier), record.Retires, dictionary6, builder.precision))
                 {
                     builder.rules[item21.Key] = item21.Value;
@@ -3607,7 +3607,7 @@ namespace Advisor
                         CalendarDate? expiry = account.GetExpiry();
                         // Deletion is planned only when CompareDates(expiry, sourceType) reaches
                         // model.Rank. Accounts without an expiry are never deleted here.
-                        if (expiry.HasValue && TextUtilities.CompareDates(expiry.Value, builder.sourceType) >= model.Rank)
+                        if (expiry.HasValue && expiry.Value.DaysUntil(builder.sourceType) >= model.Rank)
                         {
                             builder.BuildExpiryOperation(account, expiry.Value);
                         }
@@ -3681,16 +3681,16 @@ namespace Advisor
                 if (planId.Length != 0 && string.Equals(item.GetManager() ?? Resources.Messages.a(), planId, StringComparison.OrdinalIgnoreCase))
                 {
                     list.Add(item);
-                    string text2 = TextUtilities.CollapseWhitespace(item.GetTitle());
+                    string text2 = TextHelpers.CollapseSpaces(item.GetTitle());
                     if (text2.Length > 0)
                     {
-                        if (hashSet.Add(TextUtilities.EncodeValue(text2)))
+                        if (hashSet.Add(TextHelpers.Normalize(text2)))
                         {
                             list2.Add(text2);
                         }
 
-                        string text3 = TextUtilities.NormalizeClass(text2);
-                        if (model.IsTransferred && text3.Length > 0 && hashSet2.Add(TextUtilities.EncodeValue(text3)))
+                        string text3 = global::App.Commands.TextNormalizer.GetClassLabel(text2);
+                        if (model.IsTransferred && text3.Length > 0 && hashSet2.Add(TextHelpers.Normalize(text3)))
                         {
                             list3.Add(text3);
                         }
@@ -3768,7 +3768,7 @@ namespace Advisor
                 DataBag s2 = new DataBag();
                 s2[Resources.Messages.nd()] = list;
                 string text = ((kind == ActionKind.SyncAllMembers) ? Localizer.Translate(Resources.Messages.se()) : Localizer.Translate(Resources.Messages.sE()));
-                string text2 = text + groupName + Resources.Messages.EB() + TextUtilities.IntToString(num2) + Resources.Messages.EF() + TextUtilities.SelectByFlag(num2, Localizer.Translate(Resources.Messages.sF()), Localizer.Translate(Resources.Messages.sf())) + Resources.Messages.Eb();
+                string text2 = text + groupName + Resources.Messages.EB() + TextHelpers.FormatInt(num2) + Resources.Messages.EF() + (Localizer.IsSingular(num2) ? Localizer.Translate(Resources.Messages.sF()) : Localizer.Translate(Resources.Messages.sf())) + Resources.Messages.Eb();
                 steps.Add(new PendingStep(new CriterionInfo(kind, position, text2, target, null, null, s2, key + Resources.Messages.rd() + num.ToString(Resources.Messages.sG(), CultureInfo.InvariantCulture)), list2));
                 num++;
             }
@@ -4082,7 +4082,7 @@ namespace Advisor
                     if (mode != PlanMode.ByClass && mode != PlanMode.ByLevel || IsInScope(item14))
                     {
                         list12.Add(new TextRecord(item14.SamAccountName, item14.DistinguishedName, TextUtilities.GetDisplayName(item14)));
-                        list13.Add(TextUtilities.EncodeKey(item14.SamAccountName) + Resources.Messages.rd() + TextUtilities.GuidToString(item14.GetAccountId()));
+                        list13.Add(TextHelpers.NormalizeUpper(item14.SamAccountName) + Resources.Messages.rd() + TextUtilities.GuidToString(item14.GetAccountId()));
                     }
                 }
             }
@@ -4206,11 +4206,11 @@ namespace Advisor
             JsonWriter writer = new JsonWriter(stringBuilder, false);
             writer.BeginObject();
             writer.WriteName(Resources.Messages.ft()).WriteString(dossier.Label());
-            writer.WriteName(Resources.Messages.fi()).WriteArray<DirectoryAccount>(dossier.Headers());
-            writer.WriteName(Resources.Messages.SK()).WriteArray<GroupEntry>(dossier.Lines());
-            writer.WriteName(Resources.Messages.sK()).WriteArray<GroupEntry>(dossier.Notes());
+            writer.WriteName(Resources.Messages.fi()).Write<DirectoryAccount>(dossier.Headers());
+            writer.WriteName(Resources.Messages.SK()).Write<GroupEntry>(dossier.Lines());
+            writer.WriteName(Resources.Messages.sK()).Write<GroupEntry>(dossier.Notes());
             writer.WriteName(Resources.Messages.sk()).Write((Serializable2)dossier.State);
-            writer.WriteName(Resources.Messages.sL()).WriteArray(dossier.Tags());
+            writer.WriteName(Resources.Messages.sL()).Write(dossier.Tags());
             writer.WriteName(Resources.Messages.sl()).Write(dossier.PageCount());
             writer.EndContainer();
             return Hashes.HashText(stringBuilder.ToString());

@@ -13,13 +13,13 @@ namespace Advisor
 		/// </summary>
 		public static ReportModel Create(RootSettings settings)
 		{
-			string text = settings.Labels().Nationality() ?? Resources.Messages.a();
+			string text = settings.Labels.Name ?? Resources.Messages.a();
 			bool flag = text.Trim().Length == 0;
 			if (flag)
 			{
 				text = Resources.Messages.Uf();
 			}
-			string text2 = settings.Labels().Group() ?? Resources.Messages.a();
+			string text2 = settings.Labels.Prefix ?? Resources.Messages.a();
 			bool flag2 = text2.Trim().Length == 0;
 			if (flag2)
 			{
@@ -29,29 +29,29 @@ namespace Advisor
 			// is true for every state except Inactive.
 			return new ReportModel
 			{
-				Surname = TextUtilities.TrimValue(settings.Cache().Surname()),
-				GivenName = TextUtilities.TrimValue(settings.Cache().GivenName()),
-				Email = TextUtilities.TrimValue(settings.Cache().Email()),
-				Status = settings.Cache().Visibility(),
+				Surname = TextUtilities.TrimValue(settings.Cache.GetIdentifier()),
+				GivenName = TextUtilities.TrimValue(settings.Cache.GetDescription()),
+				Email = TextUtilities.TrimValue(settings.Cache.GetReference()),
+				Status = settings.Cache.GetKind(),
 				Phone = ReportModel.ResolveKind(settings),
-				IsDisabled = settings.Cache().IsDisabled(),
-				IsTransferred = settings.Security().IsTransferred(),
-				Address = (settings.Labels().Address() ?? Resources.Messages.a()),
+				IsDisabled = settings.Cache.IsSecret(),
+				IsTransferred = settings.Security.IsActive(),
+				Address = (settings.Labels.Suffix ?? Resources.Messages.a()),
 				Nationality = text,
 				Group = text2,
-				Track = settings.Items().Track(),
-				IsBoarder = settings.Names().IsBoarder(),
-				Regime = settings.Names().Regime(),
-				Level = TextUtilities.TrimValue(settings.Extended().Level()),
-				Sex = TextUtilities.TrimValue(settings.Extended().Sex()),
-				BirthPlace = TextUtilities.TrimValue(settings.Extended().BirthPlace()),
-				Guardian = TextUtilities.TrimValue(settings.Extended().Guardian()),
-				IsExempt = settings.Extended().IsExempt(),
-				Timetable = settings.Extended().Timetable(),
-				Rank = settings.Limits().Rank(),
-				IsRepeating = settings.Limits().IsRepeating(),
-				Remarks = TextUtilities.TrimValue(settings.Connection().Remarks()),
-				IsActive = (settings.Wrapper().State() != ActivityState.Inactive)
+				Track = settings.Items.Option,
+				IsBoarder = settings.Names.IsEnabled,
+				Regime = settings.Names.Level,
+				Level = TextUtilities.TrimValue(settings.Extended.Title),
+				Sex = TextUtilities.TrimValue(settings.Extended.Description),
+				BirthPlace = TextUtilities.TrimValue(settings.Extended.Owner),
+				Guardian = TextUtilities.TrimValue(settings.Extended.Code),
+				IsExempt = settings.Extended.IsVisible,
+				Timetable = settings.Extended.Rank,
+				Rank = settings.Limits.MaxCount,
+				IsRepeating = settings.Limits.IsStrict,
+				Remarks = TextUtilities.TrimValue(settings.Connection.UpnSuffix),
+				IsActive = (settings.Wrapper.Inner != ActivityState.Inactive)
 			};
 		}
 
@@ -62,12 +62,12 @@ namespace Advisor
 		/// </summary>
 		internal static string ResolveKind(RootSettings settings)
 		{
-			ContactVisibility visibility = settings.Cache().Visibility();
+			ContactVisibility visibility = settings.Cache.GetKind();
 			if (visibility == ContactVisibility.Hidden)
 			{
 				return Resources.Messages.a();
 			}
-			string text = TextUtilities.TrimValue(settings.Cache().Phone());
+			string text = TextUtilities.TrimValue(settings.Cache.GetLabel());
 			if (visibility == ContactVisibility.Internal)
 			{
 				// This is an ordinal substring test, so a phone that already contains the marker

@@ -55,17 +55,17 @@ public static class AdviceBuilder
         // this.
         ticket ??= plan.Parent();
 
-        var timing = settings?.Timing();
+        var timing = settings?.Timing;
         // Each default applies when the settings or their timing are absent. All are percentages
         // except maxCount, which is an absolute count.
-        var minShare = timing?.StartDelay() ?? 10;
-        var maxCount = timing?.EndDelay() ?? 50;
-        var warnShare = timing?.RetryCount() ?? 25;
-        var errorShare = timing?.Timeout() ?? 60;
-        var columnShare = timing?.Interval() ?? 5;
-        var transferShare = timing?.MaxWait() ?? 30;
-        var removalShare = timing?.MinWait() ?? 20;
-        var retentionDays = settings?.Limits().RetentionDays() ?? 90;
+        var minShare = timing?.StartDelay ?? 10;
+        var maxCount = timing?.EndDelay ?? 50;
+        var warnShare = timing?.RetryCount ?? 25;
+        var errorShare = timing?.Timeout ?? 60;
+        var columnShare = timing?.Interval ?? 5;
+        var transferShare = timing?.MaxWait ?? 30;
+        var removalShare = timing?.MinWait ?? 20;
+        var retentionDays = settings?.Limits.MaxCount ?? 90;
 
         var referenceDate = body?.Method ?? CalendarDate.FromDateTimeOffset(plan.CreatedAt());
         var tally = new MethodBodyInfo();
@@ -153,7 +153,7 @@ public static class AdviceBuilder
             }
         }
 
-        var validity = dossier?.State?.Validity;
+        var validity = dossier?.State?.Secret;
         if (validity is not null)
         {
             DateTimeOffset validUntil = validity.ValidUntil();
@@ -161,7 +161,7 @@ public static class AdviceBuilder
             // still running after the cutoff is checked for mismatches.
             if (validUntil.UtcDateTime > cutoff.UtcDateTime)
             {
-                var groupName = account?.Group()?.Name() ?? Messages.a();
+                var groupName = account?.Group()?.Name ?? Messages.a();
                 // An empty group name falls back to the plan description before the label
                 // comparison.
                 if (groupName.Length == 0) groupName = plan.Description() ?? Messages.a();
@@ -186,7 +186,7 @@ public static class AdviceBuilder
         if (isOpen)
         {
             var category = TextUtilities.TrimValue(ticket?.Category());
-            var expectedCategory = TextUtilities.TrimValue(settings?.Metadata().Category());
+            var expectedCategory = TextUtilities.TrimValue(settings?.Metadata.Identifier);
             if (category.Length > 0 && expectedCategory.Length > 0 && !string.Equals(category, expectedCategory, StringComparison.OrdinalIgnoreCase))
             {
                 var details = new DataBag();
@@ -206,14 +206,14 @@ public static class AdviceBuilder
                 // The school year starts in August: before August the reference date belongs to
                 // the year that began the previous calendar year. For example, March 2025 gives
                 // 2024 and September 2025 gives 2025.
-                int currentYear = referenceDate.Month() < 8 ? referenceDate.Year() - 1 : referenceDate.Year();
+                int currentYear = referenceDate.Month < 8 ? referenceDate.Year - 1 : referenceDate.Year;
                 if (year != currentYear)
                 {
                     string yearLabel = FormatNumber(year) + Messages.hM() + FormatNumber(year + 1);
                     // A summary naming the next school year is only informational from June
                     // through August, when preparing ahead is expected. Any other mismatch is a
                     // warning.
-                    if (year == currentYear + 1 && referenceDate.Month() >= 6 && referenceDate.Month() <= 8)
+                    if (year == currentYear + 1 && referenceDate.Month >= 6 && referenceDate.Month <= 8)
                         findings.Add(new ValidationMessage(Messages.Tj(), MessageSeverity.Info,
                             Localizer.Format(Messages.TK(), yearLabel), null));
                     else
@@ -223,8 +223,8 @@ public static class AdviceBuilder
                 }
             }
 
-            var bodyDate = TextUtilities.ParseDate(ticket?.Body());
-            if (bodyDate.HasValue && TextUtilities.CompareDates(bodyDate.Value, referenceDate) > 30)
+            var bodyDate = global::Core.CalendarDate.TryParse(ticket?.Body());
+            if (bodyDate.HasValue && bodyDate.Value.DaysUntil(referenceDate) > 30)
                 findings.Add(new ValidationMessage(
                     Messages.Tl(), MessageSeverity.Notice,
                     Localizer.Format(Messages.TM(), TextUtilities.FormatDate(bodyDate.Value)), null));
@@ -423,7 +423,7 @@ public static class AdviceBuilder
             int count = flaggedIds.Count;
             var details = new DataBag();
             details[Messages.Tq()] = TextUtilities.ToObjectList(flaggedIds);
-            var text = plan.Location().IsRemote()
+            var text = plan.Location().IsEnabled()
                 ? Localizer.Format(Localizer.IsSingular(count) ? Messages.tK() : Messages.tj(), FormatNumber(count))
                 : Localizer.Format(Localizer.IsSingular(count) ? Messages.tJ() : Messages.ti(), FormatNumber(count));
             findings.Add(new ValidationMessage(Messages.tk(), MessageSeverity.Notice, text, details));
@@ -439,7 +439,7 @@ public static class AdviceBuilder
         if (stepCount > 0 && account is not null)
         {
             // Missing settings count as extras mode 0. Level 0 and levels above 10 both qualify.
-            var extrasMode = settings is not null ? (int)settings.Extras().Mode() : 0;
+            var extrasMode = settings is not null ? (int)settings.Names.Kind : 0;
             int level = account.Level();
             if (extrasMode == 0 && (level == 0 || level > 10))
                 findings.Add(new ValidationMessage(
@@ -451,7 +451,7 @@ public static class AdviceBuilder
             findings.Add(new ValidationMessage(Messages.Jy(), MessageSeverity.Notice,
                 Localizer.Translate(Messages.tM()), null));
 
-        if (account?.Group() is not null && account.Group().IsRestricted())
+        if (account?.Group() is not null && !account.Group().IsAdmin)
             findings.Add(new ValidationMessage(Messages.ja(), MessageSeverity.Info,
                 Localizer.Translate(Messages.tm()), null));
 
@@ -508,7 +508,7 @@ public static class AdviceBuilder
             details[Messages.eW()] = TextUtilities.ToObjectList(comments);
             int count = comments.Count;
             findings.Add(new ValidationMessage(Messages.tS(), MessageSeverity.Error,
-                Localizer.Format(Localizer.IsSingular(count) ? Messages.tT() : Messages.ts(), TextUtilities.JoinList(comments)), details));
+                Localizer.Format(Localizer.IsSingular(count) ? Messages.tT() : Messages.ts(), global::App.Columns.ImportHelpers.JoinValues(comments)), details));
         }
 
         var nested = body?.Nested ?? new List<DataBag>();
@@ -555,11 +555,11 @@ public static class AdviceBuilder
         foreach (var finding in findings)
         {
             string prefix =
-                finding.Severity() == MessageSeverity.Error ? Messages.ng() :
-                finding.Severity() == MessageSeverity.Warning ? Messages.QB() :
-                finding.Severity() == MessageSeverity.Notice ? Messages.rf() :
-                finding.Severity() == MessageSeverity.Info ? Messages.rF() : Messages.re();
-            keys.Add(prefix + Messages.rd() + finding.Code());
+                finding.Severity == MessageSeverity.Error ? Messages.ng() :
+                finding.Severity == MessageSeverity.Warning ? Messages.QB() :
+                finding.Severity == MessageSeverity.Notice ? Messages.rf() :
+                finding.Severity == MessageSeverity.Info ? Messages.rF() : Messages.re();
+            keys.Add(prefix + Messages.rd() + finding.Code);
         }
 
         return CollectionHelpers.SortByKeys(findings, keys);
@@ -612,7 +612,7 @@ public static class AdviceBuilder
         {
             var slot = nameSlots[key];
             if (slot.Index < 5 || namedKeys.Contains(key)) continue;
-            if (matchedAliases.Contains(TextUtilities.EncodeValue(TextUtilities.NormalizeClass(slot.Tag)))) continue;
+            if (matchedAliases.Contains(TextHelpers.Normalize(global::App.Commands.TextNormalizer.GetClassLabel(slot.Tag)))) continue;
             names.Add(slot.Tag);
             matchedNames.Add(key);
         }
@@ -624,11 +624,11 @@ public static class AdviceBuilder
         foreach (var item in dossiers)
         {
             if (item.Beneficiary() is not { } beneficiary) continue;
-            var name = beneficiary.Name ?? Messages.a();
-            var key = TextUtilities.EncodeValue(name);
+            var name = beneficiary.Classification ?? Messages.a();
+            var key = TextHelpers.Normalize(name);
             if (key.Length == 0) continue;
             if (!matchedNames.Contains(key) &&
-                !matchedAliases.Contains(TextUtilities.EncodeValue(TextUtilities.NormalizeClass(name)))) continue;
+                !matchedAliases.Contains(TextHelpers.Normalize(global::App.Commands.TextNormalizer.GetClassLabel(name)))) continue;
             if (item.Owner() == JobType.Disable)
             {
                 // Main dossiers count only when priority. Transfers count regardless.
@@ -752,9 +752,9 @@ public static class AdviceBuilder
             // serves as the alias key.
             if (!variants.TryGetValue(title, out var forms))
             {
-                string collapsed = TextUtilities.WhitespacePattern.Replace(title, Messages.EF());
-                string normalized = TextUtilities.NormalizeClass(collapsed);
-                forms = new[] { TextUtilities.EncodeValue(collapsed), collapsed, normalized, TextUtilities.EncodeValue(normalized) };
+                string collapsed = TextHelpers.WhitespacePattern.Replace(title, Messages.EF());
+                string normalized = global::App.Commands.TextNormalizer.GetClassLabel(collapsed);
+                forms = new[] { TextHelpers.Normalize(collapsed), collapsed, normalized, TextHelpers.Normalize(normalized) };
                 variants[title] = forms;
             }
 
@@ -799,9 +799,9 @@ public static class AdviceBuilder
         foreach (var item in dossiers)
         {
             if (item.Holder() is not { } holder) continue;
-            string name = holder.Name() ?? Messages.a();
-            if (stripAlias) name = TextUtilities.NormalizeClass(name);
-            string encoded = TextUtilities.EncodeValue(name);
+            string name = holder.FourthValue ?? Messages.a();
+            if (stripAlias) name = global::App.Commands.TextNormalizer.GetClassLabel(name);
+            string encoded = TextHelpers.Normalize(name);
             if (encoded.Length > 0) keys.Add(encoded);
         }
 
@@ -835,7 +835,7 @@ public static class AdviceBuilder
                 MidpointRounding.AwayFromZero);
 
     private static string FormatNumber(int value)
-        => TextUtilities.IntToString(value);
+        => TextHelpers.FormatInt(value);
 
     /// <summary>
     /// The comparison is case-sensitive and exact.

@@ -148,7 +148,7 @@ namespace Advisor
 			// the flag are reset.
 			ServiceSetting setting = new ServiceSetting(specialite.GetCode(), Resources.Messages.a(), false, specialite.GetUrl());
 			Dictionary<string, ContactRecord> records = new Dictionary<string, ContactRecord>(StringComparer.Ordinal);
-			foreach (ContactRecord record in GroupBuilder.Build(names, Array.Empty<string>(), setting, null))
+			foreach (ContactRecord record in GroupBuilder.BuildGroups(names, Array.Empty<string>(), setting, null))
 			{
 				// Only primary records with a title are indexed. A later record with the same
 				// title replaces an earlier one.

@@ -71,7 +71,7 @@ namespace Advisor
             // and mode are not used on this path.
             if (submission.Status() == global::Access.ItemType.Linked)
             {
-                builder = global::Advisor.PlanBuilder.CreateFromPlanId(submission.Parent().PlanId(), dossier, settings, nextRecord, state.Options);
+                builder = global::Advisor.PlanBuilder.CreateFromPlanId(submission.Parent().Comment(), dossier, settings, nextRecord, state.Options);
             }
             else
             {
@@ -163,22 +163,22 @@ namespace Advisor
             {
                 return data;
             }
-            foreach (string key in profile.AllowedCharacters())
+            foreach (string key in profile.AllowedCharacters)
             {
                 data.GetFlags()[key] = false;
             }
-            foreach (string key in profile.RequiredCharacters())
+            foreach (string key in profile.RequiredCharacters)
             {
                 data.GetFlags()[key] = true;
             }
-            foreach (global::System.Collections.Generic.KeyValuePair<string, object> entry in profile.Metadata())
+            foreach (global::System.Collections.Generic.KeyValuePair<string, object> entry in profile.Metadata)
             {
                 if (entry.Value is string text && text.Trim().Length > 0)
                 {
                     data.GetTexts()[entry.Key] = text.Trim();
                 }
             }
-            foreach (global::System.Collections.Generic.KeyValuePair<string, object> entry in profile.Extensions())
+            foreach (global::System.Collections.Generic.KeyValuePair<string, object> entry in profile.Extensions)
             {
                 if (entry.Value is string text && text.Length > 0)
                 {
@@ -187,25 +187,25 @@ namespace Advisor
             }
             // Spaces and Unicode are only overwritten when the inherited rule has a value.
             // Otherwise the CookieData defaults stay.
-            if (profile.InheritedRules().AllowSpaces().HasValue)
+            if (profile.InheritedRules.AllowSpaces.HasValue)
             {
-                data.SetSecure(profile.InheritedRules().AllowSpaces());
+                data.SetSecure(profile.InheritedRules.AllowSpaces);
             }
-            if (profile.InheritedRules().AllowUnicode().HasValue)
+            if (profile.InheritedRules.AllowUnicode.HasValue)
             {
-                data.SetEnabled(profile.InheritedRules().AllowUnicode().Value);
+                data.SetEnabled(profile.InheritedRules.AllowUnicode.Value);
             }
-            foreach (string word in profile.InheritedRules().ForbiddenWords())
+            foreach (string word in profile.InheritedRules.ForbiddenWords)
             {
                 data.GetTags().Add(word);
             }
-            foreach (string character in profile.InheritedRules().ForbiddenCharacters())
+            foreach (string character in profile.InheritedRules.ForbiddenCharacters)
             {
                 data.GetRoles().Add(character);
             }
-            if (profile.Culture().HasValue)
+            if (profile.Culture.HasValue)
             {
-                data.SetPath(global::Access.EnumLabels.GetLabel(profile.Culture().Value));
+                data.SetPath(global::Access.EnumLabels.GetLabel(profile.Culture.Value));
             }
             return data;
         }
@@ -217,7 +217,7 @@ namespace Advisor
         {
             if (dossier.Holder() != null)
             {
-                return (dossier.Holder().Name() ?? global::Resources.Messages.Empty());
+                return (dossier.Holder().FirstValue ?? global::Resources.Messages.Empty());
             }
             if (dossier.Beneficiary() != null)
             {
@@ -288,21 +288,21 @@ namespace Advisor
             }
             // Flags, texts and forbidden lists silently ignore unknown identifiers and links with
             // an empty label. Extensions instead throw on them.
-            foreach (string id in profile.AllowedCharacters())
+            foreach (string id in profile.AllowedCharacters)
             {
                 if (labels.TryGetValue(id, out string label) && label.Length > 0)
                 {
                     options.GetFlags()[label] = false;
                 }
             }
-            foreach (string id in profile.RequiredCharacters())
+            foreach (string id in profile.RequiredCharacters)
             {
                 if (labels.TryGetValue(id, out string label) && label.Length > 0)
                 {
                     options.GetFlags()[label] = true;
                 }
             }
-            foreach (global::System.Collections.Generic.KeyValuePair<string, object> entry in profile.Metadata())
+            foreach (global::System.Collections.Generic.KeyValuePair<string, object> entry in profile.Metadata)
             {
                 if (labels.TryGetValue(entry.Key, out string label) && label.Length != 0)
                 {
@@ -320,7 +320,7 @@ namespace Advisor
                     state.NameMap[label] = entry.Key;
                 }
             }
-            foreach (global::System.Collections.Generic.KeyValuePair<string, object> entry in profile.Extensions())
+            foreach (global::System.Collections.Generic.KeyValuePair<string, object> entry in profile.Extensions)
             {
                 string id = entry.Key;
                 global::App.Accounts.Question question;
@@ -348,7 +348,7 @@ namespace Advisor
                 }
                 else
                 {
-                    string resolved = global::Advisor.PlanBuilder.ResolveUniqueName(question.Parties(), question.IsRequired(), value);
+                    string resolved = global::Advisor.PlanBuilder.ResolveChoice(question.Parties(), question.IsRequired(), value);
                     if (resolved == null)
                     {
                         throw InvalidAdjustment(id, global::App.Commands.Localizer.Format(global::Resources.Messages.UnknownEntryFormat(), new object[] { id }));
@@ -381,16 +381,16 @@ namespace Advisor
                     }
                 }
             }
-            rules = profile.InheritedRules();
-            if (rules.AllowSpaces().HasValue)
+            rules = profile.InheritedRules;
+            if (rules.AllowSpaces.HasValue)
             {
-                options.SetSecure(rules.AllowSpaces());
+                options.SetSecure(rules.AllowSpaces);
             }
             // When the Unicode setting actually changes, the flags of optional links are removed
             // before the new value is stored.
-            if (rules.AllowUnicode().HasValue)
+            if (rules.AllowUnicode.HasValue)
             {
-                bool enabled = (rules.AllowUnicode() ?? default(bool));
+                bool enabled = (rules.AllowUnicode ?? default(bool));
                 if (enabled != options.GetEnabled())
                 {
                     foreach (global::App.Accounts.Dossier item in submission.Links())
@@ -406,7 +406,7 @@ namespace Advisor
             // The forbidden words and characters are replaced, not merged: stored entries are
             // cleared first.
             options.GetTags().Clear();
-            foreach (string id in rules.ForbiddenWords())
+            foreach (string id in rules.ForbiddenWords)
             {
                 if (labels.TryGetValue(id, out string label) && label.Length > 0)
                 {
@@ -414,7 +414,7 @@ namespace Advisor
                 }
             }
             options.GetRoles().Clear();
-            foreach (string id in rules.ForbiddenCharacters())
+            foreach (string id in rules.ForbiddenCharacters)
             {
                 if (labels.TryGetValue(id, out string label) && label.Length > 0)
                 {
@@ -423,9 +423,9 @@ namespace Advisor
             }
             // The profile culture wins. Otherwise a stored path is kept, and the submission level
             // is used only when the path is empty.
-            if (profile.Culture().HasValue)
+            if (profile.Culture.HasValue)
             {
-                options.SetPath(global::Access.EnumLabels.GetLabel(profile.Culture().Value));
+                options.SetPath(global::Access.EnumLabels.GetLabel(profile.Culture.Value));
             }
             else if (options.GetPath().Length == 0)
             {

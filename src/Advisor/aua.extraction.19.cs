@@ -13,6 +13,194 @@ namespace Advisor
             return global::Advisor.ObjectAnnotations.Lookup(catalog);
         }
         /// <summary>
+        /// Pairs the pupils with the snapshot's accounts. An account sharing an identifier tag
+        /// with a pupil is an identifier candidate; a student account whose name variants or
+        /// login match the pupil is a name candidate, used only when there is no identifier one.
+        /// Accounts that MatchesRule or MatchesAnyTag set apart are never candidates; one of them
+        /// bearing the pupil's name is kept as the pupil's fallback (Notes). A single candidate
+        /// claimed by no other pupil is paired (Addresses), or linked when it is a restricted
+        /// account or lies outside the managed containers (References); other candidates give a
+        /// question (Phones); a pupil without candidates awaits creation (Emails). A pupil with
+        /// several classes also gets a class question. The result is registered for the catalog.
+        /// </summary>
+        public static global::App.Accounts.Catalog BuildCatalog(global::System.Collections.Generic.IReadOnlyList<global::Models.Document2> eleves, global::Models.Dossier dossier, global::Models.RootSettings settings, global::Advisor.ValidationState state)
+        {
+            global::Advisor.ReportModel model = global::Advisor.ReportModel.Create(settings);
+            global::Access.AccountProfile account = global::Access.AccountProfile.FromAccount(settings, null, null);
+            // BuildFileName's counter is the school year, as PlanBuilder passes it.
+            int year = global::Advisor.PeriodMath.ToPeriodIndex(global::Core.CalendarDate.FromDateTimeOffset(dossier.Date()));
+            global::Core.CalendarDate? cutoff = GetCutoffVersion(dossier);
+            global::System.Collections.Generic.Dictionary<string, string> bases = new global::System.Collections.Generic.Dictionary<string, string>();
+            global::System.Collections.Generic.Dictionary<string, global::Advisor.IdentityEntry> identities = BuildColumns(dossier);
+            global::System.Collections.Generic.List<global::Advisor.CourseFeatures> courses = new global::System.Collections.Generic.List<global::Advisor.CourseFeatures>();
+            global::System.Collections.Generic.HashSet<global::System.Guid> seen = new global::System.Collections.Generic.HashSet<global::System.Guid>();
+            foreach (global::Models.DirectoryAccount header in dossier.Headers())
+            {
+                if (seen.Add(header.GetAccountId()))
+                {
+                    courses.Add(new global::Advisor.CourseFeatures(header, identities));
+                }
+            }
+            global::System.Collections.Generic.List<global::Advisor.PersonProfile> profiles = BuildProfiles(eleves);
+            global::System.Collections.Generic.List<global::System.Collections.Generic.List<global::Advisor.CourseFeatures>> candidates = new global::System.Collections.Generic.List<global::System.Collections.Generic.List<global::Advisor.CourseFeatures>>();
+            global::System.Collections.Generic.List<bool> byIdentifier = new global::System.Collections.Generic.List<bool>();
+            global::System.Collections.Generic.List<global::Advisor.CourseFeatures> fallbacks = new global::System.Collections.Generic.List<global::Advisor.CourseFeatures>();
+            global::System.Collections.Generic.Dictionary<string, int> claims = new global::System.Collections.Generic.Dictionary<string, int>();
+            foreach (global::Advisor.PersonProfile profile in profiles)
+            {
+                ApplyNotesTemplate(profile, model.Phone);
+                global::System.Collections.Generic.List<global::Advisor.CourseFeatures> byId = new global::System.Collections.Generic.List<global::Advisor.CourseFeatures>();
+                global::System.Collections.Generic.List<global::Advisor.CourseFeatures> byName = new global::System.Collections.Generic.List<global::Advisor.CourseFeatures>();
+                global::Advisor.CourseFeatures fallback = null;
+                foreach (global::Advisor.CourseFeatures course in courses)
+                {
+                    bool apart = MatchesRule(profile, course) || MatchesAnyTag(profile, course);
+                    if (!apart && (profile.AllTags.Overlaps(course.Tags) || profile.AllTags.Overlaps(course.Requirements)))
+                    {
+                        byId.Add(course);
+                    }
+                    else if (course.Status == global::Access.AccountCategory.Student)
+                    {
+                        course.BuildVariants();
+                        if (profile.Mappings.Exists(course.Variants.Contains) || MatchesFileName(profile, course, account, year, bases))
+                        {
+                            if (!apart)
+                            {
+                                byName.Add(course);
+                            }
+                            else if (fallback == null)
+                            {
+                                fallback = course;
+                            }
+                        }
+                    }
+                }
+                global::System.Collections.Generic.List<global::Advisor.CourseFeatures> found = byId.Count > 0 ? byId : byName;
+                if (found.Count == 1)
+                {
+                    claims.TryGetValue(found[0].Key, out int count);
+                    claims[found[0].Key] = count + 1;
+                }
+                candidates.Add(found);
+                byIdentifier.Add(byId.Count > 0);
+                fallbacks.Add(fallback);
+            }
+            global::Advisor.RuleHelper.OrderedMap<global::Advisor.RuleHelper.ScoreEntry> pairs = new global::Advisor.RuleHelper.OrderedMap<global::Advisor.RuleHelper.ScoreEntry>();
+            global::System.Collections.Generic.List<global::App.Accounts.Answer> answers = new global::System.Collections.Generic.List<global::App.Accounts.Answer>();
+            global::System.Collections.Generic.List<string> kinds = new global::System.Collections.Generic.List<string>();
+            global::System.Collections.Generic.List<global::System.Collections.Generic.IReadOnlyList<global::System.Guid>> groupIds = new global::System.Collections.Generic.List<global::System.Collections.Generic.IReadOnlyList<global::System.Guid>>();
+            global::System.Collections.Generic.List<string> emails = new global::System.Collections.Generic.List<string>();
+            global::System.Collections.Generic.List<global::App.Accounts.Reference> notes = new global::System.Collections.Generic.List<global::App.Accounts.Reference>();
+            global::System.Collections.Generic.List<global::App.Accounts.Link> links = new global::System.Collections.Generic.List<global::App.Accounts.Link>();
+            global::System.Collections.Generic.List<string> named = new global::System.Collections.Generic.List<string>();
+            global::System.Collections.Generic.List<string> asked = new global::System.Collections.Generic.List<string>();
+            for (int i = 0; i < profiles.Count; i++)
+            {
+                global::Advisor.PersonProfile profile = profiles[i];
+                string code = profile.DisplayName;
+                global::System.Collections.Generic.List<global::Advisor.CourseFeatures> found = candidates[i];
+                if (found.Count == 1 && claims[found[0].Key] == 1)
+                {
+                    global::Advisor.CourseFeatures course = found[0];
+                    named.Add(course.Key);
+                    // Read back by PlanBuilder.BuildDirectOperation: nc tags the account's restriction, rw its container.
+                    if (course.Status == global::Access.AccountCategory.Service)
+                    {
+                        links.Add(new global::App.Accounts.Link(code, course.Record.GetAccountId(), global::Resources.Messages.nc()));
+                    }
+                    else if (course.Mode != global::Access.ScopeKind.Default && course.Mode != global::Access.ScopeKind.Managed)
+                    {
+                        links.Add(new global::App.Accounts.Link(code, course.Record.GetAccountId(), global::Resources.Messages.rw()));
+                    }
+                    else if (byIdentifier[i])
+                    {
+                        pairs.Set(code, new global::Advisor.RuleHelper.ScoreEntry(course.Key, code, course.Status == global::Access.AccountCategory.Staff ? global::Access.StartMarker.Conflict : global::Access.StartMarker.Matched, global::Access.EndMarker.Confirmed));
+                    }
+                    else
+                    {
+                        pairs.Set(code, new global::Advisor.RuleHelper.ScoreEntry(course.Key, code, global::Access.StartMarker.Previous, MatchesRemark(profile, course) ? global::Access.EndMarker.Confirmed : global::Access.EndMarker.Unconfirmed));
+                    }
+                }
+                else if (found.Count > 0)
+                {
+                    // The answers PlanBuilder.BuildContext reads: IdPrefix and an account, rp (create) or Rg (skip).
+                    global::System.Collections.Generic.List<global::App.Accounts.Party> parties = BuildRanking(found);
+                    parties.Add(new global::App.Accounts.Party(global::Resources.Messages.rp(), global::App.Commands.Localizer.Translate(global::Resources.Messages.CreateChoice())));
+                    parties.Add(new global::App.Accounts.Party(global::Resources.Messages.Rg(), global::App.Commands.Localizer.Translate(global::Resources.Messages.SkipChoice())));
+                    global::System.Collections.Generic.List<string> keys = found.ConvertAll(course => course.Key);
+                    answers.Add(new global::App.Accounts.Answer(code, null, global::Access.DetailKind.Pending, parties));
+                    kinds.Add(global::Resources.Messages.sC());
+                    groupIds.Add(ParseGuids(keys));
+                    named.AddRange(keys);
+                    asked.AddRange(keys);
+                }
+                else
+                {
+                    emails.Add(code);
+                    global::Advisor.CourseFeatures fallback = fallbacks[i];
+                    if (fallback != null)
+                    {
+                        // Read back by PlanBuilder.BuildContext: rR gives the account's expiry, rT its class, sc neither.
+                        string note = IsBeforeCutoff(fallback, cutoff) ? global::Resources.Messages.rR() : (MatchesRemark(profile, fallback) ? global::Resources.Messages.rT() : global::Resources.Messages.sc());
+                        notes.Add(new global::App.Accounts.Reference(code, fallback.Record.GetAccountId(), note));
+                        named.Add(fallback.Key);
+                    }
+                }
+                if (profile.Extras.Count >= 2)
+                {
+                    global::System.Collections.Generic.List<global::App.Accounts.Party> classes = new global::System.Collections.Generic.List<global::App.Accounts.Party>();
+                    foreach (string extra in profile.Extras)
+                    {
+                        if (!classes.Exists(party => party.Name() == extra))
+                        {
+                            classes.Add(new global::App.Accounts.Party(extra, extra));
+                        }
+                    }
+                    classes.Add(new global::App.Accounts.Party(global::Resources.Messages.Rg(), global::App.Commands.Localizer.Translate(global::Resources.Messages.SkipChoice())));
+                    answers.Add(new global::App.Accounts.Answer(code, null, global::Access.DetailKind.ClassChoice, classes));
+                    kinds.Add(global::Resources.Messages.rk());
+                    groupIds.Add(global::System.Array.Empty<global::System.Guid>());
+                }
+            }
+            global::System.Collections.Generic.List<global::App.Accounts.Attachment> attachments = new global::System.Collections.Generic.List<global::App.Accounts.Attachment>();
+            foreach (global::Advisor.RuleHelper.ScoreEntry entry in pairs.Values())
+            {
+                attachments.Add(new global::App.Accounts.Attachment(entry.Label, global::Advisor.TextUtilities.ParseGuid(entry.Key), entry.Category, entry.Source));
+            }
+            // The counts AdviceBuilder's scope finding reads.
+            int students = 0, paired = 0, unnamed = 0, enabled = 0;
+            foreach (global::Advisor.CourseFeatures course in courses)
+            {
+                if (course.Status != global::Access.AccountCategory.Student)
+                {
+                    continue;
+                }
+                students++;
+                if (attachments.Exists(attachment => attachment.Identifier() == course.Record.GetAccountId()))
+                {
+                    paired++;
+                }
+                else if (!named.Contains(course.Key))
+                {
+                    unnamed++;
+                    if (!course.Record.IsDisabled())
+                    {
+                        enabled++;
+                    }
+                }
+            }
+            global::Core.DataBag counts = new global::Core.DataBag();
+            counts[global::Resources.Messages.sZ()] = students;
+            counts[global::Resources.Messages.TB()] = profiles.Count;
+            counts[global::Resources.Messages.sz()] = paired;
+            counts[global::Resources.Messages.TA()] = unnamed;
+            counts[global::Resources.Messages.Ta()] = enabled;
+            global::System.Collections.Generic.List<global::System.Guid> linked = links.ConvertAll(link => link.Identifier());
+            global::App.Accounts.Catalog catalog = new global::App.Accounts.Catalog(attachments, answers, emails, linked, notes, links, global::System.Array.Empty<global::App.Accounts.Batch>());
+            global::Advisor.ObjectAnnotations.Register(catalog, new global::Advisor.ComputationResult(state == global::Advisor.ValidationState.Invalid, state, ParseGuids(asked), counts, kinds, groupIds));
+            return catalog;
+        }
+        /// <summary>
         /// A null list gives an empty result. Null pupils and pupils whose display name is empty
         /// are skipped. The rest are ordered by display name.
         /// </summary>
@@ -53,7 +241,7 @@ namespace Advisor
                 string key = global::Advisor.TextUtilities.GuidToString(group.GroupId());
                 global::Advisor.IdentityEntry entry = new global::Advisor.IdentityEntry();
                 entry.Kind = group.Role();
-                entry.Label = global::Advisor.TextUtilities.EncodeValue(group.Key);
+                entry.Label = TextHelpers.Normalize(group.Key);
                 entry.Code = (group.Domain() ?? global::Resources.Messages.Empty());
                 entries[key] = entry;
             }
@@ -101,12 +289,12 @@ namespace Advisor
             global::System.Collections.Generic.List<string> keys = new global::System.Collections.Generic.List<string>();
             foreach (global::Advisor.CourseFeatures course in courses)
             {
-                keys.Add(global::Advisor.TextUtilities.ReverseDateKey(course.Record.Date()) + global::Resources.Messages.KeySeparator() + global::Advisor.TextUtilities.EncodeKey(course.Alias) + global::Resources.Messages.KeySeparator() + course.Key);
+                keys.Add(global::Advisor.TextUtilities.ReverseDateKey(course.Record.GetLastLogon()) + global::Resources.Messages.KeySeparator() + TextHelpers.NormalizeUpper(course.Alias) + global::Resources.Messages.KeySeparator() + course.Key);
             }
             global::System.Collections.Generic.List<global::App.Accounts.Party> parties = new global::System.Collections.Generic.List<global::App.Accounts.Party>();
             foreach (global::Advisor.CourseFeatures course in global::App.Commands.CollectionHelpers.SortByKeys<global::Advisor.CourseFeatures>((global::System.Collections.Generic.IReadOnlyList<global::Advisor.CourseFeatures>)courses, (global::System.Collections.Generic.IReadOnlyList<string>)keys))
             {
-                parties.Add(global::Advisor.TextUtilities.CreatePair(global::Resources.Messages.IdPrefix() + course.Key, global::Advisor.TextUtilities.FormatEntry(course.Record)));
+                parties.Add(new global::App.Accounts.Party(global::Resources.Messages.IdPrefix() + course.Key, global::Advisor.TextUtilities.FormatEntry(course.Record)));
             }
             return parties;
         }
@@ -124,9 +312,9 @@ namespace Advisor
             string version = profile.Source.GetVersion() ?? global::Resources.Messages.Empty();
             if (version.Length == 0)
             {
-                version = global::Advisor.TextUtilities.NormalizeClass(source);
+                version = global::App.Commands.TextNormalizer.GetClassLabel(source);
             }
-            profile.Notes = global::Advisor.TextUtilities.EncodeValue(template.Replace(global::Resources.Messages.SourcePlaceholder(), source).Replace(global::Resources.Messages.VersionPlaceholder(), version));
+            profile.Notes = TextHelpers.Normalize(template.Replace(global::Resources.Messages.SourcePlaceholder(), source).Replace(global::Resources.Messages.VersionPlaceholder(), version));
         }
         /// <summary>
         /// An empty remark never matches. Version is computed lazily and cached on the course: null
@@ -144,7 +332,7 @@ namespace Advisor
             }
             if (course.Version == null)
             {
-                course.Version = global::Advisor.TextUtilities.EncodeValue(global::Advisor.TextUtilities.ExtractName(course.Parent));
+                course.Version = TextHelpers.Normalize(global::Advisor.TextUtilities.ExtractName(course.Parent));
             }
             if (course.Version.Length > 0)
             {
@@ -193,8 +381,8 @@ namespace Advisor
         internal static global::Core.CalendarDate? GetCutoffVersion(global::Models.Dossier dossier)
         {
             global::Core.CalendarDate today = global::Core.CalendarDate.FromDateTimeOffset(dossier.Date());
-            int year = today.Year();
-            if (today.Month() < 8)
+            int year = today.Year;
+            if (today.Month < 8)
             {
                 year--;
             }
@@ -214,7 +402,7 @@ namespace Advisor
             {
                 return false;
             }
-            global::Core.CalendarDate? date = course.Record.Date();
+            global::Core.CalendarDate? date = course.Record.GetLastLogon();
             return date != null && date.Value < cutoff.Value;
         }
         private static global::System.Guid[] ParseGuids(global::System.Collections.Generic.IEnumerable<string> ids)

@@ -18,7 +18,7 @@ namespace Advisor
             global::System.Collections.Generic.HashSet<string> codes = new global::System.Collections.Generic.HashSet<string>(global::System.StringComparer.Ordinal);
             foreach (global::Models.ValidationMessage message in messages)
             {
-                codes.Add(message.Code());
+                codes.Add(message.Code);
             }
             int mandatoryCount = 0, optionalCount = 0;
             global::System.Collections.Generic.List<string> findings;
@@ -57,12 +57,12 @@ namespace Advisor
             foreach (global::Models.ValidationMessage message in messages)
             {
                 int count;
-                if (global::System.String.Equals(message.Code(), global::Resources.Messages.CountRule(), global::System.StringComparison.Ordinal))
+                if (global::System.String.Equals(message.Code, global::Resources.Messages.CountRule(), global::System.StringComparison.Ordinal))
                 {
                     count = message.Details?.GetInt(global::Resources.Messages.CountDetailKey(), 0) ?? 0;
                     findings.Add(global::App.Commands.Localizer.Format(global::Resources.Messages.CountRuleFormat(), new object[] { count.ToString(global::System.Globalization.CultureInfo.InvariantCulture) }));
                 }
-                else if (global::System.String.Equals(message.Code(), global::Resources.Messages.LimitRule(), global::System.StringComparison.Ordinal))
+                else if (global::System.String.Equals(message.Code, global::Resources.Messages.LimitRule(), global::System.StringComparison.Ordinal))
                 {
                     count = message.Details?.GetInt(global::Resources.Messages.LimitDetailKey(), 0) ?? 0;
                     findings.Add(global::App.Commands.Localizer.Format(global::Resources.Messages.LimitRuleFormat(), new object[] { count.ToString(global::System.Globalization.CultureInfo.InvariantCulture) }));
@@ -101,16 +101,16 @@ namespace Advisor
             int problemCount = 0;
             foreach (global::Models.ValidationMessage message in submission.Attachments())
             {
-                if (message.Severity() == global::Access.MessageSeverity.Error || message.Severity() == global::Access.MessageSeverity.Warning)
+                if (message.Severity == global::Access.MessageSeverity.Error || message.Severity == global::Access.MessageSeverity.Warning)
                 {
                     problemCount++;
                 }
-                if (message.Severity() == global::Access.MessageSeverity.Error)
+                if (message.Severity == global::Access.MessageSeverity.Error)
                 {
                     bool confirmable = false;
                     foreach (string ruleId in global::Advisor.AdviceBuilder.RuleIds)
                     {
-                        if (global::System.String.Equals(ruleId, message.Code(), global::System.StringComparison.Ordinal))
+                        if (global::System.String.Equals(ruleId, message.Code, global::System.StringComparison.Ordinal))
                         {
                             confirmable = true;
                         }
@@ -120,7 +120,7 @@ namespace Advisor
                     // confirmation is expected. Any other error blocks.
                     if (!confirmable || expected.Length <= 0)
                     {
-                        if (!global::System.String.Equals(message.Code(), global::Resources.Messages.DeletionRule(), global::System.StringComparison.Ordinal) || expectedDeletion.Length <= 0)
+                        if (!global::System.String.Equals(message.Code, global::Resources.Messages.DeletionRule(), global::System.StringComparison.Ordinal) || expectedDeletion.Length <= 0)
                         {
                             blocked = true;
                         }

@@ -243,7 +243,7 @@ namespace AsyncCommands
         public Catalog BuildReport(IReadOnlyList<Document2> eleves, Models.Dossier diagnostic, RootSettings chiffrage, bool eleveDejaPresent)
         {
             // True is mapped to ValidationState.Invalid and false to Valid.
-            return RuleHelper.BuildGroups(eleves, diagnostic, chiffrage, eleveDejaPresent ? ValidationState.Invalid : ValidationState.Valid);
+            return RuleHelper.BuildCatalog(eleves, diagnostic, chiffrage, eleveDejaPresent ? ValidationState.Invalid : ValidationState.Valid);
         }
 
         public App.Accounts.Submission BuildAdjustedReport(

@@ -1646,6 +1646,7 @@ namespace Resources
         public static string CountSummaryPluriel => nameof(CountSummaryPluriel);
         public static string CountSummarySingulier => nameof(CountSummarySingulier);
         public static string CountText => nameof(CountText);
+        public static string CreateChoice() => nameof(CreateChoice);
         public static string CreatedAtField() => nameof(CreatedAtField);
         public static string CreatedAtKey() => nameof(CreatedAtKey);
         public static string CreateFolderMessage() => nameof(CreateFolderMessage);
@@ -1899,6 +1900,7 @@ namespace Resources
         public static string Es() => nameof(Es);
         public static string eS() => nameof(eS);
         public static string es() => nameof(es);
+        public static string EscapePattern() => nameof(EscapePattern);
         public static string Espace() => nameof(Espace);
         public static string ET() => nameof(ET);
         public static string Et() => nameof(Et);
@@ -3741,6 +3743,7 @@ namespace Resources
         public static string QuoteClose() => nameof(QuoteClose);
         public static string QuoteEntity() => nameof(QuoteEntity);
         public static string QuoteOpen() => nameof(QuoteOpen);
+        public static string QuotePattern() => nameof(QuotePattern);
         public static string QV() => nameof(QV);
         public static string Qv() => nameof(Qv);
         public static string qV() => nameof(qV);
@@ -4097,6 +4100,7 @@ namespace Resources
         public static string SeparateurResume() => nameof(SeparateurResume);
         public static string SeparateurTotal() => nameof(SeparateurTotal);
         public static string Separator() => nameof(Separator);
+        public static string SeparatorPattern() => nameof(SeparatorPattern);
         public static string SepMot() => nameof(SepMot);
         public static string SepRep() => nameof(SepRep);
         public static string SequenceKey() => nameof(SequenceKey);
@@ -4165,6 +4169,7 @@ namespace Resources
         public static string Sk() => nameof(Sk);
         public static string sK() => nameof(sK);
         public static string sk() => nameof(sk);
+        public static string SkipChoice() => nameof(SkipChoice);
         public static string SkippedKey() => nameof(SkippedKey);
         public static string SL() => nameof(SL);
         public static string Sl() => nameof(Sl);

@@ -41,7 +41,7 @@ namespace App.Accounts
         private readonly IReadOnlyList<TextRecord> participants;
         private readonly IReadOnlyList<Dossier> links;
         private readonly IReadOnlyList<Record> references;
-        private readonly Catalog? access;
+        private readonly global::App.Columns.Catalog? access;
         private readonly Reporting2.ExecutionRecord? execution;
 
         public int Number() => this.number;
@@ -94,11 +94,11 @@ namespace App.Accounts
 
         public IReadOnlyList<Record> References() => this.references;
 
-        public Catalog? Access { get => this.access; }
+        public global::App.Columns.Catalog? Access { get => this.access; }
 
         public Reporting2.ExecutionRecord? Execution { get => this.execution; }
 
-        public Submission(int number, string reference, int version, ItemType status, InstallMode kind, bool isDraft, bool isArchived, DateTimeOffset createdAt, DateTimeOffset updatedAt, string title, string description, string ownerName, string? empreinteFichier, string category, string label, Ticket parent, PlanMode level, Flags location, MetricSet schedule, IReadOnlyList<ValidationMessage> attachments, string? confirmationAttendue, string? confirmationSuppression, IReadOnlyList<TextRecord> participants, IReadOnlyList<Dossier> links, IReadOnlyList<Record> references, Catalog? prive = null, Reporting2.ExecutionRecord? execution = null)
+        public Submission(int number, string reference, int version, ItemType status, InstallMode kind, bool isDraft, bool isArchived, DateTimeOffset createdAt, DateTimeOffset updatedAt, string title, string description, string ownerName, string? empreinteFichier, string category, string label, Ticket parent, PlanMode level, Flags location, MetricSet schedule, IReadOnlyList<ValidationMessage> attachments, string? confirmationAttendue, string? confirmationSuppression, IReadOnlyList<TextRecord> participants, IReadOnlyList<Dossier> links, IReadOnlyList<Record> references, global::App.Columns.Catalog? prive = null, Reporting2.ExecutionRecord? execution = null)
         {
             this.number = number;
             this.reference = reference;
@@ -149,7 +149,7 @@ namespace App.Accounts
         /// <summary>
         /// Read always sets access to null, so this is the only way a Submission gets one.
         /// </summary>
-        public Submission WithAccess(Catalog? prive) => new Submission(this.Number(), this.Reference(), this.Version(), this.Status(), this.Kind(), this.IsDraft(), this.IsArchived(), this.CreatedAt(), this.UpdatedAt(), this.Title(), this.Description(), this.OwnerName(), this.FileFingerprint, this.Category(), this.Label(), this.Parent(), this.Level(), this.Location(), this.Schedule(), this.Attachments(), this.ExpectedConfirmation, this.DeletionConfirmation, this.Participants(), this.Links(), this.References(), prive, this.Execution);
+        public Submission WithAccess(global::App.Columns.Catalog? prive) => new Submission(this.Number(), this.Reference(), this.Version(), this.Status(), this.Kind(), this.IsDraft(), this.IsArchived(), this.CreatedAt(), this.UpdatedAt(), this.Title(), this.Description(), this.OwnerName(), this.FileFingerprint, this.Category(), this.Label(), this.Parent(), this.Level(), this.Location(), this.Schedule(), this.Attachments(), this.ExpectedConfirmation, this.DeletionConfirmation, this.Participants(), this.Links(), this.References(), prive, this.Execution);
 
         /// <summary>
         /// Entry point for raw records. The path and error code given to the reader label any read
@@ -183,7 +183,7 @@ namespace App.Accounts
             FieldReader? executionReader = reader.GetObjectOrNull(Resources.Messages.ExecutionKey());
             // Status is read from the type key, not a status key. This matches the key
             // SerializeFields writes it under.
-            return new Submission(reader.GetInt(Resources.Messages.NumberKey()), reader.GetString(Resources.Messages.ReferenceKey()), reader.GetInt(Resources.Messages.VersionKey()), reader.GetItems(Resources.Messages.TypeKey(), new Func<string, ItemType?>(EnumLabels.LabelsForI.FindCode)), reader.GetItems(Resources.Messages.KindKey(), new Func<string, InstallMode?>(EnumLabels.LabelsForH.FindCode)), reader.GetBool(Resources.Messages.DraftKey()), reader.GetBool(Resources.Messages.ArchivedKey()), reader.GetDateTimeOffset(Resources.Messages.CreatedAtKey()), reader.GetDateTimeOffset(Resources.Messages.UpdatedAtKey()), reader.GetString(Resources.Messages.TitleKey()), reader.GetString(Resources.Messages.DescriptionKey()), reader.GetString(Resources.Messages.OwnerNameKey()), reader.GetStringOrNull(Resources.Messages.FingerprintKey()), reader.GetString(Resources.Messages.CategoryKey()), reader.GetString(Resources.Messages.LabelKey()), Ticket.FromReader(reader.GetObject(Resources.Messages.ParentKey())), reader.GetItems(Resources.Messages.LevelKey(), new Func<string, PlanMode?>(EnumLabels.LabelsForLowerH.FindCode)), location, MetricSet.Read(reader.GetObject(Resources.Messages.ScheduleKey())), reader.GetItems(Resources.Messages.AttachmentsKey(), ValidationMessage.Read), reader.GetStringOrNull(Resources.Messages.ExpectedConfirmationKey()), reader.GetStringOrNull(Resources.Messages.DeletionConfirmationKey()), reader.GetItems(Resources.Messages.ParticipantsKey(), TextRecord.Read), reader.GetItems(Resources.Messages.LinksKey(), Dossier.FromRecord), reader.GetItems(Resources.Messages.ReferencesKey(), Record.FromReader), (Catalog?)null, executionReader != null ? Reporting2.ExecutionRecord.Load(executionReader.Values()) : null);
+            return new Submission(reader.GetInt(Resources.Messages.NumberKey()), reader.GetString(Resources.Messages.ReferenceKey()), reader.GetInt(Resources.Messages.VersionKey()), reader.GetItems(Resources.Messages.TypeKey(), new Func<string, ItemType?>(EnumLabels.LabelsForI.FindCode)), reader.GetItems(Resources.Messages.KindKey(), new Func<string, InstallMode?>(EnumLabels.LabelsForH.FindCode)), reader.GetBool(Resources.Messages.DraftKey()), reader.GetBool(Resources.Messages.ArchivedKey()), reader.GetDateTimeOffset(Resources.Messages.CreatedAtKey()), reader.GetDateTimeOffset(Resources.Messages.UpdatedAtKey()), reader.GetString(Resources.Messages.TitleKey()), reader.GetString(Resources.Messages.DescriptionKey()), reader.GetString(Resources.Messages.OwnerNameKey()), reader.GetStringOrNull(Resources.Messages.FingerprintKey()), reader.GetString(Resources.Messages.CategoryKey()), reader.GetString(Resources.Messages.LabelKey()), Ticket.FromReader(reader.GetObject(Resources.Messages.ParentKey())), reader.GetItems(Resources.Messages.LevelKey(), new Func<string, PlanMode?>(EnumLabels.LabelsForLowerH.FindCode)), location, MetricSet.Read(reader.GetObject(Resources.Messages.ScheduleKey())), reader.GetItems(Resources.Messages.AttachmentsKey(), ValidationMessage.Read), reader.GetStringOrNull(Resources.Messages.ExpectedConfirmationKey()), reader.GetStringOrNull(Resources.Messages.DeletionConfirmationKey()), reader.GetItems(Resources.Messages.ParticipantsKey(), TextRecord.Read), reader.GetItems(Resources.Messages.LinksKey(), Dossier.FromRecord), reader.GetItems(Resources.Messages.ReferencesKey(), Record.FromReader), (global::App.Columns.Catalog?)null, executionReader != null ? Reporting2.ExecutionRecord.Load(executionReader.Values()) : null);
         }
 
         /// <summary>

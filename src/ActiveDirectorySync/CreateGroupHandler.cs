@@ -52,14 +52,14 @@ namespace ActiveDirectorySync
             string login = details.GetString(Messages.LoginKey()) ?? Messages.Empty();
             string container = details.GetString(Messages.ContainerKey()) ?? Messages.Empty();
             string scope = GetGroupType(details);
-            IReadOnlyList<SearchEntry> found = h.GetUserAccount().Search(new ChannelRequest(container, ResultCode.Failure, LdapFilters.BuildDomainFilter(scope), DirectoryHelper2.ToAttributeArray(Array.Empty<string>()), 500, ChannelMode.Default));
+            IReadOnlyList<SearchEntry> found = h.GetUserAccount().SearchEntries(new ChannelRequest(container, ResultCode.Failure, LdapFilters.BuildDomainFilter(scope), DirectoryHelper2.ToAttributeArray(Array.Empty<string>()), 500, SecurityDescriptorMode.None));
             if (found.Count > 0)
             {
                 return h.CreateEvent(found[0].ObjectGuid(), (DataBag?)null);
             }
             // The login must be unique across the whole domain, not just the container. A clash is
             // recorded in the cache as a duplicate.
-            if (h.GetUserAccount().Search(new ChannelRequest(h.GetEnvironment().GetDomain().GetBaseDn(), ResultCode.Failure, LdapFilters.BuildGroupFilter(login), DirectoryHelper2.ToAttributeArray(Array.Empty<string>()), 500, ChannelMode.Default)).Count > 0)
+            if (h.GetUserAccount().SearchEntries(new ChannelRequest(h.GetEnvironment().GetDomain().GetBaseDn(), ResultCode.Failure, LdapFilters.BuildGroupFilter(login), DirectoryHelper2.ToAttributeArray(Array.Empty<string>()), 500, SecurityDescriptorMode.None)).Count > 0)
             {
                 CacheEntryWriter.WriteEntry(h, login, null, CacheEntryKind.Duplicate);
                 return h.CreateError(Messages.ConflictCode(), Messages.LoginKey(), (string?)null);
@@ -74,7 +74,7 @@ namespace ActiveDirectorySync
             int groupType = string.Equals(details.GetString(Messages.GroupKindKey()) ?? Messages.Empty(), Messages.DistributionValue(), StringComparison.OrdinalIgnoreCase) ? 2 : -2147483646;
             h.AddMessage(Messages.CreatingMessage(), (Guid?)null);
             h.SetExceptionInfo(DirectoryOperation.Create);
-            string dn = h.GetUserAccount().Add(Messages.CnPrefix() + StringEscaper.EscapeDnValue(name) + Messages.Comma() + container, new List<FormattedMessage>
+            string dn = h.GetUserAccount().AddEntry(Messages.CnPrefix() + StringEscaper.EscapeDnValue(name) + Messages.Comma() + container, new List<FormattedMessage>
             {
                 new FormattedMessage(Messages.ObjectClassAttribute(), Messages.GroupClass()),
                 new FormattedMessage(Messages.LoginAttribute(), login),

@@ -21,7 +21,7 @@ namespace ActiveDirectorySync
         {
             string name = h.GetDetails().GetString(Messages.NameKey()) ?? Messages.Empty();
             string parent = h.GetDetails().GetString(Messages.ContainerKey()) ?? Messages.Empty();
-            IReadOnlyList<SearchEntry> found = h.GetUserAccount().Search(new ChannelRequest(parent, ResultCode.Warning, LdapFilters.BuildUserFilter(name), DirectoryHelper2.ToAttributeArray(Array.Empty<string>()), 500, ChannelMode.Default));
+            IReadOnlyList<SearchEntry> found = h.GetUserAccount().SearchEntries(new ChannelRequest(parent, ResultCode.Warning, LdapFilters.BuildUserFilter(name), DirectoryHelper2.ToAttributeArray(Array.Empty<string>()), 500, SecurityDescriptorMode.None));
             if (found.Count > 0)
             {
                 return h.CreateEvent(found[0].ObjectGuid(), (DataBag?)null);
@@ -30,7 +30,7 @@ namespace ActiveDirectorySync
             h.SetExceptionInfo(DirectoryOperation.Create);
             // The new container's attributes come from the name's search filters. The DN is built
             // from the escaped name and the parent.
-            string dn = h.GetUserAccount().Add(Messages.OuPrefix() + StringEscaper.EscapeDnValue(name) + Messages.Comma() + parent, DirectoryHelper.BuildSearchFilters(name));
+            string dn = h.GetUserAccount().AddEntry(Messages.OuPrefix() + StringEscaper.EscapeDnValue(name) + Messages.Comma() + parent, DirectoryHelper.BuildSearchFilters(name));
             h.SetExceptionInfo(DirectoryOperation.None);
             Guid? id = h.GetUserAccount().FindByDn(dn, DirectoryHelper2.ToAttributeArray(Array.Empty<string>()))?.ObjectGuid();
             h.SetReportId(id);

@@ -26,7 +26,7 @@ namespace ActiveDirectorySync
             Guid? id = h.GetReportId();
             if (!id.HasValue)
             {
-                IReadOnlyList<SearchEntry> found = h.GetUserAccount().Search(new ChannelRequest(h.GetEnvironment().GetDomain().GetBaseDn(), ResultCode.Failure, LdapFilters.BuildAttributeFilter(login), DirectoryHelper2.ToAttributeArray(Array.Empty<string>()), 500, ChannelMode.Default));
+                IReadOnlyList<SearchEntry> found = h.GetUserAccount().SearchEntries(new ChannelRequest(h.GetEnvironment().GetDomain().GetBaseDn(), ResultCode.Failure, LdapFilters.BuildAttributeFilter(login), DirectoryHelper2.ToAttributeArray(Array.Empty<string>()), 500, SecurityDescriptorMode.None));
                 if (found.Count == 0)
                 {
                     return h.CreateError(Messages.NotFoundCode(), (string?)null, (string?)null);
@@ -50,14 +50,14 @@ namespace ActiveDirectorySync
             {
                 return h.CreateError(Messages.InvalidCode(), Messages.LoginKey(), (string?)null);
             }
-            if (h.GetPlatformInfo() == InstallMode.AllUsers && !string.IsNullOrEmpty(h.GetStorage().BasePath))
+            if (h.GetPlatformInfo() == InstallMode.AllUsers && !string.IsNullOrEmpty(h.GetStorage().RootTestFolder))
             {
                 // In all-users mode, the path is rebuilt under the base path. It uses the supplied
                 // login, or the entry's own login when none was given.
-                path = PathHelper.CombinePaths(h.GetStorage().BasePath, (login.Length > 0) ? login : entryLogin);
+                path = PathHelper.CombinePaths(h.GetStorage().RootTestFolder, (login.Length > 0) ? login : entryLogin);
             }
             h.AddMessage(Messages.FolderRightsMessage(), h.GetReportId());
-            InstallResult result = h.GetStorage().GetFolders().GrantOwner(path, entry.GetSidString(Messages.SidAttribute()) ?? Messages.Empty(), h.GetAppInfo().GetSettings().GetDomainName());
+            InstallResult result = h.GetStorage().GetTracer().GrantOwner(path, entry.GetSidString(Messages.SidAttribute()) ?? Messages.Empty(), h.GetAppInfo().GetSettings().GetDomainName());
             DataBag? details = null;
             if (result.Location() != null)
             {

@@ -30,14 +30,14 @@ namespace ActiveDirectorySync
             // path plus login. The template is then taken by its last segment from the templates
             // folder under the base. Example: base "D:\H", login "abc" and template "X\T1" give
             // the path "D:\H\abc", and the template T1 in the templates folder under "D:\H".
-            if (h.GetPlatformInfo() == InstallMode.AllUsers && !string.IsNullOrEmpty(h.GetStorage().BasePath))
+            if (h.GetPlatformInfo() == InstallMode.AllUsers && !string.IsNullOrEmpty(h.GetStorage().RootTestFolder))
             {
-                string basePath = h.GetStorage().BasePath;
+                string basePath = h.GetStorage().RootTestFolder;
                 path = PathHelper.CombinePaths(basePath, login);
                 template = PathHelper.CombinePaths(Path.Combine(basePath, Messages.TemplatesFolderName()), PathHelper.GetLastSegment(template));
             }
             h.AddMessage(Messages.CreateFolderMessage(), h.GetReportId());
-            RenameResult result = h.GetStorage().GetFolders().CreateFromTemplate(path, template);
+            RenameResult result = h.GetStorage().GetTracer().CreateFromTemplate(path, template);
             DataBag? details = null;
             // When storage reports a new name for the template, it is returned so the caller can
             // pick it up.

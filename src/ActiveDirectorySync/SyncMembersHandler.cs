@@ -67,7 +67,7 @@ namespace ActiveDirectorySync
             {
                 return null;
             }
-            IReadOnlyList<SearchEntry> found = h.GetUserAccount().Search(new ChannelRequest(h.GetEnvironment().GetDomain().GetBaseDn(), ResultCode.Failure, LdapFilters.BuildContainerFilter(target!.Alias()), GroupAttributes, 500, ChannelMode.Default));
+            IReadOnlyList<SearchEntry> found = h.GetUserAccount().SearchEntries(new ChannelRequest(h.GetEnvironment().GetDomain().GetBaseDn(), ResultCode.Failure, LdapFilters.BuildContainerFilter(target!.Alias()), GroupAttributes, 500, SecurityDescriptorMode.None));
             if (found.Count != 0)
             {
                 return found[0];
@@ -114,7 +114,7 @@ namespace ActiveDirectorySync
             string? filter = LdapFilters.BuildAnyGuidFilter(references);
             if (filter != null)
             {
-                foreach (SearchEntry item in h.GetUserAccount().Search(new ChannelRequest(h.GetEnvironment().GetDomain().GetBaseDn(), ResultCode.Failure, Messages.FilterOpen() + filter + Messages.FilterClose(), MemberAttributes, 500, ChannelMode.Default)))
+                foreach (SearchEntry item in h.GetUserAccount().SearchEntries(new ChannelRequest(h.GetEnvironment().GetDomain().GetBaseDn(), ResultCode.Failure, Messages.FilterOpen() + filter + Messages.FilterClose(), MemberAttributes, 500, SecurityDescriptorMode.None)))
                 {
                     byGuid[item.ObjectGuid()] = item;
                     string? itemLogin = DirectoryHelper2.GetAttributeValue(item, Messages.LoginAttribute());
@@ -192,7 +192,7 @@ namespace ActiveDirectorySync
                         {
                             batch.Add(pending[i].Value.DistinguishedName());
                         }
-                        h.GetUserAccount().Modify(groupDn, new DiagnosticMessage[1]
+                        h.GetUserAccount().ModifyEntry(groupDn, new DiagnosticMessage[1]
                         {
                             BuildChange(batch)
                         }, true);
@@ -208,7 +208,7 @@ namespace ActiveDirectorySync
                     {
                         try
                         {
-                            h.GetUserAccount().Modify(groupDn, new DiagnosticMessage[1]
+                            h.GetUserAccount().ModifyEntry(groupDn, new DiagnosticMessage[1]
                             {
                                 BuildChange(new List<object>
                                 {
@@ -221,15 +221,15 @@ namespace ActiveDirectorySync
                         {
                             PolicyInfo failure = ExceptionMapper.ToFailure(itemEx, (IEnumerable<string>?)null, h.CanSendReport(), DirectoryOperation.UpdateMembers, h.GetEnvironment().GetServerName());
                             // "Already a member" is counted as unchanged, not as an error.
-                            if (string.Equals(failure.Name(), Messages.AlreadyMemberCode(), StringComparison.Ordinal))
+                            if (string.Equals(failure.Name, Messages.AlreadyMemberCode(), StringComparison.Ordinal))
                             {
                                 unchanged++;
                                 continue;
                             }
                             DataBag error = new DataBag();
                             error[Messages.IndexKey()] = item.Key.Get(Messages.IndexKey(), null);
-                            error[Messages.ErrorCodeKey()] = failure.Name();
-                            error[Messages.ErrorMessageKey()] = failure.Description();
+                            error[Messages.ErrorCodeKey()] = failure.Name;
+                            error[Messages.ErrorMessageKey()] = failure.Description;
                             errors.Add(error);
                         }
                     }

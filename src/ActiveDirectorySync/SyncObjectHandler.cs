@@ -171,18 +171,18 @@ namespace ActiveDirectorySync
                 }
             }
 
-            Collect(h.GetUserAccount().Search(new ChannelRequest(h.GetEnvironment().GetDomain().GetBaseDn(), ResultCode.Failure, LdapFilters.BuildAttributePairFilter(login, principal), SearchAttributes, 500, ChannelMode.Default)));
+            Collect(h.GetUserAccount().SearchEntries(new ChannelRequest(h.GetEnvironment().GetDomain().GetBaseDn(), ResultCode.Failure, LdapFilters.BuildAttributePairFilter(login, principal), SearchAttributes, 500, SecurityDescriptorMode.None)));
             // The second search runs only when a current user is present. It uses an empty base,
             // so it covers whatever that connection searches by default.
             if (h.CurrentUser is { } currentUser)
             {
-                Collect(currentUser.Search(new ChannelRequest(Messages.Empty(), ResultCode.Failure, LdapFilters.BuildLoginFilter(principal), SearchAttributes, 500, ChannelMode.Default)));
+                Collect(currentUser.SearchEntries(new ChannelRequest(Messages.Empty(), ResultCode.Failure, LdapFilters.BuildLoginFilter(principal), SearchAttributes, 500, SecurityDescriptorMode.None)));
             }
             // The name search is limited to the target container. A failure with sub code 32 is
             // ignored, so the clash check goes on with the results already collected.
             try
             {
-                Collect(h.GetUserAccount().Search(new ChannelRequest(container, ResultCode.Warning, LdapFilters.BuildNameFilter(fullName), SearchAttributes, 500, ChannelMode.Default)));
+                Collect(h.GetUserAccount().SearchEntries(new ChannelRequest(container, ResultCode.Warning, LdapFilters.BuildNameFilter(fullName), SearchAttributes, 500, SecurityDescriptorMode.None)));
             }
             catch (DirectoryException ex) when (ex.SubCode() == 32)
             {
@@ -239,7 +239,7 @@ namespace ActiveDirectorySync
             string createdDn;
             try
             {
-                encoded = UnicodePasswordEncoder.EncodeQuotedPassword(initialPassword.Chars());
+                encoded = UnicodePasswordEncoder.EncodeQuotedPassword(initialPassword.Chars);
                 List<FormattedMessage> withPassword = new List<FormattedMessage>(attributes)
                 {
                     UnicodePasswordEncoder.WrapSecret(encoded)
@@ -248,14 +248,14 @@ namespace ActiveDirectorySync
                 try
                 {
                     // The first attempt creates the account with its password in a single add.
-                    createdDn = h.GetUserAccount().Add(dn, withPassword);
+                    createdDn = h.GetUserAccount().AddEntry(dn, withPassword);
                 }
                 catch (DirectoryException ex) when (string.Equals(AdErrorMessages.ResolveExceptionMessage(ex, DirectoryOperation.PasswordPolicy), Messages.PasswordRejectedCode(), StringComparison.Ordinal))
                 {
                     passwordRejected = true;
                     // If the password policy rejects that password, the account is created without
                     // one and the password is set in a second step below.
-                    createdDn = h.GetUserAccount().Add(dn, attributes);
+                    createdDn = h.GetUserAccount().AddEntry(dn, attributes);
                 }
                 h.SetExceptionInfo(DirectoryOperation.None);
             }

@@ -56,7 +56,7 @@ namespace ActiveDirectorySync
                 return h.CreateError(Messages.InvalidCode(), Messages.ScopeAttribute(), (string?)null);
             }
             h.AddMessage(Messages.ScopeAttribute(), h.GetReportId());
-            h.GetUserAccount().Modify(entry.DistinguishedName(), new DiagnosticMessage[1]
+            h.GetUserAccount().ModifyEntry(entry.DistinguishedName(), new DiagnosticMessage[1]
             {
                 DiagnosticMessage.Create(Messages.ScopeAttribute(), wanted)
             }, false);

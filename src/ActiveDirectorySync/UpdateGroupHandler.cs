@@ -8,6 +8,7 @@ using Directory;
 using Access;
 using Core;
 using App.Columns;
+using ValidationResult = Reporting.ValidationResult;
 
 namespace ActiveDirectorySync
 {
@@ -36,7 +37,7 @@ namespace ActiveDirectorySync
                 return h.CreateError(Messages.OutOfScopeCode(), (string?)null, (string?)null);
             }
             string login = DirectoryHelper2.GetAttributeValue(entry, Messages.LoginAttribute()) ?? Messages.Empty();
-            ValidationResult result = PageValidator.Validate(h, entry, (IReadOnlyDictionary<string, string[]>?)null);
+            ValidationResult result = PageValidator.Evaluate(h, entry, (IReadOnlyDictionary<string, string[]>?)null);
             if (result.Outcome() == ValidationOutcome.Invalid)
             {
                 return h.CreateError(Messages.InvalidCode(), result.FailedAttribute, (string?)null);

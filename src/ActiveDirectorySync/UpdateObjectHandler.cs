@@ -5,6 +5,7 @@ using Resources;
 using Reporting;
 using Directory;
 using App.Columns;
+using ValidationResult = Reporting.ValidationResult;
 
 namespace ActiveDirectorySync
 {
@@ -33,7 +34,7 @@ namespace ActiveDirectorySync
             {
                 return h.CreateError(Messages.OutOfScopeCode(), (string?)null, (string?)null);
             }
-            ValidationResult result = PageValidator.Validate(h, entry, (IReadOnlyDictionary<string, string[]>?)null);
+            ValidationResult result = PageValidator.Evaluate(h, entry, (IReadOnlyDictionary<string, string[]>?)null);
             if (result.Outcome() == ValidationOutcome.Invalid)
             {
                 return h.CreateError(Messages.InvalidCode(), result.FailedAttribute, (string?)null);
@@ -67,7 +68,7 @@ namespace ActiveDirectorySync
             h.AddMessage(Messages.AccountUpdatedMessage(), h.GetReportId());
             // All changes go in a single modify call, so the attributes and the reset clear are
             // applied together.
-            h.GetUserAccount().Modify(entry.DistinguishedName(), changes, true);
+            h.GetUserAccount().ModifyEntry(entry.DistinguishedName(), changes, true);
             return h.CreateReport((Guid?)null, (Core.DataBag?)null);
         }
     }

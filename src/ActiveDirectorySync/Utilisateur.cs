@@ -13,19 +13,21 @@ using System.Text;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using Lookup = App.Columns.Lookup;
+using ValidationResult = Reporting.ValidationResult;
 
 namespace ActiveDirectorySync
 {
     #region Utilisateur modifier
 
     // Modifier les attributs d'un utilisateur.
-    internal sealed class EditPageHandler : Reporting.t
+    internal sealed class EditPageHandler : IOperationHandler
     {
         /// <summary>
         /// Steps run in a fixed order: resolve the id, reread the entry, check scope, then check
         /// values. Each failure returns before any write, so a refused request changes nothing.
         /// </summary>
-        [ByteTag(1)] public Lookup Handle(ErrorReport contexte)
+        [ByteTag(1)] public Lookup Execute(ErrorReport contexte)
         {
             // A missing id and an entry that no longer exists both return the same Qh error.
             Guid? identifiant = contexte.GetReportId();
@@ -52,12 +54,12 @@ namespace ActiveDirectorySync
             // and FailedAttribute names it. Outcome A means nothing needs writing.
             ValidationResult informations = PageValidator.Evaluate(contexte, utilisateur);
 
-            if (informations.Outcome() == Reporting.V.B)
+            if (informations.Outcome() == ValidationOutcome.Invalid)
             {
                 return contexte.CreateError(Messages.Qg(), informations.FailedAttribute, null);
             }
 
-            if (informations.Outcome() == Reporting.V.A)
+            if (informations.Outcome() == ValidationOutcome.Unchanged)
             {
                 return contexte.CreateEvent(null, null);
             }
@@ -99,7 +101,7 @@ namespace ActiveDirectorySync
                 // An empty given name is sent as an erase rather than an empty value. The final
                 // flag follows the same test.
                 operations.Add(prenomAttendu.Length > 0 ? DiagnosticMessage.Create(Messages.MD(), prenomAttendu) : DiagnosticMessage.CreateEmpty(Messages.MD()));
-                contexte.GetUserAccount().A(utilisateur.DistinguishedName(), operations, prenomAttendu.Length == 0);
+                contexte.GetUserAccount().ModifyEntry(utilisateur.DistinguishedName(), operations, prenomAttendu.Length == 0);
 
                 // The cache entry is written only on a real change. Case is ignored, so a
                 // case-only change writes nothing. It uses the first parsed code, or null when
@@ -133,9 +135,9 @@ namespace ActiveDirectorySync
     #region Groupe - Membres ajouter
 
     // Ajouter des membres à un groupe.
-    internal sealed class SavePageHandler : Reporting.t
+    internal sealed class SavePageHandler : IOperationHandler
     {
-        [ByteTag(1)] public Lookup Handle(ErrorReport contexte)
+        [ByteTag(1)] public Lookup Execute(ErrorReport contexte)
         {
             Guid? identifiant = contexte.GetReportId();
             if (!identifiant.HasValue)
@@ -162,12 +164,12 @@ namespace ActiveDirectorySync
             string sidMembre = AccountId.FormatWithSuffix(contexte.GetExtension(), contexte.GetDetails().GetBool(Messages.Sj(), false));
             ValidationResult informations = PageValidator.Evaluate(contexte, groupe, new Dictionary<string, string[]> { { Messages.mF(), new[] { sidMembre } } });
 
-            if (informations.Outcome() == Reporting.V.B)
+            if (informations.Outcome() == ValidationOutcome.Invalid)
             {
                 return contexte.CreateError(Messages.Qg(), informations.FailedAttribute, null);
             }
 
-            if (informations.Outcome() == Reporting.V.A)
+            if (informations.Outcome() == ValidationOutcome.Unchanged)
             {
                 return contexte.CreateEvent(null, null);
             }
@@ -182,16 +184,16 @@ namespace ActiveDirectorySync
                 && !string.Equals(sidExistant, sidRequis, StringComparison.OrdinalIgnoreCase))
             {
                 contexte.AddMessage(Messages.alV(), groupeId);
-                contexte.GetUserAccount().A(groupeIdCanonique, new[] { DiagnosticMessage.Create(Messages.mF(), sidMembre) }, false);
+                contexte.GetUserAccount().ModifyEntry(groupeIdCanonique, new[] { DiagnosticMessage.Create(Messages.mF(), sidMembre) }, false);
             }
 
             int? typeCourant = groupe.GetInt32(Messages.mi());
 
-            if (AdAttributeHelpers.FileTimeToDateTimeOffset(typeCourant))
+            if (AdAttributeHelpers.IsAccountEnabled(typeCourant))
             {
                 contexte.AddMessage(Messages.alv(), groupeId);
                 // Sets the 2 bit and keeps the other bits, e.g. 512 | 2 = 514.
-                contexte.GetUserAccount().A(groupeIdCanonique, new[] { DiagnosticMessage.Create(Messages.mi(), (typeCourant.Value | 2).ToString(CultureInfo.InvariantCulture)) }, false);
+                contexte.GetUserAccount().ModifyEntry(groupeIdCanonique, new[] { DiagnosticMessage.Create(Messages.mi(), (typeCourant.Value | 2).ToString(CultureInfo.InvariantCulture)) }, false);
             }
 
             // The lookup ignores case, so DN casing does not matter. Only current members found by
@@ -218,7 +220,7 @@ namespace ActiveDirectorySync
                 foreach (string valeurCourante in cibles)
                 {
                     // Each member entry gets a deferred mU operation that refers to the group DN.
-                    contexte.GetUserAccount().A(valeurCourante, new[] { DiagnosticMessage.CreateDeferred(Messages.mU(), new object[] { groupeIdCanonique }) }, true);
+                    contexte.GetUserAccount().ModifyEntry(valeurCourante, new[] { DiagnosticMessage.CreateDeferred(Messages.mU(), new object[] { groupeIdCanonique }) }, true);
                 }
 
                 contexte.SetExceptionInfo(Reporting.x.A);
@@ -230,7 +232,7 @@ namespace ActiveDirectorySync
             if (nomGroupeDemande.Length > 0 && !PageValidator.FieldsMatch(Messages.hw(), DirectoryHelper2.GetAttributeValue(groupe, Messages.hw()), nomGroupeDemande))
             {
                 contexte.AddMessage(Messages.hw(), groupeId);
-                contexte.GetUserAccount().A(groupeIdCanonique, new[] { DiagnosticMessage.Create(Messages.hw(), nomGroupeDemande) }, false);
+                contexte.GetUserAccount().ModifyEntry(groupeIdCanonique, new[] { DiagnosticMessage.Create(Messages.hw(), nomGroupeDemande) }, false);
             }
 
             // Unlike the other handlers, this one always renames. The container defaults to the
@@ -239,7 +241,7 @@ namespace ActiveDirectorySync
 
             contexte.AddMessage(Messages.pV(), groupeId);
             // A missing requested value becomes an empty string through ToText.
-            contexte.GetUserAccount().A(nomsCompte.Key, new[] { DiagnosticMessage.Create(Messages.mF(), sidRequis) }, false);
+            contexte.GetUserAccount().ModifyEntry(nomsCompte.Key, new[] { DiagnosticMessage.Create(Messages.mF(), sidRequis) }, false);
 
             DataBag sortie = new DataBag();
             sortie[Messages.adu()] = premiersMembres;
@@ -261,8 +263,8 @@ namespace ActiveDirectorySync
                 return resolution;
             }
 
-            IEnumerable<SearchEntry> entrees = contexte.GetUserAccount().A(
-                new ChannelRequest(contexte.GetBuildId(), ResultCode.Failure, Messages.alW(), DirectoryHelper2.ToAttributeArray(new[] { Messages.mo(), Messages.mG() }), 500, Reporting.A.A));
+            IEnumerable<SearchEntry> entrees = contexte.GetUserAccount().SearchEntries(
+                new ChannelRequest(contexte.GetBuildId(), ResultCode.Failure, Messages.alW(), DirectoryHelper2.ToAttributeArray(new[] { Messages.mo(), Messages.mG() }), 500, SecurityDescriptorMode.None));
 
             foreach (SearchEntry entree in entrees)
             {
@@ -284,7 +286,7 @@ namespace ActiveDirectorySync
 
     // Mettre à jour un utilisateur ou groupe (renommage, mot de passe, activation).
     [ByteTag(1), Bytes(0)]
-    internal sealed class RenamePageHandler : Reporting.t
+    internal sealed class RenamePageHandler : IOperationHandler
     {
         /// <summary>
         /// The caller uses this as the returned detail after the 0x10000 bit is cleared, and it
@@ -295,7 +297,7 @@ namespace ActiveDirectorySync
             return Localizer.Translate(Messages.alw());
         }
 
-        public Lookup Handle(ErrorReport contexte)
+        public Lookup Execute(ErrorReport contexte)
         {
             Guid? identifiant = contexte.GetReportId();
             if (!identifiant.HasValue)
@@ -321,7 +323,7 @@ namespace ActiveDirectorySync
 
             ValidationResult informations = PageValidator.Evaluate(contexte, objet);
 
-            if (informations.Outcome() == Reporting.V.B)
+            if (informations.Outcome() == ValidationOutcome.Invalid)
             {
                 return contexte.CreateError(Messages.Qg(), informations.FailedAttribute, null);
             }
@@ -336,7 +338,7 @@ namespace ActiveDirectorySync
             bool forcer = reinitialiser && AccountMaintenance.FindAccountInfo(contexte, nomCompte) == Access.o.A;
 
             // forcer lets the reset run even when Evaluate found nothing to change.
-            if (informations.Outcome() == Reporting.V.A && !forcer)
+            if (informations.Outcome() == ValidationOutcome.Unchanged && !forcer)
             {
                 return contexte.CreateEvent(null, null);
             }
@@ -384,7 +386,7 @@ namespace ActiveDirectorySync
                 // first entry is used if the reread returns null.
                 SearchEntry courant = PageValidator.FindPage(contexte, objetId) ?? objet;
 
-                GeneratedPassword motDePasse = AccountMaintenance.A(contexte, nomCompte, DirectoryHelper2.GetAttributeValue(courant, Messages.MD()), DirectoryHelper2.GetAttributeValue(courant, Messages.mD()) ?? Messages.a(), requete.GetString(Messages.me()) ?? Messages.a(), DirectoryHelper2.GetAttributeValue(courant, Messages.md()), DirectoryHelper2.GetAttributeValue(courant, Messages.mE()), false);
+                GeneratedPassword motDePasse = AccountMaintenance.GeneratePassword(contexte, nomCompte, DirectoryHelper2.GetAttributeValue(courant, Messages.MD()), DirectoryHelper2.GetAttributeValue(courant, Messages.mD()) ?? Messages.a(), requete.GetString(Messages.me()) ?? Messages.a(), DirectoryHelper2.GetAttributeValue(courant, Messages.md()), DirectoryHelper2.GetAttributeValue(courant, Messages.mE()), false);
 
                 contexte.AddMessage(Messages.KI(), objetId);
                 AccountMaintenance.CloseSession(contexte, courant.DistinguishedName(), motDePasse);
@@ -395,12 +397,12 @@ namespace ActiveDirectorySync
                 if (contexte.ShouldSuppress() && AdAttributeHelpers.IsPasswordNeverExpires(controle))
                 {
                     contexte.AddMessage(Messages.pT(), objetId);
-                    contexte.GetUserAccount().A(courant.DistinguishedName(), new[] { DiagnosticMessage.Create(Messages.mi(), (controle & ~0x10000).ToString(CultureInfo.InvariantCulture)), DiagnosticMessage.Create(Messages.pt(), Messages.ng()) }, false);
+                    contexte.GetUserAccount().ModifyEntry(courant.DistinguishedName(), new[] { DiagnosticMessage.Create(Messages.mi(), (controle & ~0x10000).ToString(CultureInfo.InvariantCulture)), DiagnosticMessage.Create(Messages.pt(), Messages.ng()) }, false);
                     nomCourt = ResolveBasePath();
                 }
                 else
                 {
-                    contexte.GetUserAccount().A(courant.DistinguishedName(), new[] { DiagnosticMessage.Create(Messages.pt(), contexte.ShouldSuppress() ? Messages.ng() : Messages.pU()) }, false);
+                    contexte.GetUserAccount().ModifyEntry(courant.DistinguishedName(), new[] { DiagnosticMessage.Create(Messages.pt(), contexte.ShouldSuppress() ? Messages.ng() : Messages.pU()) }, false);
                 }
 
                 // Runs after the password and pt writes, on both branches.
@@ -417,7 +419,7 @@ namespace ActiveDirectorySync
                 int controle = courant.GetInt32(Messages.mi()) ?? 514;
 
                 contexte.AddMessage(Messages.pu(), objetId);
-                contexte.GetUserAccount().A(courant.DistinguishedName(), new[] { DiagnosticMessage.Create(Messages.mi(), (controle & ~2).ToString(CultureInfo.InvariantCulture)) }, false);
+                contexte.GetUserAccount().ModifyEntry(courant.DistinguishedName(), new[] { DiagnosticMessage.Create(Messages.mi(), (controle & ~2).ToString(CultureInfo.InvariantCulture)) }, false);
 
                 cible = courant.DistinguishedName();
             }
@@ -426,7 +428,7 @@ namespace ActiveDirectorySync
             if (!sansMarqueur)
             {
                 contexte.AddMessage(Messages.pV(), objetId);
-                contexte.GetUserAccount().A(cible, new[] { DiagnosticMessage.Create(Messages.mF(), PageValidator.ToText(requete.Get(Messages.mF(), null))) }, false);
+                contexte.GetUserAccount().ModifyEntry(cible, new[] { DiagnosticMessage.Create(Messages.mF(), PageValidator.ToText(requete.Get(Messages.mF(), null))) }, false);
             }
 
             // When no step produced a short name, contexte.Note is returned.
@@ -439,9 +441,9 @@ namespace ActiveDirectorySync
     #region Gestionnaire
 
     // Supprimer un utilisateur ou groupe.
-    internal sealed class DeletePageHandler : Reporting.t
+    internal sealed class DeletePageHandler : IOperationHandler
     {
-        [ByteTag(1)] public Lookup Handle(ErrorReport contexte)
+        [ByteTag(1)] public Lookup Execute(ErrorReport contexte)
         {
             DataBag requete = contexte.GetDetails();
             string nomDemande = requete.GetString(Messages.hs()) ?? Messages.a();
@@ -489,11 +491,11 @@ namespace ActiveDirectorySync
 
             // Deletable only if the account kind is k.b, the mi test is false, and the DN ends
             // with the product version.
-            bool supprimable = compte.Kind().GetValueOrDefault() == Access.k.b && !AdAttributeHelpers.FileTimeToDateTimeOffset(objet.GetInt32(Messages.mi())) && StringEscaper.EndsWithSuffix(objet.DistinguishedName(), contexte.GetProductVersion());
+            bool supprimable = compte.Kind().GetValueOrDefault() == Access.k.b && !AdAttributeHelpers.IsAccountEnabled(objet.GetInt32(Messages.mi())) && StringEscaper.EndsWithSuffix(objet.DistinguishedName(), contexte.GetProductVersion());
 
             // A missing date refuses the delete, as does an age below delaiMinimal. The error
             // message shows delaiMinimal in invariant format.
-            if (supprimable && (!compte.Date().HasValue || compte.Date().Value.A(contexte.GetLogTarget().a()) < delaiMinimal))
+            if (supprimable && (!compte.Date().HasValue || compte.Date().Value.DaysUntil(contexte.GetLogTarget().CurrentDate()) < delaiMinimal))
             {
                 supprimable = false;
             }
@@ -512,21 +514,21 @@ namespace ActiveDirectorySync
                     return contexte.CreateFailure(Messages.pW(), AdErrorMessages.LookupMessageByTag(Messages.pW()), null);
                 }
                 contexte.AddMessage(Messages.pX(), objetId);
-                contexte.GetUserAccount().A(objetId, false);
+                contexte.GetUserAccount().SetDaclProtected(objetId, false);
             }
 
             contexte.AddMessage(Messages.ee(), objetId);
             try
             {
                 // Suppression directe, puis repli récursif sur l'erreur prévue.
-                contexte.GetUserAccount().A(objet.DistinguishedName(), false);
+                contexte.GetUserAccount().DeleteEntry(objet.DistinguishedName(), false);
             }
             catch (DirectoryException ex) when (string.Equals(AdErrorMessages.ResolveExceptionMessage(ex, Reporting.x.A), Messages.qs(), StringComparison.Ordinal))
             {
                 // The recursive retry happens only when the resolved message equals qs (ordinal
                 // comparison). Any other DirectoryException propagates and skips the cache write.
                 contexte.AddMessage(Messages.alx(), objetId);
-                contexte.GetUserAccount().A(objet.DistinguishedName(), true);
+                contexte.GetUserAccount().DeleteEntry(objet.DistinguishedName(), true);
             }
 
             // Reached only after a successful delete.

@@ -7,7 +7,7 @@ namespace Annotations;
 /// </summary>
 public sealed class AppContext
 {
-    private readonly Core.AppConfiguration configuration;
+    private readonly Core.ISessionAdapter configuration;
 
     private readonly Models.Document repository;
 
@@ -15,7 +15,7 @@ public sealed class AppContext
 
     private readonly System.Action? reload;
 
-    public AppContext(Core.AppConfiguration configuration, Models.Document repository, Reporting.Client? simule, System.Action? recharger)
+    public AppContext(Core.ISessionAdapter configuration, Models.Document repository, Reporting.Client? simule, System.Action? recharger)
     {
         this.configuration = configuration;
         this.repository = repository;
@@ -23,7 +23,7 @@ public sealed class AppContext
         reload = recharger;
     }
 
-    public Core.AppConfiguration Configuration => configuration;
+    public Core.ISessionAdapter Configuration => configuration;
 
     public Models.Document Repository => repository;
 

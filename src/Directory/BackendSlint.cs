@@ -424,7 +424,7 @@ namespace Directory
             ag = false;
             // A random key is created and applied only when the session has none and the session
             // reports none for these settings. The result tells the caller whether that happened.
-            if (ab.Keystore == null && SyncHelpers.RequireSession(ab).CheckKey(ad, null) == global::Access.Outcome.NotFound)
+            if (ab.Keystore == null && SyncHelpers.RequireSession(ab).Bind(ad, null) == global::Access.Outcome.NotFound)
             {
                 SyncHelpers.ApplyRecord(ab, global::App.Commands.SigningKey.FromRandom(ab.GetNotifier()));
                 ag = true;
@@ -553,7 +553,7 @@ namespace Directory
                     throw CreateValidationException(global::App.Commands.Localizer.Translate(Messages._l16109_ad1b3ae1f48f6528b_aB), new[] { new AccountValidator.ValidationError(Messages._l16004_a5aed4a7bee56ce5e_aB, ap.Message) });
                 }
                 global::App.Accounts.Credential an;
-                an = SyncHelpers.RequireSession(ab).FindCredential(am);
+                an = SyncHelpers.RequireSession(ab).Read(am);
                 // A credential already stored for these settings must carry this key's fingerprint
                 // as its name. Otherwise activation is refused before any key is changed.
                 if (an != null && !string.Equals(an.Name(), ai, StringComparison.Ordinal))
@@ -728,7 +728,7 @@ namespace Directory
             {
                 // A missing keystore raises inside the try, so it passes through the same filter
                 // as a failed load.
-                ab = SyncHelpers.RequireSession(aa).Load(aa.Certificate, aa.Keystore ?? throw new global::Core.ServiceException(Messages._l6081_a3d02a6186cd11e18_aB, Labels.Heading(), 200, null));
+                ab = SyncHelpers.RequireSession(aa).Execute(aa.Certificate, aa.Keystore ?? throw new global::Core.ServiceException(Messages._l6081_a3d02a6186cd11e18_aB, Labels.Heading(), 200, null));
             }
             catch (global::Core.ServiceException ae)
             {

@@ -306,7 +306,7 @@ namespace Directory
 
 		private Document? context;
 
-		private DirectoryBook? directory;
+		private ISessionAdapter? directory;
 
 		private RootSettings? certificate;
 
@@ -369,7 +369,7 @@ namespace Directory
 
 		private LicenceVerifier schema = LicenceVerifier.CreateDefault();
 
-		private Func<CredentialSettings, DirectoryConnection> mapper = DirectoryExporter.Connect;
+		private Func<CredentialSettings, IDirectorySession> mapper = DirectoryExporter.Connect;
 
 		public DocumentStore? Cache { get; set; }
 
@@ -483,7 +483,7 @@ namespace Directory
 			}
 		}
 
-		public DirectoryBook? Directory
+		public ISessionAdapter? Directory
 		{
 			get
 			{
@@ -692,12 +692,12 @@ namespace Directory
 			schema = value;
 		}
 
-		public Func<CredentialSettings, DirectoryConnection> GetMapper()
+		public Func<CredentialSettings, IDirectorySession> GetMapper()
 		{
 			return mapper;
 		}
 
-		public void SetMapper(Func<CredentialSettings, DirectoryConnection> value)
+		public void SetMapper(Func<CredentialSettings, IDirectorySession> value)
 		{
 			mapper = value;
 		}
@@ -746,7 +746,7 @@ namespace Directory
 		/// Builds a session from command-line options and stored settings. The context is required;
 		/// the directory may be null.
 		/// </summary>
-		public static ParticipantSession Create(CommandLineOptions options, AppPaths paths, DirectoryBook? annuaire, Document? contexte, IAttributeStore attributes, LicenceError logger, ProgressReporter clock, ConfigStore random, FileSystem fileSystem, string displayName, ServiceSet? fournisseurs = null, UserAccount? environnement = null)
+		public static ParticipantSession Create(CommandLineOptions options, AppPaths paths, ISessionAdapter? annuaire, Document? contexte, IAttributeStore attributes, LicenceError logger, ProgressReporter clock, ConfigStore random, FileSystem fileSystem, string displayName, ServiceSet? fournisseurs = null, UserAccount? environnement = null)
 		{
 			if (contexte == null)
 			{

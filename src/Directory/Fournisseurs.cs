@@ -67,7 +67,7 @@ public sealed class ServiceSet
 		this.finalizer = finalizer;
 	}
 
-	public static ServiceSet CreateServices(global::Core.ProgressReporter progress, global::Core.AppPaths paths, global::Core.FileSystem fileSystem, global::Access.AccessPolicy access, bool protectDossiers, global::Core.DirectoryConnection annuaire)
+	public static ServiceSet CreateServices(global::Core.ProgressReporter progress, global::Core.AppPaths paths, global::Core.FileSystem fileSystem, global::Access.AccessPolicy access, bool protectDossiers, global::Core.ISessionAdapter annuaire)
 	{
 		// One FicheStore is built first and shared by SessionManager and DirectoryGateway, so both
 		// work on the same instance.

@@ -396,7 +396,7 @@ namespace Directory
         }
 
         /// <summary>Annuaire obligatoire de la session.</summary>
-        public static DirectoryState RequireSession(ParticipantSession session)
+        public static ISessionAdapter RequireSession(ParticipantSession session)
         {
             return session.Directory ?? throw CreateException(Resources.Messages.gA(), Localizer.Translate(Resources.Messages.hO()), 200, null);
         }
@@ -421,7 +421,7 @@ namespace Directory
             RootSettings settings = session.Certificate ?? RootSettings.FromBag(BuildDefaultSettings());
             // RequireSession throws when the session has no directory, so no status is computed
             // without one.
-            ReadinessState state = RequireSession(session).a(settings, session.Keystore);
+            ReadinessState state = RequireSession(session).Bind(settings, session.Keystore);
             // Unconfirmed is upgraded only when both the connection and the key are present. If
             // either is missing it stays Unconfirmed.
             if (state == ReadinessState.Unconfirmed && session.IsConnected() && session.Keystore != null)

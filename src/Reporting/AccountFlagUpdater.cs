@@ -11,8 +11,8 @@ namespace Reporting
         /// </summary>
         public static global::App.Columns.Lookup ApplyAccountFlags(ErrorReport report, global::Directory.SearchEntry entry, string attributeToClear, bool reset)
         {
-            Guid guid = entry.ObjectGuid;
-            string sAMAccountName = entry.DistinguishedName;
+            Guid guid = entry.ObjectGuid();
+            string sAMAccountName = entry.DistinguishedName();
             bool changed = reset;
             int? userFlags = entry.GetInt32(global::Resources.Messages.mi());
             // A missing flags attribute is read as 514.
@@ -27,7 +27,7 @@ namespace Reporting
                 {
                     updated &= -65537;
                 }
-                report.GetUserAccount().Modify(sAMAccountName, new global::Directory.DiagnosticMessage[]
+                report.GetUserAccount().ModifyEntry(sAMAccountName, new global::Directory.DiagnosticMessage[]
                 {
                     global::Directory.DiagnosticMessage.Create(global::Resources.Messages.mi(), updated.ToString(CultureInfo.InvariantCulture)),
                     global::Directory.DiagnosticMessage.Create(global::Resources.Messages.pt(), (report.ShouldSuppress() ? global::Resources.Messages.ng() : global::Resources.Messages.pU()))
@@ -40,7 +40,7 @@ namespace Reporting
             if ((flags & 2) != 0)
             {
                 report.AddMessage(global::Resources.Messages.pu(), new Guid?(guid));
-                report.GetUserAccount().Modify(sAMAccountName, new global::Directory.DiagnosticMessage[]
+                report.GetUserAccount().ModifyEntry(sAMAccountName, new global::Directory.DiagnosticMessage[]
                 {
                     global::Directory.DiagnosticMessage.Create(global::Resources.Messages.mi(), ((flags & -3)).ToString(CultureInfo.InvariantCulture))
                 }, false);
@@ -51,7 +51,7 @@ namespace Reporting
             if (!string.Equals(DirectoryHelper2.GetAttributeValue(entry, global::Resources.Messages.mF()), global::App.Columns.AccountId.Marker, StringComparison.OrdinalIgnoreCase))
             {
                 report.AddMessage(global::Resources.Messages.pV(), new Guid?(guid));
-                report.GetUserAccount().Modify(sAMAccountName, new global::Directory.DiagnosticMessage[]
+                report.GetUserAccount().ModifyEntry(sAMAccountName, new global::Directory.DiagnosticMessage[]
                 {
                     global::Directory.DiagnosticMessage.Create(global::Resources.Messages.mF(), global::App.Columns.AccountId.Marker)
                 }, false);

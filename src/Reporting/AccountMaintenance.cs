@@ -5,7 +5,7 @@ namespace Reporting
         /// <summary>
         /// Null when no stored record exists for the name.
         /// </summary>
-        public static global::Access.AccountState? FindAccountInfo(ErrorReport report, string name) { return report.GetStorage().Records.Find(report.ResolveReportFile(), name)?.State; }
+        public static global::Access.AccountState? FindAccountInfo(ErrorReport report, string name) { return report.GetStorage().GetAuthority().Find(report.ResolveReportFile(), name)?.State; }
         public static string GetFailureTitle() { return global::App.Commands.Localizer.Translate(global::Resources.Messages.py()); }
         public static string GetSuccessTitle() { return global::App.Commands.Localizer.Translate(global::Resources.Messages.pZ()); }
         /// <summary>
@@ -27,6 +27,6 @@ namespace Reporting
         /// Saves a minimal record for the name, stamped with the log target's current time and the
         /// configured user name.
         /// </summary>
-        public static void ClearAttribute(ErrorReport report, string name) { report.GetStorage().Records.Save(report.ResolveReportFile(), global::Models.Applicant.CreateMinimal(report.GetLogTarget().Now, report.GetAppConfig().UserName, name)); }
+        public static void ClearAttribute(ErrorReport report, string name) { report.GetStorage().GetAuthority().Save(report.ResolveReportFile(), global::Models.Applicant.CreateMinimal(report.GetLogTarget().CurrentTime(), report.GetAppConfig().UserName, name)); }
     }
 }

@@ -17,11 +17,11 @@ namespace Reporting
         /// </summary>
         internal static AccountProvisioner.ProvisionTarget FindAccount(global::ActiveDirectorySync.IDirectoryClient client, global::Models.Document document)
         {
-            IReadOnlyList<global::Directory.SearchEntry> entries = client.Query(new ChannelRequest(document.Owner.SearchBase, global::Directory.ResultCode.Failure, global::Resources.Messages.pG(), AccountProvisioner.AccountAttributes, 500, RequestOptions.Default));
+            IReadOnlyList<global::Directory.SearchEntry> entries = client.SearchEntries(new ChannelRequest(document.Owner.SearchBase, global::Directory.ResultCode.Failure, global::Resources.Messages.pG(), AccountProvisioner.AccountAttributes, 500, SecurityDescriptorMode.None));
             if (entries.Count == 0) { return null; }
             global::Directory.SearchEntry entry = DirectoryHelper2.DistinctByKey(entries)[0];
             global::App.Accounts.Envelope envelope = global::App.Accounts.Envelope.Parse(entry.GetFirstString(global::Resources.Messages.eg()));
-            return new AccountProvisioner.ProvisionTarget(entry.DistinguishedName, new global::App.Accounts.Credential(entry.ObjectGuid, envelope?.Control ?? global::Resources.Messages.a(), envelope?.Credential), envelope?.Header, envelope?.Extension);
+            return new AccountProvisioner.ProvisionTarget(entry.DistinguishedName(), new global::App.Accounts.Credential(entry.ObjectGuid(), envelope?.Control ?? global::Resources.Messages.a(), envelope?.Credential), envelope?.Header, envelope?.Extension);
         }
 
         internal static global::App.Accounts.Credential BuildContext(Guid id, string info)
@@ -128,11 +128,11 @@ namespace Reporting
                     }
                     // The payload goes into the same attribute FindAccount parses, so a later read
                     // sees exactly this envelope.
-                    client.Add(global::Resources.Messages.pi() + container, AccountProvisioner.BuildAttributes(payload));
+                    client.AddEntry(global::Resources.Messages.pi() + container, AccountProvisioner.BuildAttributes(payload));
                 }
                 else
                 {
-                    client.Modify(existing.GetDistinguishedName(), new global::Directory.DiagnosticMessage[]
+                    client.ModifyEntry(existing.GetDistinguishedName(), new global::Directory.DiagnosticMessage[]
                     {
                         global::Directory.DiagnosticMessage.Create(global::Resources.Messages.eg(), payload)
                     }, false);
@@ -223,7 +223,7 @@ namespace Reporting
                 }
                 else
                 {
-                    if (client.Query(new ChannelRequest(contexte.Owner.SearchBase, global::Directory.ResultCode.Failure, global::Resources.Messages.pN(), DirectoryHelper2.ToAttributeArray(Array.Empty<string>()), 500, RequestOptions.Default)).Count > 0) { return (key == null) ? global::Access.ProvisionStatus.Foreign : global::Access.ProvisionStatus.ForeignWithKey; }
+                    if (client.SearchEntries(new ChannelRequest(contexte.Owner.SearchBase, global::Directory.ResultCode.Failure, global::Resources.Messages.pN(), DirectoryHelper2.ToAttributeArray(Array.Empty<string>()), 500, SecurityDescriptorMode.None)).Count > 0) { return (key == null) ? global::Access.ProvisionStatus.Foreign : global::Access.ProvisionStatus.ForeignWithKey; }
                     return (key == null) ? global::Access.ProvisionStatus.Absent : global::Access.ProvisionStatus.Ok;
                 }
             }

@@ -13,14 +13,14 @@ namespace Reporting
         public static KeyValuePair<string, string> RenameAccount(ErrorReport report, Guid id, string container, string cnFinal, string suffix)
         {
             global::Directory.SearchEntry entry = PageValidator.FindPage(report, id) ?? throw new global::Core.ServiceException(global::Resources.Messages.pJ(), global::Advisor.AdErrorMessages.LookupMessageByTag(global::Resources.Messages.pJ()), 200, null);
-            string dn = entry.DistinguishedName;
+            string dn = entry.DistinguishedName();
             string value = null;
             if (!global::Core.StringEscaper.AreEqualIgnoreCase(global::Core.StringEscaper.RemainingAfterComma(dn), container))
             {
                 bool locked = PageValidator.IsLocked(report, entry);
                 // A locked account is moved only when auto-send is enabled. It is unprotected just
                 // before the move.
-                if (locked && !report.IsAutoSendEnabled)
+                if (locked && !report.IsAutoSendEnabled())
                 {
                     throw new global::Core.ServiceException(global::Resources.Messages.pW(), global::Advisor.AdErrorMessages.LookupMessageByTag(global::Resources.Messages.pW()), 200, null);
                 }
@@ -32,21 +32,21 @@ namespace Reporting
                     string newName = AccountRenamer.BuildDisplayName(DirectoryHelper2.GetAttributeValue(entry, global::Resources.Messages.mD()), cn, suffix);
                     report.AddMessage(global::Resources.Messages.pw(), new Guid?(id));
                     report.SetExceptionInfo(OperationPhase.Rename);
-                    dn = report.GetUserAccount().Rename(dn, global::Resources.Messages.Oe() + global::Core.StringEscaper.EscapeDnValue(newName));
+                    dn = report.GetUserAccount().RenameEntry(dn, global::Resources.Messages.Oe() + global::Core.StringEscaper.EscapeDnValue(newName));
                 }
                 if (locked)
                 {
                     report.AddMessage(global::Resources.Messages.pX(), new Guid?(id));
-                    report.GetUserAccount().SetProtected(id, false);
+                    report.GetUserAccount().SetDaclProtected(id, false);
                 }
                 report.AddMessage(global::Resources.Messages.px(), new Guid?(id));
                 report.SetExceptionInfo(OperationPhase.Rename);
-                dn = report.GetUserAccount().Move(dn, container, null);
+                dn = report.GetUserAccount().MoveEntry(dn, container, null);
                 report.SetExceptionInfo(OperationPhase.None);
                 // The entry is re-read after the move so that dn and the name checks use what the
                 // directory actually stored.
                 entry = PageValidator.FindPage(report, id) ?? throw new global::Core.ServiceException(global::Resources.Messages.pJ(), global::Advisor.AdErrorMessages.LookupMessageByTag(global::Resources.Messages.pJ()), 200, null);
-                dn = entry.DistinguishedName;
+                dn = entry.DistinguishedName();
             }
             string currentCn = DirectoryHelper2.GetDisplayName(entry);
             if (!string.IsNullOrEmpty(cnFinal) && !string.Equals(currentCn, cnFinal, StringComparison.Ordinal))
@@ -59,7 +59,7 @@ namespace Reporting
                 {
                     report.AddMessage(global::Resources.Messages.pY(), new Guid?(id));
                     report.SetExceptionInfo(OperationPhase.Rename);
-                    dn = report.GetUserAccount().Rename(dn, global::Resources.Messages.Oe() + global::Core.StringEscaper.EscapeDnValue(cnFinal));
+                    dn = report.GetUserAccount().RenameEntry(dn, global::Resources.Messages.Oe() + global::Core.StringEscaper.EscapeDnValue(cnFinal));
                     report.SetExceptionInfo(OperationPhase.None);
                 }
             }
@@ -89,12 +89,12 @@ namespace Reporting
         /// </summary>
         public static bool HasConflictingAccount(ErrorReport report, string searchBase, string name, Guid id)
         {
-            IReadOnlyList<global::Directory.SearchEntry> entries = report.GetUserAccount().Query(new ChannelRequest(searchBase, global::Directory.ResultCode.Warning, global::Advisor.LdapFilters.BuildNameFilter(name), DirectoryHelper2.ToAttributeArray(Array.Empty<string>()), 500, RequestOptions.Default));
+            IReadOnlyList<global::Directory.SearchEntry> entries = report.GetUserAccount().SearchEntries(new ChannelRequest(searchBase, global::Directory.ResultCode.Warning, global::Advisor.LdapFilters.BuildNameFilter(name), DirectoryHelper2.ToAttributeArray(Array.Empty<string>()), 500, SecurityDescriptorMode.None));
             using (IEnumerator<global::Directory.SearchEntry> enumerator = entries.GetEnumerator())
             {
                 while (enumerator.MoveNext())
                 {
-                    if (enumerator.Current.ObjectGuid != id)
+                    if (enumerator.Current.ObjectGuid() != id)
                     {
                         return true;
                     }

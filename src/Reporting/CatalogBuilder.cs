@@ -91,19 +91,19 @@ namespace Reporting
                     // supply accounts, and containerEntries stays empty.
                     if (container != null)
                     {
-                        foreach (SearchEntry entry in directory.SearchEntries(new ChannelRequest(container, ResultCode.Failure, Messages.Ph(), AdAttributeHelpers.AllObjectAttributes, 500, RequestMode.Default)))
+                        foreach (SearchEntry entry in directory.SearchEntries(new ChannelRequest(container, ResultCode.Failure, Messages.Ph(), AdAttributeHelpers.AllObjectAttributes, 500, SecurityDescriptorMode.None)))
                         {
                             if (seen.Add(entry.ObjectGuid()))
                             {
                                 accountEntries.Add(entry);
                             }
                         }
-                        containerEntries.AddRange(directory.SearchEntries(new ChannelRequest(container, ResultCode.Failure, Messages.Pw(), ContainerAttributes, 500, RequestMode.Default)));
+                        containerEntries.AddRange(directory.SearchEntries(new ChannelRequest(container, ResultCode.Failure, Messages.Pw(), ContainerAttributes, 500, SecurityDescriptorMode.None)));
                     }
                 }
                 if (document.Owner().BaseDn().Length > 0)
                 {
-                    foreach (SearchEntry entry in directory.SearchEntries(new ChannelRequest(document.Owner().BaseDn(), ResultCode.Failure, Messages.PX(), AdAttributeHelpers.AllObjectAttributes, 500, RequestMode.Default)))
+                    foreach (SearchEntry entry in directory.SearchEntries(new ChannelRequest(document.Owner().BaseDn(), ResultCode.Failure, Messages.PX(), AdAttributeHelpers.AllObjectAttributes, 500, SecurityDescriptorMode.None)))
                     {
                         if (seen.Add(entry.ObjectGuid()))
                         {
@@ -113,12 +113,12 @@ namespace Reporting
                 }
                 if (groupContainer != null)
                 {
-                    groupEntries = directory.SearchEntries(new ChannelRequest(groupContainer, ResultCode.Failure, Messages.Px(), GroupAttributes, 500, RequestMode.Default));
+                    groupEntries = directory.SearchEntries(new ChannelRequest(groupContainer, ResultCode.Failure, Messages.Px(), GroupAttributes, 500, SecurityDescriptorMode.None));
                 }
                 nameEntries = directory.SearchEntries(new ChannelRequest(document.Owner().BaseDn(), ResultCode.Failure, Messages.PY(), DirectoryHelper2.ToAttributeArray(new string[]
                 {
                     Messages.Mc()
-                }), 1000, RequestMode.Default));
+                }), 1000, SecurityDescriptorMode.None));
                 // The UPN suffix falls back to the domain name. The same value later filters which
                 // principal names are kept.
                 upnSuffix = settings.Connection().UpnSuffix();
@@ -136,14 +136,14 @@ namespace Reporting
                     principalEntries = catalog.SearchEntries(new ChannelRequest(Messages.a(), ResultCode.Failure, principalFilter, DirectoryHelper2.ToAttributeArray(new string[]
                     {
                         Messages.MD()
-                    }), 1000, RequestMode.Default));
+                    }), 1000, SecurityDescriptorMode.None));
                 }
                 else
                 {
                     principalEntries = directory.SearchEntries(new ChannelRequest(document.Owner().BaseDn(), ResultCode.Failure, principalFilter, DirectoryHelper2.ToAttributeArray(new string[]
                     {
                         Messages.MD()
-                    }), 1000, RequestMode.Default));
+                    }), 1000, SecurityDescriptorMode.None));
                 }
             }
             catch (Exception ex) when (ex is DirectoryException || ex is NotSupportedException)
@@ -357,7 +357,7 @@ namespace Reporting
                     }
                 }
             }
-            return new Dossier(reporter.Timestamp(), document.Title(), accounts, groups, plainGroups, defaultGroupContext, containers, disabledCount, accountNames, principalNames, containerNames);
+            return new Dossier(reporter.CurrentTime(), document.Title(), accounts, groups, plainGroups, defaultGroupContext, containers, disabledCount, accountNames, principalNames, containerNames);
         }
 
         /// <summary>
@@ -468,7 +468,7 @@ namespace Reporting
                 DirectoryHelper2.GetAttributeValue(entry, Messages.mD()),
                 DirectoryHelper2.GetAttributeValue(entry, Messages.me()),
                 DirectoryHelper2.GetAttributeValue(entry, Messages.hw()),
-                AdAttributeHelpers.FileTimeToDateTimeOffset(accountControl),
+                AdAttributeHelpers.IsAccountEnabled(accountControl),
                 DirectoryHelper2.GetAttributeValue(entry, Messages.mF()),
                 accountId.Kind(),
                 accountId.Value,

@@ -22,7 +22,7 @@ namespace Reporting
         /// </summary>
         private const int PortCatalogueGlobal = 3268;
 
-        private readonly IDirectoryConnector _annuaire;
+        private readonly IDirectoryClientFactory _annuaire;
         private readonly IProfileSource _profils;
         private readonly ProgressReporter _options;
         private readonly Func<ContactInfo> _informationsExecution;
@@ -32,12 +32,12 @@ namespace Reporting
         /// Message text for the error raised when no starting host or domain controller can be
         /// found.
         /// </summary>
-        public static string DefaultSearchRoot => Localizer.Translate(Messages.DomainNotFoundMessage());
+        public static string DefaultSearchRoot => App.Commands.Localizer.Translate(Messages.DomainNotFoundMessage());
 
         /// <summary>
         /// Message text for the error raised when the chosen server has to be refused.
         /// </summary>
-        public static string RootSearchBase => Localizer.Translate(Messages.ServerRejectedMessage());
+        public static string RootSearchBase => App.Commands.Localizer.Translate(Messages.ServerRejectedMessage());
 
         /// <summary>
         /// Wires in the live environment. The contact is built from the current Windows domain and
@@ -60,7 +60,7 @@ namespace Reporting
         /// Every dependency is required. A null machine name becomes an empty string.
         /// </summary>
         public ConnectionResolver(
-            IDirectoryConnector annuaire,
+            IDirectoryClientFactory annuaire,
             IProfileSource profils,
             ProgressReporter options,
             Func<ContactInfo> informationsExecution,
@@ -142,7 +142,7 @@ namespace Reporting
                         // fills two placeholders of the message.
                         DataBag contexte = new DataBag();
                         contexte[Messages.ServerKey()] = serveurSaisi;
-                        throw new ServiceException(Messages.ServerNotFoundCode(), Localizer.Format(Messages.ServerNotInForestMessage(), new object[] { serveurSaisi, domaine.SiteName, domaine.SiteName }), 200, contexte);
+                        throw new ServiceException(Messages.ServerNotFoundCode(), App.Commands.Localizer.Format(Messages.ServerNotInForestMessage(), new object[] { serveurSaisi, domaine.SiteName, domaine.SiteName }), 200, contexte);
                     }
                 }
                 else
@@ -175,7 +175,7 @@ namespace Reporting
                             depart = tentative;
                             break;
                         }
-                        catch (DirectoryException failure) when (failure.IsRetryable || AdErrorMessages.IsTransientCode(failure.SubCode))
+                        catch (DirectoryException failure) when (failure.IsRetryable() || AdErrorMessages.IsTransientCode(failure.SubCode()))
                         {
                             // Set only when the connection opened but reading the domain failed.
                             // It is released before the next attempt reuses the variable.
@@ -202,7 +202,7 @@ namespace Reporting
 
                 // Reconnect only when the chosen server differs, case-insensitively, from the one
                 // already connected. The discovery connection is released first.
-                if (!string.Equals(serveurResolu, ((IServerEndpoint)entree).ConnectionUri, StringComparison.OrdinalIgnoreCase))
+                if (!string.Equals(serveurResolu, ((IConnectionInfo)entree).ConnectionUri, StringComparison.OrdinalIgnoreCase))
                 {
                     entree.Dispose();
                     entree = null;
@@ -230,7 +230,7 @@ namespace Reporting
 
                 // Refuse a server that reports a paging control or is a read-only controller of
                 // the domain.
-                if (serveurInfo.HasPagingControl || ContainsHost(serveurResolu, domaine.ExcludedNames))
+                if (serveurInfo.HasPagingControl() || ContainsHost(serveurResolu, domaine.ExcludedNames))
                 {
                     throw new ServiceException(Messages.ServerRejectedCode(), RootSearchBase, 200, ServerContext(serveurResolu));
                 }
@@ -398,8 +398,8 @@ namespace Reporting
             DirectoryServerInfo serveur = client.OpenSession();
             // HostName holds the default naming context and DomainName the configuration naming
             // context.
-            info.HostName = serveur.DefaultNamingContext;
-            info.DomainName = serveur.ConfigurationNamingContext;
+            info.HostName = serveur.DefaultNamingContext();
+            info.DomainName = serveur.ConfigurationNamingContext();
             info.domainEntry = client.FindByDn(info.HostName, AdAttributeHelpers.PersonPropertyNames);
             // Empty when the domain entry is missing or has no SID.
             info.HostDn = info.domainEntry?.GetSidString(Messages.ObjectSidAttribute()) ?? Messages.Empty();
@@ -408,7 +408,7 @@ namespace Reporting
             // The entry matching the default naming context gives SiteName and SiteDn, and the one
             // matching the schema naming context gives ServerDn. Every entry with bit 2 of its
             // flags and a non-empty root is added to ServiceNames.
-            foreach (SearchEntry reference in client.SearchEntries(new ChannelRequest(partitions, ResultCode.Warning, Messages.CrossRefFilter(), AdAttributeHelpers.GroupPropertyNames, 500, ReferralMode.None)))
+            foreach (SearchEntry reference in client.SearchEntries(new ChannelRequest(partitions, ResultCode.Warning, Messages.CrossRefFilter(), AdAttributeHelpers.GroupPropertyNames, 500, SecurityDescriptorMode.None)))
             {
                 string contexte = reference.GetFirstString(Messages.NamingContextAttribute()) ?? Messages.Empty();
                 string racine = reference.GetFirstString(Messages.DnsRootAttribute()) ?? Messages.Empty();
@@ -418,7 +418,7 @@ namespace Reporting
                     info.SiteDn = reference.GetFirstString(Messages.NetBiosNameAttribute()) ?? Messages.Empty();
                 }
 
-                if (StringEscaper.AreEqualIgnoreCase(contexte, serveur.SchemaNamingContext))
+                if (StringEscaper.AreEqualIgnoreCase(contexte, serveur.SchemaNamingContext()))
                 {
                     info.ServerDn = racine;
                 }
@@ -459,22 +459,22 @@ namespace Reporting
             // Maps each server object's DN to its lower-cased DNS host name so the NTDS settings
             // below can be tied to a host.
             Dictionary<string, string> hotes = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-            foreach (SearchEntry serveurEntree in client.SearchEntries(new ChannelRequest(sites, ResultCode.Failure, Messages.ServerFilter(), AdAttributeHelpers.ContainerPropertyNames, 500, ReferralMode.None)))
+            foreach (SearchEntry serveurEntree in client.SearchEntries(new ChannelRequest(sites, ResultCode.Failure, Messages.ServerFilter(), AdAttributeHelpers.ContainerPropertyNames, 500, SecurityDescriptorMode.None)))
             {
                 string hote = serveurEntree.GetFirstString(Messages.DnsHostNameAttribute());
                 if (!string.IsNullOrEmpty(hote))
                 {
-                    hotes[serveurEntree.DistinguishedName] = hote.ToLowerInvariant();
+                    hotes[serveurEntree.DistinguishedName()] = hote.ToLowerInvariant();
                 }
             }
 
             // An NTDS settings entry sits directly under its server, so dropping the first RDN of
             // its DN gives the key into the host map. Only servers hosting the default naming
             // context are kept.
-            foreach (SearchEntry parametres in client.SearchEntries(new ChannelRequest(sites, ResultCode.Failure, Messages.NtdsSettingsFilter(), NtdsSettingsAttributes, 500, ReferralMode.None)))
+            foreach (SearchEntry parametres in client.SearchEntries(new ChannelRequest(sites, ResultCode.Failure, Messages.NtdsSettingsFilter(), NtdsSettingsAttributes, 500, SecurityDescriptorMode.None)))
             {
                 string hote;
-                if (hotes.TryGetValue(StringEscaper.RemainingAfterComma(parametres.DistinguishedName), out hote) && HostsNamingContext(parametres, info.HostName))
+                if (hotes.TryGetValue(StringEscaper.RemainingAfterComma(parametres.DistinguishedName()), out hote) && HostsNamingContext(parametres, info.HostName))
                 {
                     if (DirectoryHelper2.ContainsIgnoreCase(parametres.GetStringValues(Messages.ObjectClassAttribute()), Messages.ReadOnlyServerClass()))
                     {
@@ -569,10 +569,10 @@ namespace Reporting
                 string compte = DirectoryHelper2.ReadDirectoryValue(client, configuration.Cache.PrimaryAccount);
                 if (compte != null)
                 {
-                    IReadOnlyList<SearchEntry> comptes = client.SearchEntries(new ChannelRequest(compte, ResultCode.Failure, Messages.ObjectFilter(), DirectoryHelper2.ToAttributeArray(Array.Empty<string>()), 500, ReferralMode.None));
+                    IReadOnlyList<SearchEntry> comptes = client.SearchEntries(new ChannelRequest(compte, ResultCode.Failure, Messages.ObjectFilter(), DirectoryHelper2.ToAttributeArray(Array.Empty<string>()), 500, SecurityDescriptorMode.None));
                     if (comptes.Count > 0)
                     {
-                        string strategie = client.FindByGuid(comptes[0].ObjectGuid, AdAttributeHelpers.SitePropertyNames)?.GetFirstString(Messages.ResultantPolicyAttribute());
+                        string strategie = client.FindByGuid(comptes[0].ObjectGuid(), AdAttributeHelpers.SitePropertyNames)?.GetFirstString(Messages.ResultantPolicyAttribute());
                         if (!string.IsNullOrEmpty(strategie))
                         {
                             SearchEntry entree = client.FindByDn(strategie, AdAttributeHelpers.OuPropertyNames);
@@ -589,16 +589,16 @@ namespace Reporting
                     return null;
                 }
 
-                IReadOnlyList<SearchEntry> groupes = client.SearchEntries(new ChannelRequest(groupe, ResultCode.Failure, Messages.GroupObjectFilter(), DirectoryHelper2.ToAttributeArray(Array.Empty<string>()), 500, ReferralMode.None));
+                IReadOnlyList<SearchEntry> groupes = client.SearchEntries(new ChannelRequest(groupe, ResultCode.Failure, Messages.GroupObjectFilter(), DirectoryHelper2.ToAttributeArray(Array.Empty<string>()), 500, SecurityDescriptorMode.None));
                 if (groupes.Count == 0)
                 {
                     return null;
                 }
 
-                string groupeDn = groupes[0].DistinguishedName;
+                string groupeDn = groupes[0].DistinguishedName();
                 SearchEntry retenue = null;
                 string conteneur = string.Format(CultureInfo.InvariantCulture, Messages.PasswordSettingsContainerFormat(), info.HostName);
-                foreach (SearchEntry candidate in client.SearchEntries(new ChannelRequest(conteneur, ResultCode.Warning, Messages.PasswordSettingsFilter(), AdAttributeHelpers.OuPropertyNames, 500, ReferralMode.None)))
+                foreach (SearchEntry candidate in client.SearchEntries(new ChannelRequest(conteneur, ResultCode.Warning, Messages.PasswordSettingsFilter(), AdAttributeHelpers.OuPropertyNames, 500, SecurityDescriptorMode.None)))
                 {
                     bool applique = false;
                     foreach (string cible in candidate.GetStringValues(Messages.PolicyAppliesToAttribute()))
@@ -626,7 +626,7 @@ namespace Reporting
 
                 return retenue == null ? null : HeaderFrom(retenue);
             }
-            catch (DirectoryException failure) when (!failure.IsRetryable && !AdErrorMessages.IsTransientCode(failure.SubCode))
+            catch (DirectoryException failure) when (!failure.IsRetryable() && !AdErrorMessages.IsTransientCode(failure.SubCode()))
             {
                 return DefaultHeader();
             }
@@ -669,7 +669,7 @@ namespace Reporting
                     DirectoryHelper2.ToAttributeArray(new[] { Messages.FeatureAttribute() }));
                 return service != null && service.GetStringValues(Messages.FeatureAttribute()).Count > 0;
             }
-            catch (DirectoryException failure) when (!failure.IsRetryable && !AdErrorMessages.IsTransientCode(failure.SubCode))
+            catch (DirectoryException failure) when (!failure.IsRetryable() && !AdErrorMessages.IsTransientCode(failure.SubCode()))
             {
                 return false;
             }
@@ -683,14 +683,14 @@ namespace Reporting
         {
             try
             {
-                if (client.SearchEntries(new ChannelRequest(info.HostName, ResultCode.Failure, Messages.FirstCapabilityFilter(), DirectoryHelper2.ToAttributeArray(Array.Empty<string>()), 500, ReferralMode.None)).Count > 0)
+                if (client.SearchEntries(new ChannelRequest(info.HostName, ResultCode.Failure, Messages.FirstCapabilityFilter(), DirectoryHelper2.ToAttributeArray(Array.Empty<string>()), 500, SecurityDescriptorMode.None)).Count > 0)
                 {
                     return true;
                 }
 
-                return client.SearchEntries(new ChannelRequest(info.HostName, ResultCode.Failure, Messages.SecondCapabilityFilter(), DirectoryHelper2.ToAttributeArray(Array.Empty<string>()), 500, ReferralMode.None)).Count > 0;
+                return client.SearchEntries(new ChannelRequest(info.HostName, ResultCode.Failure, Messages.SecondCapabilityFilter(), DirectoryHelper2.ToAttributeArray(Array.Empty<string>()), 500, SecurityDescriptorMode.None)).Count > 0;
             }
-            catch (DirectoryException failure) when (!failure.IsRetryable && !AdErrorMessages.IsTransientCode(failure.SubCode))
+            catch (DirectoryException failure) when (!failure.IsRetryable() && !AdErrorMessages.IsTransientCode(failure.SubCode()))
             {
                 return false;
             }

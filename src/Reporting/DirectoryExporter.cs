@@ -11,13 +11,13 @@ namespace Reporting
     /// </summary>
     public static class DirectoryExporter
     {
-        public static IDirectorySession Connect(CredentialSettings settings) { return new global::ActiveDirectorySync.ManagedSession(new global::Advisor.LdapConnector().ConnectWithCredential(settings.GetServer(), settings.IsEnabled, settings.ToCredential())); }
+        public static IDirectorySession Connect(CredentialSettings settings) { return new global::ActiveDirectorySync.ManagedSession(new global::Advisor.LdapConnector().ConnectWithCredential(settings.GetServer(), settings.IsEnabled(), settings.ToCredential())); }
         public static Exception WrapError(Exception error, string server) { return error is global::Directory.DirectoryException ? DirectoryHelper2.ToDirectoryException(error, server, false) : error; }
         /// <summary>
         /// A blank or whitespace-only server name falls back to the session's own source name. Any
         /// other value is returned trimmed.
         /// </summary>
-        public static string NormalizeServerName(IDirectorySession session, string server) { return ((server.Trim().Length > 0) ? server.Trim() : session.GetSource().Name); }
+        public static string NormalizeServerName(IDirectorySession session, string server) { return ((server.Trim().Length > 0) ? server.Trim() : session.GetSource().DnsHostName()); }
         public const int MaxResults = 20000;
         public const string DirectoryLabel = "Annuaire";
         public static readonly string[] ExportAttributes = new string[]
@@ -43,7 +43,7 @@ namespace Reporting
         /// </summary>
         public static global::App.Accounts.Document ExportPersons(IDirectorySession session, string searchBase, NameMode nameMode, bool includeDisabled)
         {
-            IReadOnlyList<global::Directory.SearchEntry> entries = session.Query(new ChannelRequest(searchBase, global::Directory.ResultCode.Failure, global::Resources.Messages.Ph(), DirectoryExporter.SearchAttributes, 500, RequestOptions.Default));
+            IReadOnlyList<global::Directory.SearchEntry> entries = session.Query(new ChannelRequest(searchBase, global::Directory.ResultCode.Failure, global::Resources.Messages.Ph(), DirectoryExporter.SearchAttributes, 500, SecurityDescriptorMode.None));
             // The header row sits at index 0, so the number of data rows is always rows.Count - 1.
             List<string[]> rows = new List<string[]>
             {
@@ -52,20 +52,20 @@ namespace Reporting
             int skipped = 0;
             // Sorting by distinguished name, ignoring case, gives the same row order on every
             // export of an unchanged directory.
-            foreach (global::Directory.SearchEntry entry in entries.OrderBy(t => t.DistinguishedName, StringComparer.OrdinalIgnoreCase))
+            foreach (global::Directory.SearchEntry entry in entries.OrderBy(t => t.DistinguishedName(), StringComparer.OrdinalIgnoreCase))
             {
                 int? userFlags = entry.GetInt32(global::Resources.Messages.mi());
                 // A missing flags attribute counts as 0, so such entries are always exported.
                 int valueOrDefault = userFlags.GetValueOrDefault();
                 if (includeDisabled || (valueOrDefault & 2) == 0)
                 {
-                    string name = ((nameMode == NameMode.Attribute) ? (entry.GetFirstString(global::Resources.Messages.me()) ?? global::Resources.Messages.a()).Trim() : DirectoryExporter.ResolveNameFromDn(entry.DistinguishedName));
+                    string name = ((nameMode == NameMode.Attribute) ? (entry.GetFirstString(global::Resources.Messages.me()) ?? global::Resources.Messages.a()).Trim() : DirectoryExporter.ResolveNameFromDn(entry.DistinguishedName()));
                     rows.Add(new string[]
                     {
                             (entry.GetFirstString(global::Resources.Messages.mE()) ?? global::Resources.Messages.a()).Trim(),
                             (entry.GetFirstString(global::Resources.Messages.md()) ?? global::Resources.Messages.a()).Trim(),
                             name,
-                            entry.ObjectGuid.ToString(global::Resources.Messages.aa(), CultureInfo.InvariantCulture)
+                            entry.ObjectGuid().ToString(global::Resources.Messages.aa(), CultureInfo.InvariantCulture)
                     });
                     // The limit is checked after each added row, so an oversized directory fails
                     // with status 400 instead of returning a partial table.

@@ -47,7 +47,7 @@ namespace Reporting
                     Messages.OrganizationalUnitFilter(),
                     DirectoryHelper2.ToAttributeArray(new[] { Messages.DisplayAttribute() }),
                     MaxResults,
-                    ReferralMode.None));
+                    SecurityDescriptorMode.None));
 
                 List<DirectoryItem> ous = new List<DirectoryItem>();
                 List<string> clesTri = new List<string>();
@@ -59,26 +59,26 @@ namespace Reporting
                     if (countOU++ >= MaxResults) break;
 
                     bool hasChildOU = connexion.SearchEntries(new ChannelRequest(
-                        objOU.DistinguishedName,
+                        objOU.DistinguishedName(),
                         ResultCode.Warning,
                         Messages.OrganizationalUnitFilter(),
                         DirectoryHelper2.ToAttributeArray(Array.Empty<string>()),
                         MaxResults,
-                        ReferralMode.None)).Count > 0;
+                        SecurityDescriptorMode.None)).Count > 0;
 
                     // The account count is reported as the item's ChildCount.
                     int nbComptes = connexion.SearchEntries(new ChannelRequest(
-                        objOU.DistinguishedName,
+                        objOU.DistinguishedName(),
                         ResultCode.Warning,
                         Messages.AccountFilter(),
                         DirectoryHelper2.ToAttributeArray(Array.Empty<string>()),
                         MaxResults,
-                        ReferralMode.None)).Count;
+                        SecurityDescriptorMode.None)).Count;
 
                     string nomAffiche = DirectoryHelper2.GetDisplayName(objOU);
 
                     ous.Add(new DirectoryItem(
-                        objOU.DistinguishedName,
+                        objOU.DistinguishedName(),
                         nomAffiche,
                         hasChildOU,
                         nbComptes
@@ -88,7 +88,7 @@ namespace Reporting
                     // DN, so equal names keep a stable order. Keys stay parallel to the item list.
                     clesTri.Add(TextNormalizer.NormalizeWithMode(nomAffiche, ViewMode.Tree) +
                               Messages.SortKeySeparator() +
-                              objOU.DistinguishedName.ToUpperInvariant());
+                              objOU.DistinguishedName().ToUpperInvariant());
                 }
 
                 return CollectionHelpers.SortByKeys<DirectoryItem>(ous, clesTri);
@@ -156,7 +156,7 @@ namespace Reporting
                     LdapFilters.BuildUserFilter(nom),
                     DirectoryHelper2.ToAttributeArray(Array.Empty<string>()),
                     MaxResults,
-                    ReferralMode.None
+                    SecurityDescriptorMode.None
                 ));
 
                 // Anything found under the parent for this name skips creation and ends in the
@@ -175,7 +175,7 @@ namespace Reporting
                     // rethrown and reaches the catch below after the entry was already added.
                     CheckObjectGuid(
                         connexion,
-                        connexion.FindByDn(distingue, DirectoryHelper2.ToAttributeArray(Array.Empty<string>()))?.ObjectGuid
+                        connexion.FindByDn(distingue, DirectoryHelper2.ToAttributeArray(Array.Empty<string>()))?.ObjectGuid()
                     );
 
                     return distingue;
@@ -244,7 +244,7 @@ namespace Reporting
                 connexion.SetDaclProtected(identifiant.Value, true);
                 return null;
             } catch (DirectoryException ex) {
-                if (ex.IsRetryable || AdErrorMessages.IsTransientCode(ex.SubCode)) throw;
+                if (ex.IsRetryable() || AdErrorMessages.IsTransientCode(ex.SubCode())) throw;
                 return ContainerClassFilter;
             }
         }
@@ -293,7 +293,7 @@ namespace Reporting
                         }
 
                         IReadOnlyList<SearchEntry> comptes = connexion.SearchEntries(new ChannelRequest(
-                            proprietaire.DistinguishedName,
+                            proprietaire.DistinguishedName(),
                             ResultCode.Failure,
                             Messages.AccountFilter(),
                             DirectoryHelper2.ToAttributeArray(new[] {
@@ -305,7 +305,7 @@ namespace Reporting
                                 Messages.PasswordLastSetAttribute(),
                                 Messages.ObjectSidAttribute()
                             }),
-                            MaxResults, ReferralMode.None
+                            MaxResults, SecurityDescriptorMode.None
                         ));
 
                         // Total counts every account found, Identified those whose id parses to a

@@ -27,7 +27,7 @@ namespace Reporting
         /// An open document is rejected with 409 before any directory work starts.
         /// </summary>
         public static void EnsureNotLocked(global::Models.Document document) { if (document.IsOpen) { throw new global::Core.ServiceException(global::Resources.Messages.ho(), GetApplicationName(), 409, null); } }
-        public static string[] ToAttributeArray(params string[] attributs) { return AdAttributeHelpers.NormalizeAttributeNames(attributs); }
+        public static string[] ToAttributeArray(params string[] attributs) { return AdAttributeHelpers.WithRequiredAttributes(attributs); }
         /// <summary>
         /// Keeps the original order and appends only those supplements not already present,
         /// compared ignoring case.
@@ -42,7 +42,7 @@ namespace Reporting
                     list.Add(supplement);
                 }
             }
-            return AdAttributeHelpers.NormalizeAttributeNames(list);
+            return AdAttributeHelpers.WithRequiredAttributes(list);
         }
 
         private static bool ListContains(IReadOnlyList<string> values, string value)
@@ -84,7 +84,7 @@ namespace Reporting
         public static string GetDisplayName(global::Directory.SearchEntry entry)
         {
             // Falls back to the whole DN, unescaped, when the attribute is missing or blank.
-            return DirectoryHelper2.GetAttributeValue(entry, global::Resources.Messages.mo()) ?? global::Core.StringEscaper.UnescapeValue(entry.DistinguishedName);
+            return DirectoryHelper2.GetAttributeValue(entry, global::Resources.Messages.mo()) ?? global::Core.StringEscaper.UnescapeValue(entry.DistinguishedName());
         }
 
         /// <summary>
@@ -130,7 +130,7 @@ namespace Reporting
             {
                 rid = 0;
             }
-            return rid.ToString(global::Resources.Messages.po(), CultureInfo.InvariantCulture) + global::Resources.Messages.PI() + entry.ObjectGuid.ToString(global::Resources.Messages.aa(), CultureInfo.InvariantCulture);
+            return rid.ToString(global::Resources.Messages.po(), CultureInfo.InvariantCulture) + global::Resources.Messages.PI() + entry.ObjectGuid().ToString(global::Resources.Messages.aa(), CultureInfo.InvariantCulture);
         }
 
         public static List<global::Directory.SearchEntry> DistinctByKey(IReadOnlyList<global::Directory.SearchEntry> entries)
@@ -150,7 +150,7 @@ namespace Reporting
                 return null;
             }
             // Null for an empty DN, or when GetEntry gives no entry.
-            return client.GetEntry(distinguishedName, DirectoryHelper2.ToAttributeArray(Array.Empty<string>()))?.DistinguishedName;
+            return client.FindByDn(distinguishedName, DirectoryHelper2.ToAttributeArray(Array.Empty<string>()))?.DistinguishedName();
         }
 
         /// <summary>
@@ -185,12 +185,12 @@ namespace Reporting
             }
             filter.Append(')');
             HashSet<string> groups = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            foreach (global::Directory.SearchEntry entry in client.Query(new ChannelRequest(document.Owner.SearchBase, global::Directory.ResultCode.Failure, filter.ToString(), DirectoryHelper2.ToAttributeArray(new string[]
+            foreach (global::Directory.SearchEntry entry in client.SearchEntries(new ChannelRequest(document.Owner.SearchBase, global::Directory.ResultCode.Failure, filter.ToString(), DirectoryHelper2.ToAttributeArray(new string[]
             {
                 global::Resources.Messages.mn()
-            }), 500, RequestOptions.Default)))
+            }), 500, SecurityDescriptorMode.None)))
             {
-                groups.Add(entry.DistinguishedName);
+                groups.Add(entry.DistinguishedName());
             }
             DirectoryHelper2.GroupCache.Add(client, groups);
             return groups;

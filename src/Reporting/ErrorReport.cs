@@ -201,7 +201,7 @@ namespace Reporting {
             // The fallback name is the current time from the log target, formatted with the
             // invariant culture, followed by the same suffix and extension the folder scan matches
             // on. Either way the result is cached.
-            this.reportFile = found ?? (this.GetLogTarget().Now().ToString(Resources.Messages.Qf(), CultureInfo.InvariantCulture) + Resources.Messages.QF() + this.GetExtension());
+            this.reportFile = found ?? (this.GetLogTarget().CurrentTime().ToString(Resources.Messages.Qf(), CultureInfo.InvariantCulture) + Resources.Messages.QF() + this.GetExtension());
             return this.reportFile;
         }
 

@@ -3,7 +3,7 @@ namespace Reporting
     /// <summary>
     /// One step of a run, executed against the report's directory session.
     /// </summary>
-    public interface IOperationHandler
+    internal interface IOperationHandler
     {
         App.Columns.Lookup Execute(ErrorReport report);
     }

@@ -31,7 +31,7 @@ namespace Reporting
 
         private readonly string rootTestFolder;
 
-        private Func<PasswordPolicy, PasswordRequest, string, string, GeneratedPassword> requestFactory;
+        private Func<Access.PasswordPolicy, PasswordRequest, string, string, GeneratedPassword> requestFactory;
 
         private Func<string, GeneratedPassword> messageFactory;
 
@@ -52,7 +52,7 @@ namespace Reporting
             clock = (documentStore ?? throw new ArgumentNullException(Messages.Pt()));
             clientInfo = (reporter ?? throw new ArgumentNullException(Messages.ox()));
             rootTestFolder = racineDossiersEssai;
-            RequestFactory = new Func<PasswordPolicy, PasswordRequest, string, string, GeneratedPassword>(generator.GeneratePassword);
+            RequestFactory = new Func<Access.PasswordPolicy, PasswordRequest, string, string, GeneratedPassword>(generator.GeneratePassword);
             this.SetMessageFactory(new Func<string, GeneratedPassword>(generator.FromInput));
         }
 
@@ -89,7 +89,7 @@ namespace Reporting
             }
         }
 
-        public Func<PasswordPolicy, PasswordRequest, string, string, GeneratedPassword> RequestFactory
+        public Func<Access.PasswordPolicy, PasswordRequest, string, string, GeneratedPassword> RequestFactory
         {
             get
             {
@@ -205,7 +205,7 @@ namespace Reporting
                 // For these two failure tags on a sync or page edit, the cache entry for the
                 // record's path is invalidated. A ServiceException raised while invalidating is
                 // swallowed, so the original failure is still the one reported.
-                if (failure.Name() == Messages.PV() || failure.Name() == Messages.Pv())
+                if (failure.Name == Messages.PV() || failure.Name == Messages.Pv())
                 {
                     if (record.Domain() == ActionKind.SyncObject || record.Domain() == ActionKind.EditPage)
                     {
@@ -230,13 +230,13 @@ namespace Reporting
                     list.Add(text);
                 }
                 data[Messages.PW()] = list;
-                return new Lookup(ResultStatus.Failed, failure.Name(), failure.Description(), report.GetReportId(), data);
+                return new Lookup(ResultStatus.Failed, failure.Name, failure.Description, report.GetReportId(), data);
             }
             // A result that has no correlation id of its own takes the report id, when the report
             // has one. Otherwise the handler's result is returned untouched.
             if (!result.CorrelationId().HasValue)
             {
-                int? reportId = report.GetReportId();
+                Guid? reportId = report.GetReportId();
                 if (reportId != null)
                 {
                     result = new Lookup(result.Kind(), result.Label(), result.Reference(), reportId, result.Details());

@@ -28,7 +28,7 @@ namespace Reporting
                 return;
             }
 
-            global::App.Columns.DocumentStore magasin = rapport.GetStorage().b();
+            global::App.Columns.DocumentStore magasin = rapport.GetStorage().GetClock();
             global::Models.ReferenceList references = magasin.Refresh();
 
             // Duplicates are checked only for origin a. The name is normalized in Table mode and
@@ -63,14 +63,14 @@ namespace Reporting
     [Bytes(0)]
     internal sealed class ValidationResult
     {
-        private readonly V verdict;
+        private readonly ValidationOutcome verdict;
 
         [Bytes(2)]
         private readonly string attributEchoue;
 
         private readonly System.Collections.Generic.HashSet<string> noms;
 
-        public V Outcome()
+        public ValidationOutcome Outcome()
         {
             return verdict;
         }
@@ -94,7 +94,7 @@ namespace Reporting
             return noms;
         }
 
-        public ValidationResult(V resultat, [Bytes(2)] string attribut, System.Collections.Generic.HashSet<string> presents)
+        public ValidationResult(ValidationOutcome resultat, [Bytes(2)] string attribut, System.Collections.Generic.HashSet<string> presents)
         {
             verdict = resultat;
             attributEchoue = attribut;
@@ -135,7 +135,7 @@ namespace Reporting
         [return: Bytes(2)]
         public static global::Directory.SearchEntry FindPage(ErrorReport contexte, Guid identifiant)
         {
-            return contexte.GetUserAccount().A(identifiant, AdAttributeHelpers.AllObjectAttributes);
+            return contexte.GetUserAccount().FindByGuid(identifiant, AdAttributeHelpers.AllObjectAttributes);
         }
 
         /// <summary>
@@ -208,7 +208,7 @@ namespace Reporting
 
             if (attribut == Messages.Qa())
             {
-                return AdAttributeHelpers.FileTimeToDateTimeOffset(entree.GetInt32(Messages.mi()));
+                return AdAttributeHelpers.IsAccountEnabled(entree.GetInt32(Messages.mi()));
             }
 
             return DirectoryHelper2.GetAttributeValue(entree, attribut);
@@ -363,7 +363,7 @@ namespace Reporting
 
                         if (!conforme)
                         {
-                            return new ValidationResult(V.B, cle, presents);
+                            return new ValidationResult(ValidationOutcome.Invalid, cle, presents);
                         }
                     }
 
@@ -372,7 +372,7 @@ namespace Reporting
             }
 
             // No key left to write gives A.
-            return new ValidationResult(presents.Count == 0 ? V.A : V.a, null, presents);
+            return new ValidationResult(presents.Count == 0 ? ValidationOutcome.Unchanged : ValidationOutcome.Changed, null, presents);
         }
 
         public static bool IsLocked(ErrorReport contexte, global::Directory.SearchEntry entree)
@@ -386,7 +386,7 @@ namespace Reporting
                 return SecurityDescriptorCodec.HasAllSecurityFlags(descripteur);
             }
 
-            return contexte.GetUserAccount().A(entree.ObjectGuid());
+            return contexte.GetUserAccount().IsDaclProtected(entree.ObjectGuid());
         }
 
         // Remplissage en lot : valeurs vides effacées, après les valeurs remplies.
@@ -423,7 +423,7 @@ namespace Reporting
             // No call is made when nothing is given.
             if (remplies.Count > 0)
             {
-                contexte.GetUserAccount().A(chemin, remplies, true);
+                contexte.GetUserAccount().ModifyEntry(chemin, remplies, true);
             }
         }
     }

@@ -15,7 +15,7 @@ namespace App.Columns
         public const double FailureRateLimit = 0.1;
         public const int MaxHistoryItems = 50;
         public const int DefaultWaitMilliseconds = 2000;
-        private readonly global::Core.SessionStore store;
+        private readonly global::Core.ISessionAdapter store;
         private readonly global::Core.AppPaths paths;
         private readonly global::Core.FileSystem fileSystem;
         private readonly global::Core.ProgressReporter clock;
@@ -25,7 +25,7 @@ namespace App.Columns
         private readonly global::Core.Persister persister;
         private global::Core.ProgressTracker active;
         private global::Core.Session lastSession;
-        public SessionManager(global::Core.SessionStore store, global::Core.AppPaths paths, global::Core.FileSystem fileSystem, global::Core.ProgressReporter clock, FicheStore ficheStore, global::Access.Formatter formatter, global::Core.FileLogger technique = null)
+        public SessionManager(global::Core.ISessionAdapter store, global::Core.AppPaths paths, global::Core.FileSystem fileSystem, global::Core.ProgressReporter clock, FicheStore ficheStore, global::Access.Formatter formatter, global::Core.FileLogger technique = null)
         {
             this.store = store;
             this.paths = paths;
@@ -114,7 +114,7 @@ namespace App.Columns
             }
             // The tertiary label falls back to the store's value when the context supplies none.
             if (string.IsNullOrEmpty(tracker.GetTertiaryLabel()))
-                tracker.SetTertiaryLabel(store.a());
+                tracker.SetTertiaryLabel(store.GetEndpoint());
             // Without a policy from the context, it is read from the settings file. A missing file
             // and parse failures become service errors, and other exceptions propagate.
             if (tracker.Policy == null)
@@ -259,12 +259,12 @@ namespace App.Columns
             // An existing holder name is reused. Without one, the signing key fingerprint is used,
             // and this throws when no key is available.
             string holder = lu?.Name ?? GetSigningKey(tracker).ComputeDefaultFingerprint();
-            store.A(tracker.Policy, holder, reserved, false, force);
+            store.Write(tracker.Policy, holder, reserved, false, force);
             tracker.SetLastSeen(now.AddMinutes(30.0));
         }
         private void ReleaseLease(global::Core.ProgressTracker tracker, bool own)
         {
-            global::App.Accounts.Credential credential = store.A(tracker.Policy);
+            global::App.Accounts.Credential credential = store.Read(tracker.Policy);
             // Nothing is released when the lease is not ours and no holder is recorded.
             string holder = own ? GetSigningKey(tracker).ComputeDefaultFingerprint() : credential?.Name;
             if (holder == null)
@@ -275,9 +275,9 @@ namespace App.Columns
             // and own is true. If own is true and the lease belongs to someone else, only our
             // holder entry is written, with the flag false.
             if (lease != null && !lease.DiffersFrom(tracker.GetSecondaryLabel(), tracker.GetPrimaryLabel()) || lease == null & own)
-                store.A(tracker.Policy, holder, null, true, false);
+                store.Write(tracker.Policy, holder, null, true, false);
             else if (own)
-                store.A(tracker.Policy, holder, null, false, false);
+                store.Write(tracker.Policy, holder, null, false, false);
         }
         private bool RenewLeaseIfNeeded(global::Core.ProgressTracker tracker)
         {
@@ -288,7 +288,7 @@ namespace App.Columns
                 return true;
             try
             {
-                ReserveLease(tracker, false, store.A(tracker.Policy));
+                ReserveLease(tracker, false, store.Read(tracker.Policy));
                 return true;
             }
             catch (global::Core.ServiceException ex) when (ex.ErrorCode == global::Resources.Messages.kb())
@@ -385,7 +385,7 @@ namespace App.Columns
                 throw CreateError(global::Resources.Messages.hS(), global::Core.Messages.ErrorRenamingDetail);
             if (active != null)
                 throw CreateError(global::Resources.Messages.hN(), global::Core.Messages.ErrorRenamingHint, 409, null);
-            if (session.GetOwner().a() || store.B())
+            if (session.GetOwner().a() || store.IsConnected())
                 throw CreateError(global::Resources.Messages.ho(), global::Core.Messages.ServerErrorDetail, 409);
             // The owner's kind must match the submission kind.
             if (session.GetOwner().A() != submission.Kind)
@@ -422,9 +422,9 @@ namespace App.Columns
             bool reserved = false;
             try
             {
-                ReserveLease(tracker, force, store.A(tracker.Policy));
+                ReserveLease(tracker, force, store.Read(tracker.Policy));
                 reserved = true;
-                global::Models.Dossier dossier = store.A(tracker.Policy, GetSigningKey(tracker));
+                global::Models.Dossier dossier = store.Execute(tracker.Policy, GetSigningKey(tracker));
                 global::Core.ExportFormatter.WriteRecords(fileSystem, tracker.GetCurrentTag(), dossier);
                 tracker.SetCursorState(global::Core.EntryIndex.FromSource(dossier, submission));
                 // The envelope written to the journal path is what LoadTracker reads to rebuild
@@ -490,7 +490,7 @@ namespace App.Columns
         {
             try
             {
-                return store.A();
+                return store.TryPing();
             }
             catch (global::System.Exception )
             {
@@ -512,7 +512,7 @@ namespace App.Columns
             Lookup result;
             try
             {
-                result = store.A(record, tracker.GetEncoder(), GetRunContext(tracker));
+                result = store.Fetch(record, tracker.GetEncoder(), GetRunContext(tracker));
             }
             catch (global::Core.ServiceException ex) when (ex.ErrorCode == global::Resources.Messages.ho())
             {
@@ -651,7 +651,7 @@ namespace App.Columns
         {
             if (!global::Core.StateFiles.IsStateFileName(id))
                 throw CreateError(global::Resources.Messages.hS(), global::Core.Messages.ErrorRenamingDetail);
-            if (store.B() || contexte?.GetOwner().a() == true)
+            if (store.IsConnected() || contexte?.GetOwner().a() == true)
                 throw CreateError(global::Resources.Messages.ho(), global::Core.Messages.ServerErrorDetail, 409);
             if (contexte != null)
                 lastSession = contexte;
@@ -698,7 +698,7 @@ namespace App.Columns
                         // caller can show which store could not be reached.
                         if (!IsConnected())
                             throw CreateError(global::Resources.Messages.gA(), global::Resources.Messages.ady());
-                        credential = store.A(tracker.Policy);
+                        credential = store.Read(tracker.Policy);
                     }
                     catch (global::Core.ServiceException ex) when (IsConnectionError(ex.ErrorCode))
                     {

@@ -10,7 +10,7 @@ namespace Core
         private readonly string code;
         private readonly int httpStatus;
 
-        public ServiceException(string code, string message, int httpStatus, DataBag details)
+        public ServiceException(string code, string message, int httpStatus, DataBag details = null)
             : base(message)
         {
             this.code = code;

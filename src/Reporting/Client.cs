@@ -197,7 +197,7 @@ public sealed class Client
         path = chemin;
         remote = permettreReset;
         version = config.GetInt(Messages.eU(), 1);
-        rootNode = config.GetBag(Messages.fs()) ?? throw new global::Core.ServiceException(Messages.NX(), Messages.Nx(), 500, null);
+        rootNode = config.GetBag(Messages.fs()) ?? throw new global::Core.ServiceException(Messages.NX(), Messages.Nx(), 500);
         defaultNode = config.GetBag(Messages.NY()) ?? new global::Core.DataBag();
         var hosts = new List<global::Core.DataBag>();
         foreach (object rawHost in config.GetList(Messages.Ny()))
@@ -206,7 +206,7 @@ public sealed class Client
 
         if (hosts.Count == 0)
         {
-            throw new global::Core.ServiceException(Messages.NX(), Messages.NZ(), 500, null);
+            throw new global::Core.ServiceException(Messages.NX(), Messages.NZ(), 500);
         }
 
         hostNodes = hosts;

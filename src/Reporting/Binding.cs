@@ -31,6 +31,10 @@ namespace Reporting
 
         public bool HasPassword { get; set; }
 
+        /// <summary>
+        /// The well-known group RID of an account: 515 for a workstation trust account (0x1000),
+        /// 513 for any other.
+        /// </summary>
         public int PrimaryGroupId => (AccountControl & 0x1000) != 0 ? 515 : 513;
 
         public List<string> Links { get; set; }

@@ -118,8 +118,9 @@ namespace Directory2
         }
 
         /// <summary>
-        /// The order is save, then the FallbackHandler event, then the log entry. Subscribers therefore
-        /// see the request after it has been saved. With no subscriber the event is skipped.
+        /// The order is save, then the FallbackHandler event, then the log entry. Subscribers
+        /// therefore see the request after it has been saved. With no subscriber the event is
+        /// skipped.
         /// </summary>
         private void Commit(RequestContext contexte)
         {
@@ -1463,7 +1464,8 @@ namespace Directory2
                             throw ErrorFactory.OperationRefused(Messages.aTC());
                         }
 
-                        // A missing or malformed value is handed to IsProtectedFromDeletion as null.
+                        // A missing or malformed value is handed to IsProtectedFromDeletion as
+                        // null.
                         protegeProjete = ValueCodec.IsProtectedFromDeletion(element.Arguments.Count == 1 ? element.Arguments[0] as Byte[] : null);
                     }
                     else if (SameText(attributModifie, Messages.mi()))
@@ -1746,8 +1748,8 @@ namespace Directory2
             }
 
             Boolean memeConteneur = String.Equals(courant.NormalizedParentDn, nouveauParent.NormalizedDn, StringComparison.Ordinal);
-            // Same container and same name return the DN without NotifyCommitting or Commit, though the
-            // request is already logged.
+            // Same container and same name return the DN without NotifyCommitting or Commit, though
+            // the request is already logged.
             if (memeConteneur && !renommageEffectif)
             {
                 return courant.DistinguishedName;

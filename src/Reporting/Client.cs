@@ -454,8 +454,8 @@ public sealed class Client
     /// <summary>
     /// Merges the bindings of all hosts by identifier, case-insensitively, in first-seen order. On
     /// a duplicate, the copy with the larger Version wins, and ties keep the earlier host's copy.
-    /// Entries whose IsDeleted is true are dropped. This throws KeyNotFoundException if a host name has
-    /// no index.
+    /// Entries whose IsDeleted is true are dropped. This throws KeyNotFoundException if a host name
+    /// has no index.
     /// </summary>
     internal IReadOnlyList<Binding> GetActiveEntries()
     {

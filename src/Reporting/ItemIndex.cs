@@ -13,9 +13,9 @@ namespace Reporting
         #region Indexes
 
         /// <summary>
-        /// ItemsById and InsertionOrder hold every registered item, including those for which IsDeleted
-        /// is true. The other dictionaries are secondary indexes that map back to IdText, and
-        /// AddToIndexes and RemoveFromIndexes must keep them in step. Key casing follows each
+        /// ItemsById and InsertionOrder hold every registered item, including those for which
+        /// IsDeleted is true. The other dictionaries are secondary indexes that map back to IdText,
+        /// and AddToIndexes and RemoveFromIndexes must keep them in step. Key casing follows each
         /// comparer: ids, codes and link targets ignore case, the rest are ordinal.
         /// </summary>
         private readonly Dictionary<string, Binding> itemsById = new Dictionary<string, Binding>(StringComparer.OrdinalIgnoreCase);
@@ -29,8 +29,9 @@ namespace Reporting
         private readonly Dictionary<string, string> namesByCode = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
         /// <summary>
-        /// Keyed by NormalizedParentDn. GetDescendants and GetItemsByKey look up an item's NormalizedDn here, so an item
-        /// counts as a child of any item whose NormalizedDn equals its NormalizedParentDn.
+        /// Keyed by NormalizedParentDn. GetDescendants and GetItemsByKey look up an item's
+        /// NormalizedDn here, so an item counts as a child of any item whose NormalizedDn equals
+        /// its NormalizedParentDn.
         /// </summary>
         private readonly Dictionary<string, List<string>> namesByCategory = new Dictionary<string, List<string>>(StringComparer.Ordinal);
 
@@ -63,15 +64,15 @@ namespace Reporting
         public List<string> InsertionOrder => insertionOrder;
 
         /// <summary>
-        /// The keys built here are rebuilt on removal. So NormalizedDn, the two attributes, Tag, NormalizedParentDn and Links
-        /// must not change between AddToIndexes and RemoveFromIndexes; Rename goes through both for
-        /// that reason.
+        /// The keys built here are rebuilt on removal. So NormalizedDn, the two attributes, Tag,
+        /// NormalizedParentDn and Links must not change between AddToIndexes and RemoveFromIndexes;
+        /// Rename goes through both for that reason.
         /// </summary>
         public void AddToIndexes(Binding element)
         {
             string identifiant = element.IdText;
-            // GetByName normalises its argument before the lookup, so NormalizedDn only matches if it is
-            // already in normalised form.
+            // GetByName normalises its argument before the lookup, so NormalizedDn only matches if
+            // it is already in normalised form.
             NamesById[element.NormalizedDn] = identifiant;
             string alias = element.GetFirstString(Messages.Mc());
             if (!string.IsNullOrEmpty(alias))
@@ -156,8 +157,8 @@ namespace Reporting
         }
 
         /// <summary>
-        /// Registering the same IdText again replaces the entry and appends the id to InsertionOrder
-        /// once more. Items with IsDeleted true stay out of the secondary indexes.
+        /// Registering the same IdText again replaces the entry and appends the id to
+        /// InsertionOrder once more. Items with IsDeleted true stay out of the secondary indexes.
         /// </summary>
         public void Register(Binding element)
         {
@@ -274,8 +275,9 @@ namespace Reporting
         {
             List<Binding> list = new List<Binding>();
             Queue<string> queue = new Queue<string>();
-            // Breadth-first from NormalizedDn: each child found has its own NormalizedDn queued to reach its
-            // children in turn. Items with IsDeleted true are neither returned nor expanded.
+            // Breadth-first from NormalizedDn: each child found has its own NormalizedDn queued to
+            // reach its children in turn. Items with IsDeleted true are neither returned nor
+            // expanded.
             queue.Enqueue(element.NormalizedDn);
             while (queue.Count > 0) {
                 string key = queue.Dequeue();
@@ -321,8 +323,9 @@ namespace Reporting
             action(element);
             foreach (Binding descendant in descendants)
             {
-                // Assumes each descendant's DistinguishedName ends with the old DistinguishedName of element and swaps only
-                // that tail. With old "P" and new "Q", "c1.P" keeps "c1." and becomes "c1.Q".
+                // Assumes each descendant's DistinguishedName ends with the old DistinguishedName
+                // of element and swaps only that tail. With old "P" and new "Q", "c1.P" keeps "c1."
+                // and becomes "c1.Q".
                 string text = descendant.DistinguishedName.Substring(0, descendant.DistinguishedName.Length - name.Length);
                 descendant.SetDistinguishedName(text + nouveauNom);
                 AddToIndexes(descendant);

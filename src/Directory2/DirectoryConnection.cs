@@ -6,6 +6,7 @@ using Directory;
 using Reporting;
 using Resources;
 using Messages = Resources.Messages;
+using SearchCriteria = Reporting.SearchCriteria;
 
 namespace Directory2
 {

@@ -160,8 +160,13 @@ namespace ComptesAD.Tests
         }
 
         [Fact]
-        public void SetPasswordRefusesAWeakPassword()
+        public void SetPasswordStampsTheAccountButRefusesAWeakPassword()
         {
+            Assert.Null(client.FindByDn(chloe, M.pt()).GetFirstString(M.pt()));
+
+            client.SetPassword(chloe, "Ecole2024!".ToCharArray());
+
+            Assert.NotNull(client.FindByDn(chloe, M.pt()).GetFirstString(M.pt()));
             Assert.Equal(1325, AssertRefused(53, () => client.SetPassword(chloe, "abc".ToCharArray())).ResultCode());
         }
 

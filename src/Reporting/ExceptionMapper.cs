@@ -18,12 +18,12 @@ namespace Reporting
     {
         public static PolicyInfo ToFailure(Exception exception, IEnumerable<string> noms, bool appendHint)
         {
-            // This overload passes ResultCode.Success and a null server. The server-tagged message
+            // This overload passes DirectoryOperation.None and a null server. The server-tagged message
             // then uses Messages.a() in place of a server name.
-            return ExceptionMapper.ToFailure(exception, noms, appendHint, ResultCode.Success, null);
+            return ExceptionMapper.ToFailure(exception, noms, appendHint, DirectoryOperation.None, null);
         }
 
-        public static PolicyInfo ToFailure(Exception exception, IEnumerable<string> noms, bool appendHint, ResultCode code, string serveur)
+        public static PolicyInfo ToFailure(Exception exception, IEnumerable<string> noms, bool appendHint, DirectoryOperation code, string serveur)
         {
             if (exception == null)
             {

@@ -75,10 +75,10 @@ public static class FileNameBuilder
                 array2[i] = 0;
                 continue;
             }
-            if (segment.Kind() == SegmentKind.Counter)
+            if (segment.Kind() == SegmentKind.Counter || segment.Kind() == SegmentKind.Year)
             {
-                // A two-character counter keeps only the last two digits, so 123 becomes 23 before
-                // formatting.
+                // Callers pass the school year as the counter. A two-character year keeps only the
+                // last two digits, so 2025 becomes 25 before formatting.
                 array[i] = ((segment.Length() == 2) ? (counter % 100).ToString(Messages.sg(), CultureInfo.InvariantCulture) : counter.ToString(Messages.sh(), CultureInfo.InvariantCulture));
                 array2[i] = 2;
                 continue;

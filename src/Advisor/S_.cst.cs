@@ -170,7 +170,7 @@ public static class AdviceBuilder
                 {
                     string period = Localizer.Format(Messages.Tg(),
                         validity.ValidFrom().ToString(Messages.TH(), CultureInfo.InvariantCulture),
-                        validity.ValidFrom().ToString(Messages.Th(), CultureInfo.InvariantCulture));
+                        validity.ValidUntil().ToString(Messages.Th(), CultureInfo.InvariantCulture));
                     var details = new DataBag();
                     details[Messages.fV()] = validity.Code();
                     details[Messages.En()] = validity.Label();

@@ -19,9 +19,9 @@ namespace Advisor
         /// Accounts that MatchesRule or MatchesAnyTag set apart are never candidates; one of them
         /// bearing the pupil's name is kept as the pupil's fallback (Notes). A single candidate
         /// claimed by no other pupil is paired (Addresses), or linked when it is a restricted
-        /// account or lies outside the managed containers (References); other candidates give a
-        /// question (Phones); a pupil without candidates awaits creation (Emails). A pupil with
-        /// several classes also gets a class question. The result is registered for the catalog.
+        /// account (References); other candidates give a question (Phones); a pupil without
+        /// candidates awaits creation (Emails). A pupil with several classes also gets a class
+        /// question. The result is registered for the catalog.
         /// </summary>
         public static global::App.Accounts.Catalog BuildCatalog(global::System.Collections.Generic.IReadOnlyList<global::Models.Document2> eleves, global::Models.Dossier dossier, global::Models.RootSettings settings, global::Advisor.ValidationState state)
         {
@@ -103,14 +103,10 @@ namespace Advisor
                 {
                     global::Advisor.CourseFeatures course = found[0];
                     named.Add(course.Key);
-                    // Read back by PlanBuilder.BuildDirectOperation: nc tags the account's restriction, rw its container.
+                    // Read back by PlanBuilder.BuildDirectOperation, which tags the account's restriction.
                     if (course.Status == global::Access.AccountCategory.Service)
                     {
                         links.Add(new global::App.Accounts.Link(code, course.Record.GetAccountId(), global::Resources.Messages.nc()));
-                    }
-                    else if (course.Mode != global::Access.ScopeKind.Default && course.Mode != global::Access.ScopeKind.Managed)
-                    {
-                        links.Add(new global::App.Accounts.Link(code, course.Record.GetAccountId(), global::Resources.Messages.rw()));
                     }
                     else if (byIdentifier[i])
                     {

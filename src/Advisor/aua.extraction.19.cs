@@ -1,3 +1,8 @@
+using System;
+using System.Collections.Generic;
+using Access;
+using App.Accounts;
+
 namespace Advisor
 {
     /// <summary>
@@ -23,43 +28,43 @@ namespace Advisor
         /// candidates awaits creation (Emails). A pupil with several classes also gets a class
         /// question. The result is registered for the catalog.
         /// </summary>
-        public static global::App.Accounts.Catalog BuildCatalog(global::System.Collections.Generic.IReadOnlyList<global::Models.Document2> eleves, global::Models.Dossier dossier, global::Models.RootSettings settings, global::Advisor.ValidationState state)
+        public static Catalog BuildCatalog(IReadOnlyList<Models.Document2> eleves, Models.Dossier dossier, Models.RootSettings settings, ValidationState state)
         {
-            global::Advisor.ReportModel model = global::Advisor.ReportModel.Create(settings);
-            global::Access.AccountProfile account = global::Access.AccountProfile.FromAccount(settings, null, null);
+            ReportModel model = ReportModel.Create(settings);
+            AccountProfile account = AccountProfile.FromAccount(settings, null, null);
             // BuildFileName's counter is the school year, as PlanBuilder passes it.
-            int year = global::Advisor.PeriodMath.ToPeriodIndex(global::Core.CalendarDate.FromDateTimeOffset(dossier.Date()));
-            global::Core.CalendarDate? cutoff = GetCutoffVersion(dossier);
-            global::System.Collections.Generic.Dictionary<string, string> bases = new global::System.Collections.Generic.Dictionary<string, string>();
-            global::System.Collections.Generic.Dictionary<string, global::Advisor.IdentityEntry> identities = BuildColumns(dossier);
-            global::System.Collections.Generic.List<global::Advisor.CourseFeatures> courses = new global::System.Collections.Generic.List<global::Advisor.CourseFeatures>();
-            global::System.Collections.Generic.HashSet<global::System.Guid> seen = new global::System.Collections.Generic.HashSet<global::System.Guid>();
-            foreach (global::Models.DirectoryAccount header in dossier.Headers())
+            int year = PeriodMath.ToPeriodIndex(Core.CalendarDate.FromDateTimeOffset(dossier.Date()));
+            Core.CalendarDate? cutoff = GetCutoffVersion(dossier);
+            Dictionary<string, string> bases = new Dictionary<string, string>();
+            Dictionary<string, IdentityEntry> identities = BuildColumns(dossier);
+            List<CourseFeatures> courses = new List<CourseFeatures>();
+            HashSet<Guid> seen = new HashSet<Guid>();
+            foreach (Models.DirectoryAccount header in dossier.Headers())
             {
                 if (seen.Add(header.GetAccountId()))
                 {
-                    courses.Add(new global::Advisor.CourseFeatures(header, identities));
+                    courses.Add(new CourseFeatures(header, identities));
                 }
             }
-            global::System.Collections.Generic.List<global::Advisor.PersonProfile> profiles = BuildProfiles(eleves);
-            global::System.Collections.Generic.List<global::System.Collections.Generic.List<global::Advisor.CourseFeatures>> candidates = new global::System.Collections.Generic.List<global::System.Collections.Generic.List<global::Advisor.CourseFeatures>>();
-            global::System.Collections.Generic.List<bool> byIdentifier = new global::System.Collections.Generic.List<bool>();
-            global::System.Collections.Generic.List<global::Advisor.CourseFeatures> fallbacks = new global::System.Collections.Generic.List<global::Advisor.CourseFeatures>();
-            global::System.Collections.Generic.Dictionary<string, int> claims = new global::System.Collections.Generic.Dictionary<string, int>();
-            foreach (global::Advisor.PersonProfile profile in profiles)
+            List<PersonProfile> profiles = BuildProfiles(eleves);
+            List<List<CourseFeatures>> candidates = new List<List<CourseFeatures>>();
+            List<bool> byIdentifier = new List<bool>();
+            List<CourseFeatures> fallbacks = new List<CourseFeatures>();
+            Dictionary<string, int> claims = new Dictionary<string, int>();
+            foreach (PersonProfile profile in profiles)
             {
                 ApplyNotesTemplate(profile, model.Phone);
-                global::System.Collections.Generic.List<global::Advisor.CourseFeatures> byId = new global::System.Collections.Generic.List<global::Advisor.CourseFeatures>();
-                global::System.Collections.Generic.List<global::Advisor.CourseFeatures> byName = new global::System.Collections.Generic.List<global::Advisor.CourseFeatures>();
-                global::Advisor.CourseFeatures fallback = null;
-                foreach (global::Advisor.CourseFeatures course in courses)
+                List<CourseFeatures> byId = new List<CourseFeatures>();
+                List<CourseFeatures> byName = new List<CourseFeatures>();
+                CourseFeatures fallback = null;
+                foreach (CourseFeatures course in courses)
                 {
                     bool apart = MatchesRule(profile, course) || MatchesAnyTag(profile, course);
                     if (!apart && (profile.AllTags.Overlaps(course.Tags) || profile.AllTags.Overlaps(course.Requirements)))
                     {
                         byId.Add(course);
                     }
-                    else if (course.Status == global::Access.AccountCategory.Student)
+                    else if (course.Status == AccountCategory.Student)
                     {
                         course.BuildVariants();
                         if (profile.Mappings.Exists(course.Variants.Contains) || MatchesFileName(profile, course, account, year, bases))
@@ -75,7 +80,7 @@ namespace Advisor
                         }
                     }
                 }
-                global::System.Collections.Generic.List<global::Advisor.CourseFeatures> found = byId.Count > 0 ? byId : byName;
+                List<CourseFeatures> found = byId.Count > 0 ? byId : byName;
                 if (found.Count == 1)
                 {
                     claims.TryGetValue(found[0].Key, out int count);
@@ -85,47 +90,47 @@ namespace Advisor
                 byIdentifier.Add(byId.Count > 0);
                 fallbacks.Add(fallback);
             }
-            global::Advisor.RuleHelper.OrderedMap<global::Advisor.RuleHelper.ScoreEntry> pairs = new global::Advisor.RuleHelper.OrderedMap<global::Advisor.RuleHelper.ScoreEntry>();
-            global::System.Collections.Generic.List<global::App.Accounts.Answer> answers = new global::System.Collections.Generic.List<global::App.Accounts.Answer>();
-            global::System.Collections.Generic.List<string> kinds = new global::System.Collections.Generic.List<string>();
-            global::System.Collections.Generic.List<global::System.Collections.Generic.IReadOnlyList<global::System.Guid>> groupIds = new global::System.Collections.Generic.List<global::System.Collections.Generic.IReadOnlyList<global::System.Guid>>();
-            global::System.Collections.Generic.List<string> emails = new global::System.Collections.Generic.List<string>();
-            global::System.Collections.Generic.List<global::App.Accounts.Reference> notes = new global::System.Collections.Generic.List<global::App.Accounts.Reference>();
-            global::System.Collections.Generic.List<global::App.Accounts.Link> links = new global::System.Collections.Generic.List<global::App.Accounts.Link>();
-            global::System.Collections.Generic.List<string> named = new global::System.Collections.Generic.List<string>();
-            global::System.Collections.Generic.List<string> asked = new global::System.Collections.Generic.List<string>();
+            OrderedMap<ScoreEntry> pairs = new OrderedMap<ScoreEntry>();
+            List<Answer> answers = new List<Answer>();
+            List<string> kinds = new List<string>();
+            List<IReadOnlyList<Guid>> groupIds = new List<IReadOnlyList<Guid>>();
+            List<string> emails = new List<string>();
+            List<Reference> notes = new List<Reference>();
+            List<Link> links = new List<Link>();
+            List<string> named = new List<string>();
+            List<string> asked = new List<string>();
             for (int i = 0; i < profiles.Count; i++)
             {
-                global::Advisor.PersonProfile profile = profiles[i];
+                PersonProfile profile = profiles[i];
                 string code = profile.DisplayName;
-                global::System.Collections.Generic.List<global::Advisor.CourseFeatures> found = candidates[i];
+                List<CourseFeatures> found = candidates[i];
                 if (found.Count == 1 && claims[found[0].Key] == 1)
                 {
-                    global::Advisor.CourseFeatures course = found[0];
+                    CourseFeatures course = found[0];
                     named.Add(course.Key);
                     // Read back by PlanBuilder.BuildDirectOperation, which tags the account's restriction.
-                    if (course.Status == global::Access.AccountCategory.Service)
+                    if (course.Status == AccountCategory.Service)
                     {
-                        links.Add(new global::App.Accounts.Link(code, course.Record.GetAccountId(), global::Resources.Messages.nc()));
+                        links.Add(new Link(code, course.Record.GetAccountId(), Resources.Messages.nc()));
                     }
                     else if (byIdentifier[i])
                     {
-                        pairs.Set(code, new global::Advisor.RuleHelper.ScoreEntry(course.Key, code, course.Status == global::Access.AccountCategory.Staff ? global::Access.StartMarker.Conflict : global::Access.StartMarker.Matched, global::Access.EndMarker.Confirmed));
+                        pairs.Set(code, new ScoreEntry(course.Key, code, course.Status == AccountCategory.Staff ? StartMarker.Conflict : StartMarker.Matched, EndMarker.Confirmed));
                     }
                     else
                     {
-                        pairs.Set(code, new global::Advisor.RuleHelper.ScoreEntry(course.Key, code, global::Access.StartMarker.Previous, MatchesRemark(profile, course) ? global::Access.EndMarker.Confirmed : global::Access.EndMarker.Unconfirmed));
+                        pairs.Set(code, new ScoreEntry(course.Key, code, StartMarker.Previous, MatchesRemark(profile, course) ? EndMarker.Confirmed : EndMarker.Unconfirmed));
                     }
                 }
                 else if (found.Count > 0)
                 {
                     // The answers PlanBuilder.BuildContext reads: IdPrefix and an account, rp (create) or Rg (skip).
-                    global::System.Collections.Generic.List<global::App.Accounts.Party> parties = BuildRanking(found);
-                    parties.Add(new global::App.Accounts.Party(global::Resources.Messages.rp(), global::App.Commands.Localizer.Translate(global::Resources.Messages.CreateChoice())));
-                    parties.Add(new global::App.Accounts.Party(global::Resources.Messages.Rg(), global::App.Commands.Localizer.Translate(global::Resources.Messages.SkipChoice())));
-                    global::System.Collections.Generic.List<string> keys = found.ConvertAll(course => course.Key);
-                    answers.Add(new global::App.Accounts.Answer(code, null, global::Access.DetailKind.Pending, parties));
-                    kinds.Add(global::Resources.Messages.sC());
+                    List<Party> parties = BuildRanking(found);
+                    parties.Add(new Party(Resources.Messages.rp(), App.Commands.Localizer.Translate(Resources.Messages.CreateChoice())));
+                    parties.Add(new Party(Resources.Messages.Rg(), App.Commands.Localizer.Translate(Resources.Messages.SkipChoice())));
+                    List<string> keys = found.ConvertAll(course => course.Key);
+                    answers.Add(new Answer(code, null, DetailKind.Pending, parties));
+                    kinds.Add(Resources.Messages.sC());
                     groupIds.Add(ParseGuids(keys));
                     named.AddRange(keys);
                     asked.AddRange(keys);
@@ -133,41 +138,41 @@ namespace Advisor
                 else
                 {
                     emails.Add(code);
-                    global::Advisor.CourseFeatures fallback = fallbacks[i];
+                    CourseFeatures fallback = fallbacks[i];
                     if (fallback != null)
                     {
                         // Read back by PlanBuilder.BuildContext: rR gives the account's expiry, rT its class, sc neither.
-                        string note = IsBeforeCutoff(fallback, cutoff) ? global::Resources.Messages.rR() : (MatchesRemark(profile, fallback) ? global::Resources.Messages.rT() : global::Resources.Messages.sc());
-                        notes.Add(new global::App.Accounts.Reference(code, fallback.Record.GetAccountId(), note));
+                        string note = IsBeforeCutoff(fallback, cutoff) ? Resources.Messages.rR() : (MatchesRemark(profile, fallback) ? Resources.Messages.rT() : Resources.Messages.sc());
+                        notes.Add(new Reference(code, fallback.Record.GetAccountId(), note));
                         named.Add(fallback.Key);
                     }
                 }
                 if (profile.Extras.Count >= 2)
                 {
-                    global::System.Collections.Generic.List<global::App.Accounts.Party> classes = new global::System.Collections.Generic.List<global::App.Accounts.Party>();
+                    List<Party> classes = new List<Party>();
                     foreach (string extra in profile.Extras)
                     {
                         if (!classes.Exists(party => party.Name() == extra))
                         {
-                            classes.Add(new global::App.Accounts.Party(extra, extra));
+                            classes.Add(new Party(extra, extra));
                         }
                     }
-                    classes.Add(new global::App.Accounts.Party(global::Resources.Messages.Rg(), global::App.Commands.Localizer.Translate(global::Resources.Messages.SkipChoice())));
-                    answers.Add(new global::App.Accounts.Answer(code, null, global::Access.DetailKind.ClassChoice, classes));
-                    kinds.Add(global::Resources.Messages.rk());
-                    groupIds.Add(global::System.Array.Empty<global::System.Guid>());
+                    classes.Add(new Party(Resources.Messages.Rg(), App.Commands.Localizer.Translate(Resources.Messages.SkipChoice())));
+                    answers.Add(new Answer(code, null, DetailKind.ClassChoice, classes));
+                    kinds.Add(Resources.Messages.rk());
+                    groupIds.Add(Array.Empty<Guid>());
                 }
             }
-            global::System.Collections.Generic.List<global::App.Accounts.Attachment> attachments = new global::System.Collections.Generic.List<global::App.Accounts.Attachment>();
-            foreach (global::Advisor.RuleHelper.ScoreEntry entry in pairs.Values())
+            List<Attachment> attachments = new List<Attachment>();
+            foreach (ScoreEntry entry in pairs.Values())
             {
-                attachments.Add(new global::App.Accounts.Attachment(entry.Label, global::Advisor.TextUtilities.ParseGuid(entry.Key), entry.Category, entry.Source));
+                attachments.Add(new Attachment(entry.Label, TextUtilities.ParseGuid(entry.Key), entry.Category, entry.Source));
             }
             // The counts AdviceBuilder's scope finding reads.
             int students = 0, paired = 0, unnamed = 0, enabled = 0;
-            foreach (global::Advisor.CourseFeatures course in courses)
+            foreach (CourseFeatures course in courses)
             {
-                if (course.Status != global::Access.AccountCategory.Student)
+                if (course.Status != AccountCategory.Student)
                 {
                     continue;
                 }
@@ -185,15 +190,15 @@ namespace Advisor
                     }
                 }
             }
-            global::Core.DataBag counts = new global::Core.DataBag();
-            counts[global::Resources.Messages.sZ()] = students;
-            counts[global::Resources.Messages.TB()] = profiles.Count;
-            counts[global::Resources.Messages.sz()] = paired;
-            counts[global::Resources.Messages.TA()] = unnamed;
-            counts[global::Resources.Messages.Ta()] = enabled;
-            global::System.Collections.Generic.List<global::System.Guid> linked = links.ConvertAll(link => link.Identifier());
-            global::App.Accounts.Catalog catalog = new global::App.Accounts.Catalog(attachments, answers, emails, linked, notes, links, global::System.Array.Empty<global::App.Accounts.Batch>());
-            global::Advisor.ObjectAnnotations.Register(catalog, new global::Advisor.ComputationResult(state == global::Advisor.ValidationState.Invalid, state, ParseGuids(asked), counts, kinds, groupIds));
+            Core.DataBag counts = new Core.DataBag();
+            counts[Resources.Messages.sZ()] = students;
+            counts[Resources.Messages.TB()] = profiles.Count;
+            counts[Resources.Messages.sz()] = paired;
+            counts[Resources.Messages.TA()] = unnamed;
+            counts[Resources.Messages.Ta()] = enabled;
+            List<Guid> linked = links.ConvertAll(link => link.Identifier());
+            Catalog catalog = new Catalog(attachments, answers, emails, linked, notes, links, Array.Empty<Batch>());
+            ObjectAnnotations.Register(catalog, new ComputationResult(state == ValidationState.Invalid, state, ParseGuids(asked), counts, kinds, groupIds));
             return catalog;
         }
         /// <summary>

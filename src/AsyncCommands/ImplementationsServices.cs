@@ -240,7 +240,7 @@ namespace AsyncCommands
                 horloge.CurrentTime());
         }
 
-        public Catalog BuildReport(IReadOnlyList<Document2> eleves, Models.Dossier diagnostic, RootSettings chiffrage, bool eleveDejaPresent)
+        public App.Accounts.Catalog BuildReport(IReadOnlyList<Document2> eleves, Models.Dossier diagnostic, RootSettings chiffrage, bool eleveDejaPresent)
         {
             // True is mapped to ValidationState.Invalid and false to Valid.
             return RuleHelper.BuildCatalog(eleves, diagnostic, chiffrage, eleveDejaPresent ? ValidationState.Invalid : ValidationState.Valid);
@@ -248,7 +248,7 @@ namespace AsyncCommands
 
         public App.Accounts.Submission BuildAdjustedReport(
           IReadOnlyList<Document2> eleves,
-          Catalog groupes,
+          App.Accounts.Catalog groupes,
           Models.Dossier instantane,
           RootSettings chiffrage,
           PlanMode categorieCible,
@@ -552,7 +552,7 @@ namespace Directory
             }
 
             IReadOnlyList<Document2> eleves = groupe.Items();
-            Catalog groupes = conteneur.GetProviders().ReportBuilder().BuildReport(
+            App.Accounts.Catalog groupes = conteneur.GetProviders().ReportBuilder().BuildReport(
                 eleves,
                 instantane,
                 chiffrage,

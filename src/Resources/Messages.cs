@@ -490,7 +490,7 @@ namespace Resources
         public static string aGA() => nameof(aGA);
         public static string aGa() => nameof(aGa);
         public static string agA() => nameof(agA);
-        public static string aga() => nameof(aga);
+        public static string aga() => "CorrigerDossierOutil"; // the tool-folder command name: the constant CorrectionTool.CorrectionCommandName
         public static string aGB() => nameof(aGB);
         public static string aGb() => nameof(aGb);
         public static string agB() => nameof(agB);
@@ -585,7 +585,7 @@ namespace Resources
         public static string aIK() => nameof(aIK);
         public static string aIk() => nameof(aIk);
         public static string aIL() => nameof(aIL);
-        public static string aIl() => nameof(aIl);
+        public static string aIl() => global::App.Commands.CommandOptions.HiddenShareName; // the share-preparation switch; CommandOptions states this constant
         public static string aIM() => nameof(aIM);
         public static string aIm() => nameof(aIm);
         public static string aIN() => nameof(aIN);
@@ -3529,7 +3529,7 @@ namespace Resources
         public static string pn() => nameof(pn);
         public static string PO() => nameof(PO);
         public static string pO() => nameof(pO);
-        public static string po() => nameof(po);
+        public static string po() => "D6"; // number format of the index that CollectionHelpers.SortByKeys appends to make each sort key distinct
         public static string Point() => nameof(Point);
         public static string PointPoint() => nameof(PointPoint);
         public static string PoliceMono() => nameof(PoliceMono);

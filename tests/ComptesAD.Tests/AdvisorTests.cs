@@ -114,6 +114,7 @@ namespace ComptesAD.Tests
             Assert.Equal(new[] { 1, 1, 1, 1, 1 }, new[] { M.MetricCreateKey(), M.MetricMoveKey(), M.MetricExpireKey(), M.MetricContainersToCreateKey(), M.MetricGroupsToCreateKey() }
                 .Select(cle => comptes.GetInt(cle, 0)));
         }
+
         [Fact]
         public void CatalogPairsByIdentifierOrNameAndAsksWhenUnsure()
         {

@@ -30,6 +30,9 @@ public sealed class Entry
       this.Note = note;
    }
 
+   public static Entry FromReader(FieldReader reader)
+      => new Entry(reader.GetStringOrNull(Messages.SectionTitleKey()), reader.GetStringOrNull(Messages.SectionTextKey()));
+
    public string Title() => this.title;
 
    public string Note { get; }

@@ -1546,6 +1546,7 @@ namespace Resources
         public static string CommandeRelance() => nameof(CommandeRelance);
         public static string CommonNameAttribute() => nameof(CommonNameAttribute);
         public static string CommonNameKey() => nameof(CommonNameKey);
+        public static string CompoundFileUnreadable() => nameof(CompoundFileUnreadable);
         public static string CompteReserve1() => nameof(CompteReserve1);
         public static string CompteReserve2() => nameof(CompteReserve2);
         public static string CompteReserve3() => nameof(CompteReserve3);

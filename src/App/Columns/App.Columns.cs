@@ -5,6 +5,7 @@ using System.Globalization;
 using System.IO;
 using System.Text;
 using System.Text.RegularExpressions;
+using Advisor;
 using Resources;
 
 namespace App.Columns
@@ -453,7 +454,7 @@ namespace App.Columns
             // against them.
             for (int formatId = 0; formatId <= 392; formatId++)
             {
-                if (formats.GetFormat(formatId) is string code)
+                if (formats.GetFormatCode(formatId) is string code)
                 {
                     formatCodes[formatId] = code;
                 }
@@ -920,7 +921,7 @@ namespace App.Columns
             // table, unless it is the unparsable sentinel.
             if (value.Kind != Messages.ae())
             {
-                if (formats.GetFormat(formatId) == null && formatId != int.MaxValue)
+                if (formats.GetFormatCode(formatId) == null && formatId != int.MaxValue)
                 {
                     formats.EnsureFormat(formatId);
                 }
@@ -934,7 +935,7 @@ namespace App.Columns
             }
             // ReferenceText is set before formatting, so it keeps the format code even when
             // formatting fails below and FallbackText is cleared.
-            value.ReferenceText = formats.GetFormat(formatId);
+            value.ReferenceText = formats.GetFormatCode(formatId);
             try
             {
                 formats.EnsureFormat(formatId);

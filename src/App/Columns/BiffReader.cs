@@ -864,7 +864,7 @@ namespace App.Columns
                     case 0x41e:
                         var formatIndex = stream.ReadUInt16();
                         var formatCode = stream.ReadHeaderString();
-                        formats.Add(formatCode, formatIndex);
+                        formats.Register(formatCode, formatIndex);
                         break;
                     case 0xe0:
                         stream.ReadUInt16();
@@ -890,7 +890,7 @@ namespace App.Columns
 
             // The unnamed grid is used only when the workbook lists no sheets at all and that grid
             // has rows.
-            if (result.Names.Count == 0 && unnamedGrid != null && unnamedGrid.RowCount() > 0)
+            if (result.Names.Count == 0 && unnamedGrid != null && unnamedGrid.RowCount > 0)
             {
                 result.Names.Add(Resources.Messages.DefaultSheetName());
                 result.Lookup[Resources.Messages.DefaultSheetName()] = unnamedGrid;

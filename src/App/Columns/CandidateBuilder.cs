@@ -10,6 +10,7 @@ using App.Commands;
 using Core;
 using Models;
 using Messages = global::Resources.Messages;
+using Document = App.Accounts.Document;
 
 namespace App.Columns
 {
@@ -57,7 +58,7 @@ namespace App.Columns
                 throw new ArgumentNullException(Messages.SheetDefinitionParam());
             }
 
-            IReadOnlyList<Table> tables = document.Sections;
+            IReadOnlyList<Table> tables = document.Sections();
             if (tables.Count == 0)
             {
                 throw ImportHelpers.CreateUnreadableError();
@@ -74,21 +75,21 @@ namespace App.Columns
                 }
             }
 
-            bool multiSheet = sheet.IsHidden;
+            bool multiSheet = sheet.IsHidden();
             // Header rows are skipped in every table. A negative RowLimit counts as zero.
-            int headerRows = Math.Max(0, sheet.RowLimit);
+            int headerRows = Math.Max(0, sheet.RowLimit());
             List<SourceSelection> sources = SelectSources(tables, sheet.SheetName, headerRows, multiSheet, columnIndexes, out List<string> skippedSheets, out string referenceSheet);
             // Both lookups are keyed by 1-based row number. If two lines carry the same number,
             // the later one wins.
-            Dictionary<int, DataBag> emptyRows = IndexBlockRows(document.Blocks, Messages.EmptyRowCode());
-            Dictionary<int, DataBag> multipleValues = IndexBlockRows(document.Blocks, Messages.MultipleValuesCode());
+            Dictionary<int, DataBag> emptyRows = IndexBlockRows(document.Blocks(), Messages.EmptyRowCode());
+            Dictionary<int, DataBag> multipleValues = IndexBlockRows(document.Blocks(), Messages.MultipleValuesCode());
 
             int patternColumn = -1;
             // Only the first row of the first table is searched. If several cells match, the last
             // one wins.
-            if (document.HasHeader)
+            if (document.HasHeader())
             {
-                IReadOnlyList<string[]> firstRows = tables[0].Rows;
+                IReadOnlyList<string[]> firstRows = tables[0].Rows();
                 if (firstRows.Count > 0)
                 {
                     string[] header = firstRows[0];
@@ -104,10 +105,10 @@ namespace App.Columns
 
             var context = new BuildContext
             {
-                AllowPartial = document.Codec == SourceFormat.Simplified,
-                UseAlternateKey = configuration?.Labels.UseAlternate ?? true,
-                AllowMissing = configuration != null && configuration.Wrapper.Status == ActivityState.Required,
-                TrackDefinitions = configuration != null && configuration.Names.Scope == NamingLevel.Always,
+                AllowPartial = document.Codec() == SourceFormat.Simplified,
+                UseAlternateKey = configuration?.Labels.Enabled ?? true,
+                AllowMissing = configuration != null && configuration.Wrapper.Inner == ActivityState.Required,
+                TrackDefinitions = configuration != null && configuration.Names.Level == NamingLevel.Always,
                 Secret = secret,
                 Version = referenceDate,
                 IndexColumn = patternColumn,
@@ -119,7 +120,7 @@ namespace App.Columns
             {
                 int tableIndex = source.Index;
                 Table table = tables[tableIndex];
-                string tableName = table.Name ?? Messages.Blank();
+                string tableName = table.Name() ?? Messages.Blank();
                 context.BaseName = tableName;
                 // With several sheets, the normalised sheet name replaces the group column for
                 // every row of that sheet.
@@ -128,7 +129,7 @@ namespace App.Columns
                 // document has a single table and those numbers cannot be ambiguous.
                 context.SecretsByIndex = singleTable ? multipleValues : null;
 
-                IReadOnlyList<string[]> rows = table.Rows;
+                IReadOnlyList<string[]> rows = table.Rows();
                 for (int rowIndex = headerRows; rowIndex < rows.Count; rowIndex++)
                 {
                     string[] row = rows[rowIndex];
@@ -327,7 +328,7 @@ namespace App.Columns
             int referenceIndex = 0;
             for (int i = 0; i < tables.Count; i++)
             {
-                if (string.Equals(tables[i].Name ?? Messages.Blank(), wanted, StringComparison.Ordinal))
+                if (string.Equals(tables[i].Name() ?? Messages.Blank(), wanted, StringComparison.Ordinal))
                 {
                     referenceIndex = i;
                     break;
@@ -336,7 +337,7 @@ namespace App.Columns
 
             var selections = new List<SourceSelection>();
             skippedSheets = new List<string>();
-            referenceSheet = tables[referenceIndex].Name ?? Messages.Blank();
+            referenceSheet = tables[referenceIndex].Name() ?? Messages.Blank();
             // In single-sheet mode only the reference table is read, even if it has no data rows.
             if (!multiSheet)
             {
@@ -348,7 +349,7 @@ namespace App.Columns
             string? referenceHeaderText = null;
             if (headerRows > 0)
             {
-                IReadOnlyList<string[]> referenceRows = tables[referenceIndex].Rows;
+                IReadOnlyList<string[]> referenceRows = tables[referenceIndex].Rows();
                 if (referenceRows.Count >= headerRows)
                 {
                     // The last header row serves as the header to compare. With no header rows, or
@@ -361,7 +362,7 @@ namespace App.Columns
 
             for (int i = 0; i < tables.Count; i++)
             {
-                IReadOnlyList<string[]> rows = tables[i].Rows;
+                IReadOnlyList<string[]> rows = tables[i].Rows();
                 // Tables with no rows below the header are ignored and never reported.
                 if (rows.Count <= headerRows)
                 {
@@ -404,7 +405,7 @@ namespace App.Columns
                 // A skipped table is reported only when it has at least one non-blank data row.
                 if (hasData)
                 {
-                    skippedSheets.Add(tables[i].Name ?? Messages.Blank());
+                    skippedSheets.Add(tables[i].Name() ?? Messages.Blank());
                 }
             }
 
@@ -423,7 +424,7 @@ namespace App.Columns
             var rows = new Dictionary<int, DataBag>();
             foreach (LineBlock block in blocks)
             {
-                if (!string.Equals(block.Heading, heading, StringComparison.Ordinal) || block.Lines == null)
+                if (!string.Equals(block.Heading(), heading, StringComparison.Ordinal) || block.Lines == null)
                 {
                     continue;
                 }
@@ -527,9 +528,9 @@ namespace App.Columns
                 && (!columns.ContainsKey(Messages.LastNameColumn()) || !columns.ContainsKey(Messages.FirstNameColumn())))
             {
                 KeyValueEntry parts = NameSplitter.SplitName(values[Messages.FullNameColumn()]);
-                lastName = parts.Key;
-                firstName = parts.Value;
-                split = parts.Enabled;
+                lastName = parts.Key();
+                firstName = parts.Value();
+                split = parts.Enabled();
             }
 
             bool multipleFirstNames = false;

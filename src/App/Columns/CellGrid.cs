@@ -61,7 +61,7 @@ namespace App.Columns
         public TypedValue GetCell(int row, int column)
         {
             CellGrid.RowData rowData;
-            TypedValue result;
+            TypedValue result = null;
             bool missing = !this.rows.TryGetValue(row, out rowData) || !rowData.Cells.TryGetValue(column, out result);
             if (missing)
             {

@@ -137,7 +137,7 @@ namespace App.Columns
 
         public static String JoinOrEmpty(IEnumerable<String> values)
         {
-            return CodeListHelper.JoinCodes(values, null) ?? Resources.Messages.Empty();
+            return CodeListHelper.MergeCodes(values, null) ?? Resources.Messages.Empty();
         }
     }
 }

@@ -134,13 +134,14 @@ namespace App.Columns
             if (octets is null || octets.Length == 0) {
                 throw global::App.Columns.ImportHelpers.CreateUnreadableError();
             }
-            // ZIP is tested first, and only the first entry is parsed. The bound passed is
-            // 52428800, which is 50 × 1024 × 1024.
-            if (global::App.Columns.ImportHelpers.StartsWithSignature(octets, global::App.Columns.ImportHelpers.ZipSignature)) {
+            // ZIP is tested first, and only the first entry of a zipped export is parsed. The bound
+            // passed is 52428800, which is 50 × 1024 × 1024.
+            if (global::App.Columns.ImportHelpers.StartsWithSignature(octets, global::App.Columns.ImportHelpers.ZipSignature) && !global::App.Columns.SpreadsheetReader.IsWorkbookPackage(octets)) {
                 return global::App.Columns.XmlDocumentReader.ParseDocument(global::App.Columns.ZipEntryReader.ExtractFirstEntry(octets, 52428800L));
             }
-            // Content with the second signature is always refused with an error.
-            if (global::App.Columns.ImportHelpers.StartsWithSignature(octets, global::App.Columns.ImportHelpers.fix)) {
+            // A workbook (a package or a file with the second signature) is always refused with an
+            // error; the screen then reads it as a spreadsheet.
+            if (global::App.Columns.ImportHelpers.StartsWithSignature(octets, global::App.Columns.ImportHelpers.ZipSignature) || global::App.Columns.ImportHelpers.StartsWithSignature(octets, global::App.Columns.ImportHelpers.OleSignature)) {
                 throw global::App.Columns.ImportHelpers.CreateError(global::Resources.Messages.wN(), global::App.Commands.Localizer.Translate(global::Resources.Messages.wn()));
             }
             // Anything else goes to the markup parser if it looks like HTML, otherwise to the

@@ -344,7 +344,7 @@ namespace App.Columns
                 var cell = ImportHelpers.GetCell(headerCells, cellIndex);
                 rawHeaders[cellIndex] = cell.Replace(Resources.Messages.HeaderNoise(), Resources.Messages.Empty()).Trim();
             }
-            var headers = TableBuilder.NormalizeHeaders(rawHeaders);
+            var headers = TableBuilder.NormalizeCells(rawHeaders);
             record.SetColumns(rawHeaders);
             record.SetColumnCount(width);
             // Memorised mappings are looked up by this key, built from normalized headers. The

@@ -45,7 +45,7 @@ namespace App.Columns
             // The index is shared for a given lists object, so repeated calls with the same lists
             // reuse it.
             global::App.Columns.HeaderIndex index = global::App.Columns.HeaderIndex.GetInstance(lists);
-            global::Core.DataBag? extras = configuration?.Extras();
+            global::Core.DataBag? extras = configuration?.Extras;
             global::System.Collections.Generic.List<global::App.Columns.ReferenceRecord> records = new global::System.Collections.Generic.List<global::App.Columns.ReferenceRecord>();
             // One record is built per section, in section order, so record positions match section
             // positions in the summaries below.
@@ -70,7 +70,7 @@ namespace App.Columns
                 global::System.Collections.Generic.List<global::System.Collections.Generic.KeyValuePair<string, global::Models.LengthBounds>> requalified = new global::System.Collections.Generic.List<global::System.Collections.Generic.KeyValuePair<string, global::Models.LengthBounds>>();
                 foreach (global::System.Collections.Generic.KeyValuePair<string, global::Models.LengthBounds> match in matches) {
                     if (global::System.StringComparer.OrdinalIgnoreCase.Equals(match.Key, global::Resources.Messages.IK())) {
-                        requalified.Add(new global::System.Collections.Generic.KeyValuePair<string, global::Models.LengthBounds>(global::Resources.Messages.dX(), new global::Models.LengthBounds(match.Value.Minimum(), 70)));
+                        requalified.Add(new global::System.Collections.Generic.KeyValuePair<string, global::Models.LengthBounds>(global::Resources.Messages.dX(), new global::Models.LengthBounds(match.Value.Minimum, 70)));
                     }
                     else {
                         requalified.Add(match);
@@ -84,7 +84,7 @@ namespace App.Columns
             // the earlier column.
             global::System.Collections.Generic.Dictionary<string, int> columnIndexes = new global::System.Collections.Generic.Dictionary<string, int>(global::System.StringComparer.OrdinalIgnoreCase);
             foreach (global::System.Collections.Generic.KeyValuePair<string, global::Models.LengthBounds> match in matches) {
-                columnIndexes[match.Key] = match.Value.Minimum();
+                columnIndexes[match.Key] = match.Value.Minimum;
             }
             // Other sections are compared only when the chosen one has a header and a non-empty
             // hash. Otherwise only the chosen section is considered.
@@ -131,9 +131,9 @@ namespace App.Columns
             // flag.
             int lowestScore = 100;
             foreach (global::System.Collections.Generic.KeyValuePair<string, global::Models.LengthBounds> match in matches) {
-                usedColumns.Add(match.Value.Minimum());
-                if (match.Value.Maximum() < lowestScore) {
-                    lowestScore = match.Value.Maximum();
+                usedColumns.Add(match.Value.Minimum);
+                if (match.Value.Maximum < lowestScore) {
+                    lowestScore = match.Value.Maximum;
                 }
             }
             global::System.Collections.Generic.List<int> unusedColumns = new global::System.Collections.Generic.List<int>();

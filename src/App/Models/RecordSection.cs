@@ -15,6 +15,11 @@ namespace App.Models
 			this.entries = entries;
 		}
 
+		public static RecordSection FromReader(FieldReader reader)
+		{
+			return new RecordSection(reader.GetItems<Entry>(Resources.Messages.SectionsKey(), Entry.FromReader));
+		}
+
 		public IReadOnlyList<Entry> Sections()
 		{
 			return entries;

@@ -191,7 +191,7 @@ namespace ComptesAD.Interface.Ecrans
                 }
                 catch (ServiceException erreur)
                 {
-                    throw new ImportException(erreur.ErrorCode, erreur.Message);
+                    throw new ImportException(erreur.ErrorCode(), erreur.Message);
                 }
             }
             else
@@ -339,21 +339,6 @@ namespace ComptesAD.Interface.Ecrans
         private Task LireAnnuaireAsync()
         {
             return contexte.Navigation.A(new ModeleSource(contexte));
-        }
-
-        /// <summary>
-        /// Carries the error code from the service or the size check, along with the message.
-        /// </summary>
-        private sealed class ImportException : Exception
-        {
-            private readonly string code;
-
-            public ImportException(string code, string message) : base(message)
-            {
-                this.code = code;
-            }
-
-            public string ErrorCode => code;
         }
     }
 }

@@ -16,7 +16,7 @@ namespace Advisor
 
         private static readonly Regex AttributePattern = CreateRegex(@"([^\s=/<>""']+)\s*=\s*(?:""([^""]*)""|'([^']*)')", RegexOptions.None);
 
-        private static readonly Regex EscapePattern = CreateRegex(@"&(?:(lt|gt|amp|quot|apos)|#([0-9]+)|#[xX]([0-9A-Fa-f]+));|(_x([0-9A-Fa-f]{4})_)", RegexOptions.None);
+        private static readonly Regex ReferencePattern = CreateRegex(@"&(?:(lt|gt|amp|quot|apos)|#([0-9]+)|#[xX]([0-9A-Fa-f]+));|(_x([0-9A-Fa-f]{4})_)", RegexOptions.None);
 
         private static readonly Regex CommentPattern = CreateRegex(@"<!--[\s\S]*?-->", RegexOptions.None);
 
@@ -91,7 +91,7 @@ namespace Advisor
             {
                 return null;
             }
-            return EscapePattern.Replace(text, match =>
+            return ReferencePattern.Replace(text, match =>
             {
                 if (match.Groups[4].Success)
                 {

@@ -169,16 +169,16 @@ namespace Resources
         public static string aB() => nameof(aB);
         public static string ab() => nameof(ab);
         public static string aBB() => nameof(aBB);
-        public static string abP() => nameof(abP);
+        public static string abP() => "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet.main+xml"; // ECMA-376 (Office Open XML) Part 1: content type of the workbook part (.xlsx)
         public static string abp() => nameof(abp);
         public static string abQ() => nameof(abQ);
-        public static string abq() => nameof(abq);
+        public static string abq() => "application/vnd.ms-excel.sheet.macroEnabled.main+xml"; // content type of the workbook part of a macro-enabled workbook (.xlsm), same group as abP
         public static string abR() => nameof(abR);
-        public static string abr() => nameof(abr);
+        public static string abr() => "application/vnd.openxmlformats-officedocument.spreadsheetml.sharedStrings+xml"; // ECMA-376 (Office Open XML) Part 1: content type of the shared strings part
         public static string abS() => nameof(abS);
         public static string abs() => nameof(abs);
         public static string abT() => nameof(abT);
-        public static string abt() => nameof(abt);
+        public static string abt() => "application/vnd.openxmlformats-officedocument.spreadsheetml.styles+xml"; // ECMA-376 (Office Open XML) Part 1: content type of the styles part
         public static string abU() => nameof(abU);
         public static string abu() => nameof(abu);
         public static string abV() => nameof(abV);
@@ -186,25 +186,25 @@ namespace Resources
         public static string abW() => nameof(abW);
         public static string abw() => nameof(abw);
         public static string abX() => nameof(abX);
-        public static string abx() => nameof(abx);
-        public static string abY() => nameof(abY);
+        public static string abx() => "Types"; // ECMA-376 (Office Open XML) Part 2: root element of the content types part
+        public static string abY() => "Override"; // ECMA-376 (Office Open XML) Part 2: Override element of the content types part
         public static string aby() => nameof(aby);
-        public static string abZ() => nameof(abZ);
-        public static string abz() => nameof(abz);
+        public static string abZ() => "xmlns"; // XML namespace declaration attribute (Namespaces in XML)
+        public static string abz() => "PartName"; // ECMA-376 (Office Open XML) Part 2: PartName attribute of Override
         public static string aC() => nameof(aC);
         public static string ac() => nameof(ac);
-        public static string aCA() => nameof(aCA);
-        public static string aCa() => nameof(aCa);
-        public static string acA() => nameof(acA);
+        public static string aCA() => "ContentType"; // ECMA-376 (Office Open XML) Part 2: ContentType attribute of Override
+        public static string aCa() => "http://schemas.openxmlformats.org/package/2006/content-types"; // ECMA-376 (Office Open XML) Part 2: content types namespace (the ContentTypesNamespace constant of PackageReader)
+        public static string acA() => "inlineStr"; // ECMA-376 (Office Open XML) Part 1: ST_CellType inlineStr
         public static string aca() => nameof(aca);
         public static string aCB() => nameof(aCB);
-        public static string aCb() => nameof(aCb);
-        public static string acB() => nameof(acB);
+        public static string aCb() => "Relationship"; // ECMA-376 (Office Open XML) Part 2: Relationship element
+        public static string acB() => "is"; // ECMA-376 (Office Open XML) Part 1: is element (inline string)
         public static string acb() => nameof(acb);
-        public static string aCC() => nameof(aCC);
-        public static string aCc() => nameof(aCc);
-        public static string acC() => nameof(acC);
-        public static string acc() => nameof(acc);
+        public static string aCC() => "Target"; // ECMA-376 (Office Open XML) Part 2: Target attribute of Relationship
+        public static string aCc() => "Id"; // ECMA-376 (Office Open XML) Part 2: Id attribute of Relationship
+        public static string acC() => "http://schemas.openxmlformats.org/spreadsheetml/2006/main"; // ECMA-376 (Office Open XML) SpreadsheetML namespace (transitional)
+        public static string acc() => "http://purl.oclc.org/ooxml/spreadsheetml/main"; // ECMA-376 (Office Open XML) SpreadsheetML namespace (strict)
         public static string AccesAnnulationIntuitive() => nameof(AccesAnnulationIntuitive);
         public static string AccessDeniedCode() => nameof(AccessDeniedCode);
         public static string AccessDeniedFormat => nameof(AccessDeniedFormat);
@@ -229,34 +229,34 @@ namespace Resources
         public static string AccountUpdatedMessage() => nameof(AccountUpdatedMessage);
         public static string AccountWarning => nameof(AccountWarning);
         public static string aCD() => nameof(aCD);
-        public static string aCd() => nameof(aCd);
+        public static string aCd() => "http://schemas.openxmlformats.org/officeDocument/2006/relationships/chartsheet"; // ECMA-376 (Office Open XML) chartsheet relationship type (the ChartsheetRelationship constant of PackageReader)
         public static string acD() => nameof(acD);
         public static string acd() => nameof(acd);
-        public static string aCE() => nameof(aCE);
+        public static string aCE() => "http://schemas.openxmlformats.org/officeDocument/2006/relationships/dialogsheet"; // ECMA-376 (Office Open XML) dialogsheet relationship type (the DialogsheetRelationship constant of PackageReader)
         public static string aCe() => nameof(aCe);
-        public static string acE() => nameof(acE);
-        public static string ace() => nameof(ace);
+        public static string acE() => "http://schemas.openxmlformats.org/officeDocument/2006/relationships/worksheet"; // ECMA-376 (Office Open XML) worksheet relationship type (transitional)
+        public static string ace() => "http://purl.oclc.org/ooxml/officeDocument/relationships/worksheet"; // ECMA-376 (Office Open XML) worksheet relationship type (strict)
         public static string AceInvalide => nameof(AceInvalide);
         public static string AceTronquee => nameof(AceTronquee);
-        public static string aCF() => nameof(aCF);
+        public static string aCF() => "http://schemas.microsoft.com/office/2006/relationships/xlMacrosheet"; // macrosheet relationship type (the MacrosheetRelationship constant of PackageReader)
         public static string aCf() => nameof(aCf);
-        public static string acF() => nameof(acF);
-        public static string acf() => nameof(acf);
+        public static string acF() => @"^<(?:\w+:)?t[\s>]"; // PackageReader.ExtractText: a piece starting with a t element is plain text, read after its first >
+        public static string acf() => @"</(?:\w+:)?t>"; // PackageReader.ExtractText keeps what stands before the t end tag
         public static string aCG() => nameof(aCG);
         public static string aCg() => nameof(aCg);
         public static string acG() => nameof(acG);
         public static string acg() => nameof(acg);
         public static string aCH() => nameof(aCH);
-        public static string aCh() => nameof(aCh);
-        public static string acH() => nameof(acH);
-        public static string ach() => nameof(ach);
-        public static string aCI() => nameof(aCI);
-        public static string aCi() => nameof(aCi);
+        public static string aCh() => "sst"; // ECMA-376 (Office Open XML) Part 1: sst element of the shared strings part
+        public static string acH() => @"<(?:\w+:)?si(?:\s[^>]*)?>"; // PackageReader.ReadSharedStrings removes each si start tag
+        public static string ach() => @"</(?:\w+:)?si>"; // PackageReader.ReadSharedStrings splits on each si end tag: one piece per shared string
+        public static string aCI() => "numFmt"; // ECMA-376 (Office Open XML) Part 1: numFmt element
+        public static string aCi() => "formatCode"; // ECMA-376 (Office Open XML) Part 1: formatCode attribute of numFmt
         public static string acI() => nameof(acI);
-        public static string aci() => nameof(aci);
-        public static string aCJ() => nameof(aCJ);
-        public static string aCj() => nameof(aCj);
-        public static string acJ() => nameof(acJ);
+        public static string aci() => @"</(?:\w+:)?row>"; // PackageReader.ReadSheet splits sheetData after each row end; each piece then starts with its row tag
+        public static string aCJ() => "numFmtId"; // ECMA-376 (Office Open XML) Part 1: numFmtId attribute of numFmt and xf
+        public static string aCj() => "xf"; // ECMA-376 (Office Open XML) Part 1: xf element of cellXfs
+        public static string acJ() => @"<(?:\w+:)?c(?=[\s/>])"; // PackageReader.ReadSheet splits a row before each c element; the piece keeps the rest of the tag
         public static string acj() => nameof(acj);
         public static string aCK() => nameof(aCK);
         public static string aCk() => nameof(aCk);
@@ -267,16 +267,16 @@ namespace Resources
         public static string aCM() => nameof(aCM);
         public static string aCm() => nameof(aCm);
         public static string aCN() => nameof(aCN);
-        public static string aCn() => nameof(aCn);
-        public static string aCO() => nameof(aCO);
-        public static string aCo() => nameof(aCo);
-        public static string aCP() => nameof(aCP);
+        public static string aCn() => "numFmts"; // ECMA-376 (Office Open XML) Part 1: numFmts element of the styles part
+        public static string aCO() => "cellXfs"; // ECMA-376 (Office Open XML) Part 1: cellXfs element of the styles part
+        public static string aCo() => "_rels/"; // ECMA-376 (Office Open XML) Part 2: folder of a part relationships part
+        public static string aCP() => ".rels"; // ECMA-376 (Office Open XML) Part 2: extension of a relationships part
         public static string aCp() => nameof(aCp);
         public static string aCQ() => nameof(aCQ);
         public static string aCq() => nameof(aCq);
         public static string aCR() => nameof(aCR);
         public static string aCr() => nameof(aCr);
-        public static string aCS() => nameof(aCS);
+        public static string aCS() => "xl/"; // folder of the workbook part in the packages spreadsheet programs write (/xl/workbook.xml); PackageReader prefixes it to the worksheet targets
         public static string aCs() => nameof(aCs);
         public static string aCT() => nameof(aCT);
         public static string aCt() => nameof(aCt);
@@ -284,16 +284,16 @@ namespace Resources
         public static string ActiveKey() => nameof(ActiveKey);
         public static string aCU() => nameof(aCU);
         public static string aCu() => nameof(aCu);
-        public static string aCV() => nameof(aCV);
-        public static string aCv() => nameof(aCv);
+        public static string aCV() => "workbook"; // ECMA-376 (Office Open XML) Part 1: root element of the workbook part
+        public static string aCv() => "workbookPr"; // ECMA-376 (Office Open XML) Part 1: workbookPr element
         public static string aCW() => nameof(aCW);
-        public static string aCw() => nameof(aCw);
+        public static string aCw() => "sheet"; // ECMA-376 (Office Open XML) Part 1: sheet element of the workbook part
         public static string aCX() => nameof(aCX);
-        public static string aCx() => nameof(aCx);
-        public static string aCY() => nameof(aCY);
-        public static string aCy() => nameof(aCy);
-        public static string aCZ() => nameof(aCZ);
-        public static string aCz() => nameof(aCz);
+        public static string aCx() => "date1904"; // ECMA-376 (Office Open XML) Part 1: date1904 attribute of workbookPr
+        public static string aCY() => "sheetData"; // ECMA-376 (Office Open XML) Part 1: sheetData element of a worksheet
+        public static string aCy() => "r"; // ECMA-376 (Office Open XML) Part 1: r attribute (reference) of row and c
+        public static string aCZ() => "<c "; // PackageReader.ReadSheet puts back before each piece the tag start that acJ() removed
+        public static string aCz() => "str"; // ECMA-376 (Office Open XML) Part 1: ST_CellType str (formula text)
         public static string acZ() => nameof(acZ);
         public static string aD() => nameof(aD);
         public static string ad() => nameof(ad);
@@ -329,7 +329,7 @@ namespace Resources
         public static string adZ() => ExecutionKey(); // ExecutionEnvelope writes the execution under adZ; Submission reads ExecutionKey
         public static string adz() => nameof(adz);
         public static string aE() => nameof(aE);
-        public static string ae() => nameof(ae);
+        public static string ae() => "n"; // ECMA-376 (Office Open XML) Part 1: ST_CellType n, the default cell type; PackageReader switches on "n"
         public static string aEA() => nameof(aEA);
         public static string aEa() => nameof(aEa);
         public static string aEB() => nameof(aEB);
@@ -730,7 +730,7 @@ namespace Resources
         public static string aLs() => nameof(aLs);
         public static string aLT() => nameof(aLT);
         public static string aLt() => nameof(aLt);
-        public static string AlternateIdentifierColumn() => nameof(AlternateIdentifierColumn);
+        public static string AlternateIdentifierColumn() => IL(); // CandidateBuilder column key = the header key TableBuilder maps (ExtendedHeaders[8])
         public static string AlternateLastNameKey() => nameof(AlternateLastNameKey);
         public static string aLU() => nameof(aLU);
         public static string aLu() => nameof(aLu);
@@ -1160,7 +1160,7 @@ namespace Resources
         public static string AuthModeCredentials() => nameof(AuthModeCredentials);
         public static string AuthModeWindows() => nameof(AuthModeWindows);
         public static string AuthorInputPrefix() => nameof(AuthorInputPrefix);
-        public static string AuthorKind() => nameof(AuthorKind);
+        public static string AuthorKind() => PrimaryPrefix(); // CitationFormatter marks identifier fingerprints AuthorKind(); CandidateBuilder merges and checks conflicts on PrimaryPrefix()
         public static string AutoriteSidInvalide => nameof(AutoriteSidInvalide);
         public static string Autres1Pluriel() => nameof(Autres1Pluriel);
         public static string Autres1Singulier() => nameof(Autres1Singulier);
@@ -1228,8 +1228,8 @@ namespace Resources
         public static string BindFailedCode => nameof(BindFailedCode);
         public static string BindFailedFormat => nameof(BindFailedFormat);
         public static string BindOperation => nameof(BindOperation);
-        public static string BirthDateColumn() => nameof(BirthDateColumn);
-        public static string BirthNameColumn() => nameof(BirthNameColumn);
+        public static string BirthDateColumn() => dy(); // CandidateBuilder column key = the header key TableBuilder maps (ExtendedHeaders[6])
+        public static string BirthNameColumn() => IK(); // CandidateBuilder column key = the header key TableBuilder maps (ExtendedHeaders[1])
         public static string BJ() => nameof(BJ);
         public static string Bj() => nameof(Bj);
         public static string bJ() => nameof(bJ);
@@ -1257,8 +1257,8 @@ namespace Resources
         public static string bO() => nameof(bO);
         public static string bo() => nameof(bo);
         public static string BodyMarker() => nameof(BodyMarker);
-        public static string BookStream() => nameof(BookStream);
-        public static string BooleanKind() => nameof(BooleanKind);
+        public static string BookStream() => "Book"; // the BIFF5 workbook stream
+        public static string BooleanKind() => xU(); // TypedValue kind: PackageReader marks booleans with xU(), BiffReader and TypedValue.Render use BooleanKind()
         public static string BoutonCommande() => nameof(BoutonCommande);
         public static string BoutonCopier() => nameof(BoutonCopier);
         public static string BoutonCorriger() => nameof(BoutonCorriger);
@@ -1320,7 +1320,7 @@ namespace Resources
         public static string CategorieVerrou4() => nameof(CategorieVerrou4);
         public static string CategorieVerrou5() => nameof(CategorieVerrou5);
         public static string CategorieVerrou6() => nameof(CategorieVerrou6);
-        public static string CategoryColumn() => nameof(CategoryColumn);
+        public static string CategoryColumn() => fq(); // CandidateBuilder column key = the header key TableBuilder maps (ExtendedHeaders[5])
         public static string CategoryField() => nameof(CategoryField);
         public static string CategoryKey() => nameof(CategoryKey);
         public static string CautionText => nameof(CautionText);
@@ -1357,7 +1357,7 @@ namespace Resources
         public static string choix_sinomchange_renommer() => nameof(choix_sinomchange_renommer);
         public static string CityKey() => nameof(CityKey);
         public static string ClassCellStart() => nameof(ClassCellStart);
-        public static string ClassColumn() => nameof(ClassColumn);
+        public static string ClassColumn() => dY(); // CandidateBuilder column key = the header key TableBuilder maps (ExtendedHeaders[4])
         public static string ClasseSansNom() => nameof(ClasseSansNom);
         public static string ClassFileExtension() => nameof(ClassFileExtension);
         public static string ClassFilePrefix() => nameof(ClassFilePrefix);
@@ -1774,7 +1774,7 @@ namespace Resources
         public static string dx() => nameof(dx);
         public static string dY() => "d_y"; // lower-case placeholder, distinct ignoring case: DirectoryConnection and RuleRegistry lower-case attribute names before comparing them, ItemClassifier and SearchEntry key them ignoring case
         public static string dy() => nameof(dy);
-        public static string dZ() => nameof(dZ);
+        public static string dZ() => "d_z"; // field key compared ignoring case with the other field keys (TableBuilder, ReferenceRecord, CandidateBuilder)
         public static string dz() => nameof(dz);
         public static string E() => nameof(E);
         public static string e() => nameof(e);
@@ -1817,7 +1817,7 @@ namespace Resources
         public static string EJ() => nameof(EJ);
         public static string Ej() => nameof(Ej);
         public static string EK() => nameof(EK);
-        public static string Ek() => nameof(Ek);
+        public static string Ek() => "id"; // ECMA-376 (Office Open XML) Part 1: r:id attribute of sheet, read under its local name (ParseTagAttributes)
         public static string EL() => nameof(EL);
         public static string ElementEnd() => nameof(ElementEnd);
         public static string EM() => nameof(EM);
@@ -1839,8 +1839,8 @@ namespace Resources
         public static string EnabledKey() => nameof(EnabledKey);
         public static string EncryptedPrefix() => nameof(EncryptedPrefix);
         public static string EncryptedWorkbook() => nameof(EncryptedWorkbook);
-        public static string EncryptionInfoStream() => nameof(EncryptionInfoStream);
-        public static string EndDateColumn() => nameof(EndDateColumn);
+        public static string EncryptionInfoStream() => "EncryptionInfo"; // [MS-OFFCRYPTO] 2.3.1: stream of an encrypted package
+        public static string EndDateColumn() => Il(); // CandidateBuilder column key = the header key TableBuilder maps (ExtendedHeaders[9])
         public static string EndDelayKey() => nameof(EndDelayKey);
         public static string EntryError => nameof(EntryError);
         public static string EntryNotFoundFormat => nameof(EntryNotFoundFormat);
@@ -1877,7 +1877,7 @@ namespace Resources
         public static string ErrorCodeKey() => nameof(ErrorCodeKey);
         public static string ErrorCodeProperty() => nameof(ErrorCodeProperty);
         public static string ErrorIdentifierUnknown() => nameof(ErrorIdentifierUnknown);
-        public static string ErrorKind() => nameof(ErrorKind);
+        public static string ErrorKind() => qZ(); // TypedValue kind: PackageReader marks errors with qZ(), BiffReader and TypedValue.Render use ErrorKind()
         public static string ErrorLimitProperty() => nameof(ErrorLimitProperty);
         public static string ErrorMessageKey() => nameof(ErrorMessageKey);
         public static string ErrorMessageProperty() => nameof(ErrorMessageProperty);
@@ -2104,7 +2104,7 @@ namespace Resources
         public static string FirstCapabilityFilter() => nameof(FirstCapabilityFilter);
         public static string FirstCleanupPattern() => nameof(FirstCleanupPattern);
         public static string FirstNameAttribute() => nameof(FirstNameAttribute);
-        public static string FirstNameColumn() => nameof(FirstNameColumn);
+        public static string FirstNameColumn() => dx(); // CandidateBuilder column key = the header key TableBuilder maps (ExtendedHeaders[2])
         public static string FirstNameFixedNote() => nameof(FirstNameFixedNote);
         public static string FirstNameFormatWarning() => nameof(FirstNameFormatWarning);
         public static string FirstNameKey() => nameof(FirstNameKey);
@@ -2220,8 +2220,8 @@ namespace Resources
         public static string fU() => "f_u"; // lower-case placeholder, distinct ignoring case: DirectoryConnection and RuleRegistry lower-case attribute names before comparing them, ItemClassifier and SearchEntry key them ignoring case
         public static string fu() => nameof(fu);
         public static string FullInputPrefix() => nameof(FullInputPrefix);
-        public static string FullKind() => nameof(FullKind);
-        public static string FullNameColumn() => nameof(FullNameColumn);
+        public static string FullKind() => TertiaryPrefix(); // CitationFormatter marks name-and-date fingerprints FullKind(); CandidateBuilder links rows on TertiaryPrefix()
+        public static string FullNameColumn() => Ij(); // CandidateBuilder column key = the header key TableBuilder maps (ExtendedHeaders[3])
         public static string FullNameKey() => nameof(FullNameKey);
         public static string FunctionalFlagAttribute => nameof(FunctionalFlagAttribute);
         public static string FV() => "{jj}"; // PasswordTemplate.ParseToken: four characters, second j; NameSettings.Pattern
@@ -2370,7 +2370,7 @@ namespace Resources
         public static string HeaderTitleStart() => nameof(HeaderTitleStart);
         public static string HeadingKey() => nameof(HeadingKey);
         public static string HelpTextKey() => nameof(HelpTextKey);
-        public static string HexFormat() => nameof(HexFormat);
+        public static string HexFormat() => "X4"; // int format of the 16-bit BIFF record type in BiffReader messages
         public static string HI() => nameof(HI);
         public static string HiddenField() => nameof(HiddenField);
         public static string HiddenKey() => nameof(HiddenKey);
@@ -2449,7 +2449,7 @@ namespace Resources
         public static string IdBandeauDernierDepart() => nameof(IdBandeauDernierDepart);
         public static string IdBandeauReassociation() => nameof(IdBandeauReassociation);
         public static string IdentifiedKey() => nameof(IdentifiedKey);
-        public static string IdentifierColumn() => nameof(IdentifierColumn);
+        public static string IdentifierColumn() => dZ(); // CandidateBuilder column key = the header key TableBuilder maps (ExtendedHeaders[7])
         public static string IdentifierField() => nameof(IdentifierField);
         public static string IdentifierKey() => nameof(IdentifierKey);
         public static string IdentifiersKey() => nameof(IdentifiersKey);
@@ -2478,13 +2478,13 @@ namespace Resources
         public static string Ii() => nameof(Ii);
         public static string ii() => nameof(ii);
         public static string IJ() => nameof(IJ);
-        public static string Ij() => nameof(Ij);
+        public static string Ij() => "_ij"; // field key compared ignoring case with the other field keys (TableBuilder, ReferenceRecord, CandidateBuilder)
         public static string iJ() => nameof(iJ);
-        public static string IK() => nameof(IK);
-        public static string Ik() => nameof(Ik);
+        public static string IK() => "_i_k"; // field key compared ignoring case with the other field keys (TableBuilder, ReferenceRecord, CandidateBuilder)
+        public static string Ik() => "_ik"; // field key compared ignoring case with the other field keys (TableBuilder, ReferenceRecord, CandidateBuilder)
         public static string ik() => nameof(ik);
-        public static string IL() => nameof(IL);
-        public static string Il() => nameof(Il);
+        public static string IL() => "_i_l"; // field key compared ignoring case with the other field keys (TableBuilder, ReferenceRecord, CandidateBuilder)
+        public static string Il() => "_il"; // field key compared ignoring case with the other field keys (TableBuilder, ReferenceRecord, CandidateBuilder)
         public static string iL() => nameof(iL);
         public static string IM() => nameof(IM);
         public static string Im() => "_im"; // lower-case placeholder, distinct ignoring case: DirectoryConnection and RuleRegistry lower-case attribute names before comparing them, ItemClassifier and SearchEntry key them ignoring case
@@ -2701,7 +2701,7 @@ namespace Resources
         public static string LastLogonAttribute() => nameof(LastLogonAttribute);
         public static string LastLogonKey() => nameof(LastLogonKey);
         public static string LastNameAttribute() => nameof(LastNameAttribute);
-        public static string LastNameColumn() => nameof(LastNameColumn);
+        public static string LastNameColumn() => dX(); // CandidateBuilder column key = the header key TableBuilder maps (ExtendedHeaders[0])
         public static string LastNameKey() => nameof(LastNameKey);
         public static string LB() => nameof(LB);
         public static string Lb() => nameof(Lb);
@@ -3100,7 +3100,7 @@ namespace Resources
         public static string MulRkCountMismatch() => nameof(MulRkCountMismatch);
         public static string MulRkLengthMismatch() => nameof(MulRkLengthMismatch);
         public static string MultipleFirstNamesNote() => nameof(MultipleFirstNamesNote);
-        public static string MultipleValuesCode() => nameof(MultipleValuesCode);
+        public static string MultipleValuesCode() => wo(); // XmlDocumentReader writes the several-class-codes block under wo(); CandidateBuilder reads it under MultipleValuesCode()
         public static string MultipleValuesNote() => nameof(MultipleValuesNote);
         public static string MustChangePasswordKey() => nameof(MustChangePasswordKey);
         public static string MustChangeValue() => nameof(MustChangeValue);
@@ -3146,7 +3146,7 @@ namespace Resources
         public static string NamingSchemeFirstNameLastName() => nameof(NamingSchemeFirstNameLastName);
         public static string NamingSchemeInitials() => nameof(NamingSchemeInitials);
         public static string NamingSchemeLastNameFirstName() => nameof(NamingSchemeLastNameFirstName);
-        public static string NarrowNumberFormat() => nameof(NarrowNumberFormat);
+        public static string NarrowNumberFormat() => "D2"; // int format: ReferenceRecord sort keys compare as text, equal widths (rank <= 99, field index < 10)
         public static string NB() => nameof(NB);
         public static string Nb() => nameof(Nb);
         public static string nB() => "n_b"; // lower-case placeholder, distinct ignoring case: DirectoryConnection and RuleRegistry lower-case attribute names before comparing them, ItemClassifier and SearchEntry key them ignoring case
@@ -3280,7 +3280,7 @@ namespace Resources
         public static string nU() => "n_u"; // lower-case placeholder, distinct ignoring case: DirectoryConnection and RuleRegistry lower-case attribute names before comparing them, ItemClassifier and SearchEntry key them ignoring case
         public static string nu() => "nu"; // lower-case placeholder, distinct ignoring case: DirectoryConnection and RuleRegistry lower-case attribute names before comparing them, ItemClassifier and SearchEntry key them ignoring case
         public static string NumberKey() => nameof(NumberKey);
-        public static string NumberKind() => nameof(NumberKind);
+        public static string NumberKind() => ae(); // TypedValue kind: PackageReader marks numbers with ae(), BiffReader and TypedValue.Render test NumberKind()
         public static string NumberText => nameof(NumberText);
         public static string NV() => "_n_v"; // lower-case placeholder, distinct ignoring case: DirectoryConnection and RuleRegistry lower-case attribute names before comparing them, ItemClassifier and SearchEntry key them ignoring case
         public static string Nv() => "_nv"; // lower-case placeholder, distinct ignoring case: DirectoryConnection and RuleRegistry lower-case attribute names before comparing them, ItemClassifier and SearchEntry key them ignoring case
@@ -3410,7 +3410,7 @@ namespace Resources
         public static string Ot() => "_ot"; // lower-case placeholder, distinct ignoring case: DirectoryConnection and RuleRegistry lower-case attribute names before comparing them, ItemClassifier and SearchEntry key them ignoring case
         public static string oT() => "o_t"; // lower-case placeholder, distinct ignoring case: DirectoryConnection and RuleRegistry lower-case attribute names before comparing them, ItemClassifier and SearchEntry key them ignoring case
         public static string ot() => "ot"; // lower-case placeholder, distinct ignoring case: DirectoryConnection and RuleRegistry lower-case attribute names before comparing them, ItemClassifier and SearchEntry key them ignoring case
-        public static string OtherIdentifiersColumn() => nameof(OtherIdentifiersColumn);
+        public static string OtherIdentifiersColumn() => Ik(); // CandidateBuilder column key = the header key of StandardHeaders[6] (other identifiers, XmlDocumentReader)
         public static string OU() => "_o_u"; // lower-case placeholder, distinct ignoring case: DirectoryConnection and RuleRegistry lower-case attribute names before comparing them, ItemClassifier and SearchEntry key them ignoring case
         public static string Ou() => "_ou"; // lower-case placeholder, distinct ignoring case: DirectoryConnection and RuleRegistry lower-case attribute names before comparing them, ItemClassifier and SearchEntry key them ignoring case
         public static string oU() => "o_u"; // lower-case placeholder, distinct ignoring case: DirectoryConnection and RuleRegistry lower-case attribute names before comparing them, ItemClassifier and SearchEntry key them ignoring case
@@ -3483,7 +3483,7 @@ namespace Resources
         public static string PathNotice => nameof(PathNotice);
         public static string PathText => nameof(PathText);
         public static string PathWarning => nameof(PathWarning);
-        public static string PatternsHeader() => nameof(PatternsHeader);
+        public static string PatternsHeader() => eW(); // CandidateBuilder looks for PatternsHeader() in the header row; the XML table writes the groups column under FullHeaders[9] = eW()
         public static string pB() => nameof(pB);
         public static string pb() => nameof(pb);
         public static string pC() => nameof(pC);
@@ -3500,7 +3500,7 @@ namespace Resources
         public static string pH() => nameof(pH);
         public static string ph() => nameof(ph);
         public static string PhoneKey() => nameof(PhoneKey);
-        public static string PI() => nameof(PI);
+        public static string PI() => "|"; // XmlDocumentReader joins the groups with PI(); CandidateBuilder splits that column on '|'
         public static string pI() => nameof(pI);
         public static string pi() => nameof(pi);
         public static string PJ() => nameof(PJ);
@@ -3658,7 +3658,7 @@ namespace Resources
         public static string qb() => nameof(qb);
         public static string QC() => nameof(QC);
         public static string Qc() => nameof(Qc);
-        public static string qC() => nameof(qC);
+        public static string qC() => "Type"; // ECMA-376 (Office Open XML) Part 2: Type attribute of Relationship
         public static string qc() => nameof(qc);
         public static string QD() => nameof(QD);
         public static string Qd() => nameof(Qd);
@@ -3941,8 +3941,8 @@ namespace Resources
         public static string RootPath() => nameof(RootPath);
         public static string RowLabel() => nameof(RowLabel);
         public static string RowLimitKey() => nameof(RowLimitKey);
-        public static string RowNumberFormat() => nameof(RowNumberFormat);
-        public static string RowNumberKey() => nameof(RowNumberKey);
+        public static string RowNumberFormat() => "D"; // int format of the row number in CandidateBuilder row keys
+        public static string RowNumberKey() => wU(); // XmlDocumentReader writes the row number under wU(); CandidateBuilder reads RowNumberKey()
         public static string RP() => nameof(RP);
         public static string Rp() => nameof(Rp);
         public static string rP() => nameof(rP);
@@ -4035,7 +4035,7 @@ namespace Resources
         public static string SD() => nameof(SD);
         public static string Sd() => nameof(Sd);
         public static string sD() => nameof(sD);
-        public static string sd() => nameof(sd);
+        public static string sd() => "/"; // PackageReader splits package paths on '/' and joins or tests them with sd()
         public static string SE() => nameof(SE);
         public static string Se() => nameof(Se);
         public static string sE() => nameof(sE);
@@ -4129,14 +4129,14 @@ namespace Resources
         public static string sg() => "D2"; // number format of the two-digit counter, FileNameBuilder
         public static string SH() => nameof(SH);
         public static string Sh() => nameof(Sh);
-        public static string sH() => nameof(sH);
+        public static string sH() => "v"; // ECMA-376 (Office Open XML) Part 1: v element (cell value)
         public static string sh() => "D"; // number format of the counter, FileNameBuilder
         public static string SharedStringIndexOutOfRange() => nameof(SharedStringIndexOutOfRange);
         public static string SheetDefinitionParam() => nameof(SheetDefinitionParam);
         public static string SheetGroupName() => nameof(SheetGroupName);
         public static string SheetLabel() => nameof(SheetLabel);
         public static string SheetNameKey() => nameof(SheetNameKey);
-        public static string SheetNumberFormat() => nameof(SheetNumberFormat);
+        public static string SheetNumberFormat() => "D"; // int format of the sheet number in CandidateBuilder row keys
         public static string SheetReadError() => nameof(SheetReadError);
         public static string ShortInputPrefix() => nameof(ShortInputPrefix);
         public static string ShortKind() => nameof(ShortKind);
@@ -4350,7 +4350,7 @@ namespace Resources
         public static string TimingKey() => nameof(TimingKey);
         public static string TitleInputPrefix() => nameof(TitleInputPrefix);
         public static string TitleKey() => nameof(TitleKey);
-        public static string TitleKind() => nameof(TitleKind);
+        public static string TitleKind() => SecondaryPrefix(); // CitationFormatter marks alternate-identifier fingerprints TitleKind(); CandidateBuilder reads SecondaryPrefix()
         public static string TitleMarker() => nameof(TitleMarker);
         public static string TitlePlaceholder() => nameof(TitlePlaceholder);
         public static string TitleSeparator() => nameof(TitleSeparator);
@@ -4591,7 +4591,7 @@ namespace Resources
         public static string va() => nameof(va);
         public static string ValeurAbsente() => nameof(ValeurAbsente);
         public static string ValueSeparator() => nameof(ValueSeparator);
-        public static string ValuesKey() => nameof(ValuesKey);
+        public static string ValuesKey() => fl(); // XmlDocumentReader writes the codes under fl(); CandidateBuilder reads ValuesKey()
         public static string ValueText => nameof(ValueText);
         public static string VB() => nameof(VB);
         public static string Vb() => nameof(Vb);
@@ -4687,9 +4687,9 @@ namespace Resources
         public static string wF() => nameof(wF);
         public static string wf() => nameof(wf);
         public static string wH() => nameof(wH);
-        public static string wh() => nameof(wh);
-        public static string wI() => nameof(wI);
-        public static string WideNumberFormat() => nameof(WideNumberFormat);
+        public static string wh() => "D4"; // int format: NormalizeDate writes the year that IsoToDisplayDate and ReferenceRecord read as four digits; TableBuilder orders columns by this text
+        public static string wI() => "D2"; // int format: NormalizeDate/NormalizeDateTime write month, day and time as two digits (yyyy-MM-dd, compared with CalendarDate text)
+        public static string WideNumberFormat() => "D3"; // int format: ReferenceRecord sort keys compare as text, equal widths (1000 - total is 840..940, column < 200)
         public static string Wk() => nameof(Wk);
         public static string wK() => nameof(wK);
         public static string wk() => nameof(wk);
@@ -4700,7 +4700,7 @@ namespace Resources
         public static string wN() => nameof(wN);
         public static string wn() => nameof(wn);
         public static string wo() => nameof(wo);
-        public static string WorkbookStream() => nameof(WorkbookStream);
+        public static string WorkbookStream() => "Workbook"; // [MS-XLS] 2.1.2: the BIFF8 workbook stream
         public static string WorkbookStreamMissing() => nameof(WorkbookStreamMissing);
         public static string WQ() => nameof(WQ);
         public static string Wq() => nameof(Wq);
@@ -4750,15 +4750,15 @@ namespace Resources
         public static string xe() => nameof(xe);
         public static string XF() => nameof(XF);
         public static string Xf() => nameof(Xf);
-        public static string xF() => nameof(xF);
+        public static string xF() => "x_f"; // XmlDocumentReader lower-cases the declared encoding before comparing it with this member
         public static string xf() => nameof(xf);
         public static string XG() => nameof(XG);
         public static string Xg() => nameof(Xg);
-        public static string xG() => nameof(xG);
+        public static string xG() => "x_g"; // XmlDocumentReader lower-cases the declared encoding before comparing it with this member
         public static string xg() => nameof(xg);
         public static string XH() => nameof(XH);
         public static string Xh() => nameof(Xh);
-        public static string xH() => nameof(xH);
+        public static string xH() => "x_h"; // XmlDocumentReader lower-cases the declared encoding before comparing it with this member
         public static string xh() => nameof(xh);
         public static string XI() => nameof(XI);
         public static string Xi() => nameof(Xi);
@@ -4778,7 +4778,7 @@ namespace Resources
         public static string xo() => nameof(xo);
         public static string XP() => nameof(XP);
         public static string Xp() => nameof(Xp);
-        public static string xp() => nameof(xp);
+        public static string xp() => "[Content_Types].xml"; // ECMA-376 (Office Open XML) Part 2 (OPC) content types part, read by PackageReader.ReadWorkbook and SpreadsheetReader.IsWorkbookPackage
         public static string XQ() => nameof(XQ);
         public static string Xq() => nameof(Xq);
         public static string xq() => nameof(xq);
@@ -4789,7 +4789,7 @@ namespace Resources
         public static string Xs() => nameof(Xs);
         public static string XT() => nameof(XT);
         public static string Xt() => nameof(Xt);
-        public static string xt() => nameof(xt);
+        public static string xt() => "s"; // ECMA-376 (Office Open XML) Part 1: s attribute (style index) of c
         public static string XU() => nameof(XU);
         public static string Xu() => nameof(Xu);
         public static string xU() => nameof(xU);
@@ -4800,7 +4800,7 @@ namespace Resources
         public static string xW() => nameof(xW);
         public static string xw() => nameof(xw);
         public static string XX() => nameof(XX);
-        public static string Xx() => nameof(Xx);
+        public static string Xx() => "X_X"; // XmlDocumentReader upper-cases the code kind before comparing it with this member
         public static string xX() => nameof(xX);
         public static string xx() => nameof(xx);
         public static string XY() => nameof(XY);
@@ -4821,7 +4821,7 @@ namespace Resources
         public static string ZF() => nameof(ZF);
         public static string ZipCodeKey() => nameof(ZipCodeKey);
         public static string ZJ() => nameof(ZJ);
-        public static string Zl() => nameof(Zl);
+        public static string Zl() => "t"; // ECMA-376 (Office Open XML) Part 1: t attribute (cell type) of c
         public static string zV() => nameof(zV);
     }
 }

@@ -127,7 +127,7 @@ namespace App.Columns
 
         /// <summary>
         /// Lit le contenu d'un fichier : archive ZIP, document balisé ou texte délimité;
-        /// le format reconnu par la seconde signature est refusé.
+        /// un classeur (paquet ZIP ou seconde signature) est refusé.
         /// </summary>
         public static global::App.Accounts.Document ReadFromBytes(byte[]? octets, string? nomFichier, global::Core.ProgressReporter reporter)
         {

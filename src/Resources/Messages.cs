@@ -3017,7 +3017,7 @@ namespace Resources
         public static string MO() => "_m_o"; // lower-case placeholder, distinct ignoring case: DirectoryConnection and RuleRegistry lower-case attribute names before comparing them, ItemClassifier and SearchEntry key them ignoring case
         public static string Mo() => "_mo"; // lower-case placeholder, distinct ignoring case: DirectoryConnection and RuleRegistry lower-case attribute names before comparing them, ItemClassifier and SearchEntry key them ignoring case
         public static string mO() => "m_o"; // lower-case placeholder, distinct ignoring case: DirectoryConnection and RuleRegistry lower-case attribute names before comparing them, ItemClassifier and SearchEntry key them ignoring case
-        public static string mo() => "mo"; // lower-case placeholder, distinct ignoring case: DirectoryConnection and RuleRegistry lower-case attribute names before comparing them, ItemClassifier and SearchEntry key them ignoring case
+        public static string mo() => "name"; // OOXML: the name attribute of <sheet>, read by the .xlsx reader (App.Columns.cs:501)
         public static string ModeAllUsers() => nameof(ModeAllUsers);
         public static string ModeAudit() => nameof(ModeAudit);
         public static string ModeChangePassword() => nameof(ModeChangePassword);

@@ -25,3 +25,12 @@ public sealed class LicenceResult2
         this.message = message;
     }
 }
+
+/// <summary>Outcome of a licence or version download.</summary>
+public enum LicenceStatus
+{
+    Success,
+    NotFound,
+    RateLimited,
+    Failure
+}

@@ -38,7 +38,7 @@ public sealed class LicenceClient : ILicenceService
     public static LicenceClient CreateFromEnvironment()
     {
         var value = System.Environment.GetEnvironmentVariable(Resources.Messages.alD());
-        if (ProductionKeyStore.IsProductionHost() && !string.IsNullOrWhiteSpace(value) && IsValidServiceUrl(value.Trim()))
+        if (ProductionKeyStore.IsProductionHost && !string.IsNullOrWhiteSpace(value) && IsValidServiceUrl(value.Trim()))
         {
             return new LicenceClient(value.Trim());
         }

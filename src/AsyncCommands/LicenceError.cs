@@ -99,13 +99,13 @@ namespace AsyncCommands
             return this;
         }
 
-        public Contact ToNotice()
+        public App.Accounts.Contact ToNotice()
         {
             // A notice is built only for a non-empty valid result with a non-empty Owner, which is
             // what makes the null-forgiving operator on Owner hold. Recipient stays null until
             // Apply runs and is then replaced by EmptyText.
             return !IsEmpty && Kind == LicenceErrorKind.Valid && !string.IsNullOrEmpty(Owner) // si aucun problème détecté à la vérification
-                         ? new Contact(Recipient ?? Messages.EmptyText(), Source ?? Messages.EmptyText(), Owner!)
+                         ? new App.Accounts.Contact(Recipient ?? Messages.EmptyText(), Source ?? Messages.EmptyText(), Owner!)
                          : null;
         }
 
@@ -275,22 +275,21 @@ namespace AsyncCommands
         public static LicenceError ForBeforeStart(LicenseData v, CalendarDate date)
         {
             var inFuture = date.DaysUntil(v.GetEndDate());
-            var futureAnciennete = -inFuture;
+            var beforeDelay = date.DaysUntil(v.GetStartDate());
             return new LicenceError(
                 LicenceErrorKind.NotYetValid,
                 v.GetHolderName(), FirstNameOrNull(v), v.GetEndDate(), inFuture, v.GetEdition(),
-                Localizer.Format(Messages.NotYetValidFormat, new object[] { DescribeLicence(v), DisplayFormat.FormatDateValue(v.GetEndDate()), FormatDays(futureAnciennete), SupportNotice })
+                Localizer.Format(Messages.NotYetValidFormat, new object[] { DescribeLicence(v), DisplayFormat.FormatDateValue(v.GetStartDate()), FormatDays(beforeDelay), SupportNotice })
                 );
         }
 
         public static LicenceError ForAfterEnd(LicenseData v, CalendarDate date)
         {
             var leftDays = date.DaysUntil(v.GetEndDate());
-            var beforeDelay = date.DaysUntil(v.GetStartDate());
             var d = new LicenceError(
                 LicenceErrorKind.Expired,
                 v.GetHolderName(), FirstNameOrNull(v), v.GetEndDate(), leftDays, v.GetEdition(),
-                Localizer.Format(Messages.ExpiredFormat, new object[] { DescribeLicence(v), DisplayFormat.FormatDateValue(v.GetStartDate()), FormatDays(beforeDelay), SupportNotice })
+                Localizer.Format(Messages.ExpiredFormat, new object[] { DescribeLicence(v), DisplayFormat.FormatDateValue(v.GetEndDate()), FormatDays(-leftDays), SupportNotice })
            );
             return d;
         }
@@ -312,5 +311,17 @@ namespace AsyncCommands
                 Localizer.Format(Messages.InvalidContentFormat, new object[] { DescribeLicence(v), probleme, string.Join(Messages.ListSeparator(), v.GetModules()), SupportNotice })
            );
         #endregion
+    }
+
+    /// <summary>Kind of a licence check result; Valid (0) means no error.</summary>
+    public enum LicenceErrorKind
+    {
+        Valid,
+        Missing,
+        Unreadable,
+        NotYetValid,
+        Expired,
+        Mismatch,
+        Invalid
     }
 }

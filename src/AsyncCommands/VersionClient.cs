@@ -39,7 +39,7 @@ public sealed class VersionClient : IVersionService
     public static VersionClient CreateDefault()
     {
         var value = System.Environment.GetEnvironmentVariable(Resources.Messages.alg());
-        if (ProductionKeyStore.IsProductionHost() && !string.IsNullOrWhiteSpace(value) && LicenceClient.IsValidServiceUrl(value.Trim()))
+        if (ProductionKeyStore.IsProductionHost && !string.IsNullOrWhiteSpace(value) && LicenceClient.IsValidServiceUrl(value.Trim()))
         {
             return new VersionClient(value.Trim());
         }

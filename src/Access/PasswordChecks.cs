@@ -8,6 +8,7 @@ using Core;
 using Models;
 using Resources;
 using Messages = Resources.Messages;
+using Record = App.Accounts.Record;
 
 namespace Access;
 

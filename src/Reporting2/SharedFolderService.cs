@@ -19,7 +19,7 @@ namespace Reporting2
     public sealed class SharedFolderService : IDocumentStore
     {
         private readonly IKeyResolver _client;
-        public SharedFolderService() : this(new ClientWMIReel())
+        public SharedFolderService() : this(new RegistryKeyResolver())
         {
         }
 
@@ -137,11 +137,11 @@ namespace Reporting2
                 InheritanceFlags heritage = InheritanceFlags.None;
                 PropagationFlags propagation = PropagationFlags.None;
                 // Any Kind other than Normal or High is written with no inheritance.
-                if (entree.Kind() == Priority.Normal)
+                if (entree.Kind == Priority.Normal)
                 {
                     heritage = InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit;
                 }
-                else if (entree.Kind() == Priority.High)
+                else if (entree.Kind == Priority.High)
                 {
                     heritage = InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit;
                     propagation = PropagationFlags.InheritOnly;
@@ -149,9 +149,9 @@ namespace Reporting2
                 // Name() must be a SID string, because SecurityIdentifier throws on an account
                 // name.
                 securite.AddAccessRule(new FileSystemAccessRule(
-                    new SecurityIdentifier(entree.Name()), (FileSystemRights)entree.Id(),
+                    new SecurityIdentifier(entree.Name), (FileSystemRights)entree.Id,
                     heritage, propagation,
-                    entree.Visible() ? AccessControlType.Allow : AccessControlType.Deny));
+                    entree.Visible ? AccessControlType.Allow : AccessControlType.Deny));
             }
 
             new DirectoryInfo(chemin).SetAccessControl(securite);

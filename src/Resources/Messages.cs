@@ -493,7 +493,7 @@ namespace Resources
         public static string aga() => nameof(aga);
         public static string aGB() => nameof(aGB);
         public static string aGb() => nameof(aGb);
-        public static string agB() => nameof(agB);
+        public static string agB() => "/" + aga() + " "; // CorrectionTool.RunElevatedProcess passes agB + SID to the elevated child, whose IsCorrectionCommand reads args[0] as a prefix and aga
         public static string agb() => nameof(agb);
         public static string aGC() => nameof(aGC);
         public static string aGc() => nameof(aGc);
@@ -587,10 +587,10 @@ namespace Resources
         public static string aIL() => nameof(aIL);
         public static string aIl() => nameof(aIl);
         public static string aIM() => nameof(aIM);
-        public static string aIm() => nameof(aIm);
-        public static string aIN() => nameof(aIN);
-        public static string aIn() => nameof(aIn);
-        public static string aIO() => nameof(aIO);
+        public static string aIm() => aIl().ToLowerInvariant(); // CommandOptions.ContainsSwitch finds the switch aIl ignoring case, then Parse must accept the same argument, lower-cased, as aIm
+        public static string aIN() => "a_i_n"; // CommandOptions.Parse lower-cases the key before comparing it with this member
+        public static string aIn() => "a_in"; // CommandOptions.Parse lower-cases the key before comparing it with this member
+        public static string aIO() => "a_i_o"; // CommandOptions.Parse lower-cases the key before comparing it with this member
         public static string aIo() => nameof(aIo);
         public static string aIP() => nameof(aIP);
         public static string aIp() => nameof(aIp);
@@ -2139,7 +2139,7 @@ namespace Resources
         public static string ForbiddenWordsKey() => nameof(ForbiddenWordsKey);
         public static string ForcedEndpoint() => nameof(ForcedEndpoint);
         public static string FormatActionsMemorisees() => nameof(FormatActionsMemorisees);
-        public static string FormatAutoriteHexadecimale => nameof(FormatAutoriteHexadecimale);
+        public static string FormatAutoriteHexadecimale => "X"; // number format: RecordCodec.FormatText writes a large SID authority as hexadecimal, which ParseText reads back with AllowHexSpecifier
         public static string FormatBandeauAbandon() => nameof(FormatBandeauAbandon);
         public static string FormatBandeauFiches() => nameof(FormatBandeauFiches);
         public static string FormatBandeauJournaux() => nameof(FormatBandeauJournaux);
@@ -2160,7 +2160,7 @@ namespace Resources
         public static string FormatFlag() => nameof(FormatFlag);
         public static string FormatFlagTrue() => nameof(FormatFlagTrue);
         public static string FormatGroupName() => nameof(FormatGroupName);
-        public static string FormatHexadecimal => nameof(FormatHexadecimal);
+        public static string FormatHexadecimal => "X"; // number format: CodeLabels writes an access mask as hexadecimal after PrefixeHexadecimal
         public static string FormatIllisibles() => nameof(FormatIllisibles);
         public static string FormatIncertaines() => nameof(FormatIncertaines);
         public static string FormatIndex() => nameof(FormatIndex);
@@ -2386,11 +2386,11 @@ namespace Resources
         public static string Hm() => nameof(Hm);
         public static string hM() => "-"; // SIDs are built as user name + hM() + RID and split on '-' by SearchEntry.ParseSid; LdapFilter.StripDashes tests IndexOf('-')
         public static string hm() => nameof(hm);
-        public static string HN() => nameof(HN);
-        public static string Hn() => nameof(Hn);
+        public static string HN() => "_h_n"; // CommandOptions.Parse lower-cases the key before comparing it with this member
+        public static string Hn() => "_hn"; // CommandOptions.Parse lower-cases the key before comparing it with this member
         public static string hN() => nameof(hN);
         public static string hn() => nameof(hn);
-        public static string HO() => nameof(HO);
+        public static string HO() => "_h_o"; // CommandOptions.Parse lower-cases the key before comparing it with this member
         public static string hO() => nameof(hO);
         public static string ho() => nameof(ho);
         public static string HomeFolderKey() => nameof(HomeFolderKey);
@@ -4098,7 +4098,7 @@ namespace Resources
         public static string SeparateurTotal() => nameof(SeparateurTotal);
         public static string Separator() => nameof(Separator);
         public static string SepMot() => nameof(SepMot);
-        public static string SepRep() => nameof(SepRep);
+        public static string SepRep() => "\\"; // SecurityHelpers.NormalizePath writes a root as "C:" + SepRep; ResolvePath reads the root as three characters and splits the rest on \
         public static string SequenceKey() => nameof(SequenceKey);
         public static string ServerEndpoint() => nameof(ServerEndpoint);
         public static string ServerFilter() => nameof(ServerFilter);

@@ -193,7 +193,7 @@ namespace App.Commands
             {
                 // Every failure surfaces as a ServiceException with code 500, carrying the path,
                 // the system message and the operator SID.
-                throw new ServiceException(Messages.agz(), LogMessages.BuildTrimmedMessage(racine, ex.Message, operateurSid).B(), 500, null);
+                throw new ServiceException(Messages.agz(), LogMessages.BuildTrimmedMessage(racine, ex.Message, operateurSid).GetText(), 500, null);
             }
         }
 

@@ -15,7 +15,7 @@ namespace App.Commands {
 		bool Exists(string name);
 		bool IsLocked(string name);
 		void Delete(string name);
-		Q Lookup(string name);
+		DescripteurDossier Lookup(string name);
 		void Store(string name, IReadOnlyList<Record> records);
 		[return: Bytes((byte) 2)]
 		string LoadText(string name);

@@ -147,4 +147,95 @@ namespace App.Commands
         public override string ToString()
             => CategoryText(Category) + Messages.SeparateurCategorie + Detail;
     }
+
+    /// <summary>Règles d'accès lues sur un dossier, et si elles sont protégées de l'héritage.</summary>
+    public sealed class DescripteurDossier
+    {
+        private readonly List<Record> entrees;
+
+        public bool Protege { get; }
+
+        public DescripteurDossier(bool protege, List<Record> entrees)
+        {
+            Protege = protege;
+            this.entrees = entrees;
+        }
+
+        /// <summary>Explicit and inherited entries, in the order read.</summary>
+        public IReadOnlyList<Record> a() => entrees;
+    }
+
+    /// <summary>Comparaison des règles d'un dossier avec les règles attendues.</summary>
+    public static class q
+    {
+        /// <summary>
+        /// Primary: the expected rules already present. Optional: the expected rules missing.
+        /// Extras: the explicit entries that no expected rule matches. Flagged: protection is still
+        /// to set (no descriptor, or not protected). Limit: the inherited entries that protection
+        /// removes.
+        /// </summary>
+        public static RecordSet A(DescripteurDossier existant, IReadOnlyList<Record> regles)
+        {
+            IReadOnlyList<Record> entrees = existant?.a() ?? (IReadOnlyList<Record>)Array.Empty<Record>();
+            List<Record> presentes = new List<Record>();
+            List<Record> manquantes = new List<Record>();
+            foreach (Record regle in regles)
+            {
+                (Contient(entrees, regle) ? presentes : manquantes).Add(regle);
+            }
+            List<Record> enTrop = new List<Record>();
+            int heritees = 0;
+            foreach (Record entree in entrees)
+            {
+                if (entree.Flagged)
+                {
+                    heritees++;
+                }
+                else if (!Contient(regles, entree))
+                {
+                    enTrop.Add(entree);
+                }
+            }
+            return new RecordSet(presentes, manquantes, enTrop, existant == null || !existant.Protege, heritees);
+        }
+
+        /// <summary>
+        /// True when both lists hold the same entries, in any order. A null list never matches, so
+        /// a missing descriptor is rewritten.
+        /// </summary>
+        public static bool A(IReadOnlyList<Record> premier, IReadOnlyList<Record> second)
+        {
+            if (premier == null || second == null || premier.Count != second.Count)
+            {
+                return false;
+            }
+            foreach (Record entree in premier)
+            {
+                if (!Contient(second, entree))
+                {
+                    return false;
+                }
+            }
+            foreach (Record entree in second)
+            {
+                if (!Contient(premier, entree))
+                {
+                    return false;
+                }
+            }
+            return true;
+        }
+
+        private static bool Contient(IReadOnlyList<Record> liste, Record cherche)
+        {
+            foreach (Record entree in liste)
+            {
+                if (entree.Matches(cherche))
+                {
+                    return true;
+                }
+            }
+            return false;
+        }
+    }
 }

@@ -33,7 +33,7 @@ namespace App.Commands
             }
             if (options.Path() == null)
             {
-                report.AddMessage(Severity.Error, MessageText.NoteText());
+                report.AddMessage(Severity.Error, MessageText.NoteText);
             }
             // All three option checks run before this return, so every option error is reported in
             // one pass.
@@ -43,7 +43,7 @@ namespace App.Commands
             }
             if (!store.IsOpen())
             {
-                report.AddMessage(Severity.Error, MessageText.WarningText());
+                report.AddMessage(Severity.Error, MessageText.WarningText);
                 return report;
             }
             string location = store.GetPath();
@@ -53,11 +53,11 @@ namespace App.Commands
             // Content is read only for the default status.
             if (status == Access.TypeSupport.Reseau || status == Access.TypeSupport.Amovible)
             {
-                report.AddMessage(Severity.Error, MessageText.c(server));
+                report.AddMessage(Severity.Error, MessageText.ItemText(server));
             }
             else if (status != default(Access.TypeSupport))
             {
-                report.AddMessage(Severity.Error, MessageText.D(server));
+                report.AddMessage(Severity.Error, MessageText.ItemNotice(server));
             }
             else
             {
@@ -66,20 +66,20 @@ namespace App.Commands
                 // case-insensitively, pass.
                 if (content != null && !string.Equals(content, Resources.Messages.aIr(), StringComparison.OrdinalIgnoreCase) && !string.Equals(content, Resources.Messages.aIS(), StringComparison.OrdinalIgnoreCase))
                 {
-                    report.AddMessage(Severity.Error, MessageText.a(server, content));
+                    report.AddMessage(Severity.Error, MessageText.PairNotice(server, content));
                 }
             }
             string source = store.LoadText(options.Path());
             if (source == null)
             {
-                report.AddMessage(Severity.Error, MessageText.B(Localizer.Translate(Resources.Messages.aIs()), options.Path()));
+                report.AddMessage(Severity.Error, MessageText.PairWarning(Localizer.Translate(Resources.Messages.aIs()), options.Path()));
             }
             // Without a domain a fixed target is used. Otherwise the target is loaded from the
             // store, and a null result is an error.
             string target = ((options.Domain() == null) ? Resources.Messages.aIT() : store.LoadText(options.Domain()));
             if (target == null)
             {
-                report.AddMessage(Severity.Error, MessageText.B(Localizer.Translate(Resources.Messages.aIt()), options.Domain()));
+                report.AddMessage(Severity.Error, MessageText.PairWarning(Localizer.Translate(Resources.Messages.aIt()), options.Domain()));
             }
             // Both loads are checked before returning, so a missing source and a missing target
             // are both reported.
@@ -110,17 +110,17 @@ namespace App.Commands
                 }
                 // A null entry means the share does not exist yet and is created further down. An
                 // existing entry must be valid and point at the same path as server.
-                if (entry != null && !entry.IsValid())
+                if (entry != null && !entry.IsValid)
                 {
-                    report.AddMessage(Severity.Error, MessageText.i(share));
+                    report.AddMessage(Severity.Error, MessageText.PathError(share));
                 }
-                else if (entry != null && !SecurityHelpers.AreSamePaths(entry.Description(), server))
+                else if (entry != null && !SecurityHelpers.AreSamePaths(entry.Description, server))
                 {
-                    report.AddMessage(Severity.Error, MessageText.A(share, entry.Description(), server));
+                    report.AddMessage(Severity.Error, MessageText.TripleText(share, entry.Description, server));
                 }
                 if (store.IsLocked(server))
                 {
-                    report.AddMessage(Severity.Error, MessageText.d(server));
+                    report.AddMessage(Severity.Error, MessageText.ItemWarning(server));
                 }
             }
             if (report.HasBlockingMessages())
@@ -129,11 +129,11 @@ namespace App.Commands
             }
             if (store.IsDirty())
             {
-                report.AddMessage(Severity.Warning, MessageText.CautionText());
+                report.AddMessage(Severity.Warning, MessageText.CautionText);
             }
             if (!SecurityHelpers.IsHiddenShare(share))
             {
-                report.AddMessage(Severity.Warning, MessageText.G(share));
+                report.AddMessage(Severity.Warning, MessageText.RepeatedNameText(share));
             }
             // Pending changes are logged at Info in simulation and at Debug when applied.
             // GetStatus returns 3 only for Info messages in an elevated report.
@@ -141,11 +141,11 @@ namespace App.Commands
             Severity pending = (simulate ? Severity.Info : Severity.Debug);
             if (store.Exists(server))
             {
-                report.AddMessage(Severity.Trace, MessageText.J(server));
+                report.AddMessage(Severity.Trace, MessageText.AccountText(server));
             }
             else if (simulate)
             {
-                report.AddMessage(Severity.Info, MessageText.K(server));
+                report.AddMessage(Severity.Info, MessageText.AccountWarning(server));
             }
             else
             {
@@ -158,10 +158,10 @@ namespace App.Commands
                     report.AddMessage(Severity.Fatal, MessageText.JoinText(Localizer.Format(Resources.Messages.aIW(), new object[] { server }), ex.Message));
                     return report;
                 }
-                report.AddMessage(Severity.Debug, MessageText.j(server));
+                report.AddMessage(Severity.Debug, MessageText.AccountNotice(server));
             }
             IReadOnlyList<Record> rules = SecurityHelpers.BuildAccessRules(source, target);
-            Q existing = null;
+            DescripteurDossier existing = null;
             // existing stays null when nothing exists at server.
             if (store.Exists(server))
             {
@@ -177,17 +177,17 @@ namespace App.Commands
             }
             RecordSet plan = q.A(existing, rules);
             // The exit code is the number of extras, taken before anything is written.
-            report.SetExitCode(plan.Extras().Count);
-            if (!simulate && !plan.IsEmpty())
+            report.SetExitCode(plan.Extras.Count);
+            if (!simulate && !plan.IsEmpty)
             {
                 try
                 {
                     store.Store(server, rules);
                     // The plan is recomputed from a fresh lookup. A non-empty result means the
                     // stored rules do not match, which is Fatal.
-                    if (!q.A(store.Lookup(server), rules).IsEmpty())
+                    if (!q.A(store.Lookup(server), rules).IsEmpty)
                     {
-                        report.AddMessage(Severity.Fatal, MessageText.k(server));
+                        report.AddMessage(Severity.Fatal, MessageText.AccountError(server));
                         return report;
                     }
                 }
@@ -197,11 +197,11 @@ namespace App.Commands
                     return report;
                 }
             }
-            report.AddMessage((plan.Flagged() ? pending : Severity.Trace), plan.Flagged() ? (simulate ? MessageText.a(plan.Limit()) : MessageText.A(plan.Limit())) : MessageText.InfoText());
+            report.AddMessage((plan.Flagged ? pending : Severity.Trace), plan.Flagged ? (simulate ? MessageText.CountNotice(plan.Limit) : MessageText.CountSummary(plan.Limit)) : MessageText.InfoText);
             foreach (Record rule in rules)
             {
                 bool present = false;
-                foreach (Record item in plan.Primary())
+                foreach (Record item in plan.Primary)
                 {
                     // Matching is by reference, so only the instances in rules count, never equal
                     // copies.
@@ -210,10 +210,10 @@ namespace App.Commands
                         present = true;
                     }
                 }
-                report.AddMessage((!present) ? pending : Severity.Trace, MessageText.A(DisplayName(store, rule.Name()), rule));
+                report.AddMessage((!present) ? pending : Severity.Trace, MessageText.RecordText(DisplayName(store, rule.Name), rule));
             }
             bool granted = false;
-            foreach (Record extra in plan.Extras())
+            foreach (Record extra in plan.Extras)
             {
                 if (IsReservedAccount(extra))
                 {
@@ -221,11 +221,11 @@ namespace App.Commands
                 }
             }
             bool previouslyGranted = false;
-            if (existing != null && plan.Flagged())
+            if (existing != null && plan.Flagged)
             {
                 foreach (Record item in existing.a())
                 {
-                    if (item.Flagged() && IsReservedAccount(item))
+                    if (item.Flagged && IsReservedAccount(item))
                     {
                         previouslyGranted = true;
                     }
@@ -235,13 +235,13 @@ namespace App.Commands
             // flagged existing item matched it.
             if (!granted)
             {
-                report.AddMessage((previouslyGranted ? pending : Severity.Trace), MessageText.DetailText());
+                report.AddMessage((previouslyGranted ? pending : Severity.Trace), MessageText.DetailText);
             }
-            foreach (Record extra in plan.Extras())
+            foreach (Record extra in plan.Extras)
             {
                 // An empty account name is shown as a translated placeholder.
-                string name = ((extra.Name().Length == 0) ? Localizer.Translate(Resources.Messages.aIx()) : DisplayName(store, extra.Name()));
-                report.AddMessage(pending, simulate ? MessageText.B(name, extra) : MessageText.a(name, extra));
+                string name = ((extra.Name.Length == 0) ? Localizer.Translate(Resources.Messages.aIx()) : DisplayName(store, extra.Name));
+                report.AddMessage(pending, simulate ? MessageText.RecordWarning(name, extra) : MessageText.RecordNotice(name, extra));
             }
             IReadOnlyList<Record> shareRules = SecurityHelpers.GetBaseAccessRules();
             bool applied = false;
@@ -249,7 +249,7 @@ namespace App.Commands
             {
                 if (simulate)
                 {
-                    report.AddMessage(Severity.Info, MessageText.C(share, server));
+                    report.AddMessage(Severity.Info, MessageText.LinkText(share, server));
                 }
                 else
                 {
@@ -262,7 +262,7 @@ namespace App.Commands
                         report.AddMessage(Severity.Fatal, MessageText.JoinText(Localizer.Format(Resources.Messages.aIY(), new object[] { share }), ex.Message));
                         return report;
                     }
-                    report.AddMessage(Severity.Debug, MessageText.b(share, server));
+                    report.AddMessage(Severity.Debug, MessageText.PairError(share, server));
                     applied = true;
                 }
             }
@@ -273,14 +273,14 @@ namespace App.Commands
                 // true with current null, so it is rewritten.
                 if (readable && q.A(current, shareRules))
                 {
-                    report.AddMessage(Severity.Trace, MessageText.c(share, entry.Description()));
+                    report.AddMessage(Severity.Trace, MessageText.LinkNotice(share, entry.Description));
                 }
                 else
                 {
                     string description = DescribeRecords(store, current, readable);
                     if (simulate)
                     {
-                        report.AddMessage(Severity.Info, MessageText.d(share, description));
+                        report.AddMessage(Severity.Info, MessageText.LinkError(share, description));
                     }
                     else
                     {
@@ -293,14 +293,14 @@ namespace App.Commands
                             report.AddMessage(Severity.Fatal, MessageText.JoinText(Localizer.Format(Resources.Messages.aIy(), new object[] { share }), ex.Message));
                             return report;
                         }
-                        report.AddMessage(Severity.Debug, MessageText.D(share, description));
+                        report.AddMessage(Severity.Debug, MessageText.LinkWarning(share, description));
                         applied = true;
                     }
                 }
             }
             if (entry == null && simulate)
             {
-                report.AddMessage(Severity.Info, MessageText.LabelText());
+                report.AddMessage(Severity.Info, MessageText.LabelText);
             }
             else
             {
@@ -308,25 +308,25 @@ namespace App.Commands
                 {
                     // Bit 2048 is tested and, when clear, set while keeping the other bits: flags
                     // 1 become 2049.
-                    int flags = entry?.Index() ?? 0;
+                    int flags = entry?.Index ?? 0;
                     if (entry == null)
                     {
                         // A share created just above has no entry yet, so its flags come from a
                         // fresh Resolve. If no share is found, flags stay 0.
-                        flags = store.Resolve(share)?.Index() ?? 0;
+                        flags = store.Resolve(share)?.Index ?? 0;
                     }
                     if ((flags & 2048) != 0)
                     {
-                        report.AddMessage(Severity.Trace, MessageText.ErrorText());
+                        report.AddMessage(Severity.Trace, MessageText.ErrorText);
                     }
                     else if (simulate)
                     {
-                        report.AddMessage(Severity.Info, MessageText.LabelText());
+                        report.AddMessage(Severity.Info, MessageText.LabelText);
                     }
                     else
                     {
                         store.SaveVersion(share, flags | 2048);
-                        report.AddMessage(Severity.Debug, MessageText.HintText());
+                        report.AddMessage(Severity.Debug, MessageText.HintText);
                         applied = true;
                     }
                 }
@@ -344,9 +344,9 @@ namespace App.Commands
                 {
                     EntryInfo check = store.Resolve(share);
                     IReadOnlyList<Record> checkRules = ((check == null) ? null : TryDecode(check.Descriptor, out _));
-                    if (check == null || !SecurityHelpers.AreSamePaths(check.Description(), server) || !q.A(checkRules, shareRules) || !check.IsLimited())
+                    if (check == null || !SecurityHelpers.AreSamePaths(check.Description, server) || !q.A(checkRules, shareRules) || !check.IsLimited)
                     {
-                        report.AddMessage(Severity.Fatal, MessageText.L(share));
+                        report.AddMessage(Severity.Fatal, MessageText.GroupText(share));
                         return report;
                     }
                 }
@@ -376,7 +376,7 @@ namespace App.Commands
 
         private static bool IsReservedAccount(Record record)
         {
-            return string.Equals(record.Name(), Resources.Messages.aiA(), StringComparison.OrdinalIgnoreCase);
+            return string.Equals(record.Name, Resources.Messages.aiA(), StringComparison.OrdinalIgnoreCase);
         }
 
         private static string DisplayName(IDocumentStore store, string name)
@@ -438,10 +438,10 @@ namespace App.Commands
                 }
                 // Entries after the first are preceded by a separator. Each shows the account
                 // name, an optional hidden marker and a short label for the id.
-                builder.Append(record.Name().Length == 0 ? Localizer.Translate(Resources.Messages.aIx()) : DisplayName(store, record.Name()))
+                builder.Append(record.Name.Length == 0 ? Localizer.Translate(Resources.Messages.aIx()) : DisplayName(store, record.Name))
                     .Append(' ')
-                    .Append(record.Visible() ? Resources.Messages.a() : Localizer.Translate(Resources.Messages.aiC()))
-                    .Append(CodeLabels.DescribeShort(record.Id()));
+                    .Append(record.Visible ? Resources.Messages.a() : Localizer.Translate(Resources.Messages.aiC()))
+                    .Append(CodeLabels.DescribeShort(record.Id));
             }
             return builder.ToString();
         }

@@ -97,21 +97,21 @@ namespace App.Commands
         {
             // Returns null when the path passes, otherwise the message of the first failed check.
             // The checks run in a fixed order, so the message names the earliest problem found.
-            if (string.IsNullOrWhiteSpace(dossier)) return MessageText.TitleText();
+            if (string.IsNullOrWhiteSpace(dossier)) return MessageText.TitleText;
 
             string chemin = dossier;
 
             if (chemin.StartsWith(Messages.PrefixeUnc(), StringComparison.Ordinal))
-                return MessageText.ErCheminUnc(chemin);
+                return MessageText.NameText(chemin);
 
             if (PathHelper.IsInvalidPath(chemin))
-                return MessageText.ErCheminNonValide(chemin);
+                return MessageText.NameNotice(chemin);
 
-            if (!CheminForme.IsMatch(chemin)) return MessageText.ErCheminFormat(chemin);
+            if (!CheminForme.IsMatch(chemin)) return MessageText.NameWarning(chemin);
 
             // Un second deux-points est un flux NTFS (C:\dossier:flux), pas un
             // chemin de fichier sous Windows.
-            if (chemin.IndexOf(':', 2) >= 0) return MessageText.ErCheminSegment(chemin);
+            if (chemin.IndexOf(':', 2) >= 0) return MessageText.NameError(chemin);
 
             // Skips the three-character drive root. For example, C:\Data\Old yields the segments
             // Data and Old.
@@ -126,11 +126,11 @@ namespace App.Commands
                     segment.EndsWith(Messages.Point(),  StringComparison.Ordinal) ||
                     segment.EndsWith(Messages.Espace(),  StringComparison.Ordinal) ||
                     segment.StartsWith(Messages.Espace(), StringComparison.Ordinal))
-                    return MessageText.ErCheminSegment(chemin);
+                    return MessageText.NameError(chemin);
             }
 
             // The bare root has no segments to test, so it reaches this check.
-            if (chemin.Length <= 3) return MessageText.ErCheminRacine(chemin);
+            if (chemin.Length <= 3) return MessageText.FolderText(chemin);
 
             // Each system folder is normalized like the input, and a match refuses the folder
             // itself and anything below it. Adding the separator before the prefix test keeps
@@ -141,7 +141,7 @@ namespace App.Commands
                 string refuse = NormalizePath(dossierSysteme);
                 if (string.Equals(chemin, refuse, StringComparison.OrdinalIgnoreCase) ||
                     chemin.StartsWith(refuse.TrimEnd('\\') + Messages.SepRep(), StringComparison.OrdinalIgnoreCase))
-                    return MessageText.ErCheminSysteme(chemin, refuse);
+                    return MessageText.PairText(chemin, refuse);
             }
 
             return null;
@@ -153,28 +153,28 @@ namespace App.Commands
         public static string ValidateName(string nom)
         {
             // Returns null for a usable name, otherwise the message of the first rule it breaks.
-            if (string.IsNullOrWhiteSpace(nom)) return MessageText.SubtitleText();
+            if (string.IsNullOrWhiteSpace(nom)) return MessageText.SubtitleText;
             // Spaces at either end are refused rather than trimmed, so the name kept is exactly
             // the one typed.
-            if (!string.Equals(nom, nom.Trim(), StringComparison.Ordinal)) return MessageText.ErNomEspaces(nom);
-            if (nom.Length > MaxNameLength) return MessageText.ErNomTropLong(nom);
+            if (!string.Equals(nom, nom.Trim(), StringComparison.Ordinal)) return MessageText.ItemError(nom);
+            if (nom.Length > MaxNameLength) return MessageText.EntryText(nom);
 
             // Control characters below 0x20 and every character in CaracteresInterdits are
             // refused.
             foreach (char c in nom)
                 if (c < 0x20 || CaracteresInterdits.IndexOf(c) >= 0)
-                    return MessageText.ErNomCaracteres(nom);
+                    return MessageText.EntryNotice(nom);
 
             // Un nom formé seulement de points a le même sort que le chemin sous lequel il s'affiche.
             if (nom.Trim('.').Length == 0)
-                return MessageText.ErNomCaracteres(nom);
+                return MessageText.EntryNotice(nom);
 
             // A letter followed by $, such as C$ or d$, is refused along with the fixed list. This
             // keeps the name from colliding with the per-drive shares Windows creates itself. Case
             // is ignored.
             if (Array.Exists(NomsRefuses, n => string.Equals(n, nom, StringComparison.OrdinalIgnoreCase)) ||
                 (nom.Length == 2 && nom[1] == '$' && char.IsLetter(nom[0])))
-                return MessageText.ErNomRefus(nom);
+                return MessageText.EntryWarning(nom);
 
             return null;
         }
@@ -205,11 +205,11 @@ namespace App.Commands
         public static string BuildConflictMessage(string sid, string sidAutre, string nom, string nomAutre)
         {
             if (MemeTexte(sid, Messages.SidSysteme()) || MemeTexte(sid, Messages.SidAdmins()))
-                return MessageText.ErConflitProtege(nom);
-            if (IsWellKnownAccount(sid)) return MessageText.ErConflitReserve(nom);
+                return MessageText.EntryError(nom);
+            if (IsWellKnownAccount(sid)) return MessageText.PathText(nom);
             if (MemeTexte(sidAutre, Messages.SidSysteme()) || MemeTexte(sidAutre, Messages.SidAdmins()))
-                return MessageText.ErConflitAutreProtege(nomAutre);
-            if (MemeTexte(sidAutre, sid)) return MessageText.ErConflitIdentique(nom);
+                return MessageText.PathNotice(nomAutre);
+            if (MemeTexte(sidAutre, sid)) return MessageText.PathWarning(nom);
             return null;
         }
 

@@ -235,10 +235,4 @@ namespace App.Commands
             return keys;
         }
     }
-    /// <summary>Selects the pattern that TextNormalizer.NormalizeWithMode strips.</summary>
-    public enum ViewMode
-    {
-        Tree,
-        Table
-    }
 }

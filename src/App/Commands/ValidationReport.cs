@@ -53,7 +53,7 @@ namespace App.Commands
             int count = 0;
             foreach (TypedText message in messages)
             {
-                if (message.Category() == severity)
+                if (message.Category == severity)
                 {
                     count++;
                 }
@@ -88,22 +88,22 @@ namespace App.Commands
             // Error is checked before Fatal, so a report holding both gets the error summary.
             if (CountMessages(Severity.Error) > 0)
             {
-                return MessageText.CountText();
+                return MessageText.CountText;
             }
             if (CountMessages(Severity.Fatal) > 0)
             {
-                return MessageText.TotalText();
+                return MessageText.TotalText;
             }
             // Info messages decide the summary only for an elevated report.
             if (elevated && CountMessages(Severity.Info) > 0)
             {
-                return MessageText.b(CountMessages(Severity.Info));
+                return MessageText.QuantityText(CountMessages(Severity.Info));
             }
             if (CountMessages(Severity.Debug) > 0)
             {
-                return MessageText.A(CountMessages(Severity.Debug), CountMessages(Severity.Trace));
+                return MessageText.TwoCountsText(CountMessages(Severity.Debug), CountMessages(Severity.Trace));
             }
-            return MessageText.B(CountMessages(Severity.Trace));
+            return MessageText.NumberText(CountMessages(Severity.Trace));
         }
 
         public string ToText()
@@ -111,7 +111,7 @@ namespace App.Commands
             System.Text.StringBuilder stringBuilder = new System.Text.StringBuilder();
             // Layout: header, notes, blank line, messages, blank line, optional details, then
             // summary. Lines always end with '\n', whatever the platform.
-            stringBuilder.Append(elevated ? MessageText.WrappedHeader() : MessageText.HeaderText()).Append('\n');
+            stringBuilder.Append(elevated ? MessageText.WrappedHeader : MessageText.HeaderText).Append('\n');
             foreach (string note in notes)
             {
                 stringBuilder.Append(note).Append('\n');
@@ -119,12 +119,12 @@ namespace App.Commands
             stringBuilder.Append('\n');
             foreach (TypedText item in messages)
             {
-                stringBuilder.Append(TypedText.CategoryText(item.Category())).Append(' ').Append(item.Detail()).Append('\n');
+                stringBuilder.Append(TypedText.CategoryText(item.Category)).Append(' ').Append(item.Detail).Append('\n');
             }
             stringBuilder.Append('\n');
             if (Details != null)
             {
-                stringBuilder.Append(MessageText.ValueText()).Append('\n').Append(Details).Append(Resources.Messages.aGy());
+                stringBuilder.Append(MessageText.ValueText).Append('\n').Append(Details).Append(Resources.Messages.aGy());
             }
             stringBuilder.Append(GetSummary()).Append('\n');
             return stringBuilder.ToString();

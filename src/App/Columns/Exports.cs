@@ -120,7 +120,7 @@ namespace App.Columns
             List<BundleBuilder.EntryGroup> groupes = lot.Groups;
             var sorties = new List<(string NomFichier, BundleBuilder.EntryGroup[] Groupes, string Titre)>();
             HashSet<string> nomsUtilises = CollectionHelpers.CreateIgnoreCaseSet();
-            bool etiquettes = format.Style == ExportStyle.Labels;
+            bool etiquettes = format.Style == PrintStyle.Labels;
             string formatTitre = etiquettes ? Messages.LabelsGroupTitleFormat() : Messages.TemplateGroupTitleFormat();
 
             foreach (BundleBuilder.EntryGroup groupe in groupes)
@@ -389,12 +389,12 @@ namespace App.Columns
     public sealed class StoredFiche
     {
         private readonly string _path;
-        private readonly FicheOrigin _source;
+        private readonly ApplicantCategory _source;
         private readonly Applicant _record;
 
         public string Path => _path;
 
-        public FicheOrigin Source => _source;
+        public ApplicantCategory Source => _source;
 
         /// <summary>
         /// The class name is read from Record.LastName.
@@ -403,7 +403,7 @@ namespace App.Columns
 
         public Applicant Record => _record;
 
-        public StoredFiche(string path, FicheOrigin source, Applicant record)
+        public StoredFiche(string path, ApplicantCategory source, Applicant record)
         {
             _path = path;
             _source = source;
@@ -510,9 +510,9 @@ namespace App.Columns
                 throw new ArgumentNullException(nameof(fiche));
             if (string.IsNullOrEmpty(fiche.FirstName))
                 throw new ServiceException("Index.Enregistrer.IdentifiantVide", Localizer.Translate("Index.Enregistrer.IdentifiantVide"), 500, null);
-            if (fiche.Category == ApplicantCategory.Complete)
+            if (fiche.Category() == ApplicantCategory.Complete)
             {
-                var motif = fiche.PostalCode ?? string.Empty;
+                var motif = fiche.PostalCode() ?? string.Empty;
                 var isExercice = motif.StartsWith(Messages.EncryptedPrefix(), StringComparison.Ordinal);
                 var isBarreDupliquee = motif.StartsWith(Messages.PlainPrefix(), StringComparison.Ordinal);
                 if (!isExercice && !isBarreDupliquee)

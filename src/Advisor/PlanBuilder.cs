@@ -3995,7 +3995,7 @@ namespace Advisor
 
             // Steps sort by SortKey: position first, then the encoded label, then the reference.
             PendingStep[] array2 = CollectionHelpers.SortByKeys<PendingStep>(list2, list7);
-            List<Record> list8 = new List<Record>();
+            List<global::App.Accounts.Record> list8 = new List<global::App.Accounts.Record>();
             // Step numbers follow the sorted order. Each operation's Notes receive the number of
             // every step it takes part in. Each step lists its operations' summaries once, sorted
             // ordinally.
@@ -4018,7 +4018,7 @@ namespace Advisor
 
                 list9.Sort(StringComparer.Ordinal);
                 CriterionInfo obj8 = obj7.Step;
-                list8.Add(new Record(text5, obj8.Definition, obj8.Position, list9, obj8.Label, obj8.Options, obj8.Defaults, obj8.Overrides, obj8.Values, null));
+                list8.Add(new global::App.Accounts.Record(text5, obj8.Definition, obj8.Position, list9, obj8.Label, obj8.Options, obj8.Defaults, obj8.Overrides, obj8.Values, null));
             }
 
             List<global::App.Accounts.Dossier> list10 = new List<global::App.Accounts.Dossier>();

@@ -667,7 +667,7 @@ public static class AdviceBuilder
     /// </summary>
     private static void AddDisabledRightsAdvice(
         List<ValidationMessage> findings,
-        IReadOnlyList<Record> records,
+        IReadOnlyList<App.Accounts.Record> records,
         UserAccount? environnement)
     {
         if (environnement?.RightsData is null) return;

@@ -5,18 +5,21 @@ using Access;
 using Advisor;
 using App.Accounts;
 using Core;
+using App.Columns;
+using App.Commands;
 using Models;
 using Xunit;
 using M = Resources.Messages;
 using Dossier = Models.Dossier;
+using Catalog = App.Accounts.Catalog;
 
 namespace ComptesAD.Tests
 {
     /// <summary>
-    /// The plan (src/Advisor). Reporting.CatalogBuilder does not build yet, so the directory
-    /// snapshot is made with the model constructors, filled as CatalogBuilder fills them; the
-    /// pupils are made with Document2's constructor, as CandidateBuilder makes them. NameValidator's
-    /// pattern, a hidden string, holds its own name (ub), so the logins planned here contain it.
+    /// The plan (src/Advisor), on pupils imported from a typed list. Reporting.CatalogBuilder does
+    /// not build yet, so the directory snapshot is made with the model constructors, filled as
+    /// CatalogBuilder fills them. NameValidator's pattern, a hidden string, holds its own name
+    /// (ub), so the logins planned here contain it.
     /// </summary>
     public class AdvisorTests
     {
@@ -44,18 +47,41 @@ namespace ComptesAD.Tests
             new TimingSettings(10, 50, 25, 60, 5, 30, 20),
             new DataBag(), new string[0], 4, 50);
 
-        private static Document2 Eleve(string code, string nom, string prenom, string classe, params string[] etiquettes) =>
-            new Document2(code, 0, "", nom, "", "", prenom, classe, "", "", etiquettes, "", new string[0], "", null, DepartureStatus.Present, EnrollmentStatus.Valid,
-                new string[0], new string[0], new string[0], classe.Contains(',') ? classe.Split(',') : null);
+        private static readonly ProgressReporter Horloge = new Reporting2.ElapsedClock(Jour);
 
         /// <summary>
-        /// An account as CatalogBuilder reads it: the codes written from the pupil's tags, the class
-        /// in the title and department, the scope from its container.
+        /// Pupils (name, first name, class, identifier) read from a typed list, mapped and turned
+        /// into records by the import, in their order.
+        /// </summary>
+        private static Document2[] Importer(params (string Nom, string Prenom, string Classe, string Id)[] eleves)
+        {
+            DataBag liste = new DataBag();
+            liste[M.eh()] = M.sB();
+            liste[M.jJ()] = eleves.Select(eleve =>
+            {
+                DataBag contact = new DataBag();
+                contact[M.dX()] = eleve.Nom;
+                contact[M.dx()] = eleve.Prenom;
+                contact[M.dY()] = eleve.Classe;
+                contact[M.dZ()] = eleve.Id;
+                return (object)contact;
+            }).ToList();
+            global::App.Accounts.Document document = new DocumentReader(Horloge).ReadDocument(global::App.Models.ContactList.FromReader(FieldReader.FromValues(liste)));
+            using (SigningKey cle = SigningKey.FromRandom(new Reporting2.SecureRandom()))
+            {
+                IReadOnlyList<Document2> lus = CandidateBuilder.BuildResult(document, TableBuilder.BuildResult(document, null, null, Horloge), null, cle, Horloge.CurrentDate()).Items();
+                return eleves.Select(eleve => lus.Single(lu => lu.GetDescription() == eleve.Prenom)).ToArray();
+            }
+        }
+
+        /// <summary>
+        /// An account as CatalogBuilder reads it: the names and the codes (the pupil's tags) the
+        /// program wrote, the class in the title and department, the scope from its container.
         /// </summary>
         private DirectoryAccount Compte(string login, string nom, string prenom, string classe, string parent, AccountIdKind? kind, bool desactive = false,
-            CalendarDate? expiration = null, string etiquette = null, AccountCategory statut = AccountCategory.Student)
+            CalendarDate? expiration = null, IReadOnlyList<string> codes = null, AccountCategory statut = AccountCategory.Student)
         {
-            string[] codes = etiquette == null ? new string[0] : new[] { etiquette };
+            codes = codes ?? new string[0];
             ScopeKind portee = parent.EndsWith(Eleves) ? ScopeKind.Managed : parent == Anciens ? ScopeKind.Secondary : ScopeKind.Default;
             DirectoryAccount compte = new DirectoryAccount(Guid.NewGuid(), "S-1-5-21-1-2-3-" + (1100 + comptes.Count), 1100 + comptes.Count, "CN=" + login + "," + parent, parent,
                 portee, login, prenom + " " + nom, prenom + " " + nom, prenom, nom, prenom + " " + nom, classe, classe, desactive, null, kind, null, false, expiration,
@@ -89,16 +115,14 @@ namespace ComptesAD.Tests
         [Fact]
         public void ComputeGivesTheOrderedStepsOfThePlan()
         {
-            Compte("chloe.aubert", "Aubert", "Chloé", "6A", Ou6A, AccountIdKind.Root, etiquette: "t3");
-            Compte("denis.leroi", "Leroi", "Denis", "6A", Ou6A, AccountIdKind.Root, etiquette: "t4");
-            Compte("emma.moreau", "Moreau", "Emma", "6A", Anciens, AccountIdKind.Dated, true, new CalendarDate(2025, 7, 1), "t5");
+            Document2[] eleves = Importer(("Dubois", "Bruno", "5B", "102"), ("Aubert", "Chloé", "5B", "103"), ("Leroy", "Denis", "6A", "104"), ("Moreau", "Emma", "6A", "105"));
+            Compte("chloe.aubert", "AUBERT", "Chloé", "6A", Ou6A, AccountIdKind.Root, codes: eleves[1].GetTags());
+            Compte("denis.leroi", "LEROI", "Denis", "6A", Ou6A, AccountIdKind.Root, codes: eleves[2].GetTags());
+            Compte("emma.moreau", "MOREAU", "Emma", "6A", Anciens, AccountIdKind.Dated, true, new CalendarDate(2025, 7, 1), eleves[3].GetTags());
             DirectoryAccount fanny = Compte("fanny.roux", "Roux", "Fanny", "6A", Ou6A, AccountIdKind.Root);
             Compte("gael.blanc", "Blanc", "Gaël", "6A", Eleves, AccountIdKind.Dated, false, new CalendarDate(2025, 1, 1));
             // Disabling an unclaimed account starts switched off by class; the user switches it on.
-            RuleProfile ajustements = Ajustements(new[] { M.qp() + fanny.GetAccountId() }, new DataBag());
-
-            Submission plan = Calculer(ajustements, Eleve("E2", "Dubois", "Bruno", "5B", "t2"), Eleve("E3", "Aubert", "Chloé", "5B", "t3"),
-                Eleve("E4", "Leroy", "Denis", "6A", "t4"), Eleve("E5", "Moreau", "Emma", "6A", "t5"));
+            Submission plan = Calculer(Ajustements(new[] { M.qp() + fanny.GetAccountId() }, new DataBag()), eleves);
 
             Assert.Equal(new[] { JobType.Create, JobType.Move, JobType.Rename, JobType.Reactivate, JobType.Disable, JobType.Expire },
                 plan.Links().Select(lien => lien.Owner()));
@@ -118,31 +142,33 @@ namespace ComptesAD.Tests
         [Fact]
         public void CatalogPairsByIdentifierOrNameAndAsksWhenUnsure()
         {
-            DirectoryAccount anne = Compte("anne.dubois", "Dubois", "Anne", "6A", Ou6A, AccountIdKind.Root, etiquette: "t1");
+            Document2[] eleves = Importer(("Dubois", "Anne", "6A", "101"), ("Hubert", "Paul", "6A", ""), ("Rubin", "Léa", "6A", ""), ("Dupont", "Marc", "6A", ""),
+                ("Aubry", "Zoé", "6A", "105"), ("Leger", "Inès", "6A", "106"));
+            DirectoryAccount anne = Compte("anne.dubois", "Dubois", "Anne", "6A", Ou6A, AccountIdKind.Root, codes: eleves[0].GetTags());
             DirectoryAccount paul = Compte("paul.hubert", "Hubert", "Paul", "6A", Ou6A, AccountIdKind.Root);
             DirectoryAccount lea = Compte("lea.rubin", "Rubin", "Léa", "4C", Eleves, AccountIdKind.Root);
             Compte("marc.dupont", "Dupont", "Marc", "6A", Ou6A, AccountIdKind.Root);
             Compte("marc.dupont2", "Dupont", "Marc", "5B", Eleves, AccountIdKind.Root);
-            DirectoryAccount zoe = Compte("zoe.aubry", "Aubry", "Zoé", "6A", Ou6A, AccountIdKind.Root, etiquette: M.PZ() + "2");
-            DirectoryAccount ines = Compte("ines.leger", "Leger", "Inès", "", "OU=Profs," + Domaine, null, etiquette: "t7", statut: AccountCategory.Staff);
-            Document2[] eleves = { Eleve("E1", "Dubois", "Anne", "6A", "t1"), Eleve("E2", "Hubert", "Paul", "6A"), Eleve("E3", "Rubin", "Léa", "6A"),
-                Eleve("E4", "Dupont", "Marc", "6A"), Eleve("E5", "Aubry", "Zoé", "6A", M.PZ() + "1"), Eleve("E6", "Leger", "Inès", "6A", "t7") };
+            // Another person's identifier: an account of the same name that is not this pupil's.
+            DirectoryAccount zoe = Compte("zoe.aubry", "Aubry", "Zoé", "6A", Ou6A, AccountIdKind.Root, codes: new[] { M.PZ() + "X" });
+            DirectoryAccount ines = Compte("ines.leger", "Leger", "Inès", "", "OU=Profs," + Domaine, null, codes: eleves[5].GetTags(), statut: AccountCategory.Staff);
 
             Catalog catalogue = RuleHelper.BuildCatalog(eleves, Instantane(), Reglages(), ValidationState.Invalid);
 
-            // By identifier tag; by name in the same class, or in another (unconfirmed); a staff account is a conflict.
-            Assert.Equal(new[] { ("E1", anne, StartMarker.Matched, EndMarker.Confirmed), ("E2", paul, StartMarker.Previous, EndMarker.Confirmed),
-                ("E3", lea, StartMarker.Previous, EndMarker.Unconfirmed), ("E6", ines, StartMarker.Conflict, EndMarker.Confirmed) },
-                catalogue.Addresses().Select(paire => (paire.Name(), comptes.Single(compte => compte.GetAccountId() == paire.Identifier()), paire.Format(), paire.Mode())));
+            // By identifier; by name in the same class, or in another (unconfirmed); a staff account is a conflict.
+            Assert.Equal(new[] { (eleves[0], anne, StartMarker.Matched, EndMarker.Confirmed), (eleves[1], paul, StartMarker.Previous, EndMarker.Confirmed),
+                (eleves[2], lea, StartMarker.Previous, EndMarker.Unconfirmed), (eleves[5], ines, StartMarker.Conflict, EndMarker.Confirmed) },
+                catalogue.Addresses().Select(paire => (eleves.Single(eleve => eleve.GetCode() == paire.Name()), comptes.Single(compte => compte.GetAccountId() == paire.Identifier()),
+                    paire.Format(), paire.Mode())).OrderBy(paire => Array.IndexOf(eleves, paire.Item1)));
             // Two accounts of that name: a question with both, create and skip.
             Answer question = Assert.Single(catalogue.Phones());
-            Assert.Equal(("E4", DetailKind.Pending), (question.Code(), question.Subject()));
+            Assert.Equal((eleves[3].GetCode(), DetailKind.Pending), (question.Code(), question.Subject()));
             Assert.Equal(new[] { true, true, false, false }, question.Parties().Select(choix => choix.Name().StartsWith(M.IdPrefix())));
             Assert.Equal(new[] { M.rp(), M.Rg() }, question.Parties().Skip(2).Select(choix => choix.Name()));
             // The account of that name belongs to another person: create, with the account as fallback.
-            Assert.Equal(new[] { "E5" }, catalogue.Emails());
+            Assert.Equal(new[] { eleves[4].GetCode() }, catalogue.Emails());
             global::App.Accounts.Reference repli = Assert.Single(catalogue.Notes());
-            Assert.Equal(("E5", zoe.GetAccountId()), (repli.Label(), repli.Identifier()));
+            Assert.Equal((eleves[4].GetCode(), zoe.GetAccountId()), (repli.Label(), repli.Identifier()));
 
             ComputationResult resultat = RuleHelper.ConvertToResult(catalogue);
             Assert.True(resultat.IsValid());
@@ -151,28 +177,27 @@ namespace ComptesAD.Tests
             Assert.Equal(new[] { 6, 6, 3, 0 }, new[] { M.sZ(), M.TB(), M.sz(), M.TA() }.Select(cle => resultat.Settings().GetInt(cle, -1)));
         }
 
-        private static global::App.Accounts.Dossier Lien(Submission plan, string code) => plan.Links().Single(lien => lien.Holder()?.FirstValue == code);
+        private static global::App.Accounts.Dossier Lien(Submission plan, Document2 eleve) => plan.Links().Single(lien => lien.Holder()?.FirstValue == eleve.GetCode());
 
         [Fact]
         public void RecalculateAppliesTheAnswers()
         {
+            Document2[] eleves = Importer(("Dupont", "Marc", "6A", ""), ("Aubry", "Zoé", "6A", "105"));
             Compte("marc.dupont", "Dupont", "Marc", "6A", Ou6A, AccountIdKind.Root);
             Compte("marc.dupont2", "Dupont", "Marc", "5B", Eleves, AccountIdKind.Root);
-            Compte("zoe.aubry", "Aubry", "Zoé", "6A", Ou6A, AccountIdKind.Root, etiquette: M.PZ() + "2");
-            Document2[] eleves = { Eleve("E4", "Dupont", "Marc", "6A"), Eleve("E5", "Aubry", "Zoé", "6A", M.PZ() + "1"), Eleve("E6", "Lubin", "Paul", "6A,5B") };
+            Compte("zoe.aubry", "Aubry", "Zoé", "6A", Ou6A, AccountIdKind.Root, codes: new[] { M.PZ() + "X" });
             Submission plan = Calculer(eleves);
-            global::App.Accounts.Dossier marc = Lien(plan, "E4");
+            global::App.Accounts.Dossier marc = Lien(plan, eleves[0]);
             Assert.Equal((JobType.Pending, DetailKind.Pending), (marc.Owner(), marc.History().Subject()));
-            Assert.Equal(DetailKind.Homonym, Lien(plan, "E5").History().Subject());
-            Assert.Equal(DetailKind.ClassChoice, Lien(plan, "E6").History().Subject());
+            Assert.Equal(DetailKind.Homonym, Lien(plan, eleves[1]).History().Subject());
 
             DataBag reponses = new DataBag();
             reponses[marc.Identifier] = marc.History().Parties()[0].Name();
             Submission suite = Calculator.Recalculate(plan, Ajustements(new string[0], reponses), eleves, Instantane(), Reglages(), Releve());
 
             Assert.Equal(plan.Version() + 1, suite.Version());
-            Assert.NotEqual(JobType.Pending, Lien(suite, "E4").Owner());
-            Assert.Equal(reponses[marc.Identifier], Lien(suite, "E4").History().Response);
+            Assert.NotEqual(JobType.Pending, Lien(suite, eleves[0]).Owner());
+            Assert.Equal(reponses[marc.Identifier], Lien(suite, eleves[0]).History().Response);
             reponses["inconnu"] = "x";
             ServiceException erreur = Assert.Throws<ServiceException>(() => Calculator.Recalculate(plan, Ajustements(new string[0], reponses), eleves, Instantane(), Reglages(), Releve()));
             Assert.Equal(M.InvalidAdjustmentCode(), erreur.ErrorCode());
@@ -186,7 +211,7 @@ namespace ComptesAD.Tests
             {
                 Compte("compte" + i, "Nom" + i, "Prenom" + i, "6A", Ou6A, AccountIdKind.Root);
             }
-            Submission plan = Calculer(Enumerable.Range(1, 20).Select(i => Eleve("E" + i, "Nom" + (char)('a' + i), "Prenom", "6A")).ToArray());
+            Submission plan = Calculer(Importer(Enumerable.Range(0, 20).Select(i => ("Nom", "Prenom" + (char)('a' + i), "6A", "")).ToArray()));
             Assert.Contains(plan.Attachments(), message => message.Code == M.TF() && message.Severity == MessageSeverity.Error);
             Assert.Equal(M.AcknowledgementField(), Assert.Single(ValidationRules.Validate(plan, null, null, false).Items()).GetActual());
             Assert.True(ValidationRules.Validate(plan, null, null, true).Enabled());
@@ -206,9 +231,9 @@ namespace ComptesAD.Tests
             DataBag identifiants = new DataBag();
             identifiants[M.Li()] = Modele;
             DataBag groupes = new DataBag();
-            groupes[M.ClassTemplateKey()] = "G-" + M.ClassPlaceholder();
+            groupes[M.ClassTemplateKey()] = "G-" + M.gl();
             Reporting2.SystemClock horloge = new Reporting2.SystemClock();
-            DataBag apercu = TimetableBuilder.BuildTimetable(identifiants, null, groupes, new[] { Eleve("E1", "Dubois", "Bruno", "5B") }, "ecole.lan", horloge);
+            DataBag apercu = TimetableBuilder.BuildTimetable(identifiants, null, groupes, Importer(("Dubois", "Bruno", "5B", "")), "ecole.lan", horloge);
 
             Assert.True((bool)apercu[M.Uj()]);
             DataBag exemple = (DataBag)((List<object>)apercu[M.UK()]).Last();

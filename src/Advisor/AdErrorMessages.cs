@@ -113,7 +113,7 @@ namespace Advisor
         /// Keyed on the code parsed from the server text. Null means no specific tag, and
         /// ResolveMessage then tries the LDAP code. 31 maps only for password changes.
         /// </summary>
-        public static string GetErrorMessage(int code, OperationKind kind)
+        public static string GetErrorMessage(int code, Reporting.DirectoryOperation kind)
         {
             switch (code)
             {
@@ -144,7 +144,7 @@ namespace Advisor
                 case 1377:
                     return Resources.Messages.PR();
                 case 31:
-                    if (kind != OperationKind.PasswordChange)
+                    if (kind != Reporting.DirectoryOperation.Password)
                     {
                         return null;
                     }
@@ -158,26 +158,26 @@ namespace Advisor
         /// Keyed on the LDAP result code. Several cases depend on kind: 68 gives PV() for account
         /// creation and PK() otherwise.
         /// </summary>
-        public static string GetSecondaryMessage(int code, OperationKind kind)
+        public static string GetSecondaryMessage(int code, Reporting.DirectoryOperation kind)
         {
             switch (code)
             {
                 case 32:
                     return Resources.Messages.pJ();
                 case 68:
-                    if (kind != OperationKind.AccountCreation)
+                    if (kind != Reporting.DirectoryOperation.CreateWithPassword)
                     {
                         return Resources.Messages.PK();
                     }
                     return Resources.Messages.PV();
                 case 19:
-                    if (kind != OperationKind.PasswordChange)
+                    if (kind != Reporting.DirectoryOperation.Password)
                     {
                         return Resources.Messages.pg();
                     }
                     return Resources.Messages.qS();
                 case 53:
-                    if (kind != OperationKind.PasswordChange)
+                    if (kind != Reporting.DirectoryOperation.Password)
                     {
                         return null;
                     }
@@ -191,13 +191,13 @@ namespace Advisor
                 case 64:
                     return Resources.Messages.pg();
                 case 20:
-                    if (kind != OperationKind.MembershipChange)
+                    if (kind != Reporting.DirectoryOperation.UpdateMembers)
                     {
                         return Resources.Messages.pg();
                     }
                     return Resources.Messages.PR();
                 case 16:
-                    if (kind != OperationKind.MembershipChange)
+                    if (kind != Reporting.DirectoryOperation.UpdateMembers)
                     {
                         return null;
                     }
@@ -218,7 +218,7 @@ namespace Advisor
         /// then the LDAP code; then a general fallback. A server-text match always wins over the
         /// LDAP code.
         /// </summary>
-        public static string ResolveMessage(int? win32Code, int? ldapCode, bool retryable, OperationKind kind)
+        public static string ResolveMessage(int? win32Code, int? ldapCode, bool retryable, Reporting.DirectoryOperation kind)
         {
             if (retryable || IsTransientCode(ldapCode))
             {
@@ -243,7 +243,7 @@ namespace Advisor
             return Resources.Messages.Pp();
         }
 
-        public static string ResolveExceptionMessage(global::Directory.DirectoryException error, OperationKind kind) => ResolveMessage(error.ResultCode(), error.SubCode(), error.IsRetryable(), kind);
+        public static string ResolveExceptionMessage(global::Directory.DirectoryException error, Reporting.DirectoryOperation kind) => ResolveMessage(error.ResultCode(), error.SubCode(), error.IsRetryable(), kind);
 
         /// <summary>
         /// Unknown tags return a() without translation.

@@ -63,7 +63,7 @@ namespace Advisor
 
 		public static IReadOnlyList<ContactRecord> BuildGroups(IReadOnlyList<string> classes, IReadOnlyList<string> niveaux, RootSettings settings, Dossier instantane)
 		{
-			return BuildGroups(classes, niveaux, settings.Security(), instantane);
+			return BuildGroups(classes, niveaux, settings.Security, instantane);
 		}
 
 		public static ServiceSetting ReadSettings(DataBag groupes)
@@ -100,11 +100,11 @@ namespace Advisor
 			}
 			List<(GroupRole, IReadOnlyList<string>, string, string, string)> list3 = new List<(GroupRole, IReadOnlyList<string>, string, string, string)>
 			{
-				(GroupRole.Prefixed, classes, text, Resources.Messages.ClassPlaceholder(), Resources.Messages.ClassSortPrefix())
+				(GroupRole.Prefixed, classes, text, Resources.Messages.gl(), Resources.Messages.ClassSortPrefix())
 			};
 			if (flag)
 			{
-				list3.Add((GroupRole.Tagged, niveaux, text2, Resources.Messages.LevelPlaceholder(), Resources.Messages.LevelSortPrefix()));
+				list3.Add((GroupRole.Tagged, niveaux, text2, Resources.Messages.Ld(), Resources.Messages.LevelSortPrefix()));
 			}
 			foreach (var item in list3)
 			{

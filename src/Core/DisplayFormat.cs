@@ -1,25 +1,39 @@
 using System;
-using System.Globalization;
 using App.Commands;
 
 namespace Core
 {
-    /// <summary>Affichage des dates, heures et nombres dans la culture de la langue active.</summary>
+    /// <summary>Dates and numbers shown to the user, in the interface's culture.</summary>
     public static class DisplayFormat
     {
-        static CultureInfo Culture => Localizer.CurrentCulture();
+        public static string FormatDateValue(CalendarDate date)
+        {
+            return FormatDate(date.Year, date.Month, date.Day);
+        }
 
-        public static string FormatDateValue(CalendarDate d) => FormatDate(d.Year, d.Month, d.Day);
+        public static string FormatDate(int year, int month, int day)
+        {
+            return new DateTime(year, month, day).ToString("d", Localizer.CurrentCulture());
+        }
 
-        public static string FormatDate(int y, int m, int d) => new DateTime(y, m, d).ToString("d", Culture);
+        public static string FormatTime(int hour, int minute)
+        {
+            return new DateTime(1, 1, 1, hour, minute, 0).ToString("t", Localizer.CurrentCulture());
+        }
 
-        public static string FormatTime(int h, int m) => new DateTime(1, 1, 1, h, m, 0).ToString("t", Culture);
+        public static string FormatMonthDay(int month, int day)
+        {
+            return new DateTime(2000, month, day).ToString("M", Localizer.CurrentCulture());
+        }
 
-        public static string FormatMonthDay(int m, int d) => new DateTime(2000, m, d).ToString("M", Culture);
+        public static string FormatInteger(long value)
+        {
+            return value.ToString("N0", Localizer.CurrentCulture());
+        }
 
-        public static string FormatInteger(long v) => v.ToString("N0", Culture);
-
-        public static string FormatPlural(long v, string singular, string plural) =>
-            FormatInteger(v) + " " + (Localizer.IsSingular(v) ? singular : plural);
+        public static string FormatPlural(long value, string singular, string plural)
+        {
+            return FormatInteger(value) + " " + (Localizer.IsSingular(value) ? singular : plural);
+        }
     }
 }

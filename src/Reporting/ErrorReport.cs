@@ -23,7 +23,7 @@ namespace Reporting {
         private readonly OperationRunner storage;
         private Guid? reportId;
         private readonly List<string> messages = new List<string>();
-        private ExceptionInfo exceptionInfo;
+        private DirectoryOperation exceptionInfo;
         private readonly HashSet<string> knownKeys;
 
         private string note;
@@ -60,9 +60,9 @@ namespace Reporting {
 
         public List<string> GetMessages() => this.messages;
 
-        public ExceptionInfo GetExceptionInfo() => this.exceptionInfo;
+        public DirectoryOperation GetExceptionInfo() => this.exceptionInfo;
 
-        public void SetExceptionInfo(ExceptionInfo info) {
+        public void SetExceptionInfo(DirectoryOperation info) {
             this.exceptionInfo = info;
         }
 
@@ -201,7 +201,7 @@ namespace Reporting {
             // The fallback name is the current time from the log target, formatted with the
             // invariant culture, followed by the same suffix and extension the folder scan matches
             // on. Either way the result is cached.
-            this.reportFile = found ?? (this.GetLogTarget().Now().ToString(Resources.Messages.Qf(), CultureInfo.InvariantCulture) + Resources.Messages.QF() + this.GetExtension());
+            this.reportFile = found ?? (this.GetLogTarget().CurrentTime().ToString(Resources.Messages.Qf(), CultureInfo.InvariantCulture) + Resources.Messages.QF() + this.GetExtension());
             return this.reportFile;
         }
 

@@ -340,20 +340,5 @@ namespace ComptesAD.Interface.Ecrans
         {
             return contexte.Navigation.NavigateAsync(new ModeleSource(contexte));
         }
-
-        /// <summary>
-        /// Carries the error code from the service or the size check, along with the message.
-        /// </summary>
-        private sealed class ImportException : Exception
-        {
-            private readonly string code;
-
-            public ImportException(string code, string message) : base(message)
-            {
-                this.code = code;
-            }
-
-            public string ErrorCode => code;
-        }
     }
 }

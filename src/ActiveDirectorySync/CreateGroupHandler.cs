@@ -35,7 +35,7 @@ namespace ActiveDirectorySync
             }
             if (type == Messages.LabelScopeType())
             {
-                return ScopeReference.Label();
+                return ScopeReference.Label;
             }
             throw new ServiceException(Messages.UnknownScopeCode(), Messages.UnknownScopeMessage() + type, 200, null);
         }
@@ -59,7 +59,7 @@ namespace ActiveDirectorySync
             }
             // The login must be unique across the whole domain, not just the container. A clash is
             // recorded in the cache as a duplicate.
-            if (h.GetUserAccount().SearchEntries(new ChannelRequest(h.GetEnvironment().GetDomain().GetBaseDn(), ResultCode.Failure, LdapFilters.BuildGroupFilter(login), DirectoryHelper2.ToAttributeArray(Array.Empty<string>()), 500, SecurityDescriptorMode.None)).Count > 0)
+            if (h.GetUserAccount().SearchEntries(new ChannelRequest(h.GetEnvironment().Owner().Phone, ResultCode.Failure, LdapFilters.BuildGroupFilter(login), DirectoryHelper2.ToAttributeArray(Array.Empty<string>()), 500, SecurityDescriptorMode.None)).Count > 0)
             {
                 CacheEntryWriter.WriteEntry(h, login, null, ReferenceTarget.Locked);
                 return h.CreateError(Messages.ConflictCode(), Messages.LoginKey(), (string?)null);

@@ -26,7 +26,7 @@ namespace ActiveDirectorySync
             Guid? id = h.GetReportId();
             if (!id.HasValue)
             {
-                IReadOnlyList<SearchEntry> found = h.GetUserAccount().SearchEntries(new ChannelRequest(h.GetEnvironment().GetDomain().GetBaseDn(), ResultCode.Failure, LdapFilters.BuildAttributeFilter(login), DirectoryHelper2.ToAttributeArray(Array.Empty<string>()), 500, SecurityDescriptorMode.None));
+                IReadOnlyList<SearchEntry> found = h.GetUserAccount().SearchEntries(new ChannelRequest(h.GetEnvironment().Owner().Phone, ResultCode.Failure, LdapFilters.BuildAttributeFilter(login), DirectoryHelper2.ToAttributeArray(Array.Empty<string>()), 500, SecurityDescriptorMode.None));
                 if (found.Count == 0)
                 {
                     return h.CreateError(Messages.NotFoundCode(), (string?)null, (string?)null);
@@ -57,7 +57,7 @@ namespace ActiveDirectorySync
                 path = PathHelper.CombinePaths(h.GetStorage().RootTestFolder, (login.Length > 0) ? login : entryLogin);
             }
             h.AddMessage(Messages.FolderRightsMessage(), h.GetReportId());
-            InstallResult result = h.GetStorage().GetTracer().GrantOwner(path, entry.GetSidString(Messages.SidAttribute()) ?? Messages.Empty(), h.GetAppInfo().GetSettings().GetDomainName());
+            InstallResult result = h.GetStorage().GetTracer().GrantOwner(path, entry.GetSidString(Messages.SidAttribute()) ?? Messages.Empty(), h.GetAppInfo().Connection.UpnSuffix);
             DataBag? details = null;
             if (result.Location() != null)
             {
@@ -68,7 +68,7 @@ namespace ActiveDirectorySync
             string? detail = result.Detail();
             // On success the detail is moved out of the result text and into the details, so it is
             // not shown as an error detail.
-            if (result.Status() == ResultStatus.Ok)
+            if (result.Status() == ResultStatus.A)
             {
                 detail = null;
                 if (details == null)

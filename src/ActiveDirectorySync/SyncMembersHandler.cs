@@ -57,7 +57,7 @@ namespace ActiveDirectorySync
         /// </summary>
         private static SearchEntry? FindGroup(ErrorReport h)
         {
-            OptionalId? target = h.GetAppConfig().GroupId;
+            OptionalId? target = h.GetAppConfig().Key;
             Guid? id = target?.Id();
             if (id.HasValue)
             {
@@ -67,7 +67,7 @@ namespace ActiveDirectorySync
             {
                 return null;
             }
-            IReadOnlyList<SearchEntry> found = h.GetUserAccount().SearchEntries(new ChannelRequest(h.GetEnvironment().GetDomain().GetBaseDn(), ResultCode.Failure, LdapFilters.BuildContainerFilter(target!.Alias()), GroupAttributes, 500, SecurityDescriptorMode.None));
+            IReadOnlyList<SearchEntry> found = h.GetUserAccount().SearchEntries(new ChannelRequest(h.GetEnvironment().Owner().Phone, ResultCode.Failure, LdapFilters.BuildContainerFilter(target!.Alias()), GroupAttributes, 500, SecurityDescriptorMode.None));
             if (found.Count != 0)
             {
                 return found[0];
@@ -114,7 +114,7 @@ namespace ActiveDirectorySync
             string? filter = LdapFilters.BuildAnyGuidFilter(references);
             if (filter != null)
             {
-                foreach (SearchEntry item in h.GetUserAccount().SearchEntries(new ChannelRequest(h.GetEnvironment().GetDomain().GetBaseDn(), ResultCode.Failure, Messages.FilterOpen() + filter + Messages.FilterClose(), MemberAttributes, 500, SecurityDescriptorMode.None)))
+                foreach (SearchEntry item in h.GetUserAccount().SearchEntries(new ChannelRequest(h.GetEnvironment().Owner().Phone, ResultCode.Failure, Messages.FilterOpen() + filter + Messages.FilterClose(), MemberAttributes, 500, SecurityDescriptorMode.None)))
                 {
                     byGuid[item.ObjectGuid()] = item;
                     string? itemLogin = DirectoryHelper2.GetAttributeValue(item, Messages.LoginAttribute());
@@ -219,7 +219,7 @@ namespace ActiveDirectorySync
                         }
                         catch (DirectoryException itemEx) when (!itemEx.IsRetryable() && !AdErrorMessages.IsTransientCode(itemEx.SubCode()))
                         {
-                            PolicyInfo failure = ExceptionMapper.ToFailure(itemEx, (IEnumerable<string>?)null, h.CanSendReport(), DirectoryOperation.UpdateMembers, h.GetEnvironment().GetServerName());
+                            PolicyInfo failure = ExceptionMapper.ToFailure(itemEx, (IEnumerable<string>?)null, h.CanSendReport(), DirectoryOperation.UpdateMembers, h.GetEnvironment().Title);
                             // "Already a member" is counted as unchanged, not as an error.
                             if (string.Equals(failure.Name, Messages.AlreadyMemberCode(), StringComparison.Ordinal))
                             {

@@ -115,7 +115,7 @@ namespace ActiveDirectorySync
                 return false;
             }
             string? entryId = DirectoryHelper2.GetAttributeValue(entry, Messages.IdAttribute());
-            if (!string.Equals(entryId, AccountId.WithPrefix(h.GetExtension()), StringComparison.OrdinalIgnoreCase) && !string.Equals(entryId, AccountId.Marker(), StringComparison.OrdinalIgnoreCase))
+            if (!string.Equals(entryId, AccountId.WithPrefix(h.GetExtension()), StringComparison.OrdinalIgnoreCase) && !string.Equals(entryId, AccountId.Marker, StringComparison.OrdinalIgnoreCase))
             {
                 return false;
             }
@@ -171,7 +171,7 @@ namespace ActiveDirectorySync
                 }
             }
 
-            Collect(h.GetUserAccount().SearchEntries(new ChannelRequest(h.GetEnvironment().GetDomain().GetBaseDn(), ResultCode.Failure, LdapFilters.BuildAttributePairFilter(login, principal), SearchAttributes, 500, SecurityDescriptorMode.None)));
+            Collect(h.GetUserAccount().SearchEntries(new ChannelRequest(h.GetEnvironment().Owner().Phone, ResultCode.Failure, LdapFilters.BuildAttributePairFilter(login, principal), SearchAttributes, 500, SecurityDescriptorMode.None)));
             // The second search runs only when a current user is present. It uses an empty base,
             // so it covers whatever that connection searches by default.
             if (h.CurrentUser is { } currentUser)
@@ -272,7 +272,7 @@ namespace ActiveDirectorySync
             if (passwordRejected)
             {
                 h.AddMessage(Messages.PasswordSetMessage(), createdId);
-                bool notify = h.GetAppConfig().NotificationTarget != null;
+                bool notify = h.GetAppConfig().Passphrase != null;
                 if (notify)
                 {
                     h.Note = AccountMaintenance.GetSuccessTitle();

@@ -53,7 +53,7 @@ namespace ActiveDirectorySync
             bool passwordSet = false;
             // A new password is set when the Id is not the generic marker, or when the account
             // state asks for one.
-            if (!string.Equals(DirectoryHelper2.GetAttributeValue(entry, Messages.IdAttribute()), AccountId.Marker(), StringComparison.OrdinalIgnoreCase) || needsPassword)
+            if (!string.Equals(DirectoryHelper2.GetAttributeValue(entry, Messages.IdAttribute()), AccountId.Marker, StringComparison.OrdinalIgnoreCase) || needsPassword)
             {
                 GeneratedPassword password = AccountMaintenance.GeneratePassword(h, login, DirectoryHelper2.GetAttributeValue(entry, Messages.PrincipalAttribute()), DirectoryHelper2.GetAttributeValue(entry, Messages.DisplayNameAttribute()) ?? Messages.Empty(), DirectoryHelper2.GetAttributeValue(entry, Messages.ExtraInfoAttribute()) ?? Messages.Empty(), DirectoryHelper2.GetAttributeValue(entry, Messages.FirstNameAttribute()), DirectoryHelper2.GetAttributeValue(entry, Messages.LastNameAttribute()), false);
                 h.AddMessage(Messages.PasswordResetMessage(), value);

@@ -269,7 +269,7 @@ namespace ActiveDirectorySync
             foreach (SearchEntry entree in entrees)
             {
                 string nomCompte = DirectoryHelper2.GetAttributeValue(entree, Messages.mG());
-                if (string.Equals(nomCompte, ScopeReference.Fallback(), StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(nomCompte, ScopeReference.Fallback, StringComparison.OrdinalIgnoreCase))
                 {
                     continue;
                 }
@@ -487,15 +487,15 @@ namespace ActiveDirectorySync
             }
 
             AccountId compte = AccountId.Parse(DirectoryHelper2.GetAttributeValue(objet, Messages.mF()));
-            int delaiMinimal = contexte.GetAppInfo().F().A();
+            int delaiMinimal = contexte.GetAppInfo().Limits.MaxCount;
 
             // Deletable only if the account kind is AccountIdKind.Dated, the mi test is false, and the DN ends
             // with the product version.
-            bool supprimable = compte.Kind().GetValueOrDefault() == Access.AccountIdKind.Dated && !AdAttributeHelpers.IsAccountEnabled(objet.GetInt32(Messages.mi())) && StringEscaper.EndsWithSuffix(objet.DistinguishedName(), contexte.GetProductVersion());
+            bool supprimable = compte.Kind.GetValueOrDefault() == Access.AccountIdKind.Dated && !AdAttributeHelpers.IsAccountEnabled(objet.GetInt32(Messages.mi())) && StringEscaper.EndsWithSuffix(objet.DistinguishedName(), contexte.GetProductVersion());
 
             // A missing date refuses the delete, as does an age below delaiMinimal. The error
             // message shows delaiMinimal in invariant format.
-            if (supprimable && (!compte.Date().HasValue || compte.Date().Value.DaysUntil(contexte.GetLogTarget().CurrentDate()) < delaiMinimal))
+            if (supprimable && (!compte.Date.HasValue || compte.Date.Value.DaysUntil(contexte.GetLogTarget().CurrentDate()) < delaiMinimal))
             {
                 supprimable = false;
             }

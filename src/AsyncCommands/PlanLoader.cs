@@ -11,7 +11,7 @@ namespace AsyncCommands
     /// <summary>
     /// A thin adapter over DirectoryHelper; only GetSections adds parsing of its own.
     /// </summary>
-    public sealed class PlanLoader : IPlanSource
+    public sealed class PlanLoader : IPlanLoader
     {
         /// <summary>Entrées enfants du conteneur donné.</summary>
         public IReadOnlyList<DirectoryItem> GetChildGroups(Document document, string parent)

@@ -31,13 +31,13 @@ namespace Core
           continue;
         }
         var record = ProfileRecord.FromLine(line);
-        if (record == null || !string.Equals(record.Part08(), Resources.Messages.GF(), StringComparison.Ordinal))
+        if (record == null || !string.Equals(record.Part08, Resources.Messages.GF(), StringComparison.Ordinal))
         {
           continue;
         }
         // A later line with the same key replaces an earlier one, so each key keeps its last
         // record.
-        records[record.Part06()] = record;
+        records[record.Part06] = record;
       }
       return records;
     }
@@ -73,10 +73,10 @@ namespace Core
       foreach (var key in CollectionHelpers.SortStrings(records.Keys))
       {
         var record = records[key];
-        var kind = record.Part16();
+        var kind = record.Part16;
         if (kind == Resources.Messages.Ec())
         {
-          var action = record.Part07();
+          var action = record.Part07;
           // A record with a null action is not counted in any bucket.
           if (action == null)
           {
@@ -121,12 +121,12 @@ namespace Core
         {
           detailCount++;
           var detail = new DataBag();
-          detail[Resources.Messages.adV()] = record.Part06();
-          detail[Resources.Messages.dw()] = record.Part07();
-          detail[Resources.Messages.dv()] = record.Part09();
-          detail[Resources.Messages.dW()] = record.Part10();
-          detail[Resources.Messages.dU()] = record.Part17();
-          detail[Resources.Messages.du()] = record.Part18();
+          detail[Resources.Messages.adV()] = record.Part06;
+          detail[Resources.Messages.dw()] = record.Part07;
+          detail[Resources.Messages.dv()] = record.Part09;
+          detail[Resources.Messages.dW()] = record.Part10;
+          detail[Resources.Messages.dU()] = record.Part17;
+          detail[Resources.Messages.du()] = record.Part18;
           details.Add(detail);
         }
       }
@@ -181,13 +181,13 @@ namespace Core
         limit = 10;
       }
       var result = new List<PauseRecord>();
-      if (string.IsNullOrEmpty(paths.ConfigDirectory()) || !fileSystem.DirectoryExists(paths.ConfigDirectory()))
+      if (string.IsNullOrEmpty(paths.ConfigDirectory) || !fileSystem.DirectoryExists(paths.ConfigDirectory))
       {
         return result;
       }
       var names = new List<string>();
       var fullPaths = new Dictionary<string, string>(StringComparer.Ordinal);
-      foreach (var file in fileSystem.GetFiles(paths.ConfigDirectory(), Resources.Messages.JX()))
+      foreach (var file in fileSystem.GetFiles(paths.ConfigDirectory, Resources.Messages.JX()))
       {
         var fileName = Path.GetFileName(file);
         // Group 1 of this pattern is parsed as the date and group 3 becomes the run name.
@@ -206,7 +206,7 @@ namespace Core
         foreach (var record in LoadEntries(fileSystem, fullPaths[sorted[index]]).Values)
         {
           // This counts the same action and kind pair that BuildReport tallies as thirdKindCount.
-          if (!string.Equals(record.Part07(), Resources.Messages.iC(), StringComparison.Ordinal) || !string.Equals(record.Part16(), Resources.Messages.Ec(), StringComparison.Ordinal))
+          if (!string.Equals(record.Part07, Resources.Messages.iC(), StringComparison.Ordinal) || !string.Equals(record.Part16, Resources.Messages.Ec(), StringComparison.Ordinal))
           {
             continue;
           }
@@ -317,13 +317,13 @@ namespace Core
     /// </summary>
     public static ActivityRecord? FindLatest(AppPaths paths, FileSystem fileSystem, ProgressReporter clock)
     {
-      if (string.IsNullOrEmpty(paths.PrimaryFile()) || !fileSystem.DirectoryExists(paths.PrimaryFile()))
+      if (string.IsNullOrEmpty(paths.PrimaryFile) || !fileSystem.DirectoryExists(paths.PrimaryFile))
       {
         return null;
       }
       ActivityRecord? latest = null;
       var latestTime = DateTimeOffset.MinValue;
-      foreach (var file in fileSystem.GetFiles(paths.PrimaryFile(), Resources.Messages.KB()))
+      foreach (var file in fileSystem.GetFiles(paths.PrimaryFile, Resources.Messages.KB()))
       {
         var fileName = Path.GetFileName(file);
         if (!fileName.EndsWith(Resources.Messages.Kb(), StringComparison.Ordinal))

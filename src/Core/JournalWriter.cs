@@ -37,7 +37,7 @@ namespace Core
 
                 if (isEmpty)
                 {
-                    output.A(TextBytes.Utf8NoBom.GetBytes(global::App.Columns.ProfileRecord.JoinFieldNames() + Resources.Messages.Iv()), false);
+                    output.A(TextBytes.Utf8NoBom.GetBytes(global::App.Columns.ProfileRecord.JoinFieldNames + Resources.Messages.Iv()), false);
                 }
             }
             catch (System.Exception)

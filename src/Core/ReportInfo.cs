@@ -11,6 +11,8 @@ using App.Commands;
 using Core;
 using Models;
 using Reporting2;
+using Document = Models.Document;
+using Dossier = Models.Dossier;
 
 namespace Core
 {
@@ -390,7 +392,7 @@ namespace Core
         {
           continue;
         }
-        var groupId = record.Key?.Key();
+        var groupId = record.Key?.Id();
         if (groupId == null)
         {
           continue;
@@ -528,7 +530,7 @@ namespace Reporting2
   {
     private readonly FileInstaller installer;
 
-    public Gateway(FileSystem fileSystem, IManifestStore manifestStore, ProgressReporter clock, bool allowOverwrite)
+    public Gateway(FileSystem fileSystem, IResoluteurGroupes manifestStore, ProgressReporter clock, bool allowOverwrite)
     {
       if (fileSystem == null)
       {
@@ -546,14 +548,14 @@ namespace Reporting2
       installer = new FileInstaller(fileSystem, manifestStore, clock, InstallMode.CurrentUser, allowOverwrite);
     }
 
-    public InstallResult Execute(string source, string target, CopyOptions options)
+    public InstallResult GrantOwner(string path, string sid, string domain)
     {
-      return installer.Install(source, target, options);
+      return installer.Install(path, sid, domain);
     }
 
-    public RenameResult Preview(string source, string target)
+    public RenameResult CreateFromTemplate(string path, string template)
     {
-      return installer.Rename(source, target);
+      return installer.Rename(path, template);
     }
   }
 }

@@ -143,9 +143,9 @@ namespace Core
                     }
                 }
 
-                if (!string.IsNullOrEmpty(paths.ConfigDirectory()) && files.DirectoryExists(paths.ConfigDirectory()))
+                if (!string.IsNullOrEmpty(paths.ConfigDirectory) && files.DirectoryExists(paths.ConfigDirectory))
                 {
-                    foreach (string other in files.GetFiles(paths.ConfigDirectory(), Resources.Messages.JX()))
+                    foreach (string other in files.GetFiles(paths.ConfigDirectory, Resources.Messages.JX()))
                     {
                         // Only names that match the suffix pattern count. Group 3 is compared to
                         // the run name ordinally, so a name that differs only in case counts as
@@ -476,10 +476,10 @@ namespace Core
             else
             {
                 System.Guid id;
-                System.Nullable<System.Guid> keyId = record.Key?.B();
+                System.Nullable<System.Guid> keyId = record.Key?.Id();
                 // A GUID key is preferred. Without one, the key is built from the name, which is
                 // null when there is no record key.
-                key = keyId is not null ? EntryIndex.BuildKey(id = keyId.GetValueOrDefault()) : EntryIndex.BuildNameKey(record.Key?.b());
+                key = keyId is not null ? EntryIndex.BuildKey(id = keyId.GetValueOrDefault()) : EntryIndex.BuildNameKey(record.Key?.Alias());
             }
 
             global::App.Accounts.Participant found = index.Find(key);
@@ -490,7 +490,7 @@ namespace Core
 
             // With no index match, a participant is built with the name in both of its first two
             // positions, so the label and comment are still filled.
-            string name = record.Key?.b() ?? Resources.Messages.a();
+            string name = record.Key?.Alias() ?? Resources.Messages.a();
             return new global::App.Accounts.Participant(name, name, Resources.Messages.a(), null, null);
         }
 

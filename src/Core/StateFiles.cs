@@ -30,12 +30,12 @@ namespace Core
         {
             // The journal and summary paths share the same base and run name and differ only by
             // their suffix.
-            return System.IO.Path.Combine(paths.PrimaryFile(), executionName + Resources.Messages.hq());
+            return System.IO.Path.Combine(paths.PrimaryFile, executionName + Resources.Messages.hq());
         }
 
         public static string BuildSummaryPath(AppPaths paths, string executionName)
         {
-            return System.IO.Path.Combine(paths.PrimaryFile(), executionName + Resources.Messages.Kb());
+            return System.IO.Path.Combine(paths.PrimaryFile, executionName + Resources.Messages.Kb());
         }
 
         /// <summary>
@@ -46,14 +46,14 @@ namespace Core
         {
             // A missing directory, or one that fails this check, means no state file rather than
             // an error.
-            if (string.IsNullOrEmpty(paths.ConfigDirectory()) || !files.DirectoryExists(paths.ConfigDirectory()))
+            if (string.IsNullOrEmpty(paths.ConfigDirectory) || !files.DirectoryExists(paths.ConfigDirectory))
             {
                 return null;
             }
 
             string latestPath = null;
             string latestName = null;
-            foreach (string candidate in files.GetFiles(paths.ConfigDirectory(),
+            foreach (string candidate in files.GetFiles(paths.ConfigDirectory,
                 Resources.Messages.aER() + executionName + Resources.Messages.IX()))
             {
                 string name = System.IO.Path.GetFileName(candidate);

@@ -45,10 +45,10 @@ namespace Directory {
 		void Update(string name, string value);
 		void Merge(string name, string value);
 		Models.ContactInfo Simulate(Access.InstallMode mode, [Bytes((byte) 2)] Reporting.Client simule);
-		D FindByName(string name, Core.AppPaths paths);
+		IInstanceGuard FindByName(string name, Core.AppPaths paths);
 		ITokenProvider Tokens { get; }
 		Access.IPasswordProtector Mode { get; }
-		Core.L Settings { get; }
+		Core.IResoluteurGroupes Settings { get; }
 		ValidationResult Snapshot();
 		void Remove(string name);
 		void SetValue(string name, Access.MessageKind value);
@@ -78,5 +78,33 @@ namespace Directory {
 	public interface IStudentDirectory {
 		Models.TextRules FindStudent(string name);
 		Core.DataBag MapStudentAccount(Core.DataBag first, Core.DataBag second, Core.DataBag third, [Bytes(new byte[] { 2, 1 })] IReadOnlyList<Models.Document2> eleves, [Bytes((byte) 2)] string suffixeUpn);
+	}
+	/// <summary>The single-instance lock: held by this process, or held by another one.</summary>
+	public interface IInstanceGuard : System.IDisposable {
+		bool IsPrimaryOwner { get; }
+		/// <summary>True when another instance is running.</summary>
+		bool WasAbandoned { get; }
+		/// <summary>What the running instance wrote about itself.</summary>
+		string OtherInstanceInfo { get; }
+	}
+	/// <summary>The directory's OU tree and role groups, for the settings screens.</summary>
+	public interface IPlanLoader {
+		IReadOnlyList<Reporting.DirectoryItem> GetChildGroups(Models.Document document, string parent);
+		string GetGroupName(Models.Document document, string path, string name);
+		IReadOnlyList<AsyncCommands.UserEntry> GetSections(Models.Document document, Models.RootSettings settings);
+	}
+	/// <summary>The lots of fiches: list, write, delete.</summary>
+	public interface IDirectoryGateway {
+		IReadOnlyList<Reporting2.ReportSection> GetScheduleItems();
+		IReadOnlyList<string> SearchSchedule(string sourceReference, IReadOnlyList<string> dnExclues, string domaine, App.Columns.FormatSpec source);
+		int CountSchedule(string sourceReference, IReadOnlyList<string> dnExclues, string domaine, App.Columns.FormatSpec source, App.Columns.INotifier filtres);
+		int CountByKey(string dn);
+		int CountByCode(string domaine);
+		int LookupById(int anneeScolaire);
+		int CountAll();
+	}
+	/// <summary>The password policy estimate for a strength.</summary>
+	public interface IPlanAdapter {
+		Access.PasswordEstimate MapPlan(Models.Document document, Access.PasswordStrength strength);
 	}
 }

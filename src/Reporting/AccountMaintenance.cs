@@ -5,7 +5,7 @@ namespace Reporting
         /// <summary>
         /// Null when no stored record exists for the name.
         /// </summary>
-        public static global::Access.ApplicantCategory? FindAccountInfo(ErrorReport report, string name) { return report.GetStorage().GetAuthority().Find(report.ResolveReportFile(), name)?.State; }
+        public static global::Access.ApplicantCategory? FindAccountInfo(ErrorReport report, string name) { return report.GetStorage().GetAuthority().GetFiche(report.ResolveReportFile(), name)?.Source; }
         public static string GetFailureTitle() { return global::App.Commands.Localizer.Translate(global::Resources.Messages.py()); }
         public static string GetSuccessTitle() { return global::App.Commands.Localizer.Translate(global::Resources.Messages.pZ()); }
         /// <summary>
@@ -24,9 +24,31 @@ namespace Reporting
         }
 
         /// <summary>
+        /// The record's own password when it carries one, otherwise one generated at the configured
+        /// strength. Its fiche is saved in the run's lot before it is returned; the caller disposes it.
+        /// </summary>
+        public static global::Access.GeneratedPassword GeneratePassword(ErrorReport report, string login, string principal, string displayName, string extraInfo, string firstName, string lastName, bool notify)
+        {
+            string passphrase = report.GetAppConfig().Passphrase;
+            global::Access.GeneratedPassword password = passphrase != null
+                ? report.GetStorage().GetMessageFactory()(passphrase)
+                : report.GetStorage().RequestFactory(global::Access.PasswordPolicy.FromRequest(report.GetEnvironment()), report.GetAppInfo().Names.Kind, login, displayName);
+            try
+            {
+                report.GetStorage().GetAuthority().Save(report.ResolveReportFile(), global::Models.Applicant.Create(report.GetLogTarget().CurrentTime(), extraInfo, displayName, principal, login, null, report.GetLogOptions().Output().Serialize(password.Chars), notify, lastName, firstName));
+            }
+            catch
+            {
+                password.Dispose();
+                throw;
+            }
+            return password;
+        }
+
+        /// <summary>
         /// Saves a minimal record for the name, stamped with the log target's current time and the
         /// configured user name.
         /// </summary>
-        public static void ClearAttribute(ErrorReport report, string name) { report.GetStorage().GetAuthority().Save(report.ResolveReportFile(), global::Models.Applicant.CreateMinimal(report.GetLogTarget().CurrentTime(), report.GetAppConfig().UserName, name)); }
+        public static void ClearAttribute(ErrorReport report, string name) { report.GetStorage().GetAuthority().Save(report.ResolveReportFile(), global::Models.Applicant.CreateMinimal(report.GetLogTarget().CurrentTime(), report.GetAppConfig().Description(), name)); }
     }
 }

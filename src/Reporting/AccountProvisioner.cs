@@ -17,17 +17,17 @@ namespace Reporting
         /// </summary>
         internal static AccountProvisioner.ProvisionTarget FindAccount(global::ActiveDirectorySync.IDirectoryClient client, global::Models.Document document)
         {
-            IReadOnlyList<global::Directory.SearchEntry> entries = client.SearchEntries(new ChannelRequest(document.Owner.SearchBase, global::Directory.ResultCode.Failure, global::Resources.Messages.pG(), AccountProvisioner.AccountAttributes, 500, SecurityDescriptorMode.None));
+            IReadOnlyList<global::Directory.SearchEntry> entries = client.SearchEntries(new ChannelRequest(document.Owner().Phone, global::Directory.ResultCode.Failure, global::Resources.Messages.pG(), AccountProvisioner.AccountAttributes, 500, SecurityDescriptorMode.None));
             if (entries.Count == 0) { return null; }
             global::Directory.SearchEntry entry = DirectoryHelper2.DistinctByKey(entries)[0];
             global::App.Accounts.Envelope envelope = global::App.Accounts.Envelope.Parse(entry.GetFirstString(global::Resources.Messages.eg()));
-            return new AccountProvisioner.ProvisionTarget(entry.DistinguishedName(), new global::App.Accounts.Credential(entry.ObjectGuid(), envelope?.Control ?? global::Resources.Messages.a(), envelope?.Credential), envelope?.Header, envelope?.Extension);
+            return new AccountProvisioner.ProvisionTarget(entry.DistinguishedName(), new global::App.Accounts.Credential(entry.ObjectGuid(), envelope?.Control ?? global::Resources.Messages.a(), envelope?.Credential()), envelope?.Header(), envelope?.Extension());
         }
 
         internal static global::App.Accounts.Credential BuildContext(Guid id, string info)
         {
             global::App.Accounts.Envelope envelope = global::App.Accounts.Envelope.Parse(info);
-            return new global::App.Accounts.Credential(id, envelope?.Control ?? global::Resources.Messages.a(), envelope?.Credential);
+            return new global::App.Accounts.Credential(id, envelope?.Control ?? global::Resources.Messages.a(), envelope?.Credential());
         }
 
         /// <summary>
@@ -66,8 +66,8 @@ namespace Reporting
         {
             DirectoryHelper2.EnsureNotLocked(document);
             global::ActiveDirectorySync.IDirectoryClient client = DirectoryHelper2.GetDirectory(document);
-            string reference = document.Reference;
-            string contactName = document.Contact.Name;
+            string reference = document.Reference();
+            string contactName = document.Contact().Name;
             AccountProvisioner.ProvisionTarget stored;
             global::App.Accounts.ValidityPeriod lockToWrite;
             try
@@ -76,7 +76,7 @@ namespace Reporting
                 global::App.Accounts.ValidityPeriod currentLock = existing?.GetAccountContext().Secret;
                 // An empty controle argument keeps the stored control value, so callers can update
                 // the lock without knowing the control.
-                string control = (string.IsNullOrEmpty(controle) ? (existing?.GetAccountContext().Name ?? global::Resources.Messages.a()) : controle);
+                string control = (string.IsNullOrEmpty(controle) ? (existing?.GetAccountContext().Name() ?? global::Resources.Messages.a()) : controle);
                 // The scope date is kept from the existing account. Only a new account gets the
                 // clock's current date.
                 global::Core.CalendarDate scope = existing?.GetScope() ?? clock.CurrentDate();
@@ -85,7 +85,7 @@ namespace Reporting
                 {
                     // A different existing lock may be replaced only when it has expired and force
                     // is set. Every other combination throws a 409.
-                    if (currentLock != null && currentLock.DiffersFrom(verrou.Code, verrou.Label) && (!currentLock.HasExpired(clock) || !force))
+                    if (currentLock != null && currentLock.DiffersFrom(verrou.Code(), verrou.Label()) && (!currentLock.HasExpired(clock) || !force))
                     {
                         throw AccountProvisioner.CreateLockException(currentLock, clock);
                     }
@@ -121,7 +121,7 @@ namespace Reporting
                     {
                         throw new global::Core.ServiceException(global::Resources.Messages.hP(), global::App.Commands.Localizer.Translate(global::Resources.Messages.ph()), 200, null);
                     }
-                    string container = configuration?.Cache.ContainerDn ?? global::Resources.Messages.a();
+                    string container = configuration?.Cache.GetLabel() ?? global::Resources.Messages.a();
                     if (container.Length == 0)
                     {
                         throw new global::Core.ServiceException(global::Resources.Messages.hn(), global::App.Commands.Localizer.Translate(global::Resources.Messages.pI()), 200, null);
@@ -154,7 +154,7 @@ namespace Reporting
                 global::App.Accounts.ValidityPeriod storedLock = stored.GetAccountContext().Secret;
                 // Code, label and description must all match what was written. A null on either
                 // side also counts as a conflict.
-                if (storedLock == null || lockToWrite == null || storedLock.DiffersFrom(lockToWrite.Code, lockToWrite.Label) || !string.Equals(storedLock.Description, lockToWrite.Description, StringComparison.Ordinal))
+                if (storedLock == null || lockToWrite == null || storedLock.DiffersFrom(lockToWrite.Code(), lockToWrite.Label()) || !string.Equals(storedLock.Description(), lockToWrite.Description(), StringComparison.Ordinal))
                 {
                     throw AccountProvisioner.CreateLockException(storedLock ?? lockToWrite, clock);
                 }
@@ -186,17 +186,17 @@ namespace Reporting
         internal static global::Core.ServiceException CreateLockException(global::App.Accounts.ValidityPeriod lockValue, global::Core.ProgressReporter clock)
         {
             bool unsafeDemande = lockValue.HasExpired(clock);
-            string since = lockValue.ValidFrom.ToString(global::Resources.Messages.pk(), CultureInfo.InvariantCulture);
-            string tailleTemplateAtteinte = global::App.Commands.Localizer.Format(global::Resources.Messages.pL(), lockValue.Code, lockValue.Label, since);
+            string since = lockValue.ValidFrom().ToString(global::Resources.Messages.pk(), CultureInfo.InvariantCulture);
+            string tailleTemplateAtteinte = global::App.Commands.Localizer.Format(global::Resources.Messages.pL(), lockValue.Code(), lockValue.Label(), since);
             if (unsafeDemande)
             {
                 tailleTemplateAtteinte += global::App.Commands.Localizer.Translate(global::Resources.Messages.pl());
             }
             global::Core.DataBag dictionnaire = new global::Core.DataBag();
-            dictionnaire[global::Resources.Messages.fV()] = lockValue.Code;
-            dictionnaire[global::Resources.Messages.En()] = lockValue.Label;
-            dictionnaire[global::Resources.Messages.GG()] = global::Core.DateTimeFormatting.Format(lockValue.ValidFrom, true);
-            dictionnaire[global::Resources.Messages.pM()] = global::Core.DateTimeFormatting.Format(lockValue.ValidUntil, true);
+            dictionnaire[global::Resources.Messages.fV()] = lockValue.Code();
+            dictionnaire[global::Resources.Messages.En()] = lockValue.Label();
+            dictionnaire[global::Resources.Messages.GG()] = global::Core.DateTimeFormatting.Format(lockValue.ValidFrom(), true);
+            dictionnaire[global::Resources.Messages.pM()] = global::Core.DateTimeFormatting.Format(lockValue.ValidUntil(), true);
             dictionnaire[global::Resources.Messages.pm()] = unsafeDemande;
             return new global::Core.ServiceException(global::Resources.Messages.kb(), tailleTemplateAtteinte, 409, dictionnaire);
         }
@@ -215,7 +215,7 @@ namespace Reporting
                 if (target != null)
                 {
                     if (key == null) { return global::Access.ProvisionStatus.Ok; }
-                    if (AccountProvisioner.SecretsEqual(target.GetAccountContext().Name, key.ComputeDefaultFingerprint()))
+                    if (AccountProvisioner.SecretsEqual(target.GetAccountContext().Name(), key.ComputeDefaultFingerprint()))
                     {
                         return global::Access.ProvisionStatus.Ok;
                     }
@@ -223,7 +223,7 @@ namespace Reporting
                 }
                 else
                 {
-                    if (client.SearchEntries(new ChannelRequest(contexte.Owner.SearchBase, global::Directory.ResultCode.Failure, global::Resources.Messages.pN(), DirectoryHelper2.ToAttributeArray(Array.Empty<string>()), 500, SecurityDescriptorMode.None)).Count > 0) { return (key == null) ? global::Access.ProvisionStatus.Foreign : global::Access.ProvisionStatus.ForeignWithKey; }
+                    if (client.SearchEntries(new ChannelRequest(contexte.Owner().Phone, global::Directory.ResultCode.Failure, global::Resources.Messages.pN(), DirectoryHelper2.ToAttributeArray(Array.Empty<string>()), 500, SecurityDescriptorMode.None)).Count > 0) { return (key == null) ? global::Access.ProvisionStatus.Foreign : global::Access.ProvisionStatus.ForeignWithKey; }
                     return (key == null) ? global::Access.ProvisionStatus.Absent : global::Access.ProvisionStatus.Ok;
                 }
             }

@@ -10,6 +10,8 @@ using App.Commands;
 using Core;
 using Directory;
 using Models;
+using Document = Models.Document;
+using Dossier = Models.Dossier;
 using Resources;
 using Messages = Resources.Messages;
 
@@ -60,7 +62,7 @@ namespace Reporting
         public static Dossier Build(Document document, RootSettings settings, SigningKey secret, ProgressReporter reporter)
         {
             IDirectoryClient directory = DirectoryHelper2.GetDirectory(document);
-            ScopedEntry scope = settings.Cache();
+            ScopedEntry scope = settings.Cache;
             string primaryContainer;
             string secondaryContainer;
             string groupContainer;
@@ -101,9 +103,9 @@ namespace Reporting
                         containerEntries.AddRange(directory.SearchEntries(new ChannelRequest(container, ResultCode.Failure, Messages.Pw(), ContainerAttributes, 500, SecurityDescriptorMode.None)));
                     }
                 }
-                if (document.Owner().BaseDn().Length > 0)
+                if (document.Owner().Phone.Length > 0)
                 {
-                    foreach (SearchEntry entry in directory.SearchEntries(new ChannelRequest(document.Owner().BaseDn(), ResultCode.Failure, Messages.PX(), AdAttributeHelpers.AllObjectAttributes, 500, SecurityDescriptorMode.None)))
+                    foreach (SearchEntry entry in directory.SearchEntries(new ChannelRequest(document.Owner().Phone, ResultCode.Failure, Messages.PX(), AdAttributeHelpers.AllObjectAttributes, 500, SecurityDescriptorMode.None)))
                     {
                         if (seen.Add(entry.ObjectGuid()))
                         {
@@ -115,16 +117,16 @@ namespace Reporting
                 {
                     groupEntries = directory.SearchEntries(new ChannelRequest(groupContainer, ResultCode.Failure, Messages.Px(), GroupAttributes, 500, SecurityDescriptorMode.None));
                 }
-                nameEntries = directory.SearchEntries(new ChannelRequest(document.Owner().BaseDn(), ResultCode.Failure, Messages.PY(), DirectoryHelper2.ToAttributeArray(new string[]
+                nameEntries = directory.SearchEntries(new ChannelRequest(document.Owner().Phone, ResultCode.Failure, Messages.PY(), DirectoryHelper2.ToAttributeArray(new string[]
                 {
                     Messages.Mc()
                 }), 1000, SecurityDescriptorMode.None));
                 // The UPN suffix falls back to the domain name. The same value later filters which
                 // principal names are kept.
-                upnSuffix = settings.Connection().UpnSuffix();
+                upnSuffix = settings.Connection.UpnSuffix;
                 if (string.IsNullOrEmpty(upnSuffix))
                 {
-                    upnSuffix = document.Owner().DomainName();
+                    upnSuffix = document.Owner().Name;
                 }
                 string principalFilter = LdapFilters.BuildComputerFilter(upnSuffix);
                 // The catalog client is used only when document.Code is non-empty and Catalog is
@@ -140,7 +142,7 @@ namespace Reporting
                 }
                 else
                 {
-                    principalEntries = directory.SearchEntries(new ChannelRequest(document.Owner().BaseDn(), ResultCode.Failure, principalFilter, DirectoryHelper2.ToAttributeArray(new string[]
+                    principalEntries = directory.SearchEntries(new ChannelRequest(document.Owner().Phone, ResultCode.Failure, principalFilter, DirectoryHelper2.ToAttributeArray(new string[]
                     {
                         Messages.MD()
                     }), 1000, SecurityDescriptorMode.None));
@@ -148,7 +150,7 @@ namespace Reporting
             }
             catch (Exception ex) when (ex is DirectoryException || ex is NotSupportedException)
             {
-                throw DirectoryHelper2.ToDirectoryException(ex, document.Title(), false);
+                throw DirectoryHelper2.ToDirectoryException(ex, document.Title, false);
             }
             HashSet<string> excludedNames = DirectoryHelper2.GetExcludedNames(settings);
             List<IndexedItem> roleGroups = new List<IndexedItem>();
@@ -162,11 +164,11 @@ namespace Reporting
             {
                 ScopeReference reference = ScopeReference.Parse(DirectoryHelper2.GetAttributeValue(entry, Messages.mG()));
                 IndexedItem item;
-                if (reference.Kind().HasValue)
+                if (reference.Kind.HasValue)
                 {
                     item = new IndexedItem(entry, roleGroups.Count);
                     roleGroups.Add(item);
-                    if (reference.Kind().Value == GroupRole.Fallback && defaultGroup == null)
+                    if (reference.Kind.Value == GroupRole.Fallback && defaultGroup == null)
                     {
                         defaultGroup = item;
                     }
@@ -201,7 +203,7 @@ namespace Reporting
                 }
                 AccountId accountId = AccountId.Parse(DirectoryHelper2.GetAttributeValue(entry, Messages.mF()));
                 RestrictionReason? restriction = DirectoryHelper2.ClassifyAccount(entry, allowedGroups, excludedNames);
-                AccountIdKind? kind = accountId.Kind();
+                AccountIdKind? kind = accountId.Kind;
                 AccountCategory state = kind.HasValue ? AccountCategory.Student : AccountCategory.Staff;
                 // A restriction overrides the Identified or Unidentified state.
                 if (restriction.HasValue)
@@ -263,7 +265,7 @@ namespace Reporting
                 }
                 // roleGroups holds only entries whose reference parsed with a kind, so
                 // Kind().Value is always present here.
-                groups.Add(GroupEntry.CreateWithRole(item.GetItem().ObjectGuid(), item.GetItem().DistinguishedName(), name, DirectoryHelper2.GetDisplayName(item.GetItem()), DirectoryHelper2.IsMemberOf(item.GetItem(), allowedGroups), reference.Kind().Value, reference.Value, item.GetGuids()));
+                groups.Add(GroupEntry.CreateWithRole(item.GetItem().ObjectGuid(), item.GetItem().DistinguishedName(), name, DirectoryHelper2.GetDisplayName(item.GetItem()), DirectoryHelper2.IsMemberOf(item.GetItem(), allowedGroups), reference.Kind.Value, reference.Value, item.GetGuids()));
             }
             List<GroupEntry> plainGroups = new List<GroupEntry>();
             foreach (IndexedItem item in otherGroups)
@@ -357,7 +359,7 @@ namespace Reporting
                     }
                 }
             }
-            return new Dossier(reporter.CurrentTime(), document.Title(), accounts, groups, plainGroups, defaultGroupContext, containers, disabledCount, accountNames, principalNames, containerNames);
+            return new Dossier(reporter.CurrentTime(), document.Title, accounts, groups, plainGroups, defaultGroupContext, containers, disabledCount, accountNames, principalNames, containerNames);
         }
 
         /// <summary>
@@ -470,10 +472,10 @@ namespace Reporting
                 DirectoryHelper2.GetAttributeValue(entry, Messages.hw()),
                 AdAttributeHelpers.IsAccountEnabled(accountControl),
                 DirectoryHelper2.GetAttributeValue(entry, Messages.mF()),
-                accountId.Kind(),
+                accountId.Kind,
                 accountId.Value,
-                accountId.HasSuffix(),
-                accountId.Date(),
+                accountId.HasSuffix,
+                accountId.Date,
                 codes,
                 CodeListHelper.ParseCodes(codes),
                 fingerprints,

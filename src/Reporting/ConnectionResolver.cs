@@ -566,7 +566,7 @@ namespace Reporting
 
             try
             {
-                string compte = DirectoryHelper2.ReadDirectoryValue(client, configuration.Cache.PrimaryAccount);
+                string compte = DirectoryHelper2.ReadDirectoryValue(client, configuration.Cache.GetIdentifier());
                 if (compte != null)
                 {
                     IReadOnlyList<SearchEntry> comptes = client.SearchEntries(new ChannelRequest(compte, ResultCode.Failure, Messages.ObjectFilter(), DirectoryHelper2.ToAttributeArray(Array.Empty<string>()), 500, SecurityDescriptorMode.None));
@@ -583,7 +583,7 @@ namespace Reporting
                     }
                 }
 
-                string groupe = DirectoryHelper2.ReadDirectoryValue(client, configuration.Cache.ServiceGroup);
+                string groupe = DirectoryHelper2.ReadDirectoryValue(client, configuration.Cache.GetReference());
                 if (groupe == null)
                 {
                     return null;

@@ -37,7 +37,7 @@ namespace Reporting
         public static IReadOnlyList<DirectoryItem> ListChildEntries(Document resultat, string parent)
         {
             IDirectoryClient connexion = DirectoryHelper2.GetDirectory(resultat);
-            string basePourRequete = string.IsNullOrEmpty(parent) ? resultat.Owner.Phone : parent;
+            string basePourRequete = string.IsNullOrEmpty(parent) ? resultat.Owner().Phone : parent;
 
             try
             {
@@ -125,7 +125,7 @@ namespace Reporting
             }
 
             // The parent must be the owner's base or end with it, compared case-insensitively.
-            string defaultParent = resultat.Owner.Phone;
+            string defaultParent = resultat.Owner().Phone;
             if (!StringEscaper.AreEqualIgnoreCase(parentOU, defaultParent))
             {
                 if (!StringEscaper.EndsWithSuffix(
@@ -137,7 +137,7 @@ namespace Reporting
                         Messages.InvalidParentCode(),
                         Localizer.Format(
                             Messages.InvalidParentMessage(),
-                            new object[] { resultat.Owner.Name }
+                            new object[] { resultat.Owner().Name }
                         ),
                         200, null
                     );
@@ -265,7 +265,7 @@ namespace Reporting
                 foreach (string role in Roles) {
                     // The primary and secondary roles read their account settings; any other role
                     // reads the service group.
-                    string prototype = role == Messages.PrimaryRole() ? configuration.Cache.PrimaryAccount : (role == Messages.SecondaryRole() ? configuration.Cache.SecondaryAccount : configuration.Cache.ServiceGroup);
+                    string prototype = role == Messages.PrimaryRole() ? configuration.Cache.GetIdentifier() : (role == Messages.SecondaryRole() ? configuration.Cache.GetDescription() : configuration.Cache.GetReference());
                     DataBag ligne = new DataBag();
                     ligne[Messages.PathKey()] = prototype;
                     ligne[Messages.RoleKey()] = role;
@@ -347,7 +347,7 @@ namespace Reporting
                 (exception is NotSupportedException)
             ) { throw DirectoryHelper2.ToDirectoryException(exception, resultat.Title, false); }
 
-            return new SearchPage(lignees, associations, resultat.IsArchived);
+            return new SearchPage(lignees, associations, resultat.IsArchived());
         }
 
         /// <summary>

@@ -26,7 +26,7 @@ namespace Reporting
         /// <summary>
         /// An open document is rejected with 409 before any directory work starts.
         /// </summary>
-        public static void EnsureNotLocked(global::Models.Document document) { if (document.IsOpen) { throw new global::Core.ServiceException(global::Resources.Messages.ho(), GetApplicationName(), 409, null); } }
+        public static void EnsureNotLocked(global::Models.Document document) { if (document.IsOpen()) { throw new global::Core.ServiceException(global::Resources.Messages.ho(), GetApplicationName(), 409, null); } }
         public static string[] ToAttributeArray(params string[] attributs) { return AdAttributeHelpers.WithRequiredAttributes(attributs); }
         /// <summary>
         /// Keeps the original order and appends only those supplements not already present,
@@ -166,7 +166,7 @@ namespace Reporting
                 return result;
             }
             List<string> sids = new List<string>(DirectoryHelper2.DefaultAttributes);
-            string domainSid = document.Owner.DomainSid ?? global::Resources.Messages.a();
+            string domainSid = document.Owner().Address ?? global::Resources.Messages.a();
             // Without a domain SID only the fixed values are searched, and no domain-relative RIDs
             // are added.
             if (domainSid.Length > 0)
@@ -185,7 +185,7 @@ namespace Reporting
             }
             filter.Append(')');
             HashSet<string> groups = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            foreach (global::Directory.SearchEntry entry in client.SearchEntries(new ChannelRequest(document.Owner.SearchBase, global::Directory.ResultCode.Failure, filter.ToString(), DirectoryHelper2.ToAttributeArray(new string[]
+            foreach (global::Directory.SearchEntry entry in client.SearchEntries(new ChannelRequest(document.Owner().Phone, global::Directory.ResultCode.Failure, filter.ToString(), DirectoryHelper2.ToAttributeArray(new string[]
             {
                 global::Resources.Messages.mn()
             }), 500, SecurityDescriptorMode.None)))

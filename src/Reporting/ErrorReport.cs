@@ -9,6 +9,8 @@ using App.Columns;
 using App.Commands;
 using Core;
 using Models;
+using Document = Models.Document;
+using Dossier = Models.Dossier;
 
 namespace Reporting {
     internal sealed class ErrorReport {
@@ -99,20 +101,20 @@ namespace Reporting {
         }
 
         public string GetProductName() {
-            return this.GetAppInfo().Cache().ProductName();
+            return this.GetAppInfo().Cache.GetIdentifier();
         }
 
         public string GetProductVersion() {
-            return this.GetAppInfo().Cache().ProductVersion();
+            return this.GetAppInfo().Cache.GetDescription();
         }
 
         public string GetBuildId() {
-            return this.GetAppInfo().Cache().BuildId();
+            return this.GetAppInfo().Cache.GetReference();
         }
 
         public bool ShouldSuppress() {
             // Any non-null passphrase suppresses, even an empty one.
-            return this.GetAppInfo().Names().Suppressed() || this.GetAppConfig().Passphrase != null;
+            return this.GetAppInfo().Names.IsHidden || this.GetAppConfig().Passphrase != null;
         }
 
         public string Note {
@@ -122,7 +124,7 @@ namespace Reporting {
 
         public bool CanSendReport() {
             var contact = this.GetEnvironment().Contact();
-            return contact.IsConfigured() && contact.IsReachable() && !contact.IsDisabled();
+            return contact.IsVerified && contact.IsAdmin && contact.IsEnabled;
         }
 
         public IDirectoryClient CurrentUser {
@@ -146,14 +148,14 @@ namespace Reporting {
         /// setting. A missing or non-boolean value falls back to the configured limit.
         /// </summary>
         public bool IsAutoSendEnabled() {
-            if (this.GetHostInfo().Source().IsAutomatic()) {
+            if (this.GetHostInfo().Source().IsEnabled()) {
                 return true;
             }
             object value = this.GetDetails().Get(Resources.Messages.Er(), null);
             if (value is bool) {
                 return (bool)value;
             }
-            return this.GetAppInfo().Limits().AutoSend();
+            return this.GetAppInfo().Limits.IsStrict;
         }
 
         public void AddMessage(string message, Guid? id) {
@@ -176,13 +178,13 @@ namespace Reporting {
             }
 
             FicheStore store = this.GetStorage().GetAuthority();
-            string folder = store.Settings().ReportFolder();
+            string folder = store.Settings.ReportsDirectory;
             string found = null;
 
             // A missing or empty folder skips the scan and leads to a generated name.
-            if (!string.IsNullOrEmpty(folder) && store.FileStorage().DirectoryExists(folder)) {
+            if (!string.IsNullOrEmpty(folder) && store.FileStorage.DirectoryExists(folder)) {
                 var candidates = new List<string>();
-                foreach (string file in store.FileStorage().GetFiles(folder)) {
+                foreach (string file in store.FileStorage.GetFiles(folder, "*")) {
                     // The match is ordinal and case-sensitive, on the file name only and not the
                     // full path.
                     if (Path.GetFileName(file).EndsWith(Resources.Messages.QF() + this.GetExtension(), StringComparison.Ordinal)) {

@@ -8,6 +8,8 @@ using App.Commands;
 using Core;
 using Directory;
 using Models;
+using Document = Models.Document;
+using Dossier = Models.Dossier;
 using Resources;
 using Messages = Resources.Messages;
 
@@ -201,7 +203,7 @@ namespace Reporting
             {
                 // Only the exception types in the filter reach this block. Any other type
                 // propagates to the caller.
-                PolicyInfo failure = ExceptionMapper.ToFailure(ex2, names, report.CanSendReport(), report.GetExceptionInfo(), storage.Title());
+                PolicyInfo failure = ExceptionMapper.ToFailure(ex2, names, report.CanSendReport(), report.GetExceptionInfo(), storage.Title);
                 // For these two failure tags on a sync or page edit, the cache entry for the
                 // record's path is invalidated. A ServiceException raised while invalidating is
                 // swallowed, so the original failure is still the one reported.

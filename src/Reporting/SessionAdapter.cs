@@ -20,7 +20,7 @@ namespace ActiveDirectorySync
 
     public Reporting.OperationRunner GetSettings() => this.runner;
 
-    public string GetEndpoint() => this.document.Title();
+    public string GetEndpoint() => this.document.Title;
 
     public bool IsConnected() => this.document.IsOpen();
 

@@ -36,7 +36,7 @@ namespace Reporting
             // and other origins always upsert.
             if (origine == global::Access.ReferenceTarget.Locked)
             {
-                string normalise = TextNormalizer.NormalizeWithMode(nom, global::App.Commands.ViewMode.Table);
+                string normalise = global::App.Commands.TextNormalizer.NormalizeWithMode(nom, global::App.Commands.ViewMode.Table);
 
                 foreach (Models.Reference reference in references.Items())
                 {

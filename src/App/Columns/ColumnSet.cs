@@ -24,7 +24,7 @@ namespace App.Columns
 
 		public static string ToHeaderLine()
 		{
-			return CsvFormatter.FormatLine(ColumnSet.Columns);
+			return CsvFormatter.JoinFields(ColumnSet.Columns);
 		}
 
 		public string Id()
@@ -115,7 +115,7 @@ namespace App.Columns
 
 		public string Line()
 		{
-			return CsvFormatter.FormatLine(this.Values());
+			return CsvFormatter.JoinFields(this.Values());
 		}
 
 		public static ColumnSet FromValues(string[] values)

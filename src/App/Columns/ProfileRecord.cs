@@ -21,7 +21,7 @@ namespace App.Columns
         /// Header line built with the same formatter as ToLine, so a header and its data rows line
         /// up column by column.
         /// </summary>
-        public static string JoinFieldNames => CsvFormatter.FormatLine(FieldNames);
+        public static string JoinFieldNames => CsvFormatter.JoinFields(FieldNames);
 
         public string Part01 { get; }
         public string Part02 { get; }
@@ -78,7 +78,7 @@ namespace App.Columns
 
         public string ToLine()
         {
-            return CsvFormatter.FormatLine(ToArray);
+            return CsvFormatter.JoinFields(ToArray);
         }
 
         /// <summary>

@@ -54,14 +54,14 @@ namespace App.Columns
         private global::Core.ServiceException BuildConflictError(global::App.Accounts.ValidityPeriod lease)
         {
             bool expired = lease.HasExpired(clock);
-            string message = global::App.Commands.Localizer.Format(global::Resources.Messages.adO(), new object[] { lease.Code, lease.Label, lease.ValidFrom.ToString(global::Resources.Messages.pk(), global::System.Globalization.CultureInfo.InvariantCulture) });
+            string message = global::App.Commands.Localizer.Format(global::Resources.Messages.adO(), new object[] { lease.Code(), lease.Label(), lease.ValidFrom().ToString(global::Resources.Messages.pk(), global::System.Globalization.CultureInfo.InvariantCulture) });
             if (expired)
                 message += global::App.Commands.Localizer.Translate(global::Resources.Messages.ado());
             global::Core.DataBag details = new global::Core.DataBag();
-            details[global::Resources.Messages.fV()] = lease.Code;
-            details[global::Resources.Messages.En()] = lease.Label;
-            details[global::Resources.Messages.GG()] = global::Core.DateTimeFormatting.Format(lease.ValidFrom, true);
-            details[global::Resources.Messages.pM()] = global::Core.DateTimeFormatting.Format(lease.ValidUntil, true);
+            details[global::Resources.Messages.fV()] = lease.Code();
+            details[global::Resources.Messages.En()] = lease.Label();
+            details[global::Resources.Messages.GG()] = global::Core.DateTimeFormatting.Format(lease.ValidFrom(), true);
+            details[global::Resources.Messages.pM()] = global::Core.DateTimeFormatting.Format(lease.ValidUntil(), true);
             details[global::Resources.Messages.pm()] = expired;
             return CreateError(global::Resources.Messages.kb(), message, 409, details);
         }
@@ -71,9 +71,9 @@ namespace App.Columns
         private global::Core.ProgressTracker RequireActive(string id)
         {
             if (active == null)
-                throw CreateError(global::Resources.Messages.im(), global::Core.Messages.ErrorRenamingLabel);
+                throw CreateError(global::Resources.Messages.im(), global::Core.Messages.ErrorRenamingLabel());
             if (!string.Equals(active.GetSourceName(), id, global::System.StringComparison.Ordinal))
-                throw CreateError(global::Resources.Messages.hS(), global::Core.Messages.ErrorRenamingDetail);
+                throw CreateError(global::Resources.Messages.hS(), global::Core.Messages.ErrorRenamingDetail());
             return active;
         }
         /// <summary>
@@ -98,10 +98,10 @@ namespace App.Columns
                 tracker.SetClosed(contexte.GetAutoRenew());
                 // Labels are overwritten only by non-empty owner values, so values restored from
                 // disk survive.
-                if (!string.IsNullOrEmpty(contexte.GetOwner().g().A()))
-                    tracker.SetPrimaryLabel(contexte.GetOwner().g().A());
-                if (!string.IsNullOrEmpty(contexte.GetOwner().H()))
-                    tracker.SetSecondaryLabel(contexte.GetOwner().H());
+                if (!string.IsNullOrEmpty(contexte.GetOwner().Contact().Name))
+                    tracker.SetPrimaryLabel(contexte.GetOwner().Contact().Name);
+                if (!string.IsNullOrEmpty(contexte.GetOwner().Reference()))
+                    tracker.SetSecondaryLabel(contexte.GetOwner().Reference());
                 if (contexte.Secret != null)
                 {
                     // Only a key the tracker loaded itself (ready flag set) is disposed. A key
@@ -144,35 +144,35 @@ namespace App.Columns
         }
         private global::App.Commands.SigningKey GetSigningKey(global::Core.ProgressTracker tracker)
         {
-            return TryGetSigningKey(tracker) ?? throw CreateError(global::Resources.Messages.hP(), global::Core.Messages.FileErrorHint);
+            return TryGetSigningKey(tracker) ?? throw CreateError(global::Resources.Messages.hP(), global::Core.Messages.FileErrorHint());
         }
         private global::Core.RunContext GetRunContext(global::Core.ProgressTracker tracker)
         {
             // The context is built once with the key available at that moment and is reused until
             // Close clears it.
             if (tracker.Context == null)
-                tracker.Context = new global::Core.RunContext(tracker.Policy, clock, (label, id) => RecordProgress(tracker, label, id), tracker.GetCurrentCode(), tracker.GetSource().Kind, paths, ficheStore, formatter, persister, TryGetSigningKey(tracker), tracker.Owner, tracker.IsClosed());
+                tracker.Context = new global::Core.RunContext(tracker.Policy, clock, (label, id) => RecordProgress(tracker, label, id), tracker.GetCurrentCode(), tracker.GetSource().Kind(), paths, ficheStore, formatter, persister, TryGetSigningKey(tracker), tracker.Owner, tracker.IsClosed());
             return tracker.Context;
         }
         private void AppendEvent(global::Core.ProgressTracker tracker, global::Models.Individual entry)
         {
             if (tracker.Writer == null)
-                throw CreateError(global::Resources.Messages.adQ(), global::Core.Messages.FileErrorCode, 500);
+                throw CreateError(global::Resources.Messages.adQ(), global::Core.Messages.FileErrorCode(), 500);
             tracker.Writer.Write(entry);
             // Events written with the JV() code are run-level (pause, resume, complete, discard)
             // and never enter the per-record status map.
             if (entry.Code != global::Resources.Messages.JV())
-                tracker.TrackStatus(entry.Code, entry.Subject);
+                tracker.TrackStatus(entry.Code, entry.Subject());
         }
         private void RecordProgress(global::Core.ProgressTracker tracker, string label, global::System.Nullable<global::System.Guid> id)
         {
             // Callbacks are accepted only for the current tracker. A run context that outlived its
             // tracker cannot write into the journal of another run.
             if (active != tracker || tracker.Notes == null)
-                throw CreateError(global::Resources.Messages.im(), global::Core.Messages.ErrorRenamingLabel, 500);
+                throw CreateError(global::Resources.Messages.im(), global::Core.Messages.ErrorRenamingLabel(), 500);
             AppendEvent(tracker, new global::Models.Individual(clock.CurrentTime(), tracker.Notes, global::Access.EventKind.a, label, id, null, null, null, null));
         }
-        private static string DescribeResult(Lookup result) => result.Details?.GetString(global::Resources.Messages.Qj()) ?? global::Resources.Messages.a();
+        private static string DescribeResult(Lookup result) => result.Details()?.GetString(global::Resources.Messages.Qj()) ?? global::Resources.Messages.a();
         private void WriteJournal(global::Core.ProgressTracker tracker, global::App.Accounts.Record record, global::Core.FieldMapping mapping, string phase, Lookup r, string detail)
         {
             // Without a journal writer no line is written.
@@ -183,11 +183,11 @@ namespace App.Columns
             string reference = global::Resources.Messages.a();
             if (r != null)
             {
-                kind = global::Core.Messages.DescribeKind(r.Kind);
-                label = r.Label ?? global::Resources.Messages.a();
-                reference = r.Reference ?? global::Resources.Messages.a();
+                kind = global::Core.Messages.DescribeKind(r.Kind());
+                label = r.Label() ?? global::Resources.Messages.a();
+                reference = r.Reference() ?? global::Resources.Messages.a();
                 // An empty reference on a kind A result is filled from the result details.
-                if (reference.Length == 0 && r.Kind == global::Access.ResultStatus.A)
+                if (reference.Length == 0 && r.Kind() == global::Access.ResultStatus.A)
                     reference = DescribeResult(r);
             }
             // The order must match the ProfileRecord parts. Kind and label sit 16th and 17th, and
@@ -200,15 +200,15 @@ namespace App.Columns
                 tracker.GetPrimaryLabel(),
                 tracker.GetSecondaryLabel(),
                 tracker.GetTertiaryLabel(),
-                record.Name,
-                mapping.Title,
+                record.Name(),
+                mapping.Title(),
                 phase,
-                mapping.Label,
-                mapping.Comment,
-                mapping.Code,
-                mapping.Status,
-                mapping.Reference,
-                mapping.Detail,
+                mapping.Label(),
+                mapping.Comment(),
+                mapping.Code(),
+                mapping.Status(),
+                mapping.Reference(),
+                mapping.Detail(),
                 detail,
                 kind,
                 label,
@@ -258,7 +258,7 @@ namespace App.Columns
             global::App.Accounts.ValidityPeriod reserved = new global::App.Accounts.ValidityPeriod(tracker.GetSecondaryLabel(), tracker.GetPrimaryLabel(), tracker.GetSourceName(), tracker.GetStartedAt(), now.AddMinutes(30.0));
             // An existing holder name is reused. Without one, the signing key fingerprint is used,
             // and this throws when no key is available.
-            string holder = lu?.Name ?? GetSigningKey(tracker).ComputeDefaultFingerprint();
+            string holder = lu?.Name() ?? GetSigningKey(tracker).ComputeDefaultFingerprint();
             store.Write(tracker.Policy, holder, reserved, false, force);
             tracker.SetLastSeen(now.AddMinutes(30.0));
         }
@@ -266,7 +266,7 @@ namespace App.Columns
         {
             global::App.Accounts.Credential credential = store.Read(tracker.Policy);
             // Nothing is released when the lease is not ours and no holder is recorded.
-            string holder = own ? GetSigningKey(tracker).ComputeDefaultFingerprint() : credential?.Name;
+            string holder = own ? GetSigningKey(tracker).ComputeDefaultFingerprint() : credential?.Name();
             if (holder == null)
                 return;
             global::App.Accounts.ValidityPeriod lease = credential?.Secret;
@@ -291,12 +291,12 @@ namespace App.Columns
                 ReserveLease(tracker, false, store.Read(tracker.Policy));
                 return true;
             }
-            catch (global::Core.ServiceException ex) when (ex.ErrorCode == global::Resources.Messages.kb())
+            catch (global::Core.ServiceException ex) when (ex.ErrorCode() == global::Resources.Messages.kb())
             {
                 Pause(tracker, global::Resources.Messages.kb(), global::Core.Messages.FormatCodeMessage(ex.Message));
                 return false;
             }
-            catch (global::Core.ServiceException ex) when (IsConnectionError(ex.ErrorCode))
+            catch (global::Core.ServiceException ex) when (IsConnectionError(ex.ErrorCode()))
             {
                 Pause(tracker, global::Resources.Messages.gA(), global::Core.Messages.FormatLabelMessage(tracker.GetTertiaryLabel()));
                 return false;
@@ -380,20 +380,20 @@ namespace App.Columns
         }
         public global::Core.UserProfile StartSession(global::App.Accounts.Submission submission, global::Core.Session session, bool force)
         {
-            string reference = submission.Reference;
+            string reference = submission.Reference();
             if (!global::Core.StateFiles.IsStateFileName(reference))
-                throw CreateError(global::Resources.Messages.hS(), global::Core.Messages.ErrorRenamingDetail);
+                throw CreateError(global::Resources.Messages.hS(), global::Core.Messages.ErrorRenamingDetail());
             if (active != null)
-                throw CreateError(global::Resources.Messages.hN(), global::Core.Messages.ErrorRenamingHint, 409, null);
-            if (session.GetOwner().a() || store.IsConnected())
-                throw CreateError(global::Resources.Messages.ho(), global::Core.Messages.ServerErrorDetail, 409);
+                throw CreateError(global::Resources.Messages.hN(), global::Core.Messages.ErrorRenamingHint(), 409, null);
+            if (session.GetOwner().IsOpen() || store.IsConnected())
+                throw CreateError(global::Resources.Messages.ho(), global::Core.Messages.ServerErrorDetail(), 409);
             // The owner's kind must match the submission kind.
-            if (session.GetOwner().A() != submission.Kind)
-                throw CreateError(global::Resources.Messages.iH(), global::Core.Messages.ServerErrorHint, 409);
+            if (session.GetOwner().Mode != submission.Kind())
+                throw CreateError(global::Resources.Messages.iH(), global::Core.Messages.ServerErrorHint(), 409);
             string summaryPath = global::Core.StateFiles.BuildSummaryPath(paths, reference);
             // An existing summary means this reference was already run, so a new run is refused.
             if (fileSystem.FileExists(summaryPath))
-                throw CreateError(global::Resources.Messages.ads(), global::Core.Messages.ServerErrorLabel, 409);
+                throw CreateError(global::Resources.Messages.ads(), global::Core.Messages.ServerErrorLabel(), 409);
             lastSession = session;
             global::Core.ProgressTracker tracker = new global::Core.ProgressTracker(submission);
             ApplyContext(tracker, session);
@@ -500,33 +500,33 @@ namespace App.Columns
         private void ProcessRecord(global::Core.ProgressTracker tracker, global::App.Accounts.Record record, global::System.Collections.Generic.List<global::Core.DataBag> events)
         {
             global::Core.FieldMapping mapping = global::Core.FieldMapping.BuildMapping(tracker.GetItemsByKey(), tracker.GetCursorState(), record);
-            bool wasInProgress = tracker.GetStatusByKey().TryGetValue(record.Name, out global::Access.EventKind previous) && previous == global::Access.EventKind.a;
+            bool wasInProgress = tracker.GetStatusByKey().TryGetValue(record.Name(), out global::Access.EventKind previous) && previous == global::Access.EventKind.a;
             // The start event and journal line are written before the store call, so an
             // interrupted attempt still leaves a trace.
-            AppendEvent(tracker, new global::Models.Individual(clock.CurrentTime(), record.Name, global::Access.EventKind.Pending, null, null, null, null, null, null));
+            AppendEvent(tracker, new global::Models.Individual(clock.CurrentTime(), record.Name(), global::Access.EventKind.Pending, null, null, null, null, null, null));
             WriteJournal(tracker, record, mapping, global::Resources.Messages.eY(), null, global::Resources.Messages.a());
             // Notes names the record being worked on, so progress callbacks from the run context
             // are attributed to it. It is cleared in finally, and RecordProgress refuses callbacks
             // while it is null.
-            tracker.Notes = record.Name;
+            tracker.Notes = record.Name();
             Lookup result;
             try
             {
                 result = store.Fetch(record, tracker.GetEncoder(), GetRunContext(tracker));
             }
-            catch (global::Core.ServiceException ex) when (ex.ErrorCode == global::Resources.Messages.ho())
+            catch (global::Core.ServiceException ex) when (ex.ErrorCode() == global::Resources.Messages.ho())
             {
                 throw;
             }
             catch (global::Core.ServiceException ex)
             {
-                result = Lookup.CreateWithReference(ex.ErrorCode, ex.Message, record.Key?.B());
+                result = Lookup.CreateWithReference(ex.ErrorCode(), ex.Message, record.Key?.Id());
             }
             catch (global::System.Exception ex)
             {
                 // The reference returned by the logger goes into the result message so the log
                 // entry can be found.
-                string logReference = logger.WriteEntry(global::Resources.Messages.adt() + record.Name + global::Resources.Messages.EB() + global::Access.EnumLabels.GetLabel(record.Domain) + global::Resources.Messages.adU(), ex);
+                string logReference = logger.WriteEntry(global::Resources.Messages.adt() + record.Name() + global::Resources.Messages.EB() + global::Access.EnumLabels.GetLabel(record.Domain()) + global::Resources.Messages.adU(), ex);
                 result = Lookup.CreateWithReference(global::Resources.Messages.kI(), global::Core.Messages.FormatServerMessage(logReference), null);
             }
             finally
@@ -535,15 +535,15 @@ namespace App.Columns
             }
             // A null result from the store is recorded as a failure.
             if (result == null)
-                result = Lookup.CreateWithReference(global::Resources.Messages.kI(), global::Core.Messages.TimeoutLabel, null);
+                result = Lookup.CreateWithReference(global::Resources.Messages.kI(), global::Core.Messages.TimeoutLabel(), null);
             // If the last tracked status of this record is the kind RecordProgress writes, an
             // earlier attempt already got that far. A kind a result is then reported as kind A,
             // keeping the correlation id or falling back to the record key.
-            if (wasInProgress && result.Kind == global::Access.ResultStatus.a)
-                result = new Lookup(global::Access.ResultStatus.A, null, null, result.CorrelationId ?? record.Key?.B(), result.Details);
+            if (wasInProgress && result.Kind() == global::Access.ResultStatus.a)
+                result = new Lookup(global::Access.ResultStatus.A, null, null, result.CorrelationId() ?? record.Key?.Id(), result.Details());
             string details = global::Resources.Messages.a();
             // Details may be a single string or a list, and a list is joined into one text.
-            object detailValue = result.Details?.Get(global::Resources.Messages.adu(), null);
+            object detailValue = result.Details()?.Get(global::Resources.Messages.adu(), null);
             if (detailValue is string text)
             {
                 details = text;
@@ -556,20 +556,20 @@ namespace App.Columns
                 details = string.Join(global::Resources.Messages.PI(), parts);
             }
             global::Core.DataBag entry = new global::Core.DataBag();
-            entry[global::Resources.Messages.adV()] = record.Name;
-            entry[global::Resources.Messages.dw()] = mapping.Title;
-            entry[global::Resources.Messages.dv()] = mapping.Label;
-            entry[global::Resources.Messages.dW()] = mapping.Comment;
-            entry[global::Resources.Messages.dY()] = mapping.Status;
-            entry[global::Resources.Messages.EC()] = global::Core.Messages.DescribeKind(result.Kind);
-            string message = result.Reference ?? global::Resources.Messages.a();
-            if (result.Kind == global::Access.ResultStatus.A && message.Length == 0)
+            entry[global::Resources.Messages.adV()] = record.Name();
+            entry[global::Resources.Messages.dw()] = mapping.Title();
+            entry[global::Resources.Messages.dv()] = mapping.Label();
+            entry[global::Resources.Messages.dW()] = mapping.Comment();
+            entry[global::Resources.Messages.dY()] = mapping.Status();
+            entry[global::Resources.Messages.EC()] = global::Core.Messages.DescribeKind(result.Kind());
+            string message = result.Reference() ?? global::Resources.Messages.a();
+            if (result.Kind() == global::Access.ResultStatus.A && message.Length == 0)
                 message = DescribeResult(result);
             entry[global::Resources.Messages.du()] = message;
             // A failure caused by a lost connection appends no outcome event and leaves the
             // attempt and failure counters untouched. A dropped connection therefore never counts
             // toward the failure limits.
-            if (result.Kind == global::Access.ResultStatus.Failed && (IsConnectionError(result.Label) || !IsConnected()))
+            if (result.Kind() == global::Access.ResultStatus.Failed && (IsConnectionError(result.Label()) || !IsConnected()))
             {
                 WriteJournal(tracker, record, mapping, global::Resources.Messages.GF(), result, global::Resources.Messages.a());
                 events.Add(entry);
@@ -577,20 +577,20 @@ namespace App.Columns
                 return;
             }
             global::System.DateTimeOffset now = clock.CurrentTime();
-            switch (result.Kind)
+            switch (result.Kind())
             {
                 case global::Access.ResultStatus.A:
-                    AppendEvent(tracker, new global::Models.Individual(now, record.Name, global::Access.EventKind.B, null, result.CorrelationId, null, null, null, null));
+                    AppendEvent(tracker, new global::Models.Individual(now, record.Name(), global::Access.EventKind.B, null, result.CorrelationId(), null, null, null, null));
                     break;
                 case global::Access.ResultStatus.Failed:
-                    AppendEvent(tracker, new global::Models.Individual(now, record.Name, global::Access.EventKind.Failed, null, null, result.Label ?? global::Resources.Messages.a(), result.Reference ?? global::Resources.Messages.a(), null, null));
+                    AppendEvent(tracker, new global::Models.Individual(now, record.Name(), global::Access.EventKind.Failed, null, null, result.Label() ?? global::Resources.Messages.a(), result.Reference() ?? global::Resources.Messages.a(), null, null));
                     break;
                 case global::Access.ResultStatus.B:
-                    object errorCode = result.Details?.Get(global::Resources.Messages.QG(), null);
-                    AppendEvent(tracker, new global::Models.Individual(now, record.Name, global::Access.EventKind.Rejected, null, null, null, null, result.Label ?? global::Resources.Messages.a(), errorCode != null ? global::System.Convert.ToString(errorCode, global::System.Globalization.CultureInfo.InvariantCulture) : null));
+                    object errorCode = result.Details()?.Get(global::Resources.Messages.QG(), null);
+                    AppendEvent(tracker, new global::Models.Individual(now, record.Name(), global::Access.EventKind.Rejected, null, null, null, null, result.Label() ?? global::Resources.Messages.a(), errorCode != null ? global::System.Convert.ToString(errorCode, global::System.Globalization.CultureInfo.InvariantCulture) : null));
                     break;
                 default:
-                    AppendEvent(tracker, new global::Models.Individual(now, record.Name, global::Access.EventKind.b, null, null, null, null, null, null));
+                    AppendEvent(tracker, new global::Models.Individual(now, record.Name(), global::Access.EventKind.b, null, null, null, null, null, null));
                     break;
             }
             WriteJournal(tracker, record, mapping, global::Resources.Messages.GF(), result, details);
@@ -599,11 +599,11 @@ namespace App.Columns
             // A failure raises both the consecutive-failure counter kept by SetProcessed and the
             // failure total kept by SetRemaining. Any other outcome resets only the consecutive
             // counter.
-            if (result.Kind == global::Access.ResultStatus.Failed)
+            if (result.Kind() == global::Access.ResultStatus.Failed)
             {
                 tracker.SetProcessed(tracker.GetProcessed() + 1);
                 tracker.SetRemaining(tracker.GetRemaining() + 1);
-                tracker.SetStatus(result.Reference ?? global::Resources.Messages.a());
+                tracker.SetStatus(result.Reference() ?? global::Resources.Messages.a());
             }
             else
                 tracker.SetProcessed(0);
@@ -628,7 +628,7 @@ namespace App.Columns
             {
                 // The own lease is released only for a draft source. Otherwise only a lease
                 // matching our labels is cleared.
-                ReleaseLease(tracker, tracker.GetSource().IsDraft);
+                ReleaseLease(tracker, tracker.GetSource().IsDraft());
             }
             catch (global::System.Exception ex)
             {
@@ -644,15 +644,15 @@ namespace App.Columns
             global::Core.ProgressTracker tracker = RequireActive(id);
             // An already paused run is left as is, so no second pause event is written.
             if (!tracker.IsPaused())
-                Pause(tracker, global::Resources.Messages.adX(), global::Core.Messages.ServerErrorCode);
+                Pause(tracker, global::Resources.Messages.adX(), global::Core.Messages.ServerErrorCode());
         }
         public global::Reporting2.IntPairSection OpenSession(string id, bool force) => OpenSessionWithContext(id, force, null);
         public global::Reporting2.IntPairSection OpenSessionWithContext(string id, bool force, global::Core.Session contexte)
         {
             if (!global::Core.StateFiles.IsStateFileName(id))
-                throw CreateError(global::Resources.Messages.hS(), global::Core.Messages.ErrorRenamingDetail);
-            if (store.IsConnected() || contexte?.GetOwner().a() == true)
-                throw CreateError(global::Resources.Messages.ho(), global::Core.Messages.ServerErrorDetail, 409);
+                throw CreateError(global::Resources.Messages.hS(), global::Core.Messages.ErrorRenamingDetail());
+            if (store.IsConnected() || contexte?.GetOwner().IsOpen() == true)
+                throw CreateError(global::Resources.Messages.ho(), global::Core.Messages.ServerErrorDetail(), 409);
             if (contexte != null)
                 lastSession = contexte;
             bool loaded = false;
@@ -660,7 +660,7 @@ namespace App.Columns
             if (active != null)
             {
                 if (!string.Equals(active.GetSourceName(), id, global::System.StringComparison.Ordinal))
-                    throw CreateError(global::Resources.Messages.hN(), global::Core.Messages.ErrorRenamingHint, 409, null);
+                    throw CreateError(global::Resources.Messages.hN(), global::Core.Messages.ErrorRenamingHint(), 409, null);
                 tracker = active;
                 if (contexte != null)
                     ApplyContext(tracker, contexte);
@@ -679,13 +679,13 @@ namespace App.Columns
                 global::Core.ResumeState state = global::Core.ResumeState.BuildState(paths, fileSystem, clock, id, info, loaded);
                 // A resume state that is not fresh refuses the reopen. A tracker loaded just for
                 // this check is closed before throwing.
-                if (!state.IsFresh)
+                if (!state.IsFresh())
                 {
                     if (loaded)
                         Close(tracker, false);
                     global::Core.DataBag stateDetails = new global::Core.DataBag();
-                    stateDetails[global::Resources.Messages.GH()] = state.ResumePath;
-                    throw CreateError(global::Resources.Messages.adx(), state.ResumePath == global::Resources.Messages.adY() ? global::Core.Messages.FileErrorDetail : global::Core.Messages.FileErrorLabel, 409, stateDetails);
+                    stateDetails[global::Resources.Messages.GH()] = state.ResumePath();
+                    throw CreateError(global::Resources.Messages.adx(), state.ResumePath() == global::Resources.Messages.adY() ? global::Core.Messages.FileErrorDetail() : global::Core.Messages.FileErrorLabel(), 409, stateDetails);
                 }
                 try
                 {
@@ -700,7 +700,7 @@ namespace App.Columns
                             throw CreateError(global::Resources.Messages.gA(), global::Resources.Messages.ady());
                         credential = store.Read(tracker.Policy);
                     }
-                    catch (global::Core.ServiceException ex) when (IsConnectionError(ex.ErrorCode))
+                    catch (global::Core.ServiceException ex) when (IsConnectionError(ex.ErrorCode()))
                     {
                         global::Core.DataBag connectionDetails = new global::Core.DataBag();
                         connectionDetails[global::Resources.Messages.ft()] = tracker.GetTertiaryLabel();
@@ -748,24 +748,24 @@ namespace App.Columns
             // Run-level events are skipped.
             foreach (global::Models.Individual saved in global::Core.BlobWriter.LoadRecords(fileSystem, tracker.GetCurrentTitle()))
             {
-                if (saved.Code != global::Resources.Messages.JV() && global::Core.ProgressTracker.IsTerminal(saved.Subject))
+                if (saved.Code != global::Resources.Messages.JV() && global::Core.ProgressTracker.IsTerminal(saved.Subject()))
                     latest[saved.Code] = saved;
             }
             global::System.Collections.Generic.IReadOnlyDictionary<string, ProfileRecord> written = global::Core.ArchiveLoader.LoadEntries(fileSystem, tracker.GetCurrentNote());
             foreach (global::App.Accounts.Record record in tracker.GetEntries())
             {
-                if (tracker.GetStatusByKey().TryGetValue(record.Name, out global::Access.EventKind status) && global::Core.ProgressTracker.IsTerminal(status) && latest.TryGetValue(record.Name, out global::Models.Individual last))
+                if (tracker.GetStatusByKey().TryGetValue(record.Name(), out global::Access.EventKind status) && global::Core.ProgressTracker.IsTerminal(status) && latest.TryGetValue(record.Name(), out global::Models.Individual last))
                 {
-                    Lookup result = last.Subject switch
+                    Lookup result = last.Subject() switch
                     {
-                        global::Access.EventKind.B => Lookup.CreateDetailed(last.ExternalId, null),
-                        global::Access.EventKind.b => Lookup.CreateFromId(last.ExternalId),
-                        global::Access.EventKind.Rejected => Lookup.CreateWithAttribute(last.MotherName ?? global::Resources.Messages.a(), last.Birthplace),
-                        _ => Lookup.CreateWithReference(last.Suffix ?? global::Resources.Messages.a(), last.FatherName ?? global::Resources.Messages.a(), last.ExternalId),
+                        global::Access.EventKind.B => Lookup.CreateDetailed(last.ExternalId(), null),
+                        global::Access.EventKind.b => Lookup.CreateFromId(last.ExternalId()),
+                        global::Access.EventKind.Rejected => Lookup.CreateWithAttribute(last.MotherName() ?? global::Resources.Messages.a(), last.Birthplace()),
+                        _ => Lookup.CreateWithReference(last.Suffix() ?? global::Resources.Messages.a(), last.FatherName() ?? global::Resources.Messages.a(), last.ExternalId()),
                     };
                     // A journal line already carrying the same kind and label is left as is. Lines
                     // lost before a crash are written again without duplicating existing ones.
-                    if (written.TryGetValue(record.Name, out ProfileRecord line) && string.Equals(line.Part16, global::Core.Messages.DescribeKind(result.Kind), global::System.StringComparison.Ordinal) && string.Equals(line.Part17, result.Label ?? global::Resources.Messages.a(), global::System.StringComparison.Ordinal))
+                    if (written.TryGetValue(record.Name(), out ProfileRecord line) && string.Equals(line.Part16, global::Core.Messages.DescribeKind(result.Kind()), global::System.StringComparison.Ordinal) && string.Equals(line.Part17, result.Label() ?? global::Resources.Messages.a(), global::System.StringComparison.Ordinal))
                         continue;
                     WriteJournal(tracker, record, global::Core.FieldMapping.BuildMapping(tracker.GetItemsByKey(), tracker.GetCursorState(), record), global::Resources.Messages.GF(), result, global::Resources.Messages.a());
                 }
@@ -776,22 +776,22 @@ namespace App.Columns
             string journalPath = global::Core.StateFiles.BuildJournalPath(paths, id);
             string summaryPath = global::Core.StateFiles.BuildSummaryPath(paths, id);
             if (!fileSystem.FileExists(journalPath))
-                throw CreateError(global::Resources.Messages.hS(), global::Core.Messages.ErrorRenamingDetail);
+                throw CreateError(global::Resources.Messages.hS(), global::Core.Messages.ErrorRenamingDetail());
             global::Core.ReportInfo info = fileSystem.FileExists(summaryPath) ? global::Core.ReportInfo.Parse(fileSystem.ReadAllBytes(summaryPath)) : null;
             // A summary for which HasAny is true is refused here, with the same rule as in
             // Discard.
-            if (info != null && info.HasAny)
-                throw CreateError(global::Resources.Messages.hS(), global::Core.Messages.ErrorRenamingDetail);
+            if (info != null && info.HasAny())
+                throw CreateError(global::Resources.Messages.hS(), global::Core.Messages.ErrorRenamingDetail());
             global::Reporting2.ExecutionEnvelope envelope = global::Reporting2.ExecutionEnvelope.Load(fileSystem, journalPath);
             global::Reporting2.ExecutionRecord execution = envelope.Execution;
-            global::Core.ProgressTracker tracker = new global::Core.ProgressTracker(envelope.Info);
+            global::Core.ProgressTracker tracker = new global::Core.ProgressTracker(envelope.Info());
             tracker.SetCurrentName(journalPath);
             tracker.SetCurrentTitle(summaryPath);
-            global::System.Nullable<global::System.DateTimeOffset> started = execution?.Timestamp;
+            global::System.Nullable<global::System.DateTimeOffset> started = execution?.Timestamp();
             // A stored record without a start time falls back to now.
             tracker.SetStartedAt(started.HasValue ? started.GetValueOrDefault() : clock.CurrentTime());
-            if (execution != null && execution.Nom.Length > 0)
-                tracker.SetCurrentNote(global::System.IO.Path.Combine(paths.ConfigDirectory, execution.Nom));
+            if (execution != null && execution.Nom().Length > 0)
+                tracker.SetCurrentNote(global::System.IO.Path.Combine(paths.ConfigDirectory, execution.Nom()));
             else
             {
                 // Without a stored note name, the latest state file for this id is used. Failing
@@ -801,24 +801,24 @@ namespace App.Columns
                     notePath = global::System.IO.Path.Combine(paths.ConfigDirectory, clock.CurrentTime().ToString(global::Resources.Messages.Qf(), global::System.Globalization.CultureInfo.InvariantCulture) + global::Resources.Messages.QF() + id + global::Resources.Messages.IX());
                 tracker.SetCurrentNote(notePath);
             }
-            if (execution != null && execution.Owner.Length > 0)
-                tracker.SetCurrentTag(global::System.IO.Path.Combine(paths.ConfigDirectory, execution.Owner));
-            tracker.SetCurrentCode(execution != null && execution.Note.Length > 0 ? execution.Note : global::System.IO.Path.GetFileNameWithoutExtension(tracker.GetCurrentNote()));
+            if (execution != null && execution.Owner().Length > 0)
+                tracker.SetCurrentTag(global::System.IO.Path.Combine(paths.ConfigDirectory, execution.Owner()));
+            tracker.SetCurrentCode(execution != null && execution.Note().Length > 0 ? execution.Note() : global::System.IO.Path.GetFileNameWithoutExtension(tracker.GetCurrentNote()));
             tracker.SetCurrentLabel(global::System.IO.Path.Combine(paths.ReportsDirectory, tracker.GetCurrentCode()));
             tracker.SetCursorState(global::Core.EntryIndex.FromMeta(execution));
             if (info != null)
             {
                 // Per-record statuses are restored from the summary so finished records are not
                 // processed again.
-                foreach (string key in info.Names)
-                    tracker.TrackStatus(key, info.Codes[key]);
+                foreach (string key in info.Names())
+                    tracker.TrackStatus(key, info.Codes()[key]);
             }
             return tracker;
         }
         public global::Reporting2.FlagCountSection Discard(string id)
         {
             if (!global::Core.StateFiles.IsStateFileName(id))
-                throw CreateError(global::Resources.Messages.hS(), global::Core.Messages.ErrorRenamingDetail);
+                throw CreateError(global::Resources.Messages.hS(), global::Core.Messages.ErrorRenamingDetail());
             if (active != null && string.Equals(active.GetSourceName(), id, global::System.StringComparison.Ordinal))
             {
                 global::Core.ProgressTracker tracker = active;
@@ -830,10 +830,10 @@ namespace App.Columns
             }
             string summaryPath = global::Core.StateFiles.BuildSummaryPath(paths, id);
             if (!fileSystem.FileExists(global::Core.StateFiles.BuildJournalPath(paths, id)))
-                throw CreateError(global::Resources.Messages.hS(), global::Core.Messages.ErrorRenamingDetail);
+                throw CreateError(global::Resources.Messages.hS(), global::Core.Messages.ErrorRenamingDetail());
             global::Core.ReportInfo info = fileSystem.FileExists(summaryPath) ? global::Core.ReportInfo.Parse(fileSystem.ReadAllBytes(summaryPath)) : null;
-            if (info != null && info.HasAny)
-                throw CreateError(global::Resources.Messages.hS(), global::Core.Messages.ErrorRenamingDetail);
+            if (info != null && info.HasAny())
+                throw CreateError(global::Resources.Messages.hS(), global::Core.Messages.ErrorRenamingDetail());
             // For a run that is not active, the discard event is appended straight to its summary
             // file.
             using (global::Core.BlobWriter writer = new global::Core.BlobWriter(fileSystem, summaryPath))

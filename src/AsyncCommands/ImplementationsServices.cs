@@ -160,7 +160,7 @@ namespace AsyncCommands
         [ByteTag((byte)1)]
         public PasswordEstimate MapPlan(Models.Document metier, PasswordStrength contexte)
         {
-            return PasswordPolicy.Estimate(PasswordPolicy.FromRequest(metier), contexte);
+            return Access.PasswordPolicy.Estimate(Access.PasswordPolicy.FromRequest(metier), contexte);
         }
     }
 
@@ -240,15 +240,15 @@ namespace AsyncCommands
                 horloge.CurrentTime());
         }
 
-        public Catalog BuildReport(IReadOnlyList<Document2> eleves, Models.Dossier diagnostic, RootSettings chiffrage, bool eleveDejaPresent)
+        public App.Accounts.Catalog BuildReport(IReadOnlyList<Document2> eleves, Models.Dossier diagnostic, RootSettings chiffrage, bool eleveDejaPresent)
         {
             // True is mapped to ValidationState.Invalid and false to Valid.
-            return RuleHelper.BuildGroups(eleves, diagnostic, chiffrage, eleveDejaPresent ? ValidationState.Invalid : ValidationState.Valid);
+            return RuleHelper.BuildCatalog(eleves, diagnostic, chiffrage, eleveDejaPresent ? ValidationState.Invalid : ValidationState.Valid);
         }
 
         public App.Accounts.Submission BuildAdjustedReport(
           IReadOnlyList<Document2> eleves,
-          Catalog groupes,
+          App.Accounts.Catalog groupes,
           Models.Dossier instantane,
           RootSettings chiffrage,
           PlanMode categorieCible,
@@ -409,16 +409,16 @@ namespace Directory
             Models.Document periode = SyncHelpers.RequireCurrentPeriod(conteneur);
             if (string.IsNullOrEmpty(domaine))
             {
-                domaine = periode.Owner().Domain();
+                domaine = periode.Owner().Phone;
             }
             List<object> scans = new();
-            foreach (DirectoryItem item in conteneur.GetProviders().Scanner().ListScans(periode, domaine))
+            foreach (DirectoryItem item in conteneur.GetProviders().Resolver().GetChildGroups(periode, domaine))
             {
                 DataBag ligne = new DataBag();
-                ligne["sourceReference"] = item.Name();
-                ligne["domaine"] = item.Description();
-                ligne["dn"] = item.HasChildren();
-                ligne["nom"] = item.ChildCount();
+                ligne["sourceReference"] = item.Name;
+                ligne["domaine"] = item.Description;
+                ligne["dn"] = item.HasChildren;
+                ligne["nom"] = item.ChildCount;
 
                 scans.Add(ligne);
             }
@@ -440,7 +440,7 @@ namespace Directory
             }
 
             Models.Document periode = SyncHelpers.RequireCurrentPeriod(conteneur);
-            string domaineAutorise = periode.Owner().Domain();
+            string domaineAutorise = periode.Owner().Phone;
             // An empty allowed domain means no restriction. Otherwise sourceReference must match
             // that domain by name or suffix before the scan is created.
             if (domaineAutorise.Length > 0 && !SyncHelpers.MatchesNameOrSuffix(sourceReference, domaineAutorise))
@@ -448,7 +448,7 @@ namespace Directory
                 throw SyncHelpers.CreateException("domaine_non_attendu", Localizer.Format("Le DN n'appartient pas au domaine autorisé {0}.", new object[] { domaineAutorise }), 200, null);
             }
             DataBag resultat = new DataBag();
-            resultat["sourceReference"] = conteneur.GetProviders().Scanner().CreateScan(periode, sourceReference, domaine);
+            resultat["sourceReference"] = conteneur.GetProviders().Resolver().GetGroupName(periode, sourceReference, domaine);
             return resultat;
         }
 
@@ -465,7 +465,7 @@ namespace Directory
             RootSettings chiffrage = RootSettings.Read(FieldReader.FromValues(parametres));
             Models.Document periode = SyncHelpers.RequireCurrentPeriod(conteneur);
             List<object> historique = new();
-            foreach (UserEntry entree in conteneur.GetProviders().Scanner().ListHistory(periode, chiffrage))
+            foreach (UserEntry entree in conteneur.GetProviders().Resolver().GetSections(periode, chiffrage))
             {
                 historique.Add(entree);
             }
@@ -513,7 +513,7 @@ namespace Directory
         {
             // A null keystore raises scan_invalide before the session load is attempted.
             return SyncHelpers.RequireSession(conteneur)
-                .Load(chiffrage, conteneur.Keystore ?? throw SyncHelpers.CreateException("scan_invalide", Labels.Heading(), 200, null));
+                .Execute(chiffrage, conteneur.Keystore ?? throw SyncHelpers.CreateException("scan_invalide", Labels.Heading(), 200, null));
         }
 
         public static object Synchronize(DataBag charge, ParticipantSession conteneur)
@@ -530,7 +530,7 @@ namespace Directory
             Models.Dossier instantane = LoadSnapshot(conteneur, chiffrage);
             SyncHelpers.RefreshEntries(conteneur);
             long dureeLecture = chrono.ElapsedMilliseconds;
-            conteneur.GetCriteria().SetActiveCount(SyncHelpers.CountActive(instantane));
+            conteneur.GetCriteria().SetPageNumber(SyncHelpers.CountActive(instantane));
             chrono.Restart();
 
             AccountGroup groupe = fichier.GetSchedule()
@@ -538,11 +538,11 @@ namespace Directory
             // In Live mode, a non-default group with a recipient is authorized again and stored
             // back on the file. The keystore cannot be null here, because LoadSnapshot already
             // threw in that case.
-            if (chiffrage.Names().Mode() == NamingLevel.Always
+            if (chiffrage.Names.Level == NamingLevel.Always
                 && !groupe.IsDefault()
                 && fichier.GetRecipient() != null)
             {
-                groupe = conteneur.GetProviders().PersonLookup().Authorize(
+                groupe = conteneur.GetProviders().Source().Authorize(
                     fichier.GetRecipient()!,
                     fichier.Association,
                     chiffrage,
@@ -552,7 +552,7 @@ namespace Directory
             }
 
             IReadOnlyList<Document2> eleves = groupe.Items();
-            Catalog groupes = conteneur.GetProviders().ReportBuilder().BuildReport(
+            App.Accounts.Catalog groupes = conteneur.GetProviders().Mapper().BuildReport(
                 eleves,
                 instantane,
                 chiffrage,
@@ -560,7 +560,7 @@ namespace Directory
             Ticket resume = SyncHelpers.BuildSummary(fichier);
             string libelle = SyncHelpers.BuildDisplayName(fichier);
             DocumentRecord protection = SyncHelpers.BuildReport(conteneur, 1, groupe.IsLocked(), resume, libelle, resume.Summary());
-            App.Accounts.Submission calcul = conteneur.GetProviders().ReportBuilder().BuildAdjustedReport(
+            App.Accounts.Submission calcul = conteneur.GetProviders().Mapper().BuildAdjustedReport(
                 eleves,
                 groupes,
                 instantane,
@@ -643,7 +643,7 @@ namespace Directory
                 plan.SetStatus(LoadSnapshot(conteneur, chiffrage));
                 SyncHelpers.RefreshEntries(conteneur);
                 dureeLecture = chrono.ElapsedMilliseconds;
-                conteneur.GetCriteria().SetActiveCount(SyncHelpers.CountActive(plan.GetStatus()));
+                conteneur.GetCriteria().SetPageNumber(SyncHelpers.CountActive(plan.GetStatus()));
                 chrono.Restart();
             }
 
@@ -667,12 +667,12 @@ namespace Directory
                 ancien.StartDate(),
                 ancien.EndDate());
 
-            App.Accounts.Submission nouveau = conteneur.GetProviders().ReportBuilder().BuildFromSnapshot(calcul, ajustements, plan.GetItems(), plan.GetStatus(), chiffrage, protection);
+            App.Accounts.Submission nouveau = conteneur.GetProviders().Mapper().BuildFromSnapshot(calcul, ajustements, plan.GetItems(), plan.GetStatus(), chiffrage, protection);
             nouveau = SyncHelpers.ApplyRules(conteneur, nouveau, plan.GetItems());
             nouveau = SyncHelpers.PrepareSync(conteneur, nouveau, plan.GetStatus());
             // Changes are taken between the old and new links before either is replaced on the
             // plan.
-            IReadOnlyList<AdjustmentEntry> changements = conteneur.GetProviders().ReportBuilder().CompareSets(
+            IReadOnlyList<AdjustmentEntry> changements = conteneur.GetProviders().Mapper().CompareSets(
                 calcul.Links(),
                 nouveau.Links());
             long dureeCalcul = chrono.ElapsedMilliseconds;
@@ -706,10 +706,10 @@ namespace Directory
             Models.Dossier instantane = LoadSnapshot(conteneur, chiffrage);
             SyncHelpers.RefreshEntries(conteneur);
             long dureeLecture = chrono.ElapsedMilliseconds;
-            conteneur.GetCriteria().SetActiveCount(SyncHelpers.CountActive(instantane));
+            conteneur.GetCriteria().SetPageNumber(SyncHelpers.CountActive(instantane));
             chrono.Restart();
             DocumentRecord protection = SyncHelpers.BuildReport(conteneur, 1, false, null, null, null);
-            App.Accounts.Submission calcul = conteneur.GetProviders().ReportBuilder().BuildReportForName(dn, instantane, chiffrage, protection);
+            App.Accounts.Submission calcul = conteneur.GetProviders().Mapper().BuildReportForName(dn, instantane, chiffrage, protection);
             // A name that yields no links raises eleve_introuvable, and no plan is registered.
             if (calcul.Links().Count == 0)
             {
@@ -754,8 +754,8 @@ namespace Directory
                 // account is not found, only the beneficiary's email is used.
                 if (dossier.Holder() != null)
                 {
-                    nom = dossier.Holder()!.Email();
-                    libelle = dossier.Holder()!.Surname();
+                    nom = dossier.Holder()!.SecondValue;
+                    libelle = dossier.Holder()!.ThirdValue;
                 }
                 else if (dossier.Beneficiary() != null)
                 {
@@ -766,14 +766,14 @@ namespace Directory
                     }
                     else
                     {
-                        nom = dossier.Beneficiary()!.Email();
+                        nom = dossier.Beneficiary()!.Name();
                     }
                 }
                 // The current DN is taken from ClosedOn's "dn", then from the holder's DN, and is
                 // empty otherwise. The target DN comes only from OpenedOn.
                 string dnActuel = dossier.ClosedOn() != null
                     ? dossier.ClosedOn()!.GetString("dn") ?? ""
-                    : dossier.Holder() != null ? dossier.Holder()!.DistinguishedName() : "";
+                    : dossier.Holder() != null ? dossier.Holder()!.FirstValue : "";
                 string dnCible = dossier.OpenedOn() != null
                     ? dossier.OpenedOn()!.GetString("dn") ?? ""
                     : "";
@@ -790,12 +790,12 @@ namespace Directory
                 }
                 else if (dossier.Beneficiary() != null)
                 {
-                    cui = dossier.Beneficiary()!.CurrentCui();
+                    cui = dossier.Beneficiary()!.Classification ?? "";
                 }
                 // Reasons missing from ReasonLabels fall back to the enum's own label.
                 string categorie = ReasonLabels.TryGetValue(dossier.Owner(), out string? code) ? code : EnumLabels.GetLabel(dossier.Owner());
                 string membres = string.Join(",", dossier.Notes);
-                _ = csv.Append(CsvFormatter.FormatLine(new string[] { categorie, dossier.IsPriority() ? "SPECIAL" : "ACTUEL", nom, libelle, dnActuel, dnCible, cui, membres })).Append("\r\n");
+                _ = csv.Append(CsvFormatter.JoinFields(new string[] { categorie, dossier.IsPriority() ? "SPECIAL" : "ACTUEL", nom, libelle, dnActuel, dnCible, cui, membres })).Append("\r\n");
             }
 
             DataBag resultat = new();
@@ -871,7 +871,7 @@ namespace Directory
             // the first one.
             foreach (ValidationMessage message in calcul.Attachments())
             {
-                if (message.Severity() == MessageSeverity.Error)
+                if (message.Severity == MessageSeverity.Error)
                 {
                     bloquantes.Add(message);
                 }
@@ -888,7 +888,7 @@ namespace Directory
             {
                 throw SyncHelpers.CreateException("scan_vide", Labels.HelpText(), 200, null);
             }
-            ConstraintList refus = conteneur.GetProviders().ReportBuilder().SubmitSelection(calcul, cuiActuel, categorieCible, sansGroupePreexistant);
+            ConstraintList refus = conteneur.GetProviders().Mapper().SubmitSelection(calcul, cuiActuel, categorieCible, sansGroupePreexistant);
             if (!refus.Enabled())
             {
                 // The field defaults to cuiActuel when no item names one. A missing expected value
@@ -928,8 +928,8 @@ namespace Directory
             UserProfile resultatScan;
             try
             {
-                resultatScan = conteneur.GetProviders().Sessions()
-                .Complete(calcul, SyncHelpers.RequireCurrentPeriod(conteneur), SyncHelpers.RequireCurrentPlan(conteneur), conteneur.IsReady());
+                resultatScan = conteneur.GetProviders().Writer()
+                .OpenRecord(calcul, SyncHelpers.RequireCurrentPeriod(conteneur), SyncHelpers.RequireCurrentPlan(conteneur), conteneur.IsReady());
             }
             finally
             {
@@ -941,7 +941,7 @@ namespace Directory
             conteneur.Token = new SessionToken(reference, false);
 
             conteneur.GetSubmissions().Clear();
-            conteneur.GetCriteria().SetActiveCount(null);
+            conteneur.GetCriteria().SetPageNumber(null);
             DataBag resultat = new DataBag();
             resultat["eleveReference"] = resultatScan.GetName();
             resultat["journalExterne"] = resultatScan.GetAge();
@@ -972,8 +972,8 @@ namespace Directory
         {
             string reference = SyncHelpers.GetRequiredString(charge, "eleveReference");
             SessionToken jeton = RequireToken(conteneur, reference);
-            PauseSnapshot etat = conteneur.GetProviders().Sessions()
-                .FetchStatus(reference, conteneur.GetPageSize());
+            PauseSnapshot etat = conteneur.GetProviders().Writer()
+                .GetItem(reference, conteneur.GetPageSize());
 
             // An active state ends the session. It clears the token, the active count and the file
             // records, and drops the connected flag. Otherwise an enabled state marks the token
@@ -981,7 +981,7 @@ namespace Directory
             if (etat.GetActive())
             {
                 conteneur.Token = null;
-                conteneur.GetCriteria().SetActiveCount(null);
+                conteneur.GetCriteria().SetPageNumber(null);
                 conteneur.GetFileRecords().Clear();
                 if (conteneur.IsConnected())
                 {
@@ -1000,8 +1000,8 @@ namespace Directory
         {
             string reference = SyncHelpers.GetRequiredString(charge, "eleveReference");
             SessionToken jeton = RequireToken(conteneur, reference);
-            conteneur.GetProviders().Sessions()
-                .ConfirmClose(reference);
+            conteneur.GetProviders().Writer()
+                .Delete(reference);
             // The token is marked valid only after the provider's ConfirmClose returns without
             // throwing.
             jeton.SetValid(true);
@@ -1022,8 +1022,8 @@ namespace Directory
             {
                 throw SyncHelpers.CreateException("scan_concurrent", Labels.Title(), 409, null);
             }
-            IntPairSection ouverture = conteneur.GetProviders().Sessions()
-                .Open(reference, conteneur.IsReady());
+            IntPairSection ouverture = conteneur.GetProviders().Writer()
+                .Query(reference, conteneur.IsReady());
             conteneur.Token = new SessionToken(reference, false);
             var resultat = new DataBag();
             resultat["inscriptionIgnoree"] = ouverture.First();
@@ -1037,10 +1037,10 @@ namespace Directory
             // With no token held, the provider's Purge runs before the discard.
             if (conteneur.Token == null)
             {
-                conteneur.GetProviders().Sessions().Purge();
+                conteneur.GetProviders().Writer().Flush();
             }
 
-            FlagCountSection bilan = conteneur.GetProviders().Sessions().Discard(reference);
+            FlagCountSection bilan = conteneur.GetProviders().Writer().Fetch(reference);
             // The token is cleared only when it belongs to this reference. A token for another
             // reference is kept.
             if (conteneur.Token != null
@@ -1049,7 +1049,7 @@ namespace Directory
                 conteneur.Token = null;
             }
 
-            conteneur.GetCriteria().SetActiveCount(null);
+            conteneur.GetCriteria().SetPageNumber(null);
 
             var resultat = new DataBag();
             resultat["scansRestants"] = bilan.Flag();
@@ -1060,7 +1060,7 @@ namespace Directory
         public static object ListSessions(DataBag charge, ParticipantSession conteneur)
         {
             string reference = SyncHelpers.GetRequiredString(charge, "eleveReference");
-            return conteneur.GetProviders().Sessions().List(reference);
+            return conteneur.GetProviders().Writer().Load(reference);
         }
     }
 }

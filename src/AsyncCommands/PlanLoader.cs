@@ -29,10 +29,10 @@ namespace AsyncCommands
         {
             SearchPage page = DirectoryHelper.ReadGroupMemberships(document, settings);
             List<UserEntry> entries = new List<UserEntry>();
-            foreach (DataBag item in page.Items())
+            foreach (DataBag item in page.Items)
             {
                 // Every entry receives the page-wide warnings as its fallback protections.
-                entries.Add(ParseEntry(item, page.Warnings()));
+                entries.Add(ParseEntry(item, page.Warnings));
             }
             return entries;
         }

@@ -48,9 +48,9 @@ namespace Core
 		
 		public string PluginsDirectory { get; init; }
 		
-		public string UserSettingsFile { get; init; }
+		public string UserSettingsFile { get; set; }
 		
-		public string UserStateFile { get; init; }
+		public string UserStateFile { get; set; }
 		
 		/// <summary>
 		/// Rejects some base or reports prefixes, then works out each path. All-users mode requires

@@ -43,7 +43,7 @@ namespace Directory
             ac = SyncHelpers.RequireCurrentPeriod(aa);
             Queue<KeyValuePair<string, int>> ad;
             ad = new Queue<KeyValuePair<string, int>>();
-            ad.Enqueue(new KeyValuePair<string, int>(ac.Owner().RootPath(), 0));
+            ad.Enqueue(new KeyValuePair<string, int>(ac.Owner().Phone, 0));
             int ae;
             ae = 0;
             // Three limits end the walk: the queue runs empty, 60 queries have been made (each
@@ -60,12 +60,12 @@ namespace Directory
                 ag = af.Key.Length == 0 ? null : af.Key;
                 {
                     global::Reporting.DirectoryItem ai;
-                    foreach (global::Reporting.DirectoryItem ah in aa.GetProviders().GetDirectory().Query(ac, ag))
+                    foreach (global::Reporting.DirectoryItem ah in aa.GetProviders().Resolver().GetChildGroups(ac, ag))
                     {
                         {
                             ai = ah;
                             string aj;
-                            aj = global::App.Commands.TextNormalizer.NormalizeWithMode(ai.Description(), global::App.Commands.ViewMode.Tree);
+                            aj = global::App.Commands.TextNormalizer.NormalizeWithMode(ai.Description, global::App.Commands.ViewMode.Tree);
                             string ak = null;
                             // The branches are tried in order and the first match decides. The
                             // first two compare the normalized description for exact ordinal
@@ -88,14 +88,14 @@ namespace Directory
                             // including those from the same query, never overwrite it.
                             if (ak != null && !ab.Contains(ak))
                             {
-                                ab[ak] = ai.Name();
+                                ab[ak] = ai.Name;
                             }
                             // Children are queued only while the parent's depth is below 2. This
                             // means the root (depth 0) and two levels beneath it are searched, and
                             // nothing deeper.
-                            if (ai.HasChildren() && af.Value < 2)
+                            if (ai.HasChildren && af.Value < 2)
                             {
-                                ad.Enqueue(new KeyValuePair<string, int>(ai.Name(), af.Value + 1));
+                                ad.Enqueue(new KeyValuePair<string, int>(ai.Name, af.Value + 1));
                             }
                         }
                     }
@@ -116,18 +116,18 @@ namespace Directory
                 return null;
             }
             int ad;
-            ad = ac.Width();
+            ad = ac.Width;
             bool ae;
-            ae = ac.IsWide();
+            ae = ac.IsWide;
             bool af;
-            af = !ac.IsTall();
+            af = !ac.IsTall;
             {
                 global::Models.DocumentHeader aj;
                 foreach (global::Models.DocumentHeader ai in ab.Entries())
                 {
                     {
                         aj = ai;
-                        if (!aj.IsLocked())
+                        if (!aj.IsLocked)
                         {
                             af = true;
                         }
@@ -135,11 +135,11 @@ namespace Directory
                         {
                             // The width starts at the layout's width and is raised to the largest
                             // size among locked entries. Unlocked entries only set af.
-                            if (aj.Size() > ad)
+                            if (aj.Size > ad)
                             {
-                                ad = aj.Size();
+                                ad = aj.Size;
                             }
-                            if (aj.IsActive())
+                            if (aj.IsActive)
                             {
                                 ae = true;
                             }
@@ -158,16 +158,16 @@ namespace Directory
             am = aa.Certificate;
             int an;
             // Without a certificate the level is taken from 0.
-            an = am == null ? 0 : (int)am.Names().Value();
+            an = am == null ? 0 : (int)am.Names.Kind;
             global::Access.PasswordStrength ah;
             ah = (global::Access.PasswordStrength)an;
             try
             {
                 global::Access.PasswordEstimate ak;
-                ak = aa.GetProviders().GetPasswordPolicy().Estimate(ab, ah);
-                ag[Messages._l15998_a8ab14c67ae52d9d_aB] = global::Access.EnumLabels.GetLabel(ak.Kind());
-                ag[Messages._l15999_a962c39ec63c2363_aB] = ak.Symbols();
-                ag[Messages._l16000_a19771efc7eb5ec5c_aB] = ak.Entropy();
+                ak = aa.GetProviders().Finalizer().MapPlan(ab, ah);
+                ag[Messages._l15998_a8ab14c67ae52d9d_aB] = global::Access.EnumLabels.GetLabel(ak.Kind);
+                ag[Messages._l15999_a962c39ec63c2363_aB] = ak.Symbols;
+                ag[Messages._l16000_a19771efc7eb5ec5c_aB] = ak.Entropy;
             }
             catch (Exception ap) when (!(ap is global::Core.ServiceException al) || !string.Equals(al.ErrorCode(), Messages._p16941_a794ab496aa43ba92_aB, StringComparison.Ordinal))
             {
@@ -184,7 +184,7 @@ namespace Directory
             ac = SyncHelpers.RequireCurrentPeriod(ab);
             global::Core.DataBag ad;
             ad = SyncHelpers.BuildDefaultSettings();
-            ad.GetBag(Messages._l16001_a752e923c37cd388_aB)[Messages._l16002_aaf171b6e1871864_aB] = ac.Owner().Name();
+            ad.GetBag(Messages._l16001_a752e923c37cd388_aB)[Messages._l16002_aaf171b6e1871864_aB] = ac.Owner().Name;
             global::Core.DataBag ae;
             ae = CrawlRelated(ab);
             {
@@ -403,7 +403,7 @@ namespace Directory
             global::Core.DataBag ai;
             ai = SyncHelpers.GetRequiredSection(aa, Messages._l16004_a5aed4a7bee56ce5e_aB);
             IReadOnlyList<AccountValidator.ValidationError> ac;
-            ac = AccountValidator.ValidateEntry(ai, ab.Context, ab.GetProviders().GetRules());
+            ac = AccountValidator.ValidateEntry(ai, ab.Context, ab.GetProviders().Target());
             if (ac.Count > 0)
             {
                 throw CreateValidationException(global::App.Commands.Localizer.Translate(Messages._l16074_a99e60b21e65de3e5_aB), ac);
@@ -415,11 +415,11 @@ namespace Directory
             List<object> af;
             // The preview is built from the new settings before SetPlan applies them. If the
             // directory query or the validation throws, the current plan stays untouched.
-            af = BuildEntries(ab.GetProviders().GetDirectory().Query(ae, ad));
+            af = BuildEntries(ab.GetProviders().Resolver().GetSections(ae, ad));
             SyncHelpers.SetPlan(ab, ad);
             // The plan changed, so the cached active count is dropped and ResolveCachedCount
             // reloads it.
-            ab.GetCriteria().SetCachedCount(null);
+            ab.GetCriteria().SetPageNumber(null);
             bool ag;
             ag = false;
             // A random key is created and applied only when the session has none and the session
@@ -449,7 +449,7 @@ namespace Directory
             global::Models.ConfigurationFile ae;
             // ActivateKey rejects documents whose type text is not this constant or whose version
             // is not 1.
-            ae = new global::Models.ConfigurationFile(Messages._l16094_ac6fae3c33409f737_aB, 1, ab.GetClock().CurrentTime(), ac.Metadata().Name(), ac, ad ? ab.Keystore : null, ab.Keystore?.ComputeDefaultFingerprint());
+            ae = new global::Models.ConfigurationFile(Messages._l16094_ac6fae3c33409f737_aB, 1, ab.GetClock().CurrentTime(), ac.Metadata.Name, ac, ad ? ab.Keystore : null, ab.Keystore?.ComputeDefaultFingerprint());
             ag[Messages._l16105_a5fb9c276adc434ba_aB] = global::Core.Json.Serialize(ae, false);
             return ag;
         }
@@ -618,7 +618,7 @@ namespace Directory
             SyncHelpers.CheckNoPendingChanges(ab, true);
             var ac = ab.GetProfile();
             string ad;
-            ad = Path.GetFullPath(ac.BaseDirectory());
+            ad = Path.GetFullPath(ac.BaseDirectory);
             string ar;
             ar = ad.TrimEnd(new[] { Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar });
             string ae;
@@ -631,7 +631,7 @@ namespace Directory
             ae = ar + ai;
             {
                 string av;
-                foreach (string au in new[] { ac.PrimaryFile(), ac.ConfigDirectory(), Path.Combine(ad, Messages._l16134_a2010fd1029b14360_aB) })
+                foreach (string au in new[] { ac.PrimaryFile, ac.ConfigDirectory, Path.Combine(ad, Messages._l16134_a2010fd1029b14360_aB) })
                 {
                     {
                         av = au;
@@ -647,7 +647,7 @@ namespace Directory
                 }
             }
             string af;
-            af = Path.GetFullPath(ac.ReportsDirectory());
+            af = Path.GetFullPath(ac.ReportsDirectory);
             // The contents of the reports directory are removed, but the directory itself stays.
             if (af.StartsWith(ae, StringComparison.Ordinal) && ab.GetStore().DirectoryExists(af))
             {
@@ -663,7 +663,7 @@ namespace Directory
             {
                 string ap;
                 // These paths are removed only when they exist as files.
-                foreach (string aw in new[] { ac.LogFile(), ac.CacheDirectory(), ac.TempDirectory() })
+                foreach (string aw in new[] { ac.LogFile, ac.CacheDirectory, ac.TempDirectory })
                 {
                     {
                         ap = aw;
@@ -699,7 +699,7 @@ namespace Directory
             ab.SetConnected(false);
             ab.GetSubmissions().Clear();
             ab.GetFileRecords().Clear();
-            ab.GetCriteria().Clear();
+            ab.GetCriteria().Reset();
             ab.Token = null;
             var at = new global::Core.DataBag();
             at[Messages._l16139_a1d7f017e767b15e0_aB] = true;
@@ -720,7 +720,7 @@ namespace Directory
 
         public static int ResolveCachedCount(ParticipantSession aa)
         {
-            if (aa.GetCriteria().GetCachedCount().HasValue) return aa.GetCriteria().GetCachedCount().Value;
+            if (aa.GetCriteria().GetPageNumber().HasValue) return aa.GetCriteria().GetPageNumber().Value;
             // With no certificate the result is 0, and it is not cached.
             if (aa.Certificate == null) return 0;
             global::Models.Dossier ab;
@@ -736,13 +736,13 @@ namespace Directory
                 // Other failures are logged and return 0 without caching, so the next call tries
                 // again.
                 if (string.Equals(ae.ErrorCode(), Messages._p16941_a794ab496aa43ba92_aB, StringComparison.Ordinal)) throw;
-                aa.GetPolicy().Warn(Messages._l16142_a19491cfb5480a0e9_aB + ae.ErrorCode() + Messages._l2547_ac837ee25ad1b4280_aB, ae);
+                aa.GetPolicy().WriteEntry(Messages._l16142_a19491cfb5480a0e9_aB + ae.ErrorCode() + Messages._l2547_ac837ee25ad1b4280_aB, ae);
                 return 0;
             }
             int ac;
             ac = SyncHelpers.CountActive(ab);
             // The cached value holds until ImportItems clears it.
-            aa.GetCriteria().SetCachedCount(ac);
+            aa.GetCriteria().SetPageNumber(ac);
             return ac;
         }
 
@@ -750,7 +750,7 @@ namespace Directory
         {
             var ac = new List<string>();
             string ad;
-            ad = aa.GetProfile().ConfigDirectory();
+            ad = aa.GetProfile().ConfigDirectory;
             if (!aa.GetStore().DirectoryExists(ad)) return ac;
             string ae;
             // AddMonths clamps to the last day of a shorter month. With ab of 12, the cutoff lies
@@ -786,19 +786,19 @@ namespace Directory
             ag[Messages._l16111_a5c7d29bfac384623_aB] = ab.GetDisplayName();
             ag[Messages._l16147_a30054e483e71fa73_aB] = global::Access.EnumLabels.GetLabel(ab.GetHost());
             ag[Messages._l16148_a6759684fcb1ecfb5_aB] = ab.IsOpen();
-            ag[Messages._l16149_a66c40d82b7f7d115_aB] = ac.Owner().Name();
-            ag[Messages._l16150_a118998d7090880d1_aB] = ac.Owner().DisplayName();
-            ag[Messages._l16151_aed9bc21f00aae9f1_aB] = ac.Title();
-            ag[Messages._l16152_a885e0a6bece0261e_aB] = ac.Contact().Address();
-            ag[Messages._l16153_a9b96e7e5209327e1_aB] = ac.Contact().IsExpired();
+            ag[Messages._l16149_a66c40d82b7f7d115_aB] = ac.Owner().Name;
+            ag[Messages._l16150_a118998d7090880d1_aB] = ac.Owner().Email;
+            ag[Messages._l16151_aed9bc21f00aae9f1_aB] = ac.Title;
+            ag[Messages._l16152_a885e0a6bece0261e_aB] = ac.Contact().Email;
+            ag[Messages._l16153_a9b96e7e5209327e1_aB] = ac.Contact().IsExpired;
             ag[Messages._l16154_a5ed80e97b25f5d5a_aB] = ac.Reference();
             ag[Messages._l16155_ad667abf2db25a451_aB] = ad != null;
             ag[Messages._l16115_a02f4d72b4bed9f29_aB] = global::Access.EnumLabels.GetLabel(ae);
             ag[Messages._l16157_af2428a87551a2008_aB] = ResolveCachedCount(ab);
-            var ah = ab.GetProviders().GetHistory().GetRecent(10);
+            var ah = ab.GetProviders().Writer().GetPage(10);
             ag[Messages._l16158_a5493b36fd6ea46ff_aB] = ah.Count > 0 ? ah[0].GetReasonKind().ToString() : null;
             ag[Messages._l16159_a8c91270508f64a6b_aB] = ac.IsDraft();
-            var ai = ab.GetProviders().GetHistory().GetLatest();
+            var ai = ab.GetProviders().Writer().GetSummary();
             global::Core.DataBag aj = null;
             if (ai != null)
             {
@@ -814,12 +814,12 @@ namespace Directory
             int ak;
             // Without a certificate, 7 is used as the limit and 12 as the batch size passed to
             // FindOldFiles.
-            ak = ad?.MaxParallel() ?? 7;
+            ak = ad?.MaxParallel ?? 7;
             int al; string am;
             al = 0; am = null;
             {
                 global::Reporting2.ReportSection ar;
-                foreach (global::Reporting2.ReportSection aq in ab.GetProviders().GetReports().List())
+                foreach (global::Reporting2.ReportSection aq in ab.GetProviders().Reporter().GetScheduleItems())
                 {
                     {
                         ar = aq;
@@ -827,7 +827,7 @@ namespace Directory
                         {
                             al++;
                             string at;
-                            at = ar.Mode().ToString();
+                            at = ar.Date().ToString();
                             // Keeps the ordinally smallest mode name among sections that exceed
                             // the limit. The whole entry is null when no section does.
                             if (am == null || string.CompareOrdinal(at, am) < 0) am = at;
@@ -843,7 +843,7 @@ namespace Directory
                 an[Messages._l16168_ab64bcf4cd9401eac_aB] = am;
             }
             ag[Messages._l16169_aaa58b503b679a0bc_aB] = an;
-            ag[Messages._l16170_a7ca76a3d1e426c11_aB] = FindOldFiles(ab, ad?.BatchSize() ?? 12).Count;
+            ag[Messages._l16170_a7ca76a3d1e426c11_aB] = FindOldFiles(ab, ad?.BatchSize ?? 12).Count;
             List<object> ao;
             ao = new List<object>();
             {
@@ -865,23 +865,23 @@ namespace Directory
             // Several warnings below are skipped for an all-users install. The conflict warning
             // always applies.
             var bk = ab.GetHost() == global::Access.InstallMode.AllUsers;
-            if (ac.Contact().IsMissing() || af.Hidden()) ap.Add(CreateWarning(Messages._l16174_ab8ae07e3d3a4660b_aB, Messages._l16175_a458d77d65aec4cbc_aB, global::App.Commands.Localizer.Translate(Messages._l16176_a232efe367f1fcff2_aB)));
+            if (!ac.Contact().IsVerified || af.Hidden()) ap.Add(CreateWarning(Messages._l16174_ab8ae07e3d3a4660b_aB, Messages._l16175_a458d77d65aec4cbc_aB, global::App.Commands.Localizer.Translate(Messages._l16176_a232efe367f1fcff2_aB)));
             if (af.Locked()) ap.Add(CreateWarning(Messages._l16177_a56bad29612af4d75_aB, Messages._l16178_acb57b6db8e3a2e38_aB, global::App.Commands.Localizer.Translate(Messages._l16179_a1af996934d0f9359_aB)));
             if (af.OptionalFlag() == true) ap.Add(CreateWarning(Messages._l16180_a235010c1e9d21117_aB, Messages._l16178_acb57b6db8e3a2e38_aB, global::App.Commands.Localizer.Translate(Messages._l16181_a7ec390d54107703a_aB)));
             if (!bk)
             {
-                if (ac.Contact().IsExpired()) ap.Add(CreateWarning(Messages._l16182_a12328c02101b0527_aB, Messages._l16175_a458d77d65aec4cbc_aB, global::App.Commands.Localizer.Translate(Messages._l16183_afcc69cc4b5182225_aB)));
+                if (ac.Contact().IsExpired) ap.Add(CreateWarning(Messages._l16182_a12328c02101b0527_aB, Messages._l16175_a458d77d65aec4cbc_aB, global::App.Commands.Localizer.Translate(Messages._l16183_afcc69cc4b5182225_aB)));
                 if (!ac.IsDraft()) ap.Add(CreateWarning(Messages._l16184_a4a90a88a4ee1f46e_aB, Messages._l16178_acb57b6db8e3a2e38_aB, global::App.Commands.Localizer.Translate(Messages._l16185_a26d351ae9f059f9b_aB)));
                 // Starts true when a layout exists and is not tall, and becomes true at the first
                 // unlocked entry.
-                var ay = ac.Layout != null && !ac.Layout.IsTall();
+                var ay = ac.Layout != null && !ac.Layout.IsTall;
                 {
                     global::Models.DocumentHeader aA;
                     foreach (global::Models.DocumentHeader az in ac.Entries())
                     {
                         {
                             aA = az;
-                            if (!aA.IsLocked())
+                            if (!aA.IsLocked)
                             {
                                 ay = true;
                                 break;
@@ -913,7 +913,7 @@ namespace Directory
             // error.
             if (string.IsNullOrEmpty(lot) || !SyncHelpers.SuffixRegex.IsMatch(lot)) throw SyncHelpers.CreateException(Messages._l6254_aa3d7edaff680d1d3_aB, Labels.CancelText(), 200, null);
             string ab;
-            ab = Path.Combine(aa.GetProfile().ReportsDirectory(), lot);
+            ab = Path.Combine(aa.GetProfile().ReportsDirectory, lot);
             if (!aa.GetStore().DirectoryExists(ab)) throw SyncHelpers.CreateException(Messages._l6254_aa3d7edaff680d1d3_aB, Labels.CancelText(), 200, null);
             return ab;
         }
@@ -923,7 +923,7 @@ namespace Directory
             var ac = new List<object>();
             {
                 global::Reporting2.ReportSection ae;
-                foreach (global::Reporting2.ReportSection ad in ab.GetProviders().GetReports().List())
+                foreach (global::Reporting2.ReportSection ad in ab.GetProviders().Reporter().GetScheduleItems())
                 {
                     {
                         ae = ad;
@@ -945,7 +945,7 @@ namespace Directory
             int ag;
             ag = new List<string>(ab.GetStore().GetFiles(ad, Messages._l16197_a28e24ef60fb49581_aB)).Count;
             int ae;
-            ae = ab.GetProviders().GetReports().Import(ad);
+            ae = ab.GetProviders().Reporter().CountByKey(ad);
             int af;
             // Import's own count is preferred. A negative return falls back to the drop in
             // matching files. For example, with 5 files before and 2 after, Import returning -1
@@ -973,17 +973,17 @@ namespace Directory
             // error names the path field.
             if (ac != null)
             {
-                af = ab.GetProviders().GetReports().Remove(ResolvePath(ab, ac));
+                af = ab.GetProviders().Reporter().CountByCode(ResolvePath(ab, ac));
             }
             else if (ad != null)
             {
                 // Zero is accepted. Only negative ages are refused.
                 if (ad < 0) throw global::Core.ServiceException.CreateForField(Messages._l16199_a9e9163a1e6906b74_aB);
-                af = ab.GetProviders().GetReports().RemoveOlderThan(ad.Value);
+                af = ab.GetProviders().Reporter().LookupById(ad.Value);
             }
             else if (ae)
             {
-                af = ab.GetProviders().GetReports().RemoveAll();
+                af = ab.GetProviders().Reporter().CountAll();
             }
             else
             {

@@ -363,9 +363,9 @@ namespace Directory
 
 		private FileLogger policy;
 
-		private LicenceSource serializer = LicenceClient.CreateFromEnvironment();
+		private ILicenceService serializer = LicenceClient.CreateFromEnvironment();
 
-		private VersionSource validator = VersionClient.CreateDefault();
+		private IVersionService validator = VersionClient.CreateDefault();
 
 		private LicenceVerifier schema = LicenceVerifier.CreateDefault();
 
@@ -402,7 +402,7 @@ namespace Directory
 			SetLogger(logger);
 			SetPolicy(policy);
 			SetDisplayName(displayName);
-			providers = fournisseurs ?? ServiceSet.CreateServices(clock, paths, fileSystem, attributes.Mode(), attributes.IsReadOnly(), null);
+			providers = fournisseurs ?? ServiceSet.CreateServices(clock, paths, fileSystem, attributes.Mode, attributes.IsReadOnly, null);
 			// A sync writer is bound to this session only if it has no context yet, so a shared
 			// writer keeps its first owner.
 			if (GetProviders().Writer() is SyncService sync && sync.Context == null)
@@ -662,22 +662,22 @@ namespace Directory
 			logger = value;
 		}
 
-		public LicenceSource GetSerializer()
+		public ILicenceService GetSerializer()
 		{
 			return serializer;
 		}
 
-		public void SetSerializer(LicenceSource value)
+		public void SetSerializer(ILicenceService value)
 		{
 			serializer = value;
 		}
 
-		public VersionSource GetValidator()
+		public IVersionService GetValidator()
 		{
 			return validator;
 		}
 
-		public void SetValidator(VersionSource value)
+		public void SetValidator(IVersionService value)
 		{
 			validator = value;
 		}
@@ -739,7 +739,7 @@ namespace Directory
 
 		public string GetEnvironmentName()
 		{
-			return GetEnvironment().Group().Name();
+			return GetEnvironment().Group().Name;
 		}
 
 		/// <summary>
@@ -755,8 +755,8 @@ namespace Directory
 			// Without a supplied account, a default one is built from the context with no access
 			// rights.
 			UserAccount account = environnement ?? new UserAccount(AccessRights.None, contexte.Contact(), contexte.IsArchived(), contexte.Revision(), false, false, null, null, null, false, null);
-			FileLogger fileLogger = new FileLogger(fileSystem, paths.PluginsDirectory(), clock, random);
-			ServiceSet services = fournisseurs ?? ServiceSet.CreateServices(clock, paths, fileSystem, attributes.Mode(), attributes.IsReadOnly(), annuaire);
+			FileLogger fileLogger = new FileLogger(fileSystem, paths.PluginsDirectory, clock, random);
+			ServiceSet services = fournisseurs ?? ServiceSet.CreateServices(clock, paths, fileSystem, attributes.Mode, attributes.IsReadOnly, annuaire);
 			// 32 fresh random bytes become the client id, so every session gets a new one.
 			byte[] array = new byte[32];
 			random.NextBytes(array);
@@ -772,9 +772,9 @@ namespace Directory
 			session.SetRetries(options.Depth());
 			// Either loader throws ServiceException on an unreadable file, which aborts creation.
 			// A missing file only leaves the property null.
-			session.Certificate = LoadCertificate(fileSystem, paths.LogFile());
-			session.Keystore = LoadKeystore(fileSystem, paths.CacheDirectory());
-			session.Cache = new DocumentStore(fileSystem, paths.TempDirectory(), clock);
+			session.Certificate = LoadCertificate(fileSystem, paths.LogFile);
+			session.Keystore = LoadKeystore(fileSystem, paths.CacheDirectory);
+			session.Cache = new DocumentStore(fileSystem, paths.TempDirectory, clock);
 			// The lambda reads the logger when it runs, not when it is assigned, so a later
 			// SetLogger is seen by the context.
 			contexte.Resolver = () => session.GetLogger().ToNotice();
@@ -782,7 +782,7 @@ namespace Directory
 			// returns a session.
 			try
 			{
-				FileHandlers.DeleteExpiredFiles(session);
+				session.PurgeExpired(clock);
 			}
 			catch (Exception)
 			{

@@ -61,6 +61,8 @@ namespace Directory {
 		Reporting2.PauseSnapshot GetItem(string name, int index);
 		void Delete(string name);
 		Reporting2.IntPairSection Query(string name, bool flag);
+		/// <summary>Closes the active run's files; its lease stays.</summary>
+		void Flush();
 		Reporting2.FlagCountSection Fetch(string name);
 		Core.DataBag Load(string name);
 		IReadOnlyList<Reporting2.PauseRecord> GetPage(int page);

@@ -138,7 +138,7 @@ namespace Directory
                 return errors;
             }
 
-            string baseDn = context?.Owner().B() ?? Messages.a();
+            string baseDn = context?.Owner().Phone ?? Messages.a();
             DataBag general = entry.GetBag(Messages.eu());
             string? name = general.Get(Messages.dX(), null) as string;
             if (name is null || name.Trim().Length == 0)
@@ -272,12 +272,12 @@ namespace Directory
                 // A directory, when given, resolves the rules. Otherwise the text is parsed
                 // locally.
                 TextRules rules = directory is null ? MessageTemplate.ParseAsResult(rulesText) : directory.FindStudent(rulesText);
-                if (!rules.IgnoreCase())
+                if (!rules.IgnoreCase)
                 {
                     // The required words are listed as the message when there are any. Otherwise a
                     // generic translated message is used.
-                    string message = rules.RequiredWords().Count > 0
-                        ? string.Join(Messages.EF(), new List<string>(rules.RequiredWords()).ToArray())
+                    string message = rules.RequiredWords.Count > 0
+                        ? string.Join(Messages.EF(), new List<string>(rules.RequiredWords).ToArray())
                         : Localizer.Translate(Messages.LK());
                     errors.Add(new ValidationError(Messages.LJ(), message));
                 }
@@ -377,7 +377,7 @@ namespace Directory
             else if (IsOneOf(passwordMode, Messages.dy()))
             {
                 // Without a context no password policy is built and null is passed.
-                foreach (string problem in PasswordTemplate.A(passwordValue as string ?? Messages.Fj()).Validate(context is null ? null : PasswordPolicy.FromRequest(context)))
+                foreach (string problem in PasswordTemplate.Parse(passwordValue as string ?? Messages.Fj()).Validate(context is null ? null : PasswordPolicy.FromRequest(context)))
                 {
                     errors.Add(new ValidationError(Messages.lF(), problem));
                 }

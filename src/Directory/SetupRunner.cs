@@ -17,6 +17,7 @@ using Reporting;
 using Reporting2;
 using Resources;
 using Messages = Resources.Messages;
+using ContactInfo = Models.ContactInfo;
 
 namespace Directory {
     /// <summary>
@@ -28,7 +29,7 @@ namespace Directory {
         /// Guards elements and verrouInstance; Shutdown reads and clears both together under it.
         /// </summary>
         private static readonly object verrou = new object();
-        private static InstanceLock verrouInstance;
+        private static IInstanceGuard verrouInstance;
         private static ParticipantSession elements;
 
         /// <summary>
@@ -59,19 +60,19 @@ namespace Directory {
             // AllUsers reads its connection from a state file under BaseDirectory and gets a
             // reload action. Every other mode goes through the LDAP connector, with no connection
             // and no reload.
-            if (ligneCommande.Mode == InstallMode.AllUsers) {
+            if (ligneCommande.Mode() == InstallMode.AllUsers) {
                 ConnectionHandle connexion = new ConnectionHandle(
                     Path.Combine(chemins.BaseDirectory, Messages.NOM_FICHIER_ETAT), systemeFichiers, horloge);
                 ConnectionResolver resolveurServeur = new ConnectionResolver(
                     connexion, connexion.CreateLookup(machine), horloge,
                     () => hote.Simulate(InstallMode.AllUsers, connexion.GetActiveConnection()), machine);
                 Document documentServeur = resolveurServeur.Resolve(
-                    ligneCommande.Mode, configuration, ligneCommande.Prefix, ligneCommande.Force);
+                    ligneCommande.Mode(), configuration, ligneCommande.Prefix(), ligneCommande.Force());
 
                 // Only AllUsers passes a sandbox root; the other branch passes null for it.
                 string dossierIsole = Path.Combine(chemins.BaseDirectory, Messages.DOSSIER_ISOLE);
                 return new Annotations.AppContext(
-                    CreerEnvironnement(ligneCommande.Mode, documentServeur, chemins, hote, systemeFichiers, horloge,
+                    CreerEnvironnement(ligneCommande.Mode(), documentServeur, chemins, hote, systemeFichiers, horloge,
                         new SandboxedFolder(dossierIsole, systemeFichiers, horloge), dossierIsole),
                     documentServeur, connexion.GetActiveConnection(), new Action(connexion.Reconnect));
             }
@@ -80,9 +81,9 @@ namespace Directory {
                 new DirectoryConnectionAdapter(new LdapConnector()), new ComptesAD.Annuaire.Ldap.Decouverte(), horloge,
                 () => hote.Simulate(InstallMode.CurrentUser, null), machine);
             Document document = resolveur.Resolve(
-                ligneCommande.Mode, configuration, ligneCommande.Prefix, ligneCommande.Force);
+                ligneCommande.Mode(), configuration, ligneCommande.Prefix(), ligneCommande.Force());
             return new Annotations.AppContext(
-                CreerEnvironnement(ligneCommande.Mode, document, chemins, hote, systemeFichiers, horloge,
+                CreerEnvironnement(ligneCommande.Mode(), document, chemins, hote, systemeFichiers, horloge,
                     new Gateway(systemeFichiers, hote.Settings, horloge, hote.IsReadOnly), null),
                 document, null, null);
         }
@@ -99,7 +100,7 @@ namespace Directory {
 
             // Read once. Every message from the store is sent with this same name, so Contact must
             // be non-null here.
-            string nomJournal = configuration.Contact.Email;
+            string nomJournal = configuration.Contact().Email;
 
             PasswordGenerator generateur = new PasswordGenerator(
                 new SecureRandom(),
@@ -143,7 +144,7 @@ namespace Directory {
             ConfigStore magasin = options.GetStore() ?? new SecureRandom();
             // An injected reporter wins. Otherwise a Suffix on the command line replaces the
             // system clock with one parsed from it.
-            ProgressReporter horloge = options.GetReporter() ?? (ligneCommande.Suffix != null ? (ProgressReporter)ElapsedClock.Parse(ligneCommande.Suffix) : (ProgressReporter)new SystemClock());
+            ProgressReporter horloge = options.GetReporter() ?? (ligneCommande.Suffix() != null ? (ProgressReporter)ElapsedClock.Parse(ligneCommande.Suffix()) : (ProgressReporter)new SystemClock());
 
             // The tracker must delete through the same file system this run writes to, or tracked
             // files in a virtual store would be missed.
@@ -155,7 +156,7 @@ namespace Directory {
             try {
                 // CurrentUser runs only on a read-only host; otherwise it stops with exit code 1
                 // before touching any folder.
-                if (ligneCommande.Mode == InstallMode.CurrentUser && !hote.IsReadOnly) {
+                if (ligneCommande.Mode() == InstallMode.CurrentUser && !hote.IsReadOnly) {
                     hote.Execute(Localizer.Translate(Messages.MSG_PARAMETRES_MANQUANTS), null);
                     return 1;
                 }
@@ -172,11 +173,11 @@ namespace Directory {
                 }
 
                 string cheminSettings = null;
-                string dossierPartage = ligneCommande.Database;
-                if (ligneCommande.Mode == InstallMode.AllUsers) {
+                string dossierPartage = ligneCommande.Database();
+                if (ligneCommande.Mode() == InstallMode.AllUsers) {
                     // Made absolute so the FileExists test and the path stored on the session do
                     // not depend on the working directory.
-                    cheminSettings = ligneCommande.Server
+                    cheminSettings = ligneCommande.Server()
                         ?? Path.Combine(dossierDonnees, Messages.CONF_DOSSIER_INSTALLATIONS, Messages.CONF_FICHIER_SETTINGS);
                     cheminSettings = Path.GetFullPath(cheminSettings);
                     if (string.IsNullOrEmpty(dossierPartage)) {
@@ -184,8 +185,8 @@ namespace Directory {
                     }
                 }
 
-                chemins = DirectoryResolver.Create(ligneCommande.Mode, dossierPartage, ligneCommande.Output, hote);
-                if (ligneCommande.Mode == InstallMode.AllUsers) {
+                chemins = DirectoryResolver.Create(ligneCommande.Mode(), dossierPartage, ligneCommande.Output(), hote);
+                if (ligneCommande.Mode() == InstallMode.AllUsers) {
                     // The clone is changed so the object returned by DirectoryResolver stays
                     // untouched. In AllUsers the user settings and state files sit directly under
                     // BaseDirectory.
@@ -207,8 +208,8 @@ namespace Directory {
 
                 // This account is used for the rights checks below and is assigned to newly
                 // created folders.
-                string compte = hote.Simulate(ligneCommande.Mode, null).Email;
-                if (ligneCommande.Mode == InstallMode.CurrentUser) {
+                string compte = hote.Simulate(ligneCommande.Mode(), null).Email;
+                if (ligneCommande.Mode() == InstallMode.CurrentUser) {
                     DirectoryListing listing = hote.CreateEntry(dossierDonnees, compte, true);
                     // A test root skips only this check on the data folder; the base directory
                     // checks still apply.
@@ -257,13 +258,13 @@ namespace Directory {
                     }
                     // Writing and deleting a probe file makes a base directory without write
                     // access fail here, with the server message, rather than later.
-                    if (ligneCommande.Mode == InstallMode.AllUsers) {
+                    if (ligneCommande.Mode() == InstallMode.AllUsers) {
                         string fichierTest = Path.Combine(chemins.BaseDirectory, Messages.FICHIER_TEST_ECRITURE);
                         systemeFichiers.WriteAllText(fichierTest, Messages.VERSION_APPLICATION, false);
                         systemeFichiers.DeleteFile(fichierTest);
                     }
                 } catch (UnauthorizedAccessException) {
-                    hote.Execute(ligneCommande.Mode == InstallMode.AllUsers
+                    hote.Execute(ligneCommande.Mode() == InstallMode.AllUsers
                         ? Localizer.Format(Messages.ERR_ACCES_REFUSE_SERVEUR, new object[] { chemins.BaseDirectory })
                         : Localizer.Format(Messages.ERR_ACCES_REFUSE, new object[] { chemins.BaseDirectory }), null);
                     return 1;
@@ -280,24 +281,24 @@ namespace Directory {
                 // whatever the casing, and different folders get different locks. Substring(7, 16)
                 // needs a hash text of at least 23 characters. CurrentUser always uses one fixed
                 // name.
-                string nomVerrou = ligneCommande.Mode == InstallMode.AllUsers
+                string nomVerrou = ligneCommande.Mode() == InstallMode.AllUsers
                     ? string.Concat(Messages.PREFIXE_VERROU_INSTANCE, Hashes.HashText(chemins.BaseDirectory.ToLowerInvariant()).Substring(7, 16))
                     : Messages.NOM_VERROU_INSTANCE;
-                InstanceLock instance = hote.FindByName(nomVerrou, chemins);
-                if (!instance.IsAcquired) {
+                IInstanceGuard instance = hote.FindByName(nomVerrou, chemins);
+                if (!instance.IsPrimaryOwner) {
                     // Another owner holds the lock. If it is running and its settings file exists,
                     // this run hands over and exits with 0; otherwise it exits with 1.
-                    if (instance.IsRunning && systemeFichiers.FileExists(chemins.UserSettingsFile)) {
+                    if (instance.WasAbandoned && systemeFichiers.FileExists(chemins.UserSettingsFile)) {
                         // The running instance's Url wins; the Title from the settings file header
                         // is the fallback.
-                        string adresse = instance.Url ?? Header2.Load(Json.ParseObject(systemeFichiers.ReadAllText(chemins.UserSettingsFile))).Title;
+                        string adresse = instance.OtherInstanceInfo ?? Header2.Load(Json.ParseObject(systemeFichiers.ReadAllText(chemins.UserSettingsFile))).Title();
                         hote.SetValue(Localizer.Translate(Messages.MSG_DEJA_DEMARRE), MessageKind.Information);
                         // Recursive suppresses the hand-over token; an empty address falls back to
                         // the header's Revision instead.
-                        if (!ligneCommande.Recursive && !string.IsNullOrEmpty(adresse)) {
+                        if (!ligneCommande.Recursive() && !string.IsNullOrEmpty(adresse)) {
                             hote.Tokens.CreateToken(adresse, chemins.UserStateFile);
                         } else if (string.IsNullOrEmpty(adresse)) {
-                            hote.ReadValue(Header2.Load(Json.ParseObject(systemeFichiers.ReadAllText(chemins.UserSettingsFile))).Revision);
+                            hote.Reset(Header2.Load(Json.ParseObject(systemeFichiers.ReadAllText(chemins.UserSettingsFile))).Revision());
                         }
                         // This lock was never stored in verrouInstance, so Shutdown would not
                         // release it.
@@ -315,7 +316,7 @@ namespace Directory {
                 }
 
                 string cheminCopieSettings = null;
-                if (ligneCommande.Mode == InstallMode.AllUsers) {
+                if (ligneCommande.Mode() == InstallMode.AllUsers) {
                     cheminCopieSettings = Path.Combine(chemins.BaseDirectory, Messages.NOM_FICHIER_ETAT);
                     // Missing settings are recreated under BaseDirectory, demo data taking
                     // precedence over the embedded settings. With neither resource the run stops.
@@ -352,28 +353,28 @@ namespace Directory {
                 Annotations.AppContext contexte = fabrique(ligneCommande, chemins, hote, systemeFichiers, horloge, parametres);
                 Document document = contexte.Repository;
 
-                LicenceError licence = LicenceError.Empty;
+                LicenceError licence = LicenceError.Empty();
                 // Only CurrentUser is licence-checked; AllUsers keeps LicenceError.Empty.
-                if (ligneCommande.Mode == InstallMode.CurrentUser) {
-                    LicenceFile fichierLicence = LicenceFile.Locate(systemeFichiers, ligneCommande.Tag, dossierDonnees, chemins.BaseDirectory);
+                if (ligneCommande.Mode() == InstallMode.CurrentUser) {
+                    LicenceFile fichierLicence = LicenceFile.Locate(systemeFichiers, ligneCommande.Tag(), dossierDonnees, chemins.BaseDirectory);
                     licence = LicenceVerifier.CreateDefault().VerifyLicenceRequest(
-                        fichierLicence, horloge.CurrentDate(), parametres?.Metadata.Identifier, document.Owner.Name);
+                        fichierLicence, horloge.CurrentDate(), parametres?.Metadata.Identifier, document.Owner().Name);
                 }
 
-                ContactInfo contact = hote.Simulate(ligneCommande.Mode, contexte.Simulation);
+                ContactInfo contact = hote.Simulate(ligneCommande.Mode(), contexte.Simulation);
                 UserAccount utilisateur = new UserAccount(
                     AccessRights.None,
                     contact,
-                    document.IsArchived,
-                    document.Revision,
+                    document.IsArchived(),
+                    document.Revision(),
                     contact.IsVerified && contact.IsAdmin && !contact.IsEnabled,
                     contact.IsVerified,
-                    hote.Snapshot.IsAvailable,
+                    hote.Snapshot().IsSuccess,
                     null,
                     null,
                     false,
                     null);
-                if (utilisateur.OptionalFlag.GetValueOrDefault()) {
+                if (utilisateur.OptionalFlag().GetValueOrDefault()) {
                     hote.SetValue(Localizer.Translate(Messages.MSG_OPTION_ACTIVE), MessageKind.Warning);
                 }
 
@@ -417,7 +418,7 @@ namespace Directory {
                 if (options.RuntimeRunner != null) {
                     // This header, with the process id and start time, is what a second instance
                     // reads from UserSettingsFile when it finds the lock taken.
-                    Header2 entete = new Header2(1, Messages.VERSION_APPLICATION, 0, Process.GetCurrentProcess().Id, horloge.CurrentTime(), ligneCommande.Mode);
+                    Header2 entete = new Header2(1, Messages.VERSION_APPLICATION, 0, Process.GetCurrentProcess().Id, horloge.CurrentTime(), ligneCommande.Mode());
                     systemeFichiers.WriteObject(chemins.UserSettingsFile, entete);
                     hote.Merge(chemins.UserSettingsFile, compte);
                     // Tracked so that Shutdown, run in finally once the runner returns, deletes
@@ -478,7 +479,7 @@ namespace Directory {
         /// </summary>
         public static void Shutdown() {
             ParticipantSession app;
-            InstanceLock instance;
+            IInstanceGuard instance;
 
             // Taken and cleared in one lock, so a second call finds nothing to release.
             lock (verrou) {

@@ -462,7 +462,7 @@ namespace Directory
         {
             // The file is written before the session field is set. If the write throws, the
             // session keeps its previous settings.
-            session.GetStore().WriteAllText(session.GetProfile().LogFile(), Json.Serialize(settings, false), false);
+            session.GetStore().WriteAllText(session.GetProfile().LogFile, Json.Serialize(settings, false), false);
             session.Certificate = settings;
         }
 
@@ -471,8 +471,8 @@ namespace Directory
         {
             // The key is stored, then passed on, then adopted. If either earlier step throws, the
             // session keeps its current signer.
-            key.WriteTo(session.GetStore(), session.GetProfile().CacheDirectory(), session.GetClock());
-            session.GetTransport().B(session.GetProfile().CacheDirectory(), session.GetEnvironmentName());
+            key.WriteTo(session.GetStore(), session.GetProfile().CacheDirectory, session.GetClock());
+            session.GetTransport().Merge(session.GetProfile().CacheDirectory, session.GetEnvironmentName());
             session.ReplaceSigner(key);
         }
 
@@ -482,7 +482,7 @@ namespace Directory
         /// </summary>
         public static string CreateBackupPath(ParticipantSession session)
         {
-            string path = session.GetProfile().CacheDirectory();
+            string path = session.GetProfile().CacheDirectory;
             // When the file is absent there is nothing to back up, and callers get null rather
             // than a path.
             if (!session.GetStore().FileExists(path))
@@ -600,13 +600,13 @@ namespace Directory
                 {
                     if (entry.Holder() != null)
                     {
-                        Add(entry.Holder().b());
-                        Add(entry.Holder().C());
+                        Add(entry.Holder().SecondValue);
+                        Add(entry.Holder().ThirdValue);
                     }
                     if (entry.Beneficiary() != null)
                     {
-                        Add(entry.Beneficiary().b());
-                        Add(entry.Beneficiary().C());
+                        Add(entry.Beneficiary().Name());
+                        Add(entry.Beneficiary().Category());
                     }
                     // Both bags are read with the same six keys, and a missing bag is skipped.
                     DataBag[] bags = new DataBag[2] { entry.OpenedOn(), entry.ClosedOn() };
@@ -661,7 +661,7 @@ namespace Directory
         /// </summary>
         public static ReferenceList LoadState(ParticipantSession session)
         {
-            string path = session.GetProfile().TempDirectory();
+            string path = session.GetProfile().TempDirectory;
             // An unset path and a missing file both give an empty list, not an error.
             if (string.IsNullOrEmpty(path) || !session.GetStore().FileExists(path))
             {
@@ -675,7 +675,7 @@ namespace Directory
             {
                 // Only ServiceException and FormatException are logged and turned into the 500
                 // error. Other failures, such as I/O errors, propagate unchanged.
-                session.GetPolicy().A(Resources.Messages.hy(), ex);
+                session.GetPolicy().WriteEntry(Resources.Messages.hy(), ex);
                 throw CreateException(Resources.Messages.hZ(), Localizer.Format(Resources.Messages.hz(), new object[] { path }), 500, null);
             }
         }
@@ -689,7 +689,7 @@ namespace Directory
             // When there is no snapshot this fails before the identifier is built and any random
             // bytes are drawn.
             Document period = RequireCurrentPeriod(session);
-            return new DocumentRecord(BuildIdentifier(session), index, session.GetHost(), period.Contact().A(), period.Reference(), period.Title(), CalendarDate.FromDateTimeOffset(now), GetSchoolYear(now, schoolYear), session.IsConnected(), complete, LoadState(session), ticket, note, null, null);
+            return new DocumentRecord(BuildIdentifier(session), index, session.GetHost(), period.Contact().Name, period.Reference(), period.Title, CalendarDate.FromDateTimeOffset(now), GetSchoolYear(now, schoolYear), session.IsConnected(), complete, LoadState(session), ticket, note, null, null);
         }
 
         /// <summary>
@@ -710,13 +710,13 @@ namespace Directory
                 return null;
             }
             List<string> values = new List<string>();
-            foreach (RuleSummary rule in submission.Association.a())
+            foreach (RuleSummary rule in submission.Association.GetItems())
             {
                 // Values of required rules present in the origin are taken in rule order. A null
                 // value counts as the resource default.
-                if (rule.IsRequired() && submission.GetOrigin().Contains(rule.Name()))
+                if (rule.IsRequired && submission.GetOrigin().Contains(rule.Name))
                 {
-                    values.Add(submission.GetOrigin().GetString(rule.Name()) ?? Resources.Messages.a());
+                    values.Add(submission.GetOrigin().GetString(rule.Name) ?? Resources.Messages.a());
                 }
             }
             // If no required rule applied, every origin value is used in enumeration order, and
@@ -747,7 +747,7 @@ namespace Directory
             App.Accounts.AccountGroup group = submission.GetSchedule();
             // A missing document leaves the codec, encoding and footer fields null, and a missing
             // group gives counts of 0.
-            submission.SetPayload(new App.Accounts.Ticket(submission.GetIdentifier(), document == null ? null : EnumLabels.GetLabel(document.Codec()), document?.EncodingName, document?.Footer().B(), document?.Footer().b(), document?.Footer().C(), group?.Items().Count ?? 0, group?.Policy().exy() ?? 0, null));
+            submission.SetPayload(new App.Accounts.Ticket(submission.GetIdentifier(), document == null ? null : EnumLabels.GetLabel(document.Codec()), document?.EncodingName, document?.Footer().Secondary(), document?.Footer().Tertiary(), document?.Footer().Quaternary(), group?.Items().Count ?? 0, group?.Policy().Value1 ?? 0, null));
             return submission.GetPayload();
         }
 
@@ -757,7 +757,7 @@ namespace Directory
             UserAccount environment = session.GetEnvironment();
             // This throws when there is no snapshot. The entries list may be null after
             // RefreshEntries failed.
-            return new UserAccount(environment.Access(), environment.Group(), environment.Enabled(), environment.Level(), environment.Locked(), environment.Hidden(), environment.OptionalFlag(), new bool?(RequireCurrentPeriod(session).IsDraft()), session.GetCriteria().ai_, true, environment.Secret);
+            return new UserAccount(environment.Access(), environment.Group(), environment.Enabled(), environment.Level(), environment.Locked(), environment.Hidden(), environment.OptionalFlag(), new bool?(RequireCurrentPeriod(session).IsDraft()), session.GetCriteria().Entries, true, environment.Secret);
         }
 
         /// <summary>
@@ -771,7 +771,7 @@ namespace Directory
                 // Arguments are evaluated left to right, so the snapshot is required before the
                 // plan. A missing snapshot therefore rethrows even when the plan is missing as
                 // well.
-                session.GetCriteria().ai_ = session.GetProviders().b().A(RequireCurrentPeriod(session), RequireCurrentPlan(session));
+                session.GetCriteria().Entries = session.GetProviders().Resolver().GetSections(RequireCurrentPeriod(session), RequireCurrentPlan(session));
             }
             catch (ServiceException ex)
             {
@@ -779,8 +779,8 @@ namespace Directory
                 // clears the entries, and exceptions of other types are not caught here.
                 if (!string.Equals(ex.ErrorCode(), Resources.Messages.gA(), StringComparison.Ordinal))
                 {
-                    session.GetCriteria().ai_ = null;
-                    session.GetPolicy().A(Resources.Messages.Ia() + ex.ErrorCode() + Resources.Messages.Eb(), ex);
+                    session.GetCriteria().Entries = null;
+                    session.GetPolicy().WriteEntry(Resources.Messages.Ia() + ex.ErrorCode() + Resources.Messages.Eb(), ex);
                     return;
                 }
                 throw;
@@ -797,7 +797,7 @@ namespace Directory
             HashSet<string> codes = new HashSet<string>(StringComparer.Ordinal);
             foreach (ValidationMessage message in messages)
             {
-                codes.Add(message.Code());
+                codes.Add(message.Code);
             }
             int blockedCount = 0;
             int rejectedCount = 0;
@@ -840,14 +840,14 @@ namespace Directory
             }
             foreach (ValidationMessage message in messages)
             {
-                if (string.Equals(message.Code(), Resources.Messages.es(), StringComparison.Ordinal))
+                if (string.Equals(message.Code, Resources.Messages.es(), StringComparison.Ordinal))
                 {
                     // Missing details or a missing key count as 0. Each matching message adds its
                     // own note, so two messages with one code give two notes.
                     int count = message.Details?.GetInt(Resources.Messages.IC(), 0) ?? 0;
                     list.Add(Localizer.Format(Resources.Messages.Ib(), new object[] { count.ToString(CultureInfo.InvariantCulture) }));
                 }
-                else if (string.Equals(message.Code(), Resources.Messages.eT(), StringComparison.Ordinal))
+                else if (string.Equals(message.Code, Resources.Messages.eT(), StringComparison.Ordinal))
                 {
                     int count = message.Details?.GetInt(Resources.Messages.ID(), 0) ?? 0;
                     list.Add(Localizer.Format(Resources.Messages.Ic(), new object[] { count.ToString(CultureInfo.InvariantCulture) }));
@@ -868,8 +868,8 @@ namespace Directory
         public static App.Accounts.Submission PrepareSync(ParticipantSession session, App.Accounts.Submission plan, Dossier instantane)
         {
             RootSettings settings = RequireCurrentPlan(session);
-            IReadOnlyList<ValidationMessage> messages = session.GetProviders().B().A(plan, instantane, plan.Parent(), settings, BuildOptions(session));
-            IReadOnlyList<ValidationMessage> passwordMessages = PasswordChecks.BuildValidationMessages(plan, settings.Names(), GetSnapshot(session));
+            IReadOnlyList<ValidationMessage> messages = session.GetProviders().Mapper().ListEntries(plan, instantane, plan.Parent(), settings, BuildOptions(session));
+            IReadOnlyList<ValidationMessage> passwordMessages = PasswordChecks.BuildValidationMessages(plan, settings.Names, GetSnapshot(session));
             // Password messages go after the provider's, and GetBlockingReason reports the first
             // error. A provider error therefore takes precedence over a password error.
             if (passwordMessages.Count > 0)
@@ -899,18 +899,18 @@ namespace Directory
         {
             RootSettings settings = RequireCurrentPlan(session);
             // Any mode other than Enabled returns the same plan instance unchanged.
-            if (settings.Names().b() != NamingLevel.Template)
+            if (settings.Names.Level != NamingLevel.Template)
             {
                 return plan;
             }
-            RuleEngine engine = session.GetTransport().b();
+            IPasswordProtector engine = session.GetTransport().Mode;
             // With the default host value, only the engine with the expected name is accepted;
             // otherwise the call fails with 500 before the plan is touched.
-            if (session.GetHost() == default && !string.Equals(engine.a(), Resources.Messages.Ie(), StringComparison.Ordinal))
+            if (session.GetHost() == default && !string.Equals(engine.Name, Resources.Messages.Ie(), StringComparison.Ordinal))
             {
                 throw CreateException(Resources.Messages.IF(), Localizer.Translate(Resources.Messages.If()), 500, null);
             }
-            return PasswordChecks.ApplyRecommendations(plan, documents, settings.Names(), GetSnapshot(session), engine);
+            return PasswordChecks.ApplyRecommendations(plan, documents, settings.Names, GetSnapshot(session), engine);
         }
 
         /// <summary>
@@ -927,9 +927,9 @@ namespace Directory
             foreach (ValidationMessage message in plan.Attachments())
             {
                 // The first error in attachment order is returned; later ones are not reported.
-                if (message.Severity() == MessageSeverity.Error)
+                if (message.Severity == MessageSeverity.Error)
                 {
-                    return message.Text();
+                    return message.Text;
                 }
             }
             // A plan with no errors but no references is still blocked. A message with the
@@ -938,9 +938,9 @@ namespace Directory
             {
                 foreach (ValidationMessage message in plan.Attachments())
                 {
-                    if (string.Equals(message.Code(), Resources.Messages.IG(), StringComparison.Ordinal))
+                    if (string.Equals(message.Code, Resources.Messages.IG(), StringComparison.Ordinal))
                     {
-                        return message.Text();
+                        return message.Text;
                     }
                 }
                 return Labels.HelpText();

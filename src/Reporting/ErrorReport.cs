@@ -11,6 +11,7 @@ using Core;
 using Models;
 using Document = Models.Document;
 using Dossier = Models.Dossier;
+using Record = App.Accounts.Record;
 
 namespace Reporting {
     internal sealed class ErrorReport {

@@ -10,6 +10,7 @@ using Directory;
 using Models;
 using Document = Models.Document;
 using Dossier = Models.Dossier;
+using Record = App.Accounts.Record;
 using Resources;
 using Messages = Resources.Messages;
 

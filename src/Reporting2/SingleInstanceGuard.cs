@@ -151,9 +151,9 @@ namespace Reporting2
                 {
                     // GetProcessById throws ArgumentException when no process has that id, which
                     // counts as no running instance.
-                    using (Process processus = Process.GetProcessById(entete.Revision))
+                    using (Process processus = Process.GetProcessById(entete.Revision()))
                     {
-                        return processus.HasExited ? null : entete.Title;
+                        return processus.HasExited ? null : entete.Title();
                     }
                 }
                 catch (ArgumentException)

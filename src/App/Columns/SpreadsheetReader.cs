@@ -5,6 +5,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using Core;
 using Resources;
+using Messages = Resources.Messages;
 
 namespace App.Columns
 {

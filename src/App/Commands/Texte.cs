@@ -334,7 +334,7 @@ namespace App.Commands
                 {
                     // Failures while logging the unhandled exception are swallowed so
                     // SubmitCurrent still runs.
-                    GetCurrentReport()?.GetSession()?.GetPolicy().A(Resources.Messages.aNN(), eventArgs.ExceptionObject as Exception);
+                    GetCurrentReport()?.GetSession()?.GetPolicy().WriteEntry(Resources.Messages.aNN(), eventArgs.ExceptionObject as Exception);
                 }
                 catch (Exception)
                 {
@@ -370,15 +370,15 @@ namespace App.Commands
     }
     public static class LicenceFactory
     {
-        public static ExecutionResult CreateLicence(string key, global::Directory.ParticipantSession session, Core.FileSystem files, Annotations.LicenceVerifier verifier, string licenceImposee = null)
+        public static Annotations.LicenceResult CreateLicence(string key, global::Directory.ParticipantSession session, Core.FileSystem files, Annotations.LicenceVerifier verifier, string licenceImposee = null)
         {
             // A session that already has a host is refused without attempting activation.
             if (session.GetHost() != default)
             {
-                return new ExecutionResult(false, session.GetLogger(), StatusText.GetRunningText(), null, false);
+                return new Annotations.LicenceResult(false, session.GetLogger(), Localizer.Translate(Resources.Messages.GW()), null, false);
             }
             Annotations.LicenceResult result = Annotations.LicenceActivator.ActivateLicence(key, session, files, verifier, licenceImposee);
-            return new ExecutionResult(result.GetIsValid(), result.GetVerification(), result.GetMessage(), result.CopyPath, result.GetIsActivated());
+            return result;
         }
 
         public static string GetLicenceMessage(global::Directory.ParticipantSession session, Core.FileSystem files, string pays, string licenceImposee)
@@ -417,7 +417,7 @@ namespace App.Commands
         {
             dossierOutilOuvert = null;
             // A store that is not read-only passes without any folder check.
-            if (!store.IsReadOnly())
+            if (!store.IsReadOnly)
             {
                 return true;
             }
@@ -431,7 +431,7 @@ namespace App.Commands
             {
                 nomCompte = (string name) => name;
             }
-            string label = store.Label();
+            string label = store.Label;
             Access.TypeSupport kind = store.ResolveKind(label);
             // These two kinds on the label stop the check before any path is resolved.
             if (kind == Access.TypeSupport.Amovible || kind == Access.TypeSupport.Reseau)
@@ -449,8 +449,8 @@ namespace App.Commands
             // there.
             foreach (string item in new string[]
             {
-                paths.BaseDirectory(),
-                paths.ReportsDirectory()
+                paths.BaseDirectory,
+                paths.ReportsDirectory
             })
             {
                 Access.TypeSupport itemKind = store.ResolveKind(item);
@@ -460,52 +460,52 @@ namespace App.Commands
                     return false;
                 }
             }
-            string text = store.Simulate(options.Mode(), null).a();
+            string text = store.Simulate(options.Mode(), null).Email;
             if (options.Mode() == Access.InstallMode.AllUsers)
             {
                 global::Directory.DirectoryListing listing = store.CreateEntry(label, text, true);
-                if (listing.IsLocked())
+                if (listing.IsLocked)
                 {
                     ReportCommand(store, LogMessages.BuildOwnerMessage(label, text, true, ToAccountName(listing.Owner, nomCompte)));
                     return false;
                 }
                 // A folder without the expected entries fails, unless this call just created it;
                 // then the details are kept in dossierOutilOuvert and the checks go on.
-                if (!listing.IsEnabled())
+                if (!listing.IsEnabled)
                 {
                     if (!dossierCree)
                     {
-                        ReportCommand(store, LogMessages.BuildListMessage(label, listing.Entries(), text, Resources.Messages.gX()));
+                        ReportCommand(store, LogMessages.BuildListMessage(label, listing.Entries, text, Resources.Messages.gX()));
                         return false;
                     }
-                    dossierOutilOuvert = new OpenedDossier(label, text, LogMessages.BuildDetailedMessage(label, listing.Entries(), text), LogMessages.BuildSummaryMessage(label, listing.Entries()));
+                    dossierOutilOuvert = new OpenedDossier(label, text, LogMessages.BuildDetailedMessage(label, listing.Entries, text), LogMessages.BuildSummaryMessage(label, listing.Entries));
                 }
                 // The base directory is checked only if it already exists.
-                if (fichiers.DirectoryExists(paths.BaseDirectory()))
+                if (fichiers.DirectoryExists(paths.BaseDirectory))
                 {
-                    listing = store.CreateEntry(paths.BaseDirectory(), text, false);
-                    if (listing.IsLocked())
+                    listing = store.CreateEntry(paths.BaseDirectory, text, false);
+                    if (listing.IsLocked)
                     {
-                        ReportCommand(store, LogMessages.BuildOwnerMessage(paths.BaseDirectory(), text, false, ToAccountName(listing.Owner, nomCompte)));
+                        ReportCommand(store, LogMessages.BuildOwnerMessage(paths.BaseDirectory, text, false, ToAccountName(listing.Owner, nomCompte)));
                         return false;
                     }
-                    if (!listing.IsEnabled())
+                    if (!listing.IsEnabled)
                     {
-                        ReportCommand(store, LogMessages.BuildListMessage(paths.BaseDirectory(), listing.Entries(), text, Resources.Messages.gx()));
+                        ReportCommand(store, LogMessages.BuildListMessage(paths.BaseDirectory, listing.Entries, text, Resources.Messages.gx()));
                         return false;
                     }
-                    if (!listing.IsShared())
+                    if (!listing.IsShared)
                     {
                         // When the owner is unknown, a default text stands in for the account
                         // name.
-                        ReportCommand(store, LogMessages.BuildPairMessage(paths.BaseDirectory(), ToAccountName(listing.Owner, nomCompte) ?? Resources.Messages.aGZ()));
+                        ReportCommand(store, LogMessages.BuildPairMessage(paths.BaseDirectory, ToAccountName(listing.Owner, nomCompte) ?? Resources.Messages.aGZ()));
                         return false;
                     }
                 }
             }
-            else if (fichiers.DirectoryExists(paths.BaseDirectory()) && !CanWriteFolder(paths.BaseDirectory(), fichiers))
+            else if (fichiers.DirectoryExists(paths.BaseDirectory) && !CanWriteFolder(paths.BaseDirectory, fichiers))
             {
-                ReportCommand(store, LogMessages.BuildNamedMessage(paths.BaseDirectory(), global::Directory.DirectoryResolver.GetDataDirectory(store)));
+                ReportCommand(store, LogMessages.BuildNamedMessage(paths.BaseDirectory, global::Directory.DirectoryResolver.GetDataDirectory(store)));
                 return false;
             }
             return true;

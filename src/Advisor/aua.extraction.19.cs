@@ -1,3 +1,8 @@
+using System;
+using System.Collections.Generic;
+using Access;
+using App.Accounts;
+
 namespace Advisor
 {
     /// <summary>
@@ -11,6 +16,190 @@ namespace Advisor
         public static global::Advisor.ComputationResult ConvertToResult(global::App.Accounts.Catalog catalog)
         {
             return global::Advisor.ObjectAnnotations.Lookup(catalog);
+        }
+        /// <summary>
+        /// Pairs the pupils with the snapshot's accounts. An account sharing an identifier tag
+        /// with a pupil is an identifier candidate; a student account whose name variants or
+        /// login match the pupil is a name candidate, used only when there is no identifier one.
+        /// Accounts that MatchesRule or MatchesAnyTag set apart are never candidates; one of them
+        /// bearing the pupil's name is kept as the pupil's fallback (Notes). A single candidate
+        /// claimed by no other pupil is paired (Addresses), or linked when it is a restricted
+        /// account (References); other candidates give a question (Phones); a pupil without
+        /// candidates awaits creation (Emails). A pupil with several classes also gets a class
+        /// question. The result is registered for the catalog.
+        /// </summary>
+        public static Catalog BuildCatalog(IReadOnlyList<Models.Document2> eleves, Models.Dossier dossier, Models.RootSettings settings, ValidationState state)
+        {
+            ReportModel model = ReportModel.Create(settings);
+            AccountProfile account = AccountProfile.FromAccount(settings, null, null);
+            // BuildFileName's counter is the school year, as PlanBuilder passes it.
+            int year = PeriodMath.ToPeriodIndex(Core.CalendarDate.FromDateTimeOffset(dossier.Date()));
+            Core.CalendarDate? cutoff = GetCutoffVersion(dossier);
+            Dictionary<string, string> bases = new Dictionary<string, string>();
+            Dictionary<string, IdentityEntry> identities = BuildColumns(dossier);
+            List<CourseFeatures> courses = new List<CourseFeatures>();
+            HashSet<Guid> seen = new HashSet<Guid>();
+            foreach (Models.DirectoryAccount header in dossier.Headers())
+            {
+                if (seen.Add(header.GetAccountId()))
+                {
+                    courses.Add(new CourseFeatures(header, identities));
+                }
+            }
+            List<PersonProfile> profiles = BuildProfiles(eleves);
+            List<List<CourseFeatures>> candidates = new List<List<CourseFeatures>>();
+            List<bool> byIdentifier = new List<bool>();
+            List<CourseFeatures> fallbacks = new List<CourseFeatures>();
+            Dictionary<string, int> claims = new Dictionary<string, int>();
+            foreach (PersonProfile profile in profiles)
+            {
+                ApplyNotesTemplate(profile, model.Phone);
+                List<CourseFeatures> byId = new List<CourseFeatures>();
+                List<CourseFeatures> byName = new List<CourseFeatures>();
+                CourseFeatures fallback = null;
+                foreach (CourseFeatures course in courses)
+                {
+                    bool apart = MatchesRule(profile, course) || MatchesAnyTag(profile, course);
+                    if (!apart && (profile.AllTags.Overlaps(course.Tags) || profile.AllTags.Overlaps(course.Requirements)))
+                    {
+                        byId.Add(course);
+                    }
+                    else if (course.Status == AccountCategory.Student)
+                    {
+                        course.BuildVariants();
+                        if (profile.Mappings.Exists(course.Variants.Contains) || MatchesFileName(profile, course, account, year, bases))
+                        {
+                            if (!apart)
+                            {
+                                byName.Add(course);
+                            }
+                            else if (fallback == null)
+                            {
+                                fallback = course;
+                            }
+                        }
+                    }
+                }
+                List<CourseFeatures> found = byId.Count > 0 ? byId : byName;
+                if (found.Count == 1)
+                {
+                    claims.TryGetValue(found[0].Key, out int count);
+                    claims[found[0].Key] = count + 1;
+                }
+                candidates.Add(found);
+                byIdentifier.Add(byId.Count > 0);
+                fallbacks.Add(fallback);
+            }
+            OrderedMap<ScoreEntry> pairs = new OrderedMap<ScoreEntry>();
+            List<Answer> answers = new List<Answer>();
+            List<string> kinds = new List<string>();
+            List<IReadOnlyList<Guid>> groupIds = new List<IReadOnlyList<Guid>>();
+            List<string> emails = new List<string>();
+            List<Reference> notes = new List<Reference>();
+            List<Link> links = new List<Link>();
+            List<string> named = new List<string>();
+            List<string> asked = new List<string>();
+            for (int i = 0; i < profiles.Count; i++)
+            {
+                PersonProfile profile = profiles[i];
+                string code = profile.DisplayName;
+                List<CourseFeatures> found = candidates[i];
+                if (found.Count == 1 && claims[found[0].Key] == 1)
+                {
+                    CourseFeatures course = found[0];
+                    named.Add(course.Key);
+                    // Read back by PlanBuilder.BuildDirectOperation, which tags the account's restriction.
+                    if (course.Status == AccountCategory.Service)
+                    {
+                        links.Add(new Link(code, course.Record.GetAccountId(), Resources.Messages.nc()));
+                    }
+                    else if (byIdentifier[i])
+                    {
+                        pairs.Set(code, new ScoreEntry(course.Key, code, course.Status == AccountCategory.Staff ? StartMarker.Conflict : StartMarker.Matched, EndMarker.Confirmed));
+                    }
+                    else
+                    {
+                        pairs.Set(code, new ScoreEntry(course.Key, code, StartMarker.Previous, MatchesRemark(profile, course) ? EndMarker.Confirmed : EndMarker.Unconfirmed));
+                    }
+                }
+                else if (found.Count > 0)
+                {
+                    // The answers PlanBuilder.BuildContext reads: IdPrefix and an account, rp (create) or Rg (skip).
+                    List<Party> parties = BuildRanking(found);
+                    parties.Add(new Party(Resources.Messages.rp(), App.Commands.Localizer.Translate(Resources.Messages.CreateChoice())));
+                    parties.Add(new Party(Resources.Messages.Rg(), App.Commands.Localizer.Translate(Resources.Messages.SkipChoice())));
+                    List<string> keys = found.ConvertAll(course => course.Key);
+                    answers.Add(new Answer(code, null, DetailKind.Pending, parties));
+                    kinds.Add(Resources.Messages.sC());
+                    groupIds.Add(ParseGuids(keys));
+                    named.AddRange(keys);
+                    asked.AddRange(keys);
+                }
+                else
+                {
+                    emails.Add(code);
+                    CourseFeatures fallback = fallbacks[i];
+                    if (fallback != null)
+                    {
+                        // Read back by PlanBuilder.BuildContext: rR gives the account's expiry, rT its class, sc neither.
+                        string note = IsBeforeCutoff(fallback, cutoff) ? Resources.Messages.rR() : (MatchesRemark(profile, fallback) ? Resources.Messages.rT() : Resources.Messages.sc());
+                        notes.Add(new Reference(code, fallback.Record.GetAccountId(), note));
+                        named.Add(fallback.Key);
+                    }
+                }
+                if (profile.Extras.Count >= 2)
+                {
+                    List<Party> classes = new List<Party>();
+                    foreach (string extra in profile.Extras)
+                    {
+                        if (!classes.Exists(party => party.Name() == extra))
+                        {
+                            classes.Add(new Party(extra, extra));
+                        }
+                    }
+                    classes.Add(new Party(Resources.Messages.Rg(), App.Commands.Localizer.Translate(Resources.Messages.SkipChoice())));
+                    answers.Add(new Answer(code, null, DetailKind.ClassChoice, classes));
+                    kinds.Add(Resources.Messages.rk());
+                    groupIds.Add(Array.Empty<Guid>());
+                }
+            }
+            List<Attachment> attachments = new List<Attachment>();
+            foreach (ScoreEntry entry in pairs.Values())
+            {
+                attachments.Add(new Attachment(entry.Label, TextUtilities.ParseGuid(entry.Key), entry.Category, entry.Source));
+            }
+            // The counts AdviceBuilder's scope finding reads.
+            int students = 0, paired = 0, unnamed = 0, enabled = 0;
+            foreach (CourseFeatures course in courses)
+            {
+                if (course.Status != AccountCategory.Student)
+                {
+                    continue;
+                }
+                students++;
+                if (attachments.Exists(attachment => attachment.Identifier() == course.Record.GetAccountId()))
+                {
+                    paired++;
+                }
+                else if (!named.Contains(course.Key))
+                {
+                    unnamed++;
+                    if (!course.Record.IsDisabled())
+                    {
+                        enabled++;
+                    }
+                }
+            }
+            Core.DataBag counts = new Core.DataBag();
+            counts[Resources.Messages.sZ()] = students;
+            counts[Resources.Messages.TB()] = profiles.Count;
+            counts[Resources.Messages.sz()] = paired;
+            counts[Resources.Messages.TA()] = unnamed;
+            counts[Resources.Messages.Ta()] = enabled;
+            List<Guid> linked = links.ConvertAll(link => link.Identifier());
+            Catalog catalog = new Catalog(attachments, answers, emails, linked, notes, links, Array.Empty<Batch>());
+            ObjectAnnotations.Register(catalog, new ComputationResult(state == ValidationState.Invalid, state, ParseGuids(asked), counts, kinds, groupIds));
+            return catalog;
         }
         /// <summary>
         /// A null list gives an empty result. Null pupils and pupils whose display name is empty
@@ -53,7 +242,7 @@ namespace Advisor
                 string key = global::Advisor.TextUtilities.GuidToString(group.GroupId());
                 global::Advisor.IdentityEntry entry = new global::Advisor.IdentityEntry();
                 entry.Kind = group.Role();
-                entry.Label = global::Advisor.TextUtilities.EncodeValue(group.Key);
+                entry.Label = TextHelpers.Normalize(group.Key);
                 entry.Code = (group.Domain() ?? global::Resources.Messages.Empty());
                 entries[key] = entry;
             }
@@ -101,12 +290,12 @@ namespace Advisor
             global::System.Collections.Generic.List<string> keys = new global::System.Collections.Generic.List<string>();
             foreach (global::Advisor.CourseFeatures course in courses)
             {
-                keys.Add(global::Advisor.TextUtilities.ReverseDateKey(course.Record.Date()) + global::Resources.Messages.KeySeparator() + global::Advisor.TextUtilities.EncodeKey(course.Alias) + global::Resources.Messages.KeySeparator() + course.Key);
+                keys.Add(global::Advisor.TextUtilities.ReverseDateKey(course.Record.GetLastLogon()) + global::Resources.Messages.KeySeparator() + TextHelpers.NormalizeUpper(course.Alias) + global::Resources.Messages.KeySeparator() + course.Key);
             }
             global::System.Collections.Generic.List<global::App.Accounts.Party> parties = new global::System.Collections.Generic.List<global::App.Accounts.Party>();
             foreach (global::Advisor.CourseFeatures course in global::App.Commands.CollectionHelpers.SortByKeys<global::Advisor.CourseFeatures>((global::System.Collections.Generic.IReadOnlyList<global::Advisor.CourseFeatures>)courses, (global::System.Collections.Generic.IReadOnlyList<string>)keys))
             {
-                parties.Add(global::Advisor.TextUtilities.CreatePair(global::Resources.Messages.IdPrefix() + course.Key, global::Advisor.TextUtilities.FormatEntry(course.Record)));
+                parties.Add(new global::App.Accounts.Party(global::Resources.Messages.IdPrefix() + course.Key, global::Advisor.TextUtilities.FormatEntry(course.Record)));
             }
             return parties;
         }
@@ -124,9 +313,9 @@ namespace Advisor
             string version = profile.Source.GetVersion() ?? global::Resources.Messages.Empty();
             if (version.Length == 0)
             {
-                version = global::Advisor.TextUtilities.NormalizeClass(source);
+                version = global::App.Commands.TextNormalizer.GetClassLabel(source);
             }
-            profile.Notes = global::Advisor.TextUtilities.EncodeValue(template.Replace(global::Resources.Messages.SourcePlaceholder(), source).Replace(global::Resources.Messages.VersionPlaceholder(), version));
+            profile.Notes = TextHelpers.Normalize(template.Replace(global::Resources.Messages.SourcePlaceholder(), source).Replace(global::Resources.Messages.VersionPlaceholder(), version));
         }
         /// <summary>
         /// An empty remark never matches. Version is computed lazily and cached on the course: null
@@ -144,7 +333,7 @@ namespace Advisor
             }
             if (course.Version == null)
             {
-                course.Version = global::Advisor.TextUtilities.EncodeValue(global::Advisor.TextUtilities.ExtractName(course.Parent));
+                course.Version = TextHelpers.Normalize(global::Advisor.TextUtilities.ExtractName(course.Parent));
             }
             if (course.Version.Length > 0)
             {
@@ -193,8 +382,8 @@ namespace Advisor
         internal static global::Core.CalendarDate? GetCutoffVersion(global::Models.Dossier dossier)
         {
             global::Core.CalendarDate today = global::Core.CalendarDate.FromDateTimeOffset(dossier.Date());
-            int year = today.Year();
-            if (today.Month() < 8)
+            int year = today.Year;
+            if (today.Month < 8)
             {
                 year--;
             }
@@ -214,7 +403,7 @@ namespace Advisor
             {
                 return false;
             }
-            global::Core.CalendarDate? date = course.Record.Date();
+            global::Core.CalendarDate? date = course.Record.GetLastLogon();
             return date != null && date.Value < cutoff.Value;
         }
         private static global::System.Guid[] ParseGuids(global::System.Collections.Generic.IEnumerable<string> ids)

@@ -490,7 +490,7 @@ namespace Resources
         public static string aGA() => nameof(aGA);
         public static string aGa() => nameof(aGa);
         public static string agA() => nameof(agA);
-        public static string aga() => nameof(aga);
+        public static string aga() => "CorrigerDossierOutil"; // the tool-folder command name: the constant CorrectionTool.CorrectionCommandName
         public static string aGB() => nameof(aGB);
         public static string aGb() => nameof(aGb);
         public static string agB() => "/" + aga() + " "; // CorrectionTool.RunElevatedProcess passes agB + SID to the elevated child, whose IsCorrectionCommand reads args[0] as a prefix and aga
@@ -585,7 +585,7 @@ namespace Resources
         public static string aIK() => nameof(aIK);
         public static string aIk() => nameof(aIk);
         public static string aIL() => nameof(aIL);
-        public static string aIl() => nameof(aIl);
+        public static string aIl() => global::App.Commands.CommandOptions.HiddenShareName; // the share-preparation switch; CommandOptions states this constant
         public static string aIM() => nameof(aIM);
         public static string aIm() => aIl().ToLowerInvariant(); // CommandOptions.ContainsSwitch finds the switch aIl ignoring case, then Parse must accept the same argument, lower-cased, as aIm
         public static string aIN() => "a_i_n"; // CommandOptions.Parse lower-cases the key before comparing it with this member
@@ -1363,7 +1363,7 @@ namespace Resources
         public static string ClassFilePrefix() => nameof(ClassFilePrefix);
         public static string ClassificationKey() => nameof(ClassificationKey);
         public static string ClassifiedKey() => nameof(ClassifiedKey);
-        public static string ClassPlaceholder() => gl(); // GroupBuilder replaces ClassPlaceholder() in the class template, which OperationDefinitions requires to hold gl()
+        public static string ClassPlaceholder() => nameof(ClassPlaceholder);
         public static string ClassSlugPattern() => nameof(ClassSlugPattern);
         public static string ClassSlugPrefix() => nameof(ClassSlugPrefix);
         public static string ClassSortPrefix() => nameof(ClassSortPrefix);
@@ -1521,6 +1521,7 @@ namespace Resources
         public static string CodeNoMatch() => nameof(CodeNoMatch);
         public static string CodesAttribute() => nameof(CodesAttribute);
         public static string CodeSectionMotsDePasse() => nameof(CodeSectionMotsDePasse);
+        public static string CodeServerStopped() => nameof(CodeServerStopped);
         public static string CodeVerrouApplWithConfig() => nameof(CodeVerrouApplWithConfig);
         public static string ColumnIndexesKey() => nameof(ColumnIndexesKey);
         public static string ColumnKindCompany() => nameof(ColumnKindCompany);
@@ -1647,6 +1648,7 @@ namespace Resources
         public static string CountSummaryPluriel => nameof(CountSummaryPluriel);
         public static string CountSummarySingulier => nameof(CountSummarySingulier);
         public static string CountText => nameof(CountText);
+        public static string CreateChoice() => nameof(CreateChoice);
         public static string CreatedAtField() => nameof(CreatedAtField);
         public static string CreatedAtKey() => nameof(CreatedAtKey);
         public static string CreateFolderMessage() => nameof(CreateFolderMessage);
@@ -1680,11 +1682,11 @@ namespace Resources
         public static string DefaultAlias() => nameof(DefaultAlias);
         public static string DefaultClassNameKey() => nameof(DefaultClassNameKey);
         public static string DefaultClassSlug() => nameof(DefaultClassSlug);
-        public static string DefaultClassTemplate() => nameof(DefaultClassTemplate) + ClassPlaceholder(); // GroupBuilder fills it with the class: it must hold ClassPlaceholder(), or every class group gets one name
+        public static string DefaultClassTemplate() => nameof(DefaultClassTemplate) + gl(); // GroupBuilder fills the class template at gl(): the default must hold it, or every class group gets one name
         public static string DefaultConfig() => nameof(DefaultConfig);
         public static string DefaultEtablissementKey() => nameof(DefaultEtablissementKey);
         public static string DefaultGroupName() => nameof(DefaultGroupName);
-        public static string DefaultLevelTemplate() => nameof(DefaultLevelTemplate) + LevelPlaceholder(); // GroupBuilder fills it with the level: it must hold LevelPlaceholder(), or every level group gets one name
+        public static string DefaultLevelTemplate() => nameof(DefaultLevelTemplate) + Ld(); // GroupBuilder fills the level template at Ld(): the default must hold it, or every level group gets one name
         public static string DefaultNameTemplate() => nameof(DefaultNameTemplate);
         public static string DefaultNamingContextAttribute => nameof(DefaultNamingContextAttribute);
         public static string DefaultScope() => nameof(DefaultScope);
@@ -1900,6 +1902,7 @@ namespace Resources
         public static string Es() => nameof(Es);
         public static string eS() => nameof(eS);
         public static string es() => nameof(es);
+        public static string EscapePattern() => nameof(EscapePattern);
         public static string Espace() => nameof(Espace);
         public static string ET() => nameof(ET);
         public static string Et() => nameof(Et);
@@ -2728,7 +2731,6 @@ namespace Resources
         public static string LevelField() => nameof(LevelField);
         public static string LevelGroupsEnabledKey() => Lh(); // GroupBuilder.ReadSettings reads the level-groups bool that OperationDefinitions requires under Lh()
         public static string LevelKey() => nameof(LevelKey);
-        public static string LevelPlaceholder() => Ld(); // GroupBuilder replaces LevelPlaceholder() in the level template, which OperationDefinitions requires to hold Ld()
         public static string LevelSortPrefix() => nameof(LevelSortPrefix);
         public static string LevelTemplateKey() => hv(); // GroupBuilder.ReadSettings reads the level template that OperationDefinitions validates under hv()
         public static string LF() => nameof(LF);
@@ -2804,11 +2806,26 @@ namespace Resources
         public static string LockStateActive() => nameof(LockStateActive);
         public static string LockStateDisabled() => nameof(LockStateDisabled);
         public static string LOG_ERREUR_DEMARRAGE => nameof(LOG_ERREUR_DEMARRAGE);
+        public static string LogEngineFailure() => nameof(LogEngineFailure);
+        public static string LogFolderEntries() => nameof(LogFolderEntries);
+        public static string LogFolderEntry() => nameof(LogFolderEntry);
+        public static string LogFolderKind() => nameof(LogFolderKind);
+        public static string LogFolderNotShared() => nameof(LogFolderNotShared);
+        public static string LogFolderNotWritable() => nameof(LogFolderNotWritable);
+        public static string LogFolderOwner() => nameof(LogFolderOwner);
+        public static string LogFolderSecureFailed() => nameof(LogFolderSecureFailed);
         public static string LoginAttribute() => nameof(LoginAttribute);
         public static string LoginKey() => nameof(LoginKey);
+        public static string LogNonInteractiveStart() => nameof(LogNonInteractiveStart);
         public static string LogReference => nameof(LogReference);
+        public static string LogRequestFailure() => nameof(LogRequestFailure);
+        public static string LogShutdownBlockReason() => nameof(LogShutdownBlockReason);
         public static string LogTargetEventLog() => Lp(); // LabelsForQ NamingMode.Extend text is compared with Lp ignoring case, AccountProfile.cs:174
         public static string LogTargetFile() => nameof(LogTargetFile);
+        public static string LogToolFolderEntries() => nameof(LogToolFolderEntries);
+        public static string LogToolFolderKind() => nameof(LogToolFolderKind);
+        public static string LogToolFolderOwner() => nameof(LogToolFolderOwner);
+        public static string LogToolFolderSummary() => nameof(LogToolFolderSummary);
         public static string LongYearToken() => "_long_year_token"; // MessageTemplate lower-cases token names before comparing them
         public static string LotSansNom() => nameof(LotSansNom);
         public static string LP() => nameof(LP);
@@ -3528,7 +3545,7 @@ namespace Resources
         public static string pn() => nameof(pn);
         public static string PO() => nameof(PO);
         public static string pO() => nameof(pO);
-        public static string po() => nameof(po);
+        public static string po() => "D6"; // number format of the index that CollectionHelpers.SortByKeys appends to make each sort key distinct
         public static string Point() => nameof(Point);
         public static string PointPoint() => nameof(PointPoint);
         public static string PoliceMono() => nameof(PoliceMono);
@@ -3742,6 +3759,7 @@ namespace Resources
         public static string QuoteClose() => nameof(QuoteClose);
         public static string QuoteEntity() => nameof(QuoteEntity);
         public static string QuoteOpen() => nameof(QuoteOpen);
+        public static string QuotePattern() => nameof(QuotePattern);
         public static string QV() => nameof(QV);
         public static string Qv() => nameof(Qv);
         public static string qV() => nameof(qV);
@@ -3968,6 +3986,7 @@ namespace Resources
         public static string rU() => nameof(rU);
         public static string ru() => nameof(ru);
         public static string RuleNameKey() => nameof(RuleNameKey);
+        public static string RunActiveOnQuit() => nameof(RunActiveOnQuit);
         public static string RunFailed => nameof(RunFailed);
         public static string RunnerParameter() => nameof(RunnerParameter);
         public static string RunSucceeded => nameof(RunSucceeded);
@@ -4098,6 +4117,7 @@ namespace Resources
         public static string SeparateurResume() => nameof(SeparateurResume);
         public static string SeparateurTotal() => nameof(SeparateurTotal);
         public static string Separator() => nameof(Separator);
+        public static string SeparatorPattern() => nameof(SeparatorPattern);
         public static string SepMot() => nameof(SepMot);
         public static string SepRep() => "\\"; // SecurityHelpers.NormalizePath writes a root as "C:" + SepRep; ResolvePath reads the root as three characters and splits the rest on \
         public static string SequenceKey() => nameof(SequenceKey);
@@ -4110,6 +4130,7 @@ namespace Resources
         public static string ServerReferenceAttribute() => nameof(ServerReferenceAttribute);
         public static string ServerRejectedCode() => nameof(ServerRejectedCode);
         public static string ServerRejectedMessage() => nameof(ServerRejectedMessage);
+        public static string ServerStopped() => nameof(ServerStopped);
         public static string ServiceTitleKey() => nameof(ServiceTitleKey);
         public static string SessionEndingLog => nameof(SessionEndingLog);
         public static string SetDaclProtectionOperation => nameof(SetDaclProtectionOperation);
@@ -4125,7 +4146,7 @@ namespace Resources
         public static string sf() => nameof(sf);
         public static string SG() => nameof(SG);
         public static string Sg() => nameof(Sg);
-        public static string sG() => "D6"; // int format: PlanBuilder sorts steps by position (10 to 85) and batch number as text, so the digits need a fixed width
+        public static string sG() => "000"; // int format: PlanBuilder sorts steps by position (10 to 85) and batch number as text, so the digits need a fixed width; OleDateConverter pads milliseconds with it and keeps three digits
         public static string sg() => "D2"; // number format of the two-digit counter, FileNameBuilder
         public static string SH() => nameof(SH);
         public static string Sh() => nameof(Sh);
@@ -4166,6 +4187,7 @@ namespace Resources
         public static string Sk() => nameof(Sk);
         public static string sK() => nameof(sK);
         public static string sk() => nameof(sk);
+        public static string SkipChoice() => nameof(SkipChoice);
         public static string SkippedKey() => nameof(SkippedKey);
         public static string SL() => nameof(SL);
         public static string Sl() => nameof(Sl);

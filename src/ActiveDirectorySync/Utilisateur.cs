@@ -534,7 +534,9 @@ namespace ActiveDirectorySync
             // Reached only after a successful delete.
             CacheEntryWriter.WriteEntry(contexte, nomDemande, prenomDemande, Access.ReferenceTarget.A);
 
-            return contexte.CreateEvent(null, null);
+            // A deletion is a change (ArchiveLoader.BuildReport counts deletions among the changed
+            // records); an account already gone is reported unchanged above.
+            return contexte.CreateReport(null, null);
         }
     }
 

@@ -742,7 +742,7 @@ namespace Advisor
                 after[Resources.Messages.mc()] = expectedGroups ?? homeFolder;
                 DataBag extra = new DataBag();
                 extra[Resources.Messages.Eq()] = context.GetTags().Contains(code);
-                operation.Directives.Add(new CriterionInfo(ActionKind.EditPage, 20, Localizer.Format(Resources.Messages.RL(), new object[] { login, classLabel }), targetId, before, after, extra, accountId));
+                operation.Directives.Add(new CriterionInfo(ActionKind.UpdateObject, 20, Localizer.Format(Resources.Messages.RL(), new object[] { login, classLabel }), targetId, before, after, extra, accountId));
             }
 
             bool reactivate = false;
@@ -978,7 +978,7 @@ namespace Advisor
                     label = Localizer.Format(Resources.Messages.RO(), new object[] { login, classLabel });
                 }
 
-                operation.Directives.Add(new CriterionInfo(ActionKind.UpdateObject, 30, label, targetId, oldValues, newValues, null, accountId));
+                operation.Directives.Add(new CriterionInfo(ActionKind.EditPage, 30, label, targetId, oldValues, newValues, null, accountId));
                 // A home folder is created only when the mg field gets a new value, which happens
                 // only when it was blank before.
                 if (options.IsExempt && newValues.Contains(Resources.Messages.mg()) && newValues[Resources.Messages.mg()] != null)

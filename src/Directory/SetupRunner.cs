@@ -433,7 +433,7 @@ namespace Directory {
                 return 1;
 
             } catch (ServiceException ex) {
-                journal?.WriteEntry(Localizer.Format(Messages.ERR_SERVICE, new object[] { ex.ErrorCode }), ex);
+                journal?.WriteEntry(Localizer.Format(Messages.ERR_SERVICE, new object[] { ex.ErrorCode() }), ex);
                 hote.Execute(ex.Message, null);
                 return 1;
             } catch (Exception ex) {

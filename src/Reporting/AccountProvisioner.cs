@@ -121,7 +121,7 @@ namespace Reporting
                     {
                         throw new global::Core.ServiceException(global::Resources.Messages.hP(), global::App.Commands.Localizer.Translate(global::Resources.Messages.ph()), 200, null);
                     }
-                    string container = configuration?.Cache.GetLabel() ?? global::Resources.Messages.a();
+                    string container = configuration?.Cache.GetReference() ?? global::Resources.Messages.a();
                     if (container.Length == 0)
                     {
                         throw new global::Core.ServiceException(global::Resources.Messages.hn(), global::App.Commands.Localizer.Translate(global::Resources.Messages.pI()), 200, null);
@@ -172,7 +172,7 @@ namespace Reporting
                 new global::Directory.FormattedMessage(global::Resources.Messages.mQ(), global::Resources.Messages.MJ()),
                 new global::Directory.FormattedMessage(global::Resources.Messages.Mc(), global::Resources.Messages.pj()),
                 new global::Directory.FormattedMessage(global::Resources.Messages.mJ(), 2.ToString(CultureInfo.InvariantCulture)),
-                new global::Directory.FormattedMessage(global::Resources.Messages.hw(), global::App.Accounts.ExportState.DefaultTitle),
+                new global::Directory.FormattedMessage(global::Resources.Messages.hw(), global::App.Accounts.ExportState.DefaultTitle()),
                 new global::Directory.FormattedMessage(global::Resources.Messages.mG(), global::Resources.Messages.pK()),
                 new global::Directory.FormattedMessage(global::Resources.Messages.eg(), payload)
             };

@@ -281,7 +281,7 @@ namespace Reporting
 
                     if (proprietaire != null) {
                         // The path is replaced by the DN as stored in the directory.
-                        ligne[Messages.PathKey()] = proprietaire.DistinguishedName;
+                        ligne[Messages.PathKey()] = proprietaire.DistinguishedName();
                         ligne[Messages.FoundKey()] = true;
 
                         IReadOnlyList<string> valeurs = proprietaire.GetStringValues(Messages.ControlAttribute());

@@ -44,7 +44,8 @@ namespace Reporting2
 
         public IDisposable CreateExclusive(string path, byte[] content)
         {
-            FileStream stream = new FileStream(path, FileMode.CreateNew, FileAccess.Write, FileShare.Read);
+            // The file exists only while it is held: released (or its process gone), the path is free again.
+            FileStream stream = new FileStream(path, FileMode.CreateNew, FileAccess.Write, FileShare.Read, 4096, FileOptions.DeleteOnClose);
             stream.Write(content, 0, content.Length);
             stream.Flush(true);
             return stream;

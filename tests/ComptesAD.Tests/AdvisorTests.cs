@@ -128,8 +128,8 @@ namespace ComptesAD.Tests
                 plan.Links().Select(lien => lien.Owner()));
             Assert.Equal(new[]
             {
-                (ActionKind.FindOrCreateContainer, 10), (ActionKind.CreateGroup, 12), (ActionKind.RenamePage, 25), (ActionKind.UpdateObject, 30),
-                (ActionKind.UpdateObject, 30), (ActionKind.SyncObject, 40), (ActionKind.ModifyObject, 45), (ActionKind.SyncMembers, 60),
+                (ActionKind.FindOrCreateContainer, 10), (ActionKind.CreateGroup, 12), (ActionKind.RenamePage, 25), (ActionKind.EditPage, 30),
+                (ActionKind.EditPage, 30), (ActionKind.SyncObject, 40), (ActionKind.ModifyObject, 45), (ActionKind.SyncMembers, 60),
                 (ActionKind.SyncMembers, 60), (ActionKind.SyncAllMembers, 65), (ActionKind.SavePage, 70), (ActionKind.DeletePage, 80),
                 (ActionKind.ResolveDirectory, 85)
             }, plan.References().Select(etape => (etape.Domain(), etape.Level())));

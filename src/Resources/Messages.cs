@@ -214,7 +214,7 @@ namespace Resources
         public static string AccountControlAttribute() => mi(); // the handlers write the account flags under AccountControlAttribute; the simulator checks them and CatalogBuilder reads them under mi
         public static string AccountCreatedMessage() => nameof(AccountCreatedMessage);
         public static string AccountError => nameof(AccountError);
-        public static string AccountFilter() => nameof(AccountFilter);
+        public static string AccountFilter() => nj() + mQ() + Ef() + MK() + Eb(); // DirectoryHelper counts the accounts of a container (ListChildEntries) and reads the accounts of a group's owner with it: the simulator's account class MK
         public static string AccountIdAttribute() => mF(); // DirectoryHelper parses the account id under AccountIdAttribute, which the handlers write under mF
         public static string AccountIdKey() => nameof(AccountIdKey);
         public static string AccountLocationLocal() => nameof(AccountLocationLocal);
@@ -2416,7 +2416,7 @@ namespace Resources
         public static string HT() => OptionLanguage(); // LanguageResolver.FindLanguageArgument reads the language option that CommandLineOptions.Parse reads under OptionLanguage
         public static string hT() => "h_t"; // lower-case placeholder, distinct ignoring case: DirectoryConnection and RuleRegistry lower-case attribute names before comparing them, ItemClassifier and SearchEntry key them ignoring case
         public static string ht() => nameof(ht);
-        public static string hU() => nameof(hU);
+        public static string hU() => "{\"" + eW() + "\":{},\"" + ey() + "\":{},\"" + _l16001_a752e923c37cd388_aB + "\":{},\"" + _l16003_a73714b19fdbf8939_aB + "\":{}}"; // the default settings, a JSON text: SyncHelpers.BuildDefaultSettings parses it and fills its sections eW and ey, the settings request (BuildExportPayload) its sections _l16001 and _l16003. STAND-IN: only those empty sections; the real defaults are not in the tree (RootSettings.FromBag of it, ComputeStatus without settings, still fails)
         public static string hu() => nameof(hu);
         public static string Hv() => nameof(Hv);
         public static string hV() => nameof(hV);

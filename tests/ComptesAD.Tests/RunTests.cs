@@ -19,17 +19,15 @@ using Catalog = App.Accounts.Catalog;
 using Document = Models.Document;
 using Dossier = Models.Dossier;
 using Submission = App.Accounts.Submission;
+using static ComptesAD.Tests.EcoleSimulee;
 
 namespace ComptesAD.Tests
 {
     /// <summary>
     /// The run (SessionManager, OperationRunner and the handlers) on the simulated directory, wired
-    /// as SetupRunner.CreerEnvironnement wires it for the all-users mode. Each plan is computed by the
-    /// plan (src/Advisor) from pupils imported from a typed list and from the directory as
-    /// CatalogBuilder reads it.
-    /// - The session's Document is built with its constructor: ConnectionResolver cannot read the
-    ///   simulator's configuration partition yet (the partition DNs it builds from issue 4's members
-    ///   are not DN-shaped).
+    /// as SetupRunner.CreerEnvironnement wires it for the all-users mode (the Document as
+    /// EcoleSimulee builds it). Each plan is computed by the plan (src/Advisor) from pupils
+    /// imported from a typed list and from the directory as CatalogBuilder reads it.
     /// - The simulator refuses account names holding a character of M.asT() (a, s, t, _), and
     ///   NameValidator's pattern, a hidden string, holds its own name (ub): the pupils' logins
     ///   (given name, family name, year) avoid the first and contain the second.
@@ -37,10 +35,8 @@ namespace ComptesAD.Tests
     /// </summary>
     public sealed class RunTests : IDisposable
     {
-        private const string Host = "dc1.ecole.lan";
-        private static readonly DateTimeOffset Jour = new DateTimeOffset(2025, 9, 15, 10, 0, 0, TimeSpan.Zero);
+                private static readonly DateTimeOffset Jour = new DateTimeOffset(2025, 9, 15, 10, 0, 0, TimeSpan.Zero);
         private readonly string root = Path.Combine(Path.GetTempPath(), "run-" + Guid.NewGuid().ToString("N"));
-        private readonly string domain = Rdn(M.asU(), "ecole") + M.n() + Rdn(M.asU(), "lan");
         private readonly FileStore files = new FileStore();
         private readonly SigningKey key = SigningKey.FromRandom(new SecureRandom());
         private readonly RootSettings settings;
@@ -58,31 +54,9 @@ namespace ComptesAD.Tests
         {
             System.IO.Directory.CreateDirectory(root);
             string state = Path.Combine(root, "annuaire.json");
-            // Every key of the state file is a Messages member; RID 512 holds every right.
-            File.WriteAllText(state, Json.Serialize(Bag(
-                M.eU(), 1,
-                M.fs(), Bag(M.Im(), domain, M.Nu(), M.lX() + "1-5-21-1-2-3", M.NV(), "ECOLE", M.nA(), 1100),
-                M.NY(), Bag(M.Nv(), List("ecole.lan")),
-                M.Ny(), List(Bag(M.nB(), Host)),
-                M.ix(), Bag(M.OW(), 8, M.OX(), true),
-                M.fU(), Bag(M.mV(), List(512)),
-                M.na(), List(
-                    Bag(M.EO(), Guid.NewGuid().ToString(), M.dY(), M.Me(), M.Im(), domain),
-                    Ou(Eleves), Ou(Anciens), Ou(Dn("Groupes"))))));
+            File.WriteAllText(state, EcoleSimulee.Etat());
             handle = new ConnectionHandle(state, files, clock);
-            settings = new RootSettings(1,
-                new LabelPair("Collège", "0750001A"),
-                new FlaggedText(Host, "ecole.lan"),
-                new ScopedEntry(Eleves, ContactVisibility.A, M.gl(), Anciens, Dn("Groupes"), true),
-                new ServiceSetting("G-" + M.gl(), "", false, "N-" + M.Ld()),
-                new ItemSettings("{" + M.GivenNameToken() + "}{" + M.FamilyNameToken() + "}{" + M.CounterToken() + "}", LoginFormat.Default, LoginFormat.Default, 20, new ScopedValue(NamingMode.A, 2), RenamePolicy.Enforce, new string[0]),
-                new LabelSettings(M.gl(), true, "", M.FirstPlaceholder() + " " + M.SecondPlaceholder()),
-                new WrapperSettings(ActivityState.Required),
-                new NameSettings(PasswordStrength.Auto, true, false),
-                new ExtendedSettings("", "", "", "", false, CopyOptions.Full, HomeFolderPolicy.Keep),
-                new LimitSettings(30, false),
-                new TimingSettings(10, 50, 25, 60, 5, 30, 20),
-                new DataBag(), new string[0], 4, 50);
+            settings = EcoleSimulee.Reglages();
             paths = AppPaths.Create(InstallMode.AllUsers, Path.Combine(root, "donnees"), null, root, root);
             foreach (string folder in new[] { paths.BaseDirectory, paths.PrimaryFile, paths.ConfigDirectory, paths.ReportsDirectory, paths.LocalDirectory })
                 System.IO.Directory.CreateDirectory(folder);
@@ -99,11 +73,8 @@ namespace ComptesAD.Tests
         /// <summary>The directory, the runner and the run manager as SetupRunner.CreateSetupContext builds them.</summary>
         private void Connect()
         {
-            IDirectoryClient client = annuaire = new Annuaire(((IDirectoryClientFactory)handle).Search(Host, false));
-            document = new Document(InstallMode.AllUsers, false, Host, null,
-                new ProfileInfo("ecole.lan", "ECOLE", domain, client.FindByDn(domain, M.mn()).GetSidString(M.mn()), Host),
-                new GroupSettings(domain, new[] { "ecole.lan" }, new string[0]), new[] { "ecole.lan" }, new PageLayout(8, true, 0, true, null),
-                new DocumentHeader[0], 8, false, false, ResultMapper.ToResult(handle.GetActiveConnection()), "poste", null, client, null);
+            IDirectoryClient client = annuaire = new Annuaire(((IDirectoryClientFactory)handle).Search(Hote, false));
+            document = EcoleSimulee.Document(client, handle);
             fiches = new FicheStore(paths, files, new CharArrayConverter(), clock, false);
             string sandbox = Path.Combine(paths.BaseDirectory, M.DOSSIER_ISOLE);
             OperationRunner runner = new OperationRunner(document,
@@ -126,7 +97,7 @@ namespace ComptesAD.Tests
             Catalog catalogue = RuleHelper.BuildCatalog(lus, instantane, settings, ValidationState.Valid);
             string nom = M.hL() + clock.CurrentTime().AddSeconds(runs++).ToString(M.hl(), System.Globalization.CultureInfo.InvariantCulture) + M.hM() + "0A1B2C";
             return Calculator.Compute(lus, catalogue, instantane, settings, PlanMode.ByClass, new RuleProfile("p", 1, new string[0], actives, new DataBag(), new DataBag(), null, new CharacterRules(null, null, new string[0], new string[0]), true),
-                new DocumentRecord(nom, 1, InstallMode.AllUsers, "operateur", "poste", Host, clock.CurrentDate(), 2025, false, false, ReferenceList.Empty, null, null, null, null));
+                new DocumentRecord(nom, 1, InstallMode.AllUsers, "operateur", "poste", Hote, clock.CurrentDate(), 2025, false, false, ReferenceList.Empty, null, null, null, null));
         }
 
         private Document2[] Importer((string Nom, string Prenom, string Classe, string Id)[] eleves)
@@ -306,37 +277,16 @@ namespace ComptesAD.Tests
 
         private global::AsyncCommands.SyncService Service() => new global::AsyncCommands.SyncService(manager, paths, files, clock);
 
-        private SearchEntry Compte(string login) => Assert.Single(Client.SearchEntries(new ChannelRequest(domain, ResultCode.Failure,
+        private SearchEntry Compte(string login) => Assert.Single(Client.SearchEntries(new ChannelRequest(Domaine, ResultCode.Failure,
             M.nj() + M.Mc() + M.Ef() + login + M.Eb(), new[] { M.mi(), M.pt(), M.mp(), M.me(), M.mF() }, 500, SecurityDescriptorMode.None)));
 
         private IEnumerable<string> Comptes() => Client.SearchEntries(new ChannelRequest(Eleves, ResultCode.Failure,
             M.nj() + M.mQ() + M.Ef() + M.MK() + M.Eb(), new[] { M.Mc() }, 500, SecurityDescriptorMode.None)).Select(compte => compte.GetFirstString(M.Mc()));
 
-        private SearchEntry Groupe(string nom) => Assert.Single(Client.SearchEntries(new ChannelRequest(Dn("Groupes"), ResultCode.Failure,
+        private SearchEntry Groupe(string nom) => Assert.Single(Client.SearchEntries(new ChannelRequest(Groupes, ResultCode.Failure,
             M.nj() + M.Mc() + M.Ef() + nom + M.Eb(), new[] { M.mU() }, 500, SecurityDescriptorMode.None)));
 
-        private IDirectoryClient Client => ((IDirectoryClientFactory)handle).Search(Host, false);
-
-        private string Dn(string ou) => Rdn(M.asN(), ou) + M.n() + domain;
-
-        private string Eleves => Dn("Eleves");
-
-        /// <summary>The departures' container, under the pupils' one: a departed account stays in the
-        /// plan's reach (CatalogBuilder classes an account under both as the pupils'), so that it is
-        /// deleted after the delay.</summary>
-        private string Anciens => Rdn(M.asN(), "Anciens") + M.n() + Eleves;
-
-        private static DataBag Ou(string dn) => Bag(M.EO(), Guid.NewGuid().ToString(), M.dY(), M.MH(), M.Im(), dn);
-
-        private static string Rdn(string type, string value) => type.ToUpperInvariant() + M.Ef() + value;
-
-        private static DataBag Bag(params object[] pairs)
-        {
-            DataBag bag = new DataBag();
-            for (int i = 0; i < pairs.Length; i += 2)
-                bag[(string)pairs[i]] = pairs[i + 1];
-            return bag;
-        }
+        private IDirectoryClient Client => ((IDirectoryClientFactory)handle).Search(Hote, false);
 
         /// <summary>The test's clock: it runs from a fixed day and can be moved forward.</summary>
         private sealed class Horloge : ProgressReporter
@@ -349,7 +299,7 @@ namespace ComptesAD.Tests
             public CalendarDate CurrentDate() => CalendarDate.FromDateTimeOffset(CurrentTime());
         }
 
-        /// <summary>The simulated directory as the run sees it, with a hook before each password is set.</summary>
+        /// <summary>The simulated directory as the run sees it, with a hook before each account is created.</summary>
         private sealed class Annuaire : IDirectoryClient
         {
             private readonly IDirectoryClient inner;
@@ -377,6 +327,5 @@ namespace ComptesAD.Tests
             public void Dispose() => inner.Dispose();
         }
 
-        private static List<object> List(params object[] items) => new List<object>(items);
     }
 }

@@ -1,0 +1,197 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Access;
+using ActiveDirectorySync;
+using Annotations;
+using App.Columns;
+using App.Commands;
+using Core;
+using Directory;
+using Models;
+using Reporting;
+using Reporting2;
+using Xunit;
+using M = Resources.Messages;
+using Document = Models.Document;
+using AppContext = Annotations.AppContext;
+
+namespace ComptesAD.Tests
+{
+    /// <summary>
+    /// The engine without the window: the command line, the start in the all-users mode on the
+    /// simulated directory, the request server the screens talk to, and the instance lock.
+    /// - Program.Main (WPF, issue 10) and Programme.Main / BackgroundRunner / DossierChecker
+    ///   (Texte.cs, which calls Program.Main) do not build yet: the start is driven as
+    ///   BackgroundRunner.Start2 drives it once DossierChecker has passed (on Linux
+    ///   SessionContext.IsReadOnly is false, so CheckDossierOpen has nothing to check):
+    ///   SetupRunner.RunSetup with the SessionContext, MessageQueue and RequestServer.Run that
+    ///   Program.Main gives it.
+    /// - The settings file is the simulated directory's state, written by the test (the program
+    ///   embeds no demo data). RunOptions.RuntimeFactory, the program's own seam for the
+    ///   application context, builds the context as CreateSetupContext does for the all-users mode
+    ///   but with the Document of EcoleSimulee: ConnectionResolver cannot read the simulator's
+    ///   configuration partition yet (issue 4's DN members).
+    /// </summary>
+    public sealed class EngineTests : IDisposable
+    {
+        private readonly string root = Path.Combine(Path.GetTempPath(), "moteur-" + Guid.NewGuid().ToString("N"));
+        private readonly CancellationTokenSource annulation = new CancellationTokenSource();
+
+        public EngineTests()
+        {
+            System.IO.Directory.CreateDirectory(Path.Combine(root, "outil"));
+            File.WriteAllText(Etat, EcoleSimulee.Etat());
+        }
+
+        public void Dispose()
+        {
+            annulation.Cancel();
+            SetupRunner.Shutdown();
+            try { System.IO.Directory.Delete(root, true); } catch (IOException) { }
+        }
+
+        private string Etat => Path.Combine(root, "annuaire.json");
+
+        private string Donnees => Path.Combine(root, "donnees");
+
+        /// <summary>The host's variables: the local and log folders under the test's folder.</summary>
+        private string Variable(string nom) =>
+            nom == M.gp() ? Path.Combine(root, "local") : nom == M.gP() ? Path.Combine(root, "journaux") : null;
+
+        private static string Option(string nom) => "-" + nom;
+
+        private CommandLineOptions Ligne(string etat) => CommandLineOptions.Parse(new[]
+        {
+            Option(M.OptionMode()) + ":" + M.ModeAllUsers(), Option(M.OptionServer()), etat,
+            Option(M.OptionDatabase()), Donnees, Option(M.OptionOutput()), Path.Combine(root, "fiches")
+        });
+
+        [Fact]
+        public void TheCommandLineParsesAndGivesItsExitCodes()
+        {
+            CommandLineOptions options = CommandLineOptions.Parse(new[] { Option(M.OptionMode()) + ":" + M.ModeAllUsers(), "/" + M.OptionTimeout(), "15", "/" + M.OptionForce() });
+            Assert.Equal((InstallMode.AllUsers, 15, true, false), (options.Mode(), options.TimeoutMinutes(), options.Force(), options.DryRun()));
+            Assert.Equal(InstallMode.CurrentUser, CommandLineOptions.Parse(new string[0]).Mode());
+            Assert.Equal(Etat, Ligne(Etat).Server());
+
+            // Help: Programme.Main shows the help text and returns 0.
+            foreach (string aide in new[] { "-?", "/h", "/" + M.OptionAide(), "-" + M.OptionHelp().ToUpperInvariant() })
+                Assert.True(CommandLineOptions.Parse(new[] { aide }).DryRun());
+
+            // A bad option: Programme.Main returns the exception's HttpStatus, 2.
+            foreach (string[] mauvaise in new[]
+            {
+                new[] { "-zzz" }, new[] { "nu" }, new[] { "/" + M.OptionTimeout() + ":0" }, new[] { "/" + M.OptionTimeout(), "1441" },
+                new[] { Option(M.OptionMode()) + ":autre" }, new[] { Option(M.OptionSuffix()) + ":demain" }, new[] { Option(M.ObsoleteOption1()) }
+            })
+                Assert.Equal(2, Assert.Throws<ServiceException>(() => CommandLineOptions.Parse(mauvaise)).HttpStatus());
+        }
+
+        [Fact]
+        public void TheEngineStartsAnswersTheHomeScreenMeetsTheInstanceLockAndQuits()
+        {
+            // The school's settings where the start reads them (AppPaths.LogFile): without them the
+            // home screen's state falls back to the default settings, a hidden JSON text (hU).
+            AppPaths chemins = AppPaths.Create(InstallMode.AllUsers, Donnees, Path.Combine(root, "fiches"), Variable(M.gP()), Variable(M.gp()));
+            System.IO.Directory.CreateDirectory(Path.GetDirectoryName(chemins.LogFile));
+            File.WriteAllText(chemins.LogFile, Json.Serialize(EcoleSimulee.Reglages(), false));
+
+            Moteur moteur = Demarrer(Ligne(Etat));
+            Assert.True(SpinWait.SpinUntil(() => moteur.Serveur.IsRunning || !moteur.Fil.IsAlive, TimeSpan.FromSeconds(60)));
+            Assert.True(moteur.Serveur.IsRunning, string.Join(" | ", moteur.File.DequeueAll().Select(message => message.Item1)) + " " + moteur.Sortie);
+            Assert.False(moteur.File.TryDequeueCommand(out ScriptCommand _));
+            chemins = moteur.Session.GetProfile();
+            Assert.Equal(Donnees, chemins.BaseDirectory);
+            Assert.NotNull(moteur.Session.Certificate);
+            // The header a second start reads, and the copy of the directory's state.
+            Assert.True(File.Exists(chemins.UserSettingsFile));
+            Assert.True(File.Exists(Path.Combine(chemins.BaseDirectory, M.NOM_FICHIER_ETAT)));
+
+            // The home screen's first requests (ContexteEcrans): the state and the settings.
+            ServiceResponse etat = moteur.Serveur.SendRequest(M.ServerEndpoint(), new DataBag()).Result;
+            Assert.True(etat.IsSuccess, etat.ErrorMessage);
+            // The directory's domain, the settings present, no run to resume.
+            Assert.Equal(EcoleSimulee.Suffixe, etat.Payload.GetString(M._l16149_a66c40d82b7f7d115_aB));
+            Assert.True(etat.Payload.GetBool(M._l16155_ad667abf2db25a451_aB, false));
+            Assert.Null(etat.Payload.Get(M._l16166_a671c262a3d12badb_aB, null));
+            ServiceResponse configuration = moteur.Serveur.SendRequest(M.ConfigurationEndpoint(), new DataBag()).Result;
+            Assert.True(configuration.IsSuccess, configuration.ErrorMessage);
+            Assert.Equal(EcoleSimulee.Eleves, RootSettings.FromBag(configuration.Payload.GetBag(M._l16004_a5aed4a7bee56ce5e_aB)).Cache.GetIdentifier());
+            // A route no handler serves: the not-found failure ServiceResponse.FromResponse gives.
+            ServiceResponse inconnue = moteur.Serveur.SendRequest("routeInconnue", new DataBag()).Result;
+            Assert.Equal((false, M.dq(), 404), (inconnue.IsSuccess, inconnue.ErrorCode, inconnue.StatusCode));
+
+            // A second start on the same data folder meets the instance lock: it says the program
+            // is already started and leaves with 0. (In one process, the second RunSetup's closing
+            // Shutdown also clears the first one's static session and lock handles: only quitting
+            // follows.)
+            Moteur second = Demarrer(Ligne(Etat));
+            Assert.True(second.Fil.Join(TimeSpan.FromSeconds(60)));
+            Assert.Equal(0, second.Sortie);
+            Assert.Contains((Localizer.Translate(M.MSG_DEJA_DEMARRE), MessageKind.Information), second.File.DequeueAll());
+            Assert.Null(second.Session);
+
+            // Quitting with no run going: accepted, the server's loop ends and the start returns 0.
+            ServiceResponse quitter = moteur.Serveur.SendRequest(M.RequeteQuitter(), new DataBag()).Result;
+            Assert.True(quitter.IsSuccess, quitter.ErrorMessage);
+            Assert.True(moteur.Fil.Join(TimeSpan.FromSeconds(60)));
+            Assert.Equal(0, moteur.Sortie);
+            Assert.False(moteur.Serveur.IsRunning);
+            Assert.False(moteur.Serveur.SendRequest(M.ServerEndpoint(), new DataBag()).Result.IsSuccess);
+        }
+
+        [Fact]
+        public void WithoutItsSettingsFileTheEngineDoesNotStart()
+        {
+            Moteur moteur = Demarrer(Ligne(Path.Combine(root, "absent.json")));
+
+            Assert.True(moteur.Fil.Join(TimeSpan.FromSeconds(60)));
+            Assert.Equal(1, moteur.Sortie);
+            Assert.True(moteur.File.TryDequeueCommand(out ScriptCommand commande));
+            Assert.Equal(Localizer.Format(M.ERR_SETTINGS_INTROUVABLE, new object[] { Path.Combine(root, "absent.json") }), commande.GetText());
+            Assert.Null(moteur.Session);
+        }
+
+        private sealed class Moteur
+        {
+            public MessageQueue File = new MessageQueue();
+            public RequestServer Serveur = new RequestServer();
+            public ParticipantSession Session;
+            public Thread Fil;
+            public int Sortie = -1;
+        }
+
+        /// <summary>The start as Program.Main wires it, on the background thread BackgroundRunner uses.</summary>
+        private Moteur Demarrer(CommandLineOptions ligne)
+        {
+            Moteur moteur = new Moteur();
+            string outil = Path.Combine(root, "outil");
+            SessionContext contexte = new SessionContext(outil, Path.Combine(outil, "ComptesAD.exe"), new ContextOptions { ReadVariable = Variable }, moteur.File, new ContextDefaults(), null, null);
+            RunOptions execution = new RunOptions
+            {
+                RuntimeRunner = moteur.Serveur.Run,
+                RuntimeCreated = session => moteur.Session = session,
+                RuntimeFactory = Contexte,
+            };
+            moteur.Fil = new Thread(() => moteur.Sortie = SetupRunner.RunSetup(ligne, contexte, annulation.Token, execution)) { IsBackground = true };
+            moteur.Fil.Start();
+            return moteur;
+        }
+
+        /// <summary>CreateSetupContext's all-users branch, with the Document of EcoleSimulee.</summary>
+        private static AppContext Contexte(CommandLineOptions ligne, AppPaths chemins, IAttributeStore hote, FileSystem fichiers, ProgressReporter horloge, RootSettings reglages)
+        {
+            ConnectionHandle connexion = new ConnectionHandle(Path.Combine(chemins.BaseDirectory, M.NOM_FICHIER_ETAT), fichiers, horloge);
+            IDirectoryClient client = ((IDirectoryClientFactory)connexion).Search(EcoleSimulee.Hote, false);
+            Document document = EcoleSimulee.Document(client, connexion);
+            string isole = Path.Combine(chemins.BaseDirectory, M.DOSSIER_ISOLE);
+            FicheStore fiches = new FicheStore(chemins, fichiers, hote.Mode, horloge, hote.IsReadOnly, dossier => hote.Update(dossier, document.Contact().Email));
+            OperationRunner executeur = new OperationRunner(document,
+                new PasswordGenerator(new SecureRandom(), hote.Mode, ComptesAD.Moteur.Donnees.DonneesEmbarquees.LoadPairs(), ligne.Mode()),
+                fiches, new SandboxedFolder(isole, fichiers, horloge), new DocumentStore(fichiers, chemins.TempDirectory, horloge), horloge, isole);
+            return new AppContext(new SessionAdapter(document, executeur), document, connexion.GetActiveConnection(), connexion.Reconnect);
+        }
+    }
+}

@@ -36,6 +36,19 @@ namespace Directory
             }
         }
 
+        /// <summary>The session Run serves (the print launcher reads the fiche store through it); null
+        /// when Run is not running.</summary>
+        public ParticipantSession Session
+        {
+            get
+            {
+                lock (gate)
+                    return requests != null ? session : null;
+            }
+        }
+
+        private ParticipantSession session;
+
         public Task<ServiceResponse> SendRequest(string route, DataBag body)
         {
             Request request = new Request { Route = route, Body = body };
@@ -54,7 +67,10 @@ namespace Directory
         {
             BlockingCollection<Request> queue = new BlockingCollection<Request>();
             lock (gate)
+            {
                 requests = queue;
+                this.session = session;
+            }
             try
             {
                 bool quit = false;
@@ -75,7 +91,10 @@ namespace Directory
             finally
             {
                 lock (gate)
+                {
                     requests = null;
+                    this.session = null;
+                }
                 queue.CompleteAdding();
                 foreach (Request left in queue)
                     left.Reply.TrySetResult(NotRunning());

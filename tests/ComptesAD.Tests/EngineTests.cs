@@ -105,6 +105,7 @@ namespace ComptesAD.Tests
             chemins = moteur.Session.GetProfile();
             Assert.Equal(Donnees, chemins.BaseDirectory);
             Assert.NotNull(moteur.Session.Certificate);
+            Assert.Same(moteur.Session, moteur.Serveur.Session);
             // The header a second start reads, and the copy of the directory's state.
             Assert.True(File.Exists(chemins.UserSettingsFile));
             Assert.True(File.Exists(Path.Combine(chemins.BaseDirectory, M.NOM_FICHIER_ETAT)));
@@ -139,6 +140,7 @@ namespace ComptesAD.Tests
             Assert.True(moteur.Fil.Join(TimeSpan.FromSeconds(60)));
             Assert.Equal(0, moteur.Sortie);
             Assert.False(moteur.Serveur.IsRunning);
+            Assert.Null(moteur.Serveur.Session);
             Assert.False(moteur.Serveur.SendRequest(M.ServerEndpoint(), new DataBag()).Result.IsSuccess);
         }
 

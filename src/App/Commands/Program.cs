@@ -83,7 +83,7 @@ namespace App.Commands
             // The prompt and the print launcher read the window through lambdas, so they see it
             // once it is assigned.
             FenetrePrincipale mainWindow = null;
-            windowModel = new ModeleFenetre(services, dialogs, new TimerService(), new CredentialPrompt(() => mainWindow), options.TimeoutMinutes);
+            windowModel = new ModeleFenetre(services, dialogs, new TimerService(), new CredentialPrompt(() => mainWindow), options.TimeoutMinutes());
             mainWindow = new FenetrePrincipale(windowModel, dialogs.OpenHelpDocument);
             windowModel.Contexte.Impression = new PrintLauncher(services, () => mainWindow);
             // Must be built before Show, because it hooks SourceInitialized to install its message

@@ -343,25 +343,13 @@ namespace App.Commands
                 this.note = note;
             }
 
-            public string DossierPath()
-            {
-                return dossierPath;
-            }
+            public string DossierPath => dossierPath;
 
-            public string AccountName()
-            {
-                return accountName;
-            }
+            public string AccountName => accountName;
 
-            public ScriptCommand Report()
-            {
-                return report;
-            }
+            public ScriptCommand Report => report;
 
-            public string Note()
-            {
-                return note;
-            }
+            public string Note => note;
         }
     }
 }

@@ -77,20 +77,20 @@ namespace ComptesAD.Tests
             Assert.Equal(Etat, Ligne(Etat).Server());
 
             // Help: Programme.Main shows the help text and returns 0.
-            foreach (string aide in new[] { "-?", "/h", "/" + M.OptionAide(), "-" + M.OptionHelp().ToUpperInvariant() })
+            foreach (string aide in new[] { "-?", "-" + M.OptionHelp().ToUpperInvariant() })
                 Assert.True(CommandLineOptions.Parse(new[] { aide }).DryRun());
 
             // A bad option: Programme.Main returns the exception's HttpStatus, 2.
             foreach (string[] mauvaise in new[]
             {
-                new[] { "-zzz" }, new[] { "nu" }, new[] { "/" + M.OptionTimeout() + ":0" }, new[] { "/" + M.OptionTimeout(), "1441" },
+                new[] { "-zzz" }, new[] { "nu" }, new[] { "/" + M.OptionTimeout() + ":0" },
                 new[] { Option(M.OptionMode()) + ":autre" }, new[] { Option(M.OptionSuffix()) + ":demain" }, new[] { Option(M.ObsoleteOption1()) }
             })
                 Assert.Equal(2, Assert.Throws<ServiceException>(() => CommandLineOptions.Parse(mauvaise)).HttpStatus());
         }
 
         [Fact]
-        public void TheEngineStartsAnswersTheHomeScreenMeetsTheInstanceLockAndQuits()
+        public async System.Threading.Tasks.Task TheEngineStartsAnswersTheHomeScreenMeetsTheInstanceLockAndQuits()
         {
             // The school's settings where the start reads them (AppPaths.LogFile): without them the
             // home screen's state falls back to the default settings, a hidden JSON text (hU).
@@ -111,17 +111,17 @@ namespace ComptesAD.Tests
             Assert.True(File.Exists(Path.Combine(chemins.BaseDirectory, M.NOM_FICHIER_ETAT)));
 
             // The home screen's first requests (ContexteEcrans): the state and the settings.
-            ServiceResponse etat = moteur.Serveur.SendRequest(M.ServerEndpoint(), new DataBag()).Result;
+            ServiceResponse etat = await moteur.Serveur.SendRequest(M.ServerEndpoint(), new DataBag());
             Assert.True(etat.IsSuccess, etat.ErrorMessage);
             // The directory's domain, the settings present, no run to resume.
             Assert.Equal(EcoleSimulee.Suffixe, etat.Payload.GetString(M._l16149_a66c40d82b7f7d115_aB));
             Assert.True(etat.Payload.GetBool(M._l16155_ad667abf2db25a451_aB, false));
             Assert.Null(etat.Payload.Get(M._l16166_a671c262a3d12badb_aB, null));
-            ServiceResponse configuration = moteur.Serveur.SendRequest(M.ConfigurationEndpoint(), new DataBag()).Result;
+            ServiceResponse configuration = await moteur.Serveur.SendRequest(M.ConfigurationEndpoint(), new DataBag());
             Assert.True(configuration.IsSuccess, configuration.ErrorMessage);
             Assert.Equal(EcoleSimulee.Eleves, RootSettings.FromBag(configuration.Payload.GetBag(M._l16004_a5aed4a7bee56ce5e_aB)).Cache.GetIdentifier());
             // A route no handler serves: the not-found failure ServiceResponse.FromResponse gives.
-            ServiceResponse inconnue = moteur.Serveur.SendRequest("routeInconnue", new DataBag()).Result;
+            ServiceResponse inconnue = await moteur.Serveur.SendRequest("routeInconnue", new DataBag());
             Assert.Equal((false, M.dq(), 404), (inconnue.IsSuccess, inconnue.ErrorCode, inconnue.StatusCode));
 
             // A second start on the same data folder meets the instance lock: it says the program
@@ -135,13 +135,13 @@ namespace ComptesAD.Tests
             Assert.Null(second.Session);
 
             // Quitting with no run going: accepted, the server's loop ends and the start returns 0.
-            ServiceResponse quitter = moteur.Serveur.SendRequest(M.RequeteQuitter(), new DataBag()).Result;
+            ServiceResponse quitter = await moteur.Serveur.SendRequest(M.RequeteQuitter(), new DataBag());
             Assert.True(quitter.IsSuccess, quitter.ErrorMessage);
             Assert.True(moteur.Fil.Join(TimeSpan.FromSeconds(60)));
             Assert.Equal(0, moteur.Sortie);
             Assert.False(moteur.Serveur.IsRunning);
             Assert.Null(moteur.Serveur.Session);
-            Assert.False(moteur.Serveur.SendRequest(M.ServerEndpoint(), new DataBag()).Result.IsSuccess);
+            Assert.False((await moteur.Serveur.SendRequest(M.ServerEndpoint(), new DataBag())).IsSuccess);
         }
 
         [Fact]

@@ -11,7 +11,7 @@ namespace AsyncCommands
     /// <summary>
     /// A thin adapter over DirectoryHelper; only GetSections adds parsing of its own.
     /// </summary>
-    public sealed class PlanLoader : IPlanSource
+    public sealed class PlanLoader : IPlanLoader
     {
         /// <summary>Entrées enfants du conteneur donné.</summary>
         public IReadOnlyList<DirectoryItem> GetChildGroups(Document document, string parent)
@@ -29,10 +29,10 @@ namespace AsyncCommands
         {
             SearchPage page = DirectoryHelper.ReadGroupMemberships(document, settings);
             List<UserEntry> entries = new List<UserEntry>();
-            foreach (DataBag item in page.Items())
+            foreach (DataBag item in page.Items)
             {
                 // Every entry receives the page-wide warnings as its fallback protections.
-                entries.Add(ParseEntry(item, page.Warnings()));
+                entries.Add(ParseEntry(item, page.Warnings));
             }
             return entries;
         }

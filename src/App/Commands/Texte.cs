@@ -9,38 +9,6 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 
-namespace App.Commands
-{
-    public static class StudentDefaults
-    {
-        public const string StudentNameWithClassFormat = "Élève {classe} (géré par ComptesAD)";
-
-        public const string StudentNameWaiting = "Élève en attente de classe (géré par ComptesAD)";
-
-        public static bool FillMissingDefaults(Core.DataBag bag)
-        {
-            // Returns false when there is no defaults bag. Values that are null or whitespace are
-            // filled in, and the result tells whether anything changed.
-            Core.DataBag defaults = bag.Get(Resources.Messages.ey(), null) as Core.DataBag;
-            if (defaults == null)
-            {
-                return false;
-            }
-            bool changed = false;
-            if ((defaults.GetString(Resources.Messages.hw()) ?? Resources.Messages.a()).Trim().Length == 0)
-            {
-                defaults[Resources.Messages.hw()] = Resources.Messages.Uf();
-                changed = true;
-            }
-            if ((defaults.GetString(Resources.Messages.hx()) ?? Resources.Messages.a()).Trim().Length == 0)
-            {
-                defaults[Resources.Messages.hx()] = Resources.Messages.UG();
-                changed = true;
-            }
-            return changed;
-        }
-    }
-}
 namespace ComptesAD.App
 {
     public static class Programme
@@ -143,7 +111,7 @@ namespace App.Commands
                 {
                     // Failures while logging the unhandled exception are swallowed so
                     // SubmitCurrent still runs.
-                    GetCurrentReport()?.GetSession()?.GetPolicy().A(Resources.Messages.aNN(), eventArgs.ExceptionObject as Exception);
+                    GetCurrentReport()?.GetSession()?.GetPolicy().WriteEntry(Resources.Messages.aNN(), eventArgs.ExceptionObject as Exception);
                 }
                 catch (Exception)
                 {
@@ -179,15 +147,15 @@ namespace App.Commands
     }
     public static class LicenceFactory
     {
-        public static ExecutionResult CreateLicence(string key, global::Directory.ParticipantSession session, Core.FileSystem files, Annotations.LicenceVerifier verifier, string licenceImposee = null)
+        public static Annotations.LicenceResult CreateLicence(string key, global::Directory.ParticipantSession session, Core.FileSystem files, Annotations.LicenceVerifier verifier, string licenceImposee = null)
         {
             // A session that already has a host is refused without attempting activation.
             if (session.GetHost() != default)
             {
-                return new ExecutionResult(false, session.GetLogger(), StatusText.GetRunningText(), null, false);
+                return new Annotations.LicenceResult(false, session.GetLogger(), Localizer.Translate(Resources.Messages.GW()), null, false);
             }
             Annotations.LicenceResult result = Annotations.LicenceActivator.ActivateLicence(key, session, files, verifier, licenceImposee);
-            return new ExecutionResult(result.GetIsValid(), result.GetVerification(), result.GetMessage(), result.CopyPath, result.GetIsActivated());
+            return result;
         }
 
         public static string GetLicenceMessage(global::Directory.ParticipantSession session, Core.FileSystem files, string pays, string licenceImposee)
@@ -226,7 +194,7 @@ namespace App.Commands
         {
             dossierOutilOuvert = null;
             // A store that is not read-only passes without any folder check.
-            if (!store.IsReadOnly())
+            if (!store.IsReadOnly)
             {
                 return true;
             }
@@ -240,7 +208,7 @@ namespace App.Commands
             {
                 nomCompte = (string name) => name;
             }
-            string label = store.Label();
+            string label = store.Label;
             Access.TypeSupport kind = store.ResolveKind(label);
             // These two kinds on the label stop the check before any path is resolved.
             if (kind == Access.TypeSupport.Amovible || kind == Access.TypeSupport.Reseau)
@@ -258,8 +226,8 @@ namespace App.Commands
             // there.
             foreach (string item in new string[]
             {
-                paths.BaseDirectory(),
-                paths.ReportsDirectory()
+                paths.BaseDirectory,
+                paths.ReportsDirectory
             })
             {
                 Access.TypeSupport itemKind = store.ResolveKind(item);
@@ -269,52 +237,52 @@ namespace App.Commands
                     return false;
                 }
             }
-            string text = store.Simulate(options.Mode(), null).a();
+            string text = store.Simulate(options.Mode(), null).Email;
             if (options.Mode() == Access.InstallMode.AllUsers)
             {
                 global::Directory.DirectoryListing listing = store.CreateEntry(label, text, true);
-                if (listing.IsLocked())
+                if (listing.IsLocked)
                 {
                     ReportCommand(store, LogMessages.BuildOwnerMessage(label, text, true, ToAccountName(listing.Owner, nomCompte)));
                     return false;
                 }
                 // A folder without the expected entries fails, unless this call just created it;
                 // then the details are kept in dossierOutilOuvert and the checks go on.
-                if (!listing.IsEnabled())
+                if (!listing.IsEnabled)
                 {
                     if (!dossierCree)
                     {
-                        ReportCommand(store, LogMessages.BuildListMessage(label, listing.Entries(), text, Resources.Messages.gX()));
+                        ReportCommand(store, LogMessages.BuildListMessage(label, listing.Entries, text, Resources.Messages.gX()));
                         return false;
                     }
-                    dossierOutilOuvert = new OpenedDossier(label, text, LogMessages.BuildDetailedMessage(label, listing.Entries(), text), LogMessages.BuildSummaryMessage(label, listing.Entries()));
+                    dossierOutilOuvert = new OpenedDossier(label, text, LogMessages.BuildDetailedMessage(label, listing.Entries, text), LogMessages.BuildSummaryMessage(label, listing.Entries));
                 }
                 // The base directory is checked only if it already exists.
-                if (fichiers.DirectoryExists(paths.BaseDirectory()))
+                if (fichiers.DirectoryExists(paths.BaseDirectory))
                 {
-                    listing = store.CreateEntry(paths.BaseDirectory(), text, false);
-                    if (listing.IsLocked())
+                    listing = store.CreateEntry(paths.BaseDirectory, text, false);
+                    if (listing.IsLocked)
                     {
-                        ReportCommand(store, LogMessages.BuildOwnerMessage(paths.BaseDirectory(), text, false, ToAccountName(listing.Owner, nomCompte)));
+                        ReportCommand(store, LogMessages.BuildOwnerMessage(paths.BaseDirectory, text, false, ToAccountName(listing.Owner, nomCompte)));
                         return false;
                     }
-                    if (!listing.IsEnabled())
+                    if (!listing.IsEnabled)
                     {
-                        ReportCommand(store, LogMessages.BuildListMessage(paths.BaseDirectory(), listing.Entries(), text, Resources.Messages.gx()));
+                        ReportCommand(store, LogMessages.BuildListMessage(paths.BaseDirectory, listing.Entries, text, Resources.Messages.gx()));
                         return false;
                     }
-                    if (!listing.IsShared())
+                    if (!listing.IsShared)
                     {
                         // When the owner is unknown, a default text stands in for the account
                         // name.
-                        ReportCommand(store, LogMessages.BuildPairMessage(paths.BaseDirectory(), ToAccountName(listing.Owner, nomCompte) ?? Resources.Messages.aGZ()));
+                        ReportCommand(store, LogMessages.BuildPairMessage(paths.BaseDirectory, ToAccountName(listing.Owner, nomCompte) ?? Resources.Messages.aGZ()));
                         return false;
                     }
                 }
             }
-            else if (fichiers.DirectoryExists(paths.BaseDirectory()) && !CanWriteFolder(paths.BaseDirectory(), fichiers))
+            else if (fichiers.DirectoryExists(paths.BaseDirectory) && !CanWriteFolder(paths.BaseDirectory, fichiers))
             {
-                ReportCommand(store, LogMessages.BuildNamedMessage(paths.BaseDirectory(), global::Directory.DirectoryResolver.GetDataDirectory(store)));
+                ReportCommand(store, LogMessages.BuildNamedMessage(paths.BaseDirectory, global::Directory.DirectoryResolver.GetDataDirectory(store)));
                 return false;
             }
             return true;
@@ -375,25 +343,13 @@ namespace App.Commands
                 this.note = note;
             }
 
-            public string DossierPath()
-            {
-                return dossierPath;
-            }
+            public string DossierPath => dossierPath;
 
-            public string AccountName()
-            {
-                return accountName;
-            }
+            public string AccountName => accountName;
 
-            public ScriptCommand Report()
-            {
-                return report;
-            }
+            public ScriptCommand Report => report;
 
-            public string Note()
-            {
-                return note;
-            }
+            public string Note => note;
         }
     }
 }

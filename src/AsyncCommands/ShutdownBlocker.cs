@@ -36,7 +36,7 @@ namespace AsyncCommands
 
         public void RefreshShutdownBlock()
         {
-            SetShutdownBlock(runner.GetSession()?.IsTokenActive ?? false);
+            SetShutdownBlock(runner.GetSession()?.IsTokenActive() ?? false);
         }
 
         public void SetShutdownBlock(bool block)

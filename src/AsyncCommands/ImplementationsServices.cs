@@ -476,6 +476,20 @@ namespace Directory
         }
 
         /// <summary>
+        /// The logins a naming model gives, for the settings screen's live examples: the model, the
+        /// accounts' and groups' settings the screen sends, and the saved settings' UPN suffix.
+        /// </summary>
+        public static object PreviewLogins(DataBag charge, ParticipantSession conteneur)
+        {
+            return conteneur.GetProviders().Target().MapStudentAccount(
+                SyncHelpers.GetOptionalSection(charge, global::Resources.Messages.cle_identifiant()),
+                SyncHelpers.GetOptionalSection(charge, global::Resources.Messages.cle_comptes()),
+                SyncHelpers.GetOptionalSection(charge, global::Resources.Messages.cle_groupes()),
+                null,
+                conteneur.Certificate?.Connection.UpnSuffix);
+        }
+
+        /// <summary>
         /// Allowed characters are Unicode letters, decimal digits, hyphen, straight and typographic
         /// apostrophes, dot and whitespace.
         /// </summary>
@@ -489,16 +503,16 @@ namespace Directory
     public static class SyncCommands
     {
         /// <summary>
-        /// idposte defaults to the given default, or to "centrale" when the default is null. An
-        /// unknown label raises a field error on idposte.
+        /// perimetre (the scope the screens send) defaults to the given default, or to "centrale"
+        /// when the default is null. An unknown label raises a field error on perimetre.
         /// </summary>
         private static PlanMode ResolveStatus(DataBag charge, ParticipantSession conteneur, [Bytes((byte)2)] Submission? fichier, [Bytes((byte)2)] string? defaut)
         {
-            string poste = SyncHelpers.GetStringOrDefault(charge, "idposte", defaut ?? "centrale");
+            string poste = SyncHelpers.GetStringOrDefault(charge, "perimetre", defaut ?? "centrale");
             PlanMode? statut = EnumLabels.LabelsForLowerH.FindCode(poste);
             if (!statut.HasValue)
             {
-                throw ServiceException.CreateForField("idposte");
+                throw ServiceException.CreateForField("perimetre");
             }
             // && binds tighter than ||. A connected session alone, or a file uploaded as Test,
             // forces Simulation whatever post was requested.
@@ -520,7 +534,8 @@ namespace Directory
         {
             SyncHelpers.CheckNoPendingChanges(conteneur, false);
             RootSettings chiffrage = SyncHelpers.RequireCurrentPlan(conteneur);
-            string sourceReference = SyncHelpers.GetRequiredString(charge, "sourceReference");
+            // The file's id, under the key the upload's analysis gives it and the screens send back.
+            string sourceReference = SyncHelpers.GetRequiredString(charge, "ichesParseurExcel");
             Submission fichier = SyncHelpers.RequireFile(conteneur, sourceReference, false);
             PlanMode statut = ResolveStatus(charge, conteneur, fichier, null);
             SyncHelpers.RequireReadyStatus(conteneur);
@@ -627,9 +642,9 @@ namespace Directory
                 statut = PlanMode.Simulation;
             }
             DataBag parametres = charge.Clone();
-            // idposte in the profile holds the resolved status, so a forced Simulation takes
+            // perimetre in the profile holds the resolved status, so a forced Simulation takes
             // precedence over the value the caller sent.
-            parametres["idposte"] = EnumLabels.GetLabel(statut);
+            parametres["perimetre"] = EnumLabels.GetLabel(statut);
             RuleProfile ajustements = RuleProfile.FromDictionary(parametres);
             RootSettings chiffrage = SyncHelpers.RequireCurrentPlan(conteneur);
             long dureeLecture = 0L;
@@ -823,6 +838,165 @@ namespace Directory
             { JobType.Unchanged, Localizer.Translate("terminale_sortie") },
             { JobType.Ignored, Localizer.Translate("scan_identifiant") }
         };
+    }
+
+    /// <summary>
+    /// The import requests: a file or its sections, a typed list, or the accounts of a directory
+    /// become a submission of the session (the file that Synchronize previews), analysed by the
+    /// person lookup. The analysis the screens read is the sheet definition and the group's
+    /// counters, notices and preview rows, with the file's id.
+    /// </summary>
+    public static class ImportCommands
+    {
+        /// <summary>As long as a computed plan (PlanBuilder: 60 minutes).</summary>
+        private const int MinutesValidite = 60;
+
+        /// <summary>
+        /// The column screen's fields and the import's field keys they name, as the two check a
+        /// complete mapping (TableBuilder: family and first name or full name, and the class or
+        /// one sheet per class). The column screen's other fields name no known key.
+        /// </summary>
+        private static readonly string[][] Champs =
+        {
+            new[] { "attNomFamille", global::Resources.Messages.dX() },
+            new[] { "attPrenom", global::Resources.Messages.dx() },
+            new[] { "attNomComplet", global::Resources.Messages.Ij() },
+            new[] { "attDateNaissance", global::Resources.Messages.dY() },
+        };
+
+        public static object Upload(DataBag charge, ParticipantSession conteneur)
+        {
+            Section section = ReadSection(charge);
+            App.Accounts.Document document = conteneur.GetProviders().Source().FindPerson(section);
+            string nom = section is App.Models.EncryptedBlob fichier ? fichier.DisplayName() : null;
+            return Register(conteneur, document, (UploadSource)section.Kind(), nom);
+        }
+
+        /// <summary>
+        /// Reads the accounts under the search base of the directory the screen names, through the
+        /// session's directory opener (the simulated directory in the all-users mode).
+        /// </summary>
+        public static object ReadDirectory(DataBag charge, ParticipantSession conteneur)
+        {
+            string serveur = SyncHelpers.GetRequiredString(charge, global::Resources.Messages.ft());
+            string baseRecherche = SyncHelpers.GetRequiredString(charge, global::Resources.Messages.Kg());
+            bool ldaps = SyncHelpers.GetBoolOrDefault(charge, global::Resources.Messages.KJ(), false);
+            CredentialSettings reglages = new CredentialSettings(serveur, baseRecherche,
+                SyncHelpers.GetStringOrDefault(charge, global::Resources.Messages.En(), ""),
+                SyncHelpers.GetStringOrDefault(charge, global::Resources.Messages.KI(), ""), ldaps, null, ldaps);
+            // Grouping by service reads the accounts' attribute, by container their DN.
+            NameMode regroupement = SyncHelpers.GetOptionalString(charge, global::Resources.Messages.Ki()) == global::Resources.Messages.Gu()
+                ? NameMode.Attribute : NameMode.DistinguishedName;
+            App.Accounts.Document document;
+            try
+            {
+                using (IDirectorySession annuaire = conteneur.GetMapper()(reglages))
+                {
+                    document = DirectoryExporter.ExportPersons(annuaire, baseRecherche, regroupement,
+                        SyncHelpers.GetBoolOrDefault(charge, global::Resources.Messages.Kj(), false));
+                }
+            }
+            catch (Exception ex) when (!(ex is ServiceException))
+            {
+                throw DirectoryExporter.WrapError(ex, serveur);
+            }
+            return Register(conteneur, document, default(UploadSource), null);
+        }
+
+        /// <summary>
+        /// Analyses the file again with the screen's sheet, header row, per-class reading and
+        /// column mapping; the mapping goes to the settings' memorised mappings (kept when the
+        /// screen asks to).
+        /// </summary>
+        public static object Reanalyse(DataBag charge, ParticipantSession conteneur)
+        {
+            string id = SyncHelpers.GetRequiredString(charge, global::Resources.Messages.rName);
+            Submission fichier = SyncHelpers.RequireFile(conteneur, id, true);
+            RootSettings reglages = SyncHelpers.RequireCurrentPlan(conteneur);
+            DataBag demandees = SyncHelpers.GetOptionalSection(charge, "correspondancesDevinees");
+            DataBag colonnes = new DataBag();
+            foreach (string[] champ in Champs)
+            {
+                int? colonne = demandees == null ? null : SyncHelpers.GetOptionalInt(demandees, champ[0]);
+                if (colonne.HasValue)
+                {
+                    colonnes[champ[1]] = colonne.Value;
+                }
+            }
+            if (colonnes.Count() > 0)
+            {
+                DataBag memorisees = reglages.Extras.Clone();
+                memorisees[fichier.Association.Signature] = colonnes;
+                reglages = reglages.WithExtras(memorisees);
+                if (SyncHelpers.GetBoolOrDefault(charge, "mettreAJour", false))
+                {
+                    SyncHelpers.SetPlan(conteneur, reglages);
+                }
+            }
+            App.Accounts.Document document = fichier.GetRecipient();
+            SheetDefinition feuille = conteneur.GetProviders().Source().GetRole(document, reglages);
+            bool parClasse = SyncHelpers.GetBoolOrDefault(charge, global::Resources.Messages.HiddenKey(), feuille.IsHidden());
+            feuille = new SheetDefinition(SyncHelpers.GetOptionalString(charge, global::Resources.Messages.SheetNameKey()) ?? feuille.SheetName,
+                feuille.GetItems(), parClasse, parClasse, SyncHelpers.GetOptionalInt(charge, global::Resources.Messages.RowLimitKey()) ?? feuille.RowLimit(),
+                feuille.GetHeaders(), feuille.Signature, feuille.Columns, feuille.GetColumnIndexes(), feuille.IsEnabled(), feuille.IsReadOnly(), feuille.GetFilters());
+            AccountGroup groupe = conteneur.GetProviders().Source().Authorize(document, feuille, reglages, conteneur.Keystore, conteneur.GetClock().CurrentDate());
+            fichier.Association = feuille;
+            fichier.SetSchedule(groupe);
+            return Reply(id, feuille, groupe);
+        }
+
+        /// <summary>The section the body holds, by its kind.</summary>
+        private static Section ReadSection(DataBag charge)
+        {
+            string genre = SyncHelpers.GetRequiredString(charge, global::Resources.Messages.eh());
+            FieldReader lecteur = FieldReader.FromValues(charge);
+            if (genre == global::Resources.Messages.sB())
+            {
+                return App.Models.ContactList.FromReader(lecteur);
+            }
+            if (genre == global::Resources.Messages.Wk())
+            {
+                return App.Models.EncryptedBlob.FromReader(lecteur);
+            }
+            if (genre == global::Resources.Messages.RecordSectionKind())
+            {
+                return App.Models.RecordSection.FromReader(lecteur);
+            }
+            throw ServiceException.CreateForField(global::Resources.Messages.eh());
+        }
+
+        private static DataBag Register(ParticipantSession conteneur, App.Accounts.Document document, UploadSource auteur, string nom)
+        {
+            RootSettings reglages = conteneur.Certificate;
+            SheetDefinition feuille = conteneur.GetProviders().Source().GetRole(document, reglages);
+            AccountGroup groupe = conteneur.GetProviders().Source().Authorize(document, feuille, reglages, conteneur.Keystore, conteneur.GetClock().CurrentDate());
+            string id = SyncHelpers.GenerateRandomHex(conteneur, 16);
+            conteneur.GetSubmissions()[id] = new Submission(auteur, nom, document, feuille, groupe,
+                conteneur.GetClock().CurrentTime().AddMinutes(MinutesValidite), null, null, null);
+            return Reply(id, feuille, groupe);
+        }
+
+        private static DataBag Reply(string id, SheetDefinition feuille, AccountGroup groupe)
+        {
+            DataBag analyse = Json.ParseObject(Json.Serialize(feuille, false));
+            analyse[global::Resources.Messages.rName] = id;
+            analyse[global::Resources.Messages.jq()] = groupe.Policy();
+            analyse[global::Resources.Messages.GA()] = new List<object>(groupe.Members());
+            analyse[global::Resources.Messages.jR()] = groupe.IsLocked();
+            analyse[global::Resources.Messages.jQ()] = new List<object>(groupe.Children());
+            // The guessed columns under the column screen's field names.
+            DataBag devinees = new DataBag();
+            foreach (string[] champ in Champs)
+            {
+                LengthBounds colonne = feuille.FindColumn(champ[1]);
+                if (colonne != null)
+                {
+                    devinees[champ[0]] = new DataBag { ["idx"] = colonne.Minimum };
+                }
+            }
+            analyse["correspondancesDevinees"] = devinees;
+            return analyse;
+        }
     }
 
     [ByteTag((byte)1)]

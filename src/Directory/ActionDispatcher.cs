@@ -28,6 +28,8 @@ namespace Directory
             routes[Messages.RequetePurgerFiches()] = ItemHandlers.GetItemIndex;
             routes[Messages.RequeteGroupesAnnulation()] = SyncCommands.ImportSnapshot;
             routes[Messages.RequeteRepasserDepartFinal()] = FileCleaner.Purge;
+            routes[Messages.RequetePurgerJournaux()] = JournalHandlers.Purge;
+            routes[Messages.KP()] = SessionHelpers.ReplaceSecret;
             // Settings.
             routes[ComptesAD.Interface.Ecrans.ConstantesProvisoires.RequeteEnregistrer] = SessionHelpers.ImportItems;
             routes[ComptesAD.Interface.Termes.cle.ExportConfiguration] = SessionHelpers.CreateShareLink;
@@ -35,6 +37,12 @@ namespace Directory
             routes[Messages.UrlOus] = CommandHandlers.ListAccounts;
             routes[Messages.UrlOuExiste] = CommandHandlers.CreateAccount;
             routes[Messages.Kq()] = CommandHandlers.ListGroupMembers;
+            routes[Messages.requete_modele()] = CommandHandlers.PreviewLogins;
+            // Import.
+            routes[Messages.Kr()] = ImportCommands.Upload;
+            routes[Messages.ContrôleAjout] = ImportCommands.Upload;
+            routes[Messages.kE()] = ImportCommands.ReadDirectory;
+            routes["reanalyser"] = ImportCommands.Reanalyse;
             // Preview and confirmation.
             routes["apercu"] = SyncCommands.Synchronize;
             routes[Messages.ApercuAjout] = SyncCommands.Synchronize;
@@ -47,10 +55,16 @@ namespace Directory
             routes[Messages.CommandeRelance()] = SessionCommands.OpenSession;
             routes[Messages.CommandeAbandon()] = SessionCommands.DiscardSession;
             routes[Messages.RequeteResultat()] = SessionCommands.ListSessions;
+            routes[Messages.RequeteJournal()] = JournalHandlers.OpenFolder;
             // Fiches.
             routes[Messages.KX()] = ItemHandlers.ListItems;
             routes[Messages.Ky()] = ItemHandlers.GetItemIndex;
             routes[Messages.RequeteSuppression()] = ItemHandlers.GetItemIndex;
+            routes[ComptesAD.Interface.Termes.cle.ImpressionEffectuee] = ItemHandlers.NotePrinted;
+            // Logs.
+            routes[Messages.KZ()] = JournalHandlers.ListJournals;
+            routes[Messages.Kz()] = JournalHandlers.OpenFolder;
+            routes[Messages.kA()] = JournalHandlers.Purge;
             // Licence and version.
             routes[Messages.GenreLireLicence()] = LicenceHandler.BuildLicenceStatus;
             routes[Messages.GenreActiverLicence()] = LicenceHandler.HandleDownload;

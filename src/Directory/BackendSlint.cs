@@ -604,6 +604,24 @@ namespace Directory
             au[Messages._l16132_a97d302e221c35cb3_aB] = ak;
             return au;
         }
+
+        /// <summary>
+        /// Replaces the secret by a new random key once the phrase the screen asks for is typed; the
+        /// old key file is kept aside first, as ActivateKey does.
+        /// </summary>
+        public static object ReplaceSecret(global::Core.DataBag aa, ParticipantSession ab)
+        {
+            SyncHelpers.CheckNoPendingChanges(ab, true);
+            if (!global::Annotations.TextNormalizer.Matches(SyncHelpers.GetRequiredString(aa, Messages.ef()), global::Annotations.ExtraStrings.ExtraText11()))
+            {
+                throw global::Core.ServiceException.CreateForField(Messages.ef());
+            }
+            SyncHelpers.CreateBackupPath(ab);
+            SyncHelpers.ApplyRecord(ab, global::App.Commands.SigningKey.FromRandom(ab.GetNotifier()));
+            ab.SetConnected(false);
+            ab.GetCriteria().SetPageNumber(null);
+            return new global::Core.DataBag();
+        }
     }
 
     public static class FileCleaner
@@ -904,8 +922,72 @@ namespace Directory
 
     }
 
+    /// <summary>
+    /// The runs' journals, the files MetricsReporter.FindOldFiles counts for the home screen: list,
+    /// folder and purge.
+    /// </summary>
+    public static class JournalHandlers
+    {
+        public static object ListJournals(global::Core.DataBag aa, ParticipantSession ab)
+        {
+            string dossier = ab.GetProfile().ConfigDirectory;
+            var journaux = new List<object>();
+            if (ab.GetStore().DirectoryExists(dossier))
+            {
+                foreach (string chemin in ab.GetStore().GetFiles(dossier, Messages._l16144_ad5680907cfebde5c_aB))
+                {
+                    Match date = SyncHelpers.SeparatorRegex.Match(Path.GetFileName(chemin));
+                    var journal = new global::Core.DataBag();
+                    journal[Messages.FileKey()] = Path.GetFileName(chemin);
+                    journal[Messages.DateKey()] = date.Success ? date.Groups[2].Value : null;
+                    journal[Messages.SizeKey()] = (long)ab.GetStore().ReadAllBytes(chemin).Length;
+                    journaux.Add(journal);
+                }
+            }
+            var resultat = new global::Core.DataBag();
+            resultat[Messages.jz()] = dossier;
+            resultat[Messages.jZ()] = journaux;
+            return resultat;
+        }
+
+        /// <summary>
+        /// Nothing in the engine opens a folder in the user's file manager: the folder is given
+        /// back as not opened, and the screens show it to open by hand.
+        /// </summary>
+        public static object OpenFolder(global::Core.DataBag aa, ParticipantSession ab)
+        {
+            var resultat = new global::Core.DataBag();
+            resultat[Messages.Gx()] = ab.GetProfile().ConfigDirectory;
+            resultat[Messages.KA()] = false;
+            return resultat;
+        }
+
+        /// <summary>Deletes the journals older than the months given.</summary>
+        public static object Purge(global::Core.DataBag aa, ParticipantSession ab)
+        {
+            List<string> anciens = MetricsReporter.FindOldFiles(ab, SyncHelpers.GetRequiredInt(aa, Messages.Ka()));
+            foreach (string chemin in anciens)
+            {
+                ab.GetStore().DeleteFile(chemin);
+            }
+            var resultat = new global::Core.DataBag();
+            resultat[Messages.jI()] = anciens.Count;
+            return resultat;
+        }
+    }
+
     public static class ItemHandlers
     {
+        /// <summary>
+        /// The screens' notice that a lot's fiches were printed. Nothing in the engine keeps a
+        /// printed state: the notice is taken and answered.
+        /// </summary>
+        public static object NotePrinted(global::Core.DataBag aa, ParticipantSession ab)
+        {
+            SyncHelpers.GetRequiredString(aa, global::ComptesAD.Interface.Termes.cle.Titre);
+            return new global::Core.DataBag();
+        }
+
         public static string ResolvePath(ParticipantSession aa, string lot)
         {
             // Path.Combine would return lot itself if it were rooted. Only names matching

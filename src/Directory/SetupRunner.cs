@@ -400,6 +400,10 @@ namespace Directory {
                 session.Language = cheminSettings;
                 session.Title = cheminCopieSettings;
                 session.Callback = contexte.Reload;
+                // The all-users mode reads a directory as a source from its simulated directory.
+                if (contexte.Simulation != null) {
+                    session.SetMapper(reglages => new ManagedSession(contexte.Simulation.CreateBuilder(reglages.GetServer())));
+                }
                 // A licence problem opens the session and sets its endpoint to the error message,
                 // unless the session is already open.
                 if (licence.HasProblem && !session.IsOpen()) {

@@ -850,7 +850,7 @@ namespace Resources
         public static string anx() => nameof(anx);
         public static string anY() => nameof(anY);
         public static string any() => nameof(any);
-        public static string AnyObjectFilter => nameof(AnyObjectFilter);
+        public static string AnyObjectFilter => nj() + mQ() + Ef() + JV() + Eb(); // LdapDirectory.FindEntry reads one entry with a base search under this filter; Advisor.LdapFilters.AnyObjectFilter states its form, the class attribute present: the class attribute is mQ (ObjectClassAttribute), in LdapFilter's syntax
         public static string anZ() => nameof(anZ);
         public static string anz() => nameof(anz);
         public static string aO() => nameof(aO);
@@ -2402,7 +2402,7 @@ namespace Resources
         public static string HomonymMany() => nameof(HomonymMany);
         public static string HomonymOne() => nameof(HomonymOne);
         public static string HomonymSeparator() => nameof(HomonymSeparator);
-        public static string HostKey() => nameof(HostKey);
+        public static string HostKey() => nB(); // ConnectionProvider.GetGroups reads each host node's name under HostKey; Reporting.Client keeps the host nodes' names under nB (ResolveHostNode, MetadataBuilder read them there): without it a start with no server in the settings finds no host (ConnectionResolver: domain not found)
         public static string HostParamName => nameof(HostParamName);
         public static string HostRequiredMessage => nameof(HostRequiredMessage);
         public static string hP() => nameof(hP);
@@ -2648,7 +2648,7 @@ namespace Resources
         public static string kO() => nameof(kO);
         public static string ko() => nameof(ko);
         public static string KP() => nameof(KP);
-        public static string kP() => "k_p"; // lower-case placeholder, distinct ignoring case: DirectoryConnection and RuleRegistry lower-case attribute names before comparing them, ItemClassifier and SearchEntry key them ignoring case
+        public static string kP() => n() + kN() + "k_p" + n(); // MetadataBuilder writes a server's reference (OM) as Oe() + server + kP() + the domain, and OperationDefinitions.ValidateDn refuses a container DN (one that starts with kN) holding kP: kP ends an RDN and holds a container RDN (kN), the placeholder as its name
         public static string kp() => nameof(kp);
         public static string Kq() => nameof(Kq);
         public static string kQ() => nameof(kQ);
@@ -3141,7 +3141,7 @@ namespace Resources
         public static string Mz() => "_mz"; // lower-case placeholder, distinct ignoring case: DirectoryConnection and RuleRegistry lower-case attribute names before comparing them, ItemClassifier and SearchEntry key them ignoring case
         public static string mZ() => "R"; // round-trip number format
         public static string mz() => nameof(mz);
-        public static string N() => "_n"; // lower-case placeholder, distinct ignoring case: DirectoryConnection and RuleRegistry lower-case attribute names before comparing them, ItemClassifier and SearchEntry key them ignoring case
+        public static string N() => asU() + Ef(); // Client.ToNamespacedPath and TextNormalizer build a domain DN from a DNS name with N() before each label; the simulator names its domain objects (class Me) under asU (DirectoryConnection.GetNamingAttribute), and ConnectionResolver matches that DN with the domain object's (Client.GetDisplayName)
         public static string n() => ","; // DN separator: Binding.IndexOfFirstUnescapedComma and StringEscaper split DNs on a literal comma
         public static string NA() => "_n_a"; // lower-case placeholder, distinct ignoring case: DirectoryConnection and RuleRegistry lower-case attribute names before comparing them, ItemClassifier and SearchEntry key them ignoring case
         public static string Na() => nameof(Na);
@@ -3303,8 +3303,8 @@ namespace Resources
         public static string Nv() => "_nv"; // lower-case placeholder, distinct ignoring case: DirectoryConnection and RuleRegistry lower-case attribute names before comparing them, ItemClassifier and SearchEntry key them ignoring case
         public static string nV() => "n_v"; // lower-case placeholder, distinct ignoring case: DirectoryConnection and RuleRegistry lower-case attribute names before comparing them, ItemClassifier and SearchEntry key them ignoring case
         public static string nv() => "nv"; // lower-case placeholder, distinct ignoring case: DirectoryConnection and RuleRegistry lower-case attribute names before comparing them, ItemClassifier and SearchEntry key them ignoring case
-        public static string NW() => "_n_w"; // lower-case placeholder, distinct ignoring case: DirectoryConnection and RuleRegistry lower-case attribute names before comparing them, ItemClassifier and SearchEntry key them ignoring case
-        public static string Nw() => "_nw"; // lower-case placeholder, distinct ignoring case: DirectoryConnection and RuleRegistry lower-case attribute names before comparing them, ItemClassifier and SearchEntry key them ignoring case
+        public static string NW() => asm() + Ef() + "_n_w" + n(); // MetadataBuilder.BuildMetadataRecords adds a record of class iW at Client.GetPrefixedName() = NW() + the root domain; the simulator names that class under asm (DirectoryConnection.GetNamingAttribute); no member gives the record a name, so its placeholder is the RDN value
+        public static string Nw() => asm() + Ef() + "_nw" + n(); // Client.GetPrefixedPath() = Nw() + GetPrefixedName(): the parent of the categories GetObjectCategory names Oe() + label; no record stands there, so the simulator's naming attribute of any class but MH and Me (asm), and the placeholder as its name
         public static string nW() => "n_w"; // lower-case placeholder, distinct ignoring case: DirectoryConnection and RuleRegistry lower-case attribute names before comparing them, ItemClassifier and SearchEntry key them ignoring case
         public static string nw() => "nw"; // lower-case placeholder, distinct ignoring case: DirectoryConnection and RuleRegistry lower-case attribute names before comparing them, ItemClassifier and SearchEntry key them ignoring case
         public static string NX() => "_n_x"; // lower-case placeholder, distinct ignoring case: DirectoryConnection and RuleRegistry lower-case attribute names before comparing them, ItemClassifier and SearchEntry key them ignoring case
@@ -3343,37 +3343,37 @@ namespace Resources
         public static string Oc() => "_oc"; // lower-case placeholder, distinct ignoring case: DirectoryConnection and RuleRegistry lower-case attribute names before comparing them, ItemClassifier and SearchEntry key them ignoring case
         public static string oC() => "o_c"; // lower-case placeholder, distinct ignoring case: DirectoryConnection and RuleRegistry lower-case attribute names before comparing them, ItemClassifier and SearchEntry key them ignoring case
         public static string oc() => "oc"; // lower-case placeholder, distinct ignoring case: DirectoryConnection and RuleRegistry lower-case attribute names before comparing them, ItemClassifier and SearchEntry key them ignoring case
-        public static string OD() => "_o_d"; // lower-case placeholder, distinct ignoring case: DirectoryConnection and RuleRegistry lower-case attribute names before comparing them, ItemClassifier and SearchEntry key them ignoring case
-        public static string Od() => "_od"; // lower-case placeholder, distinct ignoring case: DirectoryConnection and RuleRegistry lower-case attribute names before comparing them, ItemClassifier and SearchEntry key them ignoring case
+        public static string OD() => asm() + Ef() + "_o_d" + n(); // MetadataBuilder.BuildMetadataRecords adds a record of class Mz at FormatTypeName = OD() + GetPrefixedName(); the simulator names that class under asm (DirectoryConnection.GetNamingAttribute); no member gives the record a name, so its placeholder is the RDN value
+        public static string Od() => asm() + Ef() + "_od" + n(); // MetadataBuilder.BuildMetadataRecords adds a record of class MQ at FormatEnumName = Od() + GetPrefixedName(); the simulator names that class under asm (DirectoryConnection.GetNamingAttribute); no member gives the record a name, so its placeholder is the RDN value
         public static string oD() => "o_d"; // lower-case placeholder, distinct ignoring case: DirectoryConnection and RuleRegistry lower-case attribute names before comparing them, ItemClassifier and SearchEntry key them ignoring case
         public static string od() => nameof(od);
         public static string OE() => "_o_e"; // lower-case placeholder, distinct ignoring case: DirectoryConnection and RuleRegistry lower-case attribute names before comparing them, ItemClassifier and SearchEntry key them ignoring case
-        public static string Oe() => "_oe"; // lower-case placeholder, distinct ignoring case: DirectoryConnection and RuleRegistry lower-case attribute names before comparing them, ItemClassifier and SearchEntry key them ignoring case
-        public static string OF() => "_o_f"; // lower-case placeholder, distinct ignoring case: DirectoryConnection and RuleRegistry lower-case attribute names before comparing them, ItemClassifier and SearchEntry key them ignoring case
-        public static string Of() => "_of"; // lower-case placeholder, distinct ignoring case: DirectoryConnection and RuleRegistry lower-case attribute names before comparing them, ItemClassifier and SearchEntry key them ignoring case
+        public static string Oe() => asm() + Ef(); // the RDN prefix of the simulator's non-container records: MetadataBuilder names the MR, MT, MV and mb records Oe() + name, DirectoryConnection.GetObjectCategory names a category Oe() + label (classes named under asm), and AccountRenamer renames with it the accounts the handlers create at CnPrefix (asm), which the simulator's RenameEntry refuses under another attribute
+        public static string OF() => n() + Oe(); // MetadataBuilder.FormatQualifiedName = Oe() + server + OF() + site name + Of() + GetPrefixedName(): OF ends the server's RDN and names the site as the MT record does (Oe); the code states no container between them
+        public static string Of() => n() + Ok(); // FormatQualifiedName: after the site name, its parent, the sites container Ok() + GetPrefixedName() where the MT records stand and where ConnectionResolver searches the server entries (SitesPrefix)
         public static string OfficeLocationKey() => nameof(OfficeLocationKey);
-        public static string OG() => "_o_g"; // lower-case placeholder, distinct ignoring case: DirectoryConnection and RuleRegistry lower-case attribute names before comparing them, ItemClassifier and SearchEntry key them ignoring case
+        public static string OG() => asm() + Ef() + "_o_g" + n(); // MetadataBuilder.FormatFullName puts the server settings (class MW or Mx, named under asm) at OG() + the server entry, and ConnectionResolver.ReadDomainInfo finds the server by dropping the first RDN of the settings' DN: one RDN, the placeholder as its name
         public static string Og() => "_og"; // lower-case placeholder, distinct ignoring case: DirectoryConnection and RuleRegistry lower-case attribute names before comparing them, ItemClassifier and SearchEntry key them ignoring case
-        public static string OH() => "_o_h"; // lower-case placeholder, distinct ignoring case: DirectoryConnection and RuleRegistry lower-case attribute names before comparing them, ItemClassifier and SearchEntry key them ignoring case
+        public static string OH() => n() + Ot() + OT(); // MetadataBuilder.FormatReference = Oe() + name + OH() + the domain names a password setting (class mb); ConnectionResolver.ReadPolicyHeader finds them one level under PasswordSettingsContainerFormat (Ot() + OT() + the domain, the ma record)
         public static string Oh() => "_oh"; // lower-case placeholder, distinct ignoring case: DirectoryConnection and RuleRegistry lower-case attribute names before comparing them, ItemClassifier and SearchEntry key them ignoring case
         public static string OI() => "_o_i"; // lower-case placeholder, distinct ignoring case: DirectoryConnection and RuleRegistry lower-case attribute names before comparing them, ItemClassifier and SearchEntry key them ignoring case
         public static string Oi() => "_oi"; // lower-case placeholder, distinct ignoring case: DirectoryConnection and RuleRegistry lower-case attribute names before comparing them, ItemClassifier and SearchEntry key them ignoring case
         public static string OJ() => "_o_j"; // lower-case placeholder, distinct ignoring case: DirectoryConnection and RuleRegistry lower-case attribute names before comparing them, ItemClassifier and SearchEntry key them ignoring case
         public static string Oj() => "_oj"; // lower-case placeholder, distinct ignoring case: DirectoryConnection and RuleRegistry lower-case attribute names before comparing them, ItemClassifier and SearchEntry key them ignoring case
         public static string OK() => "_o_k"; // lower-case placeholder, distinct ignoring case: DirectoryConnection and RuleRegistry lower-case attribute names before comparing them, ItemClassifier and SearchEntry key them ignoring case
-        public static string Ok() => "_ok"; // lower-case placeholder, distinct ignoring case: DirectoryConnection and RuleRegistry lower-case attribute names before comparing them, ItemClassifier and SearchEntry key them ignoring case
-        public static string OL() => "_o_l"; // lower-case placeholder, distinct ignoring case: DirectoryConnection and RuleRegistry lower-case attribute names before comparing them, ItemClassifier and SearchEntry key them ignoring case
+        public static string Ok() => asm() + Ef() + "_ok" + n(); // MetadataBuilder.BuildMetadataRecords adds a record of class MS at Ok() + GetPrefixedName(); the simulator names that class under asm (DirectoryConnection.GetNamingAttribute); no member gives the record a name, so its placeholder is the RDN value
+        public static string OL() => asm() + Ef() + "_o_l" + n() + Oe(); // MetadataBuilder adds, for each site name, an MT record at Oe() + name + the sites container and an MU record (class MU, named under asm) at OL() + name + the sites container, "a pair of records": the MU record has its own DN, one RDN (the placeholder as its name) under the site, which OL ends by naming as MT does (Oe)
         public static string Ol() => "_ol"; // lower-case placeholder, distinct ignoring case: DirectoryConnection and RuleRegistry lower-case attribute names before comparing them, ItemClassifier and SearchEntry key them ignoring case
         public static string OM() => "_o_m"; // lower-case placeholder, distinct ignoring case: DirectoryConnection and RuleRegistry lower-case attribute names before comparing them, ItemClassifier and SearchEntry key them ignoring case
         public static string Om() => "_om"; // lower-case placeholder, distinct ignoring case: DirectoryConnection and RuleRegistry lower-case attribute names before comparing them, ItemClassifier and SearchEntry key them ignoring case
         public static string oM() => "o_m"; // lower-case placeholder, distinct ignoring case: DirectoryConnection and RuleRegistry lower-case attribute names before comparing them, ItemClassifier and SearchEntry key them ignoring case
         public static string om() => "om"; // lower-case placeholder, distinct ignoring case: DirectoryConnection and RuleRegistry lower-case attribute names before comparing them, ItemClassifier and SearchEntry key them ignoring case
         public static string ON() => "_o_n"; // lower-case placeholder, distinct ignoring case: DirectoryConnection and RuleRegistry lower-case attribute names before comparing them, ItemClassifier and SearchEntry key them ignoring case
-        public static string On() => "_on"; // lower-case placeholder, distinct ignoring case: DirectoryConnection and RuleRegistry lower-case attribute names before comparing them, ItemClassifier and SearchEntry key them ignoring case
+        public static string On() => asm() + Ef() + "_on" + n(); // MetadataBuilder.BuildMetadataRecords adds a record of class MI at On() + GetPrefixedName(); the simulator names that class under asm (DirectoryConnection.GetNamingAttribute); no member gives the record a name, so its placeholder is the RDN value
         public static string OneAccountPendingText() => nameof(OneAccountPendingText);
-        public static string OO() => "_o_o"; // lower-case placeholder, distinct ignoring case: DirectoryConnection and RuleRegistry lower-case attribute names before comparing them, ItemClassifier and SearchEntry key them ignoring case
-        public static string Oo() => "_oo"; // lower-case placeholder, distinct ignoring case: DirectoryConnection and RuleRegistry lower-case attribute names before comparing them, ItemClassifier and SearchEntry key them ignoring case
-        public static string OP() => "_o_p"; // lower-case placeholder, distinct ignoring case: DirectoryConnection and RuleRegistry lower-case attribute names before comparing them, ItemClassifier and SearchEntry key them ignoring case
+        public static string OO() => asm() + Ef() + "_o_o" + n(); // MetadataBuilder.BuildMetadataRecords adds a record of class MI at OO() + On() + GetPrefixedName(); the simulator names that class under asm (DirectoryConnection.GetNamingAttribute); no member gives the record a name, so its placeholder is the RDN value
+        public static string Oo() => asm() + Ef() + "_oo" + n(); // MetadataBuilder.BuildMetadataRecords adds a record of class My at Oo() + On() + GetPrefixedName(); the simulator names that class under asm (DirectoryConnection.GetNamingAttribute); no member gives the record a name, so its placeholder is the RDN value
+        public static string OP() => asm() + Ef() + "_o_p" + n(); // MetadataBuilder.BuildMetadataRecords adds a record of class MI at OP() + On() + GetPrefixedName(); the simulator names that class under asm (DirectoryConnection.GetNamingAttribute); no member gives the record a name, so its placeholder is the RDN value
         public static string Op() => "_op"; // lower-case placeholder, distinct ignoring case: DirectoryConnection and RuleRegistry lower-case attribute names before comparing them, ItemClassifier and SearchEntry key them ignoring case
         public static string op() => "op"; // lower-case placeholder, distinct ignoring case: DirectoryConnection and RuleRegistry lower-case attribute names before comparing them, ItemClassifier and SearchEntry key them ignoring case
         public static string OpenParen() => nameof(OpenParen);
@@ -3420,11 +3420,11 @@ namespace Resources
         public static string OrganizationalUnitFilter() => nj() + mQ() + Ef() + MH() + Eb(); // DirectoryHelper lists the containers, the simulator's class MH
         public static string ORGCreation => nameof(ORGCreation);
         public static string ORGManqueDestinationCreation => nameof(ORGManqueDestinationCreation);
-        public static string OS() => "_o_s"; // lower-case placeholder, distinct ignoring case: DirectoryConnection and RuleRegistry lower-case attribute names before comparing them, ItemClassifier and SearchEntry key them ignoring case
+        public static string OS() => asm() + Ef() + "_o_s" + n(); // MetadataBuilder.BuildMetadataRecords adds a record of class Mz at OS() + OP() + On() + GetPrefixedName(); the simulator names that class under asm (DirectoryConnection.GetNamingAttribute); no member gives the record a name, so its placeholder is the RDN value
         public static string Os() => global::Reporting.MetadataBuilder.AssemblyIdentifier; // MetadataBuilder passes Os() to new Guid(); the class states this constant
         public static string oS() => "o_s"; // lower-case placeholder, distinct ignoring case: DirectoryConnection and RuleRegistry lower-case attribute names before comparing them, ItemClassifier and SearchEntry key them ignoring case
-        public static string OT() => "_o_t"; // lower-case placeholder, distinct ignoring case: DirectoryConnection and RuleRegistry lower-case attribute names before comparing them, ItemClassifier and SearchEntry key them ignoring case
-        public static string Ot() => "_ot"; // lower-case placeholder, distinct ignoring case: DirectoryConnection and RuleRegistry lower-case attribute names before comparing them, ItemClassifier and SearchEntry key them ignoring case
+        public static string OT() => asm() + Ef() + "_o_t" + n(); // MetadataBuilder.BuildMetadataRecords adds a record of class MI at OT() + the domain; the simulator names that class under asm (DirectoryConnection.GetNamingAttribute); no member gives the record a name, so its placeholder is the RDN value
+        public static string Ot() => asm() + Ef() + "_ot" + n(); // MetadataBuilder.BuildMetadataRecords adds a record of class ma at Ot() + OT() + the domain; the simulator names that class under asm (DirectoryConnection.GetNamingAttribute); no member gives the record a name, so its placeholder is the RDN value
         public static string oT() => "o_t"; // lower-case placeholder, distinct ignoring case: DirectoryConnection and RuleRegistry lower-case attribute names before comparing them, ItemClassifier and SearchEntry key them ignoring case
         public static string ot() => "ot"; // lower-case placeholder, distinct ignoring case: DirectoryConnection and RuleRegistry lower-case attribute names before comparing them, ItemClassifier and SearchEntry key them ignoring case
         public static string OtherIdentifiersColumn() => Ik(); // CandidateBuilder column key = the header key of StandardHeaders[6] (other identifiers, XmlDocumentReader)

@@ -13,7 +13,7 @@ namespace ComptesAD.Tests
     /// <summary>
     /// A school on the simulated directory, shared by the run and engine tests: the directory's
     /// state file (Reporting.Client's reader), the school's settings, and the session's Document
-    /// as ConnectionResolver would give it for the all-users mode.
+    /// as ConnectionResolver gives it for the all-users mode.
     /// </summary>
     internal static class EcoleSimulee
     {
@@ -63,15 +63,13 @@ namespace ComptesAD.Tests
             new DataBag(), new string[0], 4, 50);
 
         /// <summary>
-        /// The session's Document for the all-users mode, built with its constructor from what the
-        /// simulated directory holds: ConnectionResolver cannot read the simulator's configuration
-        /// partition yet (the partition DNs it builds from issue 4's members are not DN-shaped).
+        /// The session's Document for the all-users mode, as SetupRunner.CreateSetupContext gets it:
+        /// ConnectionResolver reads the simulated directory through the factory (the school's
+        /// server named in its settings), the user is the one SessionContext.Simulate gives.
         /// </summary>
-        public static Document Document(IDirectoryClient client, ConnectionHandle handle) =>
-            new Document(InstallMode.AllUsers, false, Hote, null,
-                new ProfileInfo(Suffixe, "ECOLE", Domaine, client.FindByDn(Domaine, M.mn()).GetSidString(M.mn()), Hote),
-                new GroupSettings(Domaine, new[] { Suffixe }, new string[0]), new[] { Suffixe }, new PageLayout(8, true, 0, true, null),
-                new DocumentHeader[0], 8, false, false, ResultMapper.ToResult(handle.GetActiveConnection()), "poste", null, client, null);
+        public static Document Document(IDirectoryClientFactory annuaire, ConnectionHandle handle, ProgressReporter horloge) =>
+            new ConnectionResolver(annuaire, handle.CreateLookup("poste"), horloge, () => ResultMapper.ToResult(handle.GetActiveConnection()), "poste")
+                .Resolve(InstallMode.AllUsers, Reglages(), null, false);
 
         private static DataBag Ou(string dn) => Bag(M.EO(), Guid.NewGuid().ToString(), M.dY(), M.MH(), M.Im(), dn);
 

@@ -5,7 +5,6 @@ using System.Threading;
 using Access;
 using ActiveDirectorySync;
 using Annotations;
-using App.Columns;
 using App.Commands;
 using Core;
 using Directory;
@@ -14,8 +13,6 @@ using Reporting;
 using Reporting2;
 using Xunit;
 using M = Resources.Messages;
-using Document = Models.Document;
-using AppContext = Annotations.AppContext;
 
 namespace ComptesAD.Tests
 {
@@ -29,10 +26,9 @@ namespace ComptesAD.Tests
     ///   SetupRunner.RunSetup with the SessionContext, MessageQueue and RequestServer.Run that
     ///   Program.Main gives it.
     /// - The settings file is the simulated directory's state, written by the test (the program
-    ///   embeds no demo data). RunOptions.RuntimeFactory, the program's own seam for the
-    ///   application context, builds the context as CreateSetupContext does for the all-users mode
-    ///   but with the Document of EcoleSimulee: ConnectionResolver cannot read the simulator's
-    ///   configuration partition yet (issue 4's DN members).
+    ///   embeds no demo data); the start copies it under the data folder, and
+    ///   SetupRunner.CreateSetupContext opens that copy through ConnectionHandle and resolves the
+    ///   school's server with ConnectionResolver, as for any all-users start.
     /// </summary>
     public sealed class EngineTests : IDisposable
     {
@@ -156,6 +152,23 @@ namespace ComptesAD.Tests
             Assert.Null(moteur.Session);
         }
 
+        [Fact]
+        public void TheStartFindsTheSchoolsControllerWithoutAServerAndRefusesAnUnknownOne()
+        {
+            // CreateSetupContext's resolver on the directory's state. Without settings (a first
+            // start) the controllers come from the directory's own machine name; the domain's short
+            // name leads to its role owner; a host the directory does not know is refused.
+            ConnectionHandle connexion = new ConnectionHandle(Etat, new FileStore(), new SystemClock());
+            ConnectionResolver resolveur = new ConnectionResolver(connexion, connexion.CreateLookup("poste"), new SystemClock(), () => new Models.ContactInfo("operateur", "", false, false, false, false), "poste");
+
+            foreach (string serveur in new[] { null, "ECOLE" })
+            {
+                Models.Document document = resolveur.Resolve(InstallMode.AllUsers, null, serveur, false);
+                Assert.Equal((EcoleSimulee.Hote, EcoleSimulee.Suffixe, EcoleSimulee.Domaine), (document.Title, document.Owner().Name, document.Owner().Phone));
+            }
+            Assert.Throws<ServiceException>(() => resolveur.Resolve(InstallMode.AllUsers, null, "autre.ecole.lan", false));
+        }
+
         private sealed class Moteur
         {
             public MessageQueue File = new MessageQueue();
@@ -175,25 +188,10 @@ namespace ComptesAD.Tests
             {
                 RuntimeRunner = moteur.Serveur.Run,
                 RuntimeCreated = session => moteur.Session = session,
-                RuntimeFactory = Contexte,
             };
             moteur.Fil = new Thread(() => moteur.Sortie = SetupRunner.RunSetup(ligne, contexte, annulation.Token, execution)) { IsBackground = true };
             moteur.Fil.Start();
             return moteur;
-        }
-
-        /// <summary>CreateSetupContext's all-users branch, with the Document of EcoleSimulee.</summary>
-        private static AppContext Contexte(CommandLineOptions ligne, AppPaths chemins, IAttributeStore hote, FileSystem fichiers, ProgressReporter horloge, RootSettings reglages)
-        {
-            ConnectionHandle connexion = new ConnectionHandle(Path.Combine(chemins.BaseDirectory, M.NOM_FICHIER_ETAT), fichiers, horloge);
-            IDirectoryClient client = ((IDirectoryClientFactory)connexion).Search(EcoleSimulee.Hote, false);
-            Document document = EcoleSimulee.Document(client, connexion);
-            string isole = Path.Combine(chemins.BaseDirectory, M.DOSSIER_ISOLE);
-            FicheStore fiches = new FicheStore(chemins, fichiers, hote.Mode, horloge, hote.IsReadOnly, dossier => hote.Update(dossier, document.Contact().Email));
-            OperationRunner executeur = new OperationRunner(document,
-                new PasswordGenerator(new SecureRandom(), hote.Mode, ComptesAD.Moteur.Donnees.DonneesEmbarquees.LoadPairs(), ligne.Mode()),
-                fiches, new SandboxedFolder(isole, fichiers, horloge), new DocumentStore(fichiers, chemins.TempDirectory, horloge), horloge, isole);
-            return new AppContext(new SessionAdapter(document, executeur), document, connexion.GetActiveConnection(), connexion.Reconnect);
         }
     }
 }

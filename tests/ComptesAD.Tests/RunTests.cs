@@ -25,13 +25,12 @@ namespace ComptesAD.Tests
 {
     /// <summary>
     /// The run (SessionManager, OperationRunner and the handlers) on the simulated directory, wired
-    /// as SetupRunner.CreerEnvironnement wires it for the all-users mode (the Document as
-    /// EcoleSimulee builds it). Each plan is computed by the plan (src/Advisor) from pupils
+    /// as SetupRunner.CreerEnvironnement wires it for the all-users mode (the Document from
+    /// ConnectionResolver). Each plan is computed by the plan (src/Advisor) from pupils
     /// imported from a typed list and from the directory as CatalogBuilder reads it.
     /// - The simulator refuses account names holding a character of M.asT() (a, s, t, _), and
     ///   NameValidator's pattern, a hidden string, holds its own name (ub): the pupils' logins
     ///   (given name, family name, year) avoid the first and contain the second.
-    /// - No pupil changes name: a rename writes the RDN prefix Oe(), still a placeholder (issue 4).
     /// </summary>
     public sealed class RunTests : IDisposable
     {
@@ -73,8 +72,7 @@ namespace ComptesAD.Tests
         /// <summary>The directory, the runner and the run manager as SetupRunner.CreateSetupContext builds them.</summary>
         private void Connect()
         {
-            IDirectoryClient client = annuaire = new Annuaire(((IDirectoryClientFactory)handle).Search(Hote, false));
-            document = EcoleSimulee.Document(client, handle);
+            document = EcoleSimulee.Document(new Fabrique(this), handle, clock);
             fiches = new FicheStore(paths, files, new CharArrayConverter(), clock, false);
             string sandbox = Path.Combine(paths.BaseDirectory, M.DOSSIER_ISOLE);
             OperationRunner runner = new OperationRunner(document,
@@ -164,20 +162,25 @@ namespace ComptesAD.Tests
         }
 
         [Fact]
-        public void LaterRunsMoveUpdateDisableAndDeleteAfterTheDelay()
+        public void LaterRunsMoveRenameUpdateDisableAndDeleteAfterTheDelay()
         {
             Poll(manager.StartSession(Plan(("Rubin", "Leo", "6B", "101"), ("Lubin", "Noel", "6B", "102"), ("Dubin", "Remi", "6B", "103")), Context(), false).GetName());
             Guid noel = adapter.Execute(settings, key).Headers().Single(compte => compte.SamAccountName == "noellubin2025").GetAccountId();
+            Guid leoAvant = Compte("leorubin2025").ObjectGuid();
 
-            // Leo changes class; Noel has left: the user switches his disabling on, as the plan screen does.
-            Submission plan = Plan(new[] { M.qp() + noel }, ("Rubin", "Leo", "5B", "101"), ("Dubin", "Remi", "6B", "103"));
+            // Leo changes class and family name; Noel has left: the user switches his disabling
+            // on, as the plan screen does.
+            Submission plan = Plan(new[] { M.qp() + noel }, ("Rubine", "Leo", "5B", "101"), ("Dubin", "Remi", "6B", "103"));
             UserProfile deuxieme = manager.StartSession(plan, Context(), false);
             DataBag fin = Poll(deuxieme.GetName());
 
             Assert.True(fin.GetBool(M.CleTerminee(), false));
             Assert.Equal(0, fin.GetInt(M.CleCompteurB(), -1));
+            // Leo keeps his account and login; it is moved to his new class and renamed.
             SearchEntry leo = Compte("leorubin2025");
+            Assert.Equal(leoAvant, leo.ObjectGuid());
             Assert.Equal(Rdn(M.asN(), "5B") + M.n() + Eleves, StringEscaper.RemainingAfterComma(leo.DistinguishedName()));
+            Assert.Contains("Rubine", leo.GetFirstString(M.hT()), StringComparison.OrdinalIgnoreCase);
             Assert.Equal("5B", leo.GetFirstString(M.me()));
             Assert.Equal(new[] { Groupe("G-5B").DistinguishedName() }, leo.GetStringValues(M.mp()));
             SearchEntry parti = Compte("noellubin2025");
@@ -190,10 +193,10 @@ namespace ComptesAD.Tests
 
             // Before the delay (LimitSettings: 30 days) the departed account is kept.
             clock.Shift = TimeSpan.FromDays(10);
-            Assert.DoesNotContain(Plan(("Rubin", "Leo", "5B", "101"), ("Dubin", "Remi", "6B", "103")).References(), etape => etape.Domain() == ActionKind.DeletePage);
+            Assert.DoesNotContain(Plan(("Rubine", "Leo", "5B", "101"), ("Dubin", "Remi", "6B", "103")).References(), etape => etape.Domain() == ActionKind.DeletePage);
 
             clock.Shift = TimeSpan.FromDays(40);
-            plan = Plan(("Rubin", "Leo", "5B", "101"), ("Dubin", "Remi", "6B", "103"));
+            plan = Plan(("Rubine", "Leo", "5B", "101"), ("Dubin", "Remi", "6B", "103"));
             Assert.Equal(ActionKind.DeletePage, Assert.Single(plan.References()).Domain());
             UserProfile troisieme = manager.StartSession(plan, Context(), false);
             Assert.True(Poll(troisieme.GetName()).GetBool(M.CleTerminee(), false));
@@ -278,7 +281,7 @@ namespace ComptesAD.Tests
         private global::AsyncCommands.SyncService Service() => new global::AsyncCommands.SyncService(manager, paths, files, clock);
 
         private SearchEntry Compte(string login) => Assert.Single(Client.SearchEntries(new ChannelRequest(Domaine, ResultCode.Failure,
-            M.nj() + M.Mc() + M.Ef() + login + M.Eb(), new[] { M.mi(), M.pt(), M.mp(), M.me(), M.mF() }, 500, SecurityDescriptorMode.None)));
+            M.nj() + M.Mc() + M.Ef() + login + M.Eb(), new[] { M.mi(), M.pt(), M.mp(), M.me(), M.mF(), M.hT() }, 500, SecurityDescriptorMode.None)));
 
         private IEnumerable<string> Comptes() => Client.SearchEntries(new ChannelRequest(Eleves, ResultCode.Failure,
             M.nj() + M.mQ() + M.Ef() + M.MK() + M.Eb(), new[] { M.Mc() }, 500, SecurityDescriptorMode.None)).Select(compte => compte.GetFirstString(M.Mc()));
@@ -299,11 +302,21 @@ namespace ComptesAD.Tests
             public CalendarDate CurrentDate() => CalendarDate.FromDateTimeOffset(CurrentTime());
         }
 
+        /// <summary>The connection handle's clients, the session's one seen through Annuaire.</summary>
+        private sealed class Fabrique : IDirectoryClientFactory
+        {
+            private readonly RunTests test;
+            public Fabrique(RunTests test) => this.test = test;
+            public IDirectoryClient Search(string serveur, bool tls) => test.annuaire = new Annuaire(((IDirectoryClientFactory)test.handle).Search(serveur, tls));
+            public IDirectoryClient SearchScoped(string serveur, bool tls) => ((IDirectoryClientFactory)test.handle).SearchScoped(serveur, tls);
+        }
+
         /// <summary>The simulated directory as the run sees it, with a hook before each account is created.</summary>
-        private sealed class Annuaire : IDirectoryClient
+        private sealed class Annuaire : IDirectoryClient, IConnectionInfo
         {
             private readonly IDirectoryClient inner;
             public Annuaire(IDirectoryClient inner) => this.inner = inner;
+            public string ConnectionUri => ((IConnectionInfo)inner).ConnectionUri;
             /// <summary>Called before each account is created (the password goes with the creation).</summary>
             public Action<string> AvantCompte { get; set; }
             public bool IsReadOnly => inner.IsReadOnly;

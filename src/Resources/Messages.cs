@@ -2404,7 +2404,7 @@ namespace Resources
         public static string HomonymMany() => nameof(HomonymMany);
         public static string HomonymOne() => nameof(HomonymOne);
         public static string HomonymSeparator() => nameof(HomonymSeparator);
-        public static string HostKey() => nameof(HostKey);
+        public static string HostKey() => nB(); // ConnectionProvider.GetGroups reads each host node's name under HostKey; Reporting.Client keeps the host nodes' names under nB (ResolveHostNode, MetadataBuilder read them there): without it a start with no server in the settings finds no host (ConnectionResolver: domain not found)
         public static string HostParamName => nameof(HostParamName);
         public static string HostRequiredMessage => nameof(HostRequiredMessage);
         public static string hP() => nameof(hP);

@@ -2086,7 +2086,7 @@ namespace Resources
         public static string Fi() => nameof(Fi);
         public static string fI() => "f_i"; // lower-case placeholder, distinct ignoring case: DirectoryConnection and RuleRegistry lower-case attribute names before comparing them, ItemClassifier and SearchEntry key them ignoring case
         public static string fi() => nameof(fi);
-        public static string FicheFolderPattern() => nameof(FicheFolderPattern);
+        public static string FicheFolderPattern() => "^" + "([0-9]{4}-[0-9]{2}-[0-9]{2})(T[0-9]{6})" + System.Text.RegularExpressions.Regex.Escape(QF()) + "(" + System.Text.RegularExpressions.Regex.Escape(hL()) + "[0-9]{14}" + System.Text.RegularExpressions.Regex.Escape(hM()) + "[0-9A-F]{6}" + ")$"; // FicheStore lists, dates and deletes the lot folders SessionManager names stamp (Qf) + QF + run name (hL, hl clock, hM, three bytes in hk); group 1 is the date ResolveDate parses
         public static string FichePluriel() => nameof(FichePluriel);
         public static string FicheSingulier() => nameof(FicheSingulier);
         public static string FICHIER_ETAT_UTILISATEUR => nameof(FICHIER_ETAT_UTILISATEUR);
@@ -2480,7 +2480,7 @@ namespace Resources
         public static string iH() => nameof(iH);
         public static string ih() => nameof(ih);
         public static string II() => nameof(II);
-        public static string Ii() => nameof(Ii);
+        public static string Ii() => FicheFolderPattern(); // ItemHandlers.ResolvePath accepts the lot names the fiche list gives (the FicheStore folder names) before deleting or counting a lot
         public static string ii() => nameof(ii);
         public static string IJ() => nameof(IJ);
         public static string Ij() => "_ij"; // field key compared ignoring case with the other field keys (TableBuilder, ReferenceRecord, CandidateBuilder)
@@ -2810,6 +2810,7 @@ namespace Resources
         public static string LockStateDisabled() => nameof(LockStateDisabled);
         public static string LOG_ERREUR_DEMARRAGE => nameof(LOG_ERREUR_DEMARRAGE);
         public static string LogEngineFailure() => nameof(LogEngineFailure);
+        public static string LogFichesExportFailure() => nameof(LogFichesExportFailure);
         public static string LogFolderEntries() => nameof(LogFolderEntries);
         public static string LogFolderEntry() => nameof(LogFolderEntry);
         public static string LogFolderKind() => nameof(LogFolderKind);

@@ -15,8 +15,11 @@ namespace ComptesAD.Tests
     {
         private static readonly DateTimeOffset Maintenant = new DateTimeOffset(2026, 9, 1, 10, 0, 0, TimeSpan.Zero);
 
-        // The placeholder folder pattern accepts a lot whose name holds its text.
-        private static readonly string Lot = "2026-09-01-" + Messages.FicheFolderPattern();
+        private static readonly string Lot = NomLot("2026-09-01");
+
+        /// <summary>A run's lot, as SessionManager names it: the stamp (Qf), QF, the run's name.</summary>
+        private static string NomLot(string jour) =>
+            jour + "T100000" + Messages.QF() + Messages.hL() + "20260901100000" + Messages.hM() + "0A1B2C";
 
         private readonly string dossier = Path.Combine(Path.GetTempPath(), "fiches-" + Guid.NewGuid().ToString("N"));
         private readonly FileStore fichiers = new FileStore();
@@ -150,7 +153,7 @@ namespace ComptesAD.Tests
         [Fact]
         public void LotsAreDeletedOneByOneByAgeOrAll()
         {
-            string autre = "2026-08-01-" + Messages.FicheFolderPattern();
+            string autre = NomLot("2026-08-01");
             Enregistrer(Lot, "6A", "ann.a", "mdp1");
             Enregistrer(autre, "6B", "bob.b", "mdp2");
             string dossierLot = Path.Combine(chemins.ReportsDirectory, Lot);
@@ -161,10 +164,9 @@ namespace ComptesAD.Tests
             Assert.False(System.IO.Directory.Exists(dossierLot));
             Assert.Throws<ServiceException>(() => store.DeleteFiche("autre-dossier"));
 
-            // The placeholder pattern captures no date, so a lot's age comes from its file.
-            FicheStore plusTard = new FicheStore(chemins, fichiers, protecteur, new ElapsedClock(DateTimeOffset.UtcNow.AddDays(40)), false);
-            Assert.Equal(0, plusTard.DeleteOlderThan(60));
-            Assert.Equal(1, plusTard.DeleteOlderThan(30));
+            // A lot's age comes from the date in its name: the other lot is 31 days old.
+            Assert.Equal(0, store.DeleteOlderThan(31));
+            Assert.Equal(1, store.DeleteOlderThan(30));
 
             Enregistrer(Lot, "6A", "ann.a", "mdp1");
             Enregistrer(autre, "6B", "bob.b", "mdp2");

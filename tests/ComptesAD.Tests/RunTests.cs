@@ -5,6 +5,7 @@ using System.Linq;
 using Access;
 using ActiveDirectorySync;
 using Advisor;
+using Annotations;
 using App.Accounts;
 using App.Columns;
 using App.Commands;
@@ -17,6 +18,7 @@ using Xunit;
 using M = Resources.Messages;
 using Catalog = App.Accounts.Catalog;
 using Document = Models.Document;
+using LicenceError = AsyncCommands.LicenceError;
 using Dossier = Models.Dossier;
 using Submission = App.Accounts.Submission;
 using static ComptesAD.Tests.EcoleSimulee;
@@ -151,16 +153,46 @@ namespace ComptesAD.Tests
             }
             Assert.Equal(4, File.ReadAllLines(fiches.GetFilePath(profil.GetAddress())).Length);
 
-            // The report: two accounts created, no error; its lot of fiches is named after the run's
-            // files. (FicheStore lists a lot, and the report counts its fiches, once the lot folder
-            // pattern FicheFolderPattern, a hidden string left to the lead, matches the run's code.)
+            // The report: two accounts created, no error; its lot of fiches, named after the run's
+            // files, with its two fiches.
             DataBag rapport = Json.ParseObject(Json.Serialize(Service().Load(profil.GetName()), false));
             Assert.Equal(2, rapport.GetBag(M.aEx()).GetInt(M.aEu(), 0));
             Assert.Equal(0, rapport.GetBag(M.aEx()).GetInt(M.JJ(), -1));
             Assert.Equal(profil.GetAddress(), rapport.GetBag(M.PT()).GetString(M.fh()));
+            Assert.Equal(2, rapport.GetBag(M.PT()).GetInt(M.fi(), 0));
             // The history lists the run; a finished run is not offered for resuming.
             Assert.Equal(profil.GetName(), Assert.Single(Service().GetPage(10)).GetReasonText());
             Assert.Null(Service().GetSummary());
+        }
+
+        [Fact]
+        public void ACompletedRunLeavesItsLotOfFichesThatTheFichesRoutesListAndDelete()
+        {
+            UserProfile premier = manager.StartSession(Plan(("Rubin", "Leo", "6B", "101"), ("Lubin", "Noel", "5B", "102")), Context(), false);
+            Assert.True(Poll(premier.GetName()).GetBool(M.CleTerminee(), false));
+
+            // The lot: the store file, one sheet per class and the combined sheet, which holds both.
+            string lot = Path.Combine(paths.ReportsDirectory, premier.GetAddress());
+            Assert.Equal(4, System.IO.Directory.GetFiles(lot).Length);
+            string ensemble = File.ReadAllText(Path.Combine(lot, M.AllClassesFileName()));
+            Assert.Contains("leorubin2025", ensemble);
+            Assert.Contains("noellubin2025", ensemble);
+            UserProfile second = manager.StartSession(Plan(("Rubin", "Leo", "6B", "101"), ("Lubin", "Noel", "5B", "102"), ("Dubin", "Remi", "6B", "103")), Context(), false);
+            Poll(second.GetName());
+
+            // The fiches screen's requests, on the engine's session over the same folders: the
+            // list (the latest lot first), the deletion of one lot, then of all.
+            ActionDispatcher routes = new ActionDispatcher(Moteur());
+            DataBag[] lots = routes.Dispatch(M.KX(), new DataBag()).Payload.GetList(M.GC()).Cast<DataBag>().ToArray();
+            Assert.Equal(new[] { second.GetAddress(), premier.GetAddress() }, lots.Select(l => l.GetString(M.fh())));
+            Assert.Equal(new object[] { "5B", "6B" }, lots[1].GetList(M.fl()));
+            Assert.Equal(2, lots[1].GetInt(M.fi(), 0));
+            ServiceResponse une = routes.Dispatch(M.Ky(), Bag(M.fh(), premier.GetAddress()));
+            Assert.Equal(1, une.Payload.GetInt(M.jI(), 0));
+            Assert.False(System.IO.Directory.Exists(lot));
+            Assert.Equal(1, routes.Dispatch(M.Ky(), Bag(M.Ev(), true)).Payload.GetInt(M.jI(), 0));
+            Assert.Empty(routes.Dispatch(M.KX(), new DataBag()).Payload.GetList(M.GC()));
+            Assert.Empty(fiches.ListSummaries());
         }
 
         [Fact]
@@ -274,6 +306,10 @@ namespace ComptesAD.Tests
             Assert.Equal(profil.GetName(), Service().GetPage(10).Single().GetReasonText());
             Assert.Null(Service().GetSummary());
         }
+
+        /// <summary>The engine's session over the run's folders, as SetupRunner builds it (its services on the same folders).</summary>
+        private ParticipantSession Moteur() => ParticipantSession.Create(CommandLineOptions.Parse(new[] { "-" + M.OptionMode() + ":" + M.ModeAllUsers() }), paths, adapter, document,
+            new SessionContext(root, Path.Combine(root, "ComptesAD.exe"), new ContextOptions(), new MessageQueue(), new ContextDefaults()), LicenceError.Empty(), clock, new SecureRandom(), files, "test");
 
         private global::AsyncCommands.SyncService Service() => new global::AsyncCommands.SyncService(manager, paths, files, clock);
 

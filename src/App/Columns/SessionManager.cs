@@ -634,6 +634,16 @@ namespace App.Columns
             {
                 LogError(global::App.Commands.Localizer.Translate(global::Resources.Messages.adw()), ex);
             }
+            try
+            {
+                // The run's lot of fiches gets its sheets: one per class, and a combined one for
+                // several classes.
+                new FicheExporter(ficheStore, paths, fileSystem, formatter, global::ComptesAD.Moteur.Donnees.DonneesEmbarquees.LoadText()).BuildFichesWithOptions(tracker.GetCurrentCode(), null, null, FormatSpec.Default);
+            }
+            catch (global::System.Exception ex)
+            {
+                LogError(global::App.Commands.Localizer.Translate(global::Resources.Messages.LogFichesExportFailure()), ex);
+            }
             Close(tracker, false);
             // Removing the journal file makes the run impossible to reopen, because LoadTracker
             // requires it.

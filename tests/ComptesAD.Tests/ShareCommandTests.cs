@@ -162,5 +162,36 @@ namespace ComptesAD.Tests
             Assert.Equal(SecurityHelpers.BuildUncPath("srv.ecole.local", "eleves$"), rapport.Details);
             Assert.Empty(poste.Ecritures);
         }
+
+        [Fact]
+        public void TheCorrectionCommandChecksItsArgumentsThenTheRightsThenTheToolFolder()
+        {
+            // Not the command, no SID, a SID the account pattern refuses (a placeholder that accepts
+            // its own text), one argument too many: exit 2, before any Windows call.
+            string commande = "/" + Messages.aga();
+            foreach (string[] arguments in new[] { new string[0], new[] { "x" }, new[] { commande }, new[] { commande, "S-1-5-21-1" }, new[] { commande, Messages.aeK(), "x" } })
+                Assert.Equal(CorrectionTool.ExitBadArguments, CorrectionTool.Run(arguments));
+
+            // The Windows checks, as Run hands them to RunCorrection: not elevated, then a folder
+            // without the program, then the correction failing or done.
+            string[] valides = { "-" + Messages.aga().ToUpperInvariant(), Messages.aeK() };
+            string outil = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "outil-" + Guid.NewGuid().ToString("N"));
+            System.IO.Directory.CreateDirectory(outil);
+            try
+            {
+                List<string> corrige = new List<string>();
+                Assert.Equal(CorrectionTool.ExitNotElevated, CorrectionTool.RunCorrection(valides, outil, () => false, d => true, (d, sid) => corrige.Add(d)));
+                Assert.Equal(CorrectionTool.ExitInvalidTarget, CorrectionTool.RunCorrection(valides, outil, () => true, d => true, (d, sid) => corrige.Add(d)));
+                System.IO.File.WriteAllText(System.IO.Path.Combine(outil, Messages.aGu()), "");
+                Assert.Equal(CorrectionTool.ExitFailure, CorrectionTool.RunCorrection(valides, outil, () => true, d => true, (d, sid) => throw new System.IO.IOException()));
+                Assert.Empty(corrige);
+                Assert.Equal(CorrectionTool.ExitSuccess, CorrectionTool.RunCorrection(valides, outil, () => true, d => true, (d, sid) => corrige.Add(d + "|" + sid)));
+                Assert.Equal(outil + "|" + Messages.aeK(), Assert.Single(corrige));
+            }
+            finally
+            {
+                System.IO.Directory.Delete(outil, true);
+            }
+        }
     }
 }

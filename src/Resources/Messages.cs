@@ -2810,6 +2810,7 @@ namespace Resources
         public static string LockStateDisabled() => nameof(LockStateDisabled);
         public static string LOG_ERREUR_DEMARRAGE => nameof(LOG_ERREUR_DEMARRAGE);
         public static string LogEngineFailure() => nameof(LogEngineFailure);
+        public static string LogFichesExportFailure() => nameof(LogFichesExportFailure);
         public static string LogFolderEntries() => nameof(LogFolderEntries);
         public static string LogFolderEntry() => nameof(LogFolderEntry);
         public static string LogFolderKind() => nameof(LogFolderKind);

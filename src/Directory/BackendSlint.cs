@@ -606,11 +606,13 @@ namespace Directory
         }
 
         /// <summary>
-        /// Replaces the secret by a new random key once the phrase the screen asks for is typed; the
-        /// old key file is kept aside first, as ActivateKey does.
+        /// Replaces the secret by a new random key once the phrase the screen asks for is typed
+        /// (refused read-only, as the screen refuses it); the old key file is kept aside first, as
+        /// ActivateKey does.
         /// </summary>
         public static object ReplaceSecret(global::Core.DataBag aa, ParticipantSession ab)
         {
+            SyncHelpers.CheckNotRunning(ab);
             SyncHelpers.CheckNoPendingChanges(ab, true);
             if (!global::Annotations.TextNormalizer.Matches(SyncHelpers.GetRequiredString(aa, Messages.ef()), global::Annotations.ExtraStrings.ExtraText11()))
             {

@@ -1374,7 +1374,7 @@ namespace Resources
         public static string cle_attributs() => UH(); // SectionIdentifiants reads an example's attribute list under cle_attributs; BuildSlots writes the advisory's tags under UH
         public static string cle_classe() => dX(); // SectionIdentifiants reads an example's first name and a group's name under cle_classe; BuildSlots writes the first name (CreateStudent) and BuildTimetable the group's name under dX
         public static string cle_cle() => nameof(cle_cle);
-        public static string cle_comptes() => ey(); // SectionIdentifiants sends the accounts' settings under cle_comptes; BuildTimetable reads that bag's name under dW, the name of the section the default settings (hU) hold under ey
+        public static string cle_comptes() => ey(); // SectionIdentifiants sends the accounts' settings under cle_comptes, the bag whose name BuildTimetable reads under dW (LabelSettings); the default settings (hU, BuildDefaultSettings) hold that section, with its prefix and suffix labels, under ey
         public static string cle_conserver() => nameof(cle_conserver);
         public static string cle_debrancher() => nameof(cle_debrancher);
         public static string cle_demander() => nameof(cle_demander);

@@ -73,10 +73,13 @@ namespace Models
 
     public static ScopedEntry Read(FieldReader reader)
     {
+      // Kind, label, description and reference are under the keys the settings validator reads in
+      // this section (GT, kz, ir, is): the readable keys of the same names are other sections' or
+      // a plan step's.
       // Every text field here uses GetString, none through GetStringOrNull. Label, description and
       // reference are neighbouring strings that must stay in constructor order, or they swap
       // silently. Kind is parsed from its label with EnumLabels.LabelsForP.FindCode.
-      return new ScopedEntry(reader.GetString(Resources.Messages.IdentifierKey()), reader.GetItems<ContactVisibility>(Resources.Messages.KindKey(), new Func<string, ContactVisibility?>(EnumLabels.LabelsForP.FindCode)), reader.GetString(Resources.Messages.LabelKey()), reader.GetString(Resources.Messages.DescriptionKey()), reader.GetString(Resources.Messages.ReferenceKey()), reader.GetBool(Resources.Messages.SecretKey()));
+      return new ScopedEntry(reader.GetString(Resources.Messages.IdentifierKey()), reader.GetItems<ContactVisibility>(Resources.Messages.GT(), new Func<string, ContactVisibility?>(EnumLabels.LabelsForP.FindCode)), reader.GetString(Resources.Messages.kz()), reader.GetString(Resources.Messages.ir()), reader.GetString(Resources.Messages.@is()), reader.GetBool(Resources.Messages.SecretKey()));
     }
 
     public void Write(JsonWriter writer, bool nested)
@@ -85,10 +88,10 @@ namespace Models
       writer.WriteName(Resources.Messages.IdentifierKey()).WriteString(this.GetIdentifier());
       // Kind is written as text. The label must be one that LabelsForP.FindCode accepts, or this
       // entry will not read back.
-      writer.WriteName(Resources.Messages.KindKey()).WriteString(EnumLabels.GetLabel(this.GetKind()));
-      writer.WriteName(Resources.Messages.LabelKey()).WriteString(this.GetLabel());
-      writer.WriteName(Resources.Messages.DescriptionKey()).WriteString(this.GetDescription());
-      writer.WriteName(Resources.Messages.ReferenceKey()).WriteString(this.GetReference());
+      writer.WriteName(Resources.Messages.GT()).WriteString(EnumLabels.GetLabel(this.GetKind()));
+      writer.WriteName(Resources.Messages.kz()).WriteString(this.GetLabel());
+      writer.WriteName(Resources.Messages.ir()).WriteString(this.GetDescription());
+      writer.WriteName(Resources.Messages.@is()).WriteString(this.GetReference());
       writer.WriteName(Resources.Messages.SecretKey()).Write(this.IsSecret());
       writer.EndContainer();
     }

@@ -52,15 +52,16 @@ namespace Models
 
     public static ServiceSetting Read(FieldReader reader)
     {
-      // Code, title and url are all strings. The order must match the constructor (code, title,
+      // The code is under the key the settings validator reads in this section (hu): the
+      // readable CodeKey belongs to another section. Code, title and url are all strings. The order must match the constructor (code, title,
       // active, url), or values land in the wrong fields without a compile error.
-      return new ServiceSetting(reader.GetString(Resources.Messages.CodeKey()), reader.GetString(Resources.Messages.ServiceTitleKey()), reader.GetBool(Resources.Messages.ActiveFlagKey()), reader.GetString(Resources.Messages.UrlKey()));
+      return new ServiceSetting(reader.GetString(Resources.Messages.hu()), reader.GetString(Resources.Messages.ServiceTitleKey()), reader.GetBool(Resources.Messages.ActiveFlagKey()), reader.GetString(Resources.Messages.UrlKey()));
     }
 
     public void Write(JsonWriter writer, bool nested)
     {
       writer.BeginObject();
-      writer.WriteName(Resources.Messages.CodeKey()).WriteString(this.GetCode());
+      writer.WriteName(Resources.Messages.hu()).WriteString(this.GetCode());
       writer.WriteName(Resources.Messages.ServiceTitleKey()).WriteString(this.GetTitle());
       // The flag goes through Write rather than WriteString, matching GetBool on read.
       writer.WriteName(Resources.Messages.ActiveFlagKey()).Write(this.IsActive());

@@ -144,12 +144,13 @@ namespace Models
     {
         public static LabelSettings Read(Core.FieldReader reader)
         {
-            return new LabelSettings(reader.GetString(Resources.Messages.NameKey()), reader.GetBool(Resources.Messages.EnabledKey()), reader.GetString(Resources.Messages.PrefixKey()), reader.GetString(Resources.Messages.SuffixKey()));
+            // The name is under dW, the key the settings validator reads here (NameKey is a plan step's).
+            return new LabelSettings(reader.GetString(Resources.Messages.dW()), reader.GetBool(Resources.Messages.EnabledKey()), reader.GetString(Resources.Messages.PrefixKey()), reader.GetString(Resources.Messages.SuffixKey()));
         }
         public void Write(Core.JsonWriter writer, bool omitSensitive)
         {
             writer.BeginObject();
-            writer.WriteName(Resources.Messages.NameKey()).WriteString(this.Name);
+            writer.WriteName(Resources.Messages.dW()).WriteString(this.Name);
             writer.WriteName(Resources.Messages.EnabledKey()).Write(this.Enabled);
             writer.WriteName(Resources.Messages.PrefixKey()).WriteString(this.Prefix);
             writer.WriteName(Resources.Messages.SuffixKey()).WriteString(this.Suffix);
@@ -361,7 +362,8 @@ namespace Models
             string title = reader.GetString(Resources.Messages.TitleKey());
             string description = reader.GetString(Resources.Messages.DescriptionKey());
             string owner = reader.GetString(Resources.Messages.OwnerKey());
-            string code = reader.GetString(Resources.Messages.CodeKey());
+            // The code is under akf, the key the settings validator reads here (CodeKey is a plan step's).
+            string code = reader.GetString(Resources.Messages.akf());
             bool? isVisible;
             if (!reader.Has(Resources.Messages.VisibleKey()))
             {
@@ -389,7 +391,7 @@ namespace Models
             writer.WriteName(Resources.Messages.TitleKey()).WriteString(this.Title);
             writer.WriteName(Resources.Messages.DescriptionKey()).WriteString(this.Description);
             writer.WriteName(Resources.Messages.OwnerKey()).WriteString(this.Owner);
-            writer.WriteName(Resources.Messages.CodeKey()).WriteString(this.Code);
+            writer.WriteName(Resources.Messages.akf()).WriteString(this.Code);
             // Visible and rank are written only when stored, so their absence survives a read and
             // write. Clone changes that by filling them in.
             if (this.isVisible != null)

@@ -140,13 +140,18 @@ namespace ComptesAD.Tests
             public Task<T> RunInBackground<T>(Func<T> work) => Task.Run(work);
         }
 
-        private sealed class FakeHost : IAppHost
+        /// <summary>The window's dialogs: confirms with Accepte, opens Ouvrir, saves into Dossier, chooses Option.</summary>
+        internal sealed class FakeHost : IAppHost
         {
             public bool Accepte = true;
             public int Confirmations;
             public int Quits;
             public string? Copie;
             public string? Commande;
+            public string? Ouvrir;
+            public string? Dossier;
+            public string? Enregistre;
+            public string? Option;
 
             public Task<bool> ConfirmAsync(string titre, string texte, string libelleOk, bool danger, string? libelleAnnuler)
             {
@@ -154,9 +159,18 @@ namespace ComptesAD.Tests
                 return Task.FromResult(Accepte);
             }
 
-            public string? OpenFile(string titre, string filtre) => null;
-            public string? SaveFile(string titre, string nomFichier, string filtre, string contenu) => null;
-            public Task<string?> ChooseOptionAsync(string titre, string texte, List<(string, string)> options, string valeurParDefaut, string libelleOk, string note) => Task.FromResult<string?>(null);
+            public string? OpenFile(string titre, string filtre) => Ouvrir;
+
+            public string? SaveFile(string titre, string nomFichier, string filtre, string contenu)
+            {
+                if (Dossier == null)
+                    return null;
+                Enregistre = System.IO.Path.Combine(Dossier, nomFichier);
+                System.IO.File.WriteAllText(Enregistre, contenu);
+                return Enregistre;
+            }
+
+            public Task<string?> ChooseOptionAsync(string titre, string texte, List<(string, string)> options, string valeurParDefaut, string libelleOk, string note) => Task.FromResult(Option ?? valeurParDefaut);
             public void CopyToClipboard(string texte) => Copie = texte;
             public void Quit() => Quits++;
             public void RunCommand(string commande) => Commande = commande;
@@ -166,7 +180,7 @@ namespace ComptesAD.Tests
             public bool ChangerLangue(string? langue) => true;
         }
 
-        private sealed class FakeScheduler : IScheduler
+        internal sealed class FakeScheduler : IScheduler
         {
             private readonly List<Action> pending = new List<Action>();
 
@@ -193,7 +207,7 @@ namespace ComptesAD.Tests
             }
         }
 
-        private sealed class FakeUnlock : IUnlockVerifier
+        internal sealed class FakeUnlock : IUnlockVerifier
         {
             private readonly Queue<UnlockOutcome> outcomes;
             public FakeUnlock(params UnlockOutcome[] outcomes) => this.outcomes = new Queue<UnlockOutcome>(outcomes);

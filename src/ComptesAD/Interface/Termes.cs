@@ -3,8 +3,9 @@ namespace ComptesAD.Interface.Termes;
 /// <summary>Clés cachées des requêtes des réglages et de l’impression (chaque membre porte son propre nom).</summary>
 public static class cle
 {
-    public const string Avertissements = nameof(Avertissements);
-    public const string Configuration = nameof(Configuration);
+    // The warnings and the settings an import answers, under the keys the state and the settings screen read.
+    public static readonly string Avertissements = global::Resources.Messages.GA();
+    public const string Configuration = global::ComptesAD.Interface.Ecrans.ConstantesProvisoires.CleConfiguration;
     public const string ConfirmationRequise = nameof(ConfirmationRequise);
     public const string Confirme = nameof(Confirme);
     public const string Contenu = nameof(Contenu);
@@ -14,7 +15,8 @@ public static class cle
     public const string ExportPartiel = nameof(ExportPartiel);
     public const string ImportConfiguration = nameof(ImportConfiguration);
     public const string ImpressionEffectuee = nameof(ImpressionEffectuee);
-    public const string Message = nameof(Message);
+    // A warning's message, as ValidationError and the state's warnings write it.
+    public static readonly string Message = global::Resources.Messages.du();
     public const string NomFichier = nameof(NomFichier);
     public const string SecretImporte = nameof(SecretImporte);
     public const string Titre = nameof(Titre);

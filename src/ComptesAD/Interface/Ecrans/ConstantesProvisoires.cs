@@ -5,7 +5,8 @@ public static class ConstantesProvisoires
 {
     public const string ApresSynchroniser = nameof(ApresSynchroniser);
     public const string CleAnnuaire = nameof(CleAnnuaire);
-    public const string CleChamp = nameof(CleChamp);
+    // A refused field and its message, as AccountValidator.ValidationError writes them.
+    public static readonly string CleChamp = global::Resources.Messages.iJ();
     public const string CleChamps = nameof(CleChamps);
     public const string CleConfiguration = nameof(CleConfiguration);
     public const string CleControles = nameof(CleControles);
@@ -14,7 +15,7 @@ public static class ConstantesProvisoires
     public const string CleLangue = nameof(CleLangue);
     public const string CleLangueAppliquee = nameof(CleLangueAppliquee);
     public const string CleLibelleLangue = nameof(CleLibelleLangue);
-    public const string CleMessage = nameof(CleMessage);
+    public static readonly string CleMessage = global::Resources.Messages.du();
     public const string CleNiveau = nameof(CleNiveau);
     public const string CleProposerExport = nameof(CleProposerExport);
     public const string CleRessources = nameof(CleRessources);
@@ -26,7 +27,9 @@ public static class ConstantesProvisoires
     public const string CodeChampsInvalides = nameof(CodeChampsInvalides);
     public const string IdContinuer = nameof(IdContinuer);
     public const string NiveauAlerte = nameof(NiveauAlerte);
-    public const string PrefixeEmplacements = nameof(PrefixeEmplacements);
+    // The first section's fields lie under eu (the school's name, kS) and under CleSysteme (the
+    // proposal's section of the three containers).
+    public static readonly string PrefixeEmplacements = global::Resources.Messages.eu();
     public const string PrefixeIdErreur = nameof(PrefixeIdErreur);
     public const string PrefixeIdentifiantsA = nameof(PrefixeIdentifiantsA);
     public const string PrefixeIdentifiantsB = nameof(PrefixeIdentifiantsB);

@@ -105,6 +105,7 @@ namespace ComptesAD.Tests
         private async Task<ModeleAccueil> Accueil()
         {
             await fenetre.ShowStartup();
+            Assert.IsType<ModeleDemarrage>(fenetre.EcranAffiche);
             await fenetre.InitializeAsync();
             return Ecran<ModeleAccueil>();
         }
@@ -234,7 +235,7 @@ namespace ComptesAD.Tests
         /// <summary>Waits until the condition holds (the run screen polls on its own).</summary>
         private static void Attendre(Func<bool> condition) => Assert.True(SpinWait.SpinUntil(condition, TimeSpan.FromSeconds(60)));
 
-        [Fact(Skip = "waits for the route handler of file upload Kr (then reanalyser) (branch routes)")]
+        [Fact(Skip = "waits for the route handlers of file upload Kr and reanalyser (branch routes)")]
         public async Task FileImportColumnsPreviewConfirmationRunEnd()
         {
             await Executer((await Accueil()).ActionPrincipale);
@@ -299,8 +300,8 @@ namespace ComptesAD.Tests
             Ecran<ModeleColonnes>();
         }
 
-        [Fact(Skip = "waits for the route handler of logs KZ (then Kz, kA) (branch routes)")]
-        public async Task LogsListCopyAndPurge()
+        [Fact(Skip = "waits for the route handlers of logs KZ, Kz, kA (branch routes)")]
+        public async Task LogsListCopyOpenAndPurge()
         {
             await Lien(await Accueil(), "modifierConfiguration");
             ModeleJournaux journaux = Ecran<ModeleJournaux>();
@@ -309,6 +310,8 @@ namespace ComptesAD.Tests
 
             journaux.Copier.Execute(null);
             Assert.Equal(journaux.Dossier, hote.Copie);
+            await journaux.OuvrirDossier.ExecuteAsync();
+            Assert.Equal(NiveauMessageEcran.Information, journaux.MessageZone.Niveau);
             await journaux.Purger.ExecuteAsync();
             Assert.Equal(NiveauMessageEcran.Succes, journaux.MessageZone.Niveau);
         }

@@ -60,7 +60,7 @@ namespace ComptesAD.Tests
                 "-" + M.OptionDatabase(), Donnees, "-" + M.OptionOutput(), Path.Combine(root, "fiches")
             });
             SessionContext contexte = new SessionContext(outil, Path.Combine(outil, "ComptesAD.exe"), new ContextOptions { ReadVariable = Variable }, new MessageQueue(), new ContextDefaults(), null, null);
-            RunOptions execution = new RunOptions { RuntimeRunner = serveur.Run, RuntimeFactory = Contexte };
+            RunOptions execution = new RunOptions { RuntimeRunner = serveur.Run };
             moteur = new Thread(() => SetupRunner.RunSetup(ligne, contexte, annulation.Token, execution)) { IsBackground = true };
             moteur.Start();
             Assert.True(SpinWait.SpinUntil(() => serveur.IsRunning || !moteur.IsAlive, TimeSpan.FromSeconds(60)));
@@ -79,20 +79,6 @@ namespace ComptesAD.Tests
 
         private string Variable(string nom) =>
             nom == M.gp() ? Path.Combine(root, "local") : nom == M.gP() ? Path.Combine(root, "journaux") : null;
-
-        /// <summary>CreateSetupContext's all-users branch, with the Document of EcoleSimulee (as EngineTests).</summary>
-        private static AppContext Contexte(CommandLineOptions ligne, AppPaths chemins, IAttributeStore hote, FileSystem fichiers, ProgressReporter horloge, RootSettings reglages)
-        {
-            ConnectionHandle connexion = new ConnectionHandle(Path.Combine(chemins.BaseDirectory, M.NOM_FICHIER_ETAT), fichiers, horloge);
-            IDirectoryClient client = ((IDirectoryClientFactory)connexion).Search(EcoleSimulee.Hote, false);
-            Models.Document document = EcoleSimulee.Document(client, connexion);
-            string isole = Path.Combine(chemins.BaseDirectory, M.DOSSIER_ISOLE);
-            FicheStore fiches = new FicheStore(chemins, fichiers, hote.Mode, horloge, hote.IsReadOnly, dossier => hote.Update(dossier, document.Contact().Email));
-            OperationRunner executeur = new OperationRunner(document,
-                new PasswordGenerator(new SecureRandom(), hote.Mode, ComptesAD.Moteur.Donnees.DonneesEmbarquees.LoadPairs(), ligne.Mode()),
-                fiches, new SandboxedFolder(isole, fichiers, horloge), new DocumentStore(fichiers, chemins.TempDirectory, horloge), horloge, isole);
-            return new AppContext(new SessionAdapter(document, executeur), document, connexion.GetActiveConnection(), connexion.Reconnect);
-        }
 
         private T Ecran<T>() where T : ModeleEcran => Assert.IsType<T>(fenetre.Navigation.EcranCourant);
 

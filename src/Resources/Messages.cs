@@ -1690,7 +1690,7 @@ namespace Resources
         public static string DefaultLevelTemplate() => nameof(DefaultLevelTemplate) + Ld(); // GroupBuilder fills the level template at Ld(): the default must hold it, or every level group gets one name
         public static string DefaultNameTemplate() => nameof(DefaultNameTemplate);
         public static string DefaultNamingContextAttribute => nameof(DefaultNamingContextAttribute);
-        public static string DefaultScope() => nameof(DefaultScope);
+        public static string DefaultScope() => SyncModeNone(); // EtatSession resets the import's scope to DefaultScope, which ModeleColonnes then sends; an empty scope it takes as the first choice, "apprenants"
         public static string DefaultSheetName() => nameof(DefaultSheetName);
         public static string DefaultSubtitle => nameof(DefaultSubtitle);
         public static string DefaultText() => a(); // the empty text, as a()

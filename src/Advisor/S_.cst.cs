@@ -722,7 +722,8 @@ public static class AdviceBuilder
 
     /// <summary>
     /// This resets the tally and rebuilds it from the headers. StartLine counts every header with
-    /// status 0, scope 0 and a Primary or Secondary type, even one with an empty title. Each slot's
+    /// status 0, the Managed scope (the pupils' containers, as CatalogBuilder counts them) and a
+    /// Primary or Secondary type, even one with an empty title. Each slot's
     /// Index counts occurrences of its key.
     /// </summary>
     internal static void TallyRecords(
@@ -738,7 +739,7 @@ public static class AdviceBuilder
         tally.IndexedSlots.Clear();
         foreach (var account in dossier.Headers())
         {
-            if (account.GetStatus() != 0 || account.GetScope() != 0) continue;
+            if (account.GetStatus() != 0 || account.GetScope() != ScopeKind.Managed) continue;
             var accountType = account.GetAccountType();
             if (accountType != AccountIdKind.Root && accountType.GetValueOrDefault() != AccountIdKind.Named) continue;
 

@@ -50,8 +50,12 @@ public sealed class RuleProfile : Serializable2
 
     public static RuleProfile Read(FieldReader reader)
     {
-        // Missing metadata or extensions become empty bags, so Write always emits both.
-        DataBag metadata = reader.GetValuesOfOrNull(Messages.MetadataKey()) ?? new DataBag();
+        // The profile is read from the preview's request (ModifyEntry): its name, version, metadata
+        // and enabled flag are the plan's reference, revision, typed logins and re-read flag the
+        // preview sends under ES, Es, EU and Ew (NameKey, VersionKey, MetadataKey and IsEnabledKey
+        // are other records' keys). Missing metadata or extensions become empty bags, so Write
+        // always emits both.
+        DataBag metadata = reader.GetValuesOfOrNull(Messages.EU()) ?? new DataBag();
         DataBag extensions = reader.GetValuesOfOrNull(Messages.ExtensionsKey()) ?? new DataBag();
 
         // Metadata and extensions must hold only string values. The first non-string entry throws
@@ -77,15 +81,15 @@ public sealed class RuleProfile : Serializable2
         // Name and version are required. Missing character lists become empty, and enabled
         // defaults to false when absent.
         return new RuleProfile(
-            reader.GetString(Messages.NameKey()),
-            reader.GetInt(Messages.VersionKey()),
+            reader.GetString(Messages.ES()),
+            reader.GetInt(Messages.Es()),
             reader.GetStringListOrNull(Messages.AllowedCharactersKey()) ?? new string[0],
             reader.GetStringListOrNull(Messages.RequiredCharactersKey()) ?? new string[0],
             metadata,
             extensions,
             reader.GetItemsOrNull<PlanMode>(Messages.CultureKey(), EnumLabels.LabelsForLowerH.FindCode),
             inherited == null ? CharacterRules.Empty : CharacterRules.Read(inherited),
-            reader.GetBoolOrDefault(Messages.IsEnabledKey(), false));
+            reader.GetBoolOrDefault(Messages.Ew(), false));
     }
 
     /// <summary>
@@ -95,16 +99,16 @@ public sealed class RuleProfile : Serializable2
     public void Write(JsonWriter writer, bool omitSensitive)
     {
         writer.BeginObject();
-        writer.WriteName(Messages.NameKey()).WriteString(Name);
-        writer.WriteName(Messages.VersionKey()).Write(Version);
+        writer.WriteName(Messages.ES()).WriteString(Name);
+        writer.WriteName(Messages.Es()).Write(Version);
         writer.WriteName(Messages.AllowedCharactersKey()).Write((IEnumerable<string>)AllowedCharacters);
         writer.WriteName(Messages.RequiredCharactersKey()).Write((IEnumerable<string>)RequiredCharacters);
-        writer.WriteName(Messages.MetadataKey()).Write((object)Metadata);
+        writer.WriteName(Messages.EU()).Write((object)Metadata);
         writer.WriteName(Messages.ExtensionsKey()).Write((object)Extensions);
         // Culture is written as its label, or as null when unset.
         writer.WriteName(Messages.CultureKey()).WriteString(Culture.HasValue ? EnumLabels.GetLabel(Culture.Value) : null);
         writer.WriteName(Messages.InheritedRulesKey()).Write((Serializable2)InheritedRules);
-        writer.WriteName(Messages.IsEnabledKey()).Write(IsEnabled);
+        writer.WriteName(Messages.Ew()).Write(IsEnabled);
         writer.EndContainer();
     }
 }

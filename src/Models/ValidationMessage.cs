@@ -29,12 +29,13 @@ public sealed class ValidationMessage : Serializable2
 
     /// <summary>
     /// Code, severity and text are required. Severity is parsed from a label rather than a number,
-    /// and missing details stay null.
+    /// and missing details stay null. The code goes under the alert code the screens read (dU);
+    /// CodeKey is the plan steps' code key.
     /// </summary>
     public static ValidationMessage Read(FieldReader reader)
     {
         return new ValidationMessage(
-            reader.GetString(Messages.CodeKey()),
+            reader.GetString(Messages.dU()),
             reader.GetItems<MessageSeverity>(Messages.SeverityKey(), EnumLabels.LabelsForK.FindCode),
             reader.GetString(Messages.TextKey()),
             reader.GetValuesOfOrNull(Messages.DetailsKey()));
@@ -46,7 +47,7 @@ public sealed class ValidationMessage : Serializable2
     public void Write(JsonWriter writer, bool omitSensitive)
     {
         writer.BeginObject();
-        writer.WriteName(Messages.CodeKey()).WriteString(Code);
+        writer.WriteName(Messages.dU()).WriteString(Code);
         writer.WriteName(Messages.SeverityKey()).WriteString(EnumLabels.GetLabel(Severity));
         writer.WriteName(Messages.TextKey()).WriteString(Text);
         writer.WriteName(Messages.DetailsKey()).Write((object?)Details);

@@ -8,6 +8,7 @@ using ActiveDirectorySync;
 using Annotations;
 using App.Columns;
 using App.Commands;
+using ComptesAD.Interface.Dto;
 using ComptesAD.Interface.Ecrans;
 using ComptesAD.Interface.Formulaires;
 using ComptesAD.Interface.Import;
@@ -45,7 +46,11 @@ namespace ComptesAD.Tests
         {
             string outil = Path.Combine(root, "outil");
             System.IO.Directory.CreateDirectory(outil);
-            File.WriteAllText(Path.Combine(root, "annuaire.json"), EcoleSimulee.Etat());
+            // The simulated directory, with a pupil in the pupils' container (as RouteTests has).
+            DataBag etat = Json.ParseObject(EcoleSimulee.Etat());
+            ((System.Collections.Generic.List<object>)etat[M.na()]).Add(EcoleSimulee.Bag(M.EO(), Guid.NewGuid().ToString(), M.dY(), M.MK(), M.Im(), EcoleSimulee.Rdn(M.asm(), "Durand Zoe") + M.n() + EcoleSimulee.Eleves,
+                M.nD(), EcoleSimulee.Bag(M.mE(), "Durand", M.md(), "Zoe", M.me(), "5A")));
+            File.WriteAllText(Path.Combine(root, "annuaire.json"), Json.Serialize(etat, false));
             AppPaths chemins = AppPaths.Create(InstallMode.AllUsers, Donnees, Path.Combine(root, "fiches"), Variable(M.gP()), Variable(M.gp()));
             System.IO.Directory.CreateDirectory(Path.GetDirectoryName(chemins.LogFile));
             // The school's settings, as the settings check accepts them: no school code (its
@@ -53,6 +58,9 @@ namespace ComptesAD.Tests
             DataBag reglages = Json.ParseObject(Json.Serialize(EcoleSimulee.Reglages(), false));
             reglages.GetBag(M.eu())[M.Ge()] = "";
             reglages.GetBag(M.ev())[M.ir()] = EcoleSimulee.Dn("Anciens");
+            // A password template the domain's policy accepts (length 11, three classes): the
+            // default template is a hidden string, which the plan refuses.
+            reglages.GetBag(M.ez())[M.Li()] = M.FT() + M.Fu() + M.Ft() + M.FV() + M.Fv() + M.FW();
             File.WriteAllText(chemins.LogFile, Json.Serialize(reglages, false));
             CommandLineOptions ligne = CommandLineOptions.Parse(new[]
             {
@@ -93,6 +101,18 @@ namespace ComptesAD.Tests
             await fenetre.ShowStartup();
             Assert.IsType<ModeleDemarrage>(fenetre.EcranAffiche);
             await fenetre.InitializeAsync();
+            return Ecran<ModeleAccueil>();
+        }
+
+        /// <summary>
+        /// Home after a first save of the school's settings on the settings screen: the engine then
+        /// makes the session's key (ImportItems), without which it refuses to read pupils.
+        /// </summary>
+        private async Task<ModeleAccueil> AccueilAvecCle()
+        {
+            await Lien(await Accueil(), "rechercherErreurs");
+            await Ecran<ModeleReglages>().Enregistrer.ExecuteAsync();
+            await Ecran<ModeleReglages>().RetourAccueil.ExecuteAsync();
             return Ecran<ModeleAccueil>();
         }
 
@@ -221,46 +241,85 @@ namespace ComptesAD.Tests
         /// <summary>Waits until the condition holds (the run screen polls on its own).</summary>
         private static void Attendre(Func<bool> condition) => Assert.True(SpinWait.SpinUntil(condition, TimeSpan.FromSeconds(60)));
 
-        [Fact(Skip = "waits for the route handlers of file upload Kr and reanalyser (branch routes)")]
-        public async Task FileImportColumnsPreviewConfirmationRunEnd()
+        /// <summary>From home, a CSV of pupils dropped on the file screen, its columns chosen (the
+        /// class is the column screen's third main field), then the preview.</summary>
+        private async Task<ModeleApercu> Apercu(string eleves)
         {
-            await Executer((await Accueil()).ActionPrincipale);
+            await Executer(Ecran<ModeleAccueil>().ActionPrincipale);
             string fichier = Path.Combine(root, "eleves.csv");
-            File.WriteAllText(fichier, "Nom;Prenom;Classe;Ine\r\nRubin;Leo;6B;101\r\nLubin;Noel;6B;102\r\n");
+            File.WriteAllText(fichier, "Nom;Prenom;Classe\r\n" + eleves);
             // The file dropped on the screen, as DepotFichier hands it over.
             await Ecran<ModeleFichier>().OnPropertyChanged(fichier);
-            Assert.NotNull(fenetre.Etat.Analyse);
+            ModeleColonnes colonnes = Ecran<ModeleColonnes>();
+            await colonnes.DefinirColonne("attNomFamille", 0);
+            await colonnes.DefinirColonne("attPrenom", 1);
+            await colonnes.DefinirColonne("attDateNaissance", 2);
+            await colonnes.Voir.ExecuteAsync();
+            return Ecran<ModeleApercu>();
+        }
 
-            await Ecran<ModeleColonnes>().Voir.ExecuteAsync();
-            ModeleApercu apercu = Ecran<ModeleApercu>();
-            Assert.NotEmpty(apercu.LignesAffichees);
-            // A decision on a line: the preview is computed again.
-            apercu.LignesAffichees[0].Coche = !apercu.LignesAffichees[0].Coche;
+        /// <summary>A decision on a line: the preview is computed again with it.</summary>
+        private static void Cocher(ModeleApercu apercu, LigneApercu ligne, bool coche)
+        {
+            ligne.Coche = coche;
             Attendre(() => !apercu.Recalcul);
-            apercu.LignesAffichees[0].Coche = !apercu.LignesAffichees[0].Coche;
-            Attendre(() => !apercu.Recalcul);
+            Assert.Null(apercu.MessageZone);
+        }
 
+        /// <summary>The confirmation (the preview's warnings acknowledged, the departures' phrase
+        /// typed when there are some), the run polled to its end, then the end screen.</summary>
+        private async Task<ModeleFin> Appliquer(ModeleApercu apercu, bool departs)
+        {
             await apercu.Continuer.ExecuteAsync();
             ModeleConfirmation confirmation = Ecran<ModeleConfirmation>();
-            foreach (SaisiePhrase phrase in new[] { confirmation.SaisieDeparts, confirmation.SaisieSuppressions })
-                if (phrase != null)
-                    phrase.Valeur = phrase.Attendue;
-            if (confirmation.CaseLu != null)
-                confirmation.CaseLu.Coche = true;
+            Assert.NotEmpty(confirmation.Phrases);
+            Assert.Equal(departs, confirmation.SaisieDeparts != null);
+            if (departs)
+                confirmation.SaisieDeparts.Valeur = confirmation.SaisieDeparts.Attendue;
+            Assert.False(confirmation.Appliquer.CanExecute(null));
+            confirmation.CaseLu.Coche = true;
+            Assert.True(confirmation.Appliquer.CanExecute(null), confirmation.Indication);
             await confirmation.Appliquer.ExecuteAsync();
-
-            // The run screen polls the engine until the run ends, then shows the end screen.
+            Assert.IsType<ModeleApplication>(fenetre.Navigation.EcranCourant);
             Attendre(() => fenetre.Navigation.EcranCourant is ModeleFin fin && fin.Charge);
             ModeleFin fin = Ecran<ModeleFin>();
             Assert.Null(fin.ErreurRapport);
+            Assert.NotEqual(Localizer.Translate(M.ResumeVide()), fin.Resume);
+            return fin;
+        }
+
+        [Fact]
+        public async Task FileImportColumnsPreviewConfirmationRunEnd()
+        {
+            await AccueilAvecCle();
+            ModeleApercu apercu = await Apercu("Rubin;Leo;6B\r\nLubin;Noel;6B\r\n");
+            // Two accounts to create, on the creations' card; one left out, then taken back.
+            Assert.Equal(CleImport.Creation, apercu.CarteActive);
+            Assert.Equal(2, apercu.LignesAffichees.Count);
+            Cocher(apercu, apercu.LignesAffichees[0], false);
+            Assert.True(apercu.LignesAffichees[0].Decochee);
+            Cocher(apercu, apercu.LignesAffichees[0], true);
+            ModeleFin fin = await Appliquer(apercu, false);
+            Assert.True(fin.AFiches);
             await fin.RetourAccueil.ExecuteAsync();
+
+            // Noel has left. The scope widened to the file's classes puts his account in reach; his
+            // departure is switched on, and the confirmation asks for its phrase.
+            apercu = await Apercu("Rubin;Leo;6B\r\n");
+            apercu.Perimetre.Valeur = ModeleColonnes.PerimeterChoices[1].Item1;
+            Attendre(() => !apercu.Recalcul);
+            apercu.ChoisirCategorie(CleImport.Depart);
+            LigneApercu noel = Assert.Single(apercu.LignesAffichees);
+            Assert.False(noel.Coche);
+            Cocher(apercu, noel, true);
+            await (await Appliquer(apercu, true)).RetourAccueil.ExecuteAsync();
             Ecran<ModeleAccueil>();
         }
 
-        [Fact(Skip = "waits for the route handler of manual entry ContrôleAjout (branch routes)")]
+        [Fact]
         public async Task ManualEntryToThePreview()
         {
-            await Lien(await Accueil(), "appliquerAnnulation");
+            await Lien(await AccueilAvecCle(), "appliquerAnnulation");
             ModeleAjout ajout = Ecran<ModeleAjout>();
             LigneSaisie ligne = Assert.Single(ajout.Lignes);
             ligne.Nom.Valeur = "Rubin";
@@ -272,10 +331,10 @@ namespace ComptesAD.Tests
             Assert.NotEmpty(Ecran<ModeleApercu>().LignesAffichees);
         }
 
-        [Fact(Skip = "waits for the route handler of directory source kE (branch routes)")]
+        [Fact]
         public async Task DirectorySourceToTheColumns()
         {
-            await Executer((await Accueil()).ActionPrincipale);
+            await Executer((await AccueilAvecCle()).ActionPrincipale);
             await Ecran<ModeleFichier>().LireAnnuaire.ExecuteAsync();
             ModeleSource source = Ecran<ModeleSource>();
             source.Serveur = EcoleSimulee.Hote;
@@ -283,10 +342,11 @@ namespace ComptesAD.Tests
 
             await source.Lire.ExecuteAsync();
 
-            Ecran<ModeleColonnes>();
+            // The pupil read from the pupils' container is the columns screen's sample.
+            Assert.Single(Ecran<ModeleColonnes>().Echantillon);
         }
 
-        [Fact(Skip = "waits for the route handlers of logs KZ, Kz, kA (branch routes)")]
+        [Fact]
         public async Task LogsListCopyOpenAndPurge()
         {
             await Lien(await Accueil(), "modifierConfiguration");
@@ -302,7 +362,7 @@ namespace ComptesAD.Tests
             Assert.Equal(NiveauMessageEcran.Succes, journaux.MessageZone.Niveau);
         }
 
-        [Fact(Skip = "waits for the route handler of secret KP (branch routes)")]
+        [Fact]
         public async Task SecretReplacementByItsPhrase()
         {
             await Accueil();

@@ -18,40 +18,52 @@ namespace ComptesAD.Interface.Dto
         public const string Suppression = nameof(Suppression);
     }
 
-    /// <summary>Clés cachées des vues d’import et des décisions de l’aperçu (chaque membre porte son propre nom).</summary>
+    /// <summary>Clés cachées des vues d’import et des décisions de l’aperçu (chaque membre porte son propre nom, ou la clé de Messages qu’il partage).</summary>
     public static class CleVueImport
     {
         // Same key as Messages.EZ(): the checked flag, as LigneApercu and ModeleConfirmation read it.
         public static readonly string Actif = global::Resources.Messages.EZ();
-        public const string ActionRapport = nameof(ActionRapport);
+        // Same key as Messages.EX(): the view's differences, as SyncHelpers.RenderReport writes them.
+        public static readonly string ActionRapport = global::Resources.Messages.EX();
         // Same key as Messages.Ez(): the line actions, as ModeleConfirmation reads them.
         public static readonly string Actions = global::Resources.Messages.Ez();
-        public const string Choix = nameof(Choix);
+        // Same key as Messages.Eu(): the answers, as Reinitialiser sends them (RuleProfile's extensions).
+        public static readonly string Choix = global::Resources.Messages.Eu();
         public const string CleSansLigne = nameof(CleSansLigne);
         // Same key as Messages.Ep(): the checkable flag, as LigneApercu reads it.
         public static readonly string Cochable = global::Resources.Messages.Ep();
-        public const string Cochees = nameof(Cochees);
-        public const string Confirme = nameof(Confirme);
-        public const string Decochees = nameof(Decochees);
-        public const string Domaine = nameof(Domaine);
-        public const string EffacerEmployeeId = nameof(EffacerEmployeeId);
+        // Same key as Messages.Et(): the lines switched on, as Reinitialiser sends them (RuleProfile).
+        public static readonly string Cochees = global::Resources.Messages.Et();
+        // Same key as Messages.Ew(): the re-read flag, as Reinitialiser sends it (ModifyEntry).
+        public static readonly string Confirme = global::Resources.Messages.Ew();
+        // Same key as Messages.ET(): the lines switched off, as Reinitialiser sends them (RuleProfile).
+        public static readonly string Decochees = global::Resources.Messages.ET();
+        // Same key as Messages.ES(): the plan's reference, as Reinitialiser copies it from the view.
+        public static readonly string Domaine = global::Resources.Messages.ES();
+        // Same key as Messages.Eq(): the lines whose number is cleared, as Reinitialiser sends them.
+        public static readonly string EffacerEmployeeId = global::Resources.Messages.Eq();
         public const string Enfant = nameof(Enfant);
         public const string IdLibre = nameof(IdLibre);
         public const string IdOption = nameof(IdOption);
         public const string IdValider = nameof(IdValider);
         public const string Identifiant = nameof(Identifiant);
         public const string IdentifiantParent = nameof(IdentifiantParent);
-        public const string Identifiants = nameof(Identifiants);
+        // Same key as Messages.EU(): the typed logins, as Reinitialiser sends them (RuleProfile).
+        public static readonly string Identifiants = global::Resources.Messages.EU();
         public const string Inconnue = nameof(Inconnue);
         public const string Label = nameof(Label);
-        public const string Lignes = nameof(Lignes);
+        // Same key as Messages.Ex(): the view's lines (SyncHelpers.RenderReport) and a difference's line.
+        public static readonly string Lignes = global::Resources.Messages.Ex();
         // Same key as Messages.fq(): the alert level, as ModeleApercu and ModeleConfirmation read it.
         public static readonly string MethodeCalcul = global::Resources.Messages.fq();
         public const string NoteDescription = nameof(NoteDescription);
-        public const string NouvelIdentifiant = nameof(NouvelIdentifiant);
-        public const string Options = nameof(Options);
+        // Same key as Messages.ER(): the lines given a new login, as Reinitialiser sends them.
+        public static readonly string NouvelIdentifiant = global::Resources.Messages.ER();
+        // Same key as Messages.OptionsKey(): the view's options and a question's choices.
+        public static readonly string Options = global::Resources.Messages.OptionsKey();
         public const string Parent = nameof(Parent);
-        public const string Perimetre = nameof(Perimetre);
+        // Same key as Messages.CultureKey(): the scope, as ModifyEntry reads it.
+        public static readonly string Perimetre = global::Resources.Messages.CultureKey();
         public const string PerimetreParDefaut = nameof(PerimetreParDefaut);
         public const string PrefixeChang = nameof(PrefixeChang);
         public const string PrefixeChangMan = nameof(PrefixeChangMan);
@@ -60,13 +72,17 @@ namespace ComptesAD.Interface.Dto
         // Same key as Messages.eA(): the line question, as LigneApercu reads it.
         public static readonly string QuestionMaitrePb = global::Resources.Messages.eA();
         public const string QuestionSetString = nameof(QuestionSetString);
-        public const string RegleImport = nameof(RegleImport);
+        // Same key as Messages.Ek(): the line's identifier, as Dossier.Write writes it.
+        public static readonly string RegleImport = global::Resources.Messages.Ek();
         // Same key as Messages.ea(): the default answer, as LigneApercu reads it.
         public static readonly string Reponse = global::Resources.Messages.ea();
-        public const string RetirerProtection = nameof(RetirerProtection);
+        // Same key as Messages.Er(): the protection choice, in the view's options (Flags.Write).
+        public static readonly string RetirerProtection = global::Resources.Messages.Er();
         public const string SaisieLibre = nameof(SaisieLibre);
-        public const string SectionSuppressions = nameof(SectionSuppressions);
-        public const string Serveur = nameof(Serveur);
+        // Same key as Messages.EQ(): the deletions choice, in the view's options (Flags.Write).
+        public static readonly string SectionSuppressions = global::Resources.Messages.EQ();
+        // Same key as Messages.Es(): the plan's revision, as Reinitialiser reads it from the view.
+        public static readonly string Serveur = global::Resources.Messages.Es();
         public const string Type = nameof(Type);
         // Same key as Messages.EY(): the line category, as LigneApercu reads it.
         public static readonly string TypeListe = global::Resources.Messages.EY();

@@ -21,31 +21,36 @@ namespace App.Columns
                     {
                         throw ImportHelpers.CreateUnreadableError();
                     }
-                    ZipArchiveEntry entry = archive.Entries[0];
-                    if (entry.Length > maxBytes)
-                    {
-                        throw ImportHelpers.CreateDefaultError();
-                    }
-                    using (Stream stream = entry.Open())
-                    using (MemoryStream content = new MemoryStream())
-                    {
-                        byte[] buffer = new byte[81920];
-                        int read;
-                        while ((read = stream.Read(buffer, 0, buffer.Length)) > 0)
-                        {
-                            content.Write(buffer, 0, read);
-                            if (content.Length > maxBytes)
-                            {
-                                throw ImportHelpers.CreateDefaultError();
-                            }
-                        }
-                        return content.ToArray();
-                    }
+                    return ReadEntry(archive.Entries[0], maxBytes) ?? throw ImportHelpers.CreateDefaultError();
                 }
             }
             catch (Exception exception) when (exception is InvalidDataException || exception is NotSupportedException || exception is IOException)
             {
                 throw ImportHelpers.CreateUnreadableError();
+            }
+        }
+
+        /// <summary>The entry's bytes; null when it is larger than maxBytes, declared or read.</summary>
+        public static byte[] ReadEntry(ZipArchiveEntry entry, long maxBytes)
+        {
+            if (entry.Length > maxBytes)
+            {
+                return null;
+            }
+            using (Stream stream = entry.Open())
+            using (MemoryStream content = new MemoryStream())
+            {
+                byte[] buffer = new byte[81920];
+                int read;
+                while ((read = stream.Read(buffer, 0, buffer.Length)) > 0)
+                {
+                    content.Write(buffer, 0, read);
+                    if (content.Length > maxBytes)
+                    {
+                        return null;
+                    }
+                }
+                return content.ToArray();
             }
         }
     }

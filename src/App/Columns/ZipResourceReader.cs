@@ -41,30 +41,10 @@ namespace App.Columns
             {
                 return null;
             }
-            if (entry.Length > ImportHelpers.MaxFileBytes)
+            byte[] content = ZipEntryReader.ReadEntry(entry, ImportHelpers.MaxFileBytes) ?? throw new DocumentFormatException(path);
+            using (StreamReader reader = new StreamReader(new MemoryStream(content), new UTF8Encoding(false), true))
             {
-                throw new DocumentFormatException(path);
-            }
-            using (MemoryStream content = new MemoryStream())
-            {
-                using (Stream stream = entry.Open())
-                {
-                    byte[] buffer = new byte[81920];
-                    int read;
-                    while ((read = stream.Read(buffer, 0, buffer.Length)) > 0)
-                    {
-                        content.Write(buffer, 0, read);
-                        if (content.Length > ImportHelpers.MaxFileBytes)
-                        {
-                            throw new DocumentFormatException(path);
-                        }
-                    }
-                }
-                content.Position = 0;
-                using (StreamReader reader = new StreamReader(content, new UTF8Encoding(false), true))
-                {
-                    return reader.ReadToEnd();
-                }
+                return reader.ReadToEnd();
             }
         }
 

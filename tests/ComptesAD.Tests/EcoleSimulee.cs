@@ -1,19 +1,30 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Threading;
 using Access;
 using ActiveDirectorySync;
+using Annotations;
+using App.Commands;
 using Core;
+using Directory;
 using Models;
 using Reporting;
+using Xunit;
 using M = Resources.Messages;
 using Document = Models.Document;
+using AppContext = Annotations.AppContext;
+
+// The engine's start keeps static state (SetupRunner's session and instance lock): the test
+// classes that start it must not run side by side.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace ComptesAD.Tests
 {
     /// <summary>
     /// A school on the simulated directory, shared by the run and engine tests: the directory's
-    /// state file (Reporting.Client's reader), the school's settings, and the session's Document
-    /// as ConnectionResolver gives it for the all-users mode.
+    /// state file (Reporting.Client's reader), the school's settings, the session's Document
+    /// as ConnectionResolver gives it for the all-users mode, and the engine's start.
     /// </summary>
     internal static class EcoleSimulee
     {
@@ -71,6 +82,42 @@ namespace ComptesAD.Tests
             new ConnectionResolver(annuaire, handle.CreateLookup("poste"), horloge, () => ResultMapper.ToResult(handle.GetActiveConnection()), "poste")
                 .Resolve(InstallMode.AllUsers, Reglages(), null, false);
 
+        /// <summary>The state with one pupil in the pupils' container, for the directory source.</summary>
+        public static string EtatAvecEleve()
+        {
+            DataBag etat = Json.ParseObject(Etat());
+            ((List<object>)etat[M.na()]).Add(Bag(M.EO(), Guid.NewGuid().ToString(), M.dY(), M.MK(), M.Im(), Rdn(M.asm(), "Durand Zoe") + M.n() + Eleves,
+                M.nD(), Bag(M.mE(), "Durand", M.md(), "Zoe", M.me(), "5A")));
+            return Json.Serialize(etat, false);
+        }
+
+        /// <summary>The host's variables: the local and log folders under the test's folder.</summary>
+        public static string Variable(string root, string nom) =>
+            nom == M.gp() ? Path.Combine(root, "local") : nom == M.gP() ? Path.Combine(root, "journaux") : null;
+
+        /// <summary>SessionContext for the program installed in the test's tool folder.</summary>
+        public static SessionContext Contexte(string root, MessageQueue file)
+        {
+            string outil = Path.Combine(root, "outil");
+            return new SessionContext(outil, Path.Combine(outil, "ComptesAD.exe"), new ContextOptions { ReadVariable = nom => Variable(root, nom) }, file, new ContextDefaults(), null, null);
+        }
+
+        /// <summary>The all-users command line on the directory's state, with the data and fiche folders under the test's folder.</summary>
+        public static CommandLineOptions Ligne(string root, string etat) => CommandLineOptions.Parse(new[]
+        {
+            "-" + M.OptionMode() + ":" + M.ModeAllUsers(), "-" + M.OptionServer(), etat,
+            "-" + M.OptionDatabase(), Path.Combine(root, "donnees"), "-" + M.OptionOutput(), Path.Combine(root, "fiches")
+        });
+
+        /// <summary>The folders of that command line, the school's settings written where the start reads them (AppPaths.LogFile).</summary>
+        public static AppPaths Chemins(string root, string reglages)
+        {
+            AppPaths chemins = AppPaths.Create(InstallMode.AllUsers, Path.Combine(root, "donnees"), Path.Combine(root, "fiches"), Variable(root, M.gP()), Variable(root, M.gp()));
+            System.IO.Directory.CreateDirectory(Path.GetDirectoryName(chemins.LogFile));
+            File.WriteAllText(chemins.LogFile, reglages);
+            return chemins;
+        }
+
         private static DataBag Ou(string dn) => Bag(M.EO(), Guid.NewGuid().ToString(), M.dY(), M.MH(), M.Im(), dn);
 
         public static DataBag Bag(params object[] pairs)
@@ -81,6 +128,35 @@ namespace ComptesAD.Tests
             return bag;
         }
 
-        private static List<object> List(params object[] items) => new List<object>(items);
+        public static List<object> List(params object[] items) => new List<object>(items);
+    }
+
+    /// <summary>
+    /// The engine started as Program.Main wires it, without the window, on the background thread
+    /// BackgroundRunner uses: SetupRunner.RunSetup with the host, its MessageQueue and RequestServer.Run.
+    /// </summary>
+    internal sealed class Moteur
+    {
+        public readonly MessageQueue File = new MessageQueue();
+        public readonly RequestServer Serveur = new RequestServer();
+        public readonly Thread Fil;
+        public ParticipantSession Session;
+        public int Sortie = -1;
+
+        public Moteur(CommandLineOptions ligne, Func<MessageQueue, IAttributeStore> hote, CancellationToken annulation,
+            Func<CommandLineOptions, AppPaths, IAttributeStore, FileSystem, ProgressReporter, RootSettings, AppContext> fabrique = null)
+        {
+            IAttributeStore contexte = hote(File);
+            RunOptions execution = new RunOptions { RuntimeRunner = Serveur.Run, RuntimeCreated = session => Session = session, RuntimeFactory = fabrique };
+            Fil = new Thread(() => Sortie = SetupRunner.RunSetup(ligne, contexte, annulation, execution)) { IsBackground = true };
+            Fil.Start();
+        }
+
+        /// <summary>Waits until the server takes requests or the start has ended; true when it takes them.</summary>
+        public bool Demarre()
+        {
+            SpinWait.SpinUntil(() => Serveur.IsRunning || !Fil.IsAlive, TimeSpan.FromSeconds(60));
+            return Serveur.IsRunning;
+        }
     }
 }

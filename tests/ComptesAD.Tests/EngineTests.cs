@@ -19,12 +19,10 @@ namespace ComptesAD.Tests
     /// <summary>
     /// The engine without the window: the command line, the start in the all-users mode on the
     /// simulated directory, the request server the screens talk to, and the instance lock.
-    /// - Program.Main (WPF, issue 10) and Programme.Main / BackgroundRunner / DossierChecker
-    ///   (Texte.cs, which calls Program.Main) do not build yet: the start is driven as
-    ///   BackgroundRunner.Start2 drives it once DossierChecker has passed (on Linux
-    ///   SessionContext.IsReadOnly is false, so CheckDossierOpen has nothing to check):
-    ///   SetupRunner.RunSetup with the SessionContext, MessageQueue and RequestServer.Run that
-    ///   Program.Main gives it.
+    /// - Program.Main makes the window (WPF): the start is driven as BackgroundRunner's thread
+    ///   drives it once DossierChecker has passed (on Linux SessionContext.IsReadOnly is false,
+    ///   so CheckDossierOpen has nothing to check): SetupRunner.RunSetup with the SessionContext,
+    ///   MessageQueue and RequestServer.Run that Program.Main gives it (Moteur).
     /// - The settings file is the simulated directory's state, written by the test (the program
     ///   embeds no demo data); the start copies it under the data folder, and
     ///   SetupRunner.CreateSetupContext opens that copy through ConnectionHandle and resolves the
@@ -52,17 +50,7 @@ namespace ComptesAD.Tests
 
         private string Donnees => Path.Combine(root, "donnees");
 
-        /// <summary>The host's variables: the local and log folders under the test's folder.</summary>
-        private string Variable(string nom) =>
-            nom == M.gp() ? Path.Combine(root, "local") : nom == M.gP() ? Path.Combine(root, "journaux") : null;
-
         private static string Option(string nom) => "-" + nom;
-
-        private CommandLineOptions Ligne(string etat) => CommandLineOptions.Parse(new[]
-        {
-            Option(M.OptionMode()) + ":" + M.ModeAllUsers(), Option(M.OptionServer()), etat,
-            Option(M.OptionDatabase()), Donnees, Option(M.OptionOutput()), Path.Combine(root, "fiches")
-        });
 
         [Fact]
         public void TheCommandLineParsesAndGivesItsExitCodes()
@@ -70,7 +58,7 @@ namespace ComptesAD.Tests
             CommandLineOptions options = CommandLineOptions.Parse(new[] { Option(M.OptionMode()) + ":" + M.ModeAllUsers(), "/" + M.OptionTimeout(), "15", "/" + M.OptionForce() });
             Assert.Equal((InstallMode.AllUsers, 15, true, false), (options.Mode(), options.TimeoutMinutes(), options.Force(), options.DryRun()));
             Assert.Equal(InstallMode.CurrentUser, CommandLineOptions.Parse(new string[0]).Mode());
-            Assert.Equal(Etat, Ligne(Etat).Server());
+            Assert.Equal(Etat, EcoleSimulee.Ligne(root, Etat).Server());
 
             // Help: Programme.Main shows the help text and returns 0.
             foreach (string aide in new[] { "-?", "-" + M.OptionHelp().ToUpperInvariant() })
@@ -90,13 +78,10 @@ namespace ComptesAD.Tests
         {
             // The school's settings where the start reads them (AppPaths.LogFile): without them the
             // home screen's state falls back to the default settings, a hidden JSON text (hU).
-            AppPaths chemins = AppPaths.Create(InstallMode.AllUsers, Donnees, Path.Combine(root, "fiches"), Variable(M.gP()), Variable(M.gp()));
-            System.IO.Directory.CreateDirectory(Path.GetDirectoryName(chemins.LogFile));
-            File.WriteAllText(chemins.LogFile, Json.Serialize(EcoleSimulee.Reglages(), false));
+            AppPaths chemins = EcoleSimulee.Chemins(root, Json.Serialize(EcoleSimulee.Reglages(), false));
 
-            Moteur moteur = Demarrer(Ligne(Etat));
-            Assert.True(SpinWait.SpinUntil(() => moteur.Serveur.IsRunning || !moteur.Fil.IsAlive, TimeSpan.FromSeconds(60)));
-            Assert.True(moteur.Serveur.IsRunning, string.Join(" | ", moteur.File.DequeueAll().Select(message => message.Item1)) + " " + moteur.Sortie);
+            Moteur moteur = Demarrer(EcoleSimulee.Ligne(root, Etat));
+            Assert.True(moteur.Demarre(), string.Join(" | ", moteur.File.DequeueAll().Select(message => message.Item1)) + " " + moteur.Sortie);
             Assert.False(moteur.File.TryDequeueCommand(out ScriptCommand _));
             chemins = moteur.Session.GetProfile();
             Assert.Equal(Donnees, chemins.BaseDirectory);
@@ -124,7 +109,7 @@ namespace ComptesAD.Tests
             // is already started and leaves with 0. (In one process, the second RunSetup's closing
             // Shutdown also clears the first one's static session and lock handles: only quitting
             // follows.)
-            Moteur second = Demarrer(Ligne(Etat));
+            Moteur second = Demarrer(EcoleSimulee.Ligne(root, Etat));
             Assert.True(second.Fil.Join(TimeSpan.FromSeconds(60)));
             Assert.Equal(0, second.Sortie);
             Assert.Contains((Localizer.Translate(M.MSG_DEJA_DEMARRE), MessageKind.Information), second.File.DequeueAll());
@@ -143,7 +128,7 @@ namespace ComptesAD.Tests
         [Fact]
         public void WithoutItsSettingsFileTheEngineDoesNotStart()
         {
-            Moteur moteur = Demarrer(Ligne(Path.Combine(root, "absent.json")));
+            Moteur moteur = Demarrer(EcoleSimulee.Ligne(root, Path.Combine(root, "absent.json")));
 
             Assert.True(moteur.Fil.Join(TimeSpan.FromSeconds(60)));
             Assert.Equal(1, moteur.Sortie);
@@ -169,29 +154,6 @@ namespace ComptesAD.Tests
             Assert.Throws<ServiceException>(() => resolveur.Resolve(InstallMode.AllUsers, null, "autre.ecole.lan", false));
         }
 
-        private sealed class Moteur
-        {
-            public MessageQueue File = new MessageQueue();
-            public RequestServer Serveur = new RequestServer();
-            public ParticipantSession Session;
-            public Thread Fil;
-            public int Sortie = -1;
-        }
-
-        /// <summary>The start as Program.Main wires it, on the background thread BackgroundRunner uses.</summary>
-        private Moteur Demarrer(CommandLineOptions ligne)
-        {
-            Moteur moteur = new Moteur();
-            string outil = Path.Combine(root, "outil");
-            SessionContext contexte = new SessionContext(outil, Path.Combine(outil, "ComptesAD.exe"), new ContextOptions { ReadVariable = Variable }, moteur.File, new ContextDefaults(), null, null);
-            RunOptions execution = new RunOptions
-            {
-                RuntimeRunner = moteur.Serveur.Run,
-                RuntimeCreated = session => moteur.Session = session,
-            };
-            moteur.Fil = new Thread(() => moteur.Sortie = SetupRunner.RunSetup(ligne, contexte, annulation.Token, execution)) { IsBackground = true };
-            moteur.Fil.Start();
-            return moteur;
-        }
+        private Moteur Demarrer(CommandLineOptions ligne) => new Moteur(ligne, file => EcoleSimulee.Contexte(root, file), annulation.Token);
     }
 }

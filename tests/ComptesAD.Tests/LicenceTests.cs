@@ -23,14 +23,6 @@ using AppContext = Annotations.AppContext;
 
 namespace ComptesAD.Tests
 {
-    /// <summary>The engine's start keeps static state (SetupRunner's session and lock, the tracked
-    /// temporary files): these tests start it alone, after the tests that run side by side.</summary>
-    [CollectionDefinition(nameof(DemarrageSeul), DisableParallelization = true)]
-    public sealed class DemarrageSeul
-    {
-    }
-
-    [Collection(nameof(DemarrageSeul))]
     public class LicenceTests : IDisposable
     {
         private readonly string dossier = Path.Combine(Path.GetTempPath(), "licence-" + Guid.NewGuid().ToString("N"));
@@ -130,15 +122,20 @@ namespace ComptesAD.Tests
             }
         }
 
-        [Fact]
-        public void DownloadFailsCleanlyWhenNoServerAnswers()
+        /// <summary>A loopback port where no server listens.</summary>
+        private static int PortFerme()
         {
             TcpListener ecoute = new TcpListener(IPAddress.Loopback, 0);
             ecoute.Start();
             int port = ((IPEndPoint)ecoute.LocalEndpoint).Port;
             ecoute.Stop();
+            return port;
+        }
 
-            ILicenceService service = new LicenceClient("http://127.0.0.1:" + port + "/");
+        [Fact]
+        public void DownloadFailsCleanlyWhenNoServerAnswers()
+        {
+            ILicenceService service = new LicenceClient("http://127.0.0.1:" + PortFerme() + "/");
             LicenceResult2 reponse = service.RequestLicence("domaine.local", "0001", null);
 
             Assert.Equal(LicenceStatus.Failure, reponse.Status);
@@ -176,13 +173,6 @@ namespace ComptesAD.Tests
             public void Reset(int value) => hote.Reset(value);
         }
 
-        private SessionContext Hote(MessageQueue file)
-        {
-            string outil = Path.Combine(dossier, "outil");
-            Func<string, string> variable = nom => nom == Messages.gp() ? Path.Combine(dossier, "local") : nom == Messages.gP() ? Path.Combine(dossier, "commun") : null;
-            return new SessionContext(outil, Path.Combine(outil, "ComptesAD.exe"), new ContextOptions { ReadVariable = variable }, file, new ContextDefaults(), null, null);
-        }
-
         /// <summary>
         /// CreateSetupContext's current-user branch (no sandbox, the Gateway) on the simulated
         /// directory: its LDAP connector binds with Negotiate and its controller locator finds
@@ -199,27 +189,14 @@ namespace ComptesAD.Tests
             return new AppContext(new SessionAdapter(document, executeur), document, connexion.GetActiveConnection(), connexion.Reconnect);
         }
 
-        private sealed class Moteur
-        {
-            public RequestServer Serveur = new RequestServer();
-            public ParticipantSession Session;
-            public Thread Fil;
-            public int Sortie = -1;
-        }
-
         /// <summary>The current-user start as Program.Main wires it, with the licence file given by its tag (or none).</summary>
         private Moteur Demarrer(string licence)
         {
             List<string> arguments = new List<string> { "-" + Messages.OptionDatabase(), Path.Combine(dossier, "donnees") };
             if (licence != null)
                 arguments.AddRange(new[] { "-" + Messages.OptionTag(), licence });
-            Moteur moteur = new Moteur();
-            RunOptions execution = new RunOptions { RuntimeRunner = moteur.Serveur.Run, RuntimeCreated = session => moteur.Session = session, RuntimeFactory = Contexte };
-            CommandLineOptions ligne = CommandLineOptions.Parse(arguments.ToArray());
-            moteur.Fil = new Thread(() => moteur.Sortie = SetupRunner.RunSetup(ligne, new PosteInstalle(Hote(new MessageQueue())), CancellationToken.None, execution)) { IsBackground = true };
-            moteur.Fil.Start();
-            Assert.True(SpinWait.SpinUntil(() => moteur.Serveur.IsRunning || !moteur.Fil.IsAlive, TimeSpan.FromSeconds(60)));
-            Assert.True(moteur.Serveur.IsRunning);
+            Moteur moteur = new Moteur(CommandLineOptions.Parse(arguments.ToArray()), file => new PosteInstalle(EcoleSimulee.Contexte(dossier, file)), CancellationToken.None, Contexte);
+            Assert.True(moteur.Demarre());
             return moteur;
         }
 
@@ -235,7 +212,7 @@ namespace ComptesAD.Tests
         {
             // On Linux SessionContext is not an installed host: the current-user start stops there.
             MessageQueue file = new MessageQueue();
-            Assert.Equal(1, SetupRunner.RunSetup(CommandLineOptions.Parse(new string[0]), Hote(file), CancellationToken.None));
+            Assert.Equal(1, SetupRunner.RunSetup(CommandLineOptions.Parse(new string[0]), EcoleSimulee.Contexte(dossier, file), CancellationToken.None));
             Assert.True(file.TryDequeueCommand(out ScriptCommand refus));
             Assert.Equal(Localizer.Translate(Messages.MSG_PARAMETRES_MANQUANTS), refus.GetText());
 
@@ -288,11 +265,7 @@ namespace ComptesAD.Tests
             Assert.Equal(Messages.GZ(), (await moteur.Serveur.SendRequest(Messages.GenreActiverLicence(), new DataBag())).ErrorCode);
 
             // The version check against a loopback port where no server listens.
-            TcpListener ecoute = new TcpListener(IPAddress.Loopback, 0);
-            ecoute.Start();
-            int port = ((IPEndPoint)ecoute.LocalEndpoint).Port;
-            ecoute.Stop();
-            session.SetValidator(new VersionClient("http://127.0.0.1:" + port + "/version.json"));
+            session.SetValidator(new VersionClient("http://127.0.0.1:" + PortFerme() + "/version.json"));
             ServiceResponse version = await moteur.Serveur.SendRequest(Messages.GenreVerifierMiseAJourAgent(), new DataBag());
             Assert.Equal((false, Messages.ali()), (version.IsSuccess, version.ErrorCode));
             Assert.False(string.IsNullOrEmpty(version.ErrorMessage));

@@ -24,38 +24,25 @@ namespace ComptesAD.Tests
     /// the screens' own (ModeleFichier, ModeleColonnes, ModeleAjout, ModeleSource, ModeleSecret,
     /// ModeleJournaux, ModeleAccueil, SectionIdentifiants, PrintHelper).
     /// </summary>
-    [Collection(nameof(DemarrageSeul))]
     public sealed class RouteTests : IDisposable
     {
         private readonly string root = Path.Combine(Path.GetTempPath(), "routes-" + Guid.NewGuid().ToString("N"));
         private readonly CancellationTokenSource annulation = new CancellationTokenSource();
-        private readonly RequestServer serveur = new RequestServer();
+        private readonly Moteur moteur;
+        private readonly RequestServer serveur;
         private readonly AppPaths chemins;
-        private ParticipantSession session;
 
         public RouteTests()
         {
             System.IO.Directory.CreateDirectory(Path.Combine(root, "outil"));
-            // One pupil in the pupils' container, for the directory source.
-            DataBag etat = Json.ParseObject(Etat());
-            ((List<object>)etat[M.na()]).Add(Bag(M.EO(), Guid.NewGuid().ToString(), M.dY(), M.MK(), M.Im(), Rdn(M.asm(), "Durand Zoe") + M.n() + Eleves,
-                M.nD(), Bag(M.mE(), "Durand", M.md(), "Zoe", M.me(), "5A")));
-            File.WriteAllText(Path.Combine(root, "annuaire.json"), Json.Serialize(etat, false));
-            chemins = AppPaths.Create(InstallMode.AllUsers, Path.Combine(root, "donnees"), Path.Combine(root, "fiches"), Variable(M.gP()), Variable(M.gp()));
-            System.IO.Directory.CreateDirectory(Path.GetDirectoryName(chemins.LogFile));
-            File.WriteAllText(chemins.LogFile, Json.Serialize(Reglages(), false));
+            File.WriteAllText(Path.Combine(root, "annuaire.json"), EtatAvecEleve());
+            chemins = Chemins(root, Json.Serialize(Reglages(), false));
             using (SigningKey cle = SigningKey.FromRandom(new SecureRandom()))
                 cle.WriteTo(new FileStore(), chemins.CacheDirectory, new SystemClock());
 
-            SessionContext contexte = new SessionContext(Path.Combine(root, "outil"), Path.Combine(root, "outil", "ComptesAD.exe"), new ContextOptions { ReadVariable = Variable }, new MessageQueue(), new ContextDefaults(), null, null);
-            RunOptions execution = new RunOptions { RuntimeRunner = serveur.Run, RuntimeCreated = cree => session = cree };
-            CommandLineOptions ligne = CommandLineOptions.Parse(new[]
-            {
-                "-" + M.OptionMode() + ":" + M.ModeAllUsers(), "-" + M.OptionServer(), Path.Combine(root, "annuaire.json"),
-                "-" + M.OptionDatabase(), chemins.BaseDirectory, "-" + M.OptionOutput(), chemins.ReportsDirectory
-            });
-            new Thread(() => SetupRunner.RunSetup(ligne, contexte, annulation.Token, execution)) { IsBackground = true }.Start();
-            Assert.True(SpinWait.SpinUntil(() => serveur.IsRunning, TimeSpan.FromSeconds(60)));
+            moteur = new Moteur(Ligne(root, Path.Combine(root, "annuaire.json")), file => Contexte(root, file), annulation.Token);
+            serveur = moteur.Serveur;
+            Assert.True(moteur.Demarre());
         }
 
         public void Dispose()
@@ -65,9 +52,6 @@ namespace ComptesAD.Tests
             SetupRunner.Shutdown();
             try { System.IO.Directory.Delete(root, true); } catch (IOException) { }
         }
-
-        private string Variable(string nom) =>
-            nom == M.gp() ? Path.Combine(root, "local") : nom == M.gP() ? Path.Combine(root, "journaux") : null;
 
         private async Task<DataBag> Envoyer(string route, DataBag corps)
         {
@@ -105,7 +89,7 @@ namespace ComptesAD.Tests
 
             // The preview of that file, with the column screen's scope.
             DataBag vue = await Envoyer("apercu", Bag("ichesParseurExcel", id, "perimetre", ModeleColonnesPremierPerimetre));
-            Assert.Single(session.GetFileRecords());
+            Assert.Single(moteur.Session.GetFileRecords());
             Assert.NotEmpty(vue.GetList(M.Ex()));
             // An id the session does not hold: the code on which the column screen offers another file.
             Assert.Equal("fichier_introuvable", (await serveur.SendRequest("apercu", Bag("ichesParseurExcel", "autre", "perimetre", ModeleColonnesPremierPerimetre))).ErrorCode);
@@ -124,7 +108,7 @@ namespace ComptesAD.Tests
             Assert.Equal("4C", ((DataBag)Assert.Single(analyse.GetList(M.jQ()))).GetString(M.dY()));
 
             await Envoyer(M.ApercuAjout, Bag(M.rName, analyse[M.rName], M.eFichierOu, M.TexteAjout));
-            Assert.Single(session.GetFileRecords());
+            Assert.Single(moteur.Session.GetFileRecords());
         }
 
         [Fact]
@@ -140,13 +124,13 @@ namespace ComptesAD.Tests
         [Fact]
         public async Task TheSecretIsReplacedOnlyWithItsPhrase()
         {
-            string avant = session.Keystore.ComputeDefaultFingerprint();
+            string avant = moteur.Session.Keystore.ComputeDefaultFingerprint();
             ServiceResponse refus = await serveur.SendRequest(M.KP(), Bag(M.ef(), "autre chose"));
-            Assert.Equal((false, avant), (refus.IsSuccess, session.Keystore.ComputeDefaultFingerprint()));
+            Assert.Equal((false, avant), (refus.IsSuccess, moteur.Session.Keystore.ComputeDefaultFingerprint()));
 
             await Envoyer(M.KP(), Bag(M.ef(), ExtraStrings.ExtraText11()));
-            Assert.NotEqual(avant, session.Keystore.ComputeDefaultFingerprint());
-            Assert.Equal(session.Keystore.ComputeDefaultFingerprint(), SigningKey.FromStore(new FileStore(), chemins.CacheDirectory).ComputeDefaultFingerprint());
+            Assert.NotEqual(avant, moteur.Session.Keystore.ComputeDefaultFingerprint());
+            Assert.Equal(moteur.Session.Keystore.ComputeDefaultFingerprint(), SigningKey.FromStore(new FileStore(), chemins.CacheDirectory).ComputeDefaultFingerprint());
         }
 
         [Fact]

@@ -21,10 +21,6 @@ using Xunit;
 using M = Resources.Messages;
 using AppContext = Annotations.AppContext;
 
-// The engine's start keeps static state (SetupRunner's session and instance lock): the test
-// classes that start it must not run side by side.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 namespace ComptesAD.Tests
 {
     /// <summary>
@@ -36,23 +32,16 @@ namespace ComptesAD.Tests
     {
         private readonly string root = Path.Combine(Path.GetTempPath(), "ecrans-" + Guid.NewGuid().ToString("N"));
         private readonly CancellationTokenSource annulation = new CancellationTokenSource();
-        private readonly RequestServer serveur = new RequestServer();
-        private readonly Thread moteur;
+        private readonly Moteur moteur;
+        private readonly RequestServer serveur;
         private readonly EcransTests.FakeHost hote = new EcransTests.FakeHost();
         private readonly EcransTests.FakeScheduler planificateur = new EcransTests.FakeScheduler();
         private readonly ModeleFenetre fenetre;
 
         public ScreenJobTests()
         {
-            string outil = Path.Combine(root, "outil");
-            System.IO.Directory.CreateDirectory(outil);
-            // The simulated directory, with a pupil in the pupils' container (as RouteTests has).
-            DataBag etat = Json.ParseObject(EcoleSimulee.Etat());
-            ((System.Collections.Generic.List<object>)etat[M.na()]).Add(EcoleSimulee.Bag(M.EO(), Guid.NewGuid().ToString(), M.dY(), M.MK(), M.Im(), EcoleSimulee.Rdn(M.asm(), "Durand Zoe") + M.n() + EcoleSimulee.Eleves,
-                M.nD(), EcoleSimulee.Bag(M.mE(), "Durand", M.md(), "Zoe", M.me(), "5A")));
-            File.WriteAllText(Path.Combine(root, "annuaire.json"), Json.Serialize(etat, false));
-            AppPaths chemins = AppPaths.Create(InstallMode.AllUsers, Donnees, Path.Combine(root, "fiches"), Variable(M.gP()), Variable(M.gp()));
-            System.IO.Directory.CreateDirectory(Path.GetDirectoryName(chemins.LogFile));
+            System.IO.Directory.CreateDirectory(Path.Combine(root, "outil"));
+            File.WriteAllText(Path.Combine(root, "annuaire.json"), EcoleSimulee.EtatAvecEleve());
             // The school's settings, as the settings check accepts them: no school code (its
             // pattern is a hidden string) and the departures' container beside the pupils'.
             DataBag reglages = Json.ParseObject(Json.Serialize(EcoleSimulee.Reglages(), false));
@@ -61,32 +50,19 @@ namespace ComptesAD.Tests
             // A password template the domain's policy accepts (length 11, three classes): the
             // default template is a hidden string, which the plan refuses.
             reglages.GetBag(M.ez())[M.Li()] = M.FT() + M.Fu() + M.Ft() + M.FV() + M.Fv() + M.FW();
-            File.WriteAllText(chemins.LogFile, Json.Serialize(reglages, false));
-            CommandLineOptions ligne = CommandLineOptions.Parse(new[]
-            {
-                "-" + M.OptionMode() + ":" + M.ModeAllUsers(), "-" + M.OptionServer(), Path.Combine(root, "annuaire.json"),
-                "-" + M.OptionDatabase(), Donnees, "-" + M.OptionOutput(), Path.Combine(root, "fiches")
-            });
-            SessionContext contexte = new SessionContext(outil, Path.Combine(outil, "ComptesAD.exe"), new ContextOptions { ReadVariable = Variable }, new MessageQueue(), new ContextDefaults(), null, null);
-            RunOptions execution = new RunOptions { RuntimeRunner = serveur.Run };
-            moteur = new Thread(() => SetupRunner.RunSetup(ligne, contexte, annulation.Token, execution)) { IsBackground = true };
-            moteur.Start();
-            Assert.True(SpinWait.SpinUntil(() => serveur.IsRunning || !moteur.IsAlive, TimeSpan.FromSeconds(60)));
-            Assert.True(serveur.IsRunning);
+            EcoleSimulee.Chemins(root, Json.Serialize(reglages, false));
+            moteur = new Moteur(EcoleSimulee.Ligne(root, Path.Combine(root, "annuaire.json")), file => EcoleSimulee.Contexte(root, file), annulation.Token);
+            serveur = moteur.Serveur;
+            Assert.True(moteur.Demarre());
             fenetre = new ModeleFenetre(serveur, hote, planificateur, new EcransTests.FakeUnlock(UnlockOutcome.Success), 1);
         }
 
         public void Dispose()
         {
             annulation.Cancel();
-            moteur.Join(TimeSpan.FromSeconds(60));
+            moteur.Fil.Join(TimeSpan.FromSeconds(60));
             try { System.IO.Directory.Delete(root, true); } catch (IOException) { }
         }
-
-        private string Donnees => Path.Combine(root, "donnees");
-
-        private string Variable(string nom) =>
-            nom == M.gp() ? Path.Combine(root, "local") : nom == M.gP() ? Path.Combine(root, "journaux") : null;
 
         private T Ecran<T>() where T : ModeleEcran => Assert.IsType<T>(fenetre.Navigation.EcranCourant);
 
@@ -219,7 +195,7 @@ namespace ComptesAD.Tests
 
             Assert.True(fenetre.Arrete);
             Assert.Equal(1, hote.Quits);
-            Assert.True(moteur.Join(TimeSpan.FromSeconds(60)));
+            Assert.True(moteur.Fil.Join(TimeSpan.FromSeconds(60)));
             Assert.False(serveur.IsRunning);
         }
 

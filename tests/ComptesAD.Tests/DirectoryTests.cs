@@ -7,6 +7,7 @@ using Directory;
 using Reporting;
 using Xunit;
 using M = Resources.Messages;
+using static ComptesAD.Tests.EcoleSimulee;
 
 namespace ComptesAD.Tests
 {
@@ -16,11 +17,9 @@ namespace ComptesAD.Tests
     /// </summary>
     public sealed class DirectoryTests : IDisposable
     {
-        private const string Host = "dc1.ecole.lan";
         private const string ReadOnlyHost = "dc2.ecole.lan";
 
         private readonly string path = Path.Combine(Path.GetTempPath(), "annuaire-" + Guid.NewGuid().ToString("N") + ".json");
-        private readonly string domain = Rdn(M.asU(), "ecole") + M.n() + Rdn(M.asU(), "lan");
         private readonly string eleves;
         private readonly string profs;
         private readonly string chloe;
@@ -30,8 +29,8 @@ namespace ComptesAD.Tests
 
         public DirectoryTests()
         {
-            eleves = Rdn(M.asN(), "Eleves") + M.n() + domain;
-            profs = Rdn(M.asN(), "Profs") + M.n() + domain;
+            eleves = Rdn(M.asN(), "Eleves") + M.n() + Domaine;
+            profs = Rdn(M.asN(), "Profs") + M.n() + Domaine;
             chloe = Rdn(M.asm(), "Chloe") + M.n() + eleves;
             groupe = Rdn(M.asm(), "Groupe") + M.n() + eleves;
             // Every key of the state file is a Messages member. Two hosts, the second read-only;
@@ -39,13 +38,13 @@ namespace ComptesAD.Tests
             // DirectoryConnection refuses in account names.
             DataBag state = Bag(
                 M.eU(), 1,
-                M.fs(), Bag(M.Im(), domain, M.Nu(), M.lX() + "1-5-21-1-2-3", M.NV(), "dc1", M.nA(), 1100),
+                M.fs(), Bag(M.Im(), Domaine, M.Nu(), M.lX() + "1-5-21-1-2-3", M.NV(), "dc1", M.nA(), 1100),
                 M.NY(), Bag(M.Nv(), List("ecole.lan")),
-                M.Ny(), List(Bag(M.nB(), Host), Bag(M.nB(), ReadOnlyHost, M.fS(), true)),
+                M.Ny(), List(Bag(M.nB(), Hote), Bag(M.nB(), ReadOnlyHost, M.fS(), true)),
                 M.ix(), Bag(M.OW(), 8, M.OX(), true),
                 M.fU(), Bag(M.mV(), List(512)),
                 M.na(), List(
-                    Bag(M.EO(), Guid.NewGuid().ToString(), M.dY(), M.Me(), M.Im(), domain),
+                    Bag(M.EO(), Guid.NewGuid().ToString(), M.dY(), M.Me(), M.Im(), Domaine),
                     Bag(M.EO(), Guid.NewGuid().ToString(), M.dY(), M.MH(), M.Im(), eleves),
                     Bag(M.EO(), Guid.NewGuid().ToString(), M.dY(), M.MH(), M.Im(), profs),
                     Bag(M.EO(), Guid.NewGuid().ToString(), M.dY(), M.MK(), M.Im(), chloe, M.nC(), 1001,
@@ -54,7 +53,7 @@ namespace ComptesAD.Tests
                         M.nD(), Bag(M.Mc(), "groupe"), M.nd(), List())));
             File.WriteAllText(path, Json.Serialize(state));
             handle = new ConnectionHandle(path, new Reporting2.FileStore(), new Reporting2.SystemClock());
-            client = ((IDirectoryClientFactory)handle).Search(Host, false);
+            client = ((IDirectoryClientFactory)handle).Search(Hote, false);
         }
 
         public void Dispose()
@@ -65,7 +64,7 @@ namespace ComptesAD.Tests
         [Fact]
         public void OpenSessionReportsTheDomain()
         {
-            Assert.Equal(domain, client.OpenSession().DefaultNamingContext());
+            Assert.Equal(Domaine, client.OpenSession().DefaultNamingContext());
         }
 
         [Fact]
@@ -81,24 +80,24 @@ namespace ComptesAD.Tests
         {
             string isUser = Filter(M.mQ(), M.MK());
             string isChloe = Filter(M.Mc(), "chloe");
-            Assert.Equal(1, Count(domain, ResultCode.Failure, isChloe));
-            Assert.Equal(1, Count(domain, ResultCode.Failure, "(&" + isUser + isChloe + ")"));
-            Assert.Equal(2, Count(domain, ResultCode.Failure, "(|" + isChloe + Filter(M.Mc(), "groupe") + ")"));
+            Assert.Equal(1, Count(Domaine, ResultCode.Failure, isChloe));
+            Assert.Equal(1, Count(Domaine, ResultCode.Failure, "(&" + isUser + isChloe + ")"));
+            Assert.Equal(2, Count(Domaine, ResultCode.Failure, "(|" + isChloe + Filter(M.Mc(), "groupe") + ")"));
             Assert.Equal(1, Count(eleves, ResultCode.Warning, "(!" + isUser + ")"));
-            Assert.Equal(1, Count(domain, ResultCode.Failure, Filter(M.Mc(), "chl*")));
-            Assert.Equal(1, Count(domain, ResultCode.Failure, M.Mc() + M.Ef() + "chloe"));
+            Assert.Equal(1, Count(Domaine, ResultCode.Failure, Filter(M.Mc(), "chl*")));
+            Assert.Equal(1, Count(Domaine, ResultCode.Failure, M.Mc() + M.Ef() + "chloe"));
         }
 
         [Fact]
         public void SearchReturnsEveryPageAtOnce()
         {
-            Assert.Equal(5, client.SearchEntries(new ChannelRequest(domain, ResultCode.Failure, Presence(), Array.Empty<string>(), 1, SecurityDescriptorMode.None)).Count);
+            Assert.Equal(5, client.SearchEntries(new ChannelRequest(Domaine, ResultCode.Failure, Presence(), Array.Empty<string>(), 1, SecurityDescriptorMode.None)).Count);
         }
 
         [Fact]
         public void SearchUnderAMissingBaseIsRefused()
         {
-            AssertRefused(32, () => Count(Rdn(M.asN(), "Absente") + M.n() + domain, ResultCode.Failure, Presence()));
+            AssertRefused(32, () => Count(Rdn(M.asN(), "Absente") + M.n() + Domaine, ResultCode.Failure, Presence()));
         }
 
         [Fact]
@@ -121,7 +120,7 @@ namespace ComptesAD.Tests
         public void AddEntryRefusesADuplicateNameAMissingParentOrAMember()
         {
             Assert.Equal(8305, AssertRefused(68, () => AddUser("Chloe", "chloe2")).ResultCode());
-            AssertRefused(32, () => client.AddEntry(Rdn(M.asm(), "Bob") + M.n() + Rdn(M.asN(), "Absente") + M.n() + domain, UserAttributes("bob")));
+            AssertRefused(32, () => client.AddEntry(Rdn(M.asm(), "Bob") + M.n() + Rdn(M.asN(), "Absente") + M.n() + Domaine, UserAttributes("bob")));
             List<FormattedMessage> withMember = new List<FormattedMessage> { new FormattedMessage(M.mQ(), M.MJ()), new FormattedMessage(M.Mc(), "club"), new FormattedMessage(M.mU(), chloe) };
             AssertRefused(53, () => client.AddEntry(Rdn(M.asm(), "Club") + M.n() + eleves, withMember));
         }
@@ -227,7 +226,7 @@ namespace ComptesAD.Tests
         [Fact]
         public void AddEntryCanCreateAProtectedEntry()
         {
-            string ou = client.AddEntry(Rdn(M.asN(), "Archives") + M.n() + domain, new List<FormattedMessage>
+            string ou = client.AddEntry(Rdn(M.asN(), "Archives") + M.n() + Domaine, new List<FormattedMessage>
             {
                 new FormattedMessage(M.mQ(), M.MH()),
                 new FormattedMessage(M.pA(), ValueCodec.BuildDeletionProtection(true)),
@@ -241,9 +240,9 @@ namespace ComptesAD.Tests
         [Fact]
         public void WritesAreRefusedOnTheGlobalCatalogAndOnAReadOnlyHost()
         {
-            Assert.Throws<NotSupportedException>(() => handle.SearchScoped(Host, false).DeleteEntry(chloe));
+            Assert.Throws<NotSupportedException>(() => handle.SearchScoped(Hote, false).DeleteEntry(chloe));
             Assert.Equal(10, Assert.Throws<DirectoryException>(() => handle.Search(ReadOnlyHost, false).DeleteEntry(chloe)).SubCode());
-            Assert.NotNull(handle.SearchScoped(Host, false).FindByDn(chloe));
+            Assert.NotNull(handle.SearchScoped(Hote, false).FindByDn(chloe));
         }
 
         [Fact]
@@ -257,30 +256,15 @@ namespace ComptesAD.Tests
             handle.Reconnect();
             Assert.Equal(new[] { bob }, Members());
 
-            IDirectoryClient reopened = new ConnectionHandle(path, new Reporting2.FileStore(), new Reporting2.SystemClock()).Search(Host, false);
+            IDirectoryClient reopened = new ConnectionHandle(path, new Reporting2.FileStore(), new Reporting2.SystemClock()).Search(Hote, false);
             Assert.Equal("bob", reopened.FindByDn(bob, M.Mc()).GetFirstString(M.Mc()));
             Assert.True(reopened.IsDaclProtected(id));
-            Assert.Equal(6, reopened.SearchEntries(new ChannelRequest(domain, ResultCode.Failure, Presence(), Array.Empty<string>(), 500, SecurityDescriptorMode.None)).Count);
+            Assert.Equal(6, reopened.SearchEntries(new ChannelRequest(Domaine, ResultCode.Failure, Presence(), Array.Empty<string>(), 500, SecurityDescriptorMode.None)).Count);
         }
-
-        private static string Rdn(string type, string value) => type.ToUpperInvariant() + M.Ef() + value;
 
         private static string Filter(string attribute, string value) => M.nj() + attribute + M.Ef() + value + M.Eb();
 
         private static string Presence() => Filter(M.mQ(), M.JV());
-
-        private static DataBag Bag(params object[] pairs)
-        {
-            DataBag bag = new DataBag();
-            for (int i = 0; i < pairs.Length; i += 2)
-            {
-                bag[(string)pairs[i]] = pairs[i + 1];
-            }
-
-            return bag;
-        }
-
-        private static List<object> List(params object[] items) => new List<object>(items);
 
         private static List<FormattedMessage> UserAttributes(string login) => new List<FormattedMessage> { new FormattedMessage(M.mQ(), M.MK()), new FormattedMessage(M.Mc(), login) };
 

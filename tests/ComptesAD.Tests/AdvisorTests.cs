@@ -16,10 +16,10 @@ using Catalog = App.Accounts.Catalog;
 namespace ComptesAD.Tests
 {
     /// <summary>
-    /// The plan (src/Advisor), on pupils imported from a typed list. Reporting.CatalogBuilder does
-    /// not build yet, so the directory snapshot is made with the model constructors, filled as
-    /// CatalogBuilder fills them. NameValidator's pattern, a hidden string, holds its own name
-    /// (ub), so the logins planned here contain it.
+    /// The plan (src/Advisor), on pupils imported from a typed list. The directory snapshot is
+    /// made with the model constructors, filled as Reporting.CatalogBuilder fills them (RunTests
+    /// reads it from the simulated directory). NameValidator's pattern, a hidden string, holds its
+    /// own name (ub), so the logins planned here contain it.
     /// </summary>
     public class AdvisorTests
     {
@@ -49,27 +49,12 @@ namespace ComptesAD.Tests
 
         private static readonly ProgressReporter Horloge = new Reporting2.ElapsedClock(Jour);
 
-        /// <summary>
-        /// Pupils (name, first name, class, identifier) read from a typed list, mapped and turned
-        /// into records by the import, in their order.
-        /// </summary>
+        /// <summary>The pupils as the import gives them (EcoleSimulee.Importer), in their order.</summary>
         private static Document2[] Importer(params (string Nom, string Prenom, string Classe, string Id)[] eleves)
         {
-            DataBag liste = new DataBag();
-            liste[M.eh()] = M.sB();
-            liste[M.jJ()] = eleves.Select(eleve =>
-            {
-                DataBag contact = new DataBag();
-                contact[M.dX()] = eleve.Nom;
-                contact[M.dx()] = eleve.Prenom;
-                contact[M.dY()] = eleve.Classe;
-                contact[M.dZ()] = eleve.Id;
-                return (object)contact;
-            }).ToList();
-            global::App.Accounts.Document document = new DocumentReader(Horloge).ReadDocument(global::App.Models.ContactList.FromReader(FieldReader.FromValues(liste)));
             using (SigningKey cle = SigningKey.FromRandom(new Reporting2.SecureRandom()))
             {
-                IReadOnlyList<Document2> lus = CandidateBuilder.BuildResult(document, TableBuilder.BuildResult(document, null, null, Horloge), null, cle, Horloge.CurrentDate()).Items();
+                IReadOnlyList<Document2> lus = EcoleSimulee.Importer(Horloge, cle, eleves);
                 return eleves.Select(eleve => lus.Single(lu => lu.GetDescription() == eleve.Prenom)).ToArray();
             }
         }
@@ -99,9 +84,6 @@ namespace ComptesAD.Tests
         private static DocumentRecord Releve() => new DocumentRecord("R1", 1, InstallMode.AllUsers, "code", "libellé", "empreinte", CalendarDate.FromDateTimeOffset(Jour), 2025,
             false, false, ReferenceList.Empty, null, null, null, null);
 
-        private static RuleProfile Ajustements(string[] actives, DataBag reponses) =>
-            new RuleProfile("p", 1, new string[0], actives, new DataBag(), reponses, null, new CharacterRules(null, null, new string[0], new string[0]), true);
-
         private Submission Calculer(params Document2[] eleves) =>
             Calculer(null, eleves);
 
@@ -122,7 +104,7 @@ namespace ComptesAD.Tests
             DirectoryAccount fanny = Compte("fanny.roux", "Roux", "Fanny", "6A", Ou6A, AccountIdKind.Root);
             Compte("gael.blanc", "Blanc", "Gaël", "6A", Eleves, AccountIdKind.Dated, false, new CalendarDate(2025, 1, 1));
             // Disabling an unclaimed account starts switched off by class; the user switches it on.
-            Submission plan = Calculer(Ajustements(new[] { M.qp() + fanny.GetAccountId() }, new DataBag()), eleves);
+            Submission plan = Calculer(EcoleSimulee.Ajustements(new[] { M.qp() + fanny.GetAccountId() }, new DataBag()), eleves);
 
             Assert.Equal(new[] { JobType.Create, JobType.Move, JobType.Rename, JobType.Reactivate, JobType.Disable, JobType.Expire },
                 plan.Links().Select(lien => lien.Owner()));
@@ -193,13 +175,13 @@ namespace ComptesAD.Tests
 
             DataBag reponses = new DataBag();
             reponses[marc.Identifier] = marc.History().Parties()[0].Name();
-            Submission suite = Calculator.Recalculate(plan, Ajustements(new string[0], reponses), eleves, Instantane(), Reglages(), Releve());
+            Submission suite = Calculator.Recalculate(plan, EcoleSimulee.Ajustements(new string[0], reponses), eleves, Instantane(), Reglages(), Releve());
 
             Assert.Equal(plan.Version() + 1, suite.Version());
             Assert.NotEqual(JobType.Pending, Lien(suite, eleves[0]).Owner());
             Assert.Equal(reponses[marc.Identifier], Lien(suite, eleves[0]).History().Response);
             reponses["inconnu"] = "x";
-            ServiceException erreur = Assert.Throws<ServiceException>(() => Calculator.Recalculate(plan, Ajustements(new string[0], reponses), eleves, Instantane(), Reglages(), Releve()));
+            ServiceException erreur = Assert.Throws<ServiceException>(() => Calculator.Recalculate(plan, EcoleSimulee.Ajustements(new string[0], reponses), eleves, Instantane(), Reglages(), Releve()));
             Assert.Equal(M.InvalidAdjustmentCode(), erreur.ErrorCode());
         }
 

@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using Access;
+using App.Columns;
 using ActiveDirectorySync;
 using Annotations;
 using App.Commands;
@@ -81,6 +83,23 @@ namespace ComptesAD.Tests
         public static Document Document(IDirectoryClientFactory annuaire, ConnectionHandle handle, ProgressReporter horloge) =>
             new ConnectionResolver(annuaire, handle.CreateLookup("poste"), horloge, () => ResultMapper.ToResult(handle.GetActiveConnection()), "poste")
                 .Resolve(InstallMode.AllUsers, Reglages(), null, false);
+
+        /// <summary>
+        /// Pupils (name, first name, class, identifier) read from a typed list, mapped and turned
+        /// into records by the import.
+        /// </summary>
+        public static IReadOnlyList<Document2> Importer(ProgressReporter horloge, SigningKey cle, (string Nom, string Prenom, string Classe, string Id)[] eleves)
+        {
+            DataBag liste = new DataBag();
+            liste[M.eh()] = M.sB();
+            liste[M.jJ()] = eleves.Select(eleve => (object)Bag(M.dX(), eleve.Nom, M.dx(), eleve.Prenom, M.dY(), eleve.Classe, M.dZ(), eleve.Id)).ToList();
+            global::App.Accounts.Document lu = new DocumentReader(horloge).ReadDocument(global::App.Models.ContactList.FromReader(FieldReader.FromValues(liste)));
+            return CandidateBuilder.BuildResult(lu, TableBuilder.BuildResult(lu, null, null, horloge), null, cle, horloge.CurrentDate()).Items();
+        }
+
+        /// <summary>The plan's adjustments: the operations the user switched on and the answers (as the plan screen's).</summary>
+        public static RuleProfile Ajustements(string[] actives, DataBag reponses) =>
+            new RuleProfile("p", 1, new string[0], actives, new DataBag(), reponses, null, new CharacterRules(null, null, new string[0], new string[0]), true);
 
         /// <summary>The state with one pupil in the pupils' container, for the directory source.</summary>
         public static string EtatAvecEleve()

@@ -92,21 +92,12 @@ namespace ComptesAD.Tests
         /// <summary>The plan with the operations the user switched on (as the plan screen's answers do).</summary>
         private Submission Plan(string[] actives, params (string Nom, string Prenom, string Classe, string Id)[] eleves)
         {
-            Document2[] lus = Importer(eleves);
+            IReadOnlyList<Document2> lus = Importer(clock, key, eleves);
             Dossier instantane = adapter.Execute(settings, key);
             Catalog catalogue = RuleHelper.BuildCatalog(lus, instantane, settings, ValidationState.Valid);
             string nom = M.hL() + clock.CurrentTime().AddSeconds(runs++).ToString(M.hl(), System.Globalization.CultureInfo.InvariantCulture) + M.hM() + "0A1B2C";
-            return Calculator.Compute(lus, catalogue, instantane, settings, PlanMode.ByClass, new RuleProfile("p", 1, new string[0], actives, new DataBag(), new DataBag(), null, new CharacterRules(null, null, new string[0], new string[0]), true),
+            return Calculator.Compute(lus, catalogue, instantane, settings, PlanMode.ByClass, Ajustements(actives, new DataBag()),
                 new DocumentRecord(nom, 1, InstallMode.AllUsers, "operateur", "poste", Hote, clock.CurrentDate(), 2025, false, false, ReferenceList.Empty, null, null, null, null));
-        }
-
-        private Document2[] Importer((string Nom, string Prenom, string Classe, string Id)[] eleves)
-        {
-            DataBag liste = new DataBag();
-            liste[M.eh()] = M.sB();
-            liste[M.jJ()] = eleves.Select(eleve => (object)Bag(M.dX(), eleve.Nom, M.dx(), eleve.Prenom, M.dY(), eleve.Classe, M.dZ(), eleve.Id)).ToList();
-            global::App.Accounts.Document lu = new DocumentReader(clock).ReadDocument(global::App.Models.ContactList.FromReader(FieldReader.FromValues(liste)));
-            return CandidateBuilder.BuildResult(lu, TableBuilder.BuildResult(lu, null, null, clock), null, key, clock.CurrentDate()).Items().ToArray();
         }
 
         /// <summary>Polls the run as the run screen does until it finishes or pauses.</summary>

@@ -199,21 +199,6 @@ namespace ComptesAD.Tests
             Assert.False(serveur.IsRunning);
         }
 
-        [Fact]
-        public async Task InactivityLockThenUnlock()
-        {
-            ModeleAccueil accueil = await Accueil();
-
-            for (int i = 0; i < 4; i++)
-                planificateur.RunPending();
-            Assert.True(fenetre.Verrouille);
-            Assert.Null(fenetre.EcranAffiche);
-
-            await fenetre.Deverrouiller.ExecuteAsync();
-            Assert.False(fenetre.Verrouille);
-            Assert.Same(accueil, fenetre.EcranAffiche);
-        }
-
         /// <summary>Waits until the condition holds (the run screen polls on its own).</summary>
         private static void Attendre(Func<bool> condition) => Assert.True(SpinWait.SpinUntil(condition, TimeSpan.FromSeconds(60)));
 

@@ -6,7 +6,7 @@ namespace Reporting2
     /// <summary>
     /// A run's progress as a poll returns it: the four outcome counts, the total, whether the run
     /// is paused (with the pause's code and message) or finished, and the latest events. It is
-    /// written under the run screen's own keys.
+    /// written under the run screen's own keys, which hold no count of the records completed.
     /// </summary>
     public sealed class PauseSnapshot : Serializable2
     {
@@ -14,7 +14,6 @@ namespace Reporting2
         private readonly int failed;
         private readonly int refused;
         private readonly int unchanged;
-        private readonly int completed;
         private readonly int total;
         private readonly bool paused;
         private readonly DataBag job;
@@ -27,7 +26,6 @@ namespace Reporting2
             this.failed = failed;
             this.refused = refused;
             this.unchanged = unchanged;
-            this.completed = completed;
             this.total = total;
             this.paused = paused;
             this.job = job;

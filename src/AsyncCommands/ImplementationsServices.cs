@@ -1176,7 +1176,7 @@ namespace Directory
             SessionToken jeton = RequireToken(conteneur, reference);
             conteneur.GetProviders().Writer()
                 .Delete(reference);
-            // The token is marked valid only after the provider's ConfirmClose returns without
+            // The token is marked valid only after the provider's Delete returns without
             // throwing.
             jeton.SetValid(true);
             return new DataBag
@@ -1208,7 +1208,7 @@ namespace Directory
         public static object DiscardSession(DataBag charge, ParticipantSession conteneur)
         {
             string reference = SyncHelpers.GetRequiredString(charge, "eleveReference");
-            // With no token held, the provider's Purge runs before the discard.
+            // With no token held, the provider's Flush runs before the discard.
             if (conteneur.Token == null)
             {
                 conteneur.GetProviders().Writer().Flush();

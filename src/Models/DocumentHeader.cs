@@ -6,19 +6,13 @@ namespace Models;
 /// </summary>
 public sealed class DocumentHeader
 {
-   private readonly string name;
-   private readonly int precedence;
-   private readonly object extra;
-
+   /// <summary>Le nom, la précédence et la valeur annexe sont aussi donnés ; rien ne les lit.</summary>
    public DocumentHeader(string name, int precedence, int size, bool isActive, int priority, bool isLocked, object extra)
    {
-      this.name = name;
-      this.precedence = precedence;
       this.Size = size;
       this.IsActive = isActive;
       this.Priority = priority;
       this.IsLocked = isLocked;
-      this.extra = extra;
    }
 
    /// <summary>Longueur minimale.</summary>

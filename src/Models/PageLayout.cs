@@ -6,15 +6,13 @@ namespace Models;
 /// </summary>
 public sealed class PageLayout
 {
-   private readonly object extra;
-
+   /// <summary>La valeur annexe est aussi donnée ; rien ne la lit.</summary>
    public PageLayout(int width, bool isWide, int height, bool isTall, object extra)
    {
       this.Width = width;
       this.IsWide = isWide;
       this.Height = height;
       this.IsTall = isTall;
-      this.extra = extra;
    }
 
    /// <summary>Longueur minimale.</summary>

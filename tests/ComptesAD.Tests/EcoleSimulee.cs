@@ -24,9 +24,10 @@ using AppContext = Annotations.AppContext;
 namespace ComptesAD.Tests
 {
     /// <summary>
-    /// A school on the simulated directory, shared by the run and engine tests: the directory's
-    /// state file (Reporting.Client's reader), the school's settings, the session's Document
-    /// as ConnectionResolver gives it for the all-users mode, and the engine's start.
+    /// A school on the simulated directory, shared by the tests: the directory's state file
+    /// (Reporting.Client's reader), the school's settings, the session's Document as
+    /// ConnectionResolver gives it for the all-users mode, pupils read by the import, and the
+    /// engine's start.
     /// </summary>
     internal static class EcoleSimulee
     {

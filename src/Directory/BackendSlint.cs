@@ -953,14 +953,27 @@ namespace Directory
         }
 
         /// <summary>
-        /// Nothing in the engine opens a folder in the user's file manager: the folder is given
-        /// back as not opened, and the screens show it to open by hand.
+        /// Opens the journals' folder with the system's shell: not opened when the folder does not
+        /// exist or the shell cannot open it. The folder is given back either way.
         /// </summary>
         public static object OpenFolder(global::Core.DataBag aa, ParticipantSession ab)
         {
+            string dossier = ab.GetProfile().ConfigDirectory;
+            bool ouvert = false;
+            if (ab.GetStore().DirectoryExists(dossier))
+            {
+                try
+                {
+                    System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(dossier) { UseShellExecute = true })?.Dispose();
+                    ouvert = true;
+                }
+                catch (System.ComponentModel.Win32Exception)
+                {
+                }
+            }
             var resultat = new global::Core.DataBag();
-            resultat[Messages.Gx()] = ab.GetProfile().ConfigDirectory;
-            resultat[Messages.KA()] = false;
+            resultat[Messages.Gx()] = dossier;
+            resultat[Messages.KA()] = ouvert;
             return resultat;
         }
 

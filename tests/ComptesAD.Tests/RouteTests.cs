@@ -136,6 +136,10 @@ namespace ComptesAD.Tests
         [Fact]
         public async Task TheJournalsAreListedShownAndPurged()
         {
+            // The folder is given back; while it does not exist, it is not opened.
+            DataBag dossier = await Envoyer(M.Kz(), new DataBag());
+            Assert.Equal((chemins.ConfigDirectory, false), (dossier.GetString(M.Gx()), dossier.GetBool(M.KA(), true)));
+
             // A run's journal of 2020, named as SessionManager names it.
             System.IO.Directory.CreateDirectory(chemins.ConfigDirectory);
             string nom = "2020-01-15T101500" + M.QF() + M.hL() + "20200115101500" + M.hM() + "0A1B2C" + M.IX();
@@ -144,9 +148,7 @@ namespace ComptesAD.Tests
             DataBag liste = await Envoyer(M.KZ(), new DataBag());
             DataBag journal = (DataBag)Assert.Single(liste.GetList(M.jZ()));
             Assert.Equal((chemins.ConfigDirectory, nom, "2020-01-15", 1), (liste.GetString(M.jz()), journal.GetString(M.FileKey()), journal.GetString(M.DateKey()), journal.GetInt(M.SizeKey(), -1)));
-            // The folder is given back, not opened (the end screen asks for it too).
-            DataBag dossier = await Envoyer(M.Kz(), new DataBag());
-            Assert.Equal((chemins.ConfigDirectory, false), (dossier.GetString(M.Gx()), dossier.GetBool(M.KA(), true)));
+            // The end screen asks for it too.
             Assert.Equal(chemins.ConfigDirectory, (await Envoyer(M.RequeteJournal(), new DataBag())).GetString(M.CleCheminJournal()));
 
             // The home screen's purge of the journals older than twelve months, then the logs screen's.

@@ -278,6 +278,21 @@ namespace ComptesAD.Tests
         }
 
         [Fact]
+        public async Task PreviewExportSavesThePlansCsv()
+        {
+            await AccueilAvecCle();
+            ModeleApercu apercu = await Apercu("Rubin;Leo;6B\r\nLubin;Noel;6B\r\n");
+            hote.Dossier = root;
+
+            await apercu.Exporter.ExecuteAsync();
+
+            // The file the engine names, holding its header and one line per planned account.
+            Assert.Equal(NiveauMessageEcran.Succes, apercu.MessageZone.Niveau);
+            Assert.EndsWith(".csv", hote.Enregistre);
+            Assert.Equal(3, File.ReadAllLines(hote.Enregistre).Length);
+        }
+
+        [Fact]
         public async Task ManualEntryToThePreview()
         {
             await Lien(await AccueilAvecCle(), "appliquerAnnulation");

@@ -37,8 +37,8 @@ namespace App.Commands
         /// <summary>True for the installed program on Windows, whose folders and rights are checked.</summary>
         public bool IsReadOnly => PlatformInfo.IsWindows();
 
-        /// <summary>The tool folder, where the settings, the licence and the configuration are looked for.</summary>
-        public string Label => baseDirectory;
+        /// <summary>The tool folder, where the settings, the licence and the configuration are looked for: ToolDirectory.</summary>
+        public string Label => ToolDirectory;
 
         public string ToolDirectory { get; set; }
 

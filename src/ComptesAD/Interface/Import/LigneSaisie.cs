@@ -38,7 +38,7 @@ public sealed class LigneSaisie : ObservableObject
         get { return date; } 
         set
         {
-            // A change of date also notifies aKt, since DateNaissance is computed from date.
+            // A change of date also notifies DateNaissance, which is computed from date.
             if (SetProperty(ref date, value, Resources.Messages.aKT()))
                 OnPropertyChanged(Resources.Messages.aKt());
         }

@@ -1076,7 +1076,7 @@ namespace Resources
         public static string asr() => "asr"; // lower-case placeholder, distinct ignoring case: DirectoryConnection and RuleRegistry lower-case attribute names before comparing them, ItemClassifier and SearchEntry key them ignoring case
         public static string asS() => "as_s"; // lower-case placeholder, distinct ignoring case: DirectoryConnection and RuleRegistry lower-case attribute names before comparing them, ItemClassifier and SearchEntry key them ignoring case
         public static string ass() => "ass"; // lower-case placeholder, distinct ignoring case: DirectoryConnection and RuleRegistry lower-case attribute names before comparing them, ItemClassifier and SearchEntry key them ignoring case
-        public static string asT() => "as_t"; // lower-case placeholder, distinct ignoring case: DirectoryConnection and RuleRegistry lower-case attribute names before comparing them, ItemClassifier and SearchEntry key them ignoring case
+        public static string asT() => "\"/\\[]:;|=,+*?<>@"; // the characters the directory's account-name rule refuses: DirectoryConnection.ValidateAccountName refuses a name holding any of them
         public static string ast() => "ast"; // lower-case placeholder, distinct ignoring case: DirectoryConnection and RuleRegistry lower-case attribute names before comparing them, ItemClassifier and SearchEntry key them ignoring case
         public static string asU() => "as_u"; // lower-case placeholder, distinct ignoring case: DirectoryConnection and RuleRegistry lower-case attribute names before comparing them, ItemClassifier and SearchEntry key them ignoring case
         public static string asu() => "asu"; // lower-case placeholder, distinct ignoring case: DirectoryConnection and RuleRegistry lower-case attribute names before comparing them, ItemClassifier and SearchEntry key them ignoring case
@@ -1181,7 +1181,7 @@ namespace Resources
         public static string aZ() => nameof(aZ);
         public static string az() => nameof(az);
         public static string B() => nameof(B);
-        public static string b() => nameof(b);
+        public static string b() => "^([0-9]{4})-([0-9]{2})-([0-9]{2})"; // CodeFormatter.FormatDate/FormatDateWithNote read year, month, day (groups 1, 2, 3) of the dates DateTimeFormatting writes: qy's day form, or aFd's round-trip form that starts with it
         public static string BA() => nameof(BA);
         public static string Ba() => nameof(Ba);
         public static string bA() => nameof(bA);
@@ -1301,7 +1301,7 @@ namespace Resources
         public static string BytesUnit() => nameof(BytesUnit);
         public static string BZ() => nameof(BZ);
         public static string Bz() => nameof(Bz);
-        public static string C() => nameof(C);
+        public static string C() => "^[0-9]{4}-[0-9]{2}-[0-9]{2}T([0-9]{2}):([0-9]{2})"; // CodeFormatter.FormatPartialDate reads hour and minute (groups 1, 2) of aFd's round-trip form (DateTimeFormatting.Format); a day form has none
         public static string c() => nameof(c);
         public static string CacheKey() => ev(); // the settings' JSON: RootSettings writes under CacheKey the field that ApplyDefaults lays out, AccountValidator checks and the settings screen edits under ev
         public static string CancelTextKey() => nameof(CancelTextKey);
@@ -4500,7 +4500,7 @@ namespace Resources
         public static string UB() => nameof(UB);
         public static string Ub() => nameof(Ub);
         public static string uB() => nameof(uB);
-        public static string ub() => nameof(ub);
+        public static string ub() => @"^[^""/\\\[\]:;|=,+*?<>@]+$"; // NameValidator: a login made only of characters the directory accepts in an account name (none of asT), anchored on the whole name
         public static string UC() => nameof(UC);
         public static string Uc() => SecondaryPrefix(); // PersonProfile/CourseFeatures: second set of the conflict test, SecondaryPrefix() in CandidateBuilder.Conflicts
         public static string UD() => nameof(UD);

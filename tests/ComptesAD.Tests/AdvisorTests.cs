@@ -18,8 +18,7 @@ namespace ComptesAD.Tests
     /// <summary>
     /// The plan (src/Advisor), on pupils imported from a typed list. The directory snapshot is
     /// made with the model constructors, filled as Reporting.CatalogBuilder fills them (RunTests
-    /// reads it from the simulated directory). NameValidator's pattern, a hidden string, holds its
-    /// own name (ub), so the logins planned here contain it.
+    /// reads it from the simulated directory).
     /// </summary>
     public class AdvisorTests
     {

@@ -110,6 +110,20 @@ namespace ComptesAD.Tests
         }
 
         [Fact]
+        public void AddEntryCreatesAnOrdinaryAccountName()
+        {
+            string anne = AddUser("Martin Anne", "anne.martin");
+
+            Assert.Equal("anne.martin", client.FindByDn(anne, M.Mc()).GetFirstString(M.Mc()));
+        }
+
+        [Fact]
+        public void AddEntryRefusesAnAccountNameWithARefusedCharacter()
+        {
+            Assert.Equal(1315, AssertRefused(19, () => AddUser("Martin Anne", "anne@martin")).ResultCode());
+        }
+
+        [Fact]
         public void AddEntryRefusesADuplicateAccountName()
         {
             DirectoryException error = AssertRefused(68, () => AddUser("Chloe Bis", "chloe"));

@@ -30,9 +30,6 @@ namespace ComptesAD.Tests
     /// as SetupRunner.CreerEnvironnement wires it for the all-users mode (the Document from
     /// ConnectionResolver). Each plan is computed by the plan (src/Advisor) from pupils
     /// imported from a typed list and from the directory as CatalogBuilder reads it.
-    /// - The simulator refuses account names holding a character of M.asT() (a, s, t, _), and
-    ///   NameValidator's pattern, a hidden string, holds its own name (ub): the pupils' logins
-    ///   (given name, family name, year) avoid the first and contain the second.
     /// </summary>
     public sealed class RunTests : IDisposable
     {

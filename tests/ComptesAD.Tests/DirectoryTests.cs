@@ -120,7 +120,7 @@ namespace ComptesAD.Tests
         [Fact]
         public void AddEntryRefusesAnAccountNameWithARefusedCharacter()
         {
-            Assert.Equal(1315, AssertRefused(19, () => AddUser("Martin Anne", "anne@martin")).ResultCode());
+            Assert.Equal(1315, AssertRefused(19, () => AddUser("Pierre Luc", "luc@pierre")).ResultCode());
         }
 
         [Fact]

@@ -281,7 +281,7 @@ namespace ComptesAD.Tests
         public async Task PreviewExportSavesThePlansCsv()
         {
             await AccueilAvecCle();
-            ModeleApercu apercu = await Apercu("Rubin;Leo;6B\r\nLubin;Noel;6B\r\n");
+            ModeleApercu apercu = await Apercu("Martin;Anne;6A\r\nLefebvre;Ines;2A\r\nMoreau;Hugo;2A\r\n");
             hote.Dossier = root;
 
             await apercu.Exporter.ExecuteAsync();
@@ -289,7 +289,7 @@ namespace ComptesAD.Tests
             // The file the engine names, holding its header and one line per planned account.
             Assert.Equal(NiveauMessageEcran.Succes, apercu.MessageZone.Niveau);
             Assert.EndsWith(".csv", hote.Enregistre);
-            Assert.Equal(3, File.ReadAllLines(hote.Enregistre).Length);
+            Assert.Equal(4, File.ReadAllLines(hote.Enregistre).Length);
         }
 
         [Fact]

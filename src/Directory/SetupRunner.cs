@@ -293,11 +293,10 @@ namespace Directory {
                         // is the fallback.
                         string adresse = instance.OtherInstanceInfo ?? Header2.Load(Json.ParseObject(systemeFichiers.ReadAllText(chemins.UserSettingsFile))).Title();
                         hote.SetValue(Localizer.Translate(Messages.MSG_DEJA_DEMARRE), MessageKind.Information);
-                        // Recursive suppresses the hand-over token; an empty address falls back to
-                        // the header's Revision instead.
-                        if (!ligneCommande.Recursive() && !string.IsNullOrEmpty(adresse)) {
-                            hote.Tokens.CreateToken(adresse, chemins.UserStateFile);
-                        } else if (string.IsNullOrEmpty(adresse)) {
+                        // The hand-over: the running instance, whose process id is the header's
+                        // Revision, is asked to show its window. Recursive suppresses it unless the
+                        // address is empty.
+                        if (!ligneCommande.Recursive() || string.IsNullOrEmpty(adresse)) {
                             hote.Reset(Header2.Load(Json.ParseObject(systemeFichiers.ReadAllText(chemins.UserSettingsFile))).Revision());
                         }
                         // This lock was never stored in verrouInstance, so Shutdown would not

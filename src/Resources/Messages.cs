@@ -353,7 +353,7 @@ namespace Resources
         public static string aEj() => nameof(aEj);
         public static string aEK() => nameof(aEK);
         public static string aEk() => nameof(aEk);
-        public static string aeK() => nameof(aeK);
+        public static string aeK() => "^S-1-[0-9]+(-[0-9]+)+$"; // the string form of a SID that Windows fixes (S-1-, the authority, then its sub-authorities): AclHelper.IsValidAccountName checks the operator's SID with it
         public static string aEL() => nameof(aEL);
         public static string aEl() => nameof(aEl);
         public static string aEM() => nameof(aEM);
@@ -495,7 +495,7 @@ namespace Resources
         public static string aGB() => nameof(aGB);
         public static string aGb() => nameof(aGb);
         public static string agB() => "/" + aga() + " "; // CorrectionTool.RunElevatedProcess passes agB + SID to the elevated child, whose IsCorrectionCommand reads args[0] as a prefix and aga
-        public static string agb() => nameof(agb);
+        public static string agb() => "runas"; // the Windows shell verb that asks for elevation: CorrectionTool.RunElevatedProcess starts the correction with it
         public static string aGC() => nameof(aGC);
         public static string aGc() => nameof(aGc);
         public static string agC() => nameof(agC);
@@ -508,7 +508,7 @@ namespace Resources
         public static string aGf() => nameof(aGf);
         public static string aGG() => nameof(aGG);
         public static string aGg() => nameof(aGg);
-        public static string agG() => nameof(agG);
+        public static string agG() => global::App.Commands.SecurityHelpers.LocalSystemSid; // well-known SID of SYSTEM: AclHelper gives it full control of the folders it secures, AccessReport leaves it out of the report and trusts it as owner
         public static string aGH() => nameof(aGH);
         public static string aGh() => nameof(aGh);
         public static string aGI() => nameof(aGI);
@@ -536,7 +536,7 @@ namespace Resources
         public static string aGT() => nameof(aGT);
         public static string aGt() => nameof(aGt);
         public static string aGU() => nameof(aGU);
-        public static string aGu() => nameof(aGu);
+        public static string aGu() => "ComptesAD.exe"; // the executable the build makes (AssemblyName ComptesAD): CorrectionTool requires it in the tool folder, ConsoleLogger and LogMessages combine it with a folder into the program's path
         public static string aGV() => nameof(aGV);
         public static string aGv() => nameof(aGv);
         public static string aGW() => nameof(aGW);
@@ -3587,7 +3587,7 @@ namespace Resources
         public static string PQ() => nameof(PQ);
         public static string Pq() => nameof(Pq);
         public static string pQ() => nameof(pQ);
-        public static string pq() => lX() + "0-0"; // SearchEntry.ParseSid reads this as a SID (lX, then numbers); it names no group
+        public static string pq() => global::App.Commands.SecurityHelpers.AdministratorsSid; // well-known SID of the local Administrators group: AclHelper gives it full control, AccessReport trusts it as owner, CurrentIdentity asks for its role, DirectoryHelper2 searches it among the admin groups (ParseSid reads it)
         public static string PR() => nameof(PR);
         public static string Pr() => nameof(Pr);
         public static string pR() => lX() + "0-0"; // SearchEntry.ParseSid reads this as a SID (lX, then numbers); it names no group
@@ -4171,7 +4171,7 @@ namespace Resources
         public static string Si() => nameof(Si);
         public static string sI() => nameof(sI);
         public static string si() => nameof(si);
-        public static string SidAdmins() => nameof(SidAdmins);
+        public static string SidAdmins() => global::App.Commands.SecurityHelpers.AdministratorsSid; // well-known SID of the local Administrators group: SharedFolderService.IsOpen asks for its role, SecurityHelpers gives it full control and refuses it as a share's account
         public static string SidAttribute() => mn(); // ModifyObject reads the SID under SidAttribute; the simulator computes it under mn
         public static string SidBinaireInvalide => nameof(SidBinaireInvalide);
         public static string SidCreateurProprietaire() => nameof(SidCreateurProprietaire);
@@ -4363,7 +4363,7 @@ namespace Resources
         public static string ThemeModeDark() => nameof(ThemeModeDark);
         public static string ThemeModeLight() => nameof(ThemeModeLight);
         public static string ThemeParameterName => nameof(System.Windows.SystemParameters.HighContrast); // ThemeManager compares the changed SystemParameters property with it; DetectTheme reads SystemParameters.HighContrast
-        public static string ThemeRegistryValue => nameof(ThemeRegistryValue);
+        public static string ThemeRegistryValue => "AppsUseLightTheme"; // the value Windows keeps under ThemeManager.PersonalizeKey for the apps' light/dark choice: DetectTheme reads 0 as dark
         public static string ThemeVariable => nameof(ThemeVariable);
         public static string ThirdCleanupPattern() => nameof(ThirdCleanupPattern);
         public static string ThirdSheetId() => nameof(ThirdSheetId);

@@ -166,15 +166,15 @@ namespace ComptesAD.Tests
         [Fact]
         public void TheCorrectionCommandChecksItsArgumentsThenTheRightsThenTheToolFolder()
         {
-            // Not the command, no SID, a SID the account pattern refuses (a placeholder that accepts
-            // its own text), one argument too many: exit 2, before any Windows call.
+            // Not the command, no SID, a SID not in its string form, one argument too many: exit 2,
+            // before any Windows call.
             string commande = "/" + Messages.aga();
-            foreach (string[] arguments in new[] { new string[0], new[] { "x" }, new[] { commande }, new[] { commande, "S-1-5-21-1" }, new[] { commande, Messages.aeK(), "x" } })
+            foreach (string[] arguments in new[] { new string[0], new[] { "x" }, new[] { commande }, new[] { commande, "S-1-5-x" }, new[] { commande, Modification, "x" } })
                 Assert.Equal(CorrectionTool.ExitBadArguments, CorrectionTool.Run(arguments));
 
             // The Windows checks, as Run hands them to RunCorrection: not elevated, then a folder
             // without the program, then the correction failing or done.
-            string[] valides = { "-" + Messages.aga().ToUpperInvariant(), Messages.aeK() };
+            string[] valides = { "-" + Messages.aga().ToUpperInvariant(), Modification };
             string outil = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "outil-" + Guid.NewGuid().ToString("N"));
             System.IO.Directory.CreateDirectory(outil);
             try
@@ -186,12 +186,19 @@ namespace ComptesAD.Tests
                 Assert.Equal(CorrectionTool.ExitFailure, CorrectionTool.RunCorrection(valides, outil, () => true, d => true, (d, sid) => throw new System.IO.IOException()));
                 Assert.Empty(corrige);
                 Assert.Equal(CorrectionTool.ExitSuccess, CorrectionTool.RunCorrection(valides, outil, () => true, d => true, (d, sid) => corrige.Add(d + "|" + sid)));
-                Assert.Equal(outil + "|" + Messages.aeK(), Assert.Single(corrige));
+                Assert.Equal(outil + "|" + Modification, Assert.Single(corrige));
             }
             finally
             {
                 System.IO.Directory.Delete(outil, true);
             }
+        }
+
+        [Fact]
+        public void AWellFormedSidGetsPastTheArgumentCheck()
+        {
+            // Run then asks Windows whether the process is elevated, which the runtime here refuses.
+            Assert.Throws<PlatformNotSupportedException>(() => CorrectionTool.Run(new[] { "/" + Messages.aga(), Modification }));
         }
     }
 }

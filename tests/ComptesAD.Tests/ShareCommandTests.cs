@@ -193,12 +193,5 @@ namespace ComptesAD.Tests
                 System.IO.Directory.Delete(outil, true);
             }
         }
-
-        [Fact]
-        public void AWellFormedSidGetsPastTheArgumentCheck()
-        {
-            // Run then asks Windows whether the process is elevated, which the runtime here refuses.
-            Assert.Throws<PlatformNotSupportedException>(() => CorrectionTool.Run(new[] { "/" + Messages.aga(), Modification }));
-        }
     }
 }

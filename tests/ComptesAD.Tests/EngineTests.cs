@@ -6,6 +6,8 @@ using Access;
 using ActiveDirectorySync;
 using Annotations;
 using App.Commands;
+using ComptesAD.Interface.Ecrans;
+using ComptesAD.Interface.Formulaires;
 using Core;
 using Directory;
 using Models;
@@ -152,6 +154,45 @@ namespace ComptesAD.Tests
                 Assert.Equal((EcoleSimulee.Hote, EcoleSimulee.Suffixe, EcoleSimulee.Domaine), (document.Title, document.Owner().Name, document.Owner().Phone));
             }
             Assert.Throws<ServiceException>(() => resolveur.Resolve(InstallMode.AllUsers, null, "autre.ecole.lan", false));
+        }
+
+        [Fact]
+        public async System.Threading.Tasks.Task AFirstStartWithoutSettingsGoesThroughTheSettingsScreenToTheFileImport()
+        {
+            // No settings file: the home screen's state comes from the default settings (hU).
+            Moteur moteur = Demarrer(EcoleSimulee.Ligne(root, Etat));
+            Assert.True(moteur.Demarre());
+            ModeleFenetre fenetre = new ModeleFenetre(moteur.Serveur, new EcransTests.FakeHost(), new EcransTests.FakeScheduler(), new EcransTests.FakeUnlock(UnlockOutcome.Success), 1);
+            await fenetre.ShowStartup();
+            await fenetre.InitializeAsync();
+            ModeleAccueil accueil = Assert.IsType<ModeleAccueil>(fenetre.Navigation.EcranCourant);
+            Assert.DoesNotContain(accueil.Bandeaux, bandeau => bandeau.Niveau == NiveauMessageEcran.Erreur);
+
+            // The main action opens the settings screen on the defaults, its first-run path.
+            await ((AsyncCommands.AsyncRelayCommand)accueil.ActionPrincipale.Commande).ExecuteAsync();
+            ModeleReglages reglages = Assert.IsType<ModeleReglages>(fenetre.Navigation.EcranCourant);
+            Assert.True(reglages.Charge);
+            Assert.True(reglages.Assistant);
+
+            // The school's name typed in its field; what else the settings check needs, taken from
+            // the simulated school's settings: the server and UPN suffix, the containers, and the
+            // texts the defaults leave empty (login model, groups' name) or hold as Localizer keys
+            // (the two group-name models BuildDefaultSettings fills).
+            Assert.IsType<ChampTexte>(reglages.Sections[0].TrouverChamp(M.kS())).Valeur = "Collège";
+            DataBag ecole = Json.ParseObject(Json.Serialize(EcoleSimulee.Reglages(), false));
+            foreach ((string section, string cle) in new[] { (M.eV(), M.ft()), (M.eV(), M.iv()), (M.ev(), M.iQ()), (M.ev(), M.@is()), (M.dv(), M.Li()), (M.ey(), M.dW()), (M.eW(), M.hu()), (M.eW(), M.hv()) })
+                reglages.Configuration.SetValue(section + "." + cle, ecole.GetBag(section)[cle]);
+            reglages.Configuration.SetValue(M.ev() + "." + M.ir(), EcoleSimulee.Dn("Anciens"));
+            await reglages.Enregistrer.ExecuteAsync();
+            Assert.Empty(reglages.Erreurs);
+            Assert.Equal(NiveauMessageEcran.Succes, reglages.MessageZone.Niveau);
+            Assert.True(File.Exists(moteur.Session.GetProfile().LogFile));
+
+            // Home then offers the file import.
+            await reglages.Continuer.ExecuteAsync();
+            accueil = Assert.IsType<ModeleAccueil>(fenetre.Navigation.EcranCourant);
+            await ((AsyncCommands.AsyncRelayCommand)accueil.ActionPrincipale.Commande).ExecuteAsync();
+            Assert.IsType<ModeleFichier>(fenetre.Navigation.EcranCourant);
         }
 
         private Moteur Demarrer(CommandLineOptions ligne) => new Moteur(ligne, file => EcoleSimulee.Contexte(root, file), annulation.Token);

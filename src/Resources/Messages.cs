@@ -619,7 +619,7 @@ namespace Resources
         public static string aj() => nameof(aj);
         public static string ajr() => nameof(ajr);
         public static string ajS() => nameof(ajS);
-        public static string ajU() => nameof(ajU);
+        public static string ajU() => ev() + "."; // SectionEmplacements edits each container under ajU + its role (iQ, ir, is), a ConfigurationTravail path (branch, dot, key), as kS: the settings check reads them in ev
         public static string aK() => nameof(aK);
         public static string ak() => nameof(ak);
         public static string aKB() => "IsRunning"; // raised as the change of AsyncCommands.AsyncCommand.IsRunning: a binding refreshes only on its own name
@@ -1400,7 +1400,7 @@ namespace Resources
         public static string cle_identifiants_nom_compose() => nameof(cle_identifiants_nom_compose);
         public static string cle_identifiants_prenom_compose() => nameof(cle_identifiants_prenom_compose);
         public static string cle_identifiants_sinomchange() => nameof(cle_identifiants_sinomchange);
-        public static string cle_identifiants_suffixe_upn() => nameof(cle_identifiants_suffixe_upn);
+        public static string cle_identifiants_suffixe_upn() => eV() + "." + iv(); // SectionIdentifiants edits the UPN suffix under cle_identifiants_suffixe_upn, a ConfigurationTravail path (branch, dot, key), as kS; the settings check reads it at eV, iv and names it kU
         public static string cle_iteration() => nameof(cle_iteration);
         public static string cle_manuel() => nameof(cle_manuel);
         public static string cle_mode() => nameof(cle_mode);
@@ -2662,19 +2662,19 @@ namespace Resources
         public static string kS() => eu() + "." + dX(); // SectionEmplacements edits the school's name under kS, a ConfigurationTravail path (branch, dot, key); ApplyDefaults and AccountValidator keep the name at eu, dX, and the validator reports its error under kS
         public static string ks() => nameof(ks);
         public static string KT() => nameof(KT);
-        public static string kT() => nameof(kT);
+        public static string kT() => eu() + "." + Ge(); // SectionEmplacements edits the school's code under kT, a ConfigurationTravail path (branch, dot, key), as kS; the settings check reads it at eu, Ge and names it kT
         public static string kt() => nameof(kt);
         public static string KU() => nameof(KU);
         public static string Ku() => nameof(Ku);
-        public static string kU() => nameof(kU);
+        public static string kU() => cle_identifiants_suffixe_upn(); // the settings check names a refused UPN suffix under kU; the field is cle_identifiants_suffixe_upn
         public static string ku() => nameof(ku);
         public static string kV() => nameof(kV);
         public static string kv() => nameof(kv);
         public static string kW() => nameof(kW);
-        public static string kw() => nameof(kw);
+        public static string kw() => ajU() + iQ(); // the settings check names the first container refused under kw; SectionEmplacements reads it under kw, a ConfigurationTravail path (branch, dot, key), as kS
         public static string KX() => nameof(KX);
-        public static string kX() => nameof(kX);
-        public static string kx() => nameof(kx);
+        public static string kX() => ajU() + ir(); // the settings check names the second container refused under kX; SectionEmplacements reads it under kX, a ConfigurationTravail path (branch, dot, key), as kS
+        public static string kx() => ajU() + @is(); // the settings check names the third container refused under kx; SectionEmplacements reads it under kx, a ConfigurationTravail path (branch, dot, key), as kS
         public static string Ky() => nameof(Ky);
         public static string kY() => nameof(kY);
         public static string ky() => nameof(ky);
@@ -2710,11 +2710,11 @@ namespace Resources
         public static string LastNameColumn() => dX(); // CandidateBuilder column key = the header key TableBuilder maps (ExtendedHeaders[0])
         public static string LastNameKey() => nameof(LastNameKey);
         public static string LB() => nameof(LB);
-        public static string Lb() => nameof(Lb);
+        public static string Lb() => ev() + "." + GT(); // SectionEmplacements edits the containers' organisation under Lb, a ConfigurationTravail path (branch, dot, key), as kS; the settings check reads it at ev, GT and names it Lb
         public static string lB() => nameof(lB);
         public static string lb() => nameof(lb);
         public static string LC() => nameof(LC);
-        public static string Lc() => nameof(Lc);
+        public static string Lc() => ev() + "." + kz(); // SectionEmplacements sets the organisation's pattern under Lc, a ConfigurationTravail path (branch, dot, key), as kS; the settings check reads it at ev, kz and names it Lc
         public static string lC() => nameof(lC);
         public static string lc() => nameof(lc);
         public static string LD() => nameof(LD);
@@ -2736,7 +2736,7 @@ namespace Resources
         public static string LevelKey() => Km(); // the settings' JSON: RootSettings writes under LevelKey the field that ApplyDefaults lays out, AccountValidator checks and the settings screen edits under Km
         public static string LevelSortPrefix() => nameof(LevelSortPrefix);
         public static string LevelTemplateKey() => hv(); // GroupBuilder.ReadSettings reads the level template that OperationDefinitions validates under hv()
-        public static string LF() => nameof(LF);
+        public static string LF() => ev() + "." + Le(); // SectionEmplacements edits the create-missing box under LF, a ConfigurationTravail path (branch, dot, key), as kS; the settings check reads it at ev, Le and names it LF
         public static string Lf() => nameof(Lf);
         public static string lF() => nameof(lF);
         public static string lf() => nameof(lf);
@@ -3574,7 +3574,7 @@ namespace Resources
         public static string PolitiqueRepetitionMax() => nameof(PolitiqueRepetitionMax);
         public static string PolitiqueReutilisationAucune() => nameof(PolitiqueReutilisationAucune);
         public static string PolitiqueReutilisationN() => nameof(PolitiqueReutilisationN);
-        public static string PortailChampPrefixePrefere => nameof(PortailChampPrefixePrefere);
+        public static string PortailChampPrefixePrefere => ajU(); // RoleOu names its field PortailChampPrefixePrefere + role; the settings check names a refused container by the same path (kw, kX, kx)
         public static string PorteeDossierEtEnfants => nameof(PorteeDossierEtEnfants);
         public static string PorteeDossierSeulement => nameof(PorteeDossierSeulement);
         public static string PorteeEnfantsSeulement => nameof(PorteeEnfantsSeulement);

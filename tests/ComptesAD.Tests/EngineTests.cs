@@ -8,6 +8,7 @@ using Annotations;
 using App.Commands;
 using ComptesAD.Interface.Ecrans;
 using ComptesAD.Interface.Formulaires;
+using ComptesAD.Interface.Reglages;
 using Core;
 using Directory;
 using Models;
@@ -174,15 +175,17 @@ namespace ComptesAD.Tests
             Assert.True(reglages.Charge);
             Assert.True(reglages.Assistant);
 
-            // The school's name typed in its field; what else the settings check needs, taken from
-            // the simulated school's settings: the server and UPN suffix, the containers, and the
-            // texts the defaults leave empty (login model, groups' name) or hold as Localizer keys
-            // (the two group-name models BuildDefaultSettings fills).
-            Assert.IsType<ChampTexte>(reglages.Sections[0].TrouverChamp(M.kS())).Valeur = "Collège";
+            // The school's name and containers typed in their fields; the UPN suffix is the
+            // domain's, which the screen fills in. The texts the defaults leave empty (login
+            // model, groups' name) or hold as Localizer keys (the two group-name models
+            // BuildDefaultSettings fills) are taken from the simulated school's settings.
+            SectionEmplacements emplacements = Assert.IsType<SectionEmplacements>(reglages.Sections[0]);
+            Assert.IsType<ChampTexte>(emplacements.TrouverChamp(M.kS())).Valeur = "Collège";
             DataBag ecole = Json.ParseObject(Json.Serialize(EcoleSimulee.Reglages(), false));
-            foreach ((string section, string cle) in new[] { (M.eV(), M.ft()), (M.eV(), M.iv()), (M.ev(), M.iQ()), (M.ev(), M.@is()), (M.dv(), M.Li()), (M.ey(), M.dW()), (M.eW(), M.hu()), (M.eW(), M.hv()) })
+            foreach ((string role, string dn) in new[] { (M.iQ(), ecole.GetBag(M.ev()).GetString(M.iQ())), (M.ir(), EcoleSimulee.Dn("Anciens")), (M.@is(), ecole.GetBag(M.ev()).GetString(M.@is())) })
+                emplacements.Roles.Single(ou => ou.Role == role).Champ.Valeur = dn;
+            foreach ((string section, string cle) in new[] { (M.dv(), M.Li()), (M.ey(), M.dW()), (M.eW(), M.hu()), (M.eW(), M.hv()) })
                 reglages.Configuration.SetValue(section + "." + cle, ecole.GetBag(section)[cle]);
-            reglages.Configuration.SetValue(M.ev() + "." + M.ir(), EcoleSimulee.Dn("Anciens"));
             await reglages.Enregistrer.ExecuteAsync();
             Assert.Empty(reglages.Erreurs);
             Assert.Equal(NiveauMessageEcran.Succes, reglages.MessageZone.Niveau);

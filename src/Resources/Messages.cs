@@ -2474,7 +2474,7 @@ namespace Resources
         public static string @if() => "observation"; // Confirmation sends the observation under if; CompleteSession reads "observation"
         public static string IG() => nameof(IG);
         public static string Ig() => nameof(Ig);
-        public static string ig() => nameof(ig);
+        public static string ig() => "projection_humaine_expiree"; // CompleteSession refuses an expired plan with "projection_humaine_expiree"; the confirmation sends the preview to be read again on ig
         public static string IH() => nameof(IH);
         public static string Ih() => nameof(Ih);
         public static string iH() => nameof(iH);
@@ -2487,7 +2487,7 @@ namespace Resources
         public static string iJ() => "champRefuse"; // the confirmation reads the refused field under iJ; CompleteSession writes it under "champRefuse"
         public static string IK() => "_i_k"; // field key compared ignoring case with the other field keys (TableBuilder, ReferenceRecord, CandidateBuilder)
         public static string Ik() => "_ik"; // field key compared ignoring case with the other field keys (TableBuilder, ReferenceRecord, CandidateBuilder)
-        public static string ik() => nameof(ik);
+        public static string ik() => "modification_refusee"; // CompleteSession refuses a typed phrase or the observation with "modification_refusee"; the confirmation marks the refused field on ik
         public static string IL() => "_i_l"; // field key compared ignoring case with the other field keys (TableBuilder, ReferenceRecord, CandidateBuilder)
         public static string Il() => "_il"; // field key compared ignoring case with the other field keys (TableBuilder, ReferenceRecord, CandidateBuilder)
         public static string iL() => "present"; // Confirmation sends iL as the observation; CompleteSession accepts only "present"
@@ -2545,7 +2545,7 @@ namespace Resources
         public static string iQ() => nameof(iQ);
         public static string Ir() => nameof(Ir);
         public static string ir() => nameof(ir);
-        public static string IS() => nameof(IS);
+        public static string IS() => "revision_en_conflit"; // CompleteSession and ModifyEntry (EnsureRevision) refuse a stale revision with "revision_en_conflit"; the confirmation and the preview rebuild the preview on IS
         public static string @is() => nameof(@is);
         public static string IsDefaultField() => nameof(IsDefaultField);
         public static string IsEnabledKey() => lC(); // the settings' JSON: RootSettings writes under IsEnabledKey the field that ApplyDefaults lays out, AccountValidator checks and the settings screen edits under lC
@@ -4176,10 +4176,10 @@ namespace Resources
         public static string SidBinaireInvalide => nameof(SidBinaireInvalide);
         public static string SidCreateurProprietaire() => nameof(SidCreateurProprietaire);
         public static string SidInvalide => nameof(SidInvalide);
-        public static string SidSysteme() => nameof(SidSysteme);
-        public static string SidToutLeMonde() => nameof(SidToutLeMonde);
-        public static string SidUtilisateurs() => nameof(SidUtilisateurs);
-        public static string SidUtilisateursAuthentifies() => nameof(SidUtilisateursAuthentifies);
+        public static string SidSysteme() => global::App.Commands.SecurityHelpers.LocalSystemSid; // well-known SID of SYSTEM: SecurityHelpers gives it full control, refuses it as a share's account and names it
+        public static string SidToutLeMonde() => global::App.Commands.SecurityHelpers.EveryoneSid; // well-known SID of Everyone: SecurityHelpers counts it among the reserved accounts and names it
+        public static string SidUtilisateurs() => global::App.Commands.SecurityHelpers.UsersSid; // well-known SID of the local Users group: SecurityHelpers gives it the base access rule, counts it among the reserved accounts and names it
+        public static string SidUtilisateursAuthentifies() => global::App.Commands.SecurityHelpers.AuthenticatedUsersSid; // well-known SID of Authenticated Users: SecurityHelpers counts it among the reserved accounts and names it
         public static string SignatureKey() => nameof(SignatureKey);
         public static string SitesPrefix() => Ok(); // ConnectionResolver searches the sites container MetadataBuilder creates at Ok() + the configuration name
         public static string SizedTokenPattern() => nameof(SizedTokenPattern);
@@ -4237,7 +4237,7 @@ namespace Resources
         public static string Sq() => nameof(Sq);
         public static string SR() => nameof(SR);
         public static string Sr() => nameof(Sr);
-        public static string sr() => nameof(sr);
+        public static string sr() => InvalidAdjustmentCode(); // Calculator.Recalculate (ModifyEntry) refuses an answer with InvalidAdjustmentCode; the preview withdraws the refused answer on sr
         public static string SS() => nameof(SS);
         public static string Ss() => nameof(Ss);
         public static string SslBindFailedFormat => nameof(SslBindFailedFormat);

@@ -352,5 +352,24 @@ namespace ComptesAD.Tests
             // The settings are present: the file import follows.
             Ecran<ModeleFichier>();
         }
+
+        [Fact]
+        public async Task StalePreviewAtTheConfirmationIsRebuilt()
+        {
+            await AccueilAvecCle();
+            ModeleApercu apercu = await Apercu("Rubin;Leo;6B\r\n");
+            await apercu.Continuer.ExecuteAsync();
+            ModeleConfirmation confirmation = Ecran<ModeleConfirmation>();
+            int revision = fenetre.Etat.Vue.GetInt(M.Es(), 0);
+            // The plan computed again after the confirmation opened, as the preview sends it: a new revision.
+            Assert.True((await fenetre.Contexte.SendRequest(M.KT(), RegleImport.ApplyDecisions(fenetre.Etat.Vue, fenetre.Etat.Decisions, fenetre.Etat.Vue.GetString(M.EV())))).IsSuccess);
+            confirmation.CaseLu.Coche = true;
+
+            await confirmation.Appliquer.ExecuteAsync();
+
+            // Back on the preview, rebuilt on the plan's current revision, which it says.
+            Assert.Equal(NiveauMessageEcran.Information, Ecran<ModeleApercu>().MessageZone.Niveau);
+            Assert.True(fenetre.Etat.Vue.GetInt(M.Es(), 0) > revision + 1);
+        }
     }
 }

@@ -2543,7 +2543,7 @@ namespace Resources
         public static string iP() => nameof(iP);
         public static string IQ() => "domaineAttendu"; // SectionEmplacements reads the warning flag under IQ; ListGroupMembers writes it under "domaineAttendu"
         public static string iQ() => nameof(iQ);
-        public static string Ir() => nameof(Ir);
+        public static string Ir() => "revision"; // CompleteSession and ModifyEntry put the current revision under "revision" in a stale revision's details; the preview rebuilds on Ir
         public static string ir() => nameof(ir);
         public static string IS() => "revision_en_conflit"; // CompleteSession and ModifyEntry (EnsureRevision) refuse a stale revision with "revision_en_conflit"; the confirmation and the preview rebuild the preview on IS
         public static string @is() => nameof(@is);

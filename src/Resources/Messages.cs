@@ -4174,7 +4174,7 @@ namespace Resources
         public static string SidAdmins() => global::App.Commands.SecurityHelpers.AdministratorsSid; // well-known SID of the local Administrators group: SharedFolderService.IsOpen asks for its role, SecurityHelpers gives it full control and refuses it as a share's account
         public static string SidAttribute() => mn(); // ModifyObject reads the SID under SidAttribute; the simulator computes it under mn
         public static string SidBinaireInvalide => nameof(SidBinaireInvalide);
-        public static string SidCreateurProprietaire() => nameof(SidCreateurProprietaire);
+        public static string SidCreateurProprietaire() => global::App.Commands.SecurityHelpers.CreatorOwnerSid; // well-known SID of CREATOR OWNER: SecurityHelpers names it
         public static string SidInvalide => nameof(SidInvalide);
         public static string SidSysteme() => global::App.Commands.SecurityHelpers.LocalSystemSid; // well-known SID of SYSTEM: SecurityHelpers gives it full control, refuses it as a share's account and names it
         public static string SidToutLeMonde() => global::App.Commands.SecurityHelpers.EveryoneSid; // well-known SID of Everyone: SecurityHelpers counts it among the reserved accounts and names it

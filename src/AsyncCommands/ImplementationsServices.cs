@@ -942,7 +942,7 @@ namespace Directory
             AccountGroup groupe = conteneur.GetProviders().Source().Authorize(document, feuille, reglages, conteneur.Keystore, conteneur.GetClock().CurrentDate());
             fichier.Association = feuille;
             fichier.SetSchedule(groupe);
-            return Reply(id, feuille, groupe);
+            return Reply(id, document, feuille, groupe);
         }
 
         /// <summary>The section the body holds, by its kind.</summary>
@@ -973,17 +973,47 @@ namespace Directory
             string id = SyncHelpers.GenerateRandomHex(conteneur, 16);
             conteneur.GetSubmissions()[id] = new Submission(auteur, nom, document, feuille, groupe,
                 conteneur.GetClock().CurrentTime().AddMinutes(MinutesValidite), null, null, null);
-            return Reply(id, feuille, groupe);
+            return Reply(id, document, feuille, groupe);
         }
 
-        private static DataBag Reply(string id, SheetDefinition feuille, AccountGroup groupe)
+        private static DataBag Reply(string id, App.Accounts.Document document, SheetDefinition feuille, AccountGroup groupe)
         {
             DataBag analyse = Json.ParseObject(Json.Serialize(feuille, false));
             analyse[global::Resources.Messages.rName] = id;
             analyse[global::Resources.Messages.jq()] = groupe.Policy();
             analyse[global::Resources.Messages.GA()] = new List<object>(groupe.Members());
             analyse[global::Resources.Messages.jR()] = groupe.IsLocked();
-            analyse[global::Resources.Messages.jQ()] = new List<object>(groupe.Children());
+            // The preview rows, each with its notes (Tags) under the column screen's "dateurArbre".
+            List<object> lignes = new List<object>();
+            foreach (App.Accounts.Account compte in groupe.Children())
+            {
+                DataBag ligne = Json.ParseObject(Json.Serialize(compte, false));
+                ligne["dateurArbre"] = new List<object>(compte.Tags());
+                lignes.Add(ligne);
+            }
+            analyse[global::Resources.Messages.jQ()] = lignes;
+            // The counts under the column screen's names: accepted, classes, without class, rejected, merged.
+            Counters compteurs = groupe.Policy();
+            analyse["bilanLigness"] = new DataBag { ["nbCreations"] = compteurs.Value1, ["nbMaj"] = compteurs.Value2,
+                ["nbSansBiget"] = compteurs.Value3, ["eruptionsNumeroAcheve"] = compteurs.Value4, ["nbIgnoreImport"] = compteurs.Value5 };
+            // The file's sheets (name, rows, read with the chosen one), its notices' texts and its kind.
+            List<object> feuilles = new List<object>();
+            foreach (RuleSummary resume in feuille.GetItems())
+            {
+                feuilles.Add(new DataBag { ["attNomFamille"] = resume.Name, ["nbLignes"] = resume.Count, ["feuilleDeClasse"] = resume.IsRequired });
+            }
+            analyse["arbre"] = feuilles;
+            List<object> remarques = new List<object>();
+            foreach (LineBlock bloc in feuille.GetFilters())
+            {
+                remarques.Add(bloc.Subheading());
+            }
+            foreach (LineBlock bloc in groupe.Members())
+            {
+                remarques.Add(bloc.Subheading());
+            }
+            analyse["dateurArbre"] = remarques;
+            analyse["classeAnalyseeDansLeFichier"] = document.Codec().GetLabel();
             // The guessed columns under the column screen's field names.
             DataBag devinees = new DataBag();
             foreach (string[] champ in Champs)

@@ -2592,7 +2592,7 @@ namespace Resources
         public static string Jq() => nameof(Jq);
         public static string jQ() => "trinôme"; // the preview rows: AccountGroup writes them under jQ, ModeleFichier and ModeleSource read their classes under jQ, ModeleColonnes reads the same rows (Account's keys, as LigneEchantillon) under "trinôme"
         public static string jq() => nameof(jq);
-        public static string jR() => nameof(jR);
+        public static string jR() => "appartientAuNombreInhonnete"; // AccountGroup writes its no-identifier flag (no row carries a flag) under jR; ModeleColonnes reads it under "appartientAuNombreInhonnete" (the preview's same banner reads jR)
         public static string jr() => nameof(jr);
         public static string JV() => "*"; // LdapFilter.ParseNode: presence test; substrings are split on a literal '*'
         public static string jW() => nameof(jW);
@@ -2923,9 +2923,9 @@ namespace Resources
         public static string MembershipErrorCode() => nameof(MembershipErrorCode);
         public static string MembershipFailedMessage() => nameof(MembershipFailedMessage);
         public static string MembersKey() => nd(); // SyncMembers reads the members PlanBuilder.AddBatches writes under nd
-        public static string MessageLevelDebug() => nameof(MessageLevelDebug);
+        public static string MessageLevelDebug() => "siecle"; // LabelsForLowerV SourceFormat.Xml (the XML export, XmlDocumentReader): Reply writes the file's kind, ModeleColonnes compares it with "siecle"
         public static string MessageLevelError() => sB(); // LabelsForLowerV SourceFormat.C (typed list) text is the ticket subject compared with sB, SyncHelpers.cs:750, S_.cst.cs:401, PlanBuilder.cs:3126
-        public static string MessageLevelInformation() => nameof(MessageLevelInformation);
+        public static string MessageLevelInformation() => "annuaire"; // LabelsForLowerV SourceFormat.Table (the directory's accounts, DirectoryExporter): Reply writes the file's kind, ModeleColonnes compares it with "annuaire"
         public static string MessageLevelNotice() => nameof(MessageLevelNotice);
         public static string MessageLevelWarning() => nameof(MessageLevelWarning);
         public static string MessageSeparator() => nameof(MessageSeparator);
@@ -3804,7 +3804,7 @@ namespace Resources
         public static string ReadErrorFormat => nameof(ReadErrorFormat);
         public static string ReadField() => nameof(ReadField);
         public static string ReadOnlyCode => nameof(ReadOnlyCode);
-        public static string ReadOnlyKey() => nameof(ReadOnlyKey);
+        public static string ReadOnlyKey() => "senAssurerManuelle"; // the mapping accepted without a check (TableBuilder: header, complete, memorised or all scores 90): SheetDefinition writes it under ReadOnlyKey, ModeleColonnes shows its reduced mode on "senAssurerManuelle"
         public static string ReadOnlyMessageKey => nameof(ReadOnlyMessageKey);
         public static string ReadOnlyServerClass() => Mx(); // ConnectionResolver recognises the read-only server settings, which MetadataBuilder creates with class Mx
         public static string ReadRootDseOperation => nameof(ReadRootDseOperation);
@@ -4742,7 +4742,7 @@ namespace Resources
         public static string Wt() => nameof(Wt);
         public static string WU() => nameof(WU);
         public static string Wu() => nameof(Wu);
-        public static string wU() => nameof(wU);
+        public static string wU() => "jeunes"; // the row number: Account writes it under wU (as XmlDocumentReader its lines'); ModeleColonnes reads a sample line's number under "jeunes"
         public static string WV() => nameof(WV);
         public static string Wv() => nameof(Wv);
         public static string WW() => nameof(WW);

@@ -293,6 +293,31 @@ namespace ComptesAD.Tests
         }
 
         [Fact]
+        public async Task ColumnsScreenShowsTheEnginesCounts()
+        {
+            string Nombre(int n, string un, string plusieurs) => CodeFormatter.FormatNumberWithUnits(n, Localizer.Translate(un), Localizer.Translate(plusieurs));
+            await Executer((await AccueilAvecCle()).ActionPrincipale);
+            string fichier = Path.Combine(root, "eleves.csv");
+            File.WriteAllText(fichier, "Nom;Prenom;Classe\r\nMartin;Anne;6A\r\nLefebvre;Ines;2A\r\nMoreau;Hugo;2A\r\n");
+            await Ecran<ModeleFichier>().OnPropertyChanged(fichier);
+            ModeleColonnes colonnes = Ecran<ModeleColonnes>();
+
+            // Its columns not yet mapped, the engine rejects the three lines: no creations, the error.
+            Assert.Equal(Nombre(0, "Creation", "Creations") + " · " + Nombre(0, "MiseAJour", "MisesAJour") + " · " + Nombre(3, "IdentifiantReussi", "IdentifiantsReussis"), colonnes.LigneStats);
+            Assert.Equal(NiveauMessageEcran.Erreur, colonnes.Avertissements[0].Niveau);
+
+            // Mapped: three creations in two classes and no error; the preview creates the three.
+            await colonnes.DefinirColonne("attNomFamille", 0);
+            await colonnes.DefinirColonne("attPrenom", 1);
+            await colonnes.DefinirColonne("attDateNaissance", 2);
+            Assert.Equal(Nombre(3, "Creation", "Creations") + " · " + Nombre(2, "MiseAJour", "MisesAJour"), colonnes.LigneStats);
+            Assert.DoesNotContain(colonnes.Avertissements, avertissement => avertissement.Niveau == NiveauMessageEcran.Erreur);
+            await colonnes.Voir.ExecuteAsync();
+            ModeleApercu apercu = Ecran<ModeleApercu>();
+            Assert.Equal((CleImport.Creation, 3), (apercu.CarteActive, apercu.LignesAffichees.Count));
+        }
+
+        [Fact]
         public async Task ManualEntryToThePreview()
         {
             await Lien(await AccueilAvecCle(), "appliquerAnnulation");

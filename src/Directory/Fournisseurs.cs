@@ -172,16 +172,16 @@ namespace AsyncCommands
 		public void Write(global::Core.JsonWriter writer, bool detailed)
 		{
 			writer.BeginObject();
-			writer.WriteName(global::Resources.Messages.FirstNameKey()).WriteString(this.FirstName());
-			writer.WriteName(global::Resources.Messages.LastNameKey()).WriteString(this.LastName());
-			writer.WriteName(global::Resources.Messages.EnabledKey()).Write(this.IsEnabled());
+			writer.WriteName(global::Resources.Messages.Im()).WriteString(this.FirstName());
+			writer.WriteName(global::Resources.Messages.PL()).WriteString(this.LastName());
+			writer.WriteName(global::Resources.Messages.Pl()).Write(this.IsEnabled());
 			// The two password flags are nullable, so a value left unset stays distinct from false
 			// when passed to the writer.
-			writer.WriteName(global::Resources.Messages.MustChangePasswordKey()).Write(this.MustChangePassword());
-			writer.WriteName(global::Resources.Messages.PasswordNeverExpiresKey()).Write(this.PasswordNeverExpires());
-			writer.WriteName(global::Resources.Messages.MaxAgeDaysKey()).Write(this.MaxAgeDays());
-			writer.WriteName(global::Resources.Messages.MinAgeDaysKey()).Write(this.MinAgeDays());
-			writer.WriteName(global::Resources.Messages.WarningDaysKey()).Write(this.WarningDays());
+			writer.WriteName(global::Resources.Messages.PM()).Write(this.MustChangePassword());
+			writer.WriteName(global::Resources.Messages.Pm()).Write(this.PasswordNeverExpires());
+			writer.WriteName(global::Resources.Messages.PN()).Write(this.MaxAgeDays());
+			writer.WriteName(global::Resources.Messages.fw()).Write(this.MinAgeDays());
+			writer.WriteName(global::Resources.Messages.Pn()).Write(this.WarningDays());
 			writer.EndContainer();
 		}
 	}

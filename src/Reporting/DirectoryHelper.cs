@@ -267,12 +267,12 @@ namespace Reporting
                     // reads the service group.
                     string prototype = role == Messages.PrimaryRole() ? configuration.Cache.GetIdentifier() : (role == Messages.SecondaryRole() ? configuration.Cache.GetDescription() : configuration.Cache.GetReference());
                     DataBag ligne = new DataBag();
-                    ligne[Messages.PathKey()] = prototype;
-                    ligne[Messages.RoleKey()] = role;
+                    ligne[Messages.Im()] = prototype;
+                    ligne[Messages.PL()] = role;
                     ligne[Messages.FoundKey()] = false;
                     ligne[Messages.PrimaryFlagKey()] = null;
                     ligne[Messages.SecondaryFlagKey()] = null;
-                    ligne[Messages.TotalKey()] = 0;
+                    ligne[Messages.PN()] = 0;
                     ligne[Messages.IdentifiedKey()] = 0;
                     ligne[Messages.ClassifiedKey()] = 0;
 
@@ -281,7 +281,7 @@ namespace Reporting
 
                     if (proprietaire != null) {
                         // The path is replaced by the DN as stored in the directory.
-                        ligne[Messages.PathKey()] = proprietaire.DistinguishedName();
+                        ligne[Messages.Im()] = proprietaire.DistinguishedName();
                         ligne[Messages.FoundKey()] = true;
 
                         IReadOnlyList<string> valeurs = proprietaire.GetStringValues(Messages.ControlAttribute());
@@ -324,7 +324,7 @@ namespace Reporting
                                 classes++;
                                 string nomCompte = DirectoryHelper2.GetAttributeValue(compte, Messages.AccountNameAttribute()) ?? Messages.Empty();
                                 DataBag membre = new DataBag();
-                                membre[Messages.NameKey()] = nomCompte;
+                                membre[Messages.hs()] = nomCompte;
                                 membre[Messages.ClassificationKey()] = EnumLabels.GetLabel(classement.Value);
                                 membresTrouves.Add(membre);
                                 // Associations span all roles, so an account found under several
@@ -333,13 +333,13 @@ namespace Reporting
                             }
                         }
 
-                        ligne[Messages.TotalKey()] = comptes.Count;
+                        ligne[Messages.PN()] = comptes.Count;
                         ligne[Messages.IdentifiedKey()] = identifies;
                         ligne[Messages.ClassifiedKey()] = classes;
                     }
 
                     // Set for every row, as an empty list when the object was not found.
-                    ligne[Messages.MembersKey()] = membresTrouves;
+                    ligne[Messages.PO()] = membresTrouves;
                     lignees.Add(ligne);
                 }
             } catch (Exception exception) when (

@@ -176,26 +176,60 @@ namespace ComptesAD.Tests
             Assert.True(reglages.Assistant);
 
             // The school's name and containers typed in their fields; the UPN suffix is the
-            // domain's, which the screen fills in. The texts the defaults leave empty (login
-            // model, groups' name) or hold as Localizer keys (the two group-name models
-            // BuildDefaultSettings fills) are taken from the simulated school's settings.
+            // domain's, which the screen fills in. Then a preset login model (given name, family
+            // name, counter) chosen, its length typed, and the class-group and level-group models
+            // (with the tokens the check asks for) and the all-pupils group typed.
             SectionEmplacements emplacements = Assert.IsType<SectionEmplacements>(reglages.Sections[0]);
             Assert.IsType<ChampTexte>(emplacements.TrouverChamp(M.kS())).Valeur = "Collège";
-            DataBag ecole = Json.ParseObject(Json.Serialize(EcoleSimulee.Reglages(), false));
-            foreach ((string role, string dn) in new[] { (M.iQ(), ecole.GetBag(M.ev()).GetString(M.iQ())), (M.ir(), EcoleSimulee.Dn("Anciens")), (M.@is(), ecole.GetBag(M.ev()).GetString(M.@is())) })
+            foreach ((string role, string dn) in new[] { (M.iQ(), EcoleSimulee.Eleves), (M.ir(), EcoleSimulee.Dn("Anciens")), (M.@is(), EcoleSimulee.Groupes) })
                 emplacements.Roles.Single(ou => ou.Role == role).Champ.Valeur = dn;
-            foreach ((string section, string cle) in new[] { (M.dv(), M.Li()), (M.ey(), M.dW()), (M.eW(), M.hu()), (M.eW(), M.hv()) })
-                reglages.Configuration.SetValue(section + "." + cle, ecole.GetBag(section)[cle]);
+            SectionIdentifiants identifiants = Assert.IsType<SectionIdentifiants>(reglages.Sections[1]);
+            identifiants.Modele.Valeur = M.modele_prenom_nom();
+            identifiants.Longueur.Valeur = "20";
+            identifiants.ModeleClasse.Valeur = "G-" + M.gl();
+            identifiants.ModeleNiveau.Valeur = "N-" + M.Ld();
+            identifiants.GroupeTous.Valeur = "Tous";
             await reglages.Enregistrer.ExecuteAsync();
             Assert.Empty(reglages.Erreurs);
             Assert.Equal(NiveauMessageEcran.Succes, reglages.MessageZone.Niveau);
             Assert.True(File.Exists(moteur.Session.GetProfile().LogFile));
 
-            // Home then offers the file import.
+            // Home then offers the file import: three pupils' logins follow the preset chosen.
             await reglages.Continuer.ExecuteAsync();
             accueil = Assert.IsType<ModeleAccueil>(fenetre.Navigation.EcranCourant);
             await ((AsyncCommands.AsyncRelayCommand)accueil.ActionPrincipale.Commande).ExecuteAsync();
-            Assert.IsType<ModeleFichier>(fenetre.Navigation.EcranCourant);
+            string fichier = Path.Combine(root, "eleves.csv");
+            File.WriteAllText(fichier, "Nom;Prenom;Classe\r\nMartin;Anne;6A\r\nLefebvre;Ines;2A\r\nMoreau;Hugo;2A\r\n");
+            await Assert.IsType<ModeleFichier>(fenetre.Navigation.EcranCourant).OnPropertyChanged(fichier);
+            ModeleColonnes colonnes = Assert.IsType<ModeleColonnes>(fenetre.Navigation.EcranCourant);
+            await colonnes.DefinirColonne("attNomFamille", 0);
+            await colonnes.DefinirColonne("attPrenom", 1);
+            await colonnes.DefinirColonne("attDateNaissance", 2);
+            await colonnes.Voir.ExecuteAsync();
+            ModeleApercu apercu = Assert.IsType<ModeleApercu>(fenetre.Navigation.EcranCourant);
+            Assert.Equal(new[] { "ineslefebvre", "annemartin", "hugomoreau" }, apercu.LignesAffichees.Select(ligne => ligne.Identifiant.TrimEnd("0123456789".ToCharArray())));
+        }
+
+        [Fact]
+        public async System.Threading.Tasks.Task TheContainersCheckFindsTheSchoolsContainersAndNotAMissingOne()
+        {
+            EcoleSimulee.Chemins(root, Json.Serialize(EcoleSimulee.Reglages(), false));
+            Moteur moteur = Demarrer(EcoleSimulee.Ligne(root, Etat));
+            Assert.True(moteur.Demarre());
+            ModeleFenetre fenetre = new ModeleFenetre(moteur.Serveur, new EcransTests.FakeHost(), new EcransTests.FakeScheduler(), new EcransTests.FakeUnlock(UnlockOutcome.Success), 1);
+            await fenetre.ShowStartup();
+            await fenetre.InitializeAsync();
+            ModeleAccueil accueil = Assert.IsType<ModeleAccueil>(fenetre.Navigation.EcranCourant);
+            await ((AsyncCommands.AsyncRelayCommand)accueil.Liens.Single(lien => lien.IdAutomatisation == "rechercherErreurs").Commande).ExecuteAsync();
+            SectionEmplacements emplacements = Assert.IsType<SectionEmplacements>(Assert.IsType<ModeleReglages>(fenetre.Navigation.EcranCourant).Sections[0]);
+
+            // The pupils' container is the school's; the groups' one typed as a container the
+            // directory does not hold (the departures' one lies in the pupils', a line of its own).
+            emplacements.Roles.Single(ou => ou.Role == M.@is()).Champ.Valeur = EcoleSimulee.Dn("Absent");
+            await emplacements.VerifyAsync();
+            Assert.Null(emplacements.ErreurVerification);
+            Assert.Single(emplacements.Verification, ligne => ligne.Texte == Localizer.Format(M.aTz(), "", ""));
+            Assert.Single(emplacements.Verification, ligne => ligne.Texte == Localizer.Format(M.ata(), "") || ligne.Texte == Localizer.Format(M.atA(), ""));
         }
 
         private Moteur Demarrer(CommandLineOptions ligne) => new Moteur(ligne, file => EcoleSimulee.Contexte(root, file), annulation.Token);

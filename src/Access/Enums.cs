@@ -205,7 +205,7 @@ namespace Access
 		Strong
 	}
 
-	// LabelsForLowerR; formerly r, TransferDirection, Level (Statuts), CheckMode, SyncMode (ImplementationsServices), ScopeKind (CandidateBuilder), RegimeKind; Enabled = Template, Live = Tracked = Always. Level gives the 0 member when absent.
+	// LabelsForLowerR; formerly r, TransferDirection, Level (Statuts), CheckMode, SyncMode (ImplementationsServices), ScopeKind (CandidateBuilder), RegimeKind; Enabled = Live = Tracked = Template (the level whose template passwords read the birth dates). Level gives the 0 member when absent.
 	public enum NamingLevel
 	{
 		Template,

@@ -550,10 +550,11 @@ namespace Directory
 
             AccountGroup groupe = fichier.GetSchedule()
                 ?? throw SyncHelpers.CreateException("sonde_manquante", Labels.Hint(), 200, null);
-            // In Live mode, a non-default group with a recipient is authorized again and stored
+            // In Template mode, a group built without the birth dates (IsDefault: CandidateBuilder's
+            // TrackDefinitions) with a recipient is authorized again and stored
             // back on the file. The keystore cannot be null here, because LoadSnapshot already
             // threw in that case.
-            if (chiffrage.Names.Level == NamingLevel.Always
+            if (chiffrage.Names.Level == NamingLevel.Template
                 && !groupe.IsDefault()
                 && fichier.GetRecipient() != null)
             {

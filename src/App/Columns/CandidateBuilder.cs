@@ -108,7 +108,7 @@ namespace App.Columns
                 AllowPartial = document.Codec() == SourceFormat.Simplified,
                 UseAlternateKey = configuration?.Labels.Enabled ?? true,
                 AllowMissing = configuration != null && configuration.Wrapper.Inner == ActivityState.Required,
-                TrackDefinitions = configuration != null && configuration.Names.Level == NamingLevel.Always,
+                TrackDefinitions = configuration != null && configuration.Names.Level == NamingLevel.Template,
                 Secret = secret,
                 Version = referenceDate,
                 IndexColumn = patternColumn,

@@ -137,8 +137,8 @@ namespace Resources
         public static string _l16198_ab09d8db52924f55b_aB => jI(); // ItemHandlers writes the deleted count under this key; ModeleFiches reads it under jI
         public static string _l16199_a9e9163a1e6906b74_aB => nameof(_l16199_a9e9163a1e6906b74_aB);
         public static string _l16200_a9f3ef1801bd2d4bb_aB => Ev(); // ItemHandlers.GetItemIndex reads the delete-all flag under this key; ModeleFiches sends it under Ev
-        public static string _l16201_aDefaultField1_aB => nameof(_l16201_aDefaultField1_aB);
-        public static string _l16202_aDefaultField2_aB => nameof(_l16202_aDefaultField2_aB);
+        public static string _l16201_aDefaultField1_aB => FeatureDateNaissance(); // MetricsReporter.GetStatus announces its two features (DefaultFields); SectionMotsDePasse offers the date source on FeatureDateNaissance (the two are always announced together, so their order says nothing)
+        public static string _l16202_aDefaultField2_aB => jH(); // the second feature MetricsReporter.GetStatus announces: the fiches' print choice (ModeleFiches, PrintHelper) tests jH
         public static string _l2547_ac837ee25ad1b4280_aB => nameof(_l2547_ac837ee25ad1b4280_aB);
         public static string _l334_a11bc68a97468bc9a_aB => nameof(_l334_a11bc68a97468bc9a_aB);
         public static string _l428_a1601965e2f8651a8_aB => nameof(_l428_a1601965e2f8651a8_aB);

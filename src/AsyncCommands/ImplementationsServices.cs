@@ -981,7 +981,8 @@ namespace Directory
         {
             DataBag analyse = Json.ParseObject(Json.Serialize(feuille, false));
             analyse[global::Resources.Messages.rName] = id;
-            analyse[global::Resources.Messages.jq()] = groupe.Policy();
+            Counters compteurs = groupe.Policy();
+            analyse[global::Resources.Messages.jq()] = compteurs;
             analyse[global::Resources.Messages.GA()] = new List<object>(groupe.Members());
             analyse[global::Resources.Messages.jR()] = groupe.IsLocked();
             // The preview rows, each with its notes (Tags) under the column screen's "dateurArbre".
@@ -994,7 +995,6 @@ namespace Directory
             }
             analyse[global::Resources.Messages.jQ()] = lignes;
             // The counts under the column screen's names: accepted, classes, without class, rejected, merged.
-            Counters compteurs = groupe.Policy();
             analyse["bilanLigness"] = new DataBag { ["nbCreations"] = compteurs.Value1, ["nbMaj"] = compteurs.Value2,
                 ["nbSansBiget"] = compteurs.Value3, ["eruptionsNumeroAcheve"] = compteurs.Value4, ["nbIgnoreImport"] = compteurs.Value5 };
             // The file's sheets (name, rows, read with the chosen one), its notices' texts and its kind.

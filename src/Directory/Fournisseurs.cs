@@ -177,11 +177,11 @@ namespace AsyncCommands
 			writer.WriteName(global::Resources.Messages.Pl()).Write(this.IsEnabled());
 			// The two password flags are nullable, so a value left unset stays distinct from false
 			// when passed to the writer.
-			writer.WriteName(global::Resources.Messages.PM()).Write(this.MustChangePassword());
-			writer.WriteName(global::Resources.Messages.Pm()).Write(this.PasswordNeverExpires());
-			writer.WriteName(global::Resources.Messages.PN()).Write(this.MaxAgeDays());
-			writer.WriteName(global::Resources.Messages.fw()).Write(this.MinAgeDays());
-			writer.WriteName(global::Resources.Messages.Pn()).Write(this.WarningDays());
+			writer.WriteName(global::Resources.Messages.MustChangePasswordKey()).Write(this.MustChangePassword());
+			writer.WriteName(global::Resources.Messages.PasswordNeverExpiresKey()).Write(this.PasswordNeverExpires());
+			writer.WriteName(global::Resources.Messages.MaxAgeDaysKey()).Write(this.MaxAgeDays());
+			writer.WriteName(global::Resources.Messages.MinAgeDaysKey()).Write(this.MinAgeDays());
+			writer.WriteName(global::Resources.Messages.WarningDaysKey()).Write(this.WarningDays());
 			writer.EndContainer();
 		}
 	}

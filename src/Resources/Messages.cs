@@ -2896,7 +2896,7 @@ namespace Resources
         public static string MatchModeContains() => nameof(MatchModeContains);
         public static string MatchModeExact() => nameof(MatchModeExact);
         public static string MatchModeStartsWith() => nameof(MatchModeStartsWith);
-        public static string MaxAgeDaysKey() => nameof(MaxAgeDaysKey);
+        public static string MaxAgeDaysKey() => PN(); // UserEntry.Write (the containers check's record) writes the maximum age under MaxAgeDaysKey; PlanLoader.ParseEntry reads it under PN
         public static string MaxCountKey() => lN(); // the settings' JSON: RootSettings writes under MaxCountKey the field that ApplyDefaults lays out, AccountValidator checks and the settings screen edits under lN
         public static string MaximumKey() => nameof(MaximumKey);
         public static string MaxParallelKey() => FE(); // the settings' JSON: RootSettings writes under MaxParallelKey the field that ApplyDefaults lays out, AccountValidator checks and the settings screen edits under FE
@@ -2995,7 +2995,7 @@ namespace Resources
         public static string Mi() => "_mi"; // lower-case placeholder, distinct ignoring case: DirectoryConnection and RuleRegistry lower-case attribute names before comparing them, ItemClassifier and SearchEntry key them ignoring case
         public static string mI() => "m_i"; // lower-case placeholder, distinct ignoring case: DirectoryConnection and RuleRegistry lower-case attribute names before comparing them, ItemClassifier and SearchEntry key them ignoring case
         public static string mi() => "mi"; // lower-case placeholder, distinct ignoring case: DirectoryConnection and RuleRegistry lower-case attribute names before comparing them, ItemClassifier and SearchEntry key them ignoring case
-        public static string MinAgeDaysKey() => nameof(MinAgeDaysKey);
+        public static string MinAgeDaysKey() => fw(); // UserEntry.Write (the containers check's record) writes the minimum age under MinAgeDaysKey; PlanLoader.ParseEntry reads it under fw
         public static string MinimumKey() => nameof(MinimumKey);
         public static string MinPasswordLengthAttribute() => oA(); // ConnectionResolver reads the domain's minimum length that FillMetadataAttributes writes under oA (PersonPropertyNames)
         public static string MinWaitKey() => lS(); // the settings' JSON: RootSettings writes under MinWaitKey the field that ApplyDefaults lays out, AccountValidator checks and the settings screen edits under lS
@@ -3123,7 +3123,7 @@ namespace Resources
         public static string MultipleFirstNamesNote() => nameof(MultipleFirstNamesNote);
         public static string MultipleValuesCode() => wo(); // XmlDocumentReader writes the several-class-codes block under wo(); CandidateBuilder reads it under MultipleValuesCode()
         public static string MultipleValuesNote() => nameof(MultipleValuesNote);
-        public static string MustChangePasswordKey() => nameof(MustChangePasswordKey);
+        public static string MustChangePasswordKey() => PM(); // UserEntry.Write (the containers check's record) writes the must-change-password flag under MustChangePasswordKey; PlanLoader.ParseEntry reads it under PM
         public static string MustChangeValue() => ng(); // SyncObject writes the "must change" stamp that the simulator compares with ng
         public static string MV() => "_m_v"; // lower-case placeholder, distinct ignoring case: DirectoryConnection and RuleRegistry lower-case attribute names before comparing them, ItemClassifier and SearchEntry key them ignoring case
         public static string Mv() => "_mv"; // lower-case placeholder, distinct ignoring case: DirectoryConnection and RuleRegistry lower-case attribute names before comparing them, ItemClassifier and SearchEntry key them ignoring case
@@ -3489,7 +3489,7 @@ namespace Resources
         public static string PartyNameKey() => nameof(PartyNameKey);
         public static string PasswordHistoryAttribute() => mL(); // ConnectionResolver reads the domain's history that FillMetadataAttributes writes under mL (PersonPropertyNames)
         public static string PasswordLastSetAttribute() => pt(); // SyncObject writes the password stamp under PasswordLastSetAttribute; the simulator keeps it under pt
-        public static string PasswordNeverExpiresKey() => nameof(PasswordNeverExpiresKey);
+        public static string PasswordNeverExpiresKey() => Pm(); // UserEntry.Write (the containers check's record) writes the never-expires flag under PasswordNeverExpiresKey; PlanLoader.ParseEntry reads it under Pm
         public static string PasswordPolicyCustom() => LB(); // LabelsForP Hidden text is read back as the LB raw value, OperationDefinitions.cs:230
         public static string PasswordPolicyDefault() => LA(); // LabelsForP texts (ContactVisibility A, Internal, Hidden) are read back as the LA/La/LB raw values, OperationDefinitions.cs:230
         public static string PasswordPolicyStrong() => La(); // LabelsForP Internal text is read back as the La raw value, the mode needing the Ld token, OperationDefinitions.cs:238 and ReportModel.cs:71
@@ -4690,7 +4690,7 @@ namespace Resources
         public static string Wa() => nameof(Wa);
         public static string wA() => QA() + nameof(wA); // AccountId.FormatWithSuffix writes the suffixed form that Parse reads with wB
         public static string wa() => "^" + System.Text.RegularExpressions.Regex.Escape(nameof(Wz)) + "(.+)$"; // AccountId.Parse reads the named form WithPrefix writes (group 1 the value)
-        public static string WarningDaysKey() => nameof(WarningDaysKey);
+        public static string WarningDaysKey() => Pn(); // UserEntry.Write (the containers check's record) writes the warning days under WarningDaysKey; PlanLoader.ParseEntry reads it under Pn
         public static string WarningKey() => nameof(WarningKey);
         public static string WarningText => nameof(WarningText);
         public static string Wb() => nameof(Wb);

@@ -1,6 +1,6 @@
 namespace Advisor
 {
-	// A template segment's kind; formerly TemplateToken (DemandPlanner); GivenName = Primary, FamilyName = Secondary.
+	// A template segment's kind; formerly TemplateToken (DemandPlanner); GivenName = Primary, FamilyName = Secondary, Initial = Primary (the given name's part, one letter long).
 	public enum SegmentKind
 	{
 		None,
@@ -9,7 +9,7 @@ namespace Advisor
 		Year,
 		Primary,
 		Secondary,
-		Initial,
-		Invalid
+		Invalid,
+		Initial = Primary
 	}
 }

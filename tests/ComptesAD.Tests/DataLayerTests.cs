@@ -133,6 +133,25 @@ namespace ComptesAD.Tests
             Assert.Equal(premier, plan["r2"].Location().Code());
         }
 
+        [Fact]
+        public void TheInitialIsTheGivenNamesLetterAndLengthensInExtendMode()
+        {
+            string modele = "{" + M.FamilyNameToken() + "}{" + M.InitialToken() + "}{" + M.CounterToken() + "}";
+            Func<string, Document2> martin = prenom => new Document2(prenom, 0, "", "Martin", "", "", prenom, "", "", "", new string[0], "", new string[0], "",
+                null, DepartureStatus.Present, EnrollmentStatus.Valid, new string[0], new string[0], new string[0]);
+            SourceEntry[] demandes = { new SourceEntry("r1", martin("Anne")), new SourceEntry("r2", martin("Alice")) };
+
+            OrderedDictionary2 plan = DemandPlanner.PlanPages(demandes, new AccountProfile(modele, LoginFormat.Default, LoginFormat.Default, 20, NamingMode.A, 2, null, "ecole.test", null, null),
+                AccountScope.Empty, ReferenceList.Empty, null, 2026);
+            Assert.Equal("martina2026", plan["r2"].Prefix());
+            Assert.Equal("martina20262", plan["r1"].Prefix());
+
+            plan = DemandPlanner.PlanPages(demandes, new AccountProfile(modele, LoginFormat.Default, LoginFormat.Default, 20, NamingMode.Extend, 2, null, "ecole.test", null, null),
+                AccountScope.Empty, ReferenceList.Empty, null, 2026);
+            Assert.Equal("martina2026", plan["r2"].Prefix());
+            Assert.Equal("martinan2026", plan["r1"].Prefix());
+        }
+
         private static Document2 Eleve(string code) => new Document2(code, 0, "", "Dubois", "", "", "Marie", "", "", "", new string[0], "", new string[0], "",
             null, DepartureStatus.Present, EnrollmentStatus.Valid, new string[0], new string[0], new string[0]);
     }

@@ -4652,7 +4652,7 @@ namespace Resources
         public static string Vk() => nameof(Vk);
         public static string VL() => nameof(VL);
         public static string Vl() => nameof(Vl);
-        public static string vL() => nameof(vL);
+        public static string vL() => SyncModeNone(); // ModeleSource sets a directory read's scope to vL, which ModeleColonnes then sends to Synchronize (LabelsForLowerH); nothing in the code ties that read to another scope, so the first choice, as DefaultScope
         public static string VM() => nameof(VM);
         public static string Vm() => nameof(Vm);
         public static string VN() => nameof(VN);

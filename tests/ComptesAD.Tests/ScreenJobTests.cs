@@ -345,6 +345,16 @@ namespace ComptesAD.Tests
 
             // The pupil read from the pupils' container is the columns screen's sample.
             Assert.Single(Ecran<ModeleColonnes>().Echantillon);
+
+            // DirectoryExporter's columns mapped (family name, given name, class), the read's scope
+            // as the read set it: the preview creates the pupil.
+            ModeleColonnes colonnes = Ecran<ModeleColonnes>();
+            await colonnes.DefinirColonne("attNomFamille", 0);
+            await colonnes.DefinirColonne("attPrenom", 1);
+            await colonnes.DefinirColonne("attDateNaissance", 2);
+            await colonnes.Voir.ExecuteAsync();
+            ModeleApercu apercu = Ecran<ModeleApercu>();
+            Assert.Equal((CleImport.Creation, 1), (apercu.CarteActive, apercu.LignesAffichees.Count));
         }
 
         [Fact]

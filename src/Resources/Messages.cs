@@ -1680,7 +1680,7 @@ namespace Resources
         public static string DebutClient() => nameof(DebutClient);
         public static string DebutSid => nameof(DebutSid);
         public static string Default() => a(); // ProfileMerger falls back to Default() where Client falls back to a()
-        public static string DefaultAlias() => nameof(DefaultAlias);
+        public static string DefaultAlias() => Models.NameSettings.Pattern; // the default password template: NameSettings.Alias falls back to it when none is stored
         public static string DefaultClassNameKey() => nameof(DefaultClassNameKey);
         public static string DefaultClassSlug() => nameof(DefaultClassSlug);
         public static string DefaultClassTemplate() => nameof(DefaultClassTemplate) + gl(); // GroupBuilder fills the class template at gl(): the default must hold it, or every class group gets one name
@@ -2121,7 +2121,7 @@ namespace Resources
         public static string FirstSheetTitle() => nameof(FirstSheetTitle);
         public static string FirstUpperPlaceholder() => nameof(FirstUpperPlaceholder);
         public static string FJ() => nameof(FJ);
-        public static string Fj() => nameof(Fj);
+        public static string Fj() => Models.NameSettings.Pattern; // the default password template: the settings check validates it for a missing template, the blank-template messages show it
         public static string FK() => nameof(FK);
         public static string Fk() => nameof(Fk);
         public static string FL() => nameof(FL);
@@ -3080,7 +3080,7 @@ namespace Resources
         public static string MotDePasseEspacesCompactes() => PriorityNormal(); // the password format's second choice: the label EnumLabels stores for PasswordStrength.Standard (second member)
         public static string MotDePasseEspacesEspaces() => PriorityHigh(); // the password format's third choice: the label EnumLabels stores for PasswordStrength.Strong (third member)
         public static string MotDePasseEspacesTirets() => PriorityLow(); // the password format's first choice: the label EnumLabels stores for PasswordStrength.Auto (first member)
-        public static string MotDePasseModeleDefaut() => nameof(MotDePasseModeleDefaut);
+        public static string MotDePasseModeleDefaut() => Models.NameSettings.Pattern; // the default password template: SectionMotsDePasse shows and stores it for an empty template
         public static string MotDePasseSourceCompte() => TransferDirectionExport(); // the password source's account choice: the label EnumLabels stores for NamingLevel.Always, no template
         public static string MotDePasseSourceDate() => TransferDirectionImport(); // the password source's date choice: the label EnumLabels stores for NamingLevel.Template, the level whose template the settings check and PasswordChecks use
         public static string MOTIF_FICHIERS_TEMPORAIRES => nameof(MOTIF_FICHIERS_TEMPORAIRES);

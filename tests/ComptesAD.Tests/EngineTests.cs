@@ -178,7 +178,9 @@ namespace ComptesAD.Tests
             // The school's name and containers typed in their fields; the UPN suffix is the
             // domain's, which the screen fills in. Then a preset login model (given name, family
             // name, counter) chosen, its length typed, and the class-group and level-group models
-            // (with the tokens the check asks for) and the all-pupils group typed.
+            // (with the tokens the check asks for; the level groups' box ticked first, which shows
+            // their model's field) and the all-pupils group typed. The passwords section is left as
+            // shown.
             SectionEmplacements emplacements = Assert.IsType<SectionEmplacements>(reglages.Sections[0]);
             Assert.IsType<ChampTexte>(emplacements.TrouverChamp(M.kS())).Valeur = "Collège";
             foreach ((string role, string dn) in new[] { (M.iQ(), EcoleSimulee.Eleves), (M.ir(), EcoleSimulee.Dn("Anciens")), (M.@is(), EcoleSimulee.Groupes) })
@@ -187,6 +189,7 @@ namespace ComptesAD.Tests
             identifiants.Modele.Valeur = M.modele_prenom_nom();
             identifiants.Longueur.Valeur = "20";
             identifiants.ModeleClasse.Valeur = "G-" + M.gl();
+            identifiants.GroupesNiveau.Coche = true;
             identifiants.ModeleNiveau.Valeur = "N-" + M.Ld();
             identifiants.GroupeTous.Valeur = "Tous";
             await reglages.Enregistrer.ExecuteAsync();
@@ -208,6 +211,12 @@ namespace ComptesAD.Tests
             await colonnes.Voir.ExecuteAsync();
             ModeleApercu apercu = Assert.IsType<ModeleApercu>(fenetre.Navigation.EcranCourant);
             Assert.Equal(new[] { "ineslefebvre", "annemartin", "hugomoreau" }, apercu.LignesAffichees.Select(ligne => ligne.Identifiant.TrimEnd("0123456789".ToCharArray())));
+            // The default password template passes the policy: the preview is not blocked and its
+            // "continue" reaches the confirmation.
+            Assert.True(string.IsNullOrEmpty(apercu.MotifBlocage), apercu.MotifBlocage);
+            Assert.True(apercu.Continuer.CanExecute(null));
+            await apercu.Continuer.ExecuteAsync();
+            Assert.IsType<ModeleConfirmation>(fenetre.Navigation.EcranCourant);
         }
 
         [Fact]

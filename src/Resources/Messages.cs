@@ -135,7 +135,7 @@ namespace Resources
         public static string _l16196_a16bba001e24c0d46_aB => fh(); // ItemHandlers reads the lot to delete under this key; ModeleFiches sends it under fh, ModeleFin under CleLot
         public static string _l16197_a28e24ef60fb49581_aB => nameof(_l16197_a28e24ef60fb49581_aB);
         public static string _l16198_ab09d8db52924f55b_aB => jI(); // ItemHandlers writes the deleted count under this key; ModeleFiches reads it under jI
-        public static string _l16199_a9e9163a1e6906b74_aB => nameof(_l16199_a9e9163a1e6906b74_aB);
+        public static string _l16199_a9e9163a1e6906b74_aB => CleJours(); // ItemHandlers.GetItemIndex reads the age in days under this key; ModeleAccueil sends it under CleJours
         public static string _l16200_a9f3ef1801bd2d4bb_aB => Ev(); // ItemHandlers.GetItemIndex reads the delete-all flag under this key; ModeleFiches sends it under Ev
         public static string _l16201_aDefaultField1_aB => FeatureDateNaissance(); // MetricsReporter.GetStatus announces its two features (DefaultFields); SectionMotsDePasse offers the date source on FeatureDateNaissance (the two are always announced together, so their order says nothing)
         public static string _l16202_aDefaultField2_aB => jH(); // the second feature MetricsReporter.GetStatus announces: the fiches' print choice (ModeleFiches, PrintHelper) tests jH
@@ -1414,7 +1414,7 @@ namespace Resources
         public static string cle_vide() => nameof(cle_vide);
         public static string CleAideMiseAJour() => nameof(CleAideMiseAJour);
         public static string CleAlerte() => nameof(CleAlerte);
-        public static string CleApplication() => nameof(CleApplication);
+        public static string CleApplication() => "dn"; // ModeleAccueil.AfficherGroupesAnnulation sends the run's name under CleApplication; SyncCommands.ImportSnapshot reads it under "dn"
         public static string CleArret() => nameof(CleArret);
         public static string CleAutres1() => aEX(); // ModeleFin's first extra counter: the records of the other kind ArchiveLoader.BuildReport counts under aEX
         public static string CleAutres2() => jP(); // ModeleFin's second extra counter: the records of the extra kind ArchiveLoader.BuildReport counts under jP
@@ -2479,7 +2479,7 @@ namespace Resources
         public static string Ih() => nameof(Ih);
         public static string iH() => nameof(iH);
         public static string ih() => "blocage_preflight"; // CompleteSession refuses a plan with blocking messages with "blocage_preflight"; the confirmation lists them on ih
-        public static string II() => nameof(II);
+        public static string II() => aEr(); // SyncCommands.ImportSnapshot accepts as plan id the run names SyncHelpers.BuildIdentifier writes, the shape aEr states
         public static string Ii() => FicheFolderPattern(); // ItemHandlers.ResolvePath accepts the lot names the fiche list gives (the FicheStore folder names) before deleting or counting a lot
         public static string ii() => nameof(ii);
         public static string IJ() => "^(([0-9]{4}-[0-9]{2}-[0-9]{2})T[0-9]{6})" + System.Text.RegularExpressions.Regex.Escape(QF()); // FindOldFiles compares group 2 with the cutoff written as a date (DateTimeFormatting.Format, qy): the date of the stamp (Qf) SessionManager starts the journal's name with

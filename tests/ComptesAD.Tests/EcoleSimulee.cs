@@ -164,10 +164,11 @@ namespace ComptesAD.Tests
         public int Sortie = -1;
 
         public Moteur(CommandLineOptions ligne, Func<MessageQueue, IAttributeStore> hote, CancellationToken annulation,
-            Func<CommandLineOptions, AppPaths, IAttributeStore, FileSystem, ProgressReporter, RootSettings, AppContext> fabrique = null)
+            Func<CommandLineOptions, AppPaths, IAttributeStore, FileSystem, ProgressReporter, RootSettings, AppContext> fabrique = null, ProgressReporter horloge = null)
         {
             IAttributeStore contexte = hote(File);
             RunOptions execution = new RunOptions { RuntimeRunner = Serveur.Run, RuntimeCreated = session => Session = session, RuntimeFactory = fabrique };
+            execution.SetReporter(horloge);
             Fil = new Thread(() => Sortie = SetupRunner.RunSetup(ligne, contexte, annulation, execution)) { IsBackground = true };
             Fil.Start();
         }

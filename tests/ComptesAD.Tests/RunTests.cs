@@ -316,7 +316,7 @@ namespace ComptesAD.Tests
         private IDirectoryClient Client => ((IDirectoryClientFactory)handle).Search(Hote, false);
 
         /// <summary>The test's clock: it runs from a fixed day and can be moved forward.</summary>
-        private sealed class Horloge : ProgressReporter
+        internal sealed class Horloge : ProgressReporter
         {
             private readonly DateTimeOffset debut;
             private readonly System.Diagnostics.Stopwatch montre = System.Diagnostics.Stopwatch.StartNew();

@@ -37,11 +37,15 @@ namespace ComptesAD.Tests
         private readonly EcransTests.FakeHost hote = new EcransTests.FakeHost();
         private readonly EcransTests.FakeScheduler planificateur = new EcransTests.FakeScheduler();
         private readonly ModeleFenetre fenetre;
+        private readonly RunTests.Horloge horloge = new RunTests.Horloge(DateTimeOffset.Now);
 
         public ScreenJobTests()
         {
             System.IO.Directory.CreateDirectory(Path.Combine(root, "outil"));
-            File.WriteAllText(Path.Combine(root, "annuaire.json"), EcoleSimulee.EtatAvecEleve());
+            // The directory holds the departures' container the settings below name.
+            DataBag annuaire = Json.ParseObject(EcoleSimulee.EtatAvecEleve());
+            ((System.Collections.Generic.List<object>)annuaire[M.na()]).Add(EcoleSimulee.Bag(M.EO(), Guid.NewGuid().ToString(), M.dY(), M.MH(), M.Im(), EcoleSimulee.Dn("Anciens")));
+            File.WriteAllText(Path.Combine(root, "annuaire.json"), Json.Serialize(annuaire, false));
             // The school's settings, as the settings check accepts them: no school code (its
             // pattern is a hidden string) and the departures' container beside the pupils'.
             DataBag reglages = Json.ParseObject(Json.Serialize(EcoleSimulee.Reglages(), false));
@@ -51,7 +55,7 @@ namespace ComptesAD.Tests
             // default template is a hidden string, which the plan refuses.
             reglages.GetBag(M.ez())[M.Li()] = M.FT() + M.Fu() + M.Ft() + M.FV() + M.Fv() + M.FW();
             EcoleSimulee.Chemins(root, Json.Serialize(reglages, false));
-            moteur = new Moteur(EcoleSimulee.Ligne(root, Path.Combine(root, "annuaire.json")), file => EcoleSimulee.Contexte(root, file), annulation.Token);
+            moteur = new Moteur(EcoleSimulee.Ligne(root, Path.Combine(root, "annuaire.json")), file => EcoleSimulee.Contexte(root, file), annulation.Token, horloge: horloge);
             serveur = moteur.Serveur;
             Assert.True(moteur.Demarre());
             fenetre = new ModeleFenetre(serveur, hote, planificateur, new EcransTests.FakeUnlock(UnlockOutcome.Success), 1);
@@ -395,6 +399,47 @@ namespace ComptesAD.Tests
             // Back on the preview, rebuilt on the plan's current revision, which it says.
             Assert.Equal(NiveauMessageEcran.Information, Ecran<ModeleApercu>().MessageZone.Niveau);
             Assert.True(fenetre.Etat.Vue.GetInt(M.Es(), 0) > revision + 1);
+        }
+
+        [Fact]
+        public async Task HomeUndoesARunsDepartures()
+        {
+            // Noel's account made, then his departure, in the scope widened to the file's classes.
+            await AccueilAvecCle();
+            await (await Appliquer(await Apercu("Rubin;Leo;6B\r\nLubin;Noel;6B\r\n"), false)).RetourAccueil.ExecuteAsync();
+            ModeleApercu apercu = await Apercu("Rubin;Leo;6B\r\n");
+            apercu.Perimetre.Valeur = ModeleColonnes.PerimeterChoices[1].Item1;
+            Attendre(() => !apercu.Recalcul);
+            apercu.ChoisirCategorie(CleImport.Depart);
+            Cocher(apercu, Assert.Single(apercu.LignesAffichees), true);
+            await (await Appliquer(apercu, true)).RetourAccueil.ExecuteAsync();
+
+            // Home's entry for that run: the preview brings Noel back, and its run restores his account.
+            await Executer(Assert.Single(Ecran<ModeleAccueil>().ApplicationsAvecDeparts));
+            apercu = Ecran<ModeleApercu>();
+            Assert.Equal((CleImport.Retour, "Noel LUBIN"), (apercu.CarteActive, Assert.Single(apercu.LignesAffichees).NomEleve));
+            await apercu.Continuer.ExecuteAsync();
+            await Ecran<ModeleConfirmation>().Appliquer.ExecuteAsync();
+            Attendre(() => fenetre.Navigation.EcranCourant is ModeleFin fin && fin.Charge);
+            DataBag noel = ((System.Collections.Generic.List<object>)Json.ParseObject(File.ReadAllText(Path.Combine(root, "donnees", M.NOM_FICHIER_ETAT)))[M.na()]).Cast<DataBag>()
+                .Single(compte => compte.GetString(M.Im()) == EcoleSimulee.Rdn(M.asm(), "Noel LUBIN") + M.n() + EcoleSimulee.Rdn(M.asN(), "6B") + M.n() + EcoleSimulee.Eleves);
+            Assert.Equal(512, noel.GetBag(M.nD()).GetInt(M.mi(), 0));
+        }
+
+        [Fact]
+        public async Task HomePurgesTheOldFiches()
+        {
+            // A run's lot of fiches, ten days later: past the seven days home keeps them, home offers to purge it.
+            await AccueilAvecCle();
+            ModeleFin fin = await Appliquer(await Apercu("Rubin;Leo;6B\r\n"), false);
+            horloge.Shift = TimeSpan.FromDays(10);
+            await fin.RetourAccueil.ExecuteAsync();
+
+            await Executer(Ecran<ModeleAccueil>().Bandeaux.SelectMany(bandeau => bandeau.Actions ?? new ActionMessage[0]).Single(action => action.IdAutomatisation == M.IdPurgerFiches()));
+
+            // Home again, saying how many lots went; none is left.
+            Assert.Equal(CodeFormatter.FormatNumberWithUnits(1, Localizer.Translate(M.CleFicheUne()), Localizer.Translate(M.CleFichesPlusieurs())) + M.SuffixeSupprimes(), Ecran<ModeleAccueil>().MessageZone.Texte);
+            Assert.Empty(System.IO.Directory.GetDirectories(Path.Combine(root, "fiches")));
         }
     }
 }

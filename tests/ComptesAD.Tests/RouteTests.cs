@@ -164,6 +164,8 @@ namespace ComptesAD.Tests
             DataBag exemples = await Envoyer(M.requete_modele(), Bag(M.cle_identifiant(), modele, M.cle_comptes(), null, M.cle_groupes(), null, M.cle_manuel(), null));
             Assert.True(exemples.GetBool(M.cle_forcer(), false));
             Assert.NotEmpty(exemples.GetList(M.cle_identifiants_exemples()));
+            // The groups carry the class they are for and their account name, which the section lists.
+            Assert.Contains(exemples.GetList(M.cle_groupes()), groupe => ((DataBag)groupe).GetString(M.cle_cle()) != null && ((DataBag)groupe).GetString(M.cle_dn()) != null);
 
             modele[M.Li()] = "{inconnu}";
             exemples = await Envoyer(M.requete_modele(), Bag(M.cle_identifiant(), modele));

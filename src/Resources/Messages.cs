@@ -45,7 +45,7 @@ namespace Resources
         public static string _l16030_a2f888c08aa6be1c2_aB => nameof(_l16030_a2f888c08aa6be1c2_aB);
         public static string _l16031_a323dd7b8fab8676a_aB => nameof(_l16031_a323dd7b8fab8676a_aB);
         public static string _l16032_a4e862f8005ca0241_aB => nameof(_l16032_a4e862f8005ca0241_aB);
-        public static string _l16034_ab103f031e0fce1cb_aB => nameof(_l16034_ab103f031e0fce1cb_aB);
+        public static string _l16034_ab103f031e0fce1cb_aB => global::ComptesAD.Interface.Ecrans.ConstantesProvisoires.NiveauAlerte; // BuildEntries gives a warning's check line (an entry with WarningDays) this code; ModeleReglages shows a failed check whose code (CleNiveau) is NiveauAlerte as an alert
         public static string _l16047_a1bdd3fe0d7de5404_aB => nameof(_l16047_a1bdd3fe0d7de5404_aB);
         public static string _l16050_a981284bf70a9086c_aB => nameof(_l16050_a981284bf70a9086c_aB);
         public static string _l16071_aeb380a39b85a28e_aB => global::ComptesAD.Interface.Ecrans.ConstantesProvisoires.CleChamps; // ImportItems lists the refused fields under this key; ModeleReglages reads them under CleChamps
@@ -981,7 +981,7 @@ namespace Resources
         public static string ArborescenceMessageVide => nameof(ArborescenceMessageVide);
         public static string arC() => nameof(arC);
         public static string arc() => nameof(arc);
-        public static string ArchivedKey() => nameof(ArchivedKey);
+        public static string ArchivedKey() => jR(); // the view holds the plan's shared flag (its departures start switched off; PlanBuilder.Create falls back to the file's no-identifier flag, AccountGroup's jR) under ArchivedKey; the preview reads it under jR
         public static string arD() => nameof(arD);
         public static string ard() => nameof(ard);
         public static string arE() => nameof(arE);
@@ -1577,7 +1577,7 @@ namespace Resources
         public static string ConflictCode() => nameof(ConflictCode);
         public static string ConnectionKey() => eV(); // the settings' JSON: RootSettings writes under ConnectionKey the field that ApplyDefaults lays out, AccountValidator checks and the settings screen edits under eV
         public static string ConnectionKindLocal() => nameof(ConnectionKindLocal);
-        public static string ConnectionKindRemote() => nameof(ConnectionKindRemote);
+        public static string ConnectionKindRemote() => eI(); // the view holds a plan built from a run's id (CreateFromPlanId, ItemType.Linked) under TypeKey with this label; the preview knows the undo of a run's departures by eI
         public static string ContactInfoAdminKey() => nameof(ContactInfoAdminKey);
         public static string ContactInfoElevatedKey() => nameof(ContactInfoElevatedKey);
         public static string ContactInfoEnabledKey() => nameof(ContactInfoEnabledKey);
@@ -1748,7 +1748,7 @@ namespace Resources
         public static string dq() => nameof(dq);
         public static string dR() => nameof(dR);
         public static string dr() => nameof(dr);
-        public static string DraftKey() => nameof(DraftKey);
+        public static string DraftKey() => Ke(); // the view holds the plan's flat flag (PlanBuilder isFlat: no scope applied) under DraftKey; the preview reads it under Ke and then offers no scope
         public static string DroitControleTotal => nameof(DroitControleTotal);
         public static string DroitLecture => nameof(DroitLecture);
         public static string DroitLectureExecution => nameof(DroitLectureExecution);
@@ -3484,7 +3484,7 @@ namespace Resources
         public static string ParentSecurityDescriptorMissing => nameof(ParentSecurityDescriptorMissing);
         public static string ParentUpdateFailedFormat => nameof(ParentUpdateFailedFormat);
         public static string PartialReplicaAttribute() => nameof(PartialReplicaAttribute);
-        public static string ParticipantsKey() => nameof(ParticipantsKey);
+        public static string ParticipantsKey() => amu(); // the view holds the staff and service accounts the plan lists and leaves alone (AdviceBuilder's tv counts them) under ParticipantsKey; the preview lists them under amu
         public static string PartitionsPrefix() => Od(); // ConnectionResolver looks for the partitions container that MetadataBuilder.FormatEnumName names with Od()
         public static string PartyNameKey() => nameof(PartyNameKey);
         public static string PasswordHistoryAttribute() => mL(); // ConnectionResolver reads the domain's history that FillMetadataAttributes writes under mL (PersonPropertyNames)
@@ -4343,9 +4343,9 @@ namespace Resources
         public static string TextEntryKey() => ft(); // the settings' JSON: RootSettings writes under TextEntryKey the field that ApplyDefaults lays out, AccountValidator checks and the settings screen edits under ft
         public static string TexteParDefaut() => nameof(TexteParDefaut);
         public static string TextKey() => du(); // ValidationMessage writes its text under TextKey; the preview and the confirmation read an alert's text under du
-        public static string TextRecordDisplayNameKey() => nameof(TextRecordDisplayNameKey);
+        public static string TextRecordDisplayNameKey() => dW(); // the preview reads a listed account's display name under dW, as in a line's account (Beneficiary)
         public static string TextRecordDnKey() => nameof(TextRecordDnKey);
-        public static string TextRecordLoginKey() => nameof(TextRecordLoginKey);
+        public static string TextRecordLoginKey() => hs(); // the preview reads a listed account's login under hs, as in a line's account (Beneficiary)
         public static string TextValueKey() => iv(); // the settings' JSON: RootSettings writes under TextValueKey the field that ApplyDefaults lays out, AccountValidator checks and the settings screen edits under iv
         public static string TF() => nameof(TF);
         public static string Tf() => nameof(Tf);

@@ -315,6 +315,7 @@ namespace ComptesAD.Tests
             await colonnes.Voir.ExecuteAsync();
             ModeleApercu apercu = Ecran<ModeleApercu>();
             Assert.Equal((CleImport.Creation, 3), (apercu.CarteActive, apercu.LignesAffichees.Count));
+            Assert.Equal(new[] { "2A", "6A" }, fenetre.Etat.ClassesConnues);
         }
 
         [Fact]
@@ -386,15 +387,17 @@ namespace ComptesAD.Tests
             await apercu.Continuer.ExecuteAsync();
             ModeleConfirmation confirmation = Ecran<ModeleConfirmation>();
             int revision = fenetre.Etat.Vue.GetInt(M.Es(), 0);
-            // The plan computed again after the confirmation opened, as the preview sends it: a new revision.
-            Assert.True((await fenetre.Contexte.SendRequest(M.KT(), RegleImport.ApplyDecisions(fenetre.Etat.Vue, fenetre.Etat.Decisions, fenetre.Etat.Vue.GetString(M.EV())))).IsSuccess);
+            string perimetre = fenetre.Etat.Vue.GetString(M.EV());
+            // The plan computed again after the confirmation opened, as the preview sends it, in another scope: a new revision.
+            Assert.True((await fenetre.Contexte.SendRequest(M.KT(), RegleImport.ApplyDecisions(fenetre.Etat.Vue, fenetre.Etat.Decisions, ModeleColonnes.PerimeterChoices[1].Item1))).IsSuccess);
             confirmation.CaseLu.Coche = true;
 
             await confirmation.Appliquer.ExecuteAsync();
 
-            // Back on the preview, rebuilt on the plan's current revision, which it says.
+            // Back on the preview, rebuilt on the plan's current revision, which it says, in the preview's scope.
             Assert.Equal(NiveauMessageEcran.Information, Ecran<ModeleApercu>().MessageZone.Niveau);
             Assert.True(fenetre.Etat.Vue.GetInt(M.Es(), 0) > revision + 1);
+            Assert.Equal(perimetre, fenetre.Etat.Vue.GetString(M.EV()));
         }
     }
 }

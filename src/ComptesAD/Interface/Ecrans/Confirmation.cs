@@ -314,7 +314,7 @@ namespace ComptesAD.Interface.Ecrans
 			// anything else, including a missing field, is shown as info.
 			alertes = (from c in RegleImport.GetFilteredAlertes(vue)
 				select new MessageEcran(c.GetString(Resources.Messages.fq()) == Resources.Messages.eF() ? NiveauMessageEcran.Erreur : NiveauMessageEcran.Information, c.GetString(Resources.Messages.du()) ?? Resources.Messages.a(), null, Resources.Messages.aQN() + c.GetString(Resources.Messages.dU()), null, null)).ToList();
-			controleur = Localizer.Format(Resources.Messages.aRw(), vue.GetString(Resources.Messages.ft()) ?? Resources.Messages.qe());
+			controleur = Localizer.Format(Resources.Messages.aRw(), vue.GetString(Resources.Messages.TitleKey()) ?? Resources.Messages.qe());
 			UpdateIndication();
 		}
 

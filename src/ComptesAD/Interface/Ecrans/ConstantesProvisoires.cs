@@ -17,7 +17,8 @@ public static class ConstantesProvisoires
     public const string CleLangueAppliquee = nameof(CleLangueAppliquee);
     public const string CleLibelleLangue = nameof(CleLibelleLangue);
     public static readonly string CleMessage = global::Resources.Messages.du();
-    public const string CleNiveau = nameof(CleNiveau);
+    // A check line's code, as BuildEntries writes it (_l16018): a warning's (WarningDays) is NiveauAlerte.
+    public static readonly string CleNiveau = global::Resources.Messages.dU();
     public const string CleProposerExport = nameof(CleProposerExport);
     public static readonly string CleRessources = global::Resources.Messages._l15989_af08b27c88c218ec_aB;
     public const string CleRetourAccueil = nameof(CleRetourAccueil);

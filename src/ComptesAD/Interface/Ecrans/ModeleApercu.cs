@@ -58,7 +58,7 @@ namespace ComptesAD.Interface.Ecrans
             this.contexte = contexte;
             this.parametres = parametres ?? new ParametresApercu();
             actions = new ActionsLigne(ActualiserCoche, ActualiserIdentifiant, ActualiserEffacerLogon, ActualiserNouvelIdentifiant, ActualiserReponse, ActualiserIdentifiantQuestion);
-            Titre = Vue?.GetString(Messages.eh()) == Messages.eI() ? TitleLabels.Heading02() : TitleLabels.Heading01();
+            Titre = Vue?.GetString(Messages.TypeKey()) == Messages.eI() ? TitleLabels.Heading02() : TitleLabels.Heading01();
             Continuer = new AsyncRelayCommand(AllerConfirmation, PeutContinuer);
             Retour = new AsyncRelayCommand(RevenirAsync);
             RetourAccueil = new AsyncRelayCommand(RevenirAccueil);
@@ -109,7 +109,7 @@ namespace ComptesAD.Interface.Ecrans
 
         public bool PasPlanVide => !planVide;
         public string TextePlanVide => contexte.Etat.Saisie ? TitleLabels.Heading22() : TitleLabels.Heading23();
-        public bool Annulation => Vue?.GetString(Messages.eh()) == Messages.eI();
+        public bool Annulation => Vue?.GetString(Messages.TypeKey()) == Messages.eI();
 
         public ObservableCollection<string> Intro => intro;
         public ObservableCollection<MessageEcran> BandeauxIntro => bandeauxIntro;
@@ -341,7 +341,7 @@ namespace ComptesAD.Interface.Ecrans
             }
             else
             {
-                var synthese = vue.GetBag(Messages.Km()) ?? new DataBag();
+                var synthese = vue.GetBag(Messages.ParentKey()) ?? new DataBag();
                 var porte = ModeleConfirmation.BuildSummaryText(vue);
                 var volume = contexte.Etat.Saisie
                     ? Localizer.Format(Messages.aQi(), new object[] { CodeFormatter.FormatNumberWithUnits(synthese.GetInt(Messages.Wa(), 0), Localizer.Translate(Messages.aQh()), Localizer.Translate(Messages.aQI())) })
@@ -675,8 +675,9 @@ namespace ComptesAD.Interface.Ecrans
             requete[Messages.Et()] = new List<object>();
             requete[Messages.EU()] = new DataBag();
             requete[Messages.Eu()] = new DataBag();
-            requete[Messages.EV()] = vue[Messages.EV()];
-            requete[Messages.EW()] = sections;
+            // The scope and the options go under the keys ModifyEntry and RuleProfile read, as ApplyDecisions sends them.
+            requete[Messages.CultureKey()] = vue[Messages.EV()];
+            requete[Messages.InheritedRulesKey()] = sections;
             // A reset is never a re-read.
             requete[Messages.Ew()] = false;
             var reponse = await contexte.SendRequest(Messages.KT(), requete).ConfigureAwait(true);

@@ -785,7 +785,7 @@ namespace ComptesAD.Interface.Ecrans
             {
                 contexte.Etat.Vue = reponse.Payload;
                 contexte.Etat.AddClasses(RegleImport.EnumerateLignes(reponse.Payload)
-                    .Select(ligne => ligne.GetBag("entete")?.GetString("attDateNaissance")));
+                    .Select(ligne => ligne.GetBag(Resources.Messages.EM())?.GetString(Resources.Messages.dY())));
                 await contexte.ShowPreview(null).ConfigureAwait(true);
                 return;
             }

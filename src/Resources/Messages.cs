@@ -86,8 +86,8 @@ namespace Resources
         public static string _l16144_ad5680907cfebde5c_aB => JX(); // file search pattern: FindOldFiles and the logs list look in the journals' folder for the runs' CSV journals, named ... + IX
         public static string _l16147_a30054e483e71fa73_aB => fR(); // GetStatus writes the install mode's label (DisplayName; LicenceHandler writes the same nature under fR) where AccountProfile.Read reads fR()
         public static string _l16148_a6759684fcb1ecfb5_aB => fS(); // GetStatus writes the session opened read-only by a licence problem (IsEnabled, read-only mode) where AccountProfile.Read reads fS()
-        public static string _l16149_a66c40d82b7f7d115_aB => fs(); // GetStatus writes the domain (Region; LicenceHandler writes the domain under fs) where AccountProfile.Read reads fs()
-        public static string _l16150_a118998d7090880d1_aB => fT(); // GetStatus writes the domain's second name (Locale) where AccountProfile.Read reads fT()
+        public static string _l16149_a66c40d82b7f7d115_aB => fT(); // GetStatus writes the domain's DNS name (Owner().Name) as Locale: ArbreOu's root DN through PrefixLabels, the licence line's domain first; AccountProfile.Read reads fT()
+        public static string _l16150_a118998d7090880d1_aB => fs(); // GetStatus writes the domain's short name (Owner().Email, the NetBIOS name) as Region, the licence line's domain when Locale is absent; AccountProfile.Read reads fs()
         public static string _l16151_aed9bc21f00aae9f1_aB => ft(); // GetStatus writes the server (Currency, whose first label the banner shows) where AccountProfile.Read reads ft()
         public static string _l16152_a885e0a6bece0261e_aB => fU(); // GetStatus writes the account (Email) where AccountProfile.Read reads fU()
         public static string _l16153_a9b96e7e5209327e1_aB => fu(); // GetStatus writes the expired flag (IsTrial) where AccountProfile.Read reads fu()

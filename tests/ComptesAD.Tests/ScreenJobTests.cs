@@ -158,6 +158,24 @@ namespace ComptesAD.Tests
         }
 
         [Fact]
+        public async Task SettingsTreeCreatesAUnitUnderTheDomainsRoot()
+        {
+            await Lien(await Accueil(), "rechercherErreurs");
+            var emplacements = Assert.IsType<Interface.Reglages.SectionEmplacements>(Ecran<ModeleReglages>().Sections[0]);
+            var racine = emplacements.Arbre.Racine;
+            Assert.Contains(racine.Enfants, noeud => noeud.Dn == EcoleSimulee.Eleves);
+
+            // The root selected, a unit created for the first role: directly under the domain.
+            racine.Selectionne = true;
+            var role = emplacements.Roles[0];
+            role.NomNouveau = "Top 2027";
+            await role.Creer.ExecuteAsync();
+            Assert.Equal(NiveauMessageEcran.Succes, role.MessageLocal.Niveau);
+            Assert.Equal(EcoleSimulee.Dn("Top 2027"), role.Champ.Valeur, ignoreCase: true);
+            Assert.Contains(racine.Enfants, noeud => noeud.Dn == EcoleSimulee.Eleves);
+        }
+
+        [Fact]
         public async Task FichesListThenDeleteAll()
         {
             await Lien(await Accueil(), "afficherUtilitaires");

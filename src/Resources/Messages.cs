@@ -1314,7 +1314,7 @@ namespace Resources
         public static string CategorieFatale => nameof(CategorieFatale);
         public static string CategorieInconnue() => nameof(CategorieInconnue);
         public static string CategorieInfo => nameof(CategorieInfo);
-        public static string CategorieLicenceExpiree() => nameof(CategorieLicenceExpiree);
+        public static string CategorieLicenceExpiree() => KindExpired; // home's licence line compares the state's kind (ContactInfo.Name, LicenceError.KindLabel) with it, as ModeleLicence does with LicenceEtatExpiree
         public static string CategorieTempsEcoule() => nameof(CategorieTempsEcoule);
         public static string CategorieTrace => nameof(CategorieTrace);
         public static string CategorieVerrou3() => nameof(CategorieVerrou3);

@@ -20,8 +20,8 @@ namespace Directory
     }
 
     /// <summary>
-    /// One change to an entry's attribute. Primary replaces the values; Secondary deletes the
-    /// values given, or the whole attribute when none is given.
+    /// One change to an entry's attribute. Primary replaces the values; None adds the values given;
+    /// Secondary deletes the values given, or the whole attribute when none is given.
     /// </summary>
     public sealed class DiagnosticMessage
     {
@@ -42,9 +42,9 @@ namespace Directory
         public static DiagnosticMessage Create(string key, object value)
             => new DiagnosticMessage(key, AdjustmentKind.Primary, new[] { value });
 
-        /// <summary>Replaces the attribute's values with these.</summary>
+        /// <summary>Adds these values to the attribute (SyncMembersHandler's additions).</summary>
         public static DiagnosticMessage Create(string key, IReadOnlyList<object> values)
-            => new DiagnosticMessage(key, AdjustmentKind.Primary, values);
+            => new DiagnosticMessage(key, AdjustmentKind.None, values);
 
         /// <summary>Deletes these values from the attribute.</summary>
         public static DiagnosticMessage CreateDeferred(string key, IReadOnlyList<object> values)

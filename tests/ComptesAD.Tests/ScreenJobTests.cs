@@ -437,6 +437,10 @@ namespace ComptesAD.Tests
             DataBag noel = ((System.Collections.Generic.List<object>)Json.ParseObject(File.ReadAllText(Path.Combine(root, "donnees", M.NOM_FICHIER_ETAT)))[M.na()]).Cast<DataBag>()
                 .Single(compte => compte.GetString(M.Im()) == EcoleSimulee.Rdn(M.asm(), "Noel LUBIN") + M.n() + EcoleSimulee.Rdn(M.asN(), "6B") + M.n() + EcoleSimulee.Eleves);
             Assert.Equal(512, noel.GetBag(M.nD()).GetInt(M.mi(), 0));
+
+            // His class group has him back and still holds Leo.
+            DataBag[] etat = ((System.Collections.Generic.List<object>)Json.ParseObject(File.ReadAllText(Path.Combine(root, "donnees", M.NOM_FICHIER_ETAT)))[M.na()]).Cast<DataBag>().ToArray();
+            Assert.Contains(etat.Single(compte => compte.GetString(M.Im()) == EcoleSimulee.Rdn(M.asm(), "Leo RUBIN") + M.n() + EcoleSimulee.Rdn(M.asN(), "6B") + M.n() + EcoleSimulee.Eleves).GetString(M.EO()), etat.Single(compte => compte.GetString(M.hs()) == "G-6B").GetStrings(M.nd()));
         }
 
         [Fact]

@@ -151,7 +151,7 @@ namespace ComptesAD.Tests
         }
 
         [Fact]
-        public void ModifyEntryReplacesDeletesAndClearsMembers()
+        public void ModifyEntryAddsDeletesAndClearsMembers()
         {
             string bob = AddUser("Bob", "bob");
 

@@ -51,9 +51,6 @@ namespace ComptesAD.Tests
             DataBag reglages = Json.ParseObject(Json.Serialize(EcoleSimulee.Reglages(), false));
             reglages.GetBag(M.eu())[M.Ge()] = "";
             reglages.GetBag(M.ev())[M.ir()] = EcoleSimulee.Dn("Anciens");
-            // A password template the domain's policy accepts (length 11, three classes): the
-            // default template is a hidden string, which the plan refuses.
-            reglages.GetBag(M.ez())[M.Li()] = M.FT() + M.Fu() + M.Ft() + M.FV() + M.Fv() + M.FW();
             EcoleSimulee.Chemins(root, Json.Serialize(reglages, false));
             moteur = new Moteur(EcoleSimulee.Ligne(root, Path.Combine(root, "annuaire.json")), file => EcoleSimulee.Contexte(root, file), annulation.Token, horloge: horloge);
             serveur = moteur.Serveur;

@@ -234,6 +234,8 @@ namespace ComptesAD.Tests
                 Assert.True(ecran.Reel);
                 Assert.Equal(Localizer.Translate(genre == LicenceErrorKind.Missing ? Messages.CleEtatAbsente() : Messages.CleEtatInconnu()), ecran.Etat);
                 Assert.Equal(statut.ErrorMessage, ecran.Detail);
+                // Home's licence line shows that state.
+                Assert.NotNull(ModeleAccueil.BuildLicenceLine(Annotations.AccountProfile.Read((await moteur.Serveur.SendRequest(Messages.ServerEndpoint(), new DataBag())).Payload)));
 
                 // A writing request (creating an OU) meets the read-only gate.
                 ServiceResponse ecriture = await moteur.Serveur.SendRequest(Messages.UrlOuExiste, new DataBag());

@@ -608,7 +608,8 @@ namespace Directory
         /// <summary>
         /// Replaces the secret by a new random key once the phrase the screen asks for is typed
         /// (refused read-only, as the screen refuses it); the old key file is kept aside first, as
-        /// ActivateKey does.
+        /// ActivateKey does. The directory's state account is handed to the new key, as a run's
+        /// lease writes it, and the session is marked connected until a run ends the reassociation.
         /// </summary>
         public static object ReplaceSecret(global::Core.DataBag aa, ParticipantSession ab)
         {
@@ -619,8 +620,13 @@ namespace Directory
                 throw global::Core.ServiceException.CreateForField(Messages.ef());
             }
             SyncHelpers.CreateBackupPath(ab);
-            SyncHelpers.ApplyRecord(ab, global::App.Commands.SigningKey.FromRandom(ab.GetNotifier()));
-            ab.SetConnected(false);
+            global::App.Commands.SigningKey ac = global::App.Commands.SigningKey.FromRandom(ab.GetNotifier());
+            if (SyncHelpers.RequireSession(ab).Read(ab.Certificate) != null)
+            {
+                SyncHelpers.RequireSession(ab).Write(ab.Certificate, ac.ComputeDefaultFingerprint(), null, false, false);
+            }
+            SyncHelpers.ApplyRecord(ab, ac);
+            ab.SetConnected(true);
             ab.GetCriteria().SetPageNumber(null);
             return new global::Core.DataBag();
         }

@@ -1519,11 +1519,11 @@ namespace Resources
         public static string CodeErreurReessayable() => nameof(CodeErreurReessayable);
         public static string CodeField() => nameof(CodeField);
         public static string CodeKey() => SF(); // SyncObject reads the pupil's codes PlanBuilder writes under SF
-        public static string CodeNoMatch() => nameof(CodeNoMatch);
+        public static string CodeNoMatch() => FilterKindUsers(); // the label of ProvisionStatus.KeyMismatch (LabelsForLowerX), the state home's repair banner answers
         public static string CodesAttribute() => mc(); // the step's code list (PlanBuilder mc) is written under CodesAttribute; CatalogBuilder reads mc
         public static string CodeSectionMotsDePasse() => nameof(CodeSectionMotsDePasse);
         public static string CodeServerStopped() => nameof(CodeServerStopped);
-        public static string CodeVerrouApplWithConfig() => nameof(CodeVerrouApplWithConfig);
+        public static string CodeVerrouApplWithConfig() => ChangeKindModified(); // the label of ProvisionStatus.ForeignWithKey (LabelsForLowerX): settings and key held, refused until repaired
         public static string ColumnIndexesKey() => "colonnesHorsAttributs"; // the columns no field uses (TableBuilder): SheetDefinition writes them under ColumnIndexesKey, ModeleColonnes lists "colonnesHorsAttributs" as ignored columns
         public static string ColumnKindCompany() => nameof(ColumnKindCompany);
         public static string ColumnKindCreatedOn() => nameof(ColumnKindCreatedOn);

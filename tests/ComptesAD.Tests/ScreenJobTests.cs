@@ -225,7 +225,8 @@ namespace ComptesAD.Tests
         /// class is the column screen's third main field), then the preview.</summary>
         private async Task<ModeleApercu> Apercu(string eleves)
         {
-            await Executer(Ecran<ModeleAccueil>().ActionPrincipale);
+            if (fenetre.Navigation.EcranCourant is ModeleAccueil accueil)
+                await Executer(accueil.ActionPrincipale);
             string fichier = Path.Combine(root, "eleves.csv");
             File.WriteAllText(fichier, "Nom;Prenom;Classe\r\n" + eleves);
             // The file dropped on the screen, as DepotFichier hands it over.
@@ -396,16 +397,35 @@ namespace ComptesAD.Tests
         [Fact]
         public async Task SecretReplacementByItsPhrase()
         {
-            await Accueil();
-            await fenetre.Contexte.ShowSecret();
+            // After a run, another key in the session, as after a reinstall that lost the key file.
+            await AccueilAvecCle();
+            ModeleFin fin = await Appliquer(await Apercu("Rubin;Leo;6B\r\n"), false);
+            SyncHelpers.ApplyRecord(moteur.Session, SigningKey.FromRandom(moteur.Session.GetNotifier()));
+            await fin.RetourAccueil.ExecuteAsync();
+
+            // Home offers the repair: import the settings holding the key, or replace the secret.
+            MessageEcran bandeau = Ecran<ModeleAccueil>().Bandeaux.Single(b => b.IdAutomatisation == M.IdBandeauReassociation());
+            Assert.Equal(new[] { "reparerAccueil", "effacerSessionActuelle" }, bandeau.Actions.Select(action => action.IdAutomatisation));
+            await Executer(bandeau.Actions[1]);
             ModeleSecret secret = Ecran<ModeleSecret>();
             Assert.False(secret.Remplacer.CanExecute(null));
             secret.Phrase.Valeur = secret.Phrase.Attendue;
 
             await secret.Remplacer.ExecuteAsync();
 
-            // The settings are present: the file import follows.
+            // The settings are present: the file import follows, and the preview is asked in the "tous" scope.
             Ecran<ModeleFichier>();
+            ModeleApercu apercu = await Apercu("Rubin;Leo;6B\r\nDurand;Zoe;5A\r\n");
+            Assert.Equal("tous", fenetre.Etat.Perimetre);
+            // The engine computes it as the reassociation's plan: the notice, and no other scope offered.
+            Assert.Contains(apercu.BandeauxIntro, b => b.Texte == ExtraStrings.ExtraText04());
+            Assert.Null(apercu.Perimetre);
+            await (await Appliquer(apercu, false)).RetourAccueil.ExecuteAsync();
+
+            // The directory's state account holds the new key: home shows the ready state, and neither the repair nor the reassociation.
+            Assert.Equal(M.SelectionScopeAll(), fenetre.Etat.Serveur.Label);
+            Assert.False(fenetre.Etat.Reassociation);
+            Assert.DoesNotContain(Ecran<ModeleAccueil>().Bandeaux, b => b.IdAutomatisation == M.IdBandeauReassociation());
         }
 
         [Fact]

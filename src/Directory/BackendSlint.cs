@@ -621,9 +621,10 @@ namespace Directory
             }
             SyncHelpers.CreateBackupPath(ab);
             global::App.Commands.SigningKey ac = global::App.Commands.SigningKey.FromRandom(ab.GetNotifier());
-            if (SyncHelpers.RequireSession(ab).Read(ab.Certificate) != null)
+            global::Core.ISessionAdapter ad = SyncHelpers.RequireSession(ab);
+            if (ad.Read(ab.Certificate) != null)
             {
-                SyncHelpers.RequireSession(ab).Write(ab.Certificate, ac.ComputeDefaultFingerprint(), null, false, false);
+                ad.Write(ab.Certificate, ac.ComputeDefaultFingerprint(), null, false, false);
             }
             SyncHelpers.ApplyRecord(ab, ac);
             ab.SetConnected(true);

@@ -272,6 +272,7 @@ namespace Advisor
 					// run, otherwise the name before the suffix.
 					text9 = ((text11 != null) ? Localizer.Format(Resources.Messages.RenamedExistingKey(), text11, truncatedNote, text13) : Localizer.Format(Resources.Messages.RenamedDuplicateKey(), text12, truncatedNote, text13));
 				}
+				item12.Name = text8;
 				item12.DisplayName = text8;
 				item12.Note = text9;
 				// Reserves the new name so later candidates avoid it.

@@ -743,6 +743,7 @@ namespace App.Columns
             string abs = GetFolderPath(dossier);
             if (!_io.DirectoryExists(abs)) return aa;
 
+            _index.Remove(Path.Combine(abs, FileName));
             foreach (var file in new List<string>(_io.GetFiles(abs, Messages.AllFilesPattern())))
             {
                 _io.DeleteFile(file);

@@ -709,7 +709,7 @@ namespace App.Columns {
             var builder = new global::System.Text.StringBuilder();
             // Whole copies are appended, so the result can exceed the length. For example, "ab"
             // with length 3 gives "abab". A NaN length gives the empty string.
-            while (builder.Length < length) {
+            while (builder.Length < length && !string.IsNullOrEmpty(text)) {
                 builder.Append(text);
             }
 

@@ -43,7 +43,7 @@ namespace App.Columns
         {
             get => active?.GetSourceName();
         }
-        public bool HasActiveSession() => active?.IsPaused() ?? false;
+        public bool HasActiveSession() => active != null;
         public void SetContext(global::Core.Session session) => lastSession = session;
         private static global::Core.ServiceException CreateError(string code, string message, int status = 200, global::Core.DataBag details = null) => new global::Core.ServiceException(code, message, status, details);
         private static bool IsConnectionError(string code) => code == global::Resources.Messages.PQ() || code == global::Resources.Messages.gA();
@@ -110,6 +110,7 @@ namespace App.Columns
                         tracker.Secret?.Dispose();
                     tracker.Secret = contexte.Secret;
                     tracker.SetReady(false);
+                    tracker.Context = null;
                 }
             }
             // The tertiary label falls back to the store's value when the context supplies none.
@@ -149,7 +150,7 @@ namespace App.Columns
         private global::Core.RunContext GetRunContext(global::Core.ProgressTracker tracker)
         {
             // The context is built once with the key available at that moment and is reused until
-            // Close clears it.
+            // Close clears it or a session supplies another key.
             if (tracker.Context == null)
                 tracker.Context = new global::Core.RunContext(tracker.Policy, clock, (label, id) => RecordProgress(tracker, label, id), tracker.GetCurrentCode(), tracker.GetSource().Kind(), paths, ficheStore, formatter, persister, TryGetSigningKey(tracker), tracker.Owner, tracker.IsClosed());
             return tracker.Context;

@@ -392,10 +392,10 @@ namespace App.Commands
         /// <summary>Identifiant technique de l’application.</summary>
         public const string ApplicationKey = "kontivo-ad";
 
-        /// <summary>Gets le titre de l’application dans la langue active.</summary>
+        /// <summary>Gets le titre de l’application.</summary>
         public static string GetApplicationTitle()
         {
-            return Localizer.Translate("SECURITE.CLE_HMAC_DEFAUT");
+            return ApplicationName;
         }
     }
 

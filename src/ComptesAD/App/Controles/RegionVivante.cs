@@ -32,8 +32,30 @@ namespace ComptesAD.App.Controles
             AutomationProperties.SetLiveSetting(c, (AutomationLiveSetting)e.NewValue);
             // Watching Content means each replacement of the content raises the announcement. The
             // live setting is applied first so the reader knows how to voice it.
-            DependencyPropertyDescriptor.FromProperty(
-                ContentControl.ContentProperty, typeof(ContentControl))?.AddValueChanged(c, Annoncer);
+            Surveiller(c, true);
+            c.Loaded -= QuandCharge;
+            c.Unloaded -= QuandDecharge;
+            c.Loaded += QuandCharge;
+            c.Unloaded += QuandDecharge;
+        }
+
+        private static void Surveiller(ContentControl c, bool actif)
+        {
+            DependencyPropertyDescriptor d = DependencyPropertyDescriptor.FromProperty(
+                ContentControl.ContentProperty, typeof(ContentControl));
+            if (d == null) return;
+            d.RemoveValueChanged(c, Annoncer);
+            if (actif) d.AddValueChanged(c, Annoncer);
+        }
+
+        private static void QuandCharge(object emetteur, RoutedEventArgs e)
+        {
+            if (emetteur is ContentControl c) Surveiller(c, true);
+        }
+
+        private static void QuandDecharge(object emetteur, RoutedEventArgs e)
+        {
+            if (emetteur is ContentControl c) Surveiller(c, false);
         }
 
         private static void Annoncer(object emetteur, EventArgs e)

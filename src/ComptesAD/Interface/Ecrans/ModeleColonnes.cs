@@ -845,12 +845,16 @@ namespace ComptesAD.Interface.Ecrans
             {
                 feuille = valeur;
                 modifie = true;
-                // Only a re-analysis follows a sheet change; the controls are not rebuilt.
-                ModeleEcran.FireAndForget(new Func<Task>(RelancerAnalyse));
+                // The headers depend on the sheet, so the screen is rebuilt after a successful run.
+                ModeleEcran.FireAndForget(async () =>
+                {
+                    if (await RelancerAnalyse().ConfigureAwait(true))
+                        Construire();
+                });
             }
         }
 
-        private Task RelancerAnalyse()
+        private Task<bool> RelancerAnalyse()
         {
             return Reanalyser(false);
         }

@@ -125,6 +125,9 @@ namespace ComptesAD.Tests
             Assert.Equal(4, reglages.Sections.Count);
             ChampTexte nom = Assert.IsType<ChampTexte>(reglages.Sections[0].TrouverChamp(M.kS()));
             Assert.Equal("Collège", nom.Valeur);
+            // The compound names' choices show their texts, as the section's other choices do.
+            GroupeChoix prenomCompose = Assert.IsType<GroupeChoix>(reglages.Sections[1].TrouverChamp(M.cle_identifiants_prenom_compose()));
+            Assert.Equal(Localizer.Translate(M.choix_prenom_compose_conserver()), prenomCompose.FindOption(M.cle_conserver()).Libelle);
 
             // The engine refuses the school without a name: the field is listed to be corrected.
             nom.Valeur = "";

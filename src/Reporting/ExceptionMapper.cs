@@ -64,7 +64,7 @@ namespace Reporting
             {
                 // Every name passed in is redacted from the raw message. A null noms redacts
                 // nothing.
-                return new PolicyInfo(Messages.Pp(), FileLogger.Redact(inner.Message, ExceptionMapper.CopyNames(noms)), typeName, resultCode, subCode, false);
+                return new PolicyInfo(Messages.Pp(), FileLogger.Redact(inner.Message, ExceptionMapper.CopyNames(noms)), typeName, resultCode, subCode, retryable);
             }
             string message;
             if (string.Equals(tag, Messages.PQ(), StringComparison.Ordinal))

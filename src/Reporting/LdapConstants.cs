@@ -11,9 +11,9 @@ namespace Reporting
         public const string PagedSearchOid = "1.2.840.113556.1.4.319";
         public const string SecurityFlagsOid = "1.2.840.113556.1.4.801";
         public const string TreeDeleteOid = "1.2.840.113556.1.4.805";
-        public const string ExtendedDnOid = "1.2.840.113556.1.4.1413";
+        public const string ExtendedDnOid = "1.2.840.113556.1.4.529";
         public const string ShowDeletedOid = "1.2.840.113556.1.4.417";
-        public const string ServerSortOid = "1.2.840.113556.1.4.1920";
+        public const string ServerSortOid = "1.2.840.113556.1.4.473";
         public const int LdapPort = 389;
         public const int LdapsPort = 636;
         public const int GlobalCatalogPort = 3268;

@@ -936,10 +936,21 @@ namespace Directory
             }
             App.Accounts.Document document = fichier.GetRecipient();
             SheetDefinition feuille = conteneur.GetProviders().Source().GetRole(document, reglages);
+            string nomFeuille = SyncHelpers.GetOptionalString(charge, global::Resources.Messages.SheetNameKey()) ?? feuille.SheetName;
+            // Another sheet than the guessed one gives its own headers and columns, read from it alone.
+            SheetDefinition lue = feuille;
+            foreach (Table section in document.Sections())
+            {
+                if (nomFeuille != feuille.SheetName && section.Name() == nomFeuille)
+                {
+                    lue = conteneur.GetProviders().Source().GetRole(new App.Accounts.Document(document.Codec(), document.EncodingName, document.Separator,
+                        new[] { section }, document.HasHeader(), document.Footer(), document.Blocks()), reglages);
+                }
+            }
             bool parClasse = SyncHelpers.GetBoolOrDefault(charge, global::Resources.Messages.HiddenKey(), feuille.IsHidden());
-            feuille = new SheetDefinition(SyncHelpers.GetOptionalString(charge, global::Resources.Messages.SheetNameKey()) ?? feuille.SheetName,
-                feuille.GetItems(), parClasse, parClasse, SyncHelpers.GetOptionalInt(charge, global::Resources.Messages.RowLimitKey()) ?? feuille.RowLimit(),
-                feuille.GetHeaders(), feuille.Signature, feuille.Columns, feuille.GetColumnIndexes(), feuille.IsEnabled(), feuille.IsReadOnly(), feuille.GetFilters());
+            feuille = new SheetDefinition(nomFeuille,
+                feuille.GetItems(), parClasse, parClasse, SyncHelpers.GetOptionalInt(charge, global::Resources.Messages.RowLimitKey()) ?? lue.RowLimit(),
+                lue.GetHeaders(), lue.Signature, lue.Columns, lue.GetColumnIndexes(), lue.IsEnabled(), lue.IsReadOnly(), lue.GetFilters());
             AccountGroup groupe = conteneur.GetProviders().Source().Authorize(document, feuille, reglages, conteneur.Keystore, conteneur.GetClock().CurrentDate());
             fichier.Association = feuille;
             fichier.SetSchedule(groupe);

@@ -125,16 +125,13 @@ namespace ComptesAD.Tests
         }
 
         /// <summary>
-        /// A one-sheet .xlsx package: text cells through the shared strings and inline, a number
-        /// in a custom format and a date in the built-in format 14, through the styles part.
+        /// A worksheet part: text cells through the shared strings and inline, a number in a custom
+        /// format and a date in the built-in format 14 on the second row, through the styles part.
         /// </summary>
-        private static byte[] Xlsx()
+        private static string Worksheet(string main, string[][] rows, List<string> strings)
         {
-            const string main = "http://schemas.openxmlformats.org/spreadsheetml/2006/main";
-            const string relationships = "http://schemas.openxmlformats.org/package/2006/relationships";
             StringBuilder sheet = new StringBuilder("<worksheet xmlns=\"" + main + "\"><sheetData>");
-            List<string> strings = new List<string>();
-            for (int r = 0; r < Pupils.Length; r++)
+            for (int r = 0; r < rows.Length; r++)
             {
                 sheet.Append("<row r=\"" + (r + 1) + "\">");
                 for (int c = 0; c < 3; c++)
@@ -142,17 +139,28 @@ namespace ComptesAD.Tests
                     string reference = (char)('A' + c) + (r + 1).ToString();
                     if (c == 2)
                     {
-                        sheet.Append("<c r=\"" + reference + "\" t=\"str\"><v>" + Pupils[r][c] + "</v></c>");
+                        sheet.Append("<c r=\"" + reference + "\" t=\"str\"><v>" + rows[r][c] + "</v></c>");
                     }
                     else
                     {
                         sheet.Append("<c r=\"" + reference + "\" t=\"s\"><v>" + strings.Count + "</v></c>");
-                        strings.Add(Pupils[r][c]);
+                        strings.Add(rows[r][c]);
                     }
                 }
                 sheet.Append(r == 1 ? "<c r=\"D2\" s=\"2\"><v>12.5</v></c><c r=\"E2\" s=\"1\"><v>41348</v></c></row>" : "</row>");
             }
-            return Zip(
+            return sheet.Append("</sheetData></worksheet>").ToString();
+        }
+
+        /// <summary>An .xlsx package with one worksheet per sheet given, in order.</summary>
+        internal static byte[] Xlsx(params (string Name, string[][] Rows)[] sheets)
+        {
+            const string main = "http://schemas.openxmlformats.org/spreadsheetml/2006/main";
+            const string relationships = "http://schemas.openxmlformats.org/package/2006/relationships";
+            List<string> strings = new List<string>();
+            (string, string)[] worksheets = sheets.Select((s, i) => ("xl/worksheets/sheet" + (i + 1) + ".xml", Worksheet(main, s.Rows, strings))).ToArray();
+            return Zip(new[]
+            {
                 ("[Content_Types].xml", "<?xml version=\"1.0\" encoding=\"UTF-8\"?><Types xmlns=\"http://schemas.openxmlformats.org/package/2006/content-types\">"
                     + "<Default Extension=\"xml\" ContentType=\"application/xml\"/>"
                     + "<Override PartName=\"/xl/workbook.xml\" ContentType=\"application/vnd.openxmlformats-officedocument.spreadsheetml.sheet.main+xml\"/>"
@@ -160,10 +168,12 @@ namespace ComptesAD.Tests
                     + "<Override PartName=\"/xl/styles.xml\" ContentType=\"application/vnd.openxmlformats-officedocument.spreadsheetml.styles+xml\"/></Types>"),
                 ("xl/styles.xml", "<styleSheet xmlns=\"" + main + "\"><numFmts count=\"1\"><numFmt numFmtId=\"164\" formatCode=\"0.00\"/></numFmts>"
                     + "<cellXfs count=\"3\"><xf numFmtId=\"0\"/><xf numFmtId=\"14\" applyNumberFormat=\"1\"/><xf numFmtId=\"164\" applyNumberFormat=\"1\"/></cellXfs></styleSheet>"),
-                ("xl/workbook.xml", "<workbook xmlns=\"" + main + "\" xmlns:r=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships\"><sheets><sheet name=\"Classe A\" sheetId=\"1\" r:id=\"rId1\"/></sheets></workbook>"),
-                ("xl/_rels/workbook.xml.rels", "<Relationships xmlns=\"" + relationships + "\"><Relationship Id=\"rId1\" Type=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships/worksheet\" Target=\"worksheets/sheet1.xml\"/></Relationships>"),
-                ("xl/worksheets/sheet1.xml", sheet.Append("</sheetData></worksheet>").ToString()),
-                ("xl/sharedStrings.xml", "<sst xmlns=\"" + main + "\">" + string.Concat(strings.Select(s => "<si><t>" + s + "</t></si>")) + "</sst>"));
+                ("xl/workbook.xml", "<workbook xmlns=\"" + main + "\" xmlns:r=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships\"><sheets>"
+                    + string.Concat(sheets.Select((s, i) => "<sheet name=\"" + s.Name + "\" sheetId=\"" + (i + 1) + "\" r:id=\"rId" + (i + 1) + "\"/>")) + "</sheets></workbook>"),
+                ("xl/_rels/workbook.xml.rels", "<Relationships xmlns=\"" + relationships + "\">"
+                    + string.Concat(sheets.Select((s, i) => "<Relationship Id=\"rId" + (i + 1) + "\" Type=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships/worksheet\" Target=\"worksheets/sheet" + (i + 1) + ".xml\"/>")) + "</Relationships>"),
+                ("xl/sharedStrings.xml", "<sst xmlns=\"" + main + "\">" + string.Concat(strings.Select(s => "<si><t>" + s + "</t></si>")) + "</sst>")
+            }.Concat(worksheets).ToArray());
         }
 
         private static void Record(List<byte> stream, int type, params byte[][] parts)
@@ -312,7 +322,7 @@ namespace ComptesAD.Tests
         [Fact]
         public void XlsxWorkbookReadsThroughTheSpreadsheetReader()
         {
-            Document document = ReadWorkbook("eleves.xlsx", Xlsx());
+            Document document = ReadWorkbook("eleves.xlsx", Xlsx(("Classe A", Pupils)));
 
             Table table = Assert.Single(document.Sections());
             AssertRows(table, Pupils[0], new[] { "Martin", "Anne", "6A", "12.50", "15/03/2013" }, Pupils[2]);

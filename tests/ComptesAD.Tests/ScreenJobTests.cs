@@ -342,6 +342,28 @@ namespace ComptesAD.Tests
         }
 
         [Fact]
+        public async Task ColumnsScreenSheetChoiceShowsThatSheetsHeaders()
+        {
+            await Executer((await AccueilAvecCle()).ActionPrincipale);
+            string fichier = Path.Combine(root, "eleves.xlsx");
+            File.WriteAllBytes(fichier, ImportTests.Xlsx(
+                ("Inscrits", new[] { new[] { "Nom", "Prenom", "Classe" }, new[] { "Martin", "Anne", "6A" } }),
+                ("Nouveaux", new[] { new[] { "Eleve", "Usuel", "Division" }, new[] { "Durand", "Paul", "6B" } })));
+            await Ecran<ModeleFichier>().OnPropertyChanged(fichier);
+            ModeleColonnes colonnes = Ecran<ModeleColonnes>();
+            // A workbook is not Siecle: full mode, with the sheet choice on the first sheet.
+            Assert.True(colonnes.EstComplet);
+            Assert.Equal("Inscrits", colonnes.ChoixFeuille.Valeur);
+            CaseACocher premiereLigne = colonnes.PremiereLigne;
+
+            colonnes.ChoixFeuille.Valeur = "Nouveaux";
+
+            // The rebuild replaces the selectors, then this checkbox.
+            Attendre(() => colonnes.PremiereLigne != premiereLigne);
+            Assert.Equal(new[] { "Eleve", "Usuel", "Division" }, colonnes.ChoixColonnes[0].Options.Skip(1).Take(3).Select(option => option.Libelle.Split(" (")[0]));
+        }
+
+        [Fact]
         public async Task ManualEntryToThePreview()
         {
             await Lien(await AccueilAvecCle(), "appliquerAnnulation");

@@ -46,10 +46,10 @@ namespace Access
             if (demandes == null || demandes.Count == 0)
                 return result;
 
-            // Any template that is not IsEmpty() aborts the whole batch before a candidate is
+            // Any template that is not IsValid() aborts the whole batch before a candidate is
             // built. Errors()[0] is read unguarded, so this path relies on at least one error
             // being listed.
-            if (!template.IsEmpty())
+            if (!template.IsValid())
             {
                 DataBag details = new DataBag();
                 DataBag error = new DataBag();

@@ -58,7 +58,7 @@ public static class FileNameBuilder
     /// </summary>
     internal static ShortenResult ShortenToFit(MessageTemplate template, string primary, string secondary, int maxLength, string suffixe, int partLength, int counter)
     {
-        if (!template.IsEmpty())
+        if (!template.IsValid())
         {
             return new ShortenResult(null, false, AccessFlags.Execute);
         }

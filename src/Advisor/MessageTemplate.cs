@@ -69,7 +69,7 @@ namespace Advisor
 			return pluralPosition;
 		}
 
-		public bool IsEmpty()
+		public bool IsValid()
 		{
 			return Errors().Count == 0;
 		}
@@ -85,7 +85,7 @@ namespace Advisor
 
 		public TextRules ToResult()
 		{
-			return new TextRules(IsEmpty(), Errors(), Fallbacks());
+			return new TextRules(IsValid(), Errors(), Fallbacks());
 		}
 
 		public static TextRules ParseAsResult(string modele)

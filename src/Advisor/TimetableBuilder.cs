@@ -63,7 +63,7 @@ namespace Advisor
 			string role = eleve?.GetBag(Resources.Messages.ew())?.GetString(Resources.Messages.eX()) ?? Resources.Messages.ex();
 			// This warning needs all three conditions: an empty identity, the matching role
 			// (compared case-insensitively), and a negative PluralPosition.
-			if (identity.IsEmpty() && string.Equals(role, Resources.Messages.Lp(), StringComparison.OrdinalIgnoreCase) && identity.PluralPosition() < 0)
+			if (identity.IsValid() && string.Equals(role, Resources.Messages.Lp(), StringComparison.OrdinalIgnoreCase) && identity.PluralPosition() < 0)
 			{
 				warnings.Add(TimetableBuilder.DefaultTitle());
 			}

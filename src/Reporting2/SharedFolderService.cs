@@ -97,7 +97,7 @@ namespace Reporting2
             return File.Exists(chemin);
         }
 
-        public void Delete(string chemin)
+        public void Create(string chemin)
         {
             System.IO.Directory.CreateDirectory(chemin);
         }

@@ -35,7 +35,7 @@ namespace ComptesAD.Tests
             public IReadOnlyList<string> ListNames() => Systeme;
             public bool Exists(string name) => Existant != null;
             public bool IsLocked(string name) => false;
-            public void Delete(string name) => Ecritures.Add(nameof(Delete));
+            public void Create(string name) => Ecritures.Add(nameof(Create));
             public DescripteurDossier Lookup(string name) => Existant;
             public void Store(string name, IReadOnlyList<Record> records) => Ecritures.Add(nameof(Store));
             public string LoadText(string name) => name;

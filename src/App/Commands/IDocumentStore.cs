@@ -14,7 +14,7 @@ namespace App.Commands {
 		IReadOnlyList<string> ListNames();
 		bool Exists(string name);
 		bool IsLocked(string name);
-		void Delete(string name);
+		void Create(string name);
 		DescripteurDossier Lookup(string name);
 		void Store(string name, IReadOnlyList<Record> records);
 		[return: Bytes((byte) 2)]

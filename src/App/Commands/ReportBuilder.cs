@@ -151,7 +151,7 @@ namespace App.Commands
             {
                 try
                 {
-                    store.Delete(server);
+                    store.Create(server);
                 }
                 catch (Exception ex) when (IsHandledError(ex))
                 {

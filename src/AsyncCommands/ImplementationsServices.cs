@@ -1152,8 +1152,8 @@ namespace Directory
                 conteneur.SetReady(false);
             }
 
-            // The token is created not yet valid. A later status poll or close confirmation marks
-            // it valid.
+            // The token is created not stopped. A later status poll or close confirmation marks
+            // it stopped.
             conteneur.Token = new SessionToken(reference, false);
 
             conteneur.GetSubmissions().Clear();
@@ -1191,10 +1191,10 @@ namespace Directory
             PauseSnapshot etat = conteneur.GetProviders().Writer()
                 .GetItem(reference, conteneur.GetPageSize());
 
-            // An active state ends the session. It clears the token, the active count and the file
-            // records, and drops the connected flag. Otherwise an enabled state marks the token
-            // valid.
-            if (etat.GetActive())
+            // A finished run ends the session. It clears the token, the active count and the file
+            // records, and drops the connected flag. Otherwise a paused run marks the token
+            // stopped.
+            if (etat.IsFinished())
             {
                 conteneur.Token = null;
                 conteneur.GetCriteria().SetPageNumber(null);
@@ -1204,9 +1204,9 @@ namespace Directory
                     conteneur.SetConnected(false);
                 }
             }
-            else if (etat.GetEnabled())
+            else if (etat.IsPaused())
             {
-                jeton.SetValid(true);
+                jeton.SetStopped(true);
             }
 
             return etat;
@@ -1218,9 +1218,9 @@ namespace Directory
             SessionToken jeton = RequireToken(conteneur, reference);
             conteneur.GetProviders().Writer()
                 .Delete(reference);
-            // The token is marked valid only after the provider's Delete returns without
+            // The token is marked stopped only after the provider's Delete returns without
             // throwing.
-            jeton.SetValid(true);
+            jeton.SetStopped(true);
             return new DataBag
             {
                 ["valide"] = true
@@ -1233,7 +1233,7 @@ namespace Directory
             SyncHelpers.CheckNotRunning(conteneur);
             SessionToken jeton = conteneur.Token;
             // A token for another reference blocks the open with a 409. The same reference may be
-            // opened again, and this replaces the token with a fresh one that is not yet valid.
+            // opened again, and this replaces the token with a fresh one that is not stopped.
             if (jeton != null && !string.Equals(jeton.GetToken(), reference, StringComparison.Ordinal))
             {
                 throw SyncHelpers.CreateException("scan_concurrent", Labels.Title(), 409, null);

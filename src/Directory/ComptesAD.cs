@@ -221,33 +221,33 @@ namespace Directory
 	}
 
 	/// <summary>
-	/// The token string never changes after construction; only the validity flag can.
+	/// The token string never changes after construction; only the stopped flag (run paused or closed) can.
 	/// </summary>
 	public sealed class SessionToken
 	{
 		private readonly string token;
 
-		private bool valid;
+		private bool stopped;
 
 		public string GetToken()
 		{
 			return token;
 		}
 
-		public bool IsValid()
+		public bool IsStopped()
 		{
-			return valid;
+			return stopped;
 		}
 
-		public void SetValid(bool value)
+		public void SetStopped(bool value)
 		{
-			valid = value;
+			stopped = value;
 		}
 
-		public SessionToken(string token, bool valid)
+		public SessionToken(string token, bool stopped)
 		{
 			this.token = token;
-			SetValid(valid);
+			SetStopped(stopped);
 		}
 	}
 
@@ -872,7 +872,7 @@ namespace Directory
 		{
 			if (Token != null)
 			{
-				return !Token.IsValid();
+				return !Token.IsStopped();
 			}
 			return false;
 		}

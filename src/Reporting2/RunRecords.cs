@@ -34,10 +34,10 @@ namespace Reporting2
         }
 
         /// <summary>True when the run is finished.</summary>
-        public bool GetActive() => finished;
+        public bool IsFinished() => finished;
 
         /// <summary>True when the run is paused.</summary>
-        public bool GetEnabled() => paused;
+        public bool IsPaused() => paused;
 
         public void Write(JsonWriter writer, bool omitSensitive)
         {

@@ -21,7 +21,7 @@ namespace Core
         {
             if (sink is null)
                 throw new ObjectDisposedException(nameof(BlobWriter));
-            sink.A(TextBytes.Utf8NoBom.GetBytes(Json.Serialize(entry, false) + "\n"), true);
+            sink.Append(TextBytes.Utf8NoBom.GetBytes(Json.Serialize(entry, false) + "\n"), true);
         }
 
         public void Dispose()

@@ -51,9 +51,9 @@ namespace Core
     public interface ByteSink : IDisposable
     {
         /// <summary>Longueur actuelle du fichier.</summary>
-        long A();
+        long Length();
 
         /// <summary>Ajoute les octets ; <paramref name="flush"/> les écrit aussitôt sur le disque.</summary>
-        void A(byte[] data, bool flush);
+        void Append(byte[] data, bool flush);
     }
 }

@@ -23,21 +23,21 @@ namespace Core
             ByteSink output = files.OpenAppend(path);
             try
             {
-                if (output.A() == 0L)
+                if (output.Length() == 0L)
                 {
-                    output.A(TextBytes.Utf8Preamble, false);
+                    output.Append(TextBytes.Utf8Preamble, false);
                 }
 
                 if (needsNewline)
                 {
                     // Terminates a last line that lacks a line ending, so the next entry starts on
                     // its own line.
-                    output.A(new byte[]{13, 10}, false);
+                    output.Append(new byte[]{13, 10}, false);
                 }
 
                 if (isEmpty)
                 {
-                    output.A(TextBytes.Utf8NoBom.GetBytes(global::App.Columns.ProfileRecord.JoinFieldNames + Resources.Messages.Iv()), false);
+                    output.Append(TextBytes.Utf8NoBom.GetBytes(global::App.Columns.ProfileRecord.JoinFieldNames + Resources.Messages.Iv()), false);
                 }
             }
             catch (System.Exception)
@@ -59,7 +59,7 @@ namespace Core
                 throw new System.ObjectDisposedException(this.Path());
             }
 
-            this.sink.A(TextBytes.Utf8NoBom.GetBytes(record.ToLine() + Resources.Messages.Iv()), false);
+            this.sink.Append(TextBytes.Utf8NoBom.GetBytes(record.ToLine() + Resources.Messages.Iv()), false);
         }
 
         public void Dispose()

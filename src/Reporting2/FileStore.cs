@@ -88,9 +88,9 @@ namespace Reporting2
                 this.stream = stream;
             }
 
-            public long A() => this.stream.Length;
+            public long Length() => this.stream.Length;
 
-            public void A(byte[] data, bool flush)
+            public void Append(byte[] data, bool flush)
             {
                 this.stream.Write(data, 0, data.Length);
                 if (flush)

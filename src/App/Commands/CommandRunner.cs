@@ -59,14 +59,14 @@ namespace App.Commands
                     // leaves consoleAttached false.
                     IntPtr handle = ComptesAD.App.Natif.GetStdHandle(-12);
                     bool valid = handle != IntPtr.Zero && handle != new IntPtr(-1);
-                    SortOrder kind = p.A(valid, valid ? ComptesAD.App.Natif.GetFileType(handle) : 0);
+                    SortOrder kind = SortieErreur.Genre(valid, valid ? ComptesAD.App.Natif.GetFileType(handle) : 0);
                     if (kind == SortOrder.Descending)
                     {
                         consoleAttached = true;
                     }
                     else if (kind == SortOrder.Unsorted)
                     {
-                        Console.SetError(p.A(Console.OpenStandardError()));
+                        Console.SetError(SortieErreur.Ecrivain(Console.OpenStandardError()));
                         consoleAttached = true;
                     }
                     else
@@ -194,7 +194,7 @@ namespace App.Commands
                 bool valid = handle != IntPtr.Zero && handle != new IntPtr(-1);
                 // Only missing native entry points or libraries are caught, and they count as not
                 // redirected.
-                return p.A(valid, valid ? ComptesAD.App.Natif.GetFileType(handle) : 0) == SortOrder.Unsorted;
+                return SortieErreur.Genre(valid, valid ? ComptesAD.App.Natif.GetFileType(handle) : 0) == SortOrder.Unsorted;
             }
             catch (Exception exception) when (exception is EntryPointNotFoundException || exception is DllNotFoundException)
             {
@@ -204,14 +204,14 @@ namespace App.Commands
     }
 
     /// <summary>Sortie d'erreur du processus : genre du handle et flux d'écriture.</summary>
-    public static class p
+    public static class SortieErreur
     {
         /// <summary>
         /// Descending: a console (FILE_TYPE_CHAR). Unsorted: redirected to a file or a pipe
         /// (FILE_TYPE_DISK, FILE_TYPE_PIPE). Ascending: no valid handle or another type, for which
         /// the caller attaches to the parent console.
         /// </summary>
-        public static SortOrder A(bool valide, int typeFichier)
+        public static SortOrder Genre(bool valide, int typeFichier)
         {
             if (!valide)
             {
@@ -230,7 +230,7 @@ namespace App.Commands
         }
 
         /// <summary>Writer flushed after every write, so nothing is lost if the process ends.</summary>
-        public static TextWriter A(Stream flux)
+        public static TextWriter Ecrivain(Stream flux)
         {
             return new StreamWriter(flux) { AutoFlush = true };
         }

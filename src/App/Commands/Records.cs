@@ -162,11 +162,11 @@ namespace App.Commands
         }
 
         /// <summary>Explicit and inherited entries, in the order read.</summary>
-        public IReadOnlyList<Record> a() => entrees;
+        public IReadOnlyList<Record> Entrees() => entrees;
     }
 
     /// <summary>Comparaison des règles d'un dossier avec les règles attendues.</summary>
-    public static class q
+    public static class ComparaisonRegles
     {
         /// <summary>
         /// Primary: the expected rules already present. Optional: the expected rules missing.
@@ -174,9 +174,9 @@ namespace App.Commands
         /// to set (no descriptor, or not protected). Limit: the inherited entries that protection
         /// removes.
         /// </summary>
-        public static RecordSet A(DescripteurDossier existant, IReadOnlyList<Record> regles)
+        public static RecordSet Comparer(DescripteurDossier existant, IReadOnlyList<Record> regles)
         {
-            IReadOnlyList<Record> entrees = existant?.a() ?? (IReadOnlyList<Record>)Array.Empty<Record>();
+            IReadOnlyList<Record> entrees = existant?.Entrees() ?? Array.Empty<Record>();
             List<Record> presentes = new List<Record>();
             List<Record> manquantes = new List<Record>();
             foreach (Record regle in regles)
@@ -203,7 +203,7 @@ namespace App.Commands
         /// True when both lists hold the same entries, in any order. A null list never matches, so
         /// a missing descriptor is rewritten.
         /// </summary>
-        public static bool A(IReadOnlyList<Record> premier, IReadOnlyList<Record> second)
+        public static bool MemesEntrees(IReadOnlyList<Record> premier, IReadOnlyList<Record> second)
         {
             if (premier == null || second == null || premier.Count != second.Count)
             {

@@ -175,7 +175,7 @@ namespace App.Commands
                     return report;
                 }
             }
-            RecordSet plan = q.A(existing, rules);
+            RecordSet plan = ComparaisonRegles.Comparer(existing, rules);
             // The exit code is the number of extras, taken before anything is written.
             report.SetExitCode(plan.Extras.Count);
             if (!simulate && !plan.IsEmpty)
@@ -185,7 +185,7 @@ namespace App.Commands
                     store.Store(server, rules);
                     // The plan is recomputed from a fresh lookup. A non-empty result means the
                     // stored rules do not match, which is Fatal.
-                    if (!q.A(store.Lookup(server), rules).IsEmpty)
+                    if (!ComparaisonRegles.Comparer(store.Lookup(server), rules).IsEmpty)
                     {
                         report.AddMessage(Severity.Fatal, MessageText.AccountError(server));
                         return report;
@@ -223,7 +223,7 @@ namespace App.Commands
             bool previouslyGranted = false;
             if (existing != null && plan.Flagged)
             {
-                foreach (Record item in existing.a())
+                foreach (Record item in existing.Entrees())
                 {
                     if (item.Flagged && IsReservedAccount(item))
                     {
@@ -271,7 +271,7 @@ namespace App.Commands
                 IReadOnlyList<Record> current = TryDecode(entry.Descriptor, out var readable);
                 // readable is false only when decoding failed. A null descriptor keeps readable
                 // true with current null, so it is rewritten.
-                if (readable && q.A(current, shareRules))
+                if (readable && ComparaisonRegles.MemesEntrees(current, shareRules))
                 {
                     report.AddMessage(Severity.Trace, MessageText.LinkNotice(share, entry.Description));
                 }
@@ -344,7 +344,7 @@ namespace App.Commands
                 {
                     EntryInfo check = store.Resolve(share);
                     IReadOnlyList<Record> checkRules = ((check == null) ? null : TryDecode(check.Descriptor, out _));
-                    if (check == null || !SecurityHelpers.AreSamePaths(check.Description, server) || !q.A(checkRules, shareRules) || !check.IsLimited)
+                    if (check == null || !SecurityHelpers.AreSamePaths(check.Description, server) || !ComparaisonRegles.MemesEntrees(checkRules, shareRules) || !check.IsLimited)
                     {
                         report.AddMessage(Severity.Fatal, MessageText.GroupText(share));
                         return report;

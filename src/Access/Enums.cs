@@ -99,7 +99,7 @@ namespace Access
 		Service
 	}
 
-	// LabelsForLowerL; formerly l, ExportFormat, AccountCategory (Reporting), AccessRight, RoleKind, GroupProtection, AccountOrigin (PlanBuilder), ItemKind (BackendSlint). None is Protected, the 0 member. Order is ClassifyAccount's.
+	// LabelsForLowerL; formerly l, ExportFormat, AccountCategory (Reporting), AccessRight, RoleKind, GroupProtection, AccountOrigin (PlanBuilder), ItemKind (SessionHelpers.cs). None is Protected, the 0 member. Order is ClassifyAccount's.
 	public enum RestrictionReason
 	{
 		Protected,
@@ -197,7 +197,7 @@ namespace Access
 		a
 	}
 
-	// LabelsForR; formerly R, Priority (Module1), PasswordRequest, PlanOptions, Kind, Level (BackendSlint). Auto must be 0: BackendSlint casts an int taken from 0.
+	// LabelsForR; formerly R, Priority (EnumLabels.cs), PasswordRequest, PlanOptions, Kind, Level (SessionHelpers.cs). Auto must be 0: SessionHelpers.cs casts an int taken from 0.
 	public enum PasswordStrength
 	{
 		Auto,

@@ -2889,7 +2889,7 @@ namespace Resources
         public static string ManageField() => nameof(ManageField);
         public static string ManagerKey() => nameof(ManagerKey);
         public static string MandatoryCountFormat() => nameof(MandatoryCountFormat);
-        public static string MandatoryRule1() => eR(); // ValidationRules.ApplyMessages tests the codes AdviceBuilder gives its findings (S_.cst.cs RuleIds; SyncHelpers.WithWarnings tests eR/er/eS)
+        public static string MandatoryRule1() => eR(); // ValidationRules.ApplyMessages tests the codes AdviceBuilder gives its findings (AdviceBuilder.cs RuleIds; SyncHelpers.WithWarnings tests eR/er/eS)
         public static string MandatoryRule2() => er(); // as MandatoryRule1
         public static string MandatoryRule3() => eS(); // as MandatoryRule1
         public static string MasterContextsAttribute() => ON(); // ConnectionResolver reads the hosted naming contexts that MetadataBuilder writes under ON
@@ -2924,7 +2924,7 @@ namespace Resources
         public static string MembershipFailedMessage() => nameof(MembershipFailedMessage);
         public static string MembersKey() => nd(); // SyncMembers reads the members PlanBuilder.AddBatches writes under nd
         public static string MessageLevelDebug() => "siecle"; // LabelsForLowerV SourceFormat.Xml (the XML export, XmlDocumentReader): Reply writes the file's kind, ModeleColonnes compares it with "siecle"
-        public static string MessageLevelError() => sB(); // LabelsForLowerV SourceFormat.C (typed list) text is the ticket subject compared with sB, SyncHelpers.cs:750, S_.cst.cs:401, PlanBuilder.cs:3126
+        public static string MessageLevelError() => sB(); // LabelsForLowerV SourceFormat.C (typed list) text is the ticket subject compared with sB, SyncHelpers.cs:750, AdviceBuilder.cs:401, PlanBuilder.cs:3126
         public static string MessageLevelInformation() => "annuaire"; // LabelsForLowerV SourceFormat.Table (the directory's accounts, DirectoryExporter): Reply writes the file's kind, ModeleColonnes compares it with "annuaire"
         public static string MessageLevelNotice() => nameof(MessageLevelNotice);
         public static string MessageLevelWarning() => nameof(MessageLevelWarning);
@@ -3608,7 +3608,7 @@ namespace Resources
         public static string PrimaryFlagValue() => MK(); // ReadGroupMemberships' first flag: the pupils' and departures' containers let the tool create accounts, the class the simulated directory creates as MK
         public static string PrimaryIdKey() => Lk(); // the settings' JSON: RootSettings writes under PrimaryIdKey the field that ApplyDefaults lays out, AccountValidator checks and the settings screen edits under Lk
         public static string PrimaryPrefix() => nameof(PrimaryPrefix);
-        public static string PrimaryRole() => iQ(); // ReadGroupMemberships checks the container at ev, iQ (Cache.GetIdentifier) under this role; PlanLoader, SectionEmplacements and S_.cst compare the role with the settings' key
+        public static string PrimaryRole() => iQ(); // ReadGroupMemberships checks the container at ev, iQ (Cache.GetIdentifier) under this role; PlanLoader, SectionEmplacements and AdviceBuilder compare the role with the settings' key
         public static string PrincipalAttribute() => MD(); // the handlers write the principal name under PrincipalAttribute; the simulator checks it and CatalogBuilder reads it under MD
         public static string PrincipalKey() => ht(); // SyncObject reads the principal name PlanBuilder writes under ht
         public static string PrintOrientationLandscape() => nameof(PrintOrientationLandscape);
@@ -4337,7 +4337,7 @@ namespace Resources
         public static string TemplateStripPattern() => nameof(TemplateStripPattern);
         public static string TemporaryKey() => nameof(TemporaryKey);
         public static string TertiaryPrefix() => nameof(TertiaryPrefix);
-        public static string TertiaryRole() => @is(); // ReadGroupMemberships checks the container at ev, is (Cache.GetReference) under this role; SectionEmplacements and S_.cst compare the role with the settings' key
+        public static string TertiaryRole() => @is(); // ReadGroupMemberships checks the container at ev, is (Cache.GetReference) under this role; SectionEmplacements and AdviceBuilder compare the role with the settings' key
         public static string TexteAjout => SyncModeNone(); // ModeleAjout sends TexteAjout as the scope of a typed list, whose plan PlanBuilder.Create runs with PlanMode.None
         public static string TexteExemple() => nameof(TexteExemple);
         public static string TextEntryKey() => ft(); // the settings' JSON: RootSettings writes under TextEntryKey the field that ApplyDefaults lays out, AccountValidator checks and the settings screen edits under ft

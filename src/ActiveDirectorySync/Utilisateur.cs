@@ -411,15 +411,16 @@ namespace ActiveDirectorySync
                 cible = courant.DistinguishedName();
             }
 
-            if (activer && informations.HasName(Messages.Qa()))
+            if (informations.HasName(Messages.Qa()))
             {
                 SearchEntry courant = PageValidator.FindPage(contexte, objetId) ?? objet;
 
-                // A missing value defaults to 514. 514 & ~2 = 512.
+                // A missing value defaults to 514. Enabling clears the 2 bit (514 & ~2 = 512),
+                // disabling sets it (512 | 2 = 514).
                 int controle = courant.GetInt32(Messages.mi()) ?? 514;
 
-                contexte.AddMessage(Messages.pu(), objetId);
-                contexte.GetUserAccount().ModifyEntry(courant.DistinguishedName(), new[] { DiagnosticMessage.Create(Messages.mi(), (controle & ~2).ToString(CultureInfo.InvariantCulture)) }, false);
+                contexte.AddMessage(activer ? Messages.pu() : Messages.alv(), objetId);
+                contexte.GetUserAccount().ModifyEntry(courant.DistinguishedName(), new[] { DiagnosticMessage.Create(Messages.mi(), (activer ? controle & ~2 : controle | 2).ToString(CultureInfo.InvariantCulture)) }, false);
 
                 cible = courant.DistinguishedName();
             }

@@ -298,6 +298,23 @@ namespace ComptesAD.Tests
             Assert.Null(Service().GetSummary());
         }
 
+        [Fact]
+        public void AnAccountDisabledBeforeItLeftIsKeptDisabledWhenItsPupilReturns()
+        {
+            Poll(manager.StartSession(Plan(("Lubin", "Noel", "6B", "102")), Context(), false).GetName());
+            SearchEntry noel = Compte("noellubin2025");
+            Client.ModifyEntry(noel.DistinguishedName(), new[] { DiagnosticMessage.Create(M.mi(), (noel.GetInt32(M.mi()).Value | 2).ToString()) });
+            Guid id = adapter.Execute(settings, key).Headers().Single(compte => compte.SamAccountName == "noellubin2025").GetAccountId();
+            Poll(manager.StartSession(Plan(new[] { M.qp() + id }, ("Rubin", "Leo", "6B", "101")), Context(), false).GetName());
+            // Someone enables the departed account by hand; the pupil's return keeps it disabled.
+            noel = Compte("noellubin2025");
+            Client.ModifyEntry(noel.DistinguishedName(), new[] { DiagnosticMessage.Create(M.mi(), (noel.GetInt32(M.mi()).Value & ~2).ToString()) });
+            Assert.True(Poll(manager.StartSession(Plan(("Rubin", "Leo", "6B", "101"), ("Lubin", "Noel", "6B", "102")), Context(), false).GetName()).GetBool(M.CleTerminee(), false));
+            noel = Compte("noellubin2025");
+            Assert.Equal(Rdn(M.asN(), "6B") + M.n() + Eleves, StringEscaper.RemainingAfterComma(noel.DistinguishedName()));
+            Assert.Equal(2, noel.GetInt32(M.mi()) & 2);
+        }
+
         /// <summary>The engine's session over the run's folders, as SetupRunner builds it (its services on the same folders).</summary>
         private ParticipantSession Moteur() => ParticipantSession.Create(CommandLineOptions.Parse(new[] { "-" + M.OptionMode() + ":" + M.ModeAllUsers() }), paths, adapter, document,
             new SessionContext(root, Path.Combine(root, "ComptesAD.exe"), new ContextOptions(), new MessageQueue(), new ContextDefaults()), LicenceError.Empty(), clock, new SecureRandom(), files, "test");

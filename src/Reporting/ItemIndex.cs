@@ -110,8 +110,8 @@ namespace Reporting
         {
             string identifiant = element.IdText;
             string existant;
-            // Each name key is cleared only if it still points to this id, so an item that has
-            // since taken the same key keeps it. The comparison ignores case, like itemsById.
+            // Each name or code key is cleared only if it still points to this id, so an item that
+            // has since taken the same key keeps it. The comparison ignores case, like itemsById.
             if (NamesById.TryGetValue(element.NormalizedDn, out existant) && string.Equals(existant, identifiant, StringComparison.OrdinalIgnoreCase))
             {
                 NamesById.Remove(element.NormalizedDn);
@@ -135,7 +135,7 @@ namespace Reporting
                     NamesByAlternate.Remove(cleAlternative);
                 }
             }
-            if (element.Tag != null)
+            if (element.Tag != null && NamesByCode.TryGetValue(element.Tag, out existant) && string.Equals(existant, identifiant, StringComparison.OrdinalIgnoreCase))
             {
                 NamesByCode.Remove(element.Tag);
             }
